@@ -1,0 +1,6 @@
+namespace Agilent.GartaLin.Connectivity
+{
+	public delegate void ContextMenuEventHandler(
+		object sender,
+		ContextMenuEventArgs e);
+}

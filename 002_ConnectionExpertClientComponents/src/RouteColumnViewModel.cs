@@ -1,0 +1,7 @@
+namespace ConnectionExpert.Client.Components.Chassis
+{
+    public class RouteColumnViewModel : TriggerColumnViewModel
+    {
+        public int ColumnNumber { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ConnectionExpert.Client.Components.Chassis
+{
+    public class SegmentColumnViewModel : TriggerColumnViewModel
+    {
+    }
+}

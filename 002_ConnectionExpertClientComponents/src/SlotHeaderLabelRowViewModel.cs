@@ -1,0 +1,23 @@
+namespace ConnectionExpert.Client.Components.Chassis
+{
+    public class SlotHeaderLabelRowViewModel : TriggerRowViewModel
+    {
+        private string mLabel;
+
+        /// <summary>
+        /// Lable of the cell
+        /// </summary>
+        public string Label
+        {
+            get { return mLabel; }
+            set
+            {
+                if (mLabel != value)
+                {
+                    mLabel = value;
+                    OnPropertyChanged("Label");
+                }
+            }
+        }
+    }
+}

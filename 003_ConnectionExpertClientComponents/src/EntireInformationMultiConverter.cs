@@ -1,0 +1,83 @@
+namespace ConnectionExpert.Client.Components.Instruments
+{
+    using System;
+    using System.Globalization;
+    using System.Windows.Data;
+    using Connectivity.Common;
+    using ConnectionExpert.Framework;
+
+    /// <summary>
+    /// Multiple value converter for formating entire name of instrument.
+    /// </summary>
+    public class EntireInformationMultiConverter : IMultiValueConverter
+    {
+        /// <summary>
+        /// The connector between two string.
+        /// </summary>
+        protected const string Connector = ", ";
+
+        /// <summary>
+        /// Converts source values to a value for the binding target. The data binding engine calls this method when it propagates the values from source bindings to the binding target.
+        /// </summary>
+        /// <param name="values">The array of values that the source bindings in the MultiBinding produce. The value <see cref="DependencyProperty.UnsetValue" /> indicates that the source binding has no value to provide for conversion.</param>
+        /// <param name="targetType">The type of the binding target property.</param>
+        /// <param name="parameter"><c>Null</c>.</param>
+        /// <param name="culture"><c>Null</c>.</param>
+        /// <returns>
+        /// A converted value.If the method returns null, the valid null value is used.A return value of <see cref="DependencyProperty.UnsetValue" /> indicates that the converter did not produce a value, and that the binding will use the <see cref="FrameworkPropertyMetadata.FallbackValue" /> if it is available, or else will use the default value.A return value of <see cref="Binding.DoNothing" /> indicates that the binding does not transfer the value or use the <see cref="FrameworkPropertyMetadata.FallbackValue" /> or the default value.
+        /// </returns>
+        /// <exception cref="System.ArgumentNullException">Throws if values is null.</exception>
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (null == values)
+            {
+                throw new ArgumentNullException("values");
+            }
+
+            if (values.Length < 2)
+            {
+                return string.Empty;
+            }
+
+            return this.GenerateBanner(values);
+        }
+
+        /// <summary>
+        /// Generates the banner.
+        /// </summary>
+        /// <param name="values">The values.</param>
+        /// <returns>The formatted banner.</returns>
+        protected virtual string GenerateBanner(object[] values)
+        {
+            var ioName = values[0].ToString();
+            var interfaceName = values[1].ToString();
+            var viewStr = string.Empty;
+            if (ioName == KnownConstants.DisplayState_Unknown && interfaceName == KnownConstants.DisplayState_Unknown)
+            {
+                viewStr = KnownConstants.DisplayState_Unknown;
+            }
+            else
+            {
+                viewStr = ioName.Combine(Connector).Combine(interfaceName);
+            }
+
+            return viewStr;
+        }
+
+        /// <summary>
+        /// Converts a binding target value to the source binding values. Optional.
+        /// </summary>
+        /// <param name="value">The value that the binding target produces.</param>
+        /// <param name="targetTypes">The array of types to convert to. The array length indicates the number and types of values that are suggested for the method to return.</param>
+        /// <param name="parameter">The parameter, as a string.</param>
+        /// <param name="culture">The culture.</param>
+        /// <returns>
+        /// An array of values that have been converted from the target value back to the source values.
+        /// </returns>
+        /// <exception cref="NotImplementedException">Does not support unnecessary method.</exception>
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using ConnectionExpert.Client.InstrumentShared;
+using System.Collections.Generic;
+
+namespace ConnectionExpert.Client.Components.Instruments
+{
+    public class GpibInstrumentMetadata : InstrumentMetadata
+    {
+        public int BusAddr { get; set; }
+
+        public int Agilent488BoardNumber { get; set; }
+
+        public bool Agilent488AUTOPOLL { get; set; }
+
+        public int Agilent488EOSChar { get; set; }
+
+        public bool Agilent488EOSrd { get; set; }
+
+        public bool Agilent488EOSwrt { get; set; }
+
+        public bool Agilent488EOT { get; set; }
+
+        public bool Agilent488SRE { get; set; }
+
+        public bool LockedByInstrument { get; set; }
+
+        public bool SysCtl { get; set; }
+
+        public string Agilent488PPollTime { get; set; }
+
+        public string Agilent488Timing { get; set; }
+
+        public string Agilent488TMO { get; set; }
+
+        public string GpibChosenInterface { get; set; }
+
+        public string GpibParentVisaInterfaceId { get; set; }
+
+        public string PrimaryAddress { get; set; }
+
+        public string SecondaryAddress { get; set; }
+
+        public string PNPmodel { get; set; }
+
+        public string PNPsecId { get; set; }
+
+        public string PNPprefix { get; set; }
+
+        public string PNPsn { get; set; }
+
+        public string PNPvid { get; set; }
+
+        public string InterfaceSerialNumber { get; set; }
+
+        public string InterfaceModelNumber { get; set; }
+
+        public List<List<int>> UsedAddressesOnThisInterface { get; set; }
+
+        public List<string> GpibAvailableInterfaces { get; set; }
+    }
+
+    public class PxiInterfaceMetadata : InstrumentMetadata
+    {
+    }
+
+    public class SerialInterfaceMetadata : InstrumentMetadata
+    {
+        public string UsedAddressesOnThisInterface { get; set; }
+
+        public string PortNumber { get; set; }
+
+        public string BaudRate { get; set; }
+
+        public string DataSize { get; set; }
+
+        public string Flow { get; set; }
+
+        public string StopBits { get; set; }
+
+        public string Parity { get; set; }
+
+        public string SRQ { get; set; }
+
+        public bool DeviceStaticallyDefined { get; set; }
+
+        public bool DeviceAutoIdentify { get; set; }
+    }
+
+    public class UsbInterfaceeMetadata : InstrumentMetadata
+    {
+    }
+
+    public class InterfaceSearchModel
+    {
+        public string AgentName { get; set; }
+
+        public string DeviceName { get; set; }
+
+        public string Token { get; set; }
+
+        public string TcpIpInterfaceId { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using ConnectionExpert.Client.Framework.Utilities;
+using ConnectionExpert.Client.Framework.ViewInterfaces;
+using Connectivity.DomainServices;
+using Connectivity.Presentation.ViewModel;
+using Connectivity.Services;
+using Connectivity.UIControls;
+using Connectivity.UIControls.Properties;
+using ConnectionExpert.Client.Components.Instruments.ViewModels;
+using ConnectionExpert.Client.Presentation;
+
+namespace ConnectionExpert.Client.Components.Instruments
+{
+	/// <summary>
+	/// Interaction logic for RemoteUsbEditView.xaml
+	/// </summary>
+	public partial class RemoteUsbEditView: UserControl
+	{
+		public RemoteUsbEditView()
+		{
+			InitializeComponent();
+		}
+	}
+}

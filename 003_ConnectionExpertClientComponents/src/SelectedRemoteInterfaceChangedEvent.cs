@@ -1,0 +1,15 @@
+using Microsoft.Practices.Prism.PubSubEvents;
+using ConnectionExpert.Client.Framework;
+
+namespace ConnectionExpert.Client.Components.Instruments
+{
+    class SelectedRemoteInterfaceChangedEvent : PubSubEvent<RemoteInterfaceChangedEventArgs>
+    {
+    }
+
+    class RemoteInterfaceChangedEventArgs
+    {
+        public RemoteInterfaceModel Record { get; set; }
+        public string Agent { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using ConnectionExpert.Client.Framework;
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace ConnectionExpert.Client.Components.Instruments
+{
+    class ServiceFindRemoteInterfacesStatusEvent : PubSubEvent<RemoteInterfaceModel>
+    {
+    }
+}

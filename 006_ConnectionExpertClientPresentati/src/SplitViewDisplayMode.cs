@@ -1,0 +1,13 @@
+namespace ConnectionExpert.Client.Presentation
+{
+    public enum SplitViewDisplayMode
+    {
+        Overlay,
+
+        Inline,
+
+        CompactOverlay,
+
+        CompactInline,
+    }
+}

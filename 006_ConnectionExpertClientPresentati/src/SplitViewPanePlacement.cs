@@ -1,0 +1,9 @@
+namespace ConnectionExpert.Client.Presentation
+{
+    public enum SplitViewPanePlacement
+    {
+        Left,
+
+        Right,
+    }
+}

@@ -1,0 +1,9 @@
+namespace ConnectionExpert.Framework
+{
+  public enum SecurityStatus
+  {
+    None,
+    Locked,
+    Unlocked
+  }
+}

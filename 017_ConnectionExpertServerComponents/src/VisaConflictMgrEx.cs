@@ -1,0 +1,5 @@
+using Ivi.Visa.ConflictManager;
+
+namespace ConnectionExpert.Server.Components.VisaConflict
+{
+}

@@ -1,0 +1,3 @@
+namespace ConnectionExpert.Server.Components.VisaConflict
+{
+}

@@ -1,0 +1,35 @@
+using Connectivity.Common;
+using ConnectionExpert.Framework;
+using ConnectionExpert.Server.Framework;
+
+namespace ConnectionExpert.Server.Components.DataStore
+{
+    /// <summary>
+    /// A component for persisting data to a data store.
+    /// </summary>
+    public sealed class DataStoreComponent : ServerComponent
+    {
+        #region Instance Methods
+
+        /// <summary>
+        /// Configures the extension builder.
+        /// </summary>
+        /// <param name="builder">The builder.</param>
+        public override void Configure(IExtensionBuilder builder)
+        {
+        }
+
+        /// <summary>
+        /// Configures services found in the service collection.
+        /// </summary>
+        /// <param name="services">The service collection.</param>
+        public override void ConfigureServices(IServiceCollection services)
+        {
+            services.TryAddEnumerableTransient<IConfigureDataStore, CompositeConfigureDataStore>();
+            services.TryAddEnumerableTransient<INonconfigDataStore, CompositeNonConfigureDataStore>();
+            services.TryRegisterType<IPersistedDataAccess, SQLitePersistedDataAccess>();
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
+using ConnectionExpert.Framework;
+
+namespace Dorbelio.GartaLin.InstrumentIO.Tracing
+{
+    public static partial class DefaultApiServiceExtension
+    {
+        public static async Task<IEnumerable<ConnectionExpert.DataContracts.RawInstrumentModel>> GetInstrumentsAsync(this IApiService apiService)
+        {
+            List<ConnectionExpert.DataContracts.RawInstrumentModel> instrumentList = new List<ConnectionExpert.DataContracts.RawInstrumentModel>();
+
+                await apiService.CallAsync("ACE-DoGetInstruments", null, body =>
+                 {
+                     var snapshot = GetSnapshot(body);
+                     var tmp = snapshot.Instruments;
+                     instrumentList.AddRange(tmp);
+                 }, error =>
+                 {
+                 }, 30000);
+
+            return instrumentList;
+        }
+
+        public static async Task<IEnumerable<ConnectionExpert.DataContracts.RawInterfaceModel>> GetInterfacesAsync(this IApiService apiService)
+        {
+            if (apiService == null)
+            {
+                throw new ArgumentNullException(nameof(apiService));
+            }
+            List<ConnectionExpert.DataContracts.RawInterfaceModel> interfaceList = new List<ConnectionExpert.DataContracts.RawInterfaceModel>();
+
+            await apiService.CallAsync("Ace-GetUsedInterfaceThumbs", null, body =>
+            {
+            }, error =>
+            {
+            });
+
+            return interfaceList;
+        }
+
+        public static async Task<IEnumerable<RawIOMInstrumentModel>> IOM_GetInstrumentsAsync(this IApiService apiService)
+        {
+            List<RawIOMInstrumentModel> instrumentList = new List<RawIOMInstrumentModel>();
+            await apiService.CallAsync("IOM-GetInstruments", null, body =>
+            {
+                var snapshot = GetIOMInstrumentsSnapshot(body);
+                var tmp = snapshot.Instruments;
+                instrumentList.AddRange(tmp);
+            }, error =>
+            {
+            });
+
+            return instrumentList;
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using Connectivity.Common;
+using System;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Connectivity.Communication
+{
+    public class MethodInvokeWebSocketHandler : JsonWebSocketHandler
+    {
+        public MethodInvokeWebSocketHandler(WebSocketConnectionManager webSocketConnectionManager, ILoggerFactory factory) : base(webSocketConnectionManager, factory)
+        {
+            this.Invoker = new ReflectionMethodInvoker(this, this.GetType());
+        }
+
+        readonly SemaphoreSlim mSendLock = new SemaphoreSlim(1, 1);
+
+        public IMethodInvoker Invoker { get; set; }
+
+        public MethodInvokeContext InvokeContext { get; set; }
+
+        #region websocket method implements
+
+        public override async Task ReceiveAsync(WebSocket socket, WebSocketReceiveResult result, byte[] buffer)
+        {
+            var msg = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+            var message = this.Deserialize<InvocationMessage>(msg);
+           
+            if (message != null)
+            {
+                try
+                {
+                    await this.TryAddLockReceive();
+                    this.InvokeContext = new MethodInvokeContext { MethodName = message.MethodName, InvocationId = message.InvocationId, Arguments = message.Arguments, Socket = socket, Server = this.ConnectionManager.Server };
+                    this.Log($"Invoking handler method: {this.InvokeContext.MethodName}");
+
+                    if (this.ConnectionManager.Server != null)
+                    {
+                        this.ConnectionManager.Server.Properties["LastInvokedMethod"] = message.MethodName;
+                    }
+                    await this.Invoker.Invoke(this.InvokeContext);
+                    
+                }
+                finally
+                {
+                    this.TryReleaseLockReceive();
+                }
+            }
+        }
+
+        protected CompleteMessage GenerateCompleteMessage(MethodInvokeContext context, object result)
+        {
+            var message = new CompleteMessage { InvocationId = context.InvocationId, Result = result };
+            return message;
+        }
+
+        protected InvocationMessage GenerateInvokeMessage(MethodInvokeContext context)
+        {
+            var message = new InvocationMessage { MethodName = context.MethodName, Arguments = context.Arguments, InvocationId = context.InvocationId };
+            return message;
+        }
+
+        #endregion
+
+        #region Lockers
+
+        protected async Task TryAddLockReceive()
+        {
+            await this.mSendLock.WaitAsync();
+            this.Log($"WebSocketHandler receive locker is locked, count: {this.mSendLock.CurrentCount}");
+        }
+
+        protected void TryReleaseLockReceive()
+        {
+            if (this.mSendLock.CurrentCount < 1)
+            {
+                this.mSendLock.Release();
+                this.Log($"WebSocketHandler receive locker is released, count: {this.mSendLock.CurrentCount}");
+            }
+        }
+
+        #endregion
+    }
+
+   
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Runtime.Serialization;
+using System.Security.Permissions;
+
+namespace CrtImplementationDetails
+{
+    [Serializable]
+    internal class OpenMPWithMultipleAppdomainsException : Exception
+    {
+        protected OpenMPWithMultipleAppdomainsException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+
+        public OpenMPWithMultipleAppdomainsException()
+        {
+        }
+    }
+}
