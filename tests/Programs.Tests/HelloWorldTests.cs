@@ -1,0 +1,16 @@
+using Tests.Shared;
+using Xunit;
+
+namespace Programs.Tests
+{
+    public class HelloWorldTests
+    {
+        [Fact]
+        public void PrintsHelloWorld()
+        {
+            string output;
+            Assert.Equal(0, ProgramRunner.Run(ProgramRunner.Exe("029_HelloWorld", "HelloWorld.exe"), null, out output));
+            Assert.Equal("Hello world", output.Trim());
+        }
+    }
+}
