@@ -50,8 +50,4 @@ namespace Agilent.GartaLin.Connectivity
 		/// </summary>
 		AbortRequested
 	}
-
-	public delegate void ProgressEventHandler(
-		object sender,
-		ProgressEventArgs e);
 }

@@ -67,4 +67,29 @@ namespace Agilent.GartaLin.Connectivity
 		{
 		}
 	}
+
+	/// <summary>
+	/// Holds the user settings (UserSettings.xml of the three scopes, loaded on creation) and the
+	/// application configuration settings.
+	/// </summary>
+	public sealed class SettingsManager
+	{
+		private UserSettings m_userSettings = new UserSettings();
+		private ConfigSettings m_configSettings = new ConfigSettings();
+
+		public SettingsManager()
+		{
+			m_userSettings.LoadSettings();
+		}
+
+		public UserSettings UserSettings
+		{
+			get { return m_userSettings; }
+		}
+
+		public ConfigSettings ConfigSettings
+		{
+			get { return m_configSettings; }
+		}
+	}
 }

@@ -1,0 +1,12 @@
+/*
+ * Stand-in for the SICL I/O library's log entry point (sicl32.dll sicl_put_log), which 001's IoLog
+ * calls on platforms other than Windows NT. Each entry is written to standard error as one line.
+ * Built as libsicl32_log.so by 001's project; Agilent.GartaLin.Connectivity.dll.config maps it.
+ */
+#include <stdio.h>
+
+void sicl_put_log(const char *msg)
+{
+    fprintf(stderr, "%s\n", msg);
+    fflush(stderr);
+}
