@@ -39,7 +39,8 @@ namespace Connectivity.Communication
                     {
                         this.ConnectionManager.Server.Properties["LastInvokedMethod"] = message.MethodName;
                     }
-                    await this.Invoker.Invoke(this.InvokeContext);
+                    var returnValue = await this.Invoker.Invoke(this.InvokeContext);
+                    await this.SendMessageAsync(socket, this.GenerateCompleteMessage(this.InvokeContext, returnValue).ToJson());
                     
                 }
                 finally

@@ -43,7 +43,7 @@ namespace Connectivity.Communication
             }
         }
 
-        private async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handleMessage)
+        private async Task Receive(WebSocket socket, Func<WebSocketReceiveResult, byte[], Task> handleMessage)
         {
             var buffer = new byte[BufferSize];
 
@@ -63,7 +63,7 @@ namespace Connectivity.Communication
 
                     } while (result != null && !result.EndOfMessage);
 
-                    handleMessage(result, bytes.ToArray());
+                    await handleMessage(result, bytes.ToArray());
 
                     bytes.Clear();
                 }
