@@ -4,6 +4,9 @@ namespace ConnectionExpert.Framework
   {
     None,
     Locked,
-    Unlocked
+    Unlocked,
+    NOT_SUPPORTED,
+    SUPPORT_UNSECURE_MODE_NOW,
+    SUPPORT_SECURE_MODE_NOW
   }
 }

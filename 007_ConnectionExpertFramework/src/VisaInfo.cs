@@ -52,7 +52,7 @@ namespace ConnectionExpert.Framework
 
         // VISA resource class name
         public VisaResourceClass ResourceClass { get { return _resourceClass; } }
-        public string ResourceClassString { get { return _resourceClass.ToString(); } }
+        public string ResourceClassString { get { return GetEnumName(_resourceClass); } }
 
         // Address params
         public string[] ParamArray { get { return _paramArray; } }
@@ -307,7 +307,7 @@ namespace ConnectionExpert.Framework
 
         public static string GetVisaInterfaceTypeString(VisaInterfaceType visaInterfaceType)
         {
-            string visaInterfaceTypeString = visaInterfaceType.ToString();
+            string visaInterfaceTypeString = GetEnumName(visaInterfaceType);
             if ( visaInterfaceType == VisaInterfaceType.GPIBVXI )
             {
                 visaInterfaceTypeString = "GPIB-VXI";
@@ -475,7 +475,7 @@ namespace ConnectionExpert.Framework
                     _visaAddressPrefix = _visaAddressPrefix + "::" + _paramArray[i];
                 }
 
-                _visaAddress = _visaAddressPrefix + "::" + _resourceClass.ToString();
+                _visaAddress = _visaAddressPrefix + "::" + GetEnumName(_resourceClass);
             }
             catch (Exception exp)
             {
@@ -489,6 +489,15 @@ namespace ConnectionExpert.Framework
                 _parseError = true;
             }
         }
+        // First declared name of an enum value (its other spellings share the value, so ToString() may give one of them)
+        private static string GetEnumName(Enum value)
+        {
+            foreach (var field in value.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+                if (field.GetValue(null).Equals(value))
+                    return field.Name;
+            return value.ToString();
+        }
+
         private void LocalLogError(string message, string category)
         {
             if (_log != null)

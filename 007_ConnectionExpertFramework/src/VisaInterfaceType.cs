@@ -14,6 +14,28 @@ namespace ConnectionExpert.Framework
     GPIBVXI,
     RSIB,
     PXI,
-    SOFTWARE
+    SOFTWARE,
+    Sdi,
+    CustomSdi,
+    RemoteIoServer,
+
+    // Other spellings the agents use for the same interface types
+    Gpib = GPIB,
+    GpibInterface = GPIB,
+    GpibInstrument = GPIB,
+    VisaRsrcGpib = GPIB,
+    visaGpib = GPIB,
+    VXI11Server = GPIB,
+    VisaInterfaceGpibRemote = GPIB,
+    Remote_GPIB = GPIB,
+    Usb = USB,
+    Tcpip = TCPIP,
+    TcpipInstrument = TCPIP,
+    VISAINTF_ASRL = ASRL,
+    Remote = ASRL,
+    Vxi = VXI,
+    VxiFirewire = VXI,
+    GpibVxiModule = GPIBVXI,
+    Pxi = PXI
   }
 }

@@ -11,6 +11,10 @@ namespace ConnectionExpert.Framework
     INTFC,
     BACKPLANE,
     SOCKET,
-    SERVANT
+    SERVANT,
+
+    // Other spellings the agents use
+    Instrument = INSTR,
+    socket = SOCKET
   }
 }

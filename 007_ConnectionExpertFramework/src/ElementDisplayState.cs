@@ -1,0 +1,25 @@
+namespace ConnectionExpert.Framework
+{
+  /// <summary>
+  /// Display state of a configured element (instrument or interface).
+  /// In ConnectionExpert.Framework: the client (003) and the PXI agent (016) use it with no other import.
+  /// </summary>
+  public enum ElementDisplayState
+  {
+    Unknown,
+    New,
+    Verified,
+    Warning,
+    Failed,
+    Deleted,
+    Disabled,
+    ParentDisabled,
+    Available,
+    GenericInterface
+  }
+}
+
+// KnownConstants imports this namespace.
+namespace Keysight.SDI.ACE
+{
+}

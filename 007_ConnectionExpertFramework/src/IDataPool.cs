@@ -1,0 +1,12 @@
+namespace ConnectionExpert.Framework
+{
+  /// <summary>
+  /// In-memory store of shared data.
+  /// </summary>
+  public interface IDataPool
+  {
+    T GetData<T>(string key);
+
+    void SetData(string key, object value);
+  }
+}
