@@ -161,7 +161,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
             this.m_added = false;
         }
     }
-    public class LxiMdnsBrowser
+    public partial class LxiMdnsBrowser
     {
         private static int s_serviceInstanceCount = 0;
         private static object s_serviceListCS = new object();
@@ -301,6 +301,8 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
             add
             {
                 s_lxiMdnsServiceChanged = (EventHandler<LxiMdnsServiceChangedEventArgs>)Delegate.Combine(s_lxiMdnsServiceChanged, value);
+                if (s_lxiMdnsServiceChanged != null && s_browseReplyWorkerThread == null)
+                    StartBrowse();
             }
             remove
             {
