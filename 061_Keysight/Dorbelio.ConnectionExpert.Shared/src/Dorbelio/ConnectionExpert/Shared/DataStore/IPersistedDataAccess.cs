@@ -1,0 +1,25 @@
+// What DorbelioSetupClient uses of the shared store, written from that caller; SQLitePersistedDataAccess implements it.
+using System;
+using System.Collections.Generic;
+
+namespace Dorbelio.ConnectionExpert.Shared.DataStore
+{
+    public interface IPersistedDataAccess : IDisposable
+    {
+        object WriteSyncObject { get; }
+
+        void BeginTransaction();
+
+        void CommitTransaction();
+
+        void RollbackTransaction();
+
+        List<DataAccessElement> GetConfigElements();
+
+        void DeleteConfigElement(DataAccessElement dataAccessElement);
+
+        List<NameValueElement> GetInstrumentFavorites();
+
+        void DeleteInstrumentFavorite(NameValueElement nameValueElement);
+    }
+}

@@ -1,0 +1,11 @@
+// Favourite setting of an instrument as the shared store keeps it (its name is the stored text); written from
+// SharedUtilities and SQLitePersistedDataAccess.
+namespace Dorbelio.ConnectionExpert.SharedNames
+{
+    public enum FavoriteValue
+    {
+        NotSet,
+        On,
+        Off,
+    }
+}
