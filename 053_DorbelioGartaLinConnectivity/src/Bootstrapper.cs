@@ -55,6 +55,7 @@ namespace Dorbelio.GartaLin.Connectivity
             var view_model = this.Container.GetExportedValue<MainViewModel>();
 
             (this.Shell as MainWindow).DataContext = view_model;
+            (this.Shell as MainWindow).Closing += view_model.OnClosing;
 
             Application.Current.MainWindow = (MainWindow)this.Shell;
             Application.Current.MainWindow.Show();

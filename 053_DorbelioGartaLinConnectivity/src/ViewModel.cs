@@ -1,0 +1,23 @@
+/*
+ * Base of this tool's view models (missing from the folder, written from its callers): raises
+ * PropertyChanged for the property name a setter passes in.
+ */
+namespace Dorbelio.GartaLin.Connectivity
+{
+    using System.ComponentModel;
+
+    public abstract class ViewModel : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+
+    /// <summary>
+    /// Handler for NodeViewModel.PCIBridgeSelected (missing from the folder, written from its callers).
+    /// </summary>
+    public delegate void PCIBridgeSelectedHandler(object sender, PCIBridgeSelectedEventArg arg);
+}
