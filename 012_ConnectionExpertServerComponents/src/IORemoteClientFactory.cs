@@ -1,0 +1,62 @@
+/*
+ * Missing from this assembly (017 creates it as new IORemoteClientFactory(IServiceProvider); the io-agents resolve it as
+ * IIORemoteClientFactory, which nothing registered): hands out helper-process IO clients, and the component that
+ * registers it.
+ */
+using System;
+using ConnectionExpert.Server.Framework;
+using ConnectionExpert.Server.Framework.IO;
+using Connectivity.Common;
+
+namespace ConnectionExpert.Server.Components.IO
+{
+    /// <summary>
+    /// Creates an initialized IORemoteClient per request (using the vendor VISA or the primary VISA); a client given
+    /// back is disposed, which stops its helper process.
+    /// </summary>
+    public class IORemoteClientFactory : IIORemoteClientFactory
+    {
+        private readonly IServiceProvider mServices;
+
+        public IORemoteClientFactory(IServiceProvider services)
+        {
+            mServices = services ?? throw new ArgumentNullException(nameof(services));
+        }
+
+        public IIORemoteClient GetRemoteKeysightVisaClient()
+        {
+            return Create(true);
+        }
+
+        public IIORemoteClient GetRemoteVisaClient()
+        {
+            return Create(false);
+        }
+
+        public void UngetRemoteClient(IIORemoteClient client)
+        {
+            if (client != null)
+            {
+                client.Dispose();
+            }
+        }
+
+        private IIORemoteClient Create(bool useKeysightVisa)
+        {
+            var client = new IORemoteClient(mServices.GetService<ILoggerFactory>()) { UseKeysightVisa = useKeysightVisa };
+            client.Initialize();
+            return client;
+        }
+    }
+
+    /// <summary>
+    /// Registers the IO client factory.
+    /// </summary>
+    public class IoClientComponent : ServerComponent
+    {
+        public override void ConfigureServices(IServiceCollection services)
+        {
+            services.TryRegisterType<IIORemoteClientFactory, IORemoteClientFactory>();
+        }
+    }
+}
