@@ -760,7 +760,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
         private List<int> GetUsedChassisNumbers(IInstrumentRepository model)
         {
             List<int> numbers = new List<int>();
-            IEnumerable<ModelChassis> chassisList = model.GetChassis();
+            IEnumerable<ModelChassis> chassisList = model.GetChassis().OfType<ModelChassis>();
 
             foreach (ModelChassis chassis in chassisList)
             {

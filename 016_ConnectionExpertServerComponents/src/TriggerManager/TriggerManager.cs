@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
+using WinAPIs = ConnectionExpert.Server.Components.PXI.Chassis.WinApi;
 
 namespace ConnectionExpert.Server.Components.PXI.TriggerManager
 {
