@@ -928,6 +928,7 @@ namespace ConnectionExpert.Client.Components.Chassis
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Threading.Tasks;
+    using ConnectionExpert.DataContracts;
 
     /// <summary>
     /// Interface to manager all chassis.

@@ -7,7 +7,6 @@ using Connectivity.Common;
 using ConnectionExpert.Client.Framework;
 using ConnectionExpert.Client.InstrumentShared;
 using ConnectionExpert.Client.Components.Instruments.Internal;
-using ConnectionExpert.Client.Components.Instruments.ViewModel;
 using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
 using ConnectionExpert.Framework.Internal;

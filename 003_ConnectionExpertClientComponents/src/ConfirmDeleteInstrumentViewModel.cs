@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Connectivity.Presentation;
+using Connectivity.Common;
 using ConnectionExpert.Client.Framework;
 using ConnectionExpert.Client.InstrumentShared;
 using ConnectionExpert.DataContracts;

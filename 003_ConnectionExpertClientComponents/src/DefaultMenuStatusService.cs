@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
 using ConnectionExpert.Client.InstrumentShared;
 using Connectivity.Common;
 

@@ -1,5 +1,6 @@
 using System;
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
 using Microsoft.Practices.Prism.PubSubEvents;
 

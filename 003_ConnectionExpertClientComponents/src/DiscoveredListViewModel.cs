@@ -139,8 +139,8 @@ namespace ConnectionExpert.Client.Components.Instruments
                 var lanInstrument = mServiceProvider.GetService<LanInstrumentViewModel>()
                                                     .BindModel(instrument, instrument.GetAddresses())
                                                     .UpdateIconPath()
-                                                    .UpdateFriendlyName()
-                                                    .UpdateHeaders(mTranslationService, visaOption)
+                                                    .UpdateFriendlyName(mTranslationService, visaOption)
+                                                    .UpdateHeaders()
                                                     .As<LanInstrumentViewModel>();
                 lanInstrument.NotifyChangedHandler = NotifyChangeHandler;
                 DiscoveredInstruments.Add(lanInstrument);

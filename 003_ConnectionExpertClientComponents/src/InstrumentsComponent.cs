@@ -90,7 +90,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             services.TryAddEnumerable<ISettingForm, AutoDiscoveryOptionsViewModel>("ShowAutoDiscoveryOptions");
 
             // Register CUI message translator and agent lookup services
-            services.TryAddSingleton<Keysight.CustomUiAgentInterfaces.ICustomUiAgentTranslatorService, Client.CustomUiAgentTranslatorService>();
+            services.TryAddSingleton<ICustomUiAgentTranslatorService, CustomUiAgentTranslatorService>();
 
             services.TryAddSingleton<ISdiCustomViewsProvider, DefaultSdiCustomViewsProvider>();
 

@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
 using Connectivity.Common;
 using Connectivity.Presentation;

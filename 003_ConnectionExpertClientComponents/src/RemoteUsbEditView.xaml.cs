@@ -2,11 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ConnectionExpert.Client.Framework.Utilities;
 using ConnectionExpert.Client.Framework.ViewInterfaces;
-using Connectivity.DomainServices;
-using Connectivity.Presentation.ViewModel;
-using Connectivity.Services;
-using Connectivity.UIControls;
-using Connectivity.UIControls.Properties;
 using ConnectionExpert.Client.Components.Instruments.ViewModels;
 using ConnectionExpert.Client.Presentation;
 

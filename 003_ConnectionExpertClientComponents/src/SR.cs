@@ -8,7 +8,7 @@ namespace ConnectionExpert.Client.Components.Instruments
     /// <summary>
     /// Manages access to string resources for Instrument components.
     /// </summary>
-    internal class SR
+    internal partial class SR
     {
         private static ResourceManager mResourceManager = Resources.ResourceManager;
 

@@ -1,5 +1,6 @@
 using Microsoft.Practices.Prism.PubSubEvents;
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
 
 namespace ConnectionExpert.Client.Components.Instruments
 {

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
 using ConnectionExpert.Client.InstrumentShared;
 using ConnectionExpert.Framework;
 using Connectivity.Common;

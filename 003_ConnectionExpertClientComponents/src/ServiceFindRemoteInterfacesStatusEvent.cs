@@ -1,4 +1,5 @@
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
 using Microsoft.Practices.Prism.PubSubEvents;
 
 namespace ConnectionExpert.Client.Components.Instruments

@@ -62,6 +62,18 @@ namespace ConnectionExpert.DataContracts
 
         public bool IsCSFFormat { get; set; }
 
+        public bool IsAdvertiseAsAddress { get; set; }
+
+        public int Visible { get; set; }
+
+        public string AddressInfo { get; set; }
+
+        public string OccupiedSlotList { get; set; }
+
+        public bool IsMultiSlotsOccupied { get; set; }
+
+        public bool IsMultiEndpoints { get; set; }
+
         /// <summary>
         /// VISA name of the interface the address is on (e.g. GPIB0 for GPIB0::5::INSTR).
         /// </summary>

@@ -3,6 +3,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 
@@ -10,6 +11,17 @@ namespace Connectivity.Common
 {
     public static class StringExtensions
     {
+        public static string FormulateText(this string value, int length)
+        {
+            return value == null || length <= 3 || value.Length <= length ? value : value.Substring(0, length - 3) + "...";
+        }
+
+        public static int GetSuffixNumber(this string value)
+        {
+            var digits = new string((value ?? string.Empty).Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
+            return digits.Length == 0 ? 0 : int.Parse(digits);
+        }
+
         /// <summary>Appends the second string to the first (a null counts as empty).</summary>
         public static string Combine(this string value, string other)
         {

@@ -12,22 +12,36 @@ namespace Keysight.Ccl.Wsl.UI.Managers
     public enum SkinCategories
     {
         Framework,
+        ExtensionToothpick,
+        Wd607Extension,
+        Standard,
+        Deprecated,
+        WdXd,
+        RainbowColorTheme,
     }
 
     public enum SkinMergeOrder
     {
+        Lb0 = 0,
+        L1 = 1,
+        L4 = 4,
+        L5 = 5,
         MostSpecific = 100,
     }
 
     public enum SkinCompatibility
     {
         Compatible,
+        DesignedAlongside,
+        CompatibilityLayer,
+        Advisory,
     }
 
     public enum SkinMiscRelationships
     {
         None,
         Supersede,
+        Optional,
     }
 
     public class SkinManager
@@ -58,6 +72,11 @@ namespace Keysight.Ccl.Wsl.UI.Managers
             return mSkins.FirstOrDefault(s => s.Name == name);
         }
     }
+}
+
+namespace Keysight.Ccl.Wsl.UI
+{
+    using Keysight.Ccl.Wsl.UI.Managers;
 
     public static class UXManager
     {

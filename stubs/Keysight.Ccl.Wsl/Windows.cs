@@ -6,9 +6,13 @@ namespace Keysight.Ccl.Wsl.UI
 {
     public class WslMainWindow : Window
     {
+        protected virtual void OnHelpButtonClicked(object sender, RoutedEventArgs e)
+        {
+        }
     }
 
     public class WslDialog : Window
     {
+        public Rect ScreenWorkingArea => SystemParameters.WorkArea;
     }
 }

@@ -1,0 +1,19 @@
+/*
+ * A view model that calls NotifyChangeHandler when the user changes it (its owner then re-checks
+ * whether the dialog can be accepted).
+ */
+namespace ConnectionExpert.Client.Components.Instruments
+{
+    using System;
+    using Connectivity.Presentation;
+
+    public abstract class NotifyChangeViewModel : ViewModel
+    {
+        public virtual Action NotifyChangeHandler { get; set; }
+
+        protected void OnNotifyChanged()
+        {
+            NotifyChangeHandler?.Invoke();
+        }
+    }
+}

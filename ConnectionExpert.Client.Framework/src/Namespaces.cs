@@ -1,0 +1,11 @@
+// Namespaces of this assembly that callers import (003) but whose types they do not use; these
+// empty internal holders only make the namespaces exist.
+namespace ConnectionExpert.Client.Framework.Utilities
+{
+    internal static class NamespaceHolder { }
+}
+
+namespace ConnectionExpert.Client.Framework.ViewInterfaces
+{
+    internal static class NamespaceHolder { }
+}
