@@ -1,6 +1,6 @@
 /*
- * Stand-in for the kernel32 functions ConnectionExpert.Native calls (kernel32.dll -> libkernel32stub.so):
- *   gcc -shared -fPIC -O2 -o libkernel32stub.so kernel32.c -lpthread
+ * Stand-in for the kernel32 functions ConnectionExpert.Native calls (kernel32.dll -> libkernel32stub.so, built with
+ * loadlibrary.c for the PXI code):  gcc -shared -fPIC -O2 -o libkernel32stub.so stubs/kernel32/*.c -lpthread -ldl
  * Named events and mutexes live in this process only (Mono has no cross-process named objects).
  * Nothing here creates them on request; the objects a Windows host would already hold are listed in
  * the environment setting KERNEL32_STUB_EVENTS (names separated by ';', each created as a set,
@@ -49,7 +49,7 @@ struct object {
 static struct object objects[MAX_OBJECTS];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
-static __thread unsigned last_error;
+__thread unsigned last_error __attribute__((visibility("hidden")));
 static int seeded;
 
 static void *handle_of(int i) { return (void *)(intptr_t)(HANDLE_BASE + i); }

@@ -1,6 +1,6 @@
 /*
- * Stand-in for kernel32.dll's LoadLibrary / GetProcAddress / FreeLibrary / GetLastError as the PXI code uses them
- * (057 WinApi, 016 WinApi/WinAPIs): dlopen/dlsym/dlclose. Backslashes in a library path become slashes, and a
+ * Stand-in for kernel32.dll's LoadLibrary / GetProcAddress / FreeLibrary as the PXI code uses them
+ * (057 WinApi, 016 WinApi/WinAPIs): dlopen/dlsym/dlclose; part of libkernel32stub.so (GetLastError in kernel32.c). Backslashes in a library path become slashes, and a
  * "x.dll" that is not found is retried as "x.so" and "libx.so" in the same folder.
  */
 #define _GNU_SOURCE
@@ -8,7 +8,7 @@
 #include <stdio.h>
 #include <string.h>
 
-static int last_error;
+extern __thread unsigned last_error;
 
 void *LoadLibrary(const char *name)
 {
@@ -43,4 +43,3 @@ void *GetProcAddress(void *module, const char *proc)
 
 int FreeLibrary(void *module) { return module && dlclose(module) == 0; }
 
-int GetLastError(void) { return last_error; }
