@@ -132,8 +132,10 @@ namespace ConnectionExpert.Server.Components
                 e.Handle(mLogger, message);
                 context.Response(null, "Unable to delete the requested device");
             }
-
+            finally
+            {
             this.mServiceProvider.ResumeBackgroundProcesses();
+            }
         }
 
         private static bool Contains(string id, IEnumerable<ModelElement> activeElements)

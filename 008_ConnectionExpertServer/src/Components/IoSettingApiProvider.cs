@@ -426,6 +426,7 @@ namespace ConnectionExpert.Server.Components
 
                 IoSettingComponent.KeysightAsrlOptions keysightAsrlOptions = this.mServiceProvider.GetService<IoSettingComponent.KeysightAsrlOptions>();
                 keysightAsrlOptions.UpdateProperties(model);
+                context.Response(null);
             }
             catch (Exception e)
             {

@@ -12,6 +12,31 @@ namespace ConnectionExpert.Framework
         private readonly CommunicationDataBody mBody;
 
         /// <summary>
+        /// A request that arrived as a fabric service call: the method is its operation, the raw data its payload.
+        /// </summary>
+        public KingfisherRequestContext(ServiceParameters parameters)
+        {
+            this.mRawParameters = parameters;
+            this.Method = parameters.OperationId;
+            this.Raw = parameters.Payload;
+            this.mBody = new CommunicationDataBody { Data = parameters.Payload };
+        }
+
+        /// <summary>
+        /// Get the request data as <typeparamref name="T"/>: the metadata itself when it is one, else converted by JSON.
+        /// </summary>
+        public override T GetData<T>()
+        {
+            var metadata = this.GetMetadata();
+            if (metadata is T)
+            {
+                return (T)metadata;
+            }
+
+            return metadata.ToModel<T>();
+        }
+
+        /// <summary>
         /// Response.
         /// </summary>
         public override void Response(object data, string errorMessage)

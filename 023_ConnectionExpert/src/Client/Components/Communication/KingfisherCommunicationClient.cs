@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Connectivity.Common;
 using ConnectionExpert.Framework;
+using ConnectionExpert.Framework.Internal;
 
 
 namespace ConnectionExpert.Client.Components.Communication

@@ -39,7 +39,7 @@ namespace Connectivity.DorbelioSetupComponent
         {
             try
             {
-              return new ArgMap(Keysight.CommunicationsFabric.Protocol.Json.DecodeToMap(JsonConvert.SerializeObject(arg)));
+              return new ArgMap(Keysight.CommunicationsFabric.Protocol.Json.DecodeToMap(JsonConvert.SerializeObject((arg as DorbelioSetupData<string, object>)?.Data ?? arg)));
             }
             catch (Exception)
             {

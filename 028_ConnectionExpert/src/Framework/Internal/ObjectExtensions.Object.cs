@@ -1,0 +1,36 @@
+// The rest of ObjectExtensions: ToArgMap(this object), which KingfisherRequestContext.Response and
+// KingfisherCommunicationServer.Publish call and nobody defined. A meta dictionary is converted by ConvertToArgmap,
+// a data body by its Data (its Properties are not sent); any other object goes through JSON.
+using Keysight.CommunicationsFabric.Protocol;
+using Newtonsoft.Json;
+
+namespace ConnectionExpert.Framework.Internal
+{
+    public static partial class ObjectExtensions
+    {
+        public static ArgMap ToArgMap(this object data)
+        {
+            if (data == null)
+            {
+                return new ArgMap();
+            }
+
+            if (data is ArgMap)
+            {
+                return (ArgMap)data;
+            }
+
+            if (data is IMetaDictionary)
+            {
+                return ((IMetaDictionary)data).ConvertToArgmap();
+            }
+
+            if (data is CommunicationDataBody)
+            {
+                return ((CommunicationDataBody)data).Data.ToArgMap();
+            }
+
+            return (data as string ?? JsonConvert.SerializeObject(data)).ToArgMap();
+        }
+    }
+}
