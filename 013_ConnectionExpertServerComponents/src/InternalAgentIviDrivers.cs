@@ -193,7 +193,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
                     var configFilePath = ConfigStorePath;
                     if (string.IsNullOrEmpty(configFilePath))
                     {
-                        var coStore = (Ivi.ConfigServer.Interop.IviConfigStore)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("EBC90D48-10D2-4E40-AE35-C993E127B815")));
+                        var coStore = new Ivi.ConfigServer.Interop.IviConfigStore(); // the store class EBC90D48-10D2-4E40-AE35-C993E127B815 (a COM activation by CLSID aborts Mono)
                         configFilePath = coStore.MasterLocation;
                     }
 

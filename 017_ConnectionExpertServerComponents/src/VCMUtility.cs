@@ -35,7 +35,7 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                 case (int) HardwareInterfaceType.Pxi:
                     intfTypeString = "PXI";
                     break;
-                case (int) HardwareInterfaceType.TcpIp:
+                case (int) HardwareInterfaceType.Tcp:
                     intfTypeString = "TCPIP";
                     break;
                 case (int) HardwareInterfaceType.Usb:
@@ -72,7 +72,7 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                     interfaceType = (int)HardwareInterfaceType.Pxi;
                     break;
                 case "TCPIP":
-                    interfaceType = (short)HardwareInterfaceType.TcpIp;
+                    interfaceType = (short)HardwareInterfaceType.Tcp;
                     break;
                 case "USB":
                     interfaceType = (short)HardwareInterfaceType.Usb;

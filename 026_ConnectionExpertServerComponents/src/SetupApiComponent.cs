@@ -28,6 +28,8 @@ namespace ConnectionExpert.Server.Components.SetupApiServer
     }
   }
 
+// Duplicate of 061 Connectivity.DorbelioSetupComponent's enums (the one definition, with every member): kept out of the build.
+#if DORBELIO_SETUP_ENUMS_IN_026
 namespace Connectivity.DorbelioSetupComponent
   {
   /// <summary>
@@ -66,3 +68,4 @@ namespace Connectivity.DorbelioSetupComponent
     FAIL = 1
     }
   }
+#endif

@@ -25,7 +25,7 @@ namespace ConnectionExpert.Server.Components.IOMonitor
                 if (manuallyAdd != null)
                 {
                     string displayName = $"{AgentNameDictionary[ioAgent.AgentId]} {visaName}";
-                    IMetadata metadata = manuallyAdd.GetEditableParameters(displayName, instrumentRepository);
+                    IMetaDictionary metadata = manuallyAdd.GetEditableParameters(displayName, instrumentRepository);
                     return metadata.GetString("LANName");
                 }
             }

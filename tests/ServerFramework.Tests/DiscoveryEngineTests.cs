@@ -142,7 +142,7 @@ namespace ServerFramework.Tests
 
             var raw = host.Provider.GetService<IRawInstrumentRepository>();
             var instrument = WaitFor(() => raw.GetInstruments().SingleOrDefault(i => i.Action != null));
-            Assert.Equal("New", instrument.Action);
+            Assert.Equal("Added", instrument.Action);
             Assert.Equal("LOOP0::5::INSTR", instrument.Addresses.Single().VisaAddress);
             engine.Stop();
         }

@@ -221,7 +221,7 @@ namespace ConnectionExpert.Server.Framework
         public static void AddCommonDevicePropertiesAsNVPairs(ModelDevice element, ConfigDataRecord record)
         {
             AddCommonElementProperties(element, record);
-            record.AddProperty("RecordType", "Device");
+            record.AddProperty("RecordType", element.GetType().Name);
             record.AddProperty("ParentId", element.ParentId);
             record.AddProperty("VisaAddress", element.VisaName);
             record.AddProperty("SiclAddress", element.SiclAddress);

@@ -156,11 +156,11 @@ namespace ConnectionExpert.Server.Framework
     /// </summary>
     public static class RawInstrumentModelExtensions
     {
-        /// <summary>Sets the action text the clients read (New, Updated, Deleted, Removed).</summary>
+        /// <summary>Sets the action text the clients read: the instrument's (Added, Updated, Deleted), its addresses' (New, Updated, Deleted, Removed).</summary>
         public static void SetAction(this RawInstrumentModel instrument, MergeActions action)
         {
-            instrument.Action = action.BuildActionRepresentation();
-            instrument.Addresses.ForEach(a => a.Action = instrument.Action);
+            instrument.Action = action == MergeActions.PublishNew ? KnownConstants.Instrument_Added : action == MergeActions.PublishDelete || action == MergeActions.PublishRemove ? KnownConstants.Instrument_Deleted : action.BuildActionRepresentation();
+            instrument.Addresses.ForEach(a => a.Action = action.BuildActionRepresentation());
         }
 
         /// <summary>Copies each address's favorite connection from the model and the instrument's favorite setting.</summary>

@@ -23,6 +23,11 @@ namespace ConnectionExpert.Server.Framework
     {
         public static void Register(this IOperationSessionRepository repository, OperationSession session)
         {
+            if (session.Id == Guid.Empty)
+            {
+                session.Id = Guid.NewGuid(); // 008 registers new sessions without an id
+            }
+
             repository.Sessions[session.Id] = session;
         }
 

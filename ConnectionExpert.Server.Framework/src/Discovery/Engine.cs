@@ -230,7 +230,7 @@ namespace ConnectionExpert.Server.Framework
                     {
                         return;
                     }
-                    data.AddDevice(record.Key, record);
+                    data.AddDevice(record.Key = device.PersistentId, record); // agents build the record with their parent id
                 }
                 write(store, data);
             }

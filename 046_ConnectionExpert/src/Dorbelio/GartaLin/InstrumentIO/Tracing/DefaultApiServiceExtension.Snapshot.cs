@@ -1,0 +1,25 @@
+// The other half of DefaultApiServiceExtension, which its callers use and nobody held: the server's snapshot answers
+// (ACE-DoGetInstruments, IOM-GetInstruments) read into their contracts through their JSON form, as 003 reads them.
+using ConnectionExpert.Client.Components.Instruments.Internal;
+using ConnectionExpert.DataContracts;
+using ConnectionExpert.Framework;
+using ConnectionExpert.Framework.Internal;
+using Newtonsoft.Json;
+
+namespace Dorbelio.GartaLin.InstrumentIO.Tracing
+{
+    public static partial class DefaultApiServiceExtension
+    {
+        private static RawSnapshot GetSnapshot(IResponseBody body)
+        {
+            var settings = new JsonSerializerSettings();
+            settings.Converters.Add(new DataPackageConverter());
+            return JsonConvert.DeserializeObject<RawSnapshot>(body.GetMetadata().ToJson(), settings);
+        }
+
+        private static RawIOMInstrumentsSnapshot GetIOMInstrumentsSnapshot(IResponseBody body)
+        {
+            return JsonConvert.DeserializeObject<RawIOMInstrumentsSnapshot>(body.GetMetadata().ToJson());
+        }
+    }
+}

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ConnectionExpert.Client.Components.Communication;
+using ConnectionExpert.Client.Components.Instruments;
+using ConnectionExpert.Client.Framework;
+using ConnectionExpert.DataContracts;
+using ConnectionExpert.Framework;
+using Connectivity.Common;
+using Dorbelio.GartaLin.InstrumentIO.Tracing;
+using Microsoft.Practices.Prism.PubSubEvents;
+using Tests.Shared;
+using Xunit;
+
+namespace ClientServer.Tests
+{
+    /// <summary>
+    /// The server process (its data kept in its own registry), 023's fabric client on this process's node, and 046's
+    /// DefaultApiService over it as the client's IApiService.
+    /// </summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public const string LanAgent = "IoAgentTcpip";
+
+        public ServerFixture()
+        {
+            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries", ("_UseRegistryForPersistedData", 1)));
+            Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
+            Api = new DefaultApiService(Client);
+        }
+
+        public ServerRunner Server { get; }
+
+        public KingfisherCommunicationClient Client { get; }
+
+        public IApiService Api { get; }
+
+        /// <summary>Adds a LAN socket instrument on loopback through the client's manual-add calls; returns its VISA address.</summary>
+        public string AddLanInstrument(int port)
+        {
+            var parameters = Api.GetManualAddParameters(LanAgent, "LAN instrument").Result;
+            parameters["TcpipIpAddressString"] = "127.0.0.1";
+            parameters["TcpipProtocol"] = "LxiSocket";
+            parameters["TcpipPort"] = port.ToString();
+            Api.AddOrUpdateManualDevice(LanAgent, "LAN instrument", parameters).Wait();
+            return "TCPIP0::127.0.0.1::" + port + "::SOCKET";
+        }
+
+        /// <summary>Deletes an added instrument through the client's call (the data folder is the machine's).</summary>
+        public void Delete(RawInstrumentModel instrument)
+        {
+            foreach (var address in instrument?.Addresses ?? new List<RawAddressModel>())
+                Api.DeleteConnection(address.PersistentId).Wait();
+        }
+
+        /// <summary>Asks until the list holds what is looked for, or the time is up.</summary>
+        public static T WaitFor<T>(Func<Task<IEnumerable<T>>> list, Func<T, bool> match, int timeoutMilliseconds = 30000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
+            while (true)
+            {
+                var found = list().Result.FirstOrDefault(match);
+                if (found != null || DateTime.UtcNow > deadline)
+                    return found;
+                Thread.Sleep(500);
+            }
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+        }
+    }
+
+    public class ClientServerTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture mServer;
+
+        public ClientServerTests(ServerFixture server)
+        {
+            mServer = server;
+        }
+
+        /// 046's IO-trace client lists the server's instruments (ACE-DoGetInstruments) with their addresses.
+        [Fact]
+        public void TraceClientListsTheServersInstruments()
+        {
+            var visa = mServer.AddLanInstrument(new Random().Next(40000, 45000));
+            var client = new DefaultApiServiceClient();
+
+            var listed = ServerFixture.WaitFor(client.GetInstruments, i => i.Addresses.Any(a => a.VisaAddress == visa));
+            mServer.Delete(listed);
+            Assert.NotNull(listed);
+            Assert.Equal(ServerFixture.LanAgent, listed.AgentName);
+        }
+
+        /// 046's IO-trace client lists IO Monitor's view (IOM-GetInstruments): the LAN interface with its VISA and SICL address.
+        [Fact]
+        public void TraceClientListsIoMonitorsInstruments()
+        {
+            var instruments = new DefaultApiServiceClient().IOM_GetInstruments().Result.ToList();
+
+            var lan = instruments.Single(i => i.ModelName == "Interface-TCPIP0");
+            Assert.True(lan.IsInterface);
+            Assert.Equal("TCPIP0::INTFC", lan.Addresses.Single().VisaAddress);
+            Assert.Equal("lan", lan.Addresses.Single().SiclAddress);
+        }
+
+        /// 003's repositories and API extensions over 046's DefaultApiService: an added instrument reaches the raw instrument
+        /// repository (InstrumentsChanges) and is listed; an alias added through the API is listed by the alias repository
+        /// once the client updates it (as the alias manager does), and is gone after it is deleted.
+        [Fact]
+        public void ClientRepositoriesListInstrumentsAndAliases()
+        {
+            var events = new EventAggregator();
+            var loggers = new LoggerFactory();
+            var added = new List<RawInstrumentModel>();
+            events.GetEvent<InstrumentsAddedEvent>().Subscribe(list => { lock (added) added.AddRange(list); }, true);
+            var instruments = new DefaultRawInstrumentRepository(mServer.Client, events, loggers);
+
+            var visa = mServer.AddLanInstrument(new Random().Next(45000, 50000));
+            var listed = ServerFixture.WaitFor(() => ApiServiceExtensions.GetInstrumentsAsync(mServer.Api, new ConfigurationBuilder().Build()),
+                i => i.Addresses.Any(a => a.VisaAddress == visa));
+            try
+            {
+                Assert.NotNull(listed);
+                Assert.True(SpinWait.SpinUntil(() => { lock (added) return added.Any(i => i.Addresses.Any(a => a.VisaAddress == visa)); }, 10000),
+                    "the instrument repository published no added instrument");
+            }
+            finally
+            {
+                mServer.Delete(listed);
+            }
+
+            var services = new ServiceCollection();
+            services.TryRegisterInstance<IApiService>(mServer.Api);
+            services.TryRegisterInstance<IEventAggregator>(events);
+            services.TryRegisterInstance<IAliasRepository>(new DefaultAliasRepository(loggers, mServer.Client, events));
+            var provider = services.BuildServiceProvider();
+            var aliases = provider.GetService<IAliasRepository>();
+            var name = "ceClient" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+            mServer.Api.AddOrUpdateAliasAsync(name, visa, "lan").Wait();
+            provider.UpdateAliasRepository(Enumerable.Empty<RawAddressModel>()).Wait();
+            RawAliasModel alias;
+            Assert.True(aliases.TryGet(name, out alias));
+            Assert.Equal(visa, alias.Address);
+            Assert.Contains(aliases.GetAliases(visa), a => a.Name == name);
+
+            mServer.Api.DeleteAliasAsync(alias).Wait();
+            provider.UpdateAliasRepository(Enumerable.Empty<RawAddressModel>()).Wait();
+            Assert.False(aliases.TryGet(name, out alias));
+        }
+    }
+}

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using ConnectionExpert.Client.Components.Communication;
+using ConnectionExpert.Framework;
+using Connectivity.Common;
+using Tests.Shared;
+using Xunit;
+
+namespace InteractiveIo.Tests
+{
+    /// <summary>The stand-in instrument (INSTR sessions point at it), a seeded conflict table, and the server with 023's client.</summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public const string KeysightVisa = "{36F6E303-A9CE-11D4-98E5-00108301CB39}";
+        public const string OtherVisa = "{0A1B2C3D-4E5F-4A6B-8C7D-9E0F1A2B3C4D}";
+
+        public ServerFixture()
+        {
+            Instrument = IOProxyTests.StartInstrument(out string port);
+            Folder = ProgramRunner.TempDir();
+            TableFile = Path.Combine(Folder, "VisaConflictTable.txt");
+            File.WriteAllText(TableFile, "S\t0\nP\t" + KeysightVisa + "\n" +
+                "V\t4095\t1\t" + KeysightVisa + "\t/usr/lib/libvisa.so\tKeysight VISA\t\n" +
+                "V\t1\t1\t" + OtherVisa + "\t/usr/lib/libothervisa.so\tOther VISA\t\n");
+            Server = ServerRunner.Start(null, new Dictionary<string, string>
+            {
+                { "VISA_STUB_INSTR_PORT", port }, { "SICL_STUB_LAN_PORT", port }, { "VISACM_TABLE_FILE", TableFile }
+            });
+            Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
+            Client.Initialize();
+        }
+
+        public Process Instrument { get; }
+        public string Folder { get; }
+        public string TableFile { get; }
+        public ServerRunner Server { get; }
+        public KingfisherCommunicationClient Client { get; }
+
+        /// <summary>Calls a route; the answer's metadata, or an exception with the route's error text.</summary>
+        public IMetaDictionary Call(string method, object data = null)
+        {
+            IResponseBody answer = null, error = null;
+            var request = new CommunicationRequest { Method = method, SuccessHandler = b => answer = b, ErrorHandler = b => error = b };
+            request.Body.Data = data;
+            Client.SendAsync(request, 60000).Wait();
+            if (error != null)
+                throw new InvalidOperationException((string)error.Raw);
+            Assert.NotNull(answer);
+            return answer.GetMetadata();
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+            Instrument.Kill();
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    public class ServerRouteTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture mServer;
+
+        public ServerRouteTests(ServerFixture server)
+        {
+            mServer = server;
+        }
+
+        /// Open a session to the stand-in instrument's LAN address, *IDN?, status byte, clear, close. The server's
+        /// sessions go through 012's IO client factory, whose client needs its helper process (030); under Mono the
+        /// helper is never kept (Process.WaitForInputIdle is false), so the open answers VISA's system error and the
+        /// calls after it answer "not connected", as the code returns them. A bad address fails the same way.
+        [Fact]
+        public void InteractiveSessionRoutesAnswerWhatTheIoClientReturns()
+        {
+            const int SystemError = unchecked((int)0xBFFF0000), NotConnected = unchecked((int)0xBFFF00A6);
+            var open = mServer.Call("InteractiveIO_OpenDevice", new MetaDictionary { { "DeviceAddress", "TCPIP0::127.0.0.1::inst0::INSTR" }, { "Timeout", 2000 } });
+            string identity = open.GetString("Identity");
+            Assert.NotEqual(string.Empty, identity);
+            Assert.Equal(SystemError, open.GetInt("Result"));
+
+            var request = new MetaDictionary { { "Identity", identity }, { "Command", "*IDN?" } };
+            var idn = mServer.Call("InteractiveIO_SendAndRead", request);
+            Assert.Equal(NotConnected, idn.GetInt("Result"));
+            Assert.Equal(identity, idn.GetString("Identity"));
+            Assert.Equal(NotConnected, mServer.Call("InteractiveIO_ReadStb", request).GetInt("Result"));
+            Assert.Equal(NotConnected, mServer.Call("InteractiveIO_DeviceClear", request).GetInt("Result"));
+            Assert.Equal(NotConnected, mServer.Call("InteractiveIO_CloseDevice", request).GetInt("Result"));
+
+            var bad = mServer.Call("InteractiveIO_OpenDevice", new MetaDictionary { { "DeviceAddress", "TCPIP0::no.such.host::inst0::INSTR" } });
+            Assert.Equal(SystemError, bad.GetInt("Result"));
+        }
+
+        /// List the conflict settings, add handlers for two interfaces with another preferred VISA, then remove one
+        /// interface and disable a VISA; each update is written to the conflict table file and read back.
+        [Fact]
+        public void ConflictTableIsListedUpdatedAndEntriesRemoved()
+        {
+            var list = mServer.Call("Ace-GetVisa64BitGeneralSettings");
+            Assert.Equal("Keysight VISA", list.GetString("PreferredVisaC"));
+            Assert.True(list.GetMetadata("InstalledVisaC").GetBool("Other VISA"));
+            Assert.Empty(list.GetMetadata("ConflictIntfRecords").Keys); // no interface is found on this machine
+
+            var handlers = new MetaDictionary { { "Other VISA", 2 }, { "Keysight VISA", 0 } };
+            var update = Settings("Other VISA", true,
+                "TCPIP0", new MetaDictionary { { "IntfVisaCList", handlers }, { "IntfVisaNetList", handlers } },
+                "GPIB0", new MetaDictionary { { "IntfVisaCList", new MetaDictionary { { "Keysight VISA", 2 } } }, { "IntfVisaNetList", new MetaDictionary { { "Keysight VISA", 2 } } } });
+            Assert.Equal("Other VISA", mServer.Call("Ace-UpdateVisa64BitGeneralSettings", update).GetString("PreferredVisaC"));
+            string table = File.ReadAllText(mServer.TableFile);
+            Assert.Contains("P\t" + ServerFixture.OtherVisa + "\n", table);
+            Assert.Contains("R\t6\t0\tINSTR\nH\t" + ServerFixture.OtherVisa + "\t2\t\nH\t" + ServerFixture.KeysightVisa + "\t0\t\n", table);
+            Assert.Contains("R\t6\t0\tSOCKET\n", table);
+            Assert.Contains("R\t1\t0\tINTFC\nH\t" + ServerFixture.KeysightVisa + "\t2\t\n", table);
+
+            var remove = Settings("Keysight VISA", false,
+                "GPIB0", new MetaDictionary { { "IntfVisaCList", new MetaDictionary { { "Keysight VISA", 2 } } }, { "IntfVisaNetList", new MetaDictionary { { "Keysight VISA", 2 } } } });
+            var after = mServer.Call("Ace-UpdateVisa64BitGeneralSettings", remove);
+            Assert.Equal("Keysight VISA", after.GetString("PreferredVisaC"));
+            Assert.False(after.GetMetadata("InstalledVisaC").GetBool("Other VISA"));
+            table = File.ReadAllText(mServer.TableFile);
+            Assert.DoesNotContain("R\t6\t", table);
+            Assert.Contains("\t" + ServerFixture.OtherVisa + "\t/usr/lib/libothervisa.so", table);
+            Assert.Contains("V\t1\t0\t" + ServerFixture.OtherVisa, table);
+            Assert.Contains("R\t1\t0\tINSTR\n", table);
+        }
+
+        private static MetaDictionary Settings(string preferred, bool otherEnabled, params object[] records)
+        {
+            var conflicts = new MetaDictionary();
+            for (int i = 0; i < records.Length; i += 2)
+                conflicts.Add((string)records[i], records[i + 1]);
+            var installed = new MetaDictionary { { "Keysight VISA", true }, { "Other VISA", otherEnabled } };
+            return new MetaDictionary
+            {
+                { "ConflictIntfRecords", conflicts }, { "InstalledVisaC", installed }, { "InstalledVisaNet", installed },
+                { "PreferredVisaC", preferred }, { "PreferredVisaNet", preferred }
+            };
+        }
+    }
+}
