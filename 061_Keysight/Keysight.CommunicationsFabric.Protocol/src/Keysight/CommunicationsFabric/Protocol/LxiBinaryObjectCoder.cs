@@ -131,6 +131,11 @@ namespace Keysight.CommunicationsFabric.Protocol
                     Write(stream, item);
                 }
             }
+            else if (value.GetType() == typeof(object))
+            {
+                stream.WriteByte((byte)Tag.Map); // a bare object (026 answers with one) travels as an empty map
+                WriteNumber(stream, BitConverter.GetBytes(0));
+            }
             else
             {
                 throw new ArgumentException("Cannot encode value of type " + value.GetType().FullName);
