@@ -194,7 +194,7 @@ namespace ConnectionExpert.Server.Components.LAN
                 var disco = discoveryRoot as ModelDeviceTcpip;
                 if (disco != null && disco.DetailsSource.Equals(ModelDeviceTcpip.DetailsSourceMdns, StringComparison.InvariantCulture))
                 {
-                    if (LxiMdnsServiceType.Lxi.ToString().Equals(disco.Protocol, StringComparison.InvariantCulture))
+                    if (LxiMdnsServiceType.IvI_Lxi_Instrument_Control_HTTP.ToString().Equals(disco.Protocol, StringComparison.InvariantCulture))
                     {
                         if (discoveryRoot.Deleted == false)
                         {
@@ -1773,7 +1773,7 @@ namespace ConnectionExpert.Server.Components.LAN
 
             if (xml.NetworkInfos.Length > 0 && lxiDevice.DetailsSource.Equals(ModelDeviceTcpip.DetailsSourceMdns, StringComparison.InvariantCulture))
             {
-                if (lxiDevice.Protocol.Equals(LxiMdnsServiceType.Lxi.ToString(), StringComparison.InvariantCulture))
+                if (lxiDevice.Protocol.Equals(LxiMdnsServiceType.IvI_Lxi_Instrument_Control_HTTP.ToString(), StringComparison.InvariantCulture))
                 {
                     foreach (var connectionString in xml.NetworkInfos[0].InstrumentAddressStrings)
                     {

@@ -172,14 +172,14 @@ namespace ConnectionExpert.Server.Components.LAN
             bool ret = false;
             switch (record.ServiceType)
             {
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Lxi:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_Instrument_Control_HTTP:
                     {
                         ret = QueueLxiRecord(record);
                     }
                     break;
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Scpi:
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Vxi11:
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.HiSlip:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_ScpiRaw:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_Vxi11:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_HiSlip:
                     {
                         ret = QueueConnectionRecord(record);
                     }
@@ -233,7 +233,7 @@ namespace ConnectionExpert.Server.Components.LAN
                 // remove all queued LXI records
                 for (int i = m_queuedRecords.Count - 1; i >= 0; i--)
                 {
-                    if (m_queuedRecords[i].ServiceType == Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Lxi)
+                    if (m_queuedRecords[i].ServiceType == Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_Instrument_Control_HTTP)
                     {
                         m_queuedRecords.RemoveAt(i);
                     }
@@ -262,7 +262,7 @@ namespace ConnectionExpert.Server.Components.LAN
                 mDNSRecord queued = m_queuedRecords[i];
 
                 // queued LXI record, remove and continue
-                if (queued.ServiceType == Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Lxi)
+                if (queued.ServiceType == Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_Instrument_Control_HTTP)
                 {
                     m_queuedRecords.RemoveAt(i);
                 }
@@ -316,16 +316,16 @@ namespace ConnectionExpert.Server.Components.LAN
             bool same = false;
             switch (left.ServiceType)
             {
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Lxi:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_Instrument_Control_HTTP:
                     same = true;
                     break;
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Vxi11:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_Vxi11:
                     same = true;
                     break;
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.Scpi:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_ScpiRaw:
                     same = (left.PortScpiRaw == right.PortScpiRaw);
                     break;
-                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.HiSlip:
+                case Keysight.GartaLin.Connectivity.MdnsBrowser.LxiMdnsServiceType.IvI_Lxi_HiSlip:
                     same = (left.PortHiSlip == right.PortHiSlip);
                     break;
                 default: // any other type of the same kind counts as the same service

@@ -2,20 +2,22 @@ namespace ConnectionExpert.Server.Components.LAN
 {
     public enum DetailsSourceEnum
     {
-        None,
+        Unknown,
         WebTitle,
-        VisaNameIdn,
-        SocketIdn,
-        LxiXml,
-        mDNS,
-        DeviceIOConfig,
-        SetupApi,
-        LocalHislip
+        Idn,
+        Static,
+        DetailsIsLxi,
+        MdnsDevice,
+        LocalDot,
+        IpBDot,
+        ManualAdd,
+        LocalHislipServer
     }
 
     public enum WHATSHAPPENENUM    // this is to keep track of what needs to happen to a shared lan device connection when the lan drop comes
     {
-        Nothing,
-        NetworkReconnect
+        NONE,
+        SECURITY_LOST,
+        Reconnect
     }
 }

@@ -27,31 +27,31 @@ namespace ConnectionExpert.Server.Components.LAN
         private ModelElement _visaNameParent;
 
         public static string DetailsSourceNone
-        { get { return DetailsSourceEnum.None.ToString(); } }
+        { get { return DetailsSourceEnum.Unknown.ToString(); } }
 
         public static string DetailsSourceLocalHislip
-        { get { return DetailsSourceEnum.LocalHislip.ToString(); } }
+        { get { return DetailsSourceEnum.LocalHislipServer.ToString(); } }
 
         public static string DetailsSourceMdns
-        { get { return DetailsSourceEnum.mDNS.ToString(); } }
+        { get { return "mDNS"; } } // not a DetailsSourceEnum name: verified as Unknown (LXI page, then *IDN?)
 
         public static string DetailsSourceLxiXml
-        { get { return DetailsSourceEnum.LxiXml.ToString(); } }
+        { get { return DetailsSourceEnum.DetailsIsLxi.ToString(); } }
 
         public static string DetailsSourceWebTitle
         { get { return DetailsSourceEnum.WebTitle.ToString(); } }
 
         public static string DetailsSourceVisaNameIdn
-        { get { return DetailsSourceEnum.VisaNameIdn.ToString(); } }
+        { get { return DetailsSourceEnum.Idn.ToString(); } }
 
         public static string DetailsSourceSocketIdn
-        { get { return DetailsSourceEnum.SocketIdn.ToString(); } }
+        { get { return DetailsSourceEnum.Idn.ToString(); } }
 
         public static string DetailsSourceDeviceIOConfig
-        { get { return DetailsSourceEnum.DeviceIOConfig.ToString(); } }
+        { get { return DetailsSourceEnum.Static.ToString(); } }
 
         public static string DetailsSourceSetupApi
-        { get { return DetailsSourceEnum.SetupApi.ToString(); } }
+        { get { return DetailsSourceEnum.ManualAdd.ToString(); } }
 
         public ModelDeviceTcpip()
         {
@@ -68,7 +68,7 @@ namespace ConnectionExpert.Server.Components.LAN
             RemoteName = "inst0";
             this.FavoriteConnection = false;
             this.StaticallyDefined = false;
-            WhatsHappening = WHATSHAPPENENUM.Nothing;
+            WhatsHappening = WHATSHAPPENENUM.NONE;
         }
         public int AdapterIndex{get; set;}
 
@@ -244,18 +244,18 @@ namespace ConnectionExpert.Server.Components.LAN
                 switch (protocol)
                 {
                     // VXI-11:
-                    case LxiMdnsServiceType.VXI11:
+                    case LxiMdnsServiceType.VXI11: case LxiMdnsServiceType.Vxi11: case LxiMdnsServiceType.IvI_Lxi_Vxi11: case LxiMdnsServiceType.VxiInst:
                         result = result
                             && elementDevice.RemoteName == this.RemoteName;
                         break;
                     // HiSLIP:
-                    case LxiMdnsServiceType.HiSLIP:
+                    case LxiMdnsServiceType.HiSLIP: case LxiMdnsServiceType.LxiHislip: case LxiMdnsServiceType.HISlip: case LxiMdnsServiceType.HiSlip: case LxiMdnsServiceType.HISLIP: case LxiMdnsServiceType.IvI_Lxi_HiSlip: case LxiMdnsServiceType.IVICOMHiSLIP:
                         result = result
                             && (elementDevice.RemoteName == this.RemoteName) 
                             && (elementDevice.Port == this.Port);
                         break;
                     // Raw Physical (socket) & Telnet
-                    case LxiMdnsServiceType.RawPhysical:
+                    case LxiMdnsServiceType.RawPhysical: case LxiMdnsServiceType.LxiSocket: case LxiMdnsServiceType.ScpiRaw: case LxiMdnsServiceType.Scpi: case LxiMdnsServiceType.IvI_Lxi_ScpiRaw: case LxiMdnsServiceType.SOCKET: case LxiMdnsServiceType.VisaSocket:
                     case LxiMdnsServiceType.Telnet:
                         result = result 
                             && (elementDevice.Port == this.Port);
@@ -424,10 +424,10 @@ namespace ConnectionExpert.Server.Components.LAN
 
             switch (lxiMdnsServiceType)
             {
-                case LxiMdnsServiceType.RawPhysical:
+                case LxiMdnsServiceType.RawPhysical: case LxiMdnsServiceType.LxiSocket: case LxiMdnsServiceType.ScpiRaw: case LxiMdnsServiceType.Scpi: case LxiMdnsServiceType.IvI_Lxi_ScpiRaw: case LxiMdnsServiceType.SOCKET: case LxiMdnsServiceType.VisaSocket:
                     visaAddress = String.Format("{0}::{1}::{2}::SOCKET", interfaceId, address, Port);
                     break;
-                case LxiMdnsServiceType.HiSLIP:
+                case LxiMdnsServiceType.HiSLIP: case LxiMdnsServiceType.LxiHislip: case LxiMdnsServiceType.HISlip: case LxiMdnsServiceType.HiSlip: case LxiMdnsServiceType.HISLIP: case LxiMdnsServiceType.IvI_Lxi_HiSlip: case LxiMdnsServiceType.IVICOMHiSLIP:
                     slash = RemoteName.Length > 0 ? RemoteName : "hislip0";
                     if (Port != 4880)
                     {
@@ -436,7 +436,7 @@ namespace ConnectionExpert.Server.Components.LAN
 
                     visaAddress = String.Format("{0}::{1}{2}::{3}::INSTR", interfaceId, scope, address, slash);
                     break;
-                case LxiMdnsServiceType.VXI11:
+                case LxiMdnsServiceType.VXI11: case LxiMdnsServiceType.Vxi11: case LxiMdnsServiceType.IvI_Lxi_Vxi11: case LxiMdnsServiceType.VxiInst:
                     slash = RemoteName.Length > 0 ? RemoteName : "inst0";
                     visaAddress = String.Format("{0}::{1}::{2}::INSTR", interfaceId, address, slash);
                     break;
@@ -509,14 +509,14 @@ namespace ConnectionExpert.Server.Components.LAN
 
             switch (lxiMdnsServiceType)
             {
-                case LxiMdnsServiceType.RawPhysical:
+                case LxiMdnsServiceType.RawPhysical: case LxiMdnsServiceType.LxiSocket: case LxiMdnsServiceType.ScpiRaw: case LxiMdnsServiceType.Scpi: case LxiMdnsServiceType.IvI_Lxi_ScpiRaw: case LxiMdnsServiceType.SOCKET: case LxiMdnsServiceType.VisaSocket:
                     siclAddress = String.Format("{0},{1}[{2}]", interfaceId, Port, address);
                     break;
-                case LxiMdnsServiceType.HiSLIP:
+                case LxiMdnsServiceType.HiSLIP: case LxiMdnsServiceType.LxiHislip: case LxiMdnsServiceType.HISlip: case LxiMdnsServiceType.HiSlip: case LxiMdnsServiceType.HISLIP: case LxiMdnsServiceType.IvI_Lxi_HiSlip: case LxiMdnsServiceType.IVICOMHiSLIP:
                     slash = RemoteName.Length > 0 ? RemoteName : "hislip0";
                     siclAddress = String.Format("{0},{1};hislip[{2}{3}]:{4}", interfaceId, Port, scope, address, slash);
                     break;
-                case LxiMdnsServiceType.VXI11:
+                case LxiMdnsServiceType.VXI11: case LxiMdnsServiceType.Vxi11: case LxiMdnsServiceType.IvI_Lxi_Vxi11: case LxiMdnsServiceType.VxiInst:
                     slash = RemoteName.Length > 0 ? RemoteName : "inst0";
                     siclAddress = String.Format("{0}[{1}]:{2}", interfaceId, address, slash);
                     break;

@@ -582,19 +582,19 @@ namespace ConnectionExpert.Server.Components.RemoteAsrl
 
                     // Open defalt session to use viOpen, etc. on
                     status = rio.ViOpenDefaultRM(out rmSession);
-                    if (status >= IOStuff.VI_SUCCESS)
+                    if (status >= VisaConstants.VI_SUCCESS)
                     {
                         int sessionDevice;
                         status = rio.ViOpen(rmSession,
                             visaAddress,
-                            IOStuff.VI_NULL,
-                            IOStuff.VI_NULL,
+                            VisaConstants.VI_NULL,
+                            VisaConstants.VI_NULL,
                             out sessionDevice);
 
-                        if (status >= IOStuff.VI_SUCCESS)
+                        if (status >= VisaConstants.VI_SUCCESS)
                         {
                             // Set timeout attribute, ignore if not supported (eg GPIB)
-                            rio.ViSetAttribute(sessionDevice, IOStuff.VI_ATTR_TMO_VALUE, 2000);
+                            rio.ViSetAttribute(sessionDevice, VisaConstants.VI_ATTR_TMO_VALUE, 2000);
 
                             // Read identifying data; ignore parse errors, gets what is there
                             deviceData.ReadAndParseIdnStringData(rio, sessionDevice, visaAddress);

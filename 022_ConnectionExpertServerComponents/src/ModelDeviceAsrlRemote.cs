@@ -143,7 +143,7 @@ namespace ConnectionExpert.Server.Components.RemoteAsrl
       get
       {
         var parentPersistentId = Parent != null ? Parent.PersistentId : string.Empty;
-        return ObjectExtensions.Combine(base.InstrumentKey, parentPersistentId);
+        return StringExtensions.Combine(base.InstrumentKey, parentPersistentId);
       }
     }
   }

@@ -129,7 +129,7 @@ namespace ConnectionExpert.Server.Components.RemoteInterfaceFinder
                 IEnumerable<RemoteInfo> rinfo = finder.FindDevices(FindScope.Local, searchInterfaceId);
 
                 MetaDictionary rdict = new MetaDictionary();
-                rdict["DiscoveredRemoteDevices"] = rinfo;
+                rdict["DiscoveredRemoteDevices"] = rinfo.EncodeRemoteInfo();
                 context.Response(rdict, null);
 
                 return;
@@ -177,7 +177,7 @@ namespace ConnectionExpert.Server.Components.RemoteInterfaceFinder
 
             var rinfo = finder.CancelFind();
             MetaDictionary rdict = new MetaDictionary();
-            rdict["DiscoveredRemoteDevices"] = rinfo;
+            rdict["DiscoveredRemoteDevices"] = rinfo.EncodeRemoteInfo();
             context.Response(rdict, null);
         }
 

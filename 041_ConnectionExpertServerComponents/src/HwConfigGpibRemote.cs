@@ -389,7 +389,7 @@ namespace ConnectionExpert.Server.Components.RemoteGpib
                 int primaddr = 0;
                 int secondaddr = -1;
 
-                if (!ioRemote.GPIBSearchInitialize(iid, ref ntries))
+                if (!ioRemote.GPIBSearchInitialize(iid, out ntries))
                 {
                     return returnList.ToArray();
                 }

@@ -34,7 +34,7 @@ namespace ConnectionExpert.Native
                     foreach (var call in programs)
                     {
                         byte[] request = GetPortCall(call.Key, call.Value);
-                        udp.Send(request, request.Length, new IPEndPoint(IPAddress.Broadcast, PortmapperPort));
+                        udp.Send(request, request.Length, new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("VXI11_BROADCAST_ADDRESS") ?? "255.255.255.255"), PortmapperPort)); // setting: where the broadcast goes
                     }
 
                     DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMilliSecs);

@@ -1,0 +1,324 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using ConnectionExpert.Client.Components.Communication;
+using ConnectionExpert.Framework;
+using Connectivity.Common;
+using Makaretu.Dns;
+using Newtonsoft.Json;
+using Tests.Shared;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace LanComponents.Tests
+{
+    /// <summary>
+    /// The server process with the LAN and remote-interface components, and 023's client on this process's node. The
+    /// server's VXI-11 server search asks this machine (VXI11_BROADCAST_ADDRESS), where a test may answer as a remote IO server.
+    /// </summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public ServerFixture()
+        {
+            Server = ServerRunner.Start(null, new Dictionary<string, string> { { "VXI11_BROADCAST_ADDRESS", "127.0.0.1" } });
+            Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
+            Client.Initialize();
+        }
+
+        public ServerRunner Server { get; }
+
+        public KingfisherCommunicationClient Client { get; }
+
+        /// <summary>Calls a route; the answer's metadata, or an exception with the route's error text.</summary>
+        public IMetaDictionary Call(string method, object data = null, int timeout = 30000)
+        {
+            IResponseBody answer = null, error = null;
+            var request = new CommunicationRequest { Method = method, SuccessHandler = b => answer = b, ErrorHandler = b => error = b };
+            request.Body.Data = data;
+            Client.SendAsync(request, timeout).Wait();
+            if (error != null)
+                throw new InvalidOperationException((string)error.Raw);
+            Assert.NotNull(answer);
+            return answer.GetMetadata();
+        }
+
+        /// <summary>The manual-add parameters an agent offers for a kind of element, with the given values put in.</summary>
+        public MetaDictionary AddParameters(string agent, string kind, IDictionary<string, string> values)
+        {
+            var parameters = Call("Ace-GetManualAddParameters", new MetaDictionary { { "AgentName", agent }, { "DeviceIdentifier", kind } }).GetMetadata("DeviceParameters");
+            foreach (var pair in values)
+                parameters[pair.Key] = pair.Value;
+            return parameters;
+        }
+
+        public IMetaDictionary Request(string agent, string kind, MetaDictionary parameters)
+        {
+            return new MetaDictionary { { "AgentName", agent }, { "DeviceIdentifier", kind }, { "DeviceParameters", parameters } };
+        }
+
+        /// <summary>Polls ACE-DoGetInstruments until an instrument matches (as JSON), or the time is up.</summary>
+        public string WaitForInstrument(Func<string, bool> match, int timeoutMilliseconds = 30000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
+            while (true)
+            {
+                var instruments = (IEnumerable<object>)Call("ACE-DoGetInstruments").GetProperty<object>("Instruments");
+                var found = instruments.Select(i => JsonConvert.SerializeObject(i)).FirstOrDefault(match);
+                if (found != null || DateTime.UtcNow > deadline)
+                    return found;
+                Thread.Sleep(500);
+            }
+        }
+
+        /// <summary>Deletes an instrument listed by ACE-DoGetInstruments (given as JSON) by its addresses' ids.</summary>
+        public void Delete(string instrument)
+        {
+            foreach (var address in JsonConvert.DeserializeObject<Dictionary<string, object>>(instrument)["Addresses"] as Newtonsoft.Json.Linq.JArray)
+                Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", (string)address["PersistentId"] } });
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+        }
+    }
+
+    /// <summary>An LXI instrument's web server on this machine (port 80, as the LAN agent asks for it): its identification page.</summary>
+    public sealed class LxiPage : IDisposable
+    {
+        private readonly HttpListener mListener = new HttpListener();
+
+        public LxiPage(string manufacturer, string model, string serial, string firmware, params string[] addresses)
+        {
+            string xml = "<LXIDevice><Manufacturer>" + manufacturer + "</Manufacturer><Model>" + model + "</Model><SerialNumber>" + serial +
+                         "</SerialNumber><FirmwareRevision>" + firmware + "</FirmwareRevision><Interface InterfaceType=\"LXI\" IPType=\"IPv4\">" +
+                         string.Concat(addresses.Select(a => "<InstrumentAddressString>" + a + "</InstrumentAddressString>")) + "</Interface></LXIDevice>";
+            mListener.Prefixes.Add("http://+:80/");
+            mListener.Start();
+            Task.Run(() =>
+            {
+                while (mListener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = mListener.GetContext(); } catch (Exception) { return; }
+                    string path = context.Request.Url.AbsolutePath;
+                    context.Response.StatusCode = path == "/" || path == "/lxi/identification" ? 200 : 404;
+                    byte[] body = Encoding.UTF8.GetBytes(path == "/lxi/identification" ? xml : "");
+                    context.Response.ContentType = "text/xml";
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            mListener.Stop();
+            mListener.Close();
+        }
+    }
+
+    /// <summary>
+    /// The portmapper of a remote IO server on this machine (UDP 127.0.0.1:111): answers every GETPORT call with the
+    /// VXI-11 core channel's port.
+    /// </summary>
+    public sealed class Portmapper : IDisposable
+    {
+        private readonly UdpClient mUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 111));
+
+        public Portmapper()
+        {
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    IPEndPoint from = null;
+                    byte[] call;
+                    try { call = mUdp.Receive(ref from); } catch (Exception) { return; }
+                    // REPLY to the call's xid: MSG_ACCEPTED, AUTH_NULL verifier, SUCCESS, port 1024
+                    var reply = new byte[28];
+                    Array.Copy(call, reply, 4);
+                    reply[7] = 1;
+                    reply[26] = 4;
+                    mUdp.Send(reply, reply.Length, from);
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            mUdp.Close();
+        }
+    }
+
+    public class LanTests : IClassFixture<ServerFixture>
+    {
+        private const string LanAgent = "IoAgentTcpip";
+        private readonly ServerFixture mServer;
+        private readonly ITestOutputHelper mOut;
+
+        public LanTests(ServerFixture server, ITestOutputHelper output)
+        {
+            mServer = server;
+            mOut = output;
+        }
+
+        /// A LAN instrument added by host name is verified through its LXI identification page, which fills in its
+        /// details; once added it is listed by ACE-DoGetInstruments and is in the configuration snapshot.
+        [Fact]
+        public void LanInstrumentAddedByHostNameIsIdentifiedFromItsLxiPageAndListed()
+        {
+            using (new LxiPage("Acme", "LX" + Guid.NewGuid().ToString("N").Substring(0, 6), "SN42", "1.2", "TCPIP::127.0.0.1::inst0::INSTR"))
+            {
+                string model = null;
+                var parameters = mServer.AddParameters(LanAgent, "LAN instrument", new Dictionary<string, string> { { "TcpipHostName", "localhost" } });
+
+                var verify = mServer.Call("Ace-VerifyDeviceManually", mServer.Request(LanAgent, "LAN instrument", parameters));
+                mOut.WriteLine(JsonConvert.SerializeObject(verify));
+                Assert.Equal(KnownConstants.DisplayState_Verified, verify.GetString("VerifyStatus"));
+
+                var session = mServer.Call("Ace-AddOrUpdateDeviceManually", mServer.Request(LanAgent, "LAN instrument", parameters));
+                mOut.WriteLine(JsonConvert.SerializeObject(session));
+                var listed = mServer.WaitForInstrument(i => i.Contains("TCPIP0::localhost::inst0::INSTR"));
+                mOut.WriteLine(listed ?? "(not listed)");
+                Assert.NotNull(listed);
+                Assert.Contains("Acme", listed);
+                Assert.Contains("SN42", listed);
+                var snapshot = JsonConvert.SerializeObject(mServer.Call("ACE-ConfigurationSnapshot"));
+                mOut.WriteLine(snapshot);
+                Assert.Contains("TCPIP0::localhost::inst0::INSTR", snapshot);
+                mServer.Delete(listed);
+            }
+        }
+
+        /// An address where no instrument answers fails verification, and once added it is listed as failed, with the
+        /// reason the agent gives.
+        [Fact]
+        public void UnreachableLanInstrumentIsMarkedFailed()
+        {
+            var parameters = mServer.AddParameters(LanAgent, "LAN instrument", new Dictionary<string, string>
+            {
+                { "TcpipIpAddressString", "127.0.0.1" }, { "TcpipProtocol", "LxiSocket" }, { "TcpipPort", "5999" }
+            });
+
+            var verify = mServer.Call("Ace-VerifyDeviceManually", mServer.Request(LanAgent, "LAN instrument", parameters));
+            mOut.WriteLine(JsonConvert.SerializeObject(verify));
+            Assert.Equal(KnownConstants.DisplayState_Failed, verify.GetString("VerifyStatus"));
+            Assert.NotEmpty(verify.GetString("VerifyDetails"));
+
+            mServer.Call("Ace-AddOrUpdateDeviceManually", mServer.Request(LanAgent, "LAN instrument", parameters));
+            var listed = mServer.WaitForInstrument(i => i.Contains("TCPIP0::127.0.0.1::5999::SOCKET"));
+            mOut.WriteLine(listed ?? "(not listed)");
+            Assert.NotNull(listed);
+            Assert.Contains("\"Status\":\"Failed\"", listed);
+            mServer.Delete(listed);
+        }
+
+        /// A remote GPIB, USB and serial interface (an interface another host serves) is added by its host name and is
+        /// listed with the interfaces in use, under its own VISA interface id.
+        [Theory]
+        [InlineData("IoAgentGpibRemote", "Remote GPIB interface", "GPIB")]
+        [InlineData("IoAgentUsbRemote", "Remote USB interface", "USB")]
+        [InlineData("IoAgentAsrlRemote", "Remote serial instrument", "ASRL")]
+        public void RemoteInterfaceIsAddedByHostNameAndListed(string agent, string kind, string visaPrefix)
+        {
+            var parameters = mServer.AddParameters(agent, kind, new Dictionary<string, string> { { "Hostname", "localhost" } });
+            mOut.WriteLine(JsonConvert.SerializeObject(parameters));
+            string visaId = parameters.GetString("VisaName");
+            Assert.StartsWith(visaPrefix, visaId);
+
+            try
+            {
+                mServer.Call("Ace-AddOrUpdateDeviceManually", mServer.Request(agent, kind, parameters));
+                string thumbs = null;
+                for (int i = 0; i < 60 && (thumbs == null || !thumbs.Contains(parameters.GetString("PersistentId"))); i++, Thread.Sleep(500))
+                    thumbs = JsonConvert.SerializeObject(mServer.Call("Ace-GetUsedInterfaceThumbs"));
+                mOut.WriteLine(thumbs);
+                Assert.Contains("\"PersistentId\":\"" + parameters.GetString("PersistentId") + "\",\"AgentName\":\"" + agent + "\",\"VisaAddress\":\"" + visaId + "\"", thumbs);
+            }
+            finally
+            {
+                mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
+            }
+        }
+
+        /// A remote-interface search reports its progress on AceRemoteDeviceSearchStatus and answers with the remote IO
+        /// servers it found (here this machine, answering the portmapper as a VXI-11 server does); a search that is
+        /// cancelled (Ace-CancelRemoteFind with its session tag) stops after its current pass and says so.
+        [Fact]
+        public void RemoteSearchReportsProgressFindsTheServerAndIsCancelled()
+        {
+            var progress = new BlockingCollection<IMetaDictionary>();
+            mServer.Client.Subscribe("AceRemoteDeviceSearchStatus", (topic, body) => progress.Add(body.GetMetadata()));
+            using (var portmapper = new Portmapper())
+            {
+                var found = mServer.Call("Ace-FindRemoteDevices", Find("IoAgentGpibRemote", "tag-1"));
+                var json = JsonConvert.SerializeObject(found);
+                mOut.WriteLine(json);
+                Assert.Contains("127.0.0.1", json);
+                Assert.Contains("gpib0", json);
+                Assert.True(WaitFor(progress, m => m.GetString("FindSessionTag") == "tag-1" && m.GetString("RemoteStatusMessage") == "Search complete"));
+                var messages = progress.Select(m => JsonConvert.SerializeObject(m)).ToList();
+                messages.ForEach(mOut.WriteLine);
+                Assert.Contains(messages, m => m.Contains("tag-1") && m.Contains("pass 1 of 3"));
+                Assert.Contains(messages, m => m.Contains("tag-1") && m.Contains("\"RemoteIpAddress\":\"127.0.0.1\""));
+
+                var watch = Stopwatch.StartNew();
+                var search = Task.Run(() => mServer.Call("Ace-FindRemoteDevices", Find("IoAgentUsbRemote", "tag-2")));
+                Assert.True(WaitFor(progress, m => m.GetString("FindSessionTag") == "tag-2"));
+                var cancelled = mServer.Call("Ace-CancelRemoteFind", new MetaDictionary { { "DeviceParameters", new MetaDictionary { { "FindSessionTag", "tag-2" } } } });
+                mOut.WriteLine(JsonConvert.SerializeObject(cancelled));
+                Assert.True(cancelled.ContainsKey("DiscoveredRemoteDevices"));
+                Assert.True(search.Wait(15000));
+                Assert.True(watch.ElapsedMilliseconds < 2900, "the search ran all its passes");
+                Assert.True(WaitFor(progress, m => m.GetString("FindSessionTag") == "tag-2" && m.GetString("RemoteStatusMessage") == "Search cancelled"));
+            }
+            Assert.Equal("Session not found", Assert.Throws<InvalidOperationException>(() =>
+                mServer.Call("Ace-CancelRemoteFind", new MetaDictionary { { "DeviceParameters", new MetaDictionary { { "FindSessionTag", "tag-2" } } } })).Message);
+        }
+
+        private static bool WaitFor(BlockingCollection<IMetaDictionary> messages, Func<IMetaDictionary, bool> match)
+        {
+            for (int i = 0; i < 200 && !messages.ToList().Any(match); i++)
+                Thread.Sleep(50);
+            return messages.ToList().Any(match);
+        }
+
+        private static MetaDictionary Find(string agent, string tag)
+        {
+            return new MetaDictionary { { "AgentName", agent }, { "DeviceParameters", new MetaDictionary { { "LanHostVisaId", "TCPIP0" }, { "FindSessionTag", tag } } } };
+        }
+
+        /// An LXI instrument announced by mDNS on this machine is added: the agent reads the LXI identification page of
+        /// the announced host and adds one instrument per address the page lists.
+        [Fact]
+        public void InstrumentAnnouncedByMdnsIsAdded()
+        {
+            string model = "MD" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (new LxiPage("Acme", model, "SN7", "2.0", "TCPIP::127.0.0.1::hislip0::INSTR"))
+            using (var mdns = new MulticastService())
+            using (var sd = new ServiceDiscovery(mdns))
+            {
+                var profile = new ServiceProfile("instr-" + model, "_lxi._tcp", 80, new[] { IPAddress.Loopback });
+                profile.AddProperty("Manufacturer", "Acme");
+                profile.AddProperty("Model", model);
+                sd.Advertise(profile);
+                mdns.Start();
+                sd.Announce(profile); // as an instrument that comes up announces itself
+
+                var listed = mServer.WaitForInstrument(i => i.Contains(model), 60000);
+                mOut.WriteLine(listed ?? "(not listed)");
+                Assert.NotNull(listed);
+                Assert.Contains("TCPIP0::127.0.0.1::hislip0::INSTR", listed);
+                sd.Unadvertise(profile);
+            }
+        }
+    }
+}
