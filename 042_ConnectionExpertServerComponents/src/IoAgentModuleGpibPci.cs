@@ -1144,16 +1144,16 @@ namespace ConnectionExpert.Server.Components.GpibPci
                     //
                     status = iorc.ViOpenDefaultRM(out session);
 
-                    if (status >= (int)VisaStatusCode.VI_SUCCESS)
+                    if (status >= (int)VisaConstants.VI_SUCCESS)
                     {
                         int device;
 
-                        status = iorc.ViOpen(session, visaAddress, (int)AccessModes.VI_NULL, 0, out device);
+                        status = iorc.ViOpen(session, visaAddress, (int)VisaConstants.VI_NULL, 0, out device);
 
-                        if (status >= (int)VisaStatusCode.VI_SUCCESS)
+                        if (status >= (int)VisaConstants.VI_SUCCESS)
                         {
                             // Set the I/O timeout to something sane.
-                            iorc.ViSetAttribute(device, (int)VisaAttributes.VI_ATTR_TMO_VALUE, 2000);
+                            iorc.ViSetAttribute(device, (int)VisaConstants.VI_ATTR_TMO_VALUE, 2000);
 
                             deviceData.ReadAndParseIdnStringData(iorc, device, visaAddress);
                             
@@ -1429,7 +1429,7 @@ namespace ConnectionExpert.Server.Components.GpibPci
                 while (timIdx > 0)
                 {
                     timIdx--;
-                    if (ConfigDataRecord.ParseLeadingInt(AgentKeys.Keysight488TimingRange[timIdx]) >= timVal)
+                    if (ConfigDataRecord.ParseLeadingInt(AgentKeys.Keysight488TimingRange[timIdx], 0) >= timVal)
                     {
                         break;
                     }

@@ -1,0 +1,68 @@
+/*
+ * Part of the stand-ins for the vendor interface configuration DLLs (CfgIoGpibPci, CfgIoGpibNi488, CfgIoGpibVxi,
+ * CfgIo8491/cfg49132): a reader of Mono's file-backed registry, where the stand-ins look up which cards this machine
+ * has. HKLM lives in $MONO_REGISTRY_PATH/LocalMachine (else /etc/mono/registry/LocalMachine); each key is a
+ * directory (lower case) holding values.xml: <values><value name="N" type="int|string">V</value>...</values>.
+ * The cards are the subkeys of HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\<kind>, in name order.
+ */
+#include <ctype.h>
+#include <dirent.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+#define CARD_ROOT "software/keysight/io libraries/currentversion/"
+#define MAX_CARDS 16
+
+/* The directories of the cards of one kind (e.g. "GpibPciPnpInfo"), sorted; returns their number. */
+static int reg_cards(const char *kind, char paths[MAX_CARDS][1024])
+{
+    const char *base = getenv("MONO_REGISTRY_PATH");
+    char dir[768];
+    int n = snprintf(dir, sizeof dir, "%s/LocalMachine/" CARD_ROOT "%s", base && *base ? base : "/etc/mono/registry", kind);
+    for (char *p = dir + n - strlen(kind); *p; p++) *p = (char)tolower((unsigned char)*p);
+    DIR *d = opendir(dir);
+    if (!d) return 0;
+    int count = 0;
+    struct dirent *e;
+    while ((e = readdir(d)) != NULL && count < MAX_CARDS) {
+        if (e->d_name[0] == '.') continue;
+        snprintf(paths[count++], 1024, "%s/%s", dir, e->d_name);
+    }
+    closedir(d);
+    for (int i = 1; i < count; i++)
+        for (int j = i; j > 0 && strcmp(paths[j - 1], paths[j]) > 0; j--) {
+            char t[1024];
+            strcpy(t, paths[j]); strcpy(paths[j], paths[j - 1]); strcpy(paths[j - 1], t);
+        }
+    return count;
+}
+
+/* A value of a card key as text (empty when missing). */
+static void reg_string(const char *keydir, const char *name, char *out, size_t size)
+{
+    char file[1100], pattern[256], buf[8192];
+    out[0] = 0;
+    snprintf(file, sizeof file, "%s/values.xml", keydir);
+    FILE *f = fopen(file, "r");
+    if (!f) return;
+    size_t len = fread(buf, 1, sizeof buf - 1, f);
+    fclose(f);
+    buf[len] = 0;
+    snprintf(pattern, sizeof pattern, "name=\"%s\"", name);
+    char *p = strstr(buf, pattern);
+    if (!p || !(p = strchr(p, '>'))) return;
+    p++;
+    char *end = strchr(p, '<');
+    size_t n = end ? (size_t)(end - p) : strlen(p);
+    if (n >= size) n = size - 1;
+    memcpy(out, p, n);
+    out[n] = 0;
+}
+
+static long reg_int(const char *keydir, const char *name, long def)
+{
+    char text[64];
+    reg_string(keydir, name, text, sizeof text);
+    return text[0] ? strtol(text, NULL, 0) : def;
+}
