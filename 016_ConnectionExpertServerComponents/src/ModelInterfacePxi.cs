@@ -40,7 +40,7 @@ namespace ConnectionExpert.Server.Components.PXI
 
         public override string VisaInterfaceId
         {
-            get { return $"{VisaInterfaceType.ToString()}{InterfaceNumber.ToString()}"; }
+            get { return $"{VisaInfo.GetVisaInterfaceTypeString(VisaInterfaceType)}{InterfaceNumber.ToString()}"; }
             set
             {
                 if (!string.IsNullOrEmpty(value))
