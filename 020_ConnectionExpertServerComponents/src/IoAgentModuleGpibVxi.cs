@@ -838,13 +838,13 @@ namespace ConnectionExpert.Server.Components.GpibVxi
 
                     int defaultRM1;
                     status = remoteClient.ViOpenDefaultRM(out defaultRM1);
-                    if (status >= VisaStatusCode.VI_SUCCESS)
+                    if (status >= VisaConstants.VI_SUCCESS)
                     {
                         int vi1;
                         status = remoteClient.ViOpen( defaultRM1, visaAddress, 0, 0, out vi1 );
-                        if (status >= VisaStatusCode.VI_SUCCESS)
+                        if (status >= VisaConstants.VI_SUCCESS)
                         {
-                            remoteClient.ViSetAttribute(vi1, VisaAttribute.VI_ATTR_TMO_VALUE, (int)2000);
+                            remoteClient.ViSetAttribute(vi1, VisaConstants.VI_ATTR_TMO_VALUE, (int)2000);
                             deviceData.ReadAndParseIdnStringData( remoteClient, 
                                                                   vi1, visaAddress, false, 0, null);
                             remoteClient.ViClose(vi1);

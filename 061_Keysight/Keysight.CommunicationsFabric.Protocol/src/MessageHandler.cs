@@ -512,7 +512,7 @@ internal class MessageHandler : IDisposable
             do
             {
                 message = null;
-                stop = this.stopping;
+                stop = this.stopping || (Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0;
                 try
                 {
                     try

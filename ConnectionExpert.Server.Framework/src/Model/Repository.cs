@@ -73,7 +73,7 @@ namespace ConnectionExpert.Server.Framework
         /// <summary>Devices that hang on no interface.</summary>
         public IEnumerable<ModelElement> GetNonTraditionalDevices()
         {
-            return All().Where(e => e is ModelDevice && string.IsNullOrEmpty(e.ParentId)).ToList();
+            return All().Where(e => e is ModelDevice && (string.IsNullOrEmpty(e.ParentId) || e.ElementType == "SDI")).ToList(); // SDI devices sit under their SDI interface
         }
 
         public IEnumerable<ModelElement> GetChildren(ModelElement element)
@@ -88,7 +88,7 @@ namespace ConnectionExpert.Server.Framework
 
         public IEnumerable<ModelElement> GetInterfacesOfVisaType(string visaInterfaceType)
         {
-            return GetInterfaces().Where(e => string.Equals(e.VisaInterfaceType.ToString(), visaInterfaceType, StringComparison.OrdinalIgnoreCase)).ToList<ModelElement>();
+            return GetInterfaces().Where(e => string.Equals(e.VisaInterfaceType.ToString(), visaInterfaceType, StringComparison.OrdinalIgnoreCase) || (Enum.TryParse(visaInterfaceType, true, out VisaInterfaceType type) && e.VisaInterfaceType == type)).ToList<ModelElement>(); // by value: the enum has several names for one value
         }
 
         public IEnumerable<ModelElement> GetInterfacesOfVisaType(VisaInterfaceType visaInterfaceType)

@@ -79,7 +79,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             int id = (int)state;
             Thread thread = Thread.CurrentThread;
             string threadName = thread.Name;
-            while (true)
+            while ((thread.ThreadState & ThreadState.AbortRequested) == 0)
             {
                 try
                 {

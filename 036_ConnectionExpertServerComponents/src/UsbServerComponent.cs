@@ -1,0 +1,18 @@
+using Connectivity.Common;
+using ConnectionExpert.Server.Framework;
+
+namespace ConnectionExpert.ServerComponents.Usb
+{
+    /// <summary>Joins the USBTMC agent to the server, as the sibling agents' components do.</summary>
+    public sealed class UsbServerComponent : ServerComponent
+    {
+        public override void Configure(IExtensionBuilder builder)
+        {
+        }
+
+        public override void ConfigureServices(IServiceCollection services)
+        {
+            services.TryAddEnumerable<IIoAgent, IoAgentModuleUsb>(IoAgentModuleUsb.GetAgentId());
+        }
+    }
+}
