@@ -258,8 +258,7 @@ namespace ConnectionExpert.Server.Components.ASRL
                 {
                     interfaceNames.Add(portsRegistryKey.GetValue(valueName).ToString());
                 }
-                portsRegistryKey.Close();
-                localMachine.Close();
+                // not closed: under Mono, closing a RegistryKey breaks the same key open in the parallel verifies of the other ports
 
             }
             catch (Exception ex)

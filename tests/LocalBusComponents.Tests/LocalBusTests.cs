@@ -1,0 +1,156 @@
+using System;
+using System.Linq;
+using ConnectionExpert.Framework;
+using Xunit;
+
+namespace LocalBusComponents.Tests
+{
+    // Jobs of the local-bus agents through the running server: each interface type is added (or, where its agent offers
+    // no add, taken as the registry gave it), edited, listed and deleted through the manual add/edit routes; instruments
+    // added under an interface fail their verification, as no instrument answers on these buses.
+    public class LocalBusTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture mServer;
+
+        public LocalBusTests(ServerFixture server)
+        {
+            mServer = server;
+        }
+
+        private bool Listed(string name)
+        {
+            return ServerFixture.Until(() => mServer.Editable().ContainsKey(name));
+        }
+
+        private MetaDictionary EditParameters(string agent, string name)
+        {
+            return mServer.Parameters("Ace-GetManualEditParameters", agent, name);
+        }
+
+        // Edits one setting, checks the edit and the listing, deletes the interface, checks it is gone, and (where its
+        // agent can construct it from its parameters) adds it back from them.
+        private void EditListDeleteAdd(string agent, string name, string key, string value, bool addBack = true)
+        {
+            Assert.True(Listed(name), name + " is not listed");
+            var parameters = EditParameters(agent, name);
+            parameters[key] = value;
+            mServer.AddOrUpdate(agent, name, parameters);
+            Assert.True(ServerFixture.Until(() => EditParameters(agent, name).GetString(key) == value), name + ": " + key + " not changed");
+            Settle(parameters.GetString("PersistentId"), "(" + parameters.GetString("Name") + ")");
+
+            mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
+            Assert.True(ServerFixture.Until(() => !mServer.Editable().ContainsKey(name)), name + " was not deleted");
+            if (!addBack)
+                return;
+            mServer.AddOrUpdate(agent, name, parameters);
+            Assert.True(Listed(name), name + " was not added back");
+            Assert.Equal(value, EditParameters(agent, name).GetString(key));
+        }
+
+        // Waits (bounded) until the engine has done with an element: the log lines naming it (its id, or its SICL name in
+        // the IO client's lines) stop growing for a few seconds, so that a delete is not undone by a verify or discovery
+        // of the element still running.
+        private void Settle(params string[] names)
+        {
+            Func<int> count = () => mServer.Server.Output.Split(names, StringSplitOptions.None).Length;
+            for (int i = 0, last = -1, now; i < 20 && (now = count()) != last; i++, last = now)
+                System.Threading.Thread.Sleep(3000);
+        }
+
+        [Fact]
+        public void SerialPortsComeFromTheSeededRegistry()
+        {
+            Assert.True(Listed("Serial interface ASRL3") && Listed("Serial interface ASRL4"));
+            var com4 = EditParameters("IoAgentAsrl", "Serial interface ASRL4");
+            Assert.Equal(new[] { "COM4", "19200", "EVEN", "7", "2" },
+                new[] { "Name", "AsrlBaudRate", "AsrlParity", "AsrlDataSize", "AsrlStopBits" }.Select(com4.GetString));
+            var com1 = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentAsrl", "Serial interface");
+            Assert.Equal(new[] { "9600", "NONE", "8", "1" }, new[] { "AsrlBaudRate", "AsrlParity", "AsrlDataSize", "AsrlStopBits" }.Select(com1.GetString));
+        }
+
+        [Fact]
+        public void SerialInterfaceIsEditedListedDeletedAndAdded()
+        {
+            EditListDeleteAdd("IoAgentAsrl", "Serial interface ASRL3", "AsrlBaudRate", "38400");
+        }
+
+        [Fact]
+        public void GpibCardsAreEditedListedDeletedAndAdded()
+        {
+            EditListDeleteAdd("IoAgentGpibPci", "GPIB-PCI interface GPIB0", "Agilent488TMO", "11 - 1 s");
+            EditListDeleteAdd("IoAgentGpibNi488", "488.2 GPIB interface GPIB2", "IopenTimeout", "5000");
+        }
+
+        [Fact]
+        public void UsbGpibAdapterIsEditedListedAndDeleted()
+        {
+            Assert.True(ServerFixture.Until(() => mServer.Editable().Keys.Any(k => k.StartsWith("USB/GPIB interface "))), "no USB/GPIB interface");
+            var name = mServer.Editable().Keys.First(k => k.StartsWith("USB/GPIB interface "));
+            // The adapter is added when its USB device appears (the registry); its agent offers no manual add.
+            EditListDeleteAdd("IoAgentGpibUsb", name, "FriendlyName", "bench adapter", addBack: false);
+        }
+
+        [Fact]
+        public void GpibVxiModuleIsAddedEditedListedAndDeleted()
+        {
+            Assert.True(Listed("GPIB-PCI interface GPIB0"));
+            var parameters = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentGpibVxi", "GPIB-VXI interface");
+            Assert.Equal(new[] { "GPIB0", "9" }, new[] { parameters.GetString("CmdModIntf"), parameters.GetString("CmdModPrimAddr") });
+            var name = "GPIB-VXI interface " + parameters.GetString("VisaName");
+            mServer.AddOrUpdate("IoAgentGpibVxi", "GPIB-VXI interface", parameters);
+            EditListDeleteAdd("IoAgentGpibVxi", name, "FriendlyName", "mainframe 1");
+        }
+
+        [Fact]
+        public void VxiFirewireInterfaceIsEditedListedAndDeleted()
+        {
+            // The agent constructs elements only from an interface the hardware reported: nothing to add back.
+            EditListDeleteAdd("IoAgentVxiFirewire", "VXI-Firewire interface VXI0", "RsrcMngrDelay", "7", addBack: false);
+        }
+
+        [Fact]
+        public void UsbInterfaceIsEditedListedAndItsInstrumentsDeleted()
+        {
+            // The USB agent lists nothing for edit and keeps the element as it is on an edit; a delete of the interface
+            // deletes its instruments.
+            Assert.True(ServerFixture.Until(() => EditParameters("IoAgentUsb", "USB Interface USB0").GetString("VisaName") == "USB0"));
+            var parameters = EditParameters("IoAgentUsb", "USB Interface USB0");
+            mServer.AddOrUpdate("IoAgentUsb", "USB Interface USB0", parameters);
+            mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
+            Assert.Equal("USB0", EditParameters("IoAgentUsb", "USB Interface USB0").GetString("VisaName"));
+        }
+
+        [Fact]
+        public void InstrumentsAddedUnderAnInterfaceFailVerification()
+        {
+            Assert.True(Listed("Serial interface ASRL4") && Listed("GPIB-PCI interface GPIB0"));
+            var serial = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentAsrl", "Serial instrument ASRL4");
+            Assert.Equal("ASRL4::INSTR", serial.GetString("VisaAddress"));
+            serial["DeviceAutoIdentify"] = "True";
+            var answer = mServer.Call("Ace-VerifyDeviceManually", new MetaDictionary { { "AgentName", "IoAgentAsrl" }, { "DeviceIdentifier", "Serial instrument" }, { "DeviceParameters", serial } }, 60000);
+            Assert.Equal(KnownConstants.DisplayState_Failed, answer.GetString("VerifyStatus"));
+            Assert.StartsWith("viOpen", answer.GetString("VerifyDetails")); // viOpenDefaultRM / viOpen failed with status ...
+
+            var gpib = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentGpibUsb", "GPIB instrument");
+            gpib["GpibChosenInterface"] = "GPIB0";
+            gpib["PrimaryAddress"] = "5";
+            answer = mServer.Call("Ace-VerifyDeviceManually", new MetaDictionary { { "AgentName", "IoAgentGpibUsb" }, { "DeviceIdentifier", "GPIB instrument" }, { "DeviceParameters", gpib } }, 60000);
+            Assert.Equal(KnownConstants.DisplayState_Failed, answer.GetString("VerifyStatus"));
+            Assert.Equal("This device is not present.", answer.GetString("VerifyDetails"));
+        }
+
+        [Fact]
+        public void DuplicateSiclIdAndOutOfRangeGpibAddressAreRefused()
+        {
+            // The USB/GPIB adapter asks for gpib0, which the PCI card holds: the id manager gives it another SICL id.
+            Assert.True(ServerFixture.Until(() => mServer.Editable().Keys.Any(k => k.StartsWith("USB/GPIB interface "))), "no USB/GPIB interface");
+            var adapter = EditParameters("IoAgentGpibUsb", mServer.Editable().Keys.First(k => k.StartsWith("USB/GPIB interface ")));
+            Assert.NotEqual("gpib0", adapter.GetString("Name"));
+            Assert.NotEqual("GPIB0", adapter.GetString("VisaName"));
+
+            // Addresses outside 0..31 (the *RST 65535 default) are left out of an interface's used addresses.
+            var card = EditParameters("IoAgentGpibPci", "GPIB-PCI interface GPIB0");
+            Assert.All(card.GetMetaList("UsedAddressesOnThisInterface").Cast<System.Collections.IList>(), a => Assert.InRange(Convert.ToInt32(a[0]), 0, 31));
+        }
+    }
+}
