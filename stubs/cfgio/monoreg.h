@@ -3,13 +3,11 @@
  * CfgIo8491/cfg49132): a reader of Mono's file-backed registry, where the stand-ins look up which cards this machine
  * has. HKLM lives in $MONO_REGISTRY_PATH/LocalMachine (else /etc/mono/registry/LocalMachine); each key is a
  * directory (lower case) holding values.xml: <values><value name="N" type="int|string">V</value>...</values>.
- * The cards are the subkeys of HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\<kind>, in name order.
+ * Values are read by ../pxi/monoreg.h. The cards are the subkeys of
+ * HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\<kind>, in name order.
  */
-#include <ctype.h>
 #include <dirent.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
+#include "../pxi/monoreg.h"
 
 #define CARD_ROOT "software/keysight/io libraries/currentversion/"
 #define MAX_CARDS 16
@@ -41,23 +39,9 @@ static int reg_cards(const char *kind, char paths[MAX_CARDS][1024])
 /* A value of a card key as text (empty when missing). */
 static void reg_string(const char *keydir, const char *name, char *out, size_t size)
 {
-    char file[1100], pattern[256], buf[8192];
-    out[0] = 0;
-    snprintf(file, sizeof file, "%s/values.xml", keydir);
-    FILE *f = fopen(file, "r");
-    if (!f) return;
-    size_t len = fread(buf, 1, sizeof buf - 1, f);
-    fclose(f);
-    buf[len] = 0;
-    snprintf(pattern, sizeof pattern, "name=\"%s\"", name);
-    char *p = strstr(buf, pattern);
-    if (!p || !(p = strchr(p, '>'))) return;
-    p++;
-    char *end = strchr(p, '<');
-    size_t n = end ? (size_t)(end - p) : strlen(p);
-    if (n >= size) n = size - 1;
-    memcpy(out, p, n);
-    out[n] = 0;
+    char file[1100];
+    snprintf(file, sizeof file, "%.1023s/values.xml", keydir);
+    if (monoreg_file_get(file, name, out, size) != 0) out[0] = 0;
 }
 
 static long reg_int(const char *keydir, const char *name, long def)
