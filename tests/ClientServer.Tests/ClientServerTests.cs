@@ -17,8 +17,8 @@ using Xunit;
 namespace ClientServer.Tests
 {
     /// <summary>
-    /// The server process (its data kept in its own registry), 023's fabric client on this process's node, and 046's
-    /// DefaultApiService over it as the client's IApiService.
+    /// The server process (its own registry; its persisted data in the SQLite store), 023's fabric client on this
+    /// process's node, and 046's DefaultApiService over it as the client's IApiService.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -26,7 +26,7 @@ namespace ClientServer.Tests
 
         public ServerFixture()
         {
-            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries", ("_UseRegistryForPersistedData", 1)));
+            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries"));
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Api = new DefaultApiService(Client);
         }

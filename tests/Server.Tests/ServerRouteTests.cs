@@ -16,8 +16,9 @@ namespace Server.Tests
     {
         public ServerFixture()
         {
-            // The persisted data (aliases, favorites, options) is kept in this server's own registry.
-            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries", ("_UseRegistryForPersistedData", 1)));
+            // The product key the installation creates, in this server's own registry; the persisted data (aliases,
+            // favorites, options) is kept in the SQLite store, as _UseRegistryForPersistedData is not set.
+            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries"));
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Client.Initialize();
         }
