@@ -53,10 +53,12 @@ namespace PxiServer.Tests
 
         public string WinDir { get; }
 
-        /// <summary>Writes %windir%\ktPxiCfg.ini as the resource manager reports the chassis under the given number.</summary>
+        /// <summary>Writes %windir%\ktPxiCfg.ini as the resource manager reports the chassis under the given number. The file
+        /// is replaced whole, as the resource manager writes it under its global mutex: the server never reads half of it.</summary>
         public void ReportChassis(int number)
         {
-            File.WriteAllLines(Path.Combine(WinDir, "ktPxiCfg.ini"), new[]
+            string file = Path.Combine(WinDir, "ktPxiCfg.ini"), next = file + ".new";
+            File.WriteAllLines(next, new[]
             {
                 "[Global]", "ChassisCount=1", "",
                 "[Chassis1]", "ChassisNumber=" + number, "ChassisType=1", "VendorString=" + Vendor, "ModelString=" + Model,
@@ -68,6 +70,10 @@ namespace PxiServer.Tests
                 "[PxiDevice1]", "BusNumber=6", "DevNumber=0", "FuncNumber=0", "InterfaceNumber=0", "ChassisNumber=" + number, "SlotNumber=5",
                 "ManufName=Acme Instruments", "ModelName=PX200", "AddressInfo=PXI0::6-0.0::INSTR", "Visible=1", ""
             });
+            if (File.Exists(file))
+                File.Replace(next, file, null);
+            else
+                File.Move(next, file);
         }
 
         /// <summary>The chassis number file as the resource manager keeps it: chassis 1 only.</summary>
