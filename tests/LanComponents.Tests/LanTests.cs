@@ -39,14 +39,7 @@ namespace LanComponents.Tests
         /// <summary>Calls a route; the answer's metadata, or an exception with the route's error text.</summary>
         public IMetaDictionary Call(string method, object data = null, int timeout = 30000)
         {
-            IResponseBody answer = null, error = null;
-            var request = new CommunicationRequest { Method = method, SuccessHandler = b => answer = b, ErrorHandler = b => error = b };
-            request.Body.Data = data;
-            Client.SendAsync(request, timeout).Wait();
-            if (error != null)
-                throw new InvalidOperationException((string)error.Raw);
-            Assert.NotNull(answer);
-            return answer.GetMetadata();
+            return RouteCalls.Send(Client, method, data, timeout).GetMetadata();
         }
 
         /// <summary>The manual-add parameters an agent offers for a kind of element, with the given values put in.</summary>

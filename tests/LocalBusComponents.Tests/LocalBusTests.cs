@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ConnectionExpert.Framework;
+using Tests.Shared;
 using Xunit;
 
 namespace LocalBusComponents.Tests
@@ -19,7 +20,7 @@ namespace LocalBusComponents.Tests
 
         private bool Listed(string name)
         {
-            return ServerFixture.Until(() => mServer.Editable().ContainsKey(name));
+            return RouteCalls.Until(() => mServer.Editable().ContainsKey(name));
         }
 
         private MetaDictionary EditParameters(string agent, string name)
@@ -35,11 +36,11 @@ namespace LocalBusComponents.Tests
             var parameters = EditParameters(agent, name);
             parameters[key] = value;
             mServer.AddOrUpdate(agent, name, parameters);
-            Assert.True(ServerFixture.Until(() => EditParameters(agent, name).GetString(key) == value), name + ": " + key + " not changed");
+            Assert.True(RouteCalls.Until(() => EditParameters(agent, name).GetString(key) == value), name + ": " + key + " not changed");
             Settle(parameters.GetString("PersistentId"), "(" + parameters.GetString("Name") + ")");
 
             mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
-            Assert.True(ServerFixture.Until(() => !mServer.Editable().ContainsKey(name)), name + " was not deleted");
+            Assert.True(RouteCalls.Until(() => !mServer.Editable().ContainsKey(name)), name + " was not deleted");
             if (!addBack)
                 return;
             mServer.AddOrUpdate(agent, name, parameters);
@@ -84,7 +85,7 @@ namespace LocalBusComponents.Tests
         [Fact]
         public void UsbGpibAdapterIsEditedListedAndDeleted()
         {
-            Assert.True(ServerFixture.Until(() => mServer.Editable().Keys.Any(k => k.StartsWith("USB/GPIB interface "))), "no USB/GPIB interface");
+            Assert.True(RouteCalls.Until(() => mServer.Editable().Keys.Any(k => k.StartsWith("USB/GPIB interface "))), "no USB/GPIB interface");
             var name = mServer.Editable().Keys.First(k => k.StartsWith("USB/GPIB interface "));
             // The adapter is added when its USB device appears (the registry); its agent offers no manual add.
             EditListDeleteAdd("IoAgentGpibUsb", name, "FriendlyName", "bench adapter", addBack: false);
@@ -113,7 +114,7 @@ namespace LocalBusComponents.Tests
         {
             // The USB agent lists nothing for edit and keeps the element as it is on an edit; a delete of the interface
             // deletes its instruments.
-            Assert.True(ServerFixture.Until(() => EditParameters("IoAgentUsb", "USB Interface USB0").GetString("VisaName") == "USB0"));
+            Assert.True(RouteCalls.Until(() => EditParameters("IoAgentUsb", "USB Interface USB0").GetString("VisaName") == "USB0"));
             var parameters = EditParameters("IoAgentUsb", "USB Interface USB0");
             mServer.AddOrUpdate("IoAgentUsb", "USB Interface USB0", parameters);
             mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
@@ -143,7 +144,7 @@ namespace LocalBusComponents.Tests
         public void DuplicateSiclIdAndOutOfRangeGpibAddressAreRefused()
         {
             // The USB/GPIB adapter asks for gpib0, which the PCI card holds: the id manager gives it another SICL id.
-            Assert.True(ServerFixture.Until(() => mServer.Editable().Keys.Any(k => k.StartsWith("USB/GPIB interface "))), "no USB/GPIB interface");
+            Assert.True(RouteCalls.Until(() => mServer.Editable().Keys.Any(k => k.StartsWith("USB/GPIB interface "))), "no USB/GPIB interface");
             var adapter = EditParameters("IoAgentGpibUsb", mServer.Editable().Keys.First(k => k.StartsWith("USB/GPIB interface ")));
             Assert.NotEqual("gpib0", adapter.GetString("Name"));
             Assert.NotEqual("GPIB0", adapter.GetString("VisaName"));

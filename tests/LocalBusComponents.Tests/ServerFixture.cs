@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security;
-using System.Threading;
 using ConnectionExpert.Client.Components.Communication;
 using ConnectionExpert.Framework;
 using Connectivity.Common;
@@ -45,14 +44,7 @@ namespace LocalBusComponents.Tests
         /// <summary>Calls a route; the answer's metadata, or an exception with the route's error text.</summary>
         public IMetaDictionary Call(string method, IMetaDictionary data = null, int timeout = 30000)
         {
-            IResponseBody answer = null, error = null;
-            var request = new CommunicationRequest { Method = method, SuccessHandler = b => answer = b, ErrorHandler = b => error = b };
-            request.Body.Data = data;
-            Client.SendAsync(request, timeout).Wait();
-            if (error != null)
-                throw new InvalidOperationException((string)error.Raw);
-            Assert.NotNull(answer);
-            return answer.GetMetadata();
+            return RouteCalls.Send(Client, method, data, timeout).GetMetadata();
         }
 
         /// <summary>The manually editable elements as "name" -> agent.</summary>
@@ -70,19 +62,6 @@ namespace LocalBusComponents.Tests
         public void AddOrUpdate(string agent, string name, IMetaDictionary parameters)
         {
             Call("Ace-AddOrUpdateDeviceManually", new MetaDictionary { { "AgentName", agent }, { "DeviceIdentifier", name }, { "DeviceParameters", parameters } }, 60000);
-        }
-
-        /// <summary>Waits (bounded) until the condition holds.</summary>
-        public static bool Until(Func<bool> condition, int milliseconds = 60000)
-        {
-            var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                    return false;
-                Thread.Sleep(250);
-            }
-            return true;
         }
 
         public void Dispose()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using ConnectionExpert.Client.Components.Communication;
 using ConnectionExpert.Framework;
 using Connectivity.Common;
@@ -93,27 +92,7 @@ namespace PxiServer.Tests
 
         public IResponseBody Send(string method, object data = null, int timeout = 30000)
         {
-            IResponseBody answer = null, error = null;
-            var request = new CommunicationRequest { Method = method, SuccessHandler = b => answer = b, ErrorHandler = b => error = b };
-            request.Body.Data = data;
-            Client.SendAsync(request, timeout).Wait();
-            if (error != null)
-                throw new InvalidOperationException((string)error.Raw);
-            Assert.NotNull(answer);
-            return answer;
-        }
-
-        /// <summary>Waits (bounded) until the condition holds.</summary>
-        public static bool Until(Func<bool> condition, int milliseconds = 60000)
-        {
-            var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                    return false;
-                Thread.Sleep(250);
-            }
-            return true;
+            return RouteCalls.Send(Client, method, data, timeout);
         }
 
         public string Snapshot()

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Linq;
 using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
+using Tests.Shared;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -37,7 +38,7 @@ namespace PxiServer.Tests
         public void SnapshotShowsTheReportedChassisAndItsModules()
         {
             string snapshot = null;
-            Assert.True(PxiServerFixture.Until(() => (snapshot = mServer.Snapshot()).Contains(PxiServerFixture.SerialNumber)
+            Assert.True(RouteCalls.Until(() => (snapshot = mServer.Snapshot()).Contains(PxiServerFixture.SerialNumber)
                 && snapshot.Contains("PX200")), mServer.Server.Output);
             mOut.WriteLine(snapshot);
             Assert.Contains("\"VisaAddress\":\"PXI0::1::BACKPLANE\"", snapshot);
@@ -93,12 +94,12 @@ namespace PxiServer.Tests
             try
             {
                 mServer.ReportChassis(7);
-                Assert.True(PxiServerFixture.Until(() => ChassisInSnapshot().SequenceEqual(new[] { 7 })), mServer.Snapshot());
+                Assert.True(RouteCalls.Until(() => ChassisInSnapshot().SequenceEqual(new[] { 7 })), mServer.Snapshot());
             }
             finally
             {
                 mServer.ReportChassis(1);
-                Assert.True(PxiServerFixture.Until(() => ChassisInSnapshot().SequenceEqual(new[] { 1 })), mServer.Snapshot());
+                Assert.True(RouteCalls.Until(() => ChassisInSnapshot().SequenceEqual(new[] { 1 })), mServer.Snapshot());
             }
         }
 

@@ -30,14 +30,7 @@ namespace Server.Tests
         /// <summary>Calls a route; the answer's metadata, or an exception with the route's error text.</summary>
         public IMetaDictionary Call(string method, object data = null)
         {
-            IResponseBody answer = null, error = null;
-            var request = new CommunicationRequest { Method = method, SuccessHandler = b => answer = b, ErrorHandler = b => error = b };
-            request.Body.Data = data;
-            Client.SendAsync(request, 15000).Wait();
-            if (error != null)
-                throw new InvalidOperationException((string)error.Raw);
-            Assert.NotNull(answer);
-            return answer.GetMetadata();
+            return RouteCalls.Send(Client, method, data, 15000).GetMetadata();
         }
 
         public string CallError(string method, object data = null)
