@@ -1,5 +1,6 @@
-// The rest of ObjectExtensions: ToArgMap(this object), which ConvertToArgmap calls for a data body that is not a
-// meta dictionary and nobody defined (028 holds the same for the server). A meta dictionary is converted by ConvertToArgmap,
+// The rest of ObjectExtensions: ToArgMap(this object), which ConvertToArgmap, KingfisherRequestContext.Response and
+// KingfisherCommunicationServer.Publish call and nobody defined; compiled into 023 and, linked, into 028 (each holds its
+// own half of the class). A meta dictionary is converted by ConvertToArgmap,
 // a data body by its Data (its Properties are not sent); any other object goes through JSON.
 using Keysight.CommunicationsFabric.Protocol;
 using Newtonsoft.Json;
