@@ -5,6 +5,7 @@
  * directory (lower case) holding values.xml: <values><value name="N" type="int|string">V</value>...</values>.
  * Values are read by ../pxi/monoreg.h. The cards are the subkeys of
  * HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\<kind>, in name order.
+ * ../hislipzed reads its HiSLIP server registrations and instances the same way.
  */
 #include <dirent.h>
 #include "../pxi/monoreg.h"

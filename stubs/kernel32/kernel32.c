@@ -8,7 +8,8 @@
  * Global\__AgilentIOLibrariesServiceIsRunning; set it empty to model a machine without that service.
  * CreateFileA opens device files: \\.\COMn is the serial port /dev/ttyS(n-1) and fails with
  * ERROR_FILE_NOT_FOUND when the port has no hardware behind it. GetPrivateProfileStringA reads INI files
- * (backslashes in the path are taken as '/'). GetLastError returns this thread's last error of these calls.
+ * (backslashes in the path are taken as '/'). GetSystemWow64Directory is $windir/SysWOW64 (for 017). GetLastError returns
+ * this thread's last error of these calls.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -276,4 +277,16 @@ EXPORT int GetPrivateProfileStringA(const char *section, const char *key, const 
     snprintf(ret, (size_t)size, "%s", value);
     last_error = f ? 0 : ERROR_FILE_NOT_FOUND;
     return (int)strlen(ret);
+}
+
+/* The 32-bit system folder of 64-bit Windows, %windir%\SysWOW64: here $windir/SysWOW64 (windir as the PXI code reads it).
+   Returns its length, or the size it needs when buf is too small; 0 with ERROR_ENVVAR_NOT_FOUND when windir is unset. */
+EXPORT unsigned GetSystemWow64Directory(char *buf, unsigned size)
+{
+    const char *windir = getenv("windir");
+    if (!windir || !*windir) { last_error = 203; return 0; }
+    int n = snprintf(NULL, 0, "%s/SysWOW64", windir);
+    last_error = 0;
+    if (!buf || (unsigned)n >= size) return (unsigned)n + 1;
+    return (unsigned)snprintf(buf, size, "%s/SysWOW64", windir);
 }

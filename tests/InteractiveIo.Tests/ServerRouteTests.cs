@@ -10,7 +10,8 @@ using Xunit;
 
 namespace InteractiveIo.Tests
 {
-    /// <summary>The stand-in instrument (INSTR sessions point at it), a seeded conflict table, and the server with 023's client.</summary>
+    /// <summary>The stand-in instrument (INSTR sessions point at it), a seeded conflict table, and the server with 023's client;
+    /// windir is the fixture's folder, holding the PXI resource manager's report of no chassis (else the PXI agent waits for it).</summary>
     public sealed class ServerFixture : IDisposable
     {
         public const string KeysightVisa = "{36F6E303-A9CE-11D4-98E5-00108301CB39}";
@@ -24,9 +25,10 @@ namespace InteractiveIo.Tests
             File.WriteAllText(TableFile, "S\t0\nP\t" + KeysightVisa + "\n" +
                 "V\t4095\t1\t" + KeysightVisa + "\t/usr/lib/libvisa.so\tKeysight VISA\t\n" +
                 "V\t1\t1\t" + OtherVisa + "\t/usr/lib/libothervisa.so\tOther VISA\t\n");
+            File.WriteAllText(Path.Combine(Folder, "ktPxiCfg.ini"), "[Global]\nChassisCount=0\n");
             Server = ServerRunner.Start(null, new Dictionary<string, string>
             {
-                { "VISA_STUB_INSTR_PORT", port }, { "SICL_STUB_LAN_PORT", port }, { "VISACM_TABLE_FILE", TableFile }
+                { "VISA_STUB_INSTR_PORT", port }, { "SICL_STUB_LAN_PORT", port }, { "VISACM_TABLE_FILE", TableFile }, { "windir", Folder }
             });
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Client.Initialize();
@@ -117,6 +119,16 @@ namespace InteractiveIo.Tests
             Assert.Contains("\t" + ServerFixture.OtherVisa + "\t/usr/lib/libothervisa.so", table);
             Assert.Contains("V\t1\t0\t" + ServerFixture.OtherVisa, table);
             Assert.Contains("R\t1\t0\tINSTR\n", table);
+        }
+
+        /// The 32-bit VISA is %windir%\SysWOW64\visa32.dll: missing, then a file of another company (this test assembly's).
+        [Fact]
+        public void ThirtyTwoBitVisaStatusIsReadFromTheSystemFolder()
+        {
+            Assert.Equal("Missing", mServer.Call("Ace-GetDorbelio32BitVisaStatus").GetString("DorbelioVisa32BitStatus"));
+            Directory.CreateDirectory(Path.Combine(mServer.Folder, "SysWOW64"));
+            File.Copy(typeof(ServerRouteTests).Assembly.Location, Path.Combine(mServer.Folder, "SysWOW64", "visa32.dll"));
+            Assert.Equal("Secondary", mServer.Call("Ace-GetDorbelio32BitVisaStatus").GetString("DorbelioVisa32BitStatus"));
         }
 
         private static MetaDictionary Settings(string preferred, bool otherEnabled, params object[] records)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -22,12 +23,21 @@ namespace LanComponents.Tests
     /// <summary>
     /// The server process with the LAN and remote-interface components, and 023's client on this process's node. The
     /// server's VXI-11 server search asks this machine (VXI11_BROADCAST_ADDRESS), where a test may answer as a remote IO server.
+    /// The registry holds a HiSLIP software server advertised as "sim100", and a running instance (this process) of it.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
+        private const string HislipKey = @"SOFTWARE\Keysight\IO Libraries\CurrentVersion\";
+
         public ServerFixture()
         {
-            Server = ServerRunner.Start(null, new Dictionary<string, string> { { "VXI11_BROADCAST_ADDRESS", "127.0.0.1" } });
+            Server = ServerRunner.Start(registry =>
+            {
+                ServerRunner.SeedKey(registry, HislipKey + @"HislipServers\AcmeSim", ("ServerID", "AcmeSim1"), ("Manufacturer", "Acme Instruments"),
+                    ("Model", "SIM100"), ("AdvertiseAs", "sim100"), ("ModelRegEx", "sim[0-9]+"), ("IsSoftwareServer", 1));
+                ServerRunner.SeedKey(registry, HislipKey + @"HislipInstances\1", ("DeviceName", "hislip_sim7"), ("PortNumber", 4880),
+                    ("ProcessID", Process.GetCurrentProcess().Id));
+            }, new Dictionary<string, string> { { "VXI11_BROADCAST_ADDRESS", "127.0.0.1" } });
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Client.Initialize();
         }
@@ -275,6 +285,46 @@ namespace LanComponents.Tests
             }
             Assert.Equal("Session not found", Assert.Throws<InvalidOperationException>(() =>
                 mServer.Call("Ace-CancelRemoteFind", new MetaDictionary { { "DeviceParameters", new MetaDictionary { { "FindSessionTag", "tag-2" } } } })).Message);
+        }
+
+        /// The HiSLIP software servers registered on this machine are listed as localhost instruments: one under the name it
+        /// advertises, one under the device name of its running instance.
+        [Fact]
+        public void RegisteredHislipSoftwareServersAreListed()
+        {
+            foreach (var name in new[] { "hislip_sim100", "hislip_sim7" })
+            {
+                var listed = mServer.WaitForInstrument(i => i.Contains("TCPIP0::127.0.0.1::" + name + "::INSTR"));
+                mOut.WriteLine(listed ?? "(not listed)");
+                Assert.NotNull(listed);
+                Assert.Contains("\"Status\":\"Verified\"", listed);
+                Assert.Contains("SIM100", listed);
+            }
+        }
+
+        /// The ZED LAN server configuration is read from its file, replaced, and read back.
+        [Fact]
+        public void ZedOptionsAreReadAndUpdated()
+        {
+            const string file = "/usr/share/Keysight/Keysight IO Libraries/HislipServerConfiguration.json";
+            byte[] saved = File.Exists(file) ? File.ReadAllBytes(file) : null;
+            try
+            {
+                File.WriteAllText(file, "{\"HislipPort\":4880,\"StartServers\":true}");
+                Assert.Equal(4880, mServer.Call("Ace-GetZEDOptions").GetInt("HislipPort"));
+                var updated = mServer.Call("Ace-UpdateZEDOptions", new MetaDictionary { { "HislipPort", 4881 }, { "StartServers", false } });
+                mOut.WriteLine(JsonConvert.SerializeObject(updated));
+                Assert.Equal(4881, updated.GetInt("HislipPort"));
+                Assert.False(mServer.Call("Ace-GetZEDOptions").GetBool("StartServers", true));
+                Assert.Contains("\"HislipPort\":4881", File.ReadAllText(file));
+            }
+            finally
+            {
+                if (saved != null)
+                    File.WriteAllBytes(file, saved);
+                else
+                    File.Delete(file);
+            }
         }
 
         private static bool WaitFor(BlockingCollection<IMetaDictionary> messages, Func<IMetaDictionary, bool> match)

@@ -14,12 +14,14 @@ namespace PxiServer.Tests
     // One server over one PXI chassis (number 1, three trigger buses, two modules) as the PXI resource manager would
     // report it: %windir%\ktPxiCfg.ini (windir is a temp folder for the server process) and the chassis number file
     // ChassisNumberInfo.xml in the machine's data folder. The PXISA services tree names the trigger-manager stand-in
-    // (libpxisa.so) for the chassis and one installed resource manager. Files the server writes in machine-wide folders
+    // (libpxisa.so) for the chassis and one installed resource manager; the USB chassis driver key names its stand-in
+    // (libingio.so) and one attached USB chassis whose firmware is not up to date. Files the server writes in machine-wide folders
     // (chassis number file, persistent trigger file, PXISA configuration.ini) are put back as they were at the end.
     public sealed class PxiServerFixture : IDisposable
     {
         public const string Vendor = "Keysight Technologies", Model = "M9019A", SerialNumber = "MY00PXI19";
         public const string ResourceManager = "Keysight PXI Resource Manager";
+        public const string UsbChassisId = "USB-MY57001234";
         public static readonly string PxiDataDir = Path.Combine("/usr/share", "Keysight", "Keysight IO Libraries", "PXI");
         public static readonly string ChassisFile = Path.Combine(PxiDataDir, "ChassisNumberInfo.xml");
         private static readonly string PxisaConfigFile = Path.Combine("/usr/share", "PXISA", "configuration.ini");
@@ -35,12 +37,14 @@ namespace PxiServer.Tests
             ReportChassis(1);
             SeedChassisFile();
 
-            var library = Path.Combine(RepoRoot(), "ConnectionExpert.Server.Host", "bin", "Debug", "ServerComponents", "libpxisa.so");
+            var components = Path.Combine(RepoRoot(), "ConnectionExpert.Server.Host", "bin", "Debug", "ServerComponents");
             Server = ServerRunner.Start(registry =>
             {
                 ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries\CurrentVersion", ("_UseRegistryForPersistedData", 1));
-                ServerRunner.SeedKey(registry, @"SOFTWARE\PXISA\Services\Trigger Managers\" + Vendor + @"\" + Model, ("Library", library));
+                ServerRunner.SeedKey(registry, @"SOFTWARE\PXISA\Services\Trigger Managers\" + Vendor + @"\" + Model, ("Library", Path.Combine(components, "libpxisa.so")));
                 ServerRunner.SeedKey(registry, @"SOFTWARE\PXISA\Services\Resource Managers\" + ResourceManager, ("Version", 0x10000));
+                ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\RemotePxi\USBPxi\CurrentVersion", ("IngotLibraryPath", Path.Combine(components, "libingio.so")),
+                    ("StandInChassis", UsbChassisId + ",MY57001234," + Vendor + ",M9010A,0x2A8D,0x1C01,0"));
             }, new Dictionary<string, string> { ["windir"] = WinDir });
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Client.Initialize();

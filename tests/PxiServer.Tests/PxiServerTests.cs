@@ -117,6 +117,20 @@ namespace PxiServer.Tests
             Assert.Empty(ChassisNumbersInFile());
         }
 
+        /// A USB-attached chassis through its driver: the firmware state is read (not up to date), updated and read again;
+        /// the chassis identifies itself, and one that is not attached can't be identified.
+        [Fact]
+        public void UsbChassisFirmwareIsUpdatedAndTheChassisIdentified()
+        {
+            var chassis = new MetaDictionary { { "PxiChassisID", PxiServerFixture.UsbChassisId } };
+            Assert.False(mServer.Send("AceGetFpgaState", chassis).GetMetadata().GetBool("PxiFpgaChassisState"));
+            Assert.True(mServer.Send("AceUpdateFpgaState", chassis).GetMetadata().GetBool("PxiFpgaChassisState"));
+            Assert.True(mServer.Send("AceGetFpgaState", chassis).GetMetadata().GetBool("PxiFpgaChassisState"));
+            mServer.Send("AceDoIdentifyChassis", chassis);
+            Assert.Equal("Unable to identify Ingot chassis. Chassis ID: USB-NOSUCH", Assert.Throws<InvalidOperationException>(() =>
+                mServer.Send("AceDoIdentifyChassis", new MetaDictionary { { "PxiChassisID", "USB-NOSUCH" } })).Message);
+        }
+
         [Fact]
         public void InvalidChassisNumbersAreRefused()
         {
