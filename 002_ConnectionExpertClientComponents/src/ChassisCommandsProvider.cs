@@ -44,10 +44,14 @@ namespace ConnectionExpert.Client.Chassis
                 }));
 
             mDescriptorRepository
-                .Register(new CommandDescriptor { Name = "ShowChassisDetails", CommandName = "ShowChassisDetails", Group = "ChassisNavigation", Location = 100 })
-                .Register(new CommandDescriptor { Name = "ShowChassisRenumber", CommandName = "ShowChassisRenumber", Group = "ChassisNavigation", Location = 200 })
-                .Register(new CommandDescriptor { Name = "ShowChassisTriggers", CommandName = "ShowChassisTriggers", Group = "ChassisNavigation", Location = 300 })
-                .Register(new CommandDescriptor { Name = "ShowHideChassisTree", CommandName = "ShowHideChassisTree", Group = "ChassisPreNavigation", IsVisible = false });
+                .Register(new CommandDescriptor { Name = "ShowChassisDetails", CommandName = "ShowChassisDetails", Group = "ChassisNavigation", Location = 100,
+                    Text = SR.GetString("LabelChassisContent"), Description = SR.GetString("TooltipChassisContentTab") })
+                .Register(new CommandDescriptor { Name = "ShowChassisRenumber", CommandName = "ShowChassisRenumber", Group = "ChassisNavigation", Location = 200,
+                    Text = SR.GetString("LabelChassisRenumber"), Description = SR.GetString("TooltipChassisNumbersTab") })
+                .Register(new CommandDescriptor { Name = "ShowChassisTriggers", CommandName = "ShowChassisTriggers", Group = "ChassisNavigation", Location = 300,
+                    Text = SR.GetString("LabelTriggerReservation"), Description = SR.GetString("TooltipChassisTriggersTab") })
+                .Register(new CommandDescriptor { Name = "ShowHideChassisTree", CommandName = "ShowHideChassisTree", Group = "ChassisPreNavigation", IsVisible = false,
+                    Text = SR.GetString("ShowChassisTree") });
         }
 
         /// <summary>Makes the screen the chassis manager's content, for the selected chassis, and the manager the main content.</summary>

@@ -126,6 +126,12 @@ namespace ConnectionExpert.Client.Components.Instruments
                 });
 
             mCommandRepository.Register("ShowIntrumentManager", cmd);
+            mCommandDescriptorRepository.Register(new CommandDescriptor
+            {
+                Name = "ShowIntrumentManager",
+                CommandName = "ShowIntrumentManager",
+                Text = mResourceProvider.GetString("LabelInstrumentManager")
+            });
         }
 
         private void RegisterAddDevicesCommand()
@@ -488,7 +494,8 @@ namespace ConnectionExpert.Client.Components.Instruments
             var refreshCommandDescriptor = new CommandDescriptor()
             {
                 Name = "Instrs_RefreshAll",
-                CommandName = "Instrs_RefreshAll"
+                CommandName = "Instrs_RefreshAll",
+                Text = mResourceProvider.GetString("LabelRefreshAll")
             };
             var refreshCommand = new DelegateCommand(async () =>
             {

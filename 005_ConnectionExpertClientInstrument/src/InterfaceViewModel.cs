@@ -24,6 +24,15 @@ namespace ConnectionExpert.Client.InstrumentShared
         private int mPosition;
         private RawInterfaceModel mModel;
 
+        public InterfaceViewModel(ICommandDescriptorRepository descriptorRepository)
+        {
+            // The context menu: the interface context group's descriptors (003 registers them).
+            foreach (var descriptor in descriptorRepository.GetDescriptorsByGroup("Instrs_InterfaceContextMenuGroup"))
+            {
+                MenuCommands.Add(descriptor);
+            }
+        }
+
         public string AgentName { get; set; }
 
         public string VisaAddress { get; set; }

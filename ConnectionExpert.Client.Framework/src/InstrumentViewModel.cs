@@ -54,6 +54,12 @@ namespace ConnectionExpert.Client.Framework
         public InstrumentViewModel(ICommandDescriptorRepository descriptorRepository)
         {
             mDescriptorRepository = descriptorRepository;
+            // The context menu: the instrument context group's descriptors (003 registers them).
+            foreach (var descriptor in descriptorRepository?.GetDescriptorsByGroup("InstrumentContextGroup") ?? Enumerable.Empty<CommandDescriptor>())
+            {
+                MenuCommands.Add(descriptor);
+            }
+
             mMultixInfo = new MultixInfo();
             mWorkStatus = WorkStatus.Offline;
         }

@@ -28,7 +28,6 @@ namespace ConnectionExpert.Client
             var services = bootstrapper.Builder.ServiceProvider;
             var window = services.GetService<IThemedWindowCreator>().CreateMainWindow(null);
             window.DataContext = services.GetService<IMainContentHost>();
-            window.SetBinding(System.Windows.Controls.ContentControl.ContentProperty, "Content");
             application.MainWindow = window;
 
             // The instrument list is the first screen.

@@ -1,9 +1,14 @@
 using System;
 using System.Linq;
+using System.Resources;
+using ConnectionExpert.Client.Components;
+using ConnectionExpert.Client.Components.Chassis;
+using ConnectionExpert.Client.Components.Instruments;
 using ConnectionExpert.Client.Framework;
 using ConnectionExpert.Client.InstrumentShared;
 using ConnectionExpert.DataContracts;
 using Connectivity.Common;
+using Connectivity.Presentation;
 using Xunit;
 
 namespace Client.Tests
@@ -45,6 +50,50 @@ namespace Client.Tests
 
             // The interface's own LU stays offered although it is in use.
             Assert.Equal(new[] { 0, 2, 4 }, add.FreeLus(new[] { 1, 2, 3 }, 2));
+        }
+
+        private sealed class RecordingCopyService : ICopyService
+        {
+            public string Copied { get; private set; }
+
+            public void CopyText(string text) => Copied = text;
+        }
+
+        /// The instrument list's context menus, as the client joins them: the chassis and instruments modules' strings in
+        /// the resource provider, 003's command provider registering the menus' descriptors and commands, the container
+        /// making the interfaces and instruments. Each item carries its group's descriptors, and a menu entry runs the
+        /// command its descriptor names on the item.
+        [Fact]
+        public void ContextMenusRunTheNamedCommandsOnTheirItem()
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            var copy = new RecordingCopyService();
+            services.TryRegisterInstance<ICopyService>(copy);
+            services.TryAddSingleton<ICommandRepository, DefaultCommandRepository>();
+            services.TryAddSingleton<ICommandDescriptorRepository, DefaultCommandDescriptorRepository>();
+            services.TryAddSingleton<IResourceContainer, DefaultResourceContainer>();
+            services.TryAddSingleton<IResourceProvider, DefaultResourceProvider>();
+            services.TryAddSingleton<IMainContentHost, DefaultMainContentHost>();
+            services.TryAddSingleton<IAddInstrumentMapping, DefaultAddInstrumentsMapping>();
+            services.TryAddSingleton<IInstrumentsCommandProvider, InstrumentsCommandProvider>();
+            services.AddTransient<InterfaceViewModel>().AddTransient<InstrumentViewModel>();
+            var provider = services.BuildServiceProvider();
+            ServiceLocator.SetLocatorProvider(() => new DefaultServiceLocator(provider));
+            var resources = provider.GetService<IResourceContainer>();
+            resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Chassis.Properties.Resources", typeof(ChassisManagerViewModel).Assembly));
+            resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Instruments.Properties.Resources", typeof(InstrumentsComponent).Assembly));
+            provider.GetService<IInstrumentsCommandProvider>().Initialize();
+
+            var intfc = provider.GetService<InterfaceViewModel>();
+            Assert.Equal(new[] { "Rescan interface", "Edit", "Remove", "Add instrument" }, intfc.MenuCommands.Select(d => d.Text));
+            Assert.All(intfc.MenuCommands, d => Assert.NotNull(d.Command));
+
+            var instrument = provider.GetService<InstrumentViewModel>();
+            instrument.BindModel(new RawInstrumentModel { Id = "a" }, new[] { new RawAddressModel { VisaAddress = "TCPIP0::a::inst0::INSTR" } });
+            var copyAddress = instrument.MenuCommands.Single(d => d.Text == "Copy VISA address");
+            copyAddress.Command.Execute(instrument);
+            Assert.Equal("TCPIP0::a::inst0::INSTR", copy.Copied);
         }
 
         [Fact]
