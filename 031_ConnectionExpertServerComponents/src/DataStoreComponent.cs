@@ -17,6 +17,13 @@ namespace ConnectionExpert.Server.Components.DataStore
         /// <param name="builder">The builder.</param>
         public override void Configure(IExtensionBuilder builder)
         {
+            // The store loads here: the legacy registry data is imported once, the folders and version on every start.
+            string result;
+            using (var registry = builder.ServiceProvider.GetService<IRegistryAccessor>())
+            {
+                new PersistedDataManager(registry.GetValue("_UseRegistryForPersistedData", false)).ImportLegacyRegistryToDatabase(out result);
+            }
+            builder.ServiceProvider.GetService<ILoggerFactory>().CreateLogger<DataStoreComponent>().LogInformation(result);
         }
 
         /// <summary>

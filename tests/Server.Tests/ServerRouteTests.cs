@@ -14,11 +14,13 @@ namespace Server.Tests
     /// <summary>The server process, and 023's client on this process's node, as the client modules use it.</summary>
     public sealed class ServerFixture : IDisposable
     {
+        public const string Version = "21.1.0.0";
+
         public ServerFixture()
         {
             // The product key the installation creates, in this server's own registry; the persisted data (aliases,
             // favorites, options) is kept in the SQLite store, as _UseRegistryForPersistedData is not set.
-            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries"));
+            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries\CurrentVersion", ("CurrentVersion", Version)));
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Client.Initialize();
         }
@@ -61,6 +63,15 @@ namespace Server.Tests
                 Assert.Contains("Loaded 1 component(s) from ", log.Split('\n').FirstOrDefault(l => l.Contains("ConnectionExpert.Server.Components." + component + ".dll")) ?? "");
             Assert.Contains("IO Libraries Service is ready", log);
             Assert.Contains("Finish initialize discovery process", log);
+        }
+
+        /// The store the server loads at start holds the installed version and the discovery service's name.
+        [Fact]
+        public void VersionAndDiscoveryServiceNameAreAnsweredFromTheStore()
+        {
+            Assert.Equal(ServerFixture.Version, mServer.Call("AceGetDorbelioVersion_Method").GetString("Version", ""));
+            var name = mServer.Call("GetSpecificNonConfigKeyValue_Method", new MetaDictionary { { "GetSpecificNonConfigKey", "GetDiscoveryServiceName" } });
+            Assert.Equal("KeysightInstrumentDiscoveryService", name.GetString("GetSpecificNonConfigKey", ""));
         }
 
         [Fact]

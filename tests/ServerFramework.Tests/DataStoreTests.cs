@@ -17,7 +17,8 @@ namespace ServerFramework.Tests
             var host = new TestHost();
             host.Configuration["DataStore.DataFilePath"] = dbPath;
             host.Services.TryRegisterTypeTransient<IRegistryAccessor, RegistryAccessor>();
-            host.Load(new DataStoreComponent());
+            // The component's services only: its Configure imports into the server's own store (Server.Tests covers it).
+            new DataStoreComponent().ConfigureServices(host.Services);
             try
             {
                 var intfc = new InterfaceDataRecord("intf-1");
