@@ -54,7 +54,7 @@ namespace ConnectionExpert.Server.Components.Vxi11Server
 
         private void SetWatcherFilter()
         {
-            string filter = string.Format("{0}32.dll", _tulipDriverNamePattern);
+            string filter = _tulipDriverNamePattern;
             _IoVxi11ServerTulipDriverWatcher.Filter = filter;
         }
 

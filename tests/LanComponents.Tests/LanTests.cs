@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -22,12 +23,17 @@ namespace LanComponents.Tests
     /// <summary>
     /// The server process with the LAN and remote-interface components, and 023's client on this process's node. The
     /// server's VXI-11 server search asks this machine (VXI11_BROADCAST_ADDRESS), where a test may answer as a remote IO server.
+    /// The suite's install folder (InstallDir) is a temp folder whose drivers folder the VXI-11 server agent watches, with
+    /// Mono's managed watcher: the agent names that folder with backslashes, which MONO_IOMAP maps for file calls only.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
         public ServerFixture()
         {
-            Server = ServerRunner.Start(null, new Dictionary<string, string> { { "VXI11_BROADCAST_ADDRESS", "127.0.0.1" } });
+            InstallDir = ProgramRunner.TempDir() + "/";
+            Directory.CreateDirectory(InstallDir + "drivers");
+            Server = ServerRunner.Start(registry => ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries\CurrentVersion", ("InstallDir", InstallDir)),
+                new Dictionary<string, string> { { "VXI11_BROADCAST_ADDRESS", "127.0.0.1" }, { "MONO_MANAGED_WATCHER", "1" } });
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Client.Initialize();
         }
@@ -35,6 +41,8 @@ namespace LanComponents.Tests
         public ServerRunner Server { get; }
 
         public KingfisherCommunicationClient Client { get; }
+
+        public string InstallDir { get; }
 
         /// <summary>Calls a route; the answer's metadata, or an exception with the route's error text.</summary>
         public IMetaDictionary Call(string method, object data = null, int timeout = 30000)
@@ -80,6 +88,7 @@ namespace LanComponents.Tests
         public void Dispose()
         {
             Server.Dispose();
+            Directory.Delete(InstallDir, true);
         }
     }
 
@@ -275,6 +284,31 @@ namespace LanComponents.Tests
             }
             Assert.Equal("Session not found", Assert.Throws<InvalidOperationException>(() =>
                 mServer.Call("Ace-CancelRemoteFind", new MetaDictionary { { "DeviceParameters", new MetaDictionary { { "FindSessionTag", "tag-2" } } } })).Message);
+        }
+
+        /// The VXI-11 server's driver put into (or taken out of) the drivers folder while the server runs reconfigures the
+        /// VXI-11 server interfaces that DeviceIO.config names.
+        [Fact]
+        public void ReplacingTheVxi11ServerDriverReconfiguresItsInterfaces()
+        {
+            const string ConfigDir = "/usr/share/Keysight/Keysight IO Libraries/DeviceIO", ConfigFile = ConfigDir + "/DeviceIO.config";
+            string driver = mServer.InstallDir + "drivers/AgilentLan488Server32.dll", old = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;
+            Func<bool> listed = () => ((IEnumerable<object>)mServer.Call("Ace-GetUsedInterfaceids").GetProperty<object>("VisaInterfaceIds")).Contains("GPIB27");
+            Directory.CreateDirectory(ConfigDir);
+            File.WriteAllText(ConfigFile, "<DeviceIO><VXI-11Interfaces><Interface IntfSection=\"INTF297\" name=\"inst0\" visaname=\"GPIB27\" " +
+                "Interface=\"AgilentLan488Server\" LU=\"8\" BusAddr=\"21\" /></VXI-11Interfaces></DeviceIO>");
+            try
+            {
+                File.WriteAllText(driver, "v1");
+                Assert.True(RouteCalls.Until(listed));
+                File.Delete(driver);
+                Assert.True(RouteCalls.Until(() => !listed()));
+            }
+            finally
+            {
+                File.Delete(driver);
+                if (old == null) File.Delete(ConfigFile); else File.WriteAllText(ConfigFile, old);
+            }
         }
 
         private static bool WaitFor(BlockingCollection<IMetaDictionary> messages, Func<IMetaDictionary, bool> match)
