@@ -46,6 +46,17 @@ namespace PxiServer.Tests
             Assert.Contains("\"VisaAddress\":\"PXI0::CHASSIS1::SLOT5::INDEX0::INSTR\"", snapshot);
         }
 
+        /// The PXI configuration wizard's list of every chassis (Ace-GetAllChassis) answers as the fabric carries lists.
+        [Fact]
+        public void AllChassisAreListed()
+        {
+            IMetaList chassis = null;
+            Assert.True(RouteCalls.Until(() => (chassis = mServer.Send("Ace-GetAllChassis").GetMetadata().GetMetaList("list")).Count > 0), mServer.Server.Output);
+            var only = (IMetaDictionary)chassis.Single();
+            Assert.Equal(PxiServerFixture.SerialNumber, only.GetString("SerialNumber", ""));
+            Assert.Equal(PxiServerFixture.Model, only.GetString("ModelNumber", ""));
+        }
+
         [Fact]
         public void TriggerLinesAreReadReservedAndRoutedThroughTheTriggerManager()
         {

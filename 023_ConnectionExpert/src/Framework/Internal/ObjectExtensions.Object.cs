@@ -1,7 +1,9 @@
 // The rest of ObjectExtensions: ToArgMap(this object), which ConvertToArgmap, KingfisherRequestContext.Response and
 // KingfisherCommunicationServer.Publish call and nobody defined; compiled into 023 and, linked, into 028 (each holds its
 // own half of the class). A meta dictionary is converted by ConvertToArgmap,
-// a data body by its Data (its Properties are not sent); any other object goes through JSON.
+// a data body by its Data (its Properties are not sent); a list as the fabric carries lists, an ArgList under "list";
+// any other object goes through JSON.
+using System.Collections;
 using Keysight.CommunicationsFabric.Protocol;
 using Newtonsoft.Json;
 
@@ -29,6 +31,11 @@ namespace ConnectionExpert.Framework.Internal
             if (data is CommunicationDataBody)
             {
                 return ((CommunicationDataBody)data).Data.ToArgMap();
+            }
+
+            if (data is IEnumerable && !(data is string) && !(data is IDictionary))
+            {
+                return new ArgMap { { "list", Json.Decode(JsonConvert.SerializeObject(data)) } };
             }
 
             return (data as string ?? JsonConvert.SerializeObject(data)).ToArgMap();
