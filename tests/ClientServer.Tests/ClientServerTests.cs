@@ -108,6 +108,14 @@ namespace ClientServer.Tests
             Assert.Equal("lan", lan.Addresses.Single().SiclAddress);
         }
 
+        /// 046's IO-trace client lists the server's interfaces (Ace-GetUsedInterfaceThumbs), the LAN interface among them.
+        [Fact]
+        public void TraceClientListsTheServersInterfaces()
+        {
+            var lan = new DefaultApiServiceClient().GetInterfaces().Result.Single(i => i.VisaAddress == "TCPIP0");
+            Assert.Equal(ServerFixture.LanAgent, lan.AgentName);
+        }
+
         /// 003's repositories and API extensions over 046's DefaultApiService: an added instrument reaches the raw instrument
         /// repository (InstrumentsChanges) and is listed; an alias added through the API is listed by the alias repository
         /// once the client updates it (as the alias manager does), and is gone after it is deleted.

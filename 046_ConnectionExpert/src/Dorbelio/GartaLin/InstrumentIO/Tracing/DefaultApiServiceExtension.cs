@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using ConnectionExpert.Client.Framework;
 using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
+using ConnectionExpert.Framework.Internal;
 
 namespace Dorbelio.GartaLin.InstrumentIO.Tracing
 {
@@ -35,6 +36,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
 
             await apiService.CallAsync("Ace-GetUsedInterfaceThumbs", null, body =>
             {
+                interfaceList.AddRange(body.GetPropertyValue<MetaList>("InterfaceThumbs").ConvertTo<IEnumerable<ConnectionExpert.DataContracts.RawInterfaceModel>>());
             }, error =>
             {
             });
