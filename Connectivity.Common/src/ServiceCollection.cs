@@ -133,6 +133,7 @@ namespace Connectivity.Common
                     mProvider = new ServiceProvider(this);
                     TryAdd(new ServiceDescriptor(typeof(IServiceProvider), mProvider));
                     TryAdd(new ServiceDescriptor(typeof(IServiceCollection), this));
+                    ServiceLocator.SetDefaultProvider(mProvider);
                 }
 
                 return mProvider;

@@ -62,5 +62,12 @@ namespace Connectivity.Common
         {
             mLocatorProvider = locatorProvider;
         }
+
+        /// <summary>The first provider a process builds is the locator until one is set.</summary>
+        internal static void SetDefaultProvider(IServiceProvider provider)
+        {
+            var locator = new DefaultServiceLocator(provider);
+            System.Threading.Interlocked.CompareExchange(ref mLocatorProvider, () => locator, null);
+        }
     }
 }

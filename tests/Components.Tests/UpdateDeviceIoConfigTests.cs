@@ -69,6 +69,9 @@ namespace Components.Tests
                 Assert.Equal(1, Run(out output, "2", "GPIB0", "NoSuchAttribute"));
                 Swap(null);
                 Assert.Equal(1, Run(out output, "1", "TCPIP0", "AutoDiscover", "true"));
+                Assert.DoesNotContain("Unhandled", output);
+                Assert.Equal(1, Run(out output, "2", "TCPIP0", "AutoDiscover"));
+                Assert.DoesNotContain("Unhandled", output);
                 Assert.False(File.Exists(ConfigFile));
             }
             finally
