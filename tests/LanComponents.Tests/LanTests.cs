@@ -24,6 +24,8 @@ namespace LanComponents.Tests
     /// The server process with the LAN and remote-interface components, and 023's client on this process's node. The
     /// server's VXI-11 server search asks this machine (VXI11_BROADCAST_ADDRESS), where a test may answer as a remote IO server.
     /// The registry holds a HiSLIP software server advertised as "sim100", and a running instance (this process) of it.
+    /// The suite's install folder (InstallDir) is a temp folder whose drivers folder the VXI-11 server agent watches, with
+    /// Mono's managed watcher: the agent names that folder with backslashes, which MONO_IOMAP maps for file calls only.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -31,13 +33,16 @@ namespace LanComponents.Tests
 
         public ServerFixture()
         {
+            InstallDir = ProgramRunner.TempDir() + "/";
+            Directory.CreateDirectory(InstallDir + "drivers");
             Server = ServerRunner.Start(registry =>
             {
+                ServerRunner.SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries\CurrentVersion", ("InstallDir", InstallDir));
                 ServerRunner.SeedKey(registry, HislipKey + @"HislipServers\AcmeSim", ("ServerID", "AcmeSim1"), ("Manufacturer", "Acme Instruments"),
                     ("Model", "SIM100"), ("AdvertiseAs", "sim100"), ("ModelRegEx", "sim[0-9]+"), ("IsSoftwareServer", 1));
                 ServerRunner.SeedKey(registry, HislipKey + @"HislipInstances\1", ("DeviceName", "hislip_sim7"), ("PortNumber", 4880),
                     ("ProcessID", Process.GetCurrentProcess().Id));
-            }, new Dictionary<string, string> { { "VXI11_BROADCAST_ADDRESS", "127.0.0.1" } });
+            }, new Dictionary<string, string> { { "VXI11_BROADCAST_ADDRESS", "127.0.0.1" }, { "MONO_MANAGED_WATCHER", "1" } });
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());
             Client.Initialize();
         }
@@ -45,6 +50,8 @@ namespace LanComponents.Tests
         public ServerRunner Server { get; }
 
         public KingfisherCommunicationClient Client { get; }
+
+        public string InstallDir { get; }
 
         /// <summary>Calls a route; the answer's metadata, or an exception with the route's error text.</summary>
         public IMetaDictionary Call(string method, object data = null, int timeout = 30000)
@@ -90,6 +97,7 @@ namespace LanComponents.Tests
         public void Dispose()
         {
             Server.Dispose();
+            Directory.Delete(InstallDir, true);
         }
     }
 
@@ -324,6 +332,31 @@ namespace LanComponents.Tests
                     File.WriteAllBytes(file, saved);
                 else
                     File.Delete(file);
+            }
+        }
+
+        /// The VXI-11 server's driver put into (or taken out of) the drivers folder while the server runs reconfigures the
+        /// VXI-11 server interfaces that DeviceIO.config names.
+        [Fact]
+        public void ReplacingTheVxi11ServerDriverReconfiguresItsInterfaces()
+        {
+            const string ConfigDir = "/usr/share/Keysight/Keysight IO Libraries/DeviceIO", ConfigFile = ConfigDir + "/DeviceIO.config";
+            string driver = mServer.InstallDir + "drivers/AgilentLan488Server32.dll", old = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;
+            Func<bool> listed = () => ((IEnumerable<object>)mServer.Call("Ace-GetUsedInterfaceids").GetProperty<object>("VisaInterfaceIds")).Contains("GPIB27");
+            Directory.CreateDirectory(ConfigDir);
+            File.WriteAllText(ConfigFile, "<DeviceIO><VXI-11Interfaces><Interface IntfSection=\"INTF297\" name=\"inst0\" visaname=\"GPIB27\" " +
+                "Interface=\"AgilentLan488Server\" LU=\"8\" BusAddr=\"21\" /></VXI-11Interfaces></DeviceIO>");
+            try
+            {
+                File.WriteAllText(driver, "v1");
+                Assert.True(RouteCalls.Until(listed));
+                File.Delete(driver);
+                Assert.True(RouteCalls.Until(() => !listed()));
+            }
+            finally
+            {
+                File.Delete(driver);
+                if (old == null) File.Delete(ConfigFile); else File.WriteAllText(ConfigFile, old);
             }
         }
 
