@@ -382,7 +382,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                 if (request != null && !string.IsNullOrEmpty(request.Identity))
                 {
                     var proxy = mIOProxyManager.GetIOProxy(request.Identity);
-                    proxy?.QuerySystemError(response);
+                    proxy?.CancelIO(response);
                 }
             }
             catch (Exception ex)

@@ -1,7 +1,6 @@
 /*
  * Missing from this assembly (017 creates it as new IORemoteClientFactory(IServiceProvider); the io-agents resolve it as
- * IIORemoteClientFactory, which nothing registered): hands out helper-process IO clients, and the component that
- * registers it.
+ * IIORemoteClientFactory, which nothing registered): hands out IO clients, and the component that registers it.
  */
 using System;
 using ConnectionExpert.Server.Framework;
@@ -11,8 +10,8 @@ using Connectivity.Common;
 namespace ConnectionExpert.Server.Components.IO
 {
     /// <summary>
-    /// Creates an initialized IORemoteClient per request (using the vendor VISA or the primary VISA); a client given
-    /// back is disposed, which stops its helper process.
+    /// Creates an initialized IO client per request (using the vendor VISA or the primary VISA): an IORemoteClient, or
+    /// under Mono an IOLocalClient; a client given back is disposed, which stops a helper process.
     /// </summary>
     public class IORemoteClientFactory : IIORemoteClientFactory
     {
@@ -43,7 +42,11 @@ namespace ConnectionExpert.Server.Components.IO
 
         private IIORemoteClient Create(bool useKeysightVisa)
         {
-            var client = new IORemoteClient(mServices.GetService<ILoggerFactory>()) { UseKeysightVisa = useKeysightVisa };
+            // Mono's Process.WaitForInputIdle is always false, so IORemoteClient would stop its helper: IO runs in-process there.
+            IIORemoteClient client = Type.GetType("Mono.Runtime") != null
+                ? new IOLocalClient()
+                : new IORemoteClient(mServices.GetService<ILoggerFactory>());
+            client.UseKeysightVisa = useKeysightVisa;
             client.Initialize();
             return client;
         }

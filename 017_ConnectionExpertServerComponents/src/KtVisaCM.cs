@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Text;
 using Ivi.Visa.ConflictManager;
 using ConnectionExpert.Server.Components.IO;
+using ConnectionExpert.Server.Framework.IO;
 using Connectivity.Common;
 using System.Linq;
 
@@ -1007,7 +1008,7 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
             List<VisaIntfRecord> intfList = new List<VisaIntfRecord>();
             DateTime startTime = DateTime.Now;
             string handlerId = visaRecord.HandlerId.ToString();
-            using (IORemoteClient visaClient = (IORemoteClient)this.IORemoteClientFactory.GetRemoteVisaClient())
+            using (IIORemoteClient visaClient = this.IORemoteClientFactory.GetRemoteVisaClient())
             {
                 visaClient.VISACM_Initialize();
                 visaClient.VISACM_ClearEntireTable();

@@ -61,29 +61,28 @@ namespace InteractiveIo.Tests
             mServer = server;
         }
 
-        /// Open a session to the stand-in instrument's LAN address, *IDN?, status byte, clear, close. The server's
-        /// sessions go through 012's IO client factory, whose client needs its helper process (030); under Mono the
-        /// helper is never kept (Process.WaitForInputIdle is false), so the open answers VISA's system error and the
-        /// calls after it answer "not connected", as the code returns them. A bad address fails the same way.
+        /// Open a session to the stand-in instrument's LAN address, *IDN?, status byte, stop, clear, close, through
+        /// the IO client of 012's factory (in the server's process under Mono). Stop cancels the IO in flight: with
+        /// none, it says so. A malformed address answers VISA's parse error.
         [Fact]
-        public void InteractiveSessionRoutesAnswerWhatTheIoClientReturns()
+        public void InteractiveSessionReachesTheInstrument()
         {
-            const int SystemError = unchecked((int)0xBFFF0000), NotConnected = unchecked((int)0xBFFF00A6);
             var open = mServer.Call("InteractiveIO_OpenDevice", new MetaDictionary { { "DeviceAddress", "TCPIP0::127.0.0.1::inst0::INSTR" }, { "Timeout", 2000 } });
             string identity = open.GetString("Identity");
             Assert.NotEqual(string.Empty, identity);
-            Assert.Equal(SystemError, open.GetInt("Result"));
+            Assert.Equal(0, open.GetInt("Result"));
 
             var request = new MetaDictionary { { "Identity", identity }, { "Command", "*IDN?" } };
             var idn = mServer.Call("InteractiveIO_SendAndRead", request);
-            Assert.Equal(NotConnected, idn.GetInt("Result"));
+            Assert.Equal("Stand-in,SCPI Instrument,0,1.0", idn.GetString("Content"));
             Assert.Equal(identity, idn.GetString("Identity"));
-            Assert.Equal(NotConnected, mServer.Call("InteractiveIO_ReadStb", request).GetInt("Result"));
-            Assert.Equal(NotConnected, mServer.Call("InteractiveIO_DeviceClear", request).GetInt("Result"));
-            Assert.Equal(NotConnected, mServer.Call("InteractiveIO_CloseDevice", request).GetInt("Result"));
+            Assert.Equal("<- 0x00, (0)", mServer.Call("InteractiveIO_ReadStb", request).GetString("Content"));
+            Assert.Equal("No io need to be canceled", mServer.Call("InteractiveIO_StopCurrentIO", request).GetString("Error"));
+            Assert.Equal(0, mServer.Call("InteractiveIO_DeviceClear", request).GetInt("Result"));
+            Assert.Equal(0, mServer.Call("InteractiveIO_CloseDevice", request).GetInt("Result"));
 
-            var bad = mServer.Call("InteractiveIO_OpenDevice", new MetaDictionary { { "DeviceAddress", "TCPIP0::no.such.host::inst0::INSTR" } });
-            Assert.Equal(SystemError, bad.GetInt("Result"));
+            var bad = mServer.Call("InteractiveIO_OpenDevice", new MetaDictionary { { "DeviceAddress", "TCPIP0::127.0.0.1::bogus::thing" } });
+            Assert.Equal("Invalid resource reference specified. Parsing error.", bad.GetString("Error"));
         }
 
         /// List the conflict settings, add handlers for two interfaces with another preferred VISA, then remove one

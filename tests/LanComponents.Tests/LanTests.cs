@@ -191,6 +191,37 @@ namespace LanComponents.Tests
             }
         }
 
+        /// A LAN SOCKET instrument is verified through *IDN? (its answer ends at the line feed), and once added it is
+        /// listed with the model from that answer.
+        [Fact]
+        public void LanSocketInstrumentIsVerifiedFromItsIdnAnswer()
+        {
+            string exe = ProgramRunner.Exe("stubs/Instrument", "Instrument.exe");
+            using (var instrument = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 0") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    string port = instrument.StandardOutput.ReadLine().Split(':')[1];
+                    var parameters = mServer.AddParameters(LanAgent, "LAN instrument", new Dictionary<string, string>
+                    {
+                        { "TcpipIpAddressString", "127.0.0.1" }, { "TcpipProtocol", "LxiSocket" }, { "TcpipPort", port }
+                    });
+                    var verify = mServer.Call("Ace-VerifyDeviceManually", mServer.Request(LanAgent, "LAN instrument", parameters));
+                    mOut.WriteLine(JsonConvert.SerializeObject(verify));
+                    Assert.Equal(KnownConstants.DisplayState_Verified, verify.GetString("VerifyStatus"));
+
+                    mServer.Call("Ace-AddOrUpdateDeviceManually", mServer.Request(LanAgent, "LAN instrument", parameters));
+                    var listed = mServer.WaitForInstrument(i => i.Contains("TCPIP0::127.0.0.1::" + port + "::SOCKET") && i.Contains("SCPI Instrument"));
+                    Assert.NotNull(listed);
+                    mServer.Delete(listed);
+                }
+                finally
+                {
+                    instrument.Kill();
+                }
+            }
+        }
+
         /// An address where no instrument answers fails verification, and once added it is listed as failed, with the
         /// reason the agent gives.
         [Fact]

@@ -130,7 +130,7 @@ namespace LocalBusComponents.Tests
             serial["DeviceAutoIdentify"] = "True";
             var answer = mServer.Call("Ace-VerifyDeviceManually", new MetaDictionary { { "AgentName", "IoAgentAsrl" }, { "DeviceIdentifier", "Serial instrument" }, { "DeviceParameters", serial } }, 60000);
             Assert.Equal(KnownConstants.DisplayState_Failed, answer.GetString("VerifyStatus"));
-            Assert.StartsWith("viOpen", answer.GetString("VerifyDetails")); // viOpenDefaultRM / viOpen failed with status ...
+            Assert.Equal("viOpen failed with status VI_ERROR_RSRC_NFOUND", answer.GetString("VerifyDetails")); // no serial port on this machine
 
             var gpib = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentGpibUsb", "GPIB instrument");
             gpib["GpibChosenInterface"] = "GPIB0";

@@ -67,6 +67,11 @@ namespace ConnectionExpert.Server.Framework
                 FailedReason = string.Format("Unable to send *IDN? to {0} (status {1}).", visaAddress, status);
                 return false;
             }
+            if (useTermChar)
+            {
+                // a SOCKET session has no END: its read ends at the line feed only with the termination character on
+                client.ViSetAttribute(vi, VisaFunctionCodes.VI_ATTR_TERMCHAR_EN, 1);
+            }
             var buffer = new byte[1024];
             status = client.ViRead(vi, ref buffer, buffer.Length, out count);
             if (status < 0 || count <= 0)
