@@ -164,6 +164,10 @@ namespace ConnectionExpert.Client.Components.Instruments
 
             // Push the user's auto identify selection down into the model.
             GpibModel.AutoIdentify = AutoIdentify;
+            // The chosen interface and addresses, under the names the server reads them by.
+            GpibModel.GpibChosenInterface = SelectedGpibInterface;
+            GpibModel.PrimaryAddress = SelectedPrimaryAddress?.Value;
+            GpibModel.SecondaryAddress = SelectedSecondaryAddress?.Value;
 
             this.ServiceProvider.GetService<IInterfaceRepository>().UpdateInterface(this.Model, this.SelectedGpibInterface);
         }

@@ -15,5 +15,12 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             NotifyChangeHandler?.Invoke();
         }
+
+        /// <summary>Every change of the view model is told to its owner.</summary>
+        protected override void OnPropertyChanged(string propertyName)
+        {
+            base.OnPropertyChanged(propertyName);
+            OnNotifyChanged();
+        }
     }
 }

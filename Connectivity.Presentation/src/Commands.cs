@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
+using Connectivity.Common;
 
 namespace Connectivity.Presentation
 {
@@ -96,6 +97,10 @@ namespace Connectivity.Presentation
         public string Name { get; set; }
 
         public string CommandName { get; set; }
+
+        /// <summary>The command named CommandName in the application's command repository: what a menu item or button
+        /// bound to the descriptor runs.</summary>
+        public ICommand Command => ServiceLocator.Current.GetService<ICommandRepository>()?.GetCommand(CommandName);
 
         public string Text { get; set; }
 
