@@ -1464,6 +1464,12 @@ namespace ConnectionExpert.Client.Components.Instruments
                     mServiceProvider.GetService<AliasManagerViewModel>()
                         .ShowInDialog();
                 }));
+            mCommandDescriptorRepository.Register(new CommandDescriptor
+            {
+                Name = "ShowAliasManager",
+                CommandName = "ShowAliasManager",
+                Text = mResourceProvider.GetString("LabelHeaderAliasManager")
+            });
         }
 
         #endregion
