@@ -10,6 +10,7 @@ using System.Xml.Linq;
 using ConnectionExpert.Client.Components;
 using ConnectionExpert.Client.Components.Instruments;
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.Client.InstrumentShared;
 using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
 using Connectivity.Common;
@@ -134,9 +135,9 @@ namespace Client.Tests
             Assert.Contains("127.0.0.1", told);
         }
 
-        /// The view-model-to-view mapping of 003's Generic.xaml: each mapped view model is a type of the instruments
-        /// module, its view is a view of the module, and every binding of the view itself (its item templates aside)
-        /// names a public property path of the view model.
+        /// The view-model-to-view mapping of 003's Generic.xaml: each dialog's view model is mapped, each mapped view
+        /// model is a type of the instruments module, its view is a view of the module, and every binding of the view
+        /// itself (its item templates aside) names a public property path of the view model.
         [Fact]
         public void EachEditorViewModelIsShownByItsViewAndItsBindingsResolve()
         {
@@ -151,9 +152,14 @@ namespace Client.Tests
             var mapped = XElement.Load(Path.Combine(source, "Themes", "Generic.xaml")).Elements()
                 .Where(e => e.Name.LocalName == "DataTemplate" && e.Elements().Count() == 1 && e.Elements().Single().Name.Namespace == module)
                 .ToDictionary(e => e.Attribute("DataType").Value.Split(':').Last().TrimEnd('}'), e => e.Elements().Single().Name.LocalName);
-            Assert.Contains("LanInstrumentEditViewModel", mapped.Keys);
-            Assert.Contains("GpibInstrumentEditViewModel", mapped.Keys);
-            Assert.Contains("AliasManagerViewModel", mapped.Keys);
+            // Each editor the client registers for an agent (an interface's or an instrument's Edit), the custom agents'
+            // interface editor, the Remove confirmations, the notices and the alias manager has its view.
+            var dialogs = new ServiceCollection().RegisterInterfaceEditors().RegisterInstrumentEditors()
+                .Where(d => d.ServiceType == typeof(InstrumentEditViewModel)).Select(d => d.ImplementationType.Name)
+                .Concat(new[] { nameof(SdiInterfaceViewModel), nameof(ConfirmDeleteInstrumentViewModel), nameof(ConfirmDeleteInterfaceViewModel),
+                    nameof(UtilityNotInstalledViewModel), nameof(NotificationViewModel), nameof(AliasManagerViewModel) });
+            foreach (var name in dialogs)
+                Assert.True(mapped.ContainsKey(name), name + " has no view in Generic.xaml");
 
             foreach (var pair in mapped)
             {
