@@ -1073,7 +1073,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             var ioMonitorCmdDescriptor = new CommandDescriptor()
             {
                 Name = "Instrs_IOM",
-                CommandName = "RunIoMonitor",
+                CommandName = "Instrs_IOM",
                 Symbol = $"pack://application:,,,/{relativeUri};component/Resources/iom.png"
             };
 

@@ -1,13 +1,15 @@
 /*
  * Registers a window creator as the container's IThemedWindowCreator. On each call, the creator
- * builds either a new main window wired to the help command from the command repository, or a
- * plain dialog window.
+ * builds either a new main window wired to the help command from the command repository and to the
+ * shortcuts of the registered descriptors, or a plain dialog window.
  */
 using ConnectionExpert.Client.Framework;
 using Connectivity.Common;
 using Connectivity.Presentation;
 using System;
+using System.Linq;
 using System.Windows;
+using System.Windows.Input;
 
 namespace ConnectionExpert.Client.Components.Theme
 {
@@ -37,7 +39,17 @@ namespace ConnectionExpert.Client.Components.Theme
             // The repository is resolved and the command looked up again on every call, and the
             // command is then set on the new window.
             var command = mServiceProvider.GetService<ICommandRepository>().GetCommand("ShotHelp");
-            return new MainWindow() { ShowHelpCommand = command };
+            var window = new MainWindow() { ShowHelpCommand = command };
+
+            // The shortcuts of the registered "Gear" descriptors (collapse/expand all interfaces) run their commands.
+            var descriptors = mServiceProvider.GetService<ICommandDescriptorRepository>().GetDescriptorsByGroup("Gear");
+            foreach (var descriptor in descriptors.Where(d => !string.IsNullOrEmpty(d.ShortcutKey)))
+            {
+                window.InputBindings.Add(new KeyBinding(descriptor.Command, (Key)Enum.Parse(typeof(Key), descriptor.ShortcutKey),
+                    (ModifierKeys)Enum.Parse(typeof(ModifierKeys), descriptor.ShortcutModifiers)));
+            }
+
+            return window;
         }
         public Window CreateDialogWindow(object parameter)
         {
