@@ -1,9 +1,9 @@
 /*
  * The instrument list (the client's main screen): the interfaces the server knows, each with the
  * instruments whose addresses lie on it. Loading asks the server for the interfaces, the device types
- * that can be added or edited by hand, the VISA options and the instruments, then starts the driver
- * repository; afterwards the list follows the repositories' change events (instruments, interfaces,
- * address states, drivers, aliases).
+ * that can be added by hand (the add devices menu shows them), the VISA options and the instruments,
+ * then starts the driver repository; afterwards the list follows the repositories' change events
+ * (instruments, interfaces, address states, drivers, aliases).
  */
 namespace ConnectionExpert.Client.Components.Instruments
 {
@@ -74,7 +74,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             {
                 mManualDevices.Clear();
                 mManualDevices.AddRange(await mApiService.GetManuallyAddableDeviceInformationAsync());
-                mManualDevices.AddRange(await mApiService.GetManuallyEditableDeviceListAsync());
+                ShowAddableDevices();
                 mVisaOptions = await mApiService.GetVisOptionsAsync();
                 await LoadInterfacesAsync();
                 var instruments = await mApiService.GetInstrumentsAsync(mConfiguration, mLogger);
@@ -100,10 +100,10 @@ namespace ConnectionExpert.Client.Components.Instruments
             }
         }
 
-        /// <summary>The device types of the io-agent that the server adds or edits by hand.</summary>
+        /// <summary>The instrument device types of the io-agent that the server adds by hand.</summary>
         public IEnumerable<DeviceModel> GetManuallyUpdateInstrumentDevice(string agentName)
         {
-            return mManualDevices.Where(d => d.AgentName == agentName).ToList();
+            return mManualDevices.Where(d => d.AgentName == agentName && d.IsInstrument).ToList();
         }
 
         /// <summary>Selects the first instrument of the model, if the list has one.</summary>
@@ -134,6 +134,17 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             base.OnLoad();
             await LoadAsync();
+        }
+
+        /// <summary>Shows each child of the add devices menu whose device (AgentName + DeviceName) the server adds by hand, to run with it.</summary>
+        private void ShowAddableDevices()
+        {
+            var menu = mServiceProvider.GetService<ICommandDescriptorRepository>()?.GetDescriptor("Instrs_AddDevices");
+            foreach (var child in menu?.Children ?? Enumerable.Empty<CommandDescriptor>())
+            {
+                child.Tag = mManualDevices.FirstOrDefault(d => d.AgentName + d.DeviceName == child.Name);
+                child.IsVisible = child.Tag != null;
+            }
         }
 
         private async Task LoadInterfacesAsync()

@@ -93,6 +93,7 @@ namespace Connectivity.Presentation
         private bool mIsEnabled = true;
         private bool mIsVisible = true;
         private bool mIsSelected;
+        private object mTag;
 
         public string Name { get; set; }
 
@@ -121,7 +122,12 @@ namespace Connectivity.Presentation
         /// <summary>The descriptors of a sub-menu.</summary>
         public System.Collections.ObjectModel.ObservableCollection<CommandDescriptor> Children { get; } = new System.Collections.ObjectModel.ObservableCollection<CommandDescriptor>();
 
-        public object Tag { get; set; }
+        /// <summary>What the command runs with, e.g. the device of an add devices menu entry.</summary>
+        public object Tag
+        {
+            get { return mTag; }
+            set { if (mTag != value) { mTag = value; OnPropertyChanged(nameof(Tag)); } }
+        }
 
         public bool IsEnabled
         {

@@ -70,20 +70,8 @@ namespace Client.Tests
             services.AddLogging();
             var copy = new RecordingCopyService();
             services.TryRegisterInstance<ICopyService>(copy);
-            services.TryAddSingleton<ICommandRepository, DefaultCommandRepository>();
-            services.TryAddSingleton<ICommandDescriptorRepository, DefaultCommandDescriptorRepository>();
-            services.TryAddSingleton<IResourceContainer, DefaultResourceContainer>();
-            services.TryAddSingleton<IResourceProvider, DefaultResourceProvider>();
-            services.TryAddSingleton<IMainContentHost, DefaultMainContentHost>();
-            services.TryAddSingleton<IAddInstrumentMapping, DefaultAddInstrumentsMapping>();
-            services.TryAddSingleton<IInstrumentsCommandProvider, InstrumentsCommandProvider>();
             services.AddTransient<InterfaceViewModel>().AddTransient<InstrumentViewModel>();
-            var provider = services.BuildServiceProvider();
-            ServiceLocator.SetLocatorProvider(() => new DefaultServiceLocator(provider));
-            var resources = provider.GetService<IResourceContainer>();
-            resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Chassis.Properties.Resources", typeof(ChassisManagerViewModel).Assembly));
-            resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Instruments.Properties.Resources", typeof(InstrumentsComponent).Assembly));
-            provider.GetService<IInstrumentsCommandProvider>().Initialize();
+            var provider = InstrumentsModule(services);
 
             var intfc = provider.GetService<InterfaceViewModel>();
             Assert.Equal(new[] { "Rescan interface", "Edit", "Remove", "Add instrument" }, intfc.MenuCommands.Select(d => d.Text));
@@ -94,6 +82,25 @@ namespace Client.Tests
             var copyAddress = instrument.MenuCommands.Single(d => d.Text == "Copy VISA address");
             copyAddress.Command.Execute(instrument);
             Assert.Equal("TCPIP0::a::inst0::INSTR", copy.Copied);
+        }
+
+        /// The container with the chassis and instruments modules' strings and 003's command provider, its commands registered.
+        internal static IServiceProvider InstrumentsModule(ServiceCollection services)
+        {
+            services.TryAddSingleton<ICommandRepository, DefaultCommandRepository>();
+            services.TryAddSingleton<ICommandDescriptorRepository, DefaultCommandDescriptorRepository>();
+            services.TryAddSingleton<IResourceContainer, DefaultResourceContainer>();
+            services.TryAddSingleton<IResourceProvider, DefaultResourceProvider>();
+            services.TryAddSingleton<IMainContentHost, DefaultMainContentHost>();
+            services.TryAddSingleton<IAddInstrumentMapping, DefaultAddInstrumentsMapping>();
+            services.TryAddSingleton<IInstrumentsCommandProvider, InstrumentsCommandProvider>();
+            var provider = services.BuildServiceProvider();
+            ServiceLocator.SetLocatorProvider(() => new DefaultServiceLocator(provider));
+            var resources = provider.GetService<IResourceContainer>();
+            resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Chassis.Properties.Resources", typeof(ChassisManagerViewModel).Assembly));
+            resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Instruments.Properties.Resources", typeof(InstrumentsComponent).Assembly));
+            provider.GetService<IInstrumentsCommandProvider>().Initialize();
+            return provider;
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace Client.Tests
     /// The editors' dialogs: what their views show and what the editors send the server (WPF itself does not run here).
     public class EditorViewTests
     {
-        private sealed class Body : IResponseBody
+        internal sealed class Body : IResponseBody
         {
             private readonly IMetaDictionary mMetadata;
 
@@ -182,7 +182,7 @@ namespace Client.Tests
                 .SelectMany(Bindings));
         }
 
-        private static string RepoRoot()
+        internal static string RepoRoot()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Directory.Build.props")) || dir.Name == "tests")
