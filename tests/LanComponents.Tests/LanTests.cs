@@ -367,7 +367,7 @@ namespace LanComponents.Tests
         }
 
         /// The VXI-11 server's driver put into (or taken out of) the drivers folder while the server runs reconfigures the
-        /// VXI-11 server interfaces that DeviceIO.config names.
+        /// VXI-11 server interfaces that DeviceIO.config names, also when it is put back after its removal.
         [Fact]
         public void ReplacingTheVxi11ServerDriverReconfiguresItsInterfaces()
         {
@@ -379,10 +379,13 @@ namespace LanComponents.Tests
                 "Interface=\"AgilentLan488Server\" LU=\"8\" BusAddr=\"21\" /></VXI-11Interfaces></DeviceIO>");
             try
             {
-                File.WriteAllText(driver, "v1");
-                Assert.True(RouteCalls.Until(listed));
-                File.Delete(driver);
-                Assert.True(RouteCalls.Until(() => !listed()));
+                for (int round = 0; round < 2; round++) // the second round puts the removed driver back
+                {
+                    File.WriteAllText(driver, "v1");
+                    Assert.True(RouteCalls.Until(listed));
+                    File.Delete(driver);
+                    Assert.True(RouteCalls.Until(() => !listed()));
+                }
             }
             finally
             {

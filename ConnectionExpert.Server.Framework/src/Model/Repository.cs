@@ -276,9 +276,10 @@ namespace ConnectionExpert.Server.Framework
                 return;
             }
             element.New = false;
+            var copy = element.Clone(); // the model keeps its own copy: an element marked in the model does not mark what the caller still holds
             foreach (var repository in Repositories())
             {
-                repository.AddOrReplace(element);
+                repository.AddOrReplace(copy);
             }
         }
 
@@ -288,6 +289,7 @@ namespace ConnectionExpert.Server.Framework
             {
                 return;
             }
+            ModelElement copy = null;
             foreach (var repository in Repositories())
             {
                 // An equivalent element takes the place (and the identity) of the one it updates, so its children stay attached.
@@ -296,7 +298,7 @@ namespace ConnectionExpert.Server.Framework
                 {
                     element.PersistentId = stored.PersistentId;
                 }
-                repository.AddOrReplace(element);
+                repository.AddOrReplace(copy = copy ?? element.Clone());
             }
         }
 
