@@ -66,18 +66,26 @@ namespace ConnectionExpert.Client.Components.Instruments
     {
         public string UsedAddressesOnThisInterface { get; set; }
 
+        // The port's settings under the names the serial agent gives and reads them by.
+        [Newtonsoft.Json.JsonProperty("AsrlPortNumber")]
         public string PortNumber { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("AsrlBaudRate")]
         public string BaudRate { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("AsrlDataSize")]
         public string DataSize { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("AsrlHWFlowControl")]
         public string Flow { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("AsrlStopBits")]
         public string StopBits { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("AsrlParity")]
         public string Parity { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("AsrlSRQ")]
         public string SRQ { get; set; }
 
         public bool DeviceStaticallyDefined { get; set; }

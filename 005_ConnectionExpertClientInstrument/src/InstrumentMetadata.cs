@@ -1,7 +1,9 @@
 /*
  * An instrument or interface as the server's manual add/edit calls describe it: a flat set of
- * named values (the agents' subclasses add their own) that converts back to metadata.
+ * named values (the agents' subclasses add their own) that converts back to metadata, the values
+ * no property names included (the server needs them back, e.g. a LAN interface's "Interface").
  */
+using System.Collections.Generic;
 using ConnectionExpert.Framework;
 using ConnectionExpert.Framework.Internal;
 
@@ -64,6 +66,9 @@ namespace ConnectionExpert.Client.InstrumentShared
         public bool AutoPollForDevices { get; set; }
 
         public bool ExplicitUserAutoPollOverride { get; set; }
+
+        [Newtonsoft.Json.JsonExtensionData]
+        public IDictionary<string, object> OtherValues { get; set; }
 
         /// <summary>The model as the metadata the server's calls take.</summary>
         public IMetaDictionary ToMetadata()

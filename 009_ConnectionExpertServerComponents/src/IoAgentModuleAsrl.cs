@@ -417,7 +417,12 @@ namespace ConnectionExpert.Server.Components.ASRL
                     var device = new ModelDeviceAsrl { Parent = parent, ParentId = parent.PersistentId, StaticallyDefined = true };
                     device.VisaName = device.BuildVisaAddress();
                     device.SiclAddress = device.BuildSiclAddress();
-                    ret = ApiRepresentationAsrl.MakeDeviceParameters(this, device);
+                    // The instrument's editor shows and sends its port's settings (VisaName, Name, LU, ...) with it.
+                    ret = ApiRepresentationAsrl.MakeInterfaceParameters(this, parent);
+                    foreach (var pair in ApiRepresentationAsrl.MakeDeviceParameters(this, device))
+                    {
+                        ret[pair.Key] = pair.Value;
+                    }
                 }
             }
             else
