@@ -116,6 +116,26 @@ namespace ClientServer.Tests
             Assert.Equal(ServerFixture.LanAgent, lan.AgentName);
         }
 
+        /// An instrument removed through the client's call is published (InstrumentsChanges) by 003's instrument repository as
+        /// deleted under the key the client listed it by (agent, id, interface), so the instrument list drops it.
+        [Fact]
+        public void RemovedInstrumentIsPublishedDeletedUnderItsListedKey()
+        {
+            var events = new EventAggregator();
+            var deleted = new List<InstrumentKey>();
+            events.GetEvent<InstrumentsDeletedEvent>().Subscribe(list => { lock (deleted) deleted.AddRange(list.Select(i => i.GetInstrumentKey())); }, true);
+            var instruments = new DefaultRawInstrumentRepository(mServer.Client, events, new LoggerFactory());
+
+            var visa = mServer.AddLanInstrument(new Random().Next(50000, 55000));
+            var listed = ServerFixture.WaitFor(() => ApiServiceExtensions.GetInstrumentsAsync(mServer.Api, new ConfigurationBuilder().Build()),
+                i => i.Addresses.Any(a => a.VisaAddress == visa));
+            Assert.NotNull(listed);
+            mServer.Delete(listed);
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (deleted) return deleted.Contains(listed.GetInstrumentKey()); }, 10000),
+                "no deleted instrument under the listed key");
+        }
+
         /// 003's repositories and API extensions over 046's DefaultApiService: an added instrument reaches the raw instrument
         /// repository (InstrumentsChanges) and is listed; an alias added through the API is listed by the alias repository
         /// once the client updates it (as the alias manager does), and is gone after it is deleted.

@@ -18,7 +18,7 @@ namespace ConnectionExpert.Server.Framework
         /// <summary>Adds or replaces the device's address; inversed is true when its instrument already existed.</summary>
         RawInstrumentModel AddOrUpdateAddress(ModelDevice device, out bool inversed);
 
-        /// <summary>Removes the device's address; inversed is true when its instrument keeps other addresses.</summary>
+        /// <summary>Removes the device's address; inversed is true when its instrument keeps other addresses (else the instrument goes, handed back with its last address, so its key stays the one it was listed under).</summary>
         RawInstrumentModel RemoveOrUpdateAddress(ModelDevice device, out bool inversed);
     }
 
@@ -90,9 +90,13 @@ namespace ConnectionExpert.Server.Framework
                 {
                     return null;
                 }
-                instrument.UpdateAddresses(instrument.Addresses.Where(a => a.PersistentId != device.PersistentId));
-                inversed = instrument.Addresses.Count > 0;
-                if (!inversed)
+                var remaining = instrument.Addresses.Where(a => a.PersistentId != device.PersistentId).ToList();
+                inversed = remaining.Count > 0;
+                if (inversed)
+                {
+                    instrument.UpdateAddresses(remaining);
+                }
+                else
                 {
                     mInstruments.Remove(instrument.Id);
                 }
