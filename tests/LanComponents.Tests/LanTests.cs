@@ -291,6 +291,18 @@ namespace LanComponents.Tests
             }
         }
 
+        /// A LAN interface added by hand (the next free TCPIPn) is listed beside TCPIP0, which stays configured and listed.
+        [Fact]
+        public void LanInterfaceIsAddedBesideTcpip0()
+        {
+            var parameters = mServer.AddParameters(LanAgent, "LAN interface", new Dictionary<string, string>());
+            Func<IEnumerable<object>> ids = () => (IEnumerable<object>)mServer.Call("Ace-GetUsedInterfaceids").GetProperty<object>("VisaInterfaceIds");
+            mServer.Call("Ace-AddOrUpdateDeviceManually", mServer.Request(LanAgent, "LAN interface", parameters));
+            Assert.True(RouteCalls.Until(() => ids().Contains(parameters.GetString("VisaName"))));
+            Assert.Contains("TCPIP0", ids());
+            mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
+        }
+
         /// A remote-interface search reports its progress on AceRemoteDeviceSearchStatus and answers with the remote IO
         /// servers it found (here this machine, answering the portmapper as a VXI-11 server does); a search that is
         /// cancelled (Ace-CancelRemoteFind with its session tag) stops after its current pass and says so.

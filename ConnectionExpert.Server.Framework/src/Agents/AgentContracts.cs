@@ -209,6 +209,7 @@ namespace ConnectionExpert.Server.Framework
             ExtractCommonElementProperties(record, element);
             element.VisaInterfaceId = record.GetString("VisaName", element.VisaInterfaceId);
             element.SiclInterfaceId = record.GetString("Name", element.SiclInterfaceId);
+            element.MainBoardNumber = new VisaInfo(element.VisaInterfaceId).BoardNumber;
             element.LogicalUnit = record.GetString("LU", element.LogicalUnit);
             element.TulipDriverName = record.GetString("Interface", element.TulipDriverName);
             element.FriendlyName = record.GetString("FriendlyName", element.FriendlyName);
