@@ -43,6 +43,8 @@ namespace ConnectionExpert.Client.InstrumentShared
 
         public string Name { get; set; }
 
+        /// <summary>The logical unit; empty (0) for an interface whose LU the server gives when it adds it.</summary>
+        [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
         public int LU { get; set; }
 
         public string Manufacturer { get; set; }

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
 using ConnectionExpert.Framework.Internal;
+using Newtonsoft.Json.Linq;
 
 namespace ConnectionExpert.Client.Framework
 {
@@ -213,7 +214,20 @@ namespace ConnectionExpert.Client.Framework
 
         private static object ToMetadata(object model)
         {
-            return model as IMetaDictionary ?? (object)model.ToModel<MetaDictionary>();
+            return model as IMetaDictionary ?? FromToken(JToken.FromObject(model));
+        }
+
+        /// <summary>A JSON token as the fabric carries it: an object as metadata, an array as a meta list.</summary>
+        private static object FromToken(JToken token)
+        {
+            if (token is JObject)
+            {
+                var metadata = new MetaDictionary();
+                ((JObject)token).Properties().ToList().ForEach(p => metadata[p.Name] = FromToken(p.Value));
+                return metadata;
+            }
+
+            return token is JArray ? new MetaList(token.Select(FromToken)) : ((JValue)token).Value;
         }
 
         private static List<string> Strings(IMetaList list)

@@ -236,7 +236,8 @@ namespace ConnectionExpert.Server.Framework
         public static void ExtractCommonDevicePropertiesFromNVPairs(ConfigDataRecord record, ModelDevice element)
         {
             ExtractCommonElementProperties(record, element);
-            element.ParentId = record.GetString("ParentId", element.ParentId);
+            // The device's interface: "ParentId", or "ParentHashKey" as the client's editors and the registry store name it.
+            element.ParentId = record.GetString("ParentId", record.GetString("ParentHashKey", element.ParentId));
             element.VisaName = record.GetString("VisaAddress", element.VisaName);
             element.SiclAddress = record.GetString("SiclAddress", element.SiclAddress);
             element.Manufacturer = record.GetString("Manufacturer", element.Manufacturer);
