@@ -92,7 +92,7 @@ namespace ClientServer.Tests
             editor.Accept(null);
 
             Assert.True(SpinWait.SpinUntil(() => mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()).Result
-                .Any(i => i.Addresses.Any(a => a.VisaAddress == "ASRL1::INSTR")), 30000), "the server lists no ASRL1::INSTR");
+                .Any(i => i.IsFavorite && i.Addresses.Any(a => a.VisaAddress == "ASRL1::INSTR" && a.FavoriteConnection)), 30000), "the server lists no favorite ASRL1::INSTR");
         }
 
         /// Adding a GPIB-VXI interface from its editor: the editor reads the add parameters, whose LU is empty (the server
@@ -122,7 +122,7 @@ namespace ClientServer.Tests
 
         /// Adding a LAN instrument by the address typed on the LAN instrument editor's Enter address page (the editor's
         /// discovered list needs WPF, which is not here), on the first LAN interface the page offers, sent as the editor's
-        /// OK sends it: the server stores it on that interface.
+        /// OK sends it: the server stores it on that interface, not a favorite until its favorite setting is "On".
         [Fact]
         public void LanInstrumentAddressIsStoredOnItsInterface()
         {
@@ -141,6 +141,11 @@ namespace ClientServer.Tests
             var stored = page.SelectionParentInterface + "::127.0.0.1::inst0::INSTR";
             Assert.True(SpinWait.SpinUntil(() => mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()).Result
                 .Any(i => i.Addresses.Any(a => a.VisaAddress == stored)), 30000), "the server lists no " + stored);
+            var instrument = mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()).Result.Single(i => i.Addresses.Any(a => a.VisaAddress == stored));
+            Assert.False(instrument.IsFavorite || instrument.Addresses.Any(a => a.FavoriteConnection));
+            Assert.True(mServer.Api.ChangeAddressesFavoriteSettingAsync(instrument.Id, instrument.Addresses.Select(a => a.PersistentId), true).Result);
+            instrument = mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()).Result.Single(i => i.Id == instrument.Id);
+            Assert.True(instrument.IsFavorite && instrument.Addresses.All(a => a.FavoriteConnection));
         }
 
         /// The editor handed its device and loaded as its dialog window loads it.

@@ -37,6 +37,9 @@ namespace ConnectionExpert.Server.Framework
         {
             lock (mLock)
             {
+                var favoriteService = mServiceProvider == null ? null : mServiceProvider.GetService<IInstrumentFavoriteService>();
+                var model = mServiceProvider == null ? null : mServiceProvider.GetService<IInstrumentRepository>();
+                mInstruments.Values.ForEach(i => i.UpdateInstrumentFavoriteConnection(model, favoriteService));
                 return mInstruments.Values.ToList();
             }
         }
@@ -167,7 +170,7 @@ namespace ConnectionExpert.Server.Framework
             instrument.Addresses.ForEach(a => a.Action = action.BuildActionRepresentation());
         }
 
-        /// <summary>Copies each address's favorite connection from the model and the instrument's favorite setting.</summary>
+        /// <summary>Sets each address's favorite connection from its model device and the instrument's favorite by its setting, else by its addresses.</summary>
         public static void UpdateInstrumentFavoriteConnection(this RawInstrumentModel instrument, IInstrumentRepository repository, IInstrumentFavoriteService favoriteService)
         {
             if (repository != null)
@@ -177,14 +180,26 @@ namespace ConnectionExpert.Server.Framework
                     var device = repository.FindById(address.PersistentId) as ModelDevice;
                     if (device != null)
                     {
-                        address.FavoriteConnection = device.FavoriteConnection;
+                        address.FavoriteConnection = device.IsFavoriteConnection(favoriteService);
                     }
                 }
             }
-            if (favoriteService != null)
-            {
-                instrument.IsFavorite = favoriteService.GetInstrumentFavoriteSettingValue(instrument.Id) == FavoriteValue.AlwaysFavorite;
-            }
+            instrument.IsFavorite = favoriteService.IsFavoriteInstrument(instrument.Id, instrument.Addresses.Any(a => a.FavoriteConnection));
+        }
+
+        /// <summary>A connection is a favorite when its device is a favorite connection or its own favorite setting is Always.</summary>
+        public static bool IsFavoriteConnection(this ModelDevice device, IInstrumentFavoriteService favoriteService)
+        {
+            var settingDevice = device as IFavoriteSettingDevice;
+            return device.FavoriteConnection || (favoriteService != null && settingDevice != null
+                && favoriteService.GetInstrumentFavoriteSettingValue(settingDevice.GetFavoriteSettingKey()) == FavoriteValue.AlwaysFavorite);
+        }
+
+        /// <summary>An instrument is a favorite by its own setting (Always, Never), else when any of its connections is one.</summary>
+        public static bool IsFavoriteInstrument(this IInstrumentFavoriteService favoriteService, string instrumentKey, bool anyFavoriteConnection)
+        {
+            var setting = favoriteService == null ? FavoriteValue.UseConnection : favoriteService.GetInstrumentFavoriteSettingValue(instrumentKey);
+            return setting == FavoriteValue.AlwaysFavorite || (setting != FavoriteValue.NeverFavorite && anyFavoriteConnection);
         }
 
         /// <summary>The instrument's key: its agent, its id and the hardware parent of its first address.</summary>
@@ -506,11 +521,11 @@ namespace ConnectionExpert.Server.Framework
                 meta["Model"] = device.ModelNumber;
                 meta["SerialNumber"] = device.SerialNumber;
                 meta["Firmware"] = device.FirmwareRevision;
-                meta["FavoriteConnection"] = device.FavoriteConnection;
+                meta["FavoriteConnection"] = device.IsFavoriteConnection(mFavoriteService);
                 meta["InstrumentKey"] = device.InstrumentKey;
                 if (mFavoriteService != null)
                 {
-                    meta["IsFavorite"] = mFavoriteService.GetInstrumentFavoriteSettingValue(device.InstrumentKey) == FavoriteValue.AlwaysFavorite;
+                    meta["IsFavorite"] = mFavoriteService.IsFavoriteInstrument(device.InstrumentKey, device.IsFavoriteConnection(mFavoriteService));
                 }
             }
             if (mAliasRepository != null)
