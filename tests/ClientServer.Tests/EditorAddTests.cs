@@ -139,9 +139,8 @@ namespace ClientServer.Tests
             }
 
             var stored = page.SelectionParentInterface + "::127.0.0.1::inst0::INSTR";
-            Assert.True(SpinWait.SpinUntil(() => mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()).Result
-                .Any(i => i.Addresses.Any(a => a.VisaAddress == stored)), 30000), "the server lists no " + stored);
-            var instrument = mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()).Result.Single(i => i.Addresses.Any(a => a.VisaAddress == stored));
+            var instrument = ServerFixture.WaitFor(() => mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()), i => i.Addresses.Any(a => a.VisaAddress == stored));
+            Assert.True(instrument != null, "the server lists no " + stored);
             Assert.False(instrument.IsFavorite || instrument.Addresses.Any(a => a.FavoriteConnection));
             Assert.True(mServer.Api.ChangeAddressesFavoriteSettingAsync(instrument.Id, instrument.Addresses.Select(a => a.PersistentId), true).Result);
             instrument = mServer.Api.GetInstrumentsAsync(new ConfigurationBuilder().Build()).Result.Single(i => i.Id == instrument.Id);

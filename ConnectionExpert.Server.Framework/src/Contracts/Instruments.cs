@@ -521,11 +521,12 @@ namespace ConnectionExpert.Server.Framework
                 meta["Model"] = device.ModelNumber;
                 meta["SerialNumber"] = device.SerialNumber;
                 meta["Firmware"] = device.FirmwareRevision;
-                meta["FavoriteConnection"] = device.IsFavoriteConnection(mFavoriteService);
+                var favoriteConnection = device.IsFavoriteConnection(mFavoriteService);
+                meta["FavoriteConnection"] = favoriteConnection;
                 meta["InstrumentKey"] = device.InstrumentKey;
                 if (mFavoriteService != null)
                 {
-                    meta["IsFavorite"] = mFavoriteService.IsFavoriteInstrument(device.InstrumentKey, device.IsFavoriteConnection(mFavoriteService));
+                    meta["IsFavorite"] = mFavoriteService.IsFavoriteInstrument(device.InstrumentKey, favoriteConnection);
                 }
             }
             if (mAliasRepository != null)
