@@ -77,14 +77,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                 ShowAddableDevices();
                 mVisaOptions = await mApiService.GetVisOptionsAsync();
                 await LoadInterfacesAsync();
-                var instruments = await mApiService.GetInstrumentsAsync(mConfiguration, mLogger);
-                var repository = mServiceProvider.GetService<IRawInstrumentRepository>();
-                foreach (var instrument in instruments)
-                {
-                    repository.Instruments[instrument.GetInstrumentKey()] = instrument;
-                }
-
-                AddInstruments(instruments);
+                AddInstruments(await mApiService.GetInstrumentsAsync(mConfiguration, mLogger));
 
                 // The drivers arrive later, published by the server after this request.
                 var drivers = mServiceProvider.GetService<IDriversRepository>();
@@ -168,6 +161,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             }
         }
 
+        /// <summary>Keeps the instruments in the raw instrument repository, which the other views read, and shows them on their interfaces.</summary>
         private void AddInstruments(IEnumerable<RawInstrumentModel> instruments)
         {
             DeleteInstruments(instruments);
@@ -176,6 +170,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             var drivers = mServiceProvider.GetService<IDriversRepository>();
             foreach (var instrument in instruments)
             {
+                mServiceProvider.GetService<IRawInstrumentRepository>().Instruments[instrument.GetInstrumentKey()] = instrument;
                 var intfc = FindInterface(instrument);
                 if (intfc == null)
                 {
@@ -209,6 +204,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         private void DeleteInstruments(IEnumerable<RawInstrumentModel> instruments)
         {
             var keys = new HashSet<InstrumentKey>(instruments.Select(i => i.GetInstrumentKey()));
+            keys.ForEach(key => mServiceProvider.GetService<IRawInstrumentRepository>().Instruments.Remove(key));
             foreach (var intfc in Interfaces)
             {
                 foreach (var vm in intfc.Instruments.Where(i => i.GetInstrumentModel() != null && keys.Contains(i.GetInstrumentModel().GetInstrumentKey())).ToList())

@@ -6,9 +6,11 @@ using System.Threading.Tasks;
 using ConnectionExpert.Client.Components.Communication;
 using ConnectionExpert.Client.Components.Instruments;
 using ConnectionExpert.Client.Framework;
+using ConnectionExpert.Client.InstrumentShared;
 using ConnectionExpert.DataContracts;
 using ConnectionExpert.Framework;
 using Connectivity.Common;
+using Connectivity.Presentation;
 using Dorbelio.GartaLin.InstrumentIO.Tracing;
 using Microsoft.Practices.Prism.PubSubEvents;
 using Tests.Shared;
@@ -134,6 +136,34 @@ namespace ClientServer.Tests
 
             Assert.True(SpinWait.SpinUntil(() => { lock (deleted) return deleted.Contains(listed.GetInstrumentKey()); }, 10000),
                 "no deleted instrument under the listed key");
+        }
+
+        /// The instrument list as the client joins it (003's raw instrument repository over 023's fabric client, the list loaded
+        /// from the server): an instrument added after the load is kept in the repository, which the alias manager's Add and
+        /// the other views read, and is taken out when it is deleted.
+        [Fact]
+        public void InstrumentListKeepsTheRepositoryAfterTheLoad()
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.TryRegisterInstance<IApiService>(mServer.Api);
+            services.TryRegisterInstance<ICommunicationClient>(mServer.Client);
+            services.TryRegisterInstance<IEventAggregator>(new EventAggregator());
+            services.TryRegisterInstance<IConfiguration>(new ConfigurationBuilder().Build());
+            services.TryAddSingleton<IRawInstrumentRepository, DefaultRawInstrumentRepository>();
+            services.TryAddSingleton<ICommandDescriptorRepository, DefaultCommandDescriptorRepository>();
+            services.TryAddSingleton<IAgentDeviceTranslation, DefaultAgentDeviceTranslation>();
+            services.TryAddSingleton<MyInstrumentListViewModel>();
+            services.AddTransient<InterfaceViewModel>().AddTransient<InstrumentViewModel>().AddTransient<LanInstrumentViewModel>();
+            var provider = services.BuildServiceProvider();
+            var repository = provider.GetService<IRawInstrumentRepository>();
+            provider.GetService<MyInstrumentListViewModel>().LoadAsync().Wait();
+
+            var visa = mServer.AddLanInstrument(new Random().Next(55000, 60000));
+            Func<RawInstrumentModel> kept = () => repository.Instruments.Values.FirstOrDefault(i => i.Addresses.Any(a => a.VisaAddress == visa));
+            Assert.True(SpinWait.SpinUntil(() => kept() != null, 30000), "the repository holds no instrument added after the load");
+            mServer.Delete(kept());
+            Assert.True(SpinWait.SpinUntil(() => kept() == null, 30000), "the repository keeps the deleted instrument");
         }
 
         /// 003's repositories and API extensions over 046's DefaultApiService: an added instrument reaches the raw instrument
