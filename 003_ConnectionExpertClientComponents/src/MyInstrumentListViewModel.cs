@@ -168,9 +168,10 @@ namespace ConnectionExpert.Client.Components.Instruments
             var translation = mServiceProvider.GetService<IAgentDeviceTranslation>();
             var tooltips = mServiceProvider.GetService<ITooltipService>();
             var drivers = mServiceProvider.GetService<IDriversRepository>();
+            var repository = mServiceProvider.GetService<IRawInstrumentRepository>();
             foreach (var instrument in instruments)
             {
-                mServiceProvider.GetService<IRawInstrumentRepository>().Instruments[instrument.GetInstrumentKey()] = instrument;
+                repository.Instruments[instrument.GetInstrumentKey()] = instrument;
                 var intfc = FindInterface(instrument);
                 if (intfc == null)
                 {
