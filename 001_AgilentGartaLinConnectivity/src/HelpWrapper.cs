@@ -60,7 +60,7 @@ namespace Agilent.GartaLin.Connectivity
 				if (value.StartsWith(@".\"))
 				{
 					// replace the relative path with an absolute path
-					value.Remove(0, @".\".Length);
+					value = value.Remove(0, @".\".Length);
 					value = System.Windows.Forms.Application.StartupPath + @"\" + value;
 				}
 				m_helpFilePath = value;
