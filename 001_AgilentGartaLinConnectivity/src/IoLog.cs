@@ -137,6 +137,8 @@ namespace Agilent.GartaLin.Connectivity
 			{
 				try
 				{
+					if (s_eventLogTraceListener != null)
+						s_eventLogTraceListener.Close();
 					s_eventLogTraceListener =  new EventLogTraceListener("Agilent Connection Expert");
 				}
 				catch(Exception x)
@@ -158,6 +160,12 @@ namespace Agilent.GartaLin.Connectivity
 					{
 						// Closing the earlier stream releases the file so it can be renamed and
 						// reopened.
+						if (s_textWriterTraceListener != null)
+						{
+							s_textWriterTraceListener.Flush();
+							s_textWriterTraceListener.Close();
+							s_textWriterTraceListener = null;
+						}
 						s_logFileStream.Close();
 						s_logFileStream = null;
 					}
@@ -192,7 +200,7 @@ namespace Agilent.GartaLin.Connectivity
 						string newFileName = logFileName;
 						string ext = ".log";
 						int extInd = logFileName.LastIndexOf(@".");
-						if (extInd > 0)
+						if (extInd > 0 && extInd > logFileName.LastIndexOfAny(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) + 1)
 						{
 							newFileName = logFileName.Substring(0, extInd);
 							ext = logFileName.Substring(extInd);
@@ -200,8 +208,8 @@ namespace Agilent.GartaLin.Connectivity
 						newFileName = string.Format("{0}.previous{1}", newFileName, ext);
 
 						// If the delete or the move throws, the error is logged and the mode
-						// becomes OpenOrCreate. The existing file is then written from its start
-						// instead of appended to.
+						// becomes Create. The existing file is then truncated and written from its
+						// start instead of appended to.
 						try
 						{
 							System.IO.File.Delete(newFileName);
@@ -211,7 +219,7 @@ namespace Agilent.GartaLin.Connectivity
 						{
 							Error(x.ToString(), "IoLog.Initialize");
 							// Open the log file or create it if missing
-							logFileMode = FileMode.OpenOrCreate;
+							logFileMode = FileMode.Create;
 						}
 					}
 			
@@ -275,6 +283,8 @@ namespace Agilent.GartaLin.Connectivity
 			}
 
 			// On Windows NT, later messages reach only trace output until Initialize runs again.
+			if (s_eventLogTraceListener != null)
+				s_eventLogTraceListener.Close();
 			s_eventLogTraceListener =  null;
 		}
 
