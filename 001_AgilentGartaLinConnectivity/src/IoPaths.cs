@@ -57,11 +57,15 @@ namespace Agilent.GartaLin.Connectivity
 		{
 			get 
 			{
-				// Read again on each call, unlike the base path. It assumes the key exists,
-				// because OpenSubKey returns null when the key is absent.
-				RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VXIPNP_Alliance\VXIPNP\CurrentVersion");
-				string keyValue = (string)key.GetValue("FrameworkPath");
-				return keyValue;
+				// Read again on each call, unlike the base path. OpenSubKey returns null when
+				// the key is absent, and an empty path is returned then.
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VXIPNP_Alliance\VXIPNP\CurrentVersion"))
+				{
+					if (key == null)
+						return string.Empty;
+					string keyValue = (string)key.GetValue("FrameworkPath");
+					return keyValue;
+				}
 			}
 		}
 
