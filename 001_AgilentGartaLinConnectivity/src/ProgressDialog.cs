@@ -85,9 +85,9 @@ namespace Agilent.GartaLin.Connectivity
 
 			// initialize the dialog contents
 			this.Text =					 (title != null)? title: string.Empty;
-			// Labels start empty so that no resource text shows before the first phase or progress
-			// event.
-			m_phaseLabel.Text = string.Empty;
+			// Labels start with the given description or empty so that no resource text shows
+			// before the first phase or progress event.
+			m_phaseLabel.Text = (description != null)? description: string.Empty;
 			m_progressLabel.Text = string.Empty;
 
 			// initialize the progress bar
@@ -98,12 +98,12 @@ namespace Agilent.GartaLin.Connectivity
 			m_progressBar.Value = 0;
 
 			// limit the minimum display time as appropriate
-			if (minimumDisplayTime < 0) {
-				// Negative times are raised to zero, so neither stored time is ever below zero.
-				minimumDisplayTime = 0;
+			if (minimumDisplayTime < 1) {
+				// Times below one are raised to one, the smallest interval a timer accepts.
+				minimumDisplayTime = 1;
 			}
-			if (cancelTimeout < 0) {
-				cancelTimeout = 0;
+			if (cancelTimeout < 1) {
+				cancelTimeout = 1;
 			}
 
 			// save operation details
@@ -578,6 +578,7 @@ namespace Agilent.GartaLin.Connectivity
 
 			// note that progress has been terminated
 			m_progressTerminated = true;
+			m_cancelTimer.Enabled = false;
 
 			// update the display if the form has been rendered
 			if (this.Visible) {
