@@ -107,6 +107,7 @@ namespace Agilent.GartaLin.Connectivity
 			if(top != null && top.Action == UndoActionType.BeginMarker)
 			{
 				Pop();
+				return;
 			}
 			Push(new UndoAction(UndoActionType.EndMarker, null, null));
 		}
@@ -185,6 +186,7 @@ namespace Agilent.GartaLin.Connectivity
 				}
 				m_disableStack = false;
 			}
+			m_disableStack = false;
 		}
 
 		/// <summary>
