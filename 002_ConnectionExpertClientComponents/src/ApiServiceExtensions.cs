@@ -228,6 +228,11 @@ namespace ConnectionExpert.Client.Components.Chassis
             Action<IResponseBody> onSuccess = body =>
             {
                 response = body.GetModel<RawChassisRounteModel>();
+                if (response == null)
+                {
+                    return;
+                }
+
                 response.Verify();
             };
 
@@ -329,8 +334,10 @@ namespace ConnectionExpert.Client.Components.Chassis
                 return apiService.GetServerSnapshotAsync(
                     body =>
                     {
-                        var models = body.GetPropertyValue<MetaList>("DeviceChanges").Where(x => x is MetaDictionary)
-                            .Select(x => process(x as MetaDictionary));
+                        var list = body.GetPropertyValue<MetaList>("DeviceChanges");
+                        var models = list == null
+                            ? Enumerable.Empty<RawAddressModel>()
+                            : list.Where(x => x is MetaDictionary).Select(x => process(x as MetaDictionary));
 
                         repository.Clear();
                         repository.Initialize(models);
@@ -367,9 +374,10 @@ namespace ConnectionExpert.Client.Components.Chassis
             return apiService.GetServerSnapshotAsync(
                 body =>
                 {
-                    var models =
-                        body.GetPropertyValue<MetaList>("DeviceChanges").Where(x => x is MetaDictionary)
-                            .Select(x => process(x as MetaDictionary));
+                    var list = body.GetPropertyValue<MetaList>("DeviceChanges");
+                    var models = list == null
+                        ? Enumerable.Empty<RawAddressModel>()
+                        : list.Where(x => x is MetaDictionary).Select(x => process(x as MetaDictionary));
 
                     repository.Clear();
                     repository.Initialize(models);

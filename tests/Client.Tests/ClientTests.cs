@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Resources;
+using System.Threading.Tasks;
 using ConnectionExpert.Client.Components;
 using ConnectionExpert.Client.Components.Chassis;
 using ConnectionExpert.Client.Components.Instruments;
@@ -101,6 +102,61 @@ namespace Client.Tests
             resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Instruments.Properties.Resources", typeof(InstrumentsComponent).Assembly));
             provider.GetService<IInstrumentsCommandProvider>().Initialize();
             return provider;
+        }
+
+        /// A server with no devices: its snapshot leaves DeviceChanges out.
+        private sealed class EmptyServer : IApiService
+        {
+            private sealed class Snapshot : IResponseBody
+            {
+                public object Raw => GetMetadata();
+
+                public IMetaDictionary GetMetadata() => new MetaDictionary();
+
+                public T GetPropertyValue<T>(string name) => GetMetadata().GetProperty<T>(name);
+            }
+
+            public void Call(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
+                int timeout = 5000, IDictionary<string, string> additional = null)
+            {
+                CallAsync(apiName, parameters, successCallback, errorCallback, timeout, additional).Wait();
+            }
+
+            public Task CallAsync(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
+                int timeout = 5000, IDictionary<string, string> additional = null)
+            {
+                successCallback(new Snapshot());
+                return Task.CompletedTask;
+            }
+        }
+
+        private sealed class Addresses : IAddressRepository
+        {
+            public List<int> Loaded { get; } = new List<int>();
+
+            public void Initialize(IEnumerable<RawAddressModel> addresses) => Loaded.Add(addresses.Count());
+
+            public IEnumerable<RawAddressModel> GetAddresses() => Enumerable.Empty<RawAddressModel>();
+
+            public bool TryGetAddress(string persistentId, out RawAddressModel address)
+            {
+                address = null;
+                return false;
+            }
+
+            public void Clear()
+            {
+            }
+        }
+
+        [Fact]
+        public void ChassisAddressesLoadFromASnapshotWithoutDevices()
+        {
+            var server = new EmptyServer();
+            var addresses = new Addresses();
+            server.InitializeAddresses(addresses).Wait();
+            server.ReloadAddresses(addresses).Wait();
+            Assert.Equal(new[] { 0, 0 }, addresses.Loaded);
         }
 
         [Fact]
