@@ -111,7 +111,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 			RegisterCommands();
 		}
 
-		private static readonly object Locker = new object();
+		private static readonly SemaphoreSlim LoadLock = new SemaphoreSlim(1, 1);
 		private const string SlotSeperator = ",";
 		private readonly IServiceProvider mServiceProvider;
 		private readonly IApiService mApiService;
@@ -389,7 +389,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 
 		public override async void Load()
 		{
-			Monitor.Enter(Locker);
+			await LoadLock.WaitAsync();
 			try
 			{
 				IsVisible = false;
@@ -433,7 +433,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 			}
 			finally
 			{
-				Monitor.Exit(Locker);
+				LoadLock.Release();
 			}
 		}
 
@@ -523,7 +523,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 					SlotViewModel selectSlot = null; 
 					if (equalOrderSlots.Count() > 1)
 					{
-						if (slot.Order != primary.Order)
+						if (slot.Order != primary?.Order)
 						{
 							selectSlot = equalOrderSlots.FirstOrDefault(x => x.CurrentAddressFormat == x.RawModel.AddressFormat ) ?? 
 							             equalOrderSlots.First(x => x.RawModel.AddressFormat == (int)AddressFormat.IBDF);
@@ -543,7 +543,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 
 					if (selectSlot != null)
 					{
-						if (selectSlot.Order == primary.Order)
+						if (selectSlot.Order == primary?.Order)
 						{
 							selectSlot.LeftMost = true;
 						}
@@ -552,6 +552,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 				}
 			}
 
+			if (primary != null)
 			children.ForEach(x =>
 			{
 				x.NavigationAddress = primary.Address;
@@ -689,10 +690,9 @@ namespace ConnectionExpert.Client.Components.Chassis
 
 		private void LoadCommandDescriptors()
 		{
+			ChassisInfoCommands.Clear();
 			if (IsCompanyChassis)
 			{
-				ChassisInfoCommands.Clear();
-
 				ChassisInfoCommands.Add(new CommandDescriptor
 				{
 					Text = mResourceProvider.GetString("LabelViewChassisInfoOnline"),
@@ -752,6 +752,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 					});
 				}
 
+				if (!ChassisCommands.Any(x => x.CommandName == "StartChassisSoftFrontPanel"))
 				ChassisCommands.Add(new CommandDescriptor
 				{
 					Text = mResourceProvider.GetString("LabelStartChassisSoftFrontPanel"),
@@ -812,6 +813,8 @@ namespace ConnectionExpert.Client.Components.Chassis
 					async () =>
 						   {
 						       mBusyIndicateService.Show();
+								try
+								{
 								var number = RawModel.ChassisNumber;
 								var session =  await mApiService.DeleteChassisAsync(RawModel.ChassisNumber);
 								await mApiService.WaitSessionFinished(session,sessionData =>
@@ -821,6 +824,12 @@ namespace ConnectionExpert.Client.Components.Chassis
 								                         .Then(() => OnDeleteSuccessed());
 								mBusyIndicateService.Hide();
 								mNotificationMessageRepository.Add(new NotificationMessage(string.Format(mResourceProvider.GetString("MessageChassisDeletedFormat"), number)) { Category = "Chassis" });
+								}
+								catch (Exception ex)
+								{
+									mBusyIndicateService.Hide();
+									ex.Handle(mLogger);
+								}
 						   },
 					() => !RawModel.IsRemoteChassis && RawModel.Deletable));
 
@@ -830,6 +839,8 @@ namespace ConnectionExpert.Client.Components.Chassis
 					var originStatus = mBusyIndicateService.Status;
 					mBusyIndicateService.Status = "Deleting Remote Chassis...";
 					mBusyIndicateService.Show();
+					try
+					{
 					var number = RawModel.ChassisNumber;
 					var session = await mApiService.DeleteDisconnectedChassisAsync(RawModel.ChassisNumber);
 					await mApiService.WaitSessionFinished(session, sessionData =>
@@ -846,8 +857,16 @@ namespace ConnectionExpert.Client.Components.Chassis
 										 }
 										 await OnDeleteSuccessed();
 									 });
-					mBusyIndicateService.Hide();
-					mBusyIndicateService.Status = originStatus;
+					}
+					catch (Exception ex)
+					{
+						ex.Handle(mLogger);
+					}
+					finally
+					{
+						mBusyIndicateService.Hide();
+						mBusyIndicateService.Status = originStatus;
+					}
 				}, () => !RawModel.Connected));
 			mCommandRepository.Register("StartChassisModuleSoftFrontPanel",
 				new DelegateCommand<CommandDescriptor>(async (descriptor) =>
