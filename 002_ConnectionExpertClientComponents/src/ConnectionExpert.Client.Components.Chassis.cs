@@ -440,6 +440,8 @@ namespace ConnectionExpert.Client.Components.Chassis
             this.mIsLoading = true;
             this.IsReady = !this.mIsLoading;
             this.mBusyIndicateService.Show();
+            try
+            {
             this.mBusyIndicateService.Status = this.mResourceProvider.GetString("LoadingChassis");
             this.mLogger.LogDebug("Get chassis from server.");
             var models = this.mChassisModels = await this.mApiService.GetAllChassisAsync();
@@ -486,9 +488,17 @@ namespace ConnectionExpert.Client.Components.Chassis
             }
 
             this.FoundChassis = models.Any();
-            this.mIsLoading = false;
-            this.IsReady = !this.mIsLoading || this.FoundChassis;
-            mBusyIndicateService.Hide();
+            }
+            catch (Exception ex)
+            {
+                ex.Handle(this.mLogger);
+            }
+            finally
+            {
+                this.mIsLoading = false;
+                this.IsReady = !this.mIsLoading || this.FoundChassis;
+                mBusyIndicateService.Hide();
+            }
             this.mLogger.LogDebug("Finish initialize chassis manager.");
         }
 
