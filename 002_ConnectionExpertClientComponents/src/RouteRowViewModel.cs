@@ -539,6 +539,17 @@ namespace ConnectionExpert.Client.Components.Chassis
                 // Update the model
                 if (DataParent != null)
                 {
+                    // if we are routing right then clear that route
+                    if (IsRouteRight)
+                    {
+                        var next = DataParent.Parent.GetNext(DataParent);
+                        if (next != null)
+                        {
+                            next.RoutingSourceBus[TriggerLine] = 0;
+                            next.RoutingSourceTrigger[TriggerLine] = 0;
+                        }
+                    }
+
                     DataParent.RoutingSourceBus[TriggerLine] = SourceBus;
                     DataParent.RoutingSourceTrigger[TriggerLine] = SourceTrigger;
 
