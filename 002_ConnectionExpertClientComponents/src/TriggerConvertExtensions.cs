@@ -333,8 +333,8 @@ namespace ConnectionExpert.Client.Components.Chassis
             routeRow.IsEnable = routeRow.CanRouteEdit();
 
             // toggle states
-            routeRow.CanRouteRight = routeRow.CanRouteRight();
-            routeRow.CanRouteLeft = routeRow.CanRouteLeft();
+            routeRow.CanRouteRight = TriggerConvertExtensions.CanRouteRight(routeRow);
+            routeRow.CanRouteLeft = TriggerConvertExtensions.CanRouteLeft(routeRow);
             routeRow.CanEmptyRoute = routeRow.CanRouteEmpty();
 
             // message
@@ -412,7 +412,7 @@ namespace ConnectionExpert.Client.Components.Chassis
         }
         public static bool CanRouteEmpty(this RouteRowViewModel viewModel)
         {
-            return viewModel.CanRouteLeft() || viewModel.CanRouteRight();
+            return TriggerConvertExtensions.CanRouteLeft(viewModel) || TriggerConvertExtensions.CanRouteRight(viewModel);
         }
     }
 }
