@@ -84,7 +84,9 @@ namespace ConnectionExpert.Client.Components.Chassis
             {
                 if (this.mSettings != value)
                 {
+                    if (this.mSettings != null) this.mSettings.PropertyChanged -= this.OnSettingsPropertyChanged;
                     this.mSettings = value;
+                    if (this.mSettings != null) this.mSettings.PropertyChanged += this.OnSettingsPropertyChanged;
                     this.OnPropertyChanged("Settings");
                 }
             }
