@@ -98,7 +98,7 @@ namespace ConnectionExpert.Client.Components.Chassis
                 if (rightRoute.IsRouteLeft)
                 {
                     route.CanRouteRight = false;
-                    if (!leftReservation.IsDefaultReserver)
+                    if (!route.IsLeftReservationDefault)
                     {
                         route.IsEnable = false;
                     }
@@ -116,7 +116,7 @@ namespace ConnectionExpert.Client.Components.Chassis
                 if (leftRoute.IsRouteRight)
                 {
                     route.CanRouteLeft = false;
-                    if (!rightReservation.IsDefaultReserver)
+                    if (!route.IsRightReservationDefault)
                     {
                         route.IsEnable = false;
                     }
