@@ -101,9 +101,9 @@ namespace ConnectionExpert.Client.Components.Instruments
                 {
                     mDefaultDeleteAliasAction = (alias) =>
                     {
+                        SetNewSelected(alias);
                         this.Aliases.Remove(alias);
                         mDeletedAliases.Add(alias);
-                        SetNewSelected(alias);
                     };
                 }
 
@@ -185,12 +185,12 @@ namespace ConnectionExpert.Client.Components.Instruments
         private void SetNewSelected(AliasViewModel alias)
         {
             AliasViewModel selectedAlias = new AliasViewModel { VisaName = mModel.VisaAddress };
-            if (Aliases.Count > 0)
+            if (Aliases.Count > 1)
             {
                 int newIndex = Aliases.IndexOf(alias) - 1;
                 if (newIndex < 0)
                 {
-                    newIndex = 0;
+                    newIndex = 1;
                 }
 
                 selectedAlias = Aliases[newIndex];
@@ -317,6 +317,8 @@ namespace ConnectionExpert.Client.Components.Instruments
             if (CanAccept())
             {
                 this.ShowBusyIndicator();
+                try
+                {
                 var notifyList = new List<InstrumentViewModel>();
                 if (Aliases.Where(a => a.Name == SelectedAlias.Name).FirstOrDefault() == null &&
                     !string.IsNullOrEmpty(SelectedAlias.Name))
@@ -346,8 +348,16 @@ namespace ConnectionExpert.Client.Components.Instruments
                 }
 
                 await ServiceProvider.UpdateAliasRepository(new RawAddressModel[] { mModel.Model });
-                HideBusyIndicator();
                 this.NotifyChangedInstruments(notifyList);
+                }
+                catch (Exception ex)
+                {
+                    DisplayNotificationMessage(ex.Message);
+                }
+                finally
+                {
+                    HideBusyIndicator();
+                }
             }
         }
 
