@@ -23,6 +23,8 @@ namespace ConnectionExpert.Client.Components.Instruments
     /// </summary>
     public class AddressesDataGridBehavior : Behavior<DataGrid>
     {
+        private SubscriptionToken _addressesChangedToken;
+
         #region Protected Functions
 
         /// <summary>
@@ -32,7 +34,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             base.OnAttached();
             //Register the events for Address updates
-            ServiceLocator.Current.GetService<IEventAggregator>().GetEvent<AddressesChagnedEvent>().Subscribe(addresses =>
+            _addressesChangedToken = ServiceLocator.Current.GetService<IEventAggregator>().GetEvent<AddressesChagnedEvent>().Subscribe(addresses =>
             {
                 // No Source is set, so the path resolves against the grid's DataContext at the
                 // time the binding is applied.
@@ -47,6 +49,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             base.OnDetaching();
             AssociatedObject.MouseUp -= AssociatedObject_MouseUp;
+            ServiceLocator.Current.GetService<IEventAggregator>().GetEvent<AddressesChagnedEvent>().Unsubscribe(_addressesChangedToken);
         }
 
         #endregion Protected Functions
