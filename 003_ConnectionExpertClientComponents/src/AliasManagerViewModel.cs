@@ -130,9 +130,8 @@ namespace ConnectionExpert.Client.Components.Instruments
                         var changedAlias = Aliases.Where(a => a.IsDirty()).FirstOrDefault();
                         if( args.IsAccept() && changedAlias != null ) {
                             var aliasRepository = ServiceProvider.GetService<IAliasRepository>();
-                            // SubmitValidate runs for every alias and may overwrite the message
-                            // each time. As a result, the text that stays visible comes from the
-                            // last alias in the list.
+                            // SubmitValidate runs for every alias. An alias that is itself invalid
+                            // replaces the message; otherwise the first message shown is kept.
                             Aliases.ForEach(alias =>
                             {
                                 SubmitValidate(args, alias, aliasRepository);
@@ -153,19 +152,24 @@ namespace ConnectionExpert.Client.Components.Instruments
         private void SubmitValidate(CancelEventArgs args, AliasViewModel alias, IAliasRepository aliasRepository)
         {
             // CanCommit checks the whole list, but the message is chosen from this one alias. A
-            // name over 256 characters gives the max-length text, and an empty SourceAddress gives
-            // the invalid-alias text. Any other case keeps the "already exists" text as the
-            // default.
+            // name over 256 characters gives the max-length text, and an empty VisaName gives
+            // the invalid-alias text. Any other case shows the "already exists" text only when
+            // no message is shown yet.
             if( !CanCommit() ) {
                 args.Cancel = true;
-                string message = SR.GetString("LabelMessageAliasExisted");
+                string message = null;
                 if( !string.IsNullOrEmpty(alias.Name) && alias.Name.Length > 256 ) {
                     message = SR.GetString("LabelMessageMaxLength");
                 }
-                else if( string.IsNullOrEmpty(alias.SourceAddress) ) {
+                else if( string.IsNullOrEmpty(alias.VisaName) ) {
                     message = SR.GetString("LabeMessageInvalidAlias");
                 }
-                DisplayNotificationMessage(message);
+                else if( string.IsNullOrEmpty(Notification.NotificationText) ) {
+                    message = SR.GetString("LabelMessageAliasExisted");
+                }
+                if( message != null ) {
+                    DisplayNotificationMessage(message);
+                }
             }
         }
 
@@ -300,6 +304,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             ShowBusyIndicator();
             DisplayNotificationMessage(string.Empty);
+            try {
             List<InstrumentViewModel> notifyList = new List<InstrumentViewModel>();
             // Remove deleted aliases
             foreach(var alias in mDeletedAliases) {
@@ -347,8 +352,14 @@ namespace ConnectionExpert.Client.Components.Instruments
             // call has finished, so it reflects the whole batch.
             await mServiceProvider.UpdateAliasRepository(mInstrumentRepository.GetInstruments().SelectMany(i => i.GetAddresses()));
             NotifyChangedInstruments(notifyList);
-            HideBusyIndicator();
-            OnStatusChanged();
+            }
+            catch( Exception ex ) {
+                DisplayNotificationMessage(ex.Message);
+            }
+            finally {
+                HideBusyIndicator();
+                OnStatusChanged();
+            }
         }
 
         private void UpdateNotifyList(List<InstrumentViewModel> notifyList, string visaAddress)

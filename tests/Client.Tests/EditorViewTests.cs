@@ -178,6 +178,43 @@ namespace Client.Tests
             }
         }
 
+        private sealed class Unreachable : IApiService
+        {
+            public void Call(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
+                int timeout = 5000, IDictionary<string, string> additional = null) => throw new TimeoutException("The server did not answer.");
+
+            public Task CallAsync(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
+                int timeout = 5000, IDictionary<string, string> additional = null) => Task.FromException(new TimeoutException("The server did not answer."));
+        }
+
+        private sealed class OneInstrument : IRawInstrumentRepository
+        {
+            public IDictionary<InstrumentKey, RawInstrumentModel> Instruments { get; } = new Dictionary<InstrumentKey, RawInstrumentModel>();
+        }
+
+        /// Saving a renamed alias in the alias manager while the server does not answer: the busy indicator goes away
+        /// and the manager shows the failure.
+        [Fact]
+        public void AliasManagerEndsItsBusyStateWhenTheServerDoesNotAnswer()
+        {
+            var instruments = new OneInstrument();
+            var instrument = new RawInstrumentModel { Id = "a", Addresses = { new RawAddressModel { VisaAddress = "TCPIP0::a::inst0::INSTR" } } };
+            instruments.Instruments[instrument.GetInstrumentKey()] = instrument;
+            var services = new ServiceCollection();
+            services.TryRegisterInstance<IApiService>(new Unreachable());
+            services.TryRegisterInstance<IRawInstrumentRepository>(instruments);
+            services.TryAddSingleton<IBusyIndicateService, DefaultBusyIndicateService>();
+            services.AddTransient<NotificationViewModel>();
+            var provider = services.BuildServiceProvider();
+            var manager = new AliasManagerViewModel(provider);
+            manager.Aliases.Add(new AliasViewModel { Source = "scope", SourceAddress = "TCPIP0::a::inst0::INSTR", Name = "scope2", VisaName = "TCPIP0::a::inst0::INSTR" });
+
+            manager.Apply();
+
+            Assert.False(provider.GetService<IBusyIndicateService>().IsBusy);
+            Assert.Equal("The server did not answer.", manager.Notification.NotificationText);
+        }
+
         /// The paths of the element's own bindings, leaving out templates and resources (they bind to other objects).
         private static IEnumerable<string> Bindings(XElement element)
         {
