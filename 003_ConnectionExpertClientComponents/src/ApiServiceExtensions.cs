@@ -231,7 +231,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
                 package.ChassisNumber = metadata.GetInt(nameof(InstrumentModuleDataPackage.ChassisNumber));
                 package.BusNumber = metadata.GetInt(nameof(InstrumentModuleDataPackage.BusNumber));
-                package.DeviceNumber = metadata.GetInt(nameof(InstrumentModuleDataPackage.BusNumber));
+                package.DeviceNumber = metadata.GetInt(nameof(InstrumentModuleDataPackage.DeviceNumber));
                 package.SlotNumber = metadata.GetInt(nameof(InstrumentModuleDataPackage.SlotNumber));
                 package.FunctionNumber = metadata.GetInt(nameof(InstrumentModuleDataPackage.FunctionNumber));
                 package.SlotOffset = metadata.GetInt(nameof(InstrumentModuleDataPackage.SlotOffset));

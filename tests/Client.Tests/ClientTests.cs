@@ -8,6 +8,7 @@ using ConnectionExpert.Client.Components.Instruments;
 using ConnectionExpert.Client.Framework;
 using ConnectionExpert.Client.InstrumentShared;
 using ConnectionExpert.DataContracts;
+using ConnectionExpert.Framework;
 using Connectivity.Common;
 using Connectivity.Presentation;
 using Xunit;
@@ -171,6 +172,17 @@ namespace Client.Tests
             reserved.DisplayState = "Verified";
             instrument.UpdateStatus();
             Assert.Equal(WorkStatus.Online, instrument.WorkStatus);
+        }
+
+        /// A PXI module's metadata as the server sends it: each number of the module's package comes from its own key.
+        [Fact]
+        public void PxiModuleInfoTakesEachNumberFromItsKey()
+        {
+            var instrument = new RawInstrumentModel { Id = "a" };
+            instrument.UpdateModuleInfo(new MetaDictionary { { "IsPxi", true }, { "ChassisNumber", 1 }, { "BusNumber", 20 }, { "DeviceNumber", 3 }, { "SlotNumber", 4 }, { "FunctionNumber", 0 } });
+
+            var package = instrument.GetPackage<InstrumentModuleDataPackage>();
+            Assert.Equal(new[] { 1, 20, 3, 4, 0 }, new[] { package.ChassisNumber, package.BusNumber, package.DeviceNumber, package.SlotNumber, package.FunctionNumber });
         }
     }
 }
