@@ -45,7 +45,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             Enumerable.Empty<RawAddressModel>();
             System.Threading.Monitor.Enter(mAddresses);
-            var result = mAddresses.Values;
+            var result = mAddresses.Values.ToList();
             System.Threading.Monitor.Exit(mAddresses);
             return result;
         }
@@ -60,7 +60,9 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         public void Clear()
         {
+            System.Threading.Monitor.Enter(mAddresses);
             mAddresses.Clear();
+            System.Threading.Monitor.Exit(mAddresses);
         }
 
         private void AddAddress(RawAddressModel address)

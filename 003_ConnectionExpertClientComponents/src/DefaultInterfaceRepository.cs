@@ -38,7 +38,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             IEnumerable<RawInterfaceModel> result = Enumerable.Empty<RawInterfaceModel>();
             System.Threading.Monitor.Enter(mInterfaceDic);
-            result = mInterfaceDic.Values;
+            result = mInterfaceDic.Values.ToList();
             System.Threading.Monitor.Exit(mInterfaceDic);
             return result;
         }
