@@ -117,8 +117,10 @@ namespace ConnectionExpert.Client.Components.Instruments {
 		public IAgentDeviceTranslation RegisterHeader(string agentName, string header) {
 			if (string.IsNullOrEmpty(agentName)) throw new System.ArgumentNullException("agentName");
 			if (string.IsNullOrEmpty(header)) throw new System.ArgumentNullException("header");
-			if (!mAgentHeaderDictionary.ContainsKey(agentName)) {
-				mAgentHeaderDictionary[agentName] = header;
+			lock (mAgentHeaderDictionary) {
+				if (!mAgentHeaderDictionary.ContainsKey(agentName)) {
+					mAgentHeaderDictionary[agentName] = header;
+				}
 			}
 
 			return this;
@@ -127,7 +129,9 @@ namespace ConnectionExpert.Client.Components.Instruments {
 		public IAgentDeviceTranslation RegisterFriendlyName(string agentId, System.Func<RawAddressModel, string> friendlyNameCreator) {
 			if (string.IsNullOrEmpty(agentId)) throw new System.ArgumentNullException("agentId");
 			if (null == friendlyNameCreator) throw new System.ArgumentNullException("friendlyNameCreator");
-			mAgentFriendlyNameDictionary[agentId] = friendlyNameCreator;
+			lock (mAgentFriendlyNameDictionary) {
+				mAgentFriendlyNameDictionary[agentId] = friendlyNameCreator;
+			}
 			return this;
 		}
 
