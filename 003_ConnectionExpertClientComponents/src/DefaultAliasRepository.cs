@@ -50,7 +50,7 @@ namespace ConnectionExpert.Client.Components.Instruments {
 			IEnumerable<RawAliasModel> r = Enumerable.Empty<RawAliasModel>();
 			lock (mRepository) {
 				r=mRepository.Values.GroupBy(@alias => @alias.Address).Where(group => group.Key == visaAddress).
-					SelectMany(group => group.Select(@alias => @alias));
+					SelectMany(group => group.Select(@alias => @alias)).ToList();
 			}
 			return r;
 		}
@@ -58,7 +58,7 @@ namespace ConnectionExpert.Client.Components.Instruments {
 		public IEnumerable<RawAliasModel> GetAllAliases() {
 			IEnumerable<RawAliasModel> r = Enumerable.Empty<RawAliasModel>();
 			lock (mRepository){
-				r=mRepository.Values;
+				r=mRepository.Values.ToList();
 			}
 			return r;
 		}
