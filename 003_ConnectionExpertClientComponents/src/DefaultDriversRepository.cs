@@ -48,8 +48,7 @@ namespace ConnectionExpert.Client.Components.Instruments {
 			mLogger.LogWarning(string.Format("Driver repository get notification'{0}'", topic));
 			if (topic == "DriverUpdates") {
 				var drivers = body.GetPropertyValue<MetaList>("IviDrivers").ConvertTo<IEnumerable<RawDriverModel>>();
-				mDriverList.Clear();
-				mDriverList.AddRange(drivers);
+				mDriverList = new List<RawDriverModel>(drivers);
 				mEventAggregator.GetEvent<IviDriversUpdatedEvent>().Publish(this.GetDrivers());
 			}
 			mInitialized = true;
