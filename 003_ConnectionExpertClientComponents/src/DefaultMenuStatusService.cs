@@ -293,10 +293,10 @@ namespace ConnectionExpert.Client.Components.Instruments
             if (appLaunchModel != null)
             {
                 string agentId = instrument.AgentName;
-                // With a launch model, the default enablement comes from CanLaunch while
-                // visibility stays false. A registered SFP function, if any, replaces this
+                // With a launch model, the default enablement comes from CanLaunch and the item
+                // is visible. A registered SFP function, if any, replaces this
                 // descriptor entirely, so it alone decides both IsEnabled and IsVisible.
-                retVal = new MenuItemStatusDescriptor { IsEnabled = appLaunchModel.CanLaunch(), IsVisible = false };
+                retVal = new MenuItemStatusDescriptor { IsEnabled = appLaunchModel.CanLaunch(), IsVisible = true };
                 lock (mCanOpenSfpFuncDic)
                 {
                     Func<InstrumentViewModel, MenuItemStatusDescriptor> func;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
 using System.Threading.Tasks;
@@ -52,6 +53,25 @@ namespace Client.Tests
 
             // The interface's own LU stays offered although it is in use.
             Assert.Equal(new[] { 0, 2, 4 }, add.FreeLus(new[] { 1, 2, 3 }, 2));
+        }
+
+        private sealed class OneSfp : ISfpInfoRepository
+        {
+            public IEnumerable<RawSfpModel> GetSfps(string modelNumber) => new[] { new RawSfpModel { ModelNumber = modelNumber, Path = "panels", ExecutableName = "panel.exe" } };
+        }
+
+        /// An instrument whose model has a soft front panel, on an agent without its own SFP rule: the menu shows
+        /// "Start soft front panel".
+        [Fact]
+        public void SoftFrontPanelItemShowsForAModelWithAPanel()
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.TryRegisterInstance<ISfpInfoRepository>(new OneSfp());
+            var instrument = new InstrumentViewModel(null);
+            instrument.BindModel(new RawInstrumentModel { Id = "a", Model = "X1", AgentName = "IoAgentTcpip" }, new[] { new RawAddressModel { VisaAddress = "TCPIP0::a::inst0::INSTR" } });
+
+            Assert.True(new DefaultMenuStatusService(services.BuildServiceProvider()).CanOpenSfp(instrument).IsVisible);
         }
 
         private sealed class RecordingCopyService : ICopyService
