@@ -32,7 +32,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             lock (mEditViewDic)
             {
-                mAddViewDic[viewAgentId.ToLowerInvariant()] = editView;
+                mEditViewDic[viewAgentId.ToLowerInvariant()] = editView;
             }
             return this;
         }
@@ -75,11 +75,11 @@ namespace ConnectionExpert.Client.Components.Instruments
                 return null;
             }
             var viewAgentId = mViewIdToAgentIdDic[viewId];
-            if (!mAddViewDic.ContainsKey(viewAgentId))
+            if (!mEditViewDic.ContainsKey(viewAgentId))
             {
                 return null;
             }
-            return mAddViewDic[viewAgentId];
+            return mEditViewDic[viewAgentId];
         }
     }
 
