@@ -164,7 +164,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             await base.SaveChanges();
             Model.VisaName = VisaInterfaceId;
             GpibModel.CmdModIntf = SelectedGpibInterface;
-            GpibModel.CmdModPrimAddr = SelectedPrimaryAddress.Value;            
+            GpibModel.CmdModPrimAddr = SelectedPrimaryAddress != null ? SelectedPrimaryAddress.Value : GpibModel.CmdModPrimAddr;
         }
 
         /// <summary>
