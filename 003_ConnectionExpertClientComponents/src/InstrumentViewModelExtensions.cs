@@ -315,9 +315,19 @@ namespace ConnectionExpert.Client.Components.Instruments
 
 			SetRefreshingStatus(instrument);
 
-			var id = instrument.GetInstrumentModel().Id;
-			var sid = await apiService.RefreshInstrumentAsync(id);
-			await apiService.WaitSessionFinished(sid, s => { }, CancellationToken.None, timeout, 200);
+			try
+			{
+				var id = instrument.GetInstrumentModel().Id;
+				var sid = await apiService.RefreshInstrumentAsync(id);
+				await apiService.WaitSessionFinished(sid, s => { }, CancellationToken.None, timeout, 200);
+			}
+			catch (Exception ex)
+			{
+				serviceProvider.GetService<ILoggerFactory>()
+					.CreateLogger<InstrumentViewModel>()
+					.LogError(string.Format("Error while refreshing instrument. Error is\n{0}", ex.Message));
+			}
+
 			instrument.UpdateStatus();
 		}
 
@@ -864,13 +874,20 @@ namespace ConnectionExpert.Client.Components.Instruments
 				if (!string.IsNullOrEmpty(id))
 				{
 					var apiService = serviceProvider.GetService<IApiService>();
-					var fpga = await apiService.GetFpgaStateAsync(id);
-					instrument.FpgaChassisState = fpga ? FpgaState.UpToDate : FpgaState.NotUpToDate;
-					instrument.CanUpdateFpga = !(instrument.FpgaChassisState == FpgaState.UpToDate);
-					log.LogInformation(
-						string.Format("Get the FPGA state for Chassis: {0} is {1}.",
-						instrument.ChassisId,
-						fpga ? "UpToDate" : "Not UpToDate"));
+					try
+					{
+						var fpga = await apiService.GetFpgaStateAsync(id);
+						instrument.FpgaChassisState = fpga ? FpgaState.UpToDate : FpgaState.NotUpToDate;
+						instrument.CanUpdateFpga = !(instrument.FpgaChassisState == FpgaState.UpToDate);
+						log.LogInformation(
+							string.Format("Get the FPGA state for Chassis: {0} is {1}.",
+							instrument.ChassisId,
+							fpga ? "UpToDate" : "Not UpToDate"));
+					}
+					catch (Exception ex)
+					{
+						log.LogError(string.Format("Cannot get FPGA state for Chassis: {0}. Error is\n{1}", id, ex.Message));
+					}
 				}
 				else
 				{
