@@ -500,13 +500,18 @@ namespace ConnectionExpert.Client.Components.Instruments
             var refreshCommand = new DelegateCommand(async () =>
             {
                 refreshCommandDescriptor.IsEnabled = false;
-                await mServiceProvider.GetService<MyInstrumentListViewModel>()
-                    .Interfaces.ToArray().Refresh(mServiceProvider);
+                try
+                {
+                    await mServiceProvider.GetService<MyInstrumentListViewModel>()
+                        .Interfaces.ToArray().Refresh(mServiceProvider);
 
-                await mServiceProvider.GetService<IApiService>()
-                    .RefreshInstrumentList();
-
-                refreshCommandDescriptor.IsEnabled = true;
+                    await mServiceProvider.GetService<IApiService>()
+                        .RefreshInstrumentList();
+                }
+                finally
+                {
+                    refreshCommandDescriptor.IsEnabled = true;
+                }
             });
 
             mCommandDescriptorRepository.Register(refreshCommandDescriptor);
@@ -1010,7 +1015,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                 (InstrumentViewModel instr) =>
                 {
                    string visaAddress = instr.SelectedAddress != null ? instr.SelectedAddress.VisaAddress
-                        : instr.Addresses.FirstOrDefault().VisaAddress;
+                        : instr.Addresses.FirstOrDefault()?.VisaAddress;
                     if (instr.IsPxi)
                     {
 
@@ -1121,7 +1126,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                     var address = (instr != null) ? ((instr.SelectedAddress != null) ? instr.SelectedAddress : instr.Addresses.FirstOrDefault()) : null;
                     if (instr == null || address == null)
                     {
-                        return true;
+                        return instr != null;
                     }
                     else
                     {

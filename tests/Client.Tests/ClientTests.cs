@@ -106,6 +106,25 @@ namespace Client.Tests
             Assert.Equal("TCPIP0::a::inst0::INSTR", copy.Copied);
         }
 
+        /// An instrument without addresses: its "Copy VISA address" copies nothing, and with no instrument given the
+        /// toolbar's Interactive IO is not offered.
+        [Fact]
+        public void InstrumentCommandsWithoutAnAddressOrAnInstrument()
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            var copy = new RecordingCopyService();
+            services.TryRegisterInstance<ICopyService>(copy);
+            services.AddTransient<InstrumentViewModel>();
+            var provider = InstrumentsModule(services);
+
+            var instrument = provider.GetService<InstrumentViewModel>();
+            instrument.BindModel(new RawInstrumentModel { Id = "a" }, new RawAddressModel[0]);
+            instrument.MenuCommands.Single(d => d.Text == "Copy VISA address").Command.Execute(instrument);
+            Assert.Null(copy.Copied);
+            Assert.False(provider.GetService<ICommandRepository>().GetCommand("Instrs_IIO").CanExecute(null));
+        }
+
         /// The container with the chassis and instruments modules' strings and 003's command provider, its commands registered.
         internal static IServiceProvider InstrumentsModule(ServiceCollection services)
         {
