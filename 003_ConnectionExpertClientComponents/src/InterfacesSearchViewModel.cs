@@ -178,11 +178,11 @@ namespace ConnectionExpert.Client.Components.Instruments
 
 		public async Task StartSearch(InterfaceSearchModel model)
 		{
-			SearchCommandLabel = mResourceProvider.GetString("LabelStopFindInterface");
 			if (string.IsNullOrEmpty(model.DeviceName))
 			{
 				return;
 			}
+			SearchCommandLabel = mResourceProvider.GetString("LabelStopFindInterface");
 			try
 			{
 				mFinderSubscriber.BeginSearchRemoteInterfaces();
@@ -217,6 +217,8 @@ namespace ConnectionExpert.Client.Components.Instruments
 			}
 			catch (Exception ex)
 			{
+				SearchCommandLabel = mResourceProvider.GetString("LabelFindInterface");
+				IsSearching = false;
 				string error = string.Format("Error getting remote devices, Agent={0}, Device={1}. Error return\n{2}", model.AgentName, model.DeviceName, ex.Message);
 				ex.Handle(mLogger, error);
 			}
