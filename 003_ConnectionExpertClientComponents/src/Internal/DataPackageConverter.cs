@@ -15,8 +15,13 @@ namespace ConnectionExpert.Client.Components.Instruments.Internal
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue,
             JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
+
             JObject jObject = JObject.Load(reader);
-            string namespaceText = jObject["Name"].Value<string>();
+            string namespaceText = jObject["Name"]?.Value<string>();
 
             if (!string.IsNullOrEmpty(namespaceText))
             {

@@ -14,9 +14,14 @@ namespace ConnectionExpert.Client.Components.Instruments.Internal
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
+
             JObject data = JObject.Load(reader);
 
-            var name = data["Name"].Value<string>();
+            var name = data["Name"]?.Value<string>();
             if (!string.IsNullOrEmpty(name))
             {
                 Type type = Type.GetType(name);
