@@ -68,7 +68,6 @@ namespace ConnectionExpert.Client.Components.Instruments
                 // default, so the registered browser or handler for the scheme opens the address.
                 Process.Start(url);
                 e.Handled = true;
-                throw new ApplicationException(string.Format("Cannot open url: {0}", url));
             }
             catch (Exception)
             {
