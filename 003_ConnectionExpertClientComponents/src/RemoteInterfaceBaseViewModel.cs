@@ -288,11 +288,16 @@ namespace ConnectionExpert.Client.Components.Instruments
 		protected override async Task CommitUpdates()
 		{
 			ShowBusyIndicator();
-			OperationSession session = await ApiService.AddOrUpdateManualDevice(AgentName, DeviceName, Model);
+			try
+			{
+				OperationSession session = await ApiService.AddOrUpdateManualDevice(AgentName, DeviceName, Model);
 
-			await ApiService.WaitSessionFinished(session, s => UpdateBusyIndicatorStatus(s?.Status));
-
-			HideBusyIndicator();
+				await ApiService.WaitSessionFinished(session, s => UpdateBusyIndicatorStatus(s?.Status));
+			}
+			finally
+			{
+				HideBusyIndicator();
+			}
 
 			mEventAggregator.GetEvent<RawInstrumentChangedEvent>().Publish(Model);
 		}

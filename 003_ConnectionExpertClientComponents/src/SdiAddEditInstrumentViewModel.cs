@@ -165,9 +165,14 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             var session = await ApiService.AddOrUpdateManualDevice(AgentName, DeviceName, Raw);
             ShowBusyIndicator();
-            await ApiService.WaitSessionFinished(session, localSession => UpdateBusyIndicatorStatus(session.Status));
-
-            HideBusyIndicator();
+            try
+            {
+                await ApiService.WaitSessionFinished(session, localSession => UpdateBusyIndicatorStatus(session.Status));
+            }
+            finally
+            {
+                HideBusyIndicator();
+            }
             EventAggregator.GetEvent<RawInstrumentChangedEvent>().Publish(this.Model);
             await ServiceProvider.UpdateAliasRepository(Enumerable.Empty<RawAddressModel>());
         }
