@@ -27,6 +27,9 @@ namespace ConnectionExpert.Client.Components.Instruments
     /// </summary>
     public class SdiSetupBehavior : Behavior<ContentControl>
     {
+        private SubscriptionToken _sdiEditToken;
+        private int _loadVersion;
+
         #region Protected Functions
 
         protected override void OnAttached()
@@ -35,7 +38,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             AssociatedObject.DataContextChanged += AssociatedObject_DataContextChanged;
             // The payload is passed on, but OnEditSdiInstrument never reads it, so every attached
             // instance swaps in the message whichever instrument was edited.
-            ServiceLocator.Current.GetService<IEventAggregator>().GetEvent<SdiInstrumentEditEvent>().Subscribe(instrument =>
+            _sdiEditToken = ServiceLocator.Current.GetService<IEventAggregator>().GetEvent<SdiInstrumentEditEvent>().Subscribe(instrument =>
             {
                 OnEditSdiInstrument(instrument);
             });
@@ -55,6 +58,11 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             base.OnDetaching();
             AssociatedObject.DataContextChanged -= AssociatedObject_DataContextChanged;
+            if (_sdiEditToken != null)
+            {
+                ServiceLocator.Current.GetService<IEventAggregator>().GetEvent<SdiInstrumentEditEvent>().Unsubscribe(_sdiEditToken);
+                _sdiEditToken = null;
+            }
         }
 
         /// <summary>
@@ -79,8 +87,13 @@ namespace ConnectionExpert.Client.Components.Instruments
         private async void SetContent(InstrumentViewModel instrument)
         {
             // This is async void, so the DataContext handler returns before the view is ready; if
-            // two loads overlap, the one that finishes last decides the content.
-            AssociatedObject.Content = await GetCustomView(instrument);
+            // two loads overlap, only the most recently started one sets the content.
+            var version = ++_loadVersion;
+            var view = await GetCustomView(instrument);
+            if (version == _loadVersion)
+            {
+                AssociatedObject.Content = view;
+            }
         }
 
         /// <summary>
