@@ -245,6 +245,8 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         private static async void InitializeCustomView(IServiceProvider serviceProvider, ICustomUiAgentTranslator translator, ICustomUiViewFactory viewFactory, ILogger logger)
         {
+            try
+            {
             if (viewFactory == null) return;
 
             var apiSvr = serviceProvider.GetService<IApiService>();
@@ -307,6 +309,12 @@ namespace ConnectionExpert.Client.Components.Instruments
             // need new core sdi viewmodel
             var services = serviceProvider.GetService<IServiceCollection>();
             services.Add<InstrumentEditViewModel, SdiInterfaceViewModel>(agentId);
+            }
+            catch (Exception ex)
+            {
+                string text = string.Format("Custom view Initialize failure for {0}. Error\r\n{1}", viewFactory.GetType().Name, ex.Message);
+                if (logger != null) logger.LogDebug(text);
+            }
         }
 
         /// <summary>
