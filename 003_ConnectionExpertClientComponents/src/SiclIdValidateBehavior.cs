@@ -31,7 +31,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             
             Regex regex = new Regex(@"^[a-zA-Z0-9_-][a-zA-Z0-9_-]*$");
             if (!regex.IsMatch(newInput)
-                || (!string.IsNullOrEmpty(currentInput) && currentInput.Length > 31))
+                || (!string.IsNullOrEmpty(currentInput) && currentInput.Length >= 31))
             {
                 e.Handled = true;
             }
