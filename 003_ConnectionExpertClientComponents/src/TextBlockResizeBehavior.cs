@@ -75,7 +75,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             {
                 if (!string.IsNullOrEmpty(line))
                 {
-                    line.FormulateText(length);
+                    sb.Append(line.FormulateText(length));
                     sb.Append(System.Environment.NewLine);
                 }
             }
