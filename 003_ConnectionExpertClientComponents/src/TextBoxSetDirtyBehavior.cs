@@ -23,9 +23,12 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// fails.
         /// </summary>
         private Regex m_validAliasRegEx = new Regex(@"^[A-Za-z0-9_;'\,\.\/\:\?\>\<\~\!\@\#\$\%\^\&\*\)\(\}\{\]\[\-\+\=\|\\`]+$");
+        private string m_lastValidText = string.Empty;
         protected override void OnAttached()
         {
             base.OnAttached();
+
+            m_lastValidText = AssociatedObject.Text;
 
             AssociatedObject.TextChanged += AssociatedObject_TextChanged;
             AssociatedObject.PreviewTextInput += AssociatedObject_PreviewTextInput;
@@ -101,15 +104,21 @@ namespace ConnectionExpert.Client.Components.Instruments
 
             var text = AssociatedObject.Text;
             
-            if (!ValidateAliasSyntax(text))
+            if (text.Length > 0 && !ValidateAliasSyntax(text))
             {
-                e.Handled = true;
+                textBox.Text = m_lastValidText;
+                textBox.CaretIndex = textBox.Text.Length;
+                return;
             }
 
-            if (textBox.Text.Length > 255)
+            if (textBox.Text.Length > 256)
             {
-                e.Handled = true;
+                textBox.Text = m_lastValidText;
+                textBox.CaretIndex = textBox.Text.Length;
+                return;
             }
+
+            m_lastValidText = text;
         }
 
         protected override void OnDetaching()
