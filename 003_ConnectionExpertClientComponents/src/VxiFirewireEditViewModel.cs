@@ -376,6 +376,7 @@ namespace ConnectionExpert.Client.Components.Instruments
       {
          await base.SaveChanges();
 
+         VxiFirewireInterfaceModel.RsrcMngrDelay = Delay;
          VxiFirewireInterfaceModel.VmeBusReqLvl = SelectedRequestLevel;
          VxiFirewireInterfaceModel.VmeBto = SelectedTimeout;
          VxiFirewireInterfaceModel.UseAllExtendedMem = UseExtendedMemory;
