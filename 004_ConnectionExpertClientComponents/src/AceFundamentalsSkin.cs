@@ -61,8 +61,9 @@ namespace ConnectionExpert.Client.Components.Theme
             }
             // Marking the event handled stops it from routing further up the element tree.
             e.Handled = true;
-            // The command receives a null parameter rather than the hyperlink's CommandParameter.
-            hyperlink.Command.Execute(null);
+            // The command, when one is set, receives the hyperlink's CommandParameter.
+            if (hyperlink.Command != null)
+                hyperlink.Command.Execute(hyperlink.CommandParameter);
         }
     }
 }
