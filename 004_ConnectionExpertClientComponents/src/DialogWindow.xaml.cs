@@ -35,16 +35,19 @@ namespace ConnectionExpert.Client.Components.Theme
 
             // The first screen whose working area overlaps ScreenWorkingArea, with its coordinates
             // truncated to int, is the one used. The limits only ever shrink: with MaxHeight at
-            // WPF's default of infinity and a screen 1080 pixels high, MaxHeight becomes 1080,
-            // while a MaxHeight of 600 is kept.
-            if (MaxHeight > screenTarget.Bounds.Height)
+            // WPF's default of infinity and a screen 1080 pixels high at 100 percent scaling, MaxHeight
+            // becomes 1080, while a MaxHeight of 600 is kept.
+            var fromDevice = System.Windows.PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
+            var screenSize = fromDevice.Transform(new System.Windows.Point(screenTarget.Bounds.Width, screenTarget.Bounds.Height));
+
+            if (MaxHeight > screenSize.Y)
             {
-                MaxHeight = screenTarget.Bounds.Height;
+                MaxHeight = screenSize.Y;
             }
 
-            if (MaxWidth > screenTarget.Bounds.Width)
+            if (MaxWidth > screenSize.X)
             {
-                MaxWidth = screenTarget.Bounds.Width;
+                MaxWidth = screenSize.X;
             }
         }
         #endregion
