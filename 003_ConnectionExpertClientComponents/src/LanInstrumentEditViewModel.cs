@@ -284,7 +284,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         public override async void Accept(DialogCompletedEventArgs args)
         {
-            if (string.IsNullOrEmpty(DeviceName))
+            if (string.IsNullOrEmpty(DeviceName) || Model == null)
             {
                 return;
             }

@@ -435,13 +435,13 @@ namespace ConnectionExpert.Client.InstrumentShared
         }
         
         /// <summary>
-        /// Returns without saving when DeviceName is empty, and ignores args. Otherwise the
+        /// Returns without saving when DeviceName is empty or no model is loaded, and ignores args. Otherwise the
         /// properties are copied into the model and the model is sent; exceptions from
         /// CommitUpdates are not caught in this method.
         /// </summary>
         public virtual async void Accept(DialogCompletedEventArgs args)
         {
-            if (string.IsNullOrEmpty(this.DeviceName))
+            if (string.IsNullOrEmpty(this.DeviceName) || this.Model == null)
             {
                 return;
             }
@@ -465,20 +465,25 @@ namespace ConnectionExpert.Client.InstrumentShared
             session = await this.ApiService.AddOrUpdateManualDevice(this.AgentName, this.DeviceName, this.Model);
 
             this.ShowBusyIndicator();
-            await this.ApiService.WaitSessionFinished(session, localSession => this.UpdateBusyIndicatorStatus(session.Status));
-            await this.Load();
-
-            // wait rawdata loaded from db completed. otherwise, the commit update will keep waiting for rawdata.
-            if (this.CommitUpdateHandler != null)
+            try
             {
-                await Task.Delay(1000);
+                await this.ApiService.WaitSessionFinished(session, localSession => this.UpdateBusyIndicatorStatus(session.Status));
+                await this.Load();
 
-                this.CommitUpdateHandler(this.VisaInterfaceId);
+                // wait rawdata loaded from db completed. otherwise, the commit update will keep waiting for rawdata.
+                if (this.CommitUpdateHandler != null)
+                {
+                    await Task.Delay(1000);
+
+                    this.CommitUpdateHandler(this.VisaInterfaceId);
+                }
+
+                this.RaiseLoadedEvent();
             }
-
-            this.RaiseLoadedEvent();
-
-            this.HideBusyIndicator();
+            finally
+            {
+                this.HideBusyIndicator();
+            }
 
             // Publishes the model produced by the reload, so subscribers see the stored state
             // rather than the edited instance that was sent.
