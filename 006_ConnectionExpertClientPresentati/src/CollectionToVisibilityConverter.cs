@@ -1,7 +1,7 @@
 /*
  * Maps a bound value to a Visibility: by default Visible when it is a collection with at least one
- * item, and Collapsed when it is empty or not a collection. Used as a markup extension it always
- * hands out one shared default instance. The static Reverse instance swaps the two results.
+ * item, and Collapsed when it is empty or not a collection. Used as a markup extension it hands
+ * out the instance configured in markup. The static Reverse instance swaps the two results.
  */
 using System.Collections;
 using System.Globalization;
@@ -14,7 +14,6 @@ namespace ConnectionExpert.Client.Presentation
    [MarkupExtensionReturnType(typeof(IValueConverter))]
    public class CollectionToVisibilityConverter : MarkupExtension, IValueConverter
    {
-      private static readonly CollectionToVisibilityConverter mDefault = new CollectionToVisibilityConverter();
       private static readonly CollectionToVisibilityConverter mReverse = new CollectionToVisibilityConverter
       {
          EmptyTreatment = Visibility.Visible,
@@ -61,12 +60,12 @@ namespace ConnectionExpert.Client.Presentation
       }
 
       /// <summary>
-      /// The shared default is returned rather than this instance, so EmptyTreatment or
-      /// NonEmptyTreatment set on the extension in markup do not reach the binding.
+      /// This instance is returned, so EmptyTreatment or
+      /// NonEmptyTreatment set on the extension in markup reach the binding.
       /// </summary>
       public override object ProvideValue(System.IServiceProvider serviceProvider)
       {
-         return mDefault;
+         return this;
       }
    }
 }
