@@ -104,8 +104,7 @@ namespace ConnectionExpert.Client.Presentation
       }
     }
     /// <summary>
-    /// Keeps the last clicked rating, so MouseLeave can restore the display and a second click on
-    /// the same star can lower it.
+    /// Keeps the last clicked rating, so a second click on the same star can lower it.
     /// </summary>
     int beforeHovering = 0;
     private void ClickEventHandler(object sender, RoutedEventArgs args)
@@ -134,7 +133,7 @@ namespace ConnectionExpert.Client.Presentation
 
     private void ToggleButton_MouseLeave(object sender, MouseEventArgs e)
     {
-      this.Value = beforeHovering;
+      this.Value = this.ActualRating;
     }
   }
 }
