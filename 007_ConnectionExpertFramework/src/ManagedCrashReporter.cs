@@ -77,7 +77,8 @@ namespace ConnectionExpert.Framework
                 StackTrace stackTrace = new StackTrace(exception, true);
                 if (stackTrace.FrameCount > 0)
                 {
-                    string exceptionModuleName = stackTrace.GetFrame(0).GetMethod().DeclaringType.FullName;
+                    Type exceptionDeclaringType = stackTrace.GetFrame(0).GetMethod().DeclaringType;
+                    string exceptionModuleName = exceptionDeclaringType != null ? exceptionDeclaringType.FullName : String.Empty;
                     strWriter.WriteLine("..................Module: {0}", exceptionModuleName);
                 }
                 strWriter.WriteLine();

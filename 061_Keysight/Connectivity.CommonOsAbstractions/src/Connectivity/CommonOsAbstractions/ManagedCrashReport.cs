@@ -64,7 +64,8 @@ namespace Connectivity.CommonOsAbstractions
                 StackTrace st = new StackTrace(exception, true);
                 if (st.FrameCount > 0)
                 {
-                    string location = st.GetFrame(0).GetMethod().DeclaringType.FullName;
+                    Type declaringType = st.GetFrame(0).GetMethod().DeclaringType;
+                    string location = declaringType != null ? declaringType.FullName : String.Empty;
                     sw.WriteLine("..................Module: {0}", location);
                 }
                 sw.WriteLine();
