@@ -129,7 +129,10 @@ namespace ConnectionExpert.Framework
         }
         else
         {
-          Boolean.TryParse(value.ToString(), out result);
+          if (!Boolean.TryParse(value.ToString(), out result))
+          {
+            result = defaultValue;
+          }
         }
       }
       else
@@ -272,7 +275,10 @@ namespace ConnectionExpert.Framework
 
       if (value is string)
       {
-        Boolean.TryParse(value.ToString(), out result);
+        if (!Boolean.TryParse(value.ToString(), out result))
+        {
+          result = defaultValue;
+        }
       }
 
       return result;
@@ -311,7 +317,10 @@ namespace ConnectionExpert.Framework
       }
       else if (value is string)
       {
-        Int32.TryParse(value.ToString(), out result);
+        if (!Int32.TryParse(value.ToString(), out result))
+        {
+          result = defaultValue;
+        }
       }
 
       return result;
