@@ -21,14 +21,14 @@ namespace ConnectionExpert.Server
 
         public IPipelineBuilder HandlerBuilder => mBuilder;
 
-        public async void Invoke(RequestContext context)
+        public void Invoke(RequestContext context)
         {
             if (mPipeline == null)
                 mPipeline = mBuilder.BuildPipeline();
            
             var handleContext = new PipelineContext { ServiceProvider = mServiceProvider };
             handleContext.SetRequest(context);
-            await mPipeline.ProcessRequestAsync(handleContext);
+            mPipeline.ProcessRequestAsync(handleContext).GetAwaiter().GetResult();
             context.IsHandled = true;
         }
     }
