@@ -101,6 +101,7 @@ namespace ConnectionExpert.Server.Components
 		/// <param name="context">The request context.</param>
 		private void DoAddOrUpdateVisaAlias(RequestContext context)
 		{
+			var responded = false;
 			try
 			{
 				if (context == null)
@@ -164,6 +165,8 @@ namespace ConnectionExpert.Server.Components
                 alias = mAliasRepository.GetVisaAliasByAliasName(oldAliasName);
                 if (alias != null)
                 {
+                    // Refresh the instrument of the alias removed above before its target is replaced.
+                    UpdateInstrument(oldVisaTarget);
                     oldVisaTarget = alias.VisaTarget;
                     oldSiclTarget = alias.SiclTarget;
                     mAliasRepository.DeleteVisaAlias(oldAliasName);
@@ -199,6 +202,7 @@ namespace ConnectionExpert.Server.Components
 
 				// Success...   Send a response
 				context.Response(null);
+				responded = true;
 
                 // Now that we have a successful alias update, update the instrument
                 UpdateInstrument(alias.VisaTarget);
@@ -207,7 +211,10 @@ namespace ConnectionExpert.Server.Components
 			{
 				var message = string.Format("Error generating VISA Alias info. Message is\n{0}", ex.Message);
 				ex.Handle(mLogger, message);
-				context.Response(null, "Unable to add the VISA Alias information");
+				if (!responded)
+				{
+					context.Response(null, "Unable to add the VISA Alias information");
+				}
 			}
 		}
 
