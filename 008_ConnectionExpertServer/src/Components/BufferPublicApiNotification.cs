@@ -106,6 +106,10 @@ namespace ConnectionExpert.Server.Components
                    
                 }
                 
+                if (this.mBufferTimer != null)
+                {
+                    this.mBufferTimer.Dispose();
+                }
                 this.mBufferTimer = null;
             }
         }
