@@ -35,7 +35,7 @@ namespace ConnectionExpert.Server.Components
             if (publisher != null)
             {
                 MetaDictionary metaDictionary = new MetaDictionary();
-                metaDictionary.Add("FavoriteID", beforeUpdate.InstrumentKey);
+                metaDictionary.Add("FavoriteID", afterUpdate.InstrumentKey);
                 metaDictionary.Add("FavoriteValue", value.ToString());
                 publisher.Publish("Ace-FavoritesUpdated", metaDictionary);
             }
