@@ -219,6 +219,10 @@ namespace Server.Tests
             {
                 var update = new MetaDictionary { { "DbPath", db }, { "InstInfoUrl", prefix + "jump" } };
                 Assert.True(mServer.Call("Ace-UpdateInstrumentInfoIfNewerAvailable", update).GetProperty<bool>("Updated"));
+
+                // newer data that does not import leaves the database as it was
+                files["/data"] = "{\"RawData\":[";
+                Assert.False(mServer.Call("Ace-UpdateInstrumentInfoIfNewerAvailable", update).GetProperty<bool>("Updated"));
             }
             finally
             {

@@ -211,6 +211,7 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
 
                             // - process the input file into the sql table temp file
                             String tmpSqliteFile = Path.GetTempFileName();
+                            File.Delete(tmpSqliteFile);
                             ImportJSONInstrumentInfo(tmpOutputPath, tmpSqliteFile);
 
                             if (File.Exists(tmpSqliteFile))
@@ -270,6 +271,7 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
         /// <param name="sqliteFilePath"></param>
         public void ImportJSONInstrumentInfo(String jsonFilePath, String sqliteFilePath)
         {
+            SQLiteConnection dbConnection = null;
             try
             {
                 using (StreamReader input = File.OpenText(jsonFilePath))
@@ -290,7 +292,7 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
                         {
                             targetFile.Delete();
                         }
-                        SQLiteConnection dbConnection = new SQLiteConnection(String.Format("Data Source={0}", sqliteFilePath));
+                        dbConnection = new SQLiteConnection(String.Format("Data Source={0}", sqliteFilePath));
                         dbConnection.Open();
 
                         // Prepare the SELECT query over all models, making sure that we test for blank/empty/nonexistent model and use case-agnostic names.
@@ -432,6 +434,12 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
             }
             catch (Exception exc)
             {
+                if (dbConnection != null)
+                {
+                    // release the partially written output so it is not taken for a complete database
+                    dbConnection.Dispose();
+                    File.Delete(sqliteFilePath);
+                }
                 String logStr = String.Format("Exception trapped. Error is: \r\n  {0}", exc.Message);
                 exc.Handle(mLogger, logStr);
             }
@@ -610,6 +618,9 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
                 {
                     mLogger.LogInformation(String.Format("Instrument info for '{0}' was not found.", model));
                 }
+
+                reader.Close();
+                selCmd.Dispose();
             }
             return result;
         }
@@ -720,6 +731,9 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
                 {
                     result.Add(reader["Model"].ToString());
                 }
+
+                reader.Close();
+                selCmd.Dispose();
             }
             return result;
         }
@@ -890,7 +904,7 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
 
             // We recognize the json file for instrument info more explicitly - if there is a
             //  json file, that means the model/brand data needs an update
-            String jsonFilePath = sqliteFilePath.Replace(".db", ".json");
+            String jsonFilePath = (String.IsNullOrEmpty(sqliteFilePath) ? _instrumentInfoPath : sqliteFilePath).Replace(".db", ".json");
 
             mLogger.LogInformation(String.Format("CheckForInstrumentInfoJson: {0}", jsonFilePath));
 
@@ -904,6 +918,7 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
 
                 // take the json and import it so the client is up to date with it
                 String tmpSqliteFile = Path.GetTempFileName();
+                File.Delete(tmpSqliteFile);
                 ImportJSONInstrumentInfo(jsonFilePath, tmpSqliteFile);
 
                 if (File.Exists(tmpSqliteFile))
@@ -965,20 +980,23 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
             req.Accept = "application/json";
             req.CookieContainer = cookieContainer;
 
-            var sr = new StreamReader(req.GetResponse().GetResponseStream(), System.Text.Encoding.UTF8);
-
-            if (fileName != null)
+            using (var resp = req.GetResponse())
+            using (var sr = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
             {
-                StreamWriter sw = new StreamWriter(fileName);
-                sw.Write(sr.ReadToEnd());
-                sw.Close();
-            }
-            else
-            {
-                result = sr.ReadToEnd();
-            }
+                if (fileName != null)
+                {
+                    using (StreamWriter sw = new StreamWriter(fileName))
+                    {
+                        sw.Write(sr.ReadToEnd());
+                    }
+                }
+                else
+                {
+                    result = sr.ReadToEnd();
+                }
 
-            sr.Close();
+                sr.Close();
+            }
 
             return result;
         }
