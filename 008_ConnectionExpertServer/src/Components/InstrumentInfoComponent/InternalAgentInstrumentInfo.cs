@@ -36,18 +36,6 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
             mConfiguration = configuration;
         }
 
-        ~InternalAgentInstrumentInfo()
-        {
-            if(_instrumentInfo != null)
-            {
-                _instrumentInfo.TeardownInstrumentInfoAccess();
-                _instrumentInfo.Dispose();
-
-                _instrumentInfo = null;
-            }
-
-        }
-
         #region Public member(s)
         public IMetaDictionary DoGetInstrumentModelInfo(string model)
         {
