@@ -73,6 +73,7 @@ namespace ConnectionExpert.Server.Components
                 var elapsed = sw.ElapsedMilliseconds;
                 mLogger.LogInformation(string.Format("IO Libraries Service is ready after {0} milliseconds.", elapsed));
             }
+            GlobalObjectsNative.CloseHandle(hAliveEvent);
 
             if (!bRet)
             {
