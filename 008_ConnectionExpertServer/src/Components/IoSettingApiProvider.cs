@@ -139,6 +139,7 @@ namespace ConnectionExpert.Server.Components
             {
                 string logMsg = string.Format("Error get IO Libraries version. Message is\n{0}", e.Message);
                 e.Handle(this.mLogger, logMsg);
+                context.Response(null, "Unable to get IO Libraries version");
             }
         }
 
