@@ -70,8 +70,6 @@ namespace ConnectionExpert.Server.Components
                                     mLogger.LogInformation(string.Format(
                                         "Ignoring '{0}' service startup command because time value failed to parse.", args[i]));
                                 }
-
-                                i++;
                             }
                             break;
                         default:
