@@ -76,7 +76,7 @@ namespace ConnectionExpert.Server
                 var set_setting = FavoriteValue.UseConnection;
                 set_setting = favoriteSettings.GetInstrumentFavoriteSettingValue(info.InstrumentKey);
                 var isFavorite = DetermineInstrumentFavoriteSetting(instrumentGroup, set_setting);
-                if (!isFavorite)
+                if (!isFavorite && set_setting != FavoriteValue.NeverFavorite)
                     isFavorite = DetermineInstrumentFavoriteSetting(instrumentGroup, favoriteSettings);
                 singleInstrumentInfo["Favorite"] = isFavorite;
 
@@ -335,18 +335,18 @@ namespace ConnectionExpert.Server
                 chassisRepresentation.Add(aceReport);
             }
 
-            if (deviceRepresentation.Count > 0)
-                aceRepresentation.Add("DeviceChanges", deviceRepresentation);
-
-            if (chassisRepresentation.Count > 0)
-                aceRepresentation.Add("ChassisChanges", chassisRepresentation);
-
             foreach (var info in model.GetNonTraditionalDevices())
             {
                 var dev = info as ModelDevice;
                 var aceReport = instrumentMapper.Map(dev, MergeActions.SyncOperation);
                 deviceRepresentation.Add(aceReport);
             }
+
+            if (deviceRepresentation.Count > 0)
+                aceRepresentation.Add("DeviceChanges", deviceRepresentation);
+
+            if (chassisRepresentation.Count > 0)
+                aceRepresentation.Add("ChassisChanges", chassisRepresentation);
 
             return aceRepresentation;
         }
