@@ -49,6 +49,7 @@ namespace ConnectionExpert.Server
 		public async void StopServer()
 		{
 			await mBootstrapper.Builder.UseShutdownActions().RunShutdownActions();
+			IsRunning = false;
 		}
 	}
 }
