@@ -395,7 +395,7 @@ namespace ConnectionExpert.Server.Components.ASRL
             }
             asrlInterface.AsrlDataSize = portInfoArray[2];
             asrlInterface.AsrlStopBits = portInfoArray[3];
-            if (portInfoArray.Length == 5)
+            if (portInfoArray.Length >= 5)
             {
                 if (portInfoArray[4] == "x")
                 {
@@ -404,6 +404,10 @@ namespace ConnectionExpert.Server.Components.ASRL
                 else if (portInfoArray[4] == "p")
                 {
                     asrlInterface.AsrlHWFlowControl = "HARDWARE";
+                }
+                else
+                {
+                    asrlInterface.AsrlHWFlowControl = "NONE";
                 }
             }
             else

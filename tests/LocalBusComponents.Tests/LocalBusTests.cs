@@ -65,6 +65,7 @@ namespace LocalBusComponents.Tests
             var com4 = EditParameters("IoAgentAsrl", "Serial interface ASRL4");
             Assert.Equal(new[] { "COM4", "19200", "EVEN", "7", "2" },
                 new[] { "Name", "AsrlBaudRate", "AsrlParity", "AsrlDataSize", "AsrlStopBits" }.Select(com4.GetString));
+            Assert.Equal("XON/XOFF", com4.GetString("AsrlHWFlowControl")); // flow control beside a termination option
             var com1 = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentAsrl", "Serial interface");
             Assert.Equal(new[] { "9600", "NONE", "8", "1" }, new[] { "AsrlBaudRate", "AsrlParity", "AsrlDataSize", "AsrlStopBits" }.Select(com1.GetString));
         }

@@ -25,7 +25,7 @@ namespace LocalBusComponents.Tests
                 // The configuration this server persists goes to this registry, not to the machine's database.
                 SeedKey(registry, IoLibrariesKey, ("_UseRegistryForPersistedData", 1));
                 SeedKey(registry, @"HARDWARE\DEVICEMAP\SERIALCOMM", (@"\Device\Serial2", "COM3"), (@"\Device\Serial3", "COM4"));
-                SeedKey(registry, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Ports", ("COM4:", "19200,e,7,2"));
+                SeedKey(registry, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Ports", ("COM4:", "19200,e,7,2,x,t"));
                 SeedKey(registry, IoLibrariesKey + @"\GpibPciPnpInfo\card0", ("VendorID", 0x15BC), ("ProductID", 0x0350), ("SerialNumber", 4711));
                 SeedKey(registry, IoLibrariesKey + @"\GpibNi488Info\board2", ("BoardNumber", 2), ("PrimaryAddress", 0), ("SystemController", 1));
                 SeedKey(registry, IoLibrariesKey + @"\GpibUsbPnpInfo\MY0001", ("VendorID", 0x0957), ("ProductID", 0x0718), ("SerialNumber", "MY0001"));
