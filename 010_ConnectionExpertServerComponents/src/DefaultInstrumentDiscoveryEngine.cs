@@ -185,7 +185,7 @@ namespace ConnectionExpert.Server.Components.Discovery
 			catch (Exception ex)
 			{
 				item.RemoveTracking();
-				string message = string.Format("Unable to add element {0} to the discovery queue.\nError is {1}", item.Element.VisaName, ex.Message);
+				string message = string.Format("Unable to add element {0} to the discovery queue.\nError is {1}", item.Element != null ? item.Element.VisaName : (object)item.Agent.AgentId, ex.Message);
 				ex.Handle(mLogger, message);
 			}
 			return this;
