@@ -241,6 +241,8 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                 if (!this.IsIOSucceeded(status))
                 {
                     this.FillErrorOptResponse(status, optResponse);
+                    this.mIORemoteClient.ViClose(this.mViDefRM);
+                    this.mViDefRM = 0;
                     return;
                 }
 
@@ -305,16 +307,16 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                 }
                 if (this.mViDefRM != 0)
                 {
-                    status = this.mIORemoteClient.ViClose(this.mViDefRM);
-                    if (!this.IsIOSucceeded(status))
+                    Int32 rmStatus = this.mIORemoteClient.ViClose(this.mViDefRM);
+                    if (!this.IsIOSucceeded(rmStatus))
                     {
-                        this.FillErrorOptResponse(status, optResponse);
+                        this.FillErrorOptResponse(rmStatus, optResponse);
+                        status = rmStatus;
                     }
                     this.mViDefRM = 0;
                 }
 
-                // The remote client is disposed here as well as in Dispose.
-                this.mIORemoteClient.Dispose();
+                // The remote client stays usable for later connections; Dispose releases it.
                 optResponse.Result = status;
 
             }
@@ -373,7 +375,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                         }
                     }
 
-                }, cancellationToken);
+                });
                 // Blocks the caller until supervision ends, so the method stays synchronous for
                 // its caller.
                 writeTask.Wait();
@@ -434,7 +436,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
 
                         }
                     }
-                }, cancellationToken);
+                });
                 readTask.Wait();
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -497,13 +499,15 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
 
                 // Both sources are checked because SendCommandAndReadResponse writes and then
                 // reads; whichever one is in flight gets signalled.
-                if (this.mWriteCancelTokenSource != null)
+                CancellationTokenSource writeSource = this.mWriteCancelTokenSource;
+                if (writeSource != null)
                 {
-                    this.mWriteCancelTokenSource.Cancel();
+                    writeSource.Cancel();
                 }
-                if (this.mReadCancelTokenSource != null)
+                CancellationTokenSource readSource = this.mReadCancelTokenSource;
+                if (readSource != null)
                 {
-                    this.mReadCancelTokenSource.Cancel();
+                    readSource.Cancel();
                 }
                 if (this.mWriteCancelTokenSource == null && this.mReadCancelTokenSource == null)
                 {
@@ -550,7 +554,12 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
 
                 // When not connected, SetTimeout sends nothing and its status is not checked; the
                 // new values are still stored, and the next OpenConnection applies Timeout.
-                this.SetTimeout(timeout);
+                int status = this.SetTimeout(timeout);
+                if (this.mVi > 0 && !this.IsIOSucceeded(status))
+                {
+                    this.FillErrorOptResponse(status, optResponse);
+                    return;
+                }
 
                 Timeout = timeout;
                 EolSequence = eolSequence;
@@ -781,15 +790,18 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                 if (status == (int)VisaStatusCodes.VI_SUCCESS || (status == (int)VisaStatusCodes.VI_SUCCESS_TERM_CHAR && byteAryList.Count > 0))
                 {
                     byte[] lastBytes = byteAryList[byteAryList.Count - 1];
-                    string lastStr = Encoding.UTF8.GetString(lastBytes);
-                    // TrimEnd strips every trailing character found in EolSequence, so 'OK\n\n'
+                    // Strips every trailing byte found in EolSequence, so 'OK\n\n'
                     // becomes 'OK'; binary data that ends in those bytes is trimmed too.
-                    string newStr = lastStr.TrimEnd(this.EolSequence.ToCharArray());
-                    if (newStr != lastStr)
+                    int trimmedLen = lastBytes.Length;
+                    while (trimmedLen > 0 && this.EolSequence.IndexOf((char)lastBytes[trimmedLen - 1]) >= 0)
+                        trimmedLen--;
+                    if (trimmedLen != lastBytes.Length)
                     {
-                        // The chunk is replaced only when something was trimmed, so an untouched
-                        // chunk keeps its exact bytes; a trimmed chunk is re-encoded as ASCII.
-                        byteAryList[byteAryList.Count - 1] = ASCIIEncoding.ASCII.GetBytes(newStr);
+                        // The chunk is replaced only when something was trimmed; the remaining
+                        // bytes are kept exactly as received.
+                        byte[] trimmedBytes = new byte[trimmedLen];
+                        Array.Copy(lastBytes, trimmedBytes, trimmedLen);
+                        byteAryList[byteAryList.Count - 1] = trimmedBytes;
                     }
                     optResponse.Result = status;
                     optResponse.Error = String.Empty;
