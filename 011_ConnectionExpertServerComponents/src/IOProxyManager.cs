@@ -43,12 +43,12 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                         var ioRemoteClient = mIORemoteClientFactory.GetRemoteKeysightVisaClient();
                         retProxy = new IOProxy(mLogger, ioRemoteClient);
 
-                        mIOProxyDict.AddOrUpdate(identity, retProxy,
-                            (k, v) =>
-                            {
-                                return v;
-                            }
-                        );
+                        var storedProxy = mIOProxyDict.GetOrAdd(identity, retProxy);
+                        if (!ReferenceEquals(storedProxy, retProxy))
+                        {
+                            retProxy.Dispose();
+                            retProxy = storedProxy;
+                        }
 
                     }
                 }
