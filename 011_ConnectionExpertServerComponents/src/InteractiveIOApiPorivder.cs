@@ -198,7 +198,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                 {
                     string identity = string.IsNullOrEmpty(request.Identity) ? GenerateNewHashToken() : request.Identity;
                     string deviceAddress = request.DeviceAddress;
-                    DoOpenConnection(response, identity, deviceAddress);
+                    DoOpenConnection(response, identity, deviceAddress, request.Timeout);
                 }
             }
             catch (Exception ex)
@@ -459,7 +459,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                     string identity = string.IsNullOrEmpty(request.Identity) ? GenerateNewHashToken() : request.Identity;
 
                     var openResult = new OperationResponse();
-                    DoOpenConnection(openResult, identity, request.DeviceAddress);
+                    DoOpenConnection(openResult, identity, request.DeviceAddress, request.Timeout);
                     if (IsResultValidate(openResult))
                     {
                         var sendResult = new OperationResponse();
@@ -491,7 +491,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
             context.Response(response);
         }
 
-        private void DoOpenConnection(OperationResponse optResponse, string identity, string resourceName)
+        private void DoOpenConnection(OperationResponse optResponse, string identity, string resourceName, int timeout)
         {
             var proxy = mIOProxyManager.GetIOProxy(identity);
 
@@ -500,6 +500,15 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
             if (proxy == null)
             {
                 return;
+            }
+
+            // The requested timeout becomes the proxy's stored timeout, which the open applies to
+            // the session; without one the stored timeout stays. The 0 below is the VISA access mode.
+            if (timeout > 0)
+            {
+                var configuration = new GetIIOConfigurationResponse();
+                proxy.GetIIOConfiguration(configuration);
+                proxy.UpdateIIOConfiguration(timeout, configuration.EOLSequence, new OperationResponse());
             }
 
             proxy.OpenConnection(resourceName, 0, optResponse);

@@ -87,6 +87,17 @@ namespace InteractiveIo.Tests
             Assert.Equal("Invalid resource reference specified. Parsing error.", bad.GetString("Error"));
         }
 
+        /// The timeout an open asks for is the session's timeout, as the configuration reports it.
+        [Fact]
+        public void OpenAppliesTheRequestedTimeout()
+        {
+            var open = mServer.Call("InteractiveIO_OpenDevice", new MetaDictionary { { "DeviceAddress", "TCPIP0::127.0.0.1::inst0::INSTR" }, { "Timeout", 2000 } });
+            Assert.Equal(0, open.GetInt("Result"));
+            var request = new MetaDictionary { { "Identity", open.GetString("Identity") } };
+            Assert.Equal(2000, mServer.Call("InteractiveIO_GetConfiguration", request).GetInt("Timeout"));
+            Assert.Equal(0, mServer.Call("InteractiveIO_CloseDevice", request).GetInt("Result"));
+        }
+
         /// List the conflict settings, add handlers for two interfaces with another preferred VISA, then remove one
         /// interface and disable a VISA; each update is written to the conflict table file and read back.
         [Fact]
