@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading;
 using ConnectionExpert.Server.Framework.IO;
 using ConnectionExpert.Native;
 
@@ -90,7 +91,11 @@ namespace ConnectionExpert.Server.Components.IO
             bool shouldSearch = true;
             controllerAddress = -1;
             Sicl.itimeout(id, 4000); // wait up to 4 seconds for lock to succeed
-            Sicl.ilock(id);
+            if (Sicl.ilock(id) != 0)
+            {
+                Sicl.itimeout(id, 2000); // back down to 2 seconds
+                return false;
+            }
             Sicl.itimeout(id, 2000); // back down to 2 seconds
 
             int found = 0;
@@ -674,6 +679,10 @@ namespace ConnectionExpert.Server.Components.IO
             hasCompleted = result.IsCompleted;
             if (hasCompleted)
                 SessionID = openDelegate.EndInvoke(result);
+            else
+                ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle,
+                    delegate { int lateId = openDelegate.EndInvoke(result); if (lateId > 0) Sicl.iclose(lateId); },
+                    null, -1, true);
             return SessionID;
         }
 

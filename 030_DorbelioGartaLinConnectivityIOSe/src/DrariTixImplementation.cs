@@ -503,7 +503,11 @@ namespace Dorbelio.GartaLin.Connectivity.IOServer
 
 	        Sicl.itimeout(id, 4000);
 
-            Sicl.ilock(id);
+            if (Sicl.ilock(id) != 0)
+            {
+                Sicl.itimeout(id, 2000);
+                return false;
+            }
 
        	    Sicl.itimeout(id, 2000);
 
