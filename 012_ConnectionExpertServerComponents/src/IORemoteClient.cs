@@ -158,6 +158,7 @@ namespace ConnectionExpert.Server.Components.IO
                         string msg = string.Format("{0} failed on try {1} of {2}", PortName, tryNum, maxTries);
                         e.Handle(mLogger, msg);
                         StopRemoteServer();
+                        _IORemoteClient = null;
                     }
                 }
             }
@@ -478,7 +479,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// Runs the one-argument SiclOpen on a thread-pool thread through the delegate's
         /// BeginInvoke and waits at most timeout. If the open finishes in time, its id is returned.
         /// Otherwise hasCompleted is false, 0 is returned and the open keeps running in the
-        /// background with its result unused.
+        /// background; the session it opens is closed when it finishes.
         /// </summary>
         public virtual int SiclOpen(string siclAddress, TimeSpan timeout, out bool hasCompleted)
         {
@@ -496,6 +497,13 @@ namespace ConnectionExpert.Server.Components.IO
                 // EndInvoke is reached only when the work has finished, so it does not block. The
                 // inner SiclOpen catches its own exceptions, so nothing is rethrown here.
                 result = asyncCallback.EndInvoke(asyncResult);
+                asyncResult.AsyncWaitHandle.Close();
+            }
+            else
+            {
+                ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle,
+                    (state, timedOut) => { SiclClose(asyncCallback.EndInvoke(asyncResult)); asyncResult.AsyncWaitHandle.Close(); },
+                    null, Timeout.Infinite, true);
             }
             return result;
         }
