@@ -28,6 +28,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
 
         private void DoRequestIviDriversUpdate(RequestContext context)
         {
+            var responded = false;
             try
             {
                 if (context == null)
@@ -43,12 +44,14 @@ namespace ConnectionExpert.Server.Components.IviDriver
 
                 mLogger.LogDebug("Start to discover drivers");
                 context.Response(null);
+                responded = true;
                 driverObserver.DriverUpdateRequest();
             }
             catch (Exception ex)
             {
                 ex.Handle(mLogger, "Error requesting driver update.");
-                context.Response(null, "Error requesting driver update.");
+                if (!responded)
+                    context.Response(null, "Error requesting driver update.");
             }
         }
 
