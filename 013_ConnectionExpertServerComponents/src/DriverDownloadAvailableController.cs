@@ -9,7 +9,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
 {
     public class DriverDownloadAvailableController : WebUpdate<DriverDownloadModel>, IDriverDownloadAvailableController, IInternalAgent
     {
-        private const string DefaultDownloadInfoUrl = @"http://www.driverinfo.example/find/driverversioninfo";
+        private const string DefaultDownloadInfoUrl = @"https://www.driverinfo.example/find/driverversioninfo";
  
         public DriverDownloadAvailableController(INonconfigDataStore nonconfigDataManager, ILoggerFactory loggerFactory)
 			: base(nonconfigDataManager, loggerFactory, "DriverUpdateChecksDisabled")
