@@ -209,6 +209,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
 
                 try
                 {
+                    Drivers.Clear();
                     IviConfig config = new IviConfig();
 
                     if (!string.IsNullOrWhiteSpace(ConfigStorePath))
@@ -310,7 +311,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
 
             // If the path is fully qualified then the StandardDriverPaths does not apply
             if( Path.IsPathRooted( modulePath ) )
-                return GetDriverVersionFromDriver(modulePath);
+                return File.Exists( modulePath ) ? GetDriverVersionFromDriver(modulePath) : string.Empty;
 
             foreach( var path in StandardDriverPaths )
             {
@@ -384,7 +385,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
             if (!string.IsNullOrEmpty(mIviNetDriverFolder32) && FrameworkMapping.TryGetValue(moduleName.Framework, out frameworkFolder))
             {
                 var parentDirInfo = new DirectoryInfo(Path.Combine(mIviNetDriverFolder32, Framework32));
-                var frameworkFolderInfo = parentDirInfo.GetDirectories().FirstOrDefault(x => x.Name.StartsWith(frameworkFolder));
+                var frameworkFolderInfo = parentDirInfo.Exists ? parentDirInfo.GetDirectories().FirstOrDefault(x => x.Name.StartsWith(frameworkFolder)) : null;
                 if (frameworkFolderInfo != null)
                 {
                     if (frameworkFolderInfo.GetFiles("*.dll", SearchOption.AllDirectories).Any(x => x.Name.Equals(string.Format("{0}.{1}.dll", moduleName.Namespace, moduleName.Framework), StringComparison.InvariantCultureIgnoreCase)))
@@ -403,7 +404,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
             if (!string.IsNullOrEmpty(mIviNetDriverFolder64) && FrameworkMapping.TryGetValue(moduleName.Framework, out frameworkFolder))
             {
                 var parentDirInfo = new DirectoryInfo(Path.Combine(mIviNetDriverFolder64, Framework64));
-                var frameworkFolderInfo = parentDirInfo.GetDirectories().FirstOrDefault(x => x.Name.StartsWith(frameworkFolder));
+                var frameworkFolderInfo = parentDirInfo.Exists ? parentDirInfo.GetDirectories().FirstOrDefault(x => x.Name.StartsWith(frameworkFolder)) : null;
                 if (frameworkFolderInfo != null)
                 {
                     if (frameworkFolderInfo.GetFiles("*.dll", SearchOption.AllDirectories).Any(x => x.Name.Equals(string.Format("{0}.{1}.dll", moduleName.Namespace, moduleName.Framework), StringComparison.InvariantCultureIgnoreCase)))

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Keysight.CommunicationsFabric.Protocol;
@@ -45,6 +46,39 @@ namespace Components.Tests
             Assert.Equal("/opt/scope/", scope["Path"]);
             Assert.Equal("Open panel", scope["Label"]);
             Assert.Equal("scope1", scope["ModelNumber"]);
+        }
+
+        [Fact]
+        public void ADriverWhoseModuleFileIsMissingIsListedWithoutAVersion()
+        {
+            var store = Path.Combine(mServer.IviRoot, "Data", "IviConfigurationStore.xml");
+            var saved = File.ReadAllText(store);
+            var written = File.GetLastWriteTimeUtc(store);
+            try
+            {
+                File.WriteAllText(store, saved.Replace("</IviConfigStore>", "<IviSoftwareModule><Name>Gone</Name><ProgID>gone</ProgID>" +
+                    "<ModulePath64>/opt/gone/gone.dll</ModulePath64><SupportedInstrumentModels>GONE1</SupportedInstrumentModels>" +
+                    "<IviPublishedAPI><Name>IviDmm</Name><Type>IVI-C</Type></IviPublishedAPI></IviSoftwareModule></IviConfigStore>"));
+                File.SetLastWriteTimeUtc(store, written); // left to the request below, not to the store's watcher
+
+                ArgMap update = null;
+                var received = new ManualResetEvent(false);
+                mServer.Server.Subscribe("DriverUpdates", (topic, data) =>
+                {
+                    if (((ArgList)data["IviDrivers"]).Cast<ArgMap>().Any(d => (string)d["ModelNumber"] == "GONE1")) { update = data; received.Set(); }
+                });
+
+                Assert.Empty(mServer.Server.Call("Ace-RequestIviDriversUpdate"));
+                Assert.True(received.WaitOne(10000), "no DriverUpdates published with the driver");
+                var drivers = ((ArgList)update["IviDrivers"]).Cast<ArgMap>().ToList();
+                Assert.Equal(new[] { "DMM100", "DMM200", "GONE1" }, drivers.Select(d => (string)d["ModelNumber"]));
+                Assert.Equal("", drivers[2]["Version"]);
+            }
+            finally
+            {
+                File.WriteAllText(store, saved);
+                File.SetLastWriteTimeUtc(store, written);
+            }
         }
 
         [Fact]
