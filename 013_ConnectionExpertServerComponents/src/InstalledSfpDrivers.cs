@@ -163,7 +163,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
 
                             foreach (string executableName in RegAccessor.GetSubKeyNames(sfpKey))
                             {
-                                RegistryKey sfpVersionKey = RegAccessor.OpenSubKey(sfpKey, executableName);
+                                using (RegistryKey sfpVersionKey = RegAccessor.OpenSubKey(sfpKey, executableName))
                                 if (sfpVersionKey != null)
                                 {
                                     var modelSizes = new RawSfpModel();
