@@ -118,13 +118,13 @@ namespace ConnectionExpert.Server.Components.IviDriver
                             using (var executableKey = RegAccessor.OpenSubKey(vendorKey, ExecutableKeyName))
                             {
                                 if (executableKey == null)
-                                    throw new ApplicationException("Bad SFP registration; Executable key is missing");
+                                    continue;
                                 executableName = RegAccessor.GetValue(executableKey, ExecutableNameValueName, string.Empty);
                                 if (executableName.Length == 0)
-                                    throw new ApplicationException("Bad SFP registration; Executable Name is missing");
+                                    continue;
                                 installDir = RegAccessor.GetValue(executableKey, InstallDirValueName, string.Empty);
                                 if (installDir.Length == 0)
-                                    throw new ApplicationException("Bad SFP registration; InstallDir is missing");
+                                    continue;
 
                                 version = RegAccessor.GetValue(executableKey, VersionValueName, string.Empty);
                                 invocationParameters = RegAccessor.GetValue(executableKey, InvocationParametersValueName, string.Empty);
