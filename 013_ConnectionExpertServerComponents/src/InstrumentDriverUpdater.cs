@@ -49,7 +49,7 @@ namespace ConnectionExpert.Server.Components.IviDriver
                     driverInfo.ForEach(x => { package.Drivers.Add(x); });
                 }
 
-                if (driverInfo != null && driverInfo.Any())
+                if (driverInfo != null)
                 {
                     var first = driverInfo.FirstOrDefault();
                     var sfps = agent.GetAllSfpDrivers();
