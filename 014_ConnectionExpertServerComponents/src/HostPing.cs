@@ -14,10 +14,12 @@ namespace ConnectionExpert.Server.Components.LAN
             // Sending ICMP echo to determine if a host is up
             try
             {
-                var pingSender = new Ping();
-                PingReply pingReply = pingSender.Send(host, timeout);
+                using (var pingSender = new Ping())
+                {
+                    PingReply pingReply = pingSender.Send(host, timeout);
 
-                return (pingReply.Status == IPStatus.Success);
+                    return (pingReply.Status == IPStatus.Success);
+                }
             }
             catch (Exception)
             {
