@@ -702,7 +702,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 			string ipOrHost = string.Empty;
 			string fullUrl = string.Empty;
 
-			if (interPath.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase))
+			if (interPath.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase) || interPath.StartsWith("https:", StringComparison.InvariantCultureIgnoreCase))
 			{
 				fullUrl = interPath;
 			}

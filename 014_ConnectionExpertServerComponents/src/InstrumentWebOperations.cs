@@ -62,7 +62,7 @@ namespace ConnectionExpert.Server.Components.LAN
             string ipAddress = string.Empty;
 
             string cannonicalAddress = string.Empty;
-            if (host.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase))
+            if (host.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase) || host.StartsWith("https:", StringComparison.InvariantCultureIgnoreCase))
             {
                 cannonicalAddress = host;
             }
