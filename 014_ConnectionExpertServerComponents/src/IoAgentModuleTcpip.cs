@@ -754,8 +754,7 @@ namespace ConnectionExpert.Server.Components.LAN
 
             if (element != null && element is ModelDeviceTcpip && !String.IsNullOrEmpty(element.VisaName))
             {
-                string tmp;
-                mVerifyList.TryTake(out tmp);
+                RemoveFromVerifyList(element.VisaName);
             }
 
             stopwatch.Stop();
@@ -773,6 +772,27 @@ namespace ConnectionExpert.Server.Components.LAN
                 mLogger.LogInformation($"Verify for {element.ToString()} took {stopwatch.ElapsedMilliseconds} mSec!!!");
             }
             return verifiedElement;
+        }
+
+        private static void RemoveFromVerifyList(string name)
+        {
+            lock (mVerifyList)
+            {
+                var others = new List<string>();
+                string item;
+                while (mVerifyList.TryTake(out item))
+                {
+                    if (item == name)
+                    {
+                        break;
+                    }
+                    others.Add(item);
+                }
+                foreach (var other in others)
+                {
+                    mVerifyList.Add(other);
+                }
+            }
         }
 
         private ModelElement DoVerifyInternal(ModelElement element, IInstrumentRepository model)
@@ -983,12 +1003,12 @@ namespace ConnectionExpert.Server.Components.LAN
 
                 PropagateStaticAndMdnsData(elementCopy, model);
 
-                if (!device.Failed)
+                if (!elementCopy.Failed)
                 {
                     if (NetworkInterface.GetIsNetworkAvailable() == false)
                     {
-                        device.Failed = true;
-                        device.FailedReason = "No LAN access is available.";
+                        elementCopy.Failed = true;
+                        elementCopy.FailedReason = "No LAN access is available.";
                     }
                 }
 
@@ -1163,11 +1183,10 @@ namespace ConnectionExpert.Server.Components.LAN
                 while (needIdAdjust == true)
                 {
                     needIdAdjust = false;
+                    newVisaId = string.Format("{0}{1}", visaId, interfaceIdCounter);
+                    newSiclId = string.Format("{0}{1}", sicl, interfaceIdCounter);
                     foreach (var i in interfaces)
                     {
-                        newVisaId = string.Format("{0}{1}", visaId, interfaceIdCounter);
-                        newSiclId = string.Format("{0}{1}", sicl, interfaceIdCounter);
-
                         if (i.VisaInterfaceId.Equals(newVisaId) || i.SiclInterfaceId.Equals(newSiclId))
                         {
                             needIdAdjust = true;
@@ -1397,7 +1416,10 @@ namespace ConnectionExpert.Server.Components.LAN
                     }
                     else
                     {
-                        result.Add(device);
+                        if (!result.Contains(device))
+                        {
+                            result.Add(device);
+                        }
                     }
                 }
             }
@@ -1725,14 +1747,17 @@ namespace ConnectionExpert.Server.Components.LAN
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(myUri);
                 httpRequest.Timeout = timeoutMs;
                 httpRequest.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.BypassCache);
-                HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse();
-                if (httpResponse != null && httpResponse.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse())
                 {
-                    result = true;
+                    if (httpResponse != null && httpResponse.StatusCode == HttpStatusCode.OK)
+                    {
+                        result = true;
+                    }
                 }
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Dispose();
                 result = false; 
             }
             return result;
@@ -2005,43 +2030,61 @@ namespace ConnectionExpert.Server.Components.LAN
             {
                 IIORemoteClientFactory iorcFactory = mServiceProvider.GetService<IIORemoteClientFactory>();
                 IIORemoteClient iorc = iorcFactory.GetRemoteKeysightVisaClient();                
-                if (iorc != null)
+                try
                 {
-                    mLogger.LogInformation($"*IDN? query to {visaAddress}.");
-
-                    iorc.SetUseKeysightVisa(true);
-
-                    int status = -1073807298;
-                    int resourceManagerHandle;
-                    status = iorc.ViOpenDefaultRM(out resourceManagerHandle);
-                    if (status >= VisaStatus.Success)
+                    if (iorc != null)
                     {
-                        int handle;
-                        status = iorc.ViOpen(resourceManagerHandle, visaAddress, (int)VisaAccessMode.None, 0, out handle);
-                        if (status >= VisaStatus.Success)
+                        mLogger.LogInformation($"*IDN? query to {visaAddress}.");
+
+                        iorc.SetUseKeysightVisa(true);
+
+                        int status = -1073807298;
+                        int resourceManagerHandle;
+                        status = iorc.ViOpenDefaultRM(out resourceManagerHandle);
+                        try
                         {
-                            iorc.ViSetAttribute(handle, VisaNative.VI_ATTR_TMO_VALUE, (int)5000);
-                            // true causes *IDN? to be transmitted with a trailing <LF> 
-                            // charactor when doing socket / raw TCP types
-                            deviceData.ReadAndParseIdnStringData(iorc, handle, visaAddress, useTermChar);
-                            iorc.ViClose(handle);
-                            if (!String.IsNullOrEmpty(deviceData.Manufacturer) && (String.IsNullOrEmpty(deviceData.FirmwareRevision)))
+                            if (status >= VisaStatus.Success)
                             {
-                                deviceData.FirmwareRevision = "<Unknown Revision>";
+                                int handle;
+                                status = iorc.ViOpen(resourceManagerHandle, visaAddress, (int)VisaAccessMode.None, 0, out handle);
+                                if (status >= VisaStatus.Success)
+                                {
+                                    try
+                                    {
+                                        iorc.ViSetAttribute(handle, VisaNative.VI_ATTR_TMO_VALUE, (int)5000);
+                                        // true causes *IDN? to be transmitted with a trailing <LF> 
+                                        // charactor when doing socket / raw TCP types
+                                        deviceData.ReadAndParseIdnStringData(iorc, handle, visaAddress, useTermChar);
+                                    }
+                                    finally
+                                    {
+                                        iorc.ViClose(handle);
+                                    }
+                                    if (!String.IsNullOrEmpty(deviceData.Manufacturer) && (String.IsNullOrEmpty(deviceData.FirmwareRevision)))
+                                    {
+                                        deviceData.FirmwareRevision = "<Unknown Revision>";
+                                    }
+                                }
+                                else
+                                {
+                                    deviceData.FailedReason = "viOpen failed with status " + VisaBase.StatusToString(status);
+                                }
+                            }
+                            else
+                            {
+                                deviceData.FailedReason = "viOpenDefaultRM failed with status " + VisaBase.StatusToString(status);
                             }
                         }
-                        else
+                        finally
                         {
-                            deviceData.FailedReason = "viOpen failed with status " + VisaBase.StatusToString(status);
+                            iorc.ViClose(resourceManagerHandle);
                         }
                     }
-                    else
-                    {
-                        deviceData.FailedReason = "viOpenDefaultRM failed with status " + VisaBase.StatusToString(status);
-                    }
-                    iorc.ViClose(resourceManagerHandle);
                 }
-                iorcFactory.UngetRemoteClient(iorc);
+                finally
+                {
+                    iorcFactory.UngetRemoteClient(iorc);
+                }
             }
             catch (Exception ex)
             {
