@@ -55,8 +55,10 @@ namespace ConnectionExpert.Server.Components.LAN
             try
             {
                 foreach (var alias in mConfigDataStore.GetConfigData().AllAliases().
-                    Where(x => x.VisaId.ToLower().StartsWith("tcpip")))
+                    Where(x => x.VisaId != null && x.VisaId.ToLower().StartsWith("tcpip")))
                 {
+                    try
+                    {
                     ProtocolInfo protocol;
                     if (GetInfo(alias, out protocol))
                     {
@@ -72,6 +74,11 @@ namespace ConnectionExpert.Server.Components.LAN
                             var @new = mEngine.ConstructElementFromRepresentation("LAN instrument", "IoAgentTcpip", parameters);
                             mEngine.Update(new WorkItem(@new));
                         }
+                    }
+                    }
+                    catch(Exception ex)
+                    {
+                        mLogger.LogDebug(ex.Message + Environment.NewLine + ex.StackTrace);
                     }
                 }
             }
@@ -143,7 +150,7 @@ namespace ConnectionExpert.Server.Components.LAN
                     protocolInfo.HostnameOrIp = vxiMatch.Groups["address"].Value;
                     protocolInfo.RemoteName = vxiMatch.Groups["remote"].Value;
                 }
-                result = true;
+                result = result && !string.IsNullOrEmpty(protocolInfo.HostnameOrIp);
             }
             catch(Exception ex)
             {
