@@ -125,6 +125,7 @@ namespace ConnectionExpert.Server.Components.LAN
         public void Dispose()
         {
             StopMonitor();
+            mPhantomWatcherStopEvent.Set();
         }
 
         private static object s_eventLockObject = new object();
