@@ -319,7 +319,7 @@ namespace ConnectionExpert.Server.Components.LAN
 
             XmlNodeList networkInterfaces = GetNodes(device, NetworkElement);
 
-            if (networkInterfaces == null)
+            if (networkInterfaces == null || networkInterfaces.Count == 0)
             {
                 networkInterfaces = GetNodes(device, NetworkElement2);
             }

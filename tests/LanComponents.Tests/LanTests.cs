@@ -108,9 +108,9 @@ namespace LanComponents.Tests
 
         public LxiPage(string manufacturer, string model, string serial, string firmware, params string[] addresses)
         {
-            string xml = "<LXIDevice><Manufacturer>" + manufacturer + "</Manufacturer><Model>" + model + "</Model><SerialNumber>" + serial +
-                         "</SerialNumber><FirmwareRevision>" + firmware + "</FirmwareRevision><Interface InterfaceType=\"LXI\" IPType=\"IPv4\">" +
-                         string.Concat(addresses.Select(a => "<InstrumentAddressString>" + a + "</InstrumentAddressString>")) + "</Interface></LXIDevice>";
+            Func<string> xml = () => "<LXIDevice><Manufacturer>" + manufacturer + "</Manufacturer><Model>" + model + "</Model><SerialNumber>" + serial +
+                         "</SerialNumber><FirmwareRevision>" + firmware + "</FirmwareRevision><" + InterfaceElement + " InterfaceType=\"LXI\" IPType=\"IPv4\">" +
+                         string.Concat(addresses.Select(a => "<InstrumentAddressString>" + a + "</InstrumentAddressString>")) + "</" + InterfaceElement + "></LXIDevice>";
             mListener.Prefixes.Add("http://+:80/");
             mListener.Start();
             Task.Run(() =>
@@ -121,13 +121,16 @@ namespace LanComponents.Tests
                     try { context = mListener.GetContext(); } catch (Exception) { return; }
                     string path = context.Request.Url.AbsolutePath;
                     context.Response.StatusCode = path == "/" || path == "/lxi/identification" ? 200 : 404;
-                    byte[] body = Encoding.UTF8.GetBytes(path == "/lxi/identification" ? xml : "");
+                    byte[] body = Encoding.UTF8.GetBytes(path == "/lxi/identification" ? xml() : "");
                     context.Response.ContentType = "text/xml";
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
             });
         }
+
+        /// <summary>The element the page lists the network interface in: Interface, or the older NetworkInterface.</summary>
+        public string InterfaceElement { get; set; } = "Interface";
 
         public void Dispose()
         {
@@ -206,6 +209,19 @@ namespace LanComponents.Tests
                 mOut.WriteLine(snapshot);
                 Assert.Contains("TCPIP0::localhost::inst0::INSTR", snapshot);
                 mServer.Delete(listed);
+            }
+        }
+
+        /// An identification page that lists its addresses in a NetworkInterface element verifies the instrument too.
+        [Fact]
+        public void LanInstrumentWhosePageUsesNetworkInterfaceIsVerified()
+        {
+            using (new LxiPage("Acme", "LX" + Guid.NewGuid().ToString("N").Substring(0, 6), "SN43", "1.2", "TCPIP::127.0.0.1::inst0::INSTR") { InterfaceElement = "NetworkInterface" })
+            {
+                var parameters = mServer.AddParameters(LanAgent, "LAN instrument", new Dictionary<string, string> { { "TcpipHostName", "localhost" } });
+                var verify = mServer.Call("Ace-VerifyDeviceManually", mServer.Request(LanAgent, "LAN instrument", parameters));
+                mOut.WriteLine(JsonConvert.SerializeObject(verify));
+                Assert.Equal(KnownConstants.DisplayState_Verified, verify.GetString("VerifyStatus"));
             }
         }
 
