@@ -78,7 +78,7 @@ namespace ConnectionExpert.Server.Components.LAN
         {
             if (path.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase))
             {
-                path = path.ToLower().Replace("http:", "https:");
+                path = "https:" + path.Substring("http:".Length);
             }
 
             return this.ConnectAndGet(path, timeout);
@@ -94,7 +94,7 @@ namespace ConnectionExpert.Server.Components.LAN
         {
             if (path.StartsWith("https:", StringComparison.InvariantCultureIgnoreCase))
             {
-                path = path.ToLower().Replace("https:", "http:");
+                path = "http:" + path.Substring("https:".Length);
             }
 
             return this.ConnectAndGet(path, timeout);
