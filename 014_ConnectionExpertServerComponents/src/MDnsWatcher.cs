@@ -59,6 +59,10 @@ namespace ConnectionExpert.Server.Components.LAN
                         if (_interface.AutoDiscoverDevices)
                         {
                             WaitForStaticDeviceVerificationSuccess();
+                            if (!s_monitoring)
+                            {
+                                return;
+                            }
                             StartMdns();
                             mLogger.LogInformation("mDNS Monitoring has started. Registered for service change events.");
                         }
@@ -273,9 +277,6 @@ namespace ConnectionExpert.Server.Components.LAN
             LxiMdnsServiceChangedEventArgs args
             )
         {
-            string serviceName = args.Service.ServiceName;
-            int adapterIndex = args.AdapterIndex;
-
             if (args == null || args.Service == null || (
                 String.IsNullOrEmpty(args.Service.HostName)
                 && String.IsNullOrEmpty(args.Service.HostIpAddress))
@@ -283,6 +284,9 @@ namespace ConnectionExpert.Server.Components.LAN
             {
                 return;
             }
+
+            string serviceName = args.Service.ServiceName;
+            int adapterIndex = args.AdapterIndex;
 
             mDNSRecord record = mDNSRecord.CreateInstance(
                 serviceName,
@@ -471,12 +475,12 @@ namespace ConnectionExpert.Server.Components.LAN
         private void WatchAutoDiscoverDevices()
         {
             GetDefaultInterface();
-            bool autoDiscover = _interface.AutoDiscoverDevices;
+            bool autoDiscover = _interface != null && _interface.AutoDiscoverDevices;
 
             while (s_monitoring)
             {
                 GetDefaultInterface();
-                var current_auto_discover = _interface.AutoDiscoverDevices;
+                var current_auto_discover = _interface != null ? _interface.AutoDiscoverDevices : autoDiscover;
                 if (autoDiscover != current_auto_discover)
                 {
                     autoDiscover = current_auto_discover;
@@ -532,7 +536,7 @@ namespace ConnectionExpert.Server.Components.LAN
                 // Wait for 'All Static Devices Verified' message.
                 if (unverifiedDevices != null && unverifiedDevices.Count > 0)
                 {
-                    System.Threading.Thread.Sleep(200);
+                    System.Threading.Monitor.Wait(s_eventLockObject, 200);
                     totalTme += 200;
                     unverifiedDevices.Clear();
                 }
