@@ -9,6 +9,8 @@ namespace ConnectionExpert.Server.Components.LAN
         private List<mDNSRecord> m_handledRecords;            // recently reported records that have been fully handled
         private List<mDNSRecord> m_queuedRecords;             // new records ready to be reported, but still waiting for more records
         private System.Threading.Timer m_timer;               // current timer, if any
+        private object m_timerToken;                          // identifies the current timer schedule, if any
+        private readonly object m_dueLock = new object();     // guards due state shared with timer callbacks
         private ManualResetEvent m_dueEvent;
         private int m_millisecondsDelay;
         #endregion
@@ -63,25 +65,31 @@ namespace ConnectionExpert.Server.Components.LAN
 
         private void SetDueTime(int millisecondsDueTime)
         {
-            IsDue = false;
-            // -1 kills existing timer, and doesn't create new one
-            if (millisecondsDueTime == -1)
+            lock (m_dueLock)
             {
-                // disable existing timer
-                if (m_timer != null)
+                IsDue = false;
+                // -1 kills existing timer, and doesn't create new one
+                if (millisecondsDueTime == -1)
                 {
-                    m_timer.Dispose();
-                    m_timer = null;
+                    // disable existing timer
+                    if (m_timer != null)
+                    {
+                        m_timer.Dispose();
+                        m_timer = null;
+                    }
+                    m_timerToken = null;
                 }
-            }
-            // any other value restarts or creates timer
-            else
-            {
-                if (m_timer == null)
+                // any other value restarts or creates timer
+                else
                 {
-                    m_timer = new System.Threading.Timer(OnTimer);
+                    if (m_timer != null)
+                    {
+                        m_timer.Dispose();
+                    }
+                    m_timerToken = new object();
+                    m_timer = new System.Threading.Timer(OnTimer, m_timerToken, Timeout.Infinite, -1);
+                    m_timer.Change(millisecondsDueTime, -1);
                 }
-                m_timer.Change(millisecondsDueTime, -1);
             }
         }
         #endregion
@@ -106,7 +114,15 @@ namespace ConnectionExpert.Server.Components.LAN
         /// <param name="unusedContext"></param>
         private void OnTimer(object unusedContext)
         {
-            IsDue = true;
+            lock (m_dueLock)
+            {
+                // ignore a callback from a timer that has since been rescheduled or stopped
+                if (unusedContext != m_timerToken)
+                {
+                    return;
+                }
+                IsDue = true;
+            }
             m_dueEvent.Set();
         }
         #endregion
