@@ -20,6 +20,7 @@ namespace ConnectionExpert.Server.Components.LAN {
 		Timer mWatchTimer;
 
 		Dictionary<string, ModelDeviceTcpip> _nonVxiPmapResponders = new Dictionary<string, ModelDeviceTcpip>(StringComparer.OrdinalIgnoreCase);
+		private readonly object _nonVxiPmapRespondersLock = new object();
 
 		public Vxi11Watcher(IServiceProvider serviceProvider, IInstrumentRepository model, IInstrumentDiscoveryEngine engine, ILoggerFactory loggerFactory) {
 			if (model == null) {
@@ -246,26 +247,28 @@ namespace ConnectionExpert.Server.Components.LAN {
 				return pmapResponders.ToArray();
 			}
 
-			MarkInModelDevices(devices, model);
-			PruneNonresponders(devices);
+			lock (_nonVxiPmapRespondersLock) {
+				MarkInModelDevices(devices, model);
+				PruneNonresponders(devices);
 
-			foreach (var dev in devices) {
-				ModelDeviceTcpip tcpipDevice = dev as ModelDeviceTcpip;
-				// these did not respond before, so mark them as failed
-				if (_nonVxiPmapResponders.ContainsKey(tcpipDevice.IpAddressString)) {
-					tcpipDevice.Failed = true;
-					tcpipDevice.FailedReason = "No VXI-11 probe response from Pmap Candidate.";
+				foreach (var dev in devices) {
+					ModelDeviceTcpip tcpipDevice = dev as ModelDeviceTcpip;
+					// these did not respond before, so mark them as failed
+					if (_nonVxiPmapResponders.ContainsKey(tcpipDevice.IpAddressString)) {
+						tcpipDevice.Failed = true;
+						tcpipDevice.FailedReason = "No VXI-11 probe response from Pmap Candidate.";
+					}
 				}
-			}
 
-			hw.UninitializeDll();
+				hw.UninitializeDll();
 
-			foreach (ModelDeviceTcpip dev in devices) {
-				if (!dev.Failed) {
-					pmapResponders.Add(dev);
-				}
-				else if (!_nonVxiPmapResponders.ContainsKey(dev.IpAddressString)) {
-					_nonVxiPmapResponders.Add(dev.IpAddressString, dev);
+				foreach (ModelDeviceTcpip dev in devices) {
+					if (!dev.Failed) {
+						pmapResponders.Add(dev);
+					}
+					else if (!_nonVxiPmapResponders.ContainsKey(dev.IpAddressString)) {
+						_nonVxiPmapResponders.Add(dev.IpAddressString, dev);
+					}
 				}
 			}
 
