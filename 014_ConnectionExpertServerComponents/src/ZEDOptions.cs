@@ -40,7 +40,7 @@ namespace ConnectionExpert.Server.Components.LAN
 
             if (retVal != 0)
             {
-                return new ZEDOptionsModel();
+                throw new ExternalException("Failed to read server configuration.", retVal);
             }
 
             return JsonConvert.DeserializeObject<ZEDOptionsModel>(sb.ToString());
