@@ -141,6 +141,7 @@ namespace ConnectionExpert.Server.Components.LAN
                 }
                 catch (FormatException)
                 {
+                    throw;
                 }
             }
         }
