@@ -25,6 +25,7 @@ namespace ConnectionExpert.Server.Components.LAN
         private string _visaName = String.Empty;
         private string _siclAddress = String.Empty;
         private ModelElement _visaNameParent;
+        private ModelElement _siclAddressParent;
 
         public static string DetailsSourceNone
         { get { return DetailsSourceEnum.Unknown.ToString(); } }
@@ -192,9 +193,10 @@ namespace ConnectionExpert.Server.Components.LAN
         {
             get
             {
-                if (string.IsNullOrEmpty(_siclAddress))
+                if (!ReferenceEquals(_siclAddressParent, Parent) || string.IsNullOrEmpty(_siclAddress))
                 {
                     _siclAddress = BuildSiclAddress();
+                    _siclAddressParent = Parent;
                 }
 
                 return _siclAddress;
