@@ -114,6 +114,30 @@ namespace PxiServer.Tests
             }
         }
 
+        /// With two chassis in the chassis number file, a mapping that swaps their numbers swaps them; one that gives a
+        /// chassis the number the other keeps is refused and leaves the file as it was.
+        [Fact]
+        public void RenumberChassisSwapsTwoChassisAndRefusesADuplicateNumber()
+        {
+            var file = XDocument.Load(PxiServerFixture.ChassisFile);
+            var second = new XElement(file.Root.Element("Chassis"));
+            second.SetAttributeValue("Chassis_Num", 2);
+            second.SetAttributeValue("Serial_Num", "MY00PXI20");
+            file.Root.Add(second);
+            file.Save(PxiServerFixture.ChassisFile);
+
+            var swap = new RawChassisRenumberModel();
+            swap.NumberMappings[1] = 2;
+            swap.NumberMappings[2] = 1;
+            Assert.True(mServer.Call<OperationSession>("Ace-RenumberChassis", swap, 60000).IsValid);
+            Assert.Equal(new[] { 2, 1 }, ChassisNumbersInFile());
+
+            var duplicate = new RawChassisRenumberModel();
+            duplicate.NumberMappings[2] = 1;
+            Assert.Contains("already used", Assert.Throws<InvalidOperationException>(() => mServer.Send("Ace-RenumberChassis", duplicate)).Message);
+            Assert.Equal(new[] { 2, 1 }, ChassisNumbersInFile());
+        }
+
         [Fact]
         public void DeleteChassisRemovesItFromTheChassisNumberFile()
         {

@@ -93,19 +93,26 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             {
                 var chassisList = ReadChassisNumberFile(_renumberFilePath);
 
-                foreach (var item in numberMapping)
+                var targets = numberMapping
+                    .Select(item => new { Chassis = chassisList.FirstOrDefault(x => x.ChassisNumber == item.Key), item.Value })
+                    .Where(t => t.Chassis != null)
+                    .ToList();
+                foreach (var t in targets)
                 {
-                    var chassis = chassisList.FirstOrDefault(x => x.ChassisNumber == item.Key);
-                    if (chassis != null)
-                    {
-                        chassis.ChassisNumber = item.Value;
-                    }
+                    t.Chassis.ChassisNumber = t.Value;
+                }
+                if (targets.Any(t => chassisList.Count(x => x.ChassisNumber == t.Value) > 1))
+                {
+                    errorMsg.AppendLine("New chassis number is already used by another chassis.");
+                    mLogger.LogError(errorMsg.ToString());
+                    return errorMsg.ToString();
                 }
                 WriteChassisNumberFile(chassisList, _renumberFilePath);
             }
             catch (Exception ex)
             {
                 ex.Handle(mLogger, "");
+                errorMsg.AppendLine("Error trapped reading or writing the chassis number file.");
             }
 
             return errorMsg.ToString();
@@ -225,16 +232,23 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
 
             xDocument.Save(path);
 
-            using (var eventWaitHandle = EventWaitHandle.OpenExisting("Global\\__KeysightChassisNumChange_20170214", EventWaitHandleRights.FullControl))
+            try
             {
-                if (eventWaitHandle != null)
+                using (var eventWaitHandle = EventWaitHandle.OpenExisting("Global\\__KeysightChassisNumChange_20170214", EventWaitHandleRights.FullControl))
                 {
-                    if (eventWaitHandle.Set())
+                    if (eventWaitHandle != null)
                     {
-                        mLogger.LogInformation("Chassis number changed event is signaled.");
+                        if (eventWaitHandle.Set())
+                        {
+                            mLogger.LogInformation("Chassis number changed event is signaled.");
+                        }
+                        eventWaitHandle.Close();
                     }
-                    eventWaitHandle.Close();
                 }
+            }
+            catch (Exception e)
+            {
+                mLogger.LogWarning("Chassis number changed event could not be signaled: " + e.Message);
             }
         }
     }
