@@ -92,6 +92,11 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
         /// and any public method loads it on demand.
         /// </summary>
         private static IntPtr driverHandle = IntPtr.Zero;
+        /// <summary>
+        /// Guards loading and freeing of the shared handle and counts the undisposed instances.
+        /// </summary>
+        private static readonly object driverLock = new object();
+        private static int driverUsers = 0;
 
         
         #region constructor
@@ -119,6 +124,10 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
 
             //Create local mutext thread-safe lock
             _mutex_lock = new Mutex();
+            lock (driverLock)
+            {
+                driverUsers++;
+            }
         }
         #endregion
 
@@ -180,20 +189,46 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
                 _searchForChassis = null;
                 _getChassisInfo = null;
                 _identifyIngotChassis = null;
+                if (_mutex_lock != null)
+                {
+                    _mutex_lock.Close();
+                    lock (driverLock)
+                    {
+                        driverUsers--;
+                    }
+                }
                 _mutex_lock = null;
             }
-            // Runs whether or not disposing is true. Because the handle is static, resetting it to
-            // zero makes the next public call on any instance load the library again.
-            if (driverHandle != IntPtr.Zero)
+            // Runs whether or not disposing is true, but frees only once no undisposed instance
+            // remains. Because the handle is static, resetting it to zero makes the next public
+            // call on any instance load the library again.
+            lock (driverLock)
             {
-                WinApi.FreeLibrary(driverHandle);
-                driverHandle = IntPtr.Zero;
+                if (driverHandle != IntPtr.Zero && driverUsers <= 0)
+                {
+                    WinApi.FreeLibrary(driverHandle);
+                    driverHandle = IntPtr.Zero;
+                }
             }
         }
 
         #endregion
 
         #region private helper methods
+
+        /// <summary>
+        /// Loads the shared library under the static lock if it is not loaded yet.
+        /// </summary>
+        private void LoadDriverOnce()
+        {
+            lock (driverLock)
+            {
+                if (driverHandle == IntPtr.Zero)
+                {
+                    driverHandle = WinApi.LoadLibrary(GetIngotLibraryPath());
+                }
+            }
+        }
 
         /// <summary>
         /// Reads the library location from a string value under a fixed key in HKEY_LOCAL_MACHINE.
@@ -400,7 +435,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             // driver step below is skipped.
             if (driverHandle == IntPtr.Zero)
             {
-                driverHandle = WinApi.LoadLibrary(GetIngotLibraryPath());
+                LoadDriverOnce();
             }
             // Requires a positive handle value, so both zero and any negative value stop all
             // driver calls.
@@ -551,7 +586,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             result = INGMSI_ERROR_UNKNOWN;
             if (driverHandle == IntPtr.Zero)
             {
-                driverHandle = WinApi.LoadLibrary(GetIngotLibraryPath());
+                LoadDriverOnce();
             }
             if (driverHandle != IntPtr.Zero && driverHandle.ToInt64() > 0)
             {
@@ -641,7 +676,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             result = INGMSI_ERROR_UNKNOWN;
             if (driverHandle == IntPtr.Zero)
             {
-                driverHandle = WinApi.LoadLibrary(GetIngotLibraryPath());
+                LoadDriverOnce();
             }
             if (driverHandle != IntPtr.Zero && driverHandle.ToInt64() > 0)
             {
@@ -779,7 +814,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             result = INGMSI_ERROR_UNKNOWN;
             if (driverHandle == IntPtr.Zero)
             {
-                driverHandle = WinApi.LoadLibrary(GetIngotLibraryPath());
+                LoadDriverOnce();
             }
             if (driverHandle != IntPtr.Zero && driverHandle.ToInt64() > 0)
             {
