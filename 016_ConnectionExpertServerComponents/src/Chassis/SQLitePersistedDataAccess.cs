@@ -261,6 +261,10 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
                     {
                         Thread.Sleep(10);  // sleep 10 ms
                     }
+                    else
+                    {
+                        throw;
+                    }
                 }
             }
             m_logger.LogWarning("Executing ExecuteNonQueryWithMultiTry() times out.");
