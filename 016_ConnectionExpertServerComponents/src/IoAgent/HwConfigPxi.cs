@@ -334,7 +334,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 					// Accordingly, it is recommended to wait for a while.
 					Stopwatch sw = new Stopwatch();
 					sw.Start();
-					while (!File.Exists(iniFile) && sw.ElapsedMilliseconds < 60000)
+					while (_isBootTime && !File.Exists(iniFile) && sw.ElapsedMilliseconds < 60000)
 					{
 						Thread.Sleep(100);
 					}
@@ -397,6 +397,8 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 						mLogger.LogWarning("Failed to acquire globally shared mutex. But, still continues to do PXI discovery.");
 					}
 
+					try
+					{
 					List<int> intflist = new List<int>();
 
 					if (_deviceDictionary == null)
@@ -739,6 +741,9 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 						}
 					}
 
+					}
+					finally
+					{
 					// Release mutex
 					if (globalMutex != null && mutexSucceed == true)
 					{
@@ -751,6 +756,11 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 						{
 							mLogger.LogWarning("Releasing globally shared mutex handle raised an exception. Message: " + e.Message);
 						}
+					}
+					if (globalMutex != null)
+					{
+						globalMutex.Dispose();
+					}
 					}
 				}
 				else
