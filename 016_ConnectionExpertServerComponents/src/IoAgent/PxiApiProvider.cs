@@ -281,9 +281,14 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 
                     session.Status = "Reloading chassis...";
 
-                    SpinWait.SpinUntil(() => isDeleteFinished, 10000);
-                    
-                    session.Status = "Chassis has been reloaded successfully.";
+                    if (SpinWait.SpinUntil(() => isDeleteFinished, 10000))
+                    {
+                        session.Status = "Chassis has been reloaded successfully.";
+                    }
+                    else
+                    {
+                        session.Status = "Failed to reload chassis in 10 seconds.";
+                    }
                     Thread.Sleep(100); 
                     session.IsFinished = true;
                 }
@@ -527,9 +532,14 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 
                     session.Status = "Reloading chassis...";
 
-                    SpinWait.SpinUntil(() => isRediscoverFinished, 60000);
-
-                    session.Status = "Chassis has been reloaded successfully.";
+                    if (SpinWait.SpinUntil(() => isRediscoverFinished, 60000))
+                    {
+                        session.Status = "Chassis has been reloaded successfully.";
+                    }
+                    else
+                    {
+                        session.Status = "Failed to reload chassis in 60 seconds.";
+                    }
                     Thread.Sleep(500);  // Add delay to make sure the session is queried by UI
                     session.IsFinished = true;
                 }
@@ -703,27 +713,29 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
                 int resultCode = -1;
                 bool identifyCompleted = false;
 
-                if (!string.IsNullOrEmpty(chassisId))
-                {
-                    var response = new MetaDictionary();
-                    context.Response(response);
-                }
-                else
+                if (string.IsNullOrEmpty(chassisId))
                 {
                     context.Response(null, "Missing chassis id.");
+                    return;
                 }
 
                 Task.Factory.StartNew(() =>
                 {
-                    resultCode = chassisSvr.IdentifyIngotChassis(chassisId);
-                    identifyCompleted = true;
+                    try
+                    {
+                        resultCode = chassisSvr.IdentifyIngotChassis(chassisId);
+                    }
+                    finally
+                    {
+                        identifyCompleted = true;
+                    }
                 });
 
                 var session = new OperationSession();
                 session.Status = "Identifying...";
                 this.mSessionRepository.Register(session);
                 context.Response(session);
-                while (true)
+                for (int waited = 0; waited < 60000; waited += 100)
                 {
                     if (identifyCompleted)
                     {
