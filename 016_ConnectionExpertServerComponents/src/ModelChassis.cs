@@ -159,6 +159,8 @@ namespace ConnectionExpert.Server.Components.PXI
             newChassis.InterfaceNumber = this.InterfaceNumber;
             newChassis.Connected = this.Connected;
             newChassis.ChassisID = this.ChassisID;
+            newChassis.IsFpgaChassis = this.IsFpgaChassis;
+            newChassis.FpgaChassisState = this.FpgaChassisState;
         }
 
         #region Properties
