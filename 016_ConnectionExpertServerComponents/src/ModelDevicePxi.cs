@@ -115,8 +115,7 @@ namespace ConnectionExpert.Server.Components.PXI
             set
             {
                 SetProperty("OccupiedSlotList", value);
-                if (value.Length >= 3)
-                    IsMultiSlotsOccupied = true;
+                IsMultiSlotsOccupied = value.Length >= 3;
             }
         }
 
