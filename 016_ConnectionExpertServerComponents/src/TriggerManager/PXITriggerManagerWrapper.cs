@@ -129,8 +129,10 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                EventViewerWriteEntry("LoadTriggerInformation(): Exception is encountered when processing persistent trigger configuration. Error message=" + ex.Message, EventLogEntryType.Warning);
+                errorCode = TriggerManagerWrapperErrorCode.ErrorReadStaticDataFromFile;
                 
             }
 
@@ -248,12 +250,12 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                         }
                                         else // trigger client is another program
                                         {
-                                            if(resvData[i] > 0)
+                                            if(i < resvData.Count && resvData[i] > 0)
                                             {
                                                 tb.Errors[i] = Utility.ErrorCodeToString(TriggerManagerWrapperErrorCode.ErrorConflictStaticData);
                                             }
-                                            strResvData += resvData[i].ToString() + ",";
-                                            strRouteSrcData += routeSrcData[i].ToString() + ",";
+                                            strResvData += (i < resvData.Count ? resvData[i] : 0).ToString() + ",";
+                                            strRouteSrcData += (i < routeSrcData.Count ? routeSrcData[i] : 0).ToString() + ",";
                                         }
                                     }
                                     strResvData = strResvData.TrimEnd(new Char[] { ',' });
@@ -566,9 +568,10 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                 {
                     if (chassis != null)
                     {
-                        errorCode = SaveChassisTriggerDataToTriggerManager(chassis.ChassisNum, chassis.Vendor, chassis.Model, chassis.TrigBusList, out supportRouting);
-                        if (errorCode != TriggerManagerWrapperErrorCode.Success)
+                        TriggerManagerWrapperErrorCode chassisErrorCode = SaveChassisTriggerDataToTriggerManager(chassis.ChassisNum, chassis.Vendor, chassis.Model, chassis.TrigBusList, out supportRouting);
+                        if (chassisErrorCode != TriggerManagerWrapperErrorCode.Success)
                         {
+                            errorCode = chassisErrorCode;
                             EventViewerWriteEntry("SaveStaticTriggerConfigurationToTriggerManager---Error saving trigger configuration to trigger manager for chassis: "
                                                      + "chassis number=" + chassis.ChassisNum.ToString() + ", "
                                                      + "vendor=" + chassis.Vendor + ", "
