@@ -32,8 +32,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                     try
                     {
                         var fileVersion = FileVersionInfo.GetVersionInfo(searchPath);
-                        if (fileVersion.CompanyName.ToUpper().IndexOf("KEYSIGHT") < 0 &&
-                            fileVersion.CompanyName.ToUpper().IndexOf("AGILENT") < 0)
+                        if ((fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("KEYSIGHT") < 0 &&
+                            (fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("AGILENT") < 0)
                         {
                             version = fileVersion.ProductVersion;
                         }
@@ -60,14 +60,14 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                     try
                     {
                         var fileVersion = FileVersionInfo.GetVersionInfo(searchPath);
-                        if (fileVersion.CompanyName.ToUpper().IndexOf("KEYSIGHT") >= 0 ||
-                            fileVersion.CompanyName.ToUpper().IndexOf("AGILENT") >= 0)
+                        if ((fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("KEYSIGHT") >= 0 ||
+                            (fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("AGILENT") >= 0)
                         {
                             fileStatusName = "Keysight VISA";
                         }
                         else
                         {
-                            fileStatusName = fileVersion.CompanyName;
+                            fileStatusName = fileVersion.CompanyName ?? string.Empty;
                         }
                     }
                     catch (Exception)
@@ -93,7 +93,7 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                     try
                     {
                         // File exists so I need to determine if VISA file is Agilent or some other company
-                        var agilentCompanyInfo = FileVersionInfo.GetVersionInfo(searchPath).CompanyName.ToLower();
+                        var agilentCompanyInfo = (FileVersionInfo.GetVersionInfo(searchPath).CompanyName ?? string.Empty).ToLower();
                         if (agilentCompanyInfo.IndexOf("agilent") >= 0 ||
                             agilentCompanyInfo.IndexOf("keysight") >= 0)
                         {
