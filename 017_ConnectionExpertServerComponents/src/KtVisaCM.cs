@@ -694,12 +694,15 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                                     }
                                 }
                                 // If no vendor handler was found among resolved names, the first
-                                // entry of the record's VisaC map is set to score 2.
+                                // resolved entry is set to score 2; the resolved map then replaces
+                                // the record's VisaC map.
                                 if (!isKvisa && visaRecords.Count > 0)
                                 {
-                                    KeyValuePair<string, int> kvp = dest_crr.VisaCRecords.ElementAt(0);
-                                    dest_crr.VisaCRecords[kvp.Key] = 2;
+                                    KeyValuePair<string, int> kvp = visaRecords.ElementAt(0);
+                                    visaRecords[kvp.Key] = 2;
                                 }
+
+                                dest_crr.VisaCRecords = visaRecords;
                             }
                             else
                             {
@@ -856,12 +859,13 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                     // Status 0 means the descriptor parsed into an interface type and number. The
                     // next descriptor is fetched before the parsed values are stored, and not
                     // after the last one, since viFindNext has nothing more to return then.
-                    if (ConnectionExpert.Native.Visa.viParseRsrc(defRM, instrDesc.ToString(), ref intfType_temp, ref intfNum_temp) == 0)
+                    var parseStatus = ConnectionExpert.Native.Visa.viParseRsrc(defRM, instrDesc.ToString(), ref intfType_temp, ref intfNum_temp);
+                    if (i < retCount - 1)
                     {
-                        if (i < retCount - 1)
-                        {
-                            ConnectionExpert.Native.Visa.viFindNext(findList, instrDesc);
-                        }
+                        ConnectionExpert.Native.Visa.viFindNext(findList, instrDesc);
+                    }
+                    if (parseStatus == 0)
+                    {
                         // Check for repeated interface name in findNames list
                         if (!(findNames.Count > 0 && (findNames.Find(item => item.IntfType == intfType_temp && item.IntfNumber == intfNum_temp) != null)))
                         {
@@ -888,12 +892,13 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                 {
                     short intfType_temp = 0;
                     short intfNum_temp = 0;
-                    if (ConnectionExpert.Native.KtVisa.viParseRsrc(defRM, instrDesc.ToString(), ref intfType_temp, ref intfNum_temp) == 0)
+                    var parseStatus = ConnectionExpert.Native.KtVisa.viParseRsrc(defRM, instrDesc.ToString(), ref intfType_temp, ref intfNum_temp);
+                    if (i < retCount - 1)
                     {
-                        if (i < retCount - 1)
-                        {
-                            ConnectionExpert.Native.KtVisa.viFindNext(findList, instrDesc);
-                        }
+                        ConnectionExpert.Native.KtVisa.viFindNext(findList, instrDesc);
+                    }
+                    if (parseStatus == 0)
+                    {
                         // Check for repeated interface name in findNames list
                         if (!(findNames.Count > 0 && (findNames.Find(item => item.IntfType == intfType_temp && item.IntfNumber == intfNum_temp) != null)))
                         {
@@ -963,11 +968,11 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                             // Check for repeated interface name in the visaCRecords list
                             ConflictResourceRecord intfTemp = (intfVisaCRecords.Count > 0) ? intfVisaCRecords.Find(intf => intf.InterfaceName.ToUpperInvariant() == visaIntf.InterfaceName.ToUpperInvariant()) : null;
                             // Interface names are matched ignoring case. An interface already seen
-                            // gets this handler added at 0, and a handler name already in that map
-                            // makes Add throw, which ends the whole enumeration.
+                            // gets this handler set at 0, and a handler name already in that map
+                            // keeps its single entry.
                             if (intfTemp != null)
                             {
-                                intfTemp.VisaCRecords.Add(visaRecord.FriendlyName, 0);
+                                intfTemp.VisaCRecords[visaRecord.FriendlyName] = 0;
                             }
                             else
                             {
@@ -1024,9 +1029,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                     }
                 }
 
-                // Each call copies the shared ViFindNames cache; a new scan runs only when that
-                // cache is null or empty.
-                intfList.AddRange(this.ViFindNames);
+                // Each call runs its own scan while this handler is enabled.
+                intfList.AddRange(DoViFind());
                 visaClient.VISACM_ReloadFile();
                 visaClient.VISACM_Close();
 
