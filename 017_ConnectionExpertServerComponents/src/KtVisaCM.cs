@@ -437,10 +437,11 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                                 {
                                     // The chosen handler keeps its HandlerType and every other
                                     // compatible handler is NotChosen. Values are stored as ints
-                                    // keyed by FriendlyName, and a repeated FriendlyName makes Add
-                                    // throw and ends the whole read.
+                                    // keyed by FriendlyName; a repeated FriendlyName keeps one entry,
+                                    // the chosen handler's when it is one of them.
                                     HandlerType visaType = (item == chosenHandler_c) ? (chosenHandlerType_c) : HandlerType.NotChosen;
-                                    visaRecords_c.Add(item.FriendlyName, (int)visaType);
+                                    if (!visaRecords_c.ContainsKey(item.FriendlyName) || item == chosenHandler_c)
+                                        visaRecords_c[item.FriendlyName] = (int)visaType;
                                 }
 
                                 // Appends handlers not already listed before this interface,
@@ -466,7 +467,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                                 foreach (VisaImplementation item in compatibleHandlerList_net)
                                 {
                                     HandlerType visaType = (item == chosenHandler_net) ? (chosenHandlerType_net) : HandlerType.NotChosen;
-                                    visaRecords_net.Add(item.FriendlyName, (int)visaType);
+                                    if (!visaRecords_net.ContainsKey(item.FriendlyName) || item == chosenHandler_net)
+                                        visaRecords_net[item.FriendlyName] = (int)visaType;
                                 }
 
                                 if (enabledVisaNetList.Count > 0)
@@ -541,7 +543,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                                 foreach (VisaImplementation item in compatibleHandlerList_c)
                                 {
                                     HandlerType visaType = (item == chosenHandler_c) ? (chosenHandlerType_c) : HandlerType.NotChosen;
-                                    visaRecords_c.Add(item.FriendlyName, (int)visaType);
+                                    if (!visaRecords_c.ContainsKey(item.FriendlyName) || item == chosenHandler_c)
+                                        visaRecords_c[item.FriendlyName] = (int)visaType;
                                 }
 
                                 /////VisaNET
@@ -552,7 +555,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                                 foreach (VisaImplementation item in compatibleHandlerList_net)
                                 {
                                     HandlerType visaType = (item == chosenHandler_net) ? (chosenHandlerType_net) : HandlerType.NotChosen;
-                                    visaRecords_net.Add(item.FriendlyName, (int)visaType);
+                                    if (!visaRecords_net.ContainsKey(item.FriendlyName) || item == chosenHandler_net)
+                                        visaRecords_net[item.FriendlyName] = (int)visaType;
                                 }
 
                                 // As in the other overload, null records are dropped and servant
@@ -712,6 +716,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                                 // neither is the vendor handler, A gets 2 and B stays NotChosen.
                                 foreach (VisaImplementation item in enabledVisaCList)
                                 {
+                                    if (visaRecords.ContainsKey(item.FriendlyName))
+                                        continue;
                                     if (item.FriendlyName == keysightVisa)
                                     {
                                         visaRecords.Add(item.FriendlyName, (int)HandlerType.ChosenByUser);
@@ -737,6 +743,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                             // ChosenByUser, otherwise the first entry gets 2.
                             foreach (VisaImplementation item in enabledVisaNetList)
                             {
+                                if (visaNetRecords.ContainsKey(item.FriendlyName))
+                                    continue;
                                 if (item.FriendlyName == keysightVisaNet)
                                 {
                                     visaNetRecords.Add(item.FriendlyName, (int)HandlerType.ChosenByUser);

@@ -156,7 +156,8 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                 {
                     foreach (VisaImplementation iter in VisaList)
                     {
-                        visas.Add(iter.FriendlyName, iter.Enabled);
+                        if (!visas.ContainsKey(iter.FriendlyName))
+                            visas.Add(iter.FriendlyName, iter.Enabled);
                     }
                 }
                 catch
