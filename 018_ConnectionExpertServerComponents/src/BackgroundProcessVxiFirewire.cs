@@ -98,8 +98,9 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
                     mEngine.Discovery(intfc);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                mLogger.LogInformation($"OnIoVxiFirewireResourceManagerFileChanged threw an exception: {ex.ToString()}.");
                 return;
             }
             finally
