@@ -316,6 +316,7 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
         private List<ModelDevice> cachedDeviceList;
         private DateTime cachedRmFileDate;
+        private string cachedRmFileDir;
 
         private IEnumerable<ModelDevice> FindAvailableDevices(ModelInterface modelInterface)
         {
@@ -332,13 +333,14 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
             var texColog = string.Format(@"{0}\etc\vxi{1:d}", workingDir, intfc.LogicalUnit);
 
             DateTime newTime = File.GetLastWriteTime(String.Format(@"{0}\rsrcmgr.out", texColog));
-            if (newTime == cachedRmFileDate)
+            lock (ivxisc_exe_Lock)
             {
-                mLogger.LogInformation(string.Format("RM file unchanged, using cached data"));
-                return cachedDeviceList;
+                if (newTime == cachedRmFileDate && texColog == cachedRmFileDir)
+                {
+                    mLogger.LogInformation(string.Format("RM file unchanged, using cached data"));
+                    return cachedDeviceList;
+                }
             }
-            else
-                cachedRmFileDate = newTime;
 
             rtn = new List<ModelDevice>();
 
@@ -370,7 +372,8 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
                 start.UseShellExecute = false;
                 start.RedirectStandardOutput = true;
 
-                var p = System.Diagnostics.Process.Start(start);
+                using (var p = System.Diagnostics.Process.Start(start))
+                {
                 if (p == null)
                 {
                     mLogger.LogInformation(string.Format("can not start proc {0}", start.FileName));
@@ -542,8 +545,11 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
                 {
                     mLogger.LogInformation(string.Format("p.WaitForExit {0} timeout", p.StartInfo.FileName));
                 }
+                }
+                cachedDeviceList = rtn;
+                cachedRmFileDate = newTime;
+                cachedRmFileDir = texColog;
             }
-            cachedDeviceList = rtn;
 
             return rtn.ToArray();
         }
