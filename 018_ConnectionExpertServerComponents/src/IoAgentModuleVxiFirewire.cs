@@ -484,13 +484,16 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 		{
 			string text = "Vxi.AutoConfigure";
 			List<ModelInterface> list = new List<ModelInterface>();
+			int num = 0x10;
+			int index = 0;
 			foreach (ModelInterface current in this.GetUnconfiguredInterfaces(model))
 			{
-				int num = 0x10;
 				current.Dirty = true;
 				current.LogicalUnit = num.ToString();
-				current.VisaInterfaceId = "VXI0";
-				current.SiclInterfaceId = "vxi0";
+				current.VisaInterfaceId = "VXI" + index;
+				current.SiclInterfaceId = "vxi" + index;
+				num++;
+				index++;
 				mLogger.LogInformation(string.Format("add unconfig intfc lu:{0} visa:{1} sicl:{2}", current.LogicalUnit, current.VisaInterfaceId, current.SiclInterfaceId), new object[]
 				{
 					text
