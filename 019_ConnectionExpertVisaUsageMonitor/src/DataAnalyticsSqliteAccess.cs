@@ -162,19 +162,17 @@ namespace ConnectionExpert.VisaUsageMonitor
 
             if (string.IsNullOrEmpty(tableName) == false)
             {
-                string deleteConnectivityUsageCmdString = string.Format("DELETE FROM {0}",
+                string deleteConnectivityUsageCmdString = string.Format("DELETE FROM {0} WHERE {1} >= @startTime AND {2} <= @endTime;",
                                                                          tableName,
                                                                          TimeColumnName,
-                                                                         startTimeString,
-                                                                         TimeColumnName,
-                                                                         endTimeString);
+                                                                         TimeColumnName);
  
                 for (int i = 0; i < 3; i++)
                 {
                     int deleteCount = 0;
                     try
                     {
-                        deleteCount = this.ExecuteNonQuery(deleteConnectivityUsageCmdString, null);
+                        deleteCount = this.ExecuteNonQuery(deleteConnectivityUsageCmdString, new SQLiteParameter[] { new SQLiteParameter("@startTime", startTimeString), new SQLiteParameter("@endTime", endTimeString) });
                         return deleteCount;
                     }
                     catch (Exception ex)

@@ -83,6 +83,46 @@ namespace Programs.Tests
             }
         }
 
+        /// A row stamped after the run's end (written while it runs) is neither counted nor deleted.
+        [Fact]
+        public void KeepsTheRowsAfterTheEndOfTheRun()
+        {
+            Directory.CreateDirectory(DbDir);
+            File.Delete(Db);
+            try
+            {
+                Run(); // creates the database with its tables
+                using (var connection = new SQLiteConnection("Data Source=" + Db))
+                {
+                    connection.Open();
+                    foreach (var time in new[] { "2020-01-02 10:00:00", DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") })
+                        using (var command = connection.CreateCommand())
+                        {
+                            command.CommandText = "INSERT INTO VISACAccess(ProcessName, AccessTime) VALUES ('c.exe', @time)";
+                            command.Parameters.AddWithValue("@time", time);
+                            command.ExecuteNonQuery();
+                        }
+                }
+
+                Assert.Equal(1, Lines(Run(), "Call DataAnalytics_VISACInUse()."));
+
+                using (var connection = new SQLiteConnection("Data Source=" + Db))
+                using (var command = connection.CreateCommand())
+                {
+                    connection.Open();
+                    command.CommandText = "SELECT COUNT(*) FROM VISACAccess";
+                    Assert.Equal(1L, (long)command.ExecuteScalar());
+                }
+            }
+            finally
+            {
+                SQLiteConnection.ClearAllPools();
+                File.Delete(Db);
+                RemoveEmpty(DbDir);
+                RemoveEmpty(Path.GetDirectoryName(DbDir));
+            }
+        }
+
         [Fact]
         public void LogsErrorsWhenTheDatabaseFolderIsMissing()
         {
