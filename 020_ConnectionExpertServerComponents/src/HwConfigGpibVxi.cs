@@ -290,9 +290,9 @@ namespace ConnectionExpert.Server.Components.GpibVxi
             if (specificInterfaceToCheck != null)
             {
                 //Setting up entire process in an execution thread will prevent the client from hanging in case of an unexpected hard error.
-                lock (hwLock)
+                var thread = new Thread(() =>
                 {
-                    var thread = new Thread(() =>
+                    lock (hwLock)
                     {
                         PA = Convert.ToInt32(specificInterfaceToCheck.CmdModPrimAddr);
                         hand = InitializeUnmanagedDll(specificInterfaceToCheck.CmdModIntf, PA);
@@ -307,14 +307,14 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                             UninitializeUnManagedDll(hand);
                         }
                         return;
-                    })
-                    { IsBackground = true };
-                    thread.Start();
-                    int taskWaitTime = 10000;
-                    if (!thread.Join(taskWaitTime))
-                    {
-                        mLogger.LogError(String.Format("{0}: {1} IsInterfacePresent task timed out.", "GpibVxi.IsInterfacePresent", interfaceToCheck.VisaName));
                     }
+                })
+                { IsBackground = true };
+                thread.Start();
+                int taskWaitTime = 10000;
+                if (!thread.Join(taskWaitTime))
+                {
+                    mLogger.LogError(String.Format("{0}: {1} IsInterfacePresent task timed out.", "GpibVxi.IsInterfacePresent", interfaceToCheck.VisaName));
                 }
             }
             return isPresent;
@@ -355,9 +355,9 @@ namespace ConnectionExpert.Server.Components.GpibVxi
             int PA;
             byte[] devArray = new byte[256];
             info = new GpibVxiInfo();
-            lock (hwLock)
+            var thread = new Thread(() =>
             {
-                var thread = new Thread(() =>
+                lock (hwLock)
                 {
                     ModelInterfaceGpibVxi modelInterfaceVxi = modelInterface as ModelInterfaceGpibVxi;
                     if (modelInterfaceVxi == null)
@@ -410,14 +410,15 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                         UninitializeUnManagedDll(hand);
                     }
                     return;
-                })
-                { IsBackground = true };
-                thread.Start();
-                int taskWaitTime = 20000;
-                if (!thread.Join(taskWaitTime))
-                {
-                    mLogger.LogError(String.Format("{0}: {1} FindAvailableDevices task timed out.", method, modelInterface.VisaName));
                 }
+            })
+            { IsBackground = true };
+            thread.Start();
+            int taskWaitTime = 20000;
+            if (!thread.Join(taskWaitTime))
+            {
+                mLogger.LogError(String.Format("{0}: {1} FindAvailableDevices task timed out.", method, modelInterface.VisaName));
+                return new List<ModelDevice>();
             }
             return deviceList;
         }
@@ -456,9 +457,9 @@ namespace ConnectionExpert.Server.Components.GpibVxi
             IntPtr hand;
             int PA;
             info = new GpibVxiInfo();
-            lock (hwLock)
+            var thread = new Thread(obj =>
             {
-                var thread = new Thread(obj =>
+                lock (hwLock)
                 {
                     ModelInterfaceGpibVxi gpibVxiInterface = parentInterface as ModelInterfaceGpibVxi;
                     if (gpibVxiInterface == null)
@@ -532,14 +533,14 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                         }
                     }
                     return;
-                })
-                { IsBackground = true };
-                thread.Start(device);
-                int taskWaitTime = 20000;
-                if (!thread.Join(taskWaitTime))
-                {
-                    mLogger.LogError(String.Format("{0}: {1} IsDevicePresent task timed out.", method, device.VisaName));
                 }
+            })
+            { IsBackground = true };
+            thread.Start(device);
+            int taskWaitTime = 20000;
+            if (!thread.Join(taskWaitTime))
+            {
+                mLogger.LogError(String.Format("{0}: {1} IsDevicePresent task timed out.", method, device.VisaName));
             }
 
             return isPresent;
