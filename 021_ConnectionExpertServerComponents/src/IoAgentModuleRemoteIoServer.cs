@@ -469,8 +469,9 @@ namespace ConnectionExpert.Server.Components.RemoteIoServer
             running = current;
           }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+          mLogger?.LogError($@"TimedDiscovery state check failed: {ex}");
         }
       }
 
