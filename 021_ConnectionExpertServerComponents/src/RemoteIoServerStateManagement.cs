@@ -17,8 +17,10 @@ namespace ConnectionExpert.Server.Components.RemoteIoServer
       {
         try
         {
-          EventWaitHandle d2 = EventWaitHandle.OpenExisting("Global\\__Keysight_IOLibs_LanServer_20040914_running");
-          running = d2.WaitOne(1000);
+          using (EventWaitHandle d2 = EventWaitHandle.OpenExisting("Global\\__Keysight_IOLibs_LanServer_20040914_running"))
+          {
+            running = d2.WaitOne(1000);
+          }
         }
         catch (Exception e)
         {
