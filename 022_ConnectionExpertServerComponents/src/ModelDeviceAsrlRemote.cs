@@ -65,7 +65,7 @@ namespace ConnectionExpert.Server.Components.RemoteAsrl
       var result = false;
       if (device != null)
       {
-        if (Parent.PersistentId == device.Parent.PersistentId)
+        if (Parent != null && device.Parent != null && Parent.PersistentId == device.Parent.PersistentId)
         {
           result = true;
         }
