@@ -96,6 +96,31 @@ namespace Server.Tests
             Assert.True(mServer.Call("GetAllInstrumentsSnapshot").ContainsKey("Instruments"));
         }
 
+        /// A handler subscribed and unsubscribed twice on a topic gets no more publications of it.
+        [Fact]
+        public void HandlerSubscribedAndUnsubscribedTwiceIsNotCalled()
+        {
+            int calls = 0;
+            SubscribeResponseDelegate handler = (topic, body) => Interlocked.Increment(ref calls);
+            for (int i = 0; i < 2; i++)
+            {
+                mServer.Client.Subscribe(KnownConstants.AceAcknowledgment_Publication, handler);
+                mServer.Client.Unsubscribe(KnownConstants.AceAcknowledgment_Publication, handler);
+            }
+            var received = new ManualResetEvent(false);
+            mServer.Client.Subscribe(KnownConstants.AceAcknowledgment_Publication, (topic, body) =>
+            {
+                if (body.GetMetadata().GetString("AckRequestId", "") == "rescan-2")
+                    received.Set();
+            });
+
+            var request = new MetaDictionary { { "AcknowledgmentRequestParameters", new MetaDictionary { { "AckRequestId", "rescan-2" }, { "AckSuccessCode", "done" } } } };
+            mServer.Call("InitiateRescan", request);
+            Assert.True(received.WaitOne(30000), "no acknowledgment published");
+            Thread.Sleep(500);
+            Assert.Equal(0, calls);
+        }
+
         [Fact]
         public void AliasIsAddedListedMadeUniqueAndDeleted()
         {

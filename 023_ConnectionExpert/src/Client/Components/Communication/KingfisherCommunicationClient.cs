@@ -161,7 +161,7 @@ namespace ConnectionExpert.Client.Components.Communication
 
         private void EnsureConnected()
         {
-          CommunicationDirectory.WaitForServiceReady(mServerName, null,100);
+          IsConnected = CommunicationDirectory.WaitForServiceReady(mServerName, null,100);
         }
 
 
@@ -213,6 +213,7 @@ namespace ConnectionExpert.Client.Components.Communication
                 if (descriptor != null)
                 {
                     manager.RemoveSubscriber(topic, descriptor.Callback);
+                    descriptors.Remove(descriptor);
                 }
             }
         }
