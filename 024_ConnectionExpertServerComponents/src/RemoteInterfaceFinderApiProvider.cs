@@ -66,6 +66,7 @@ namespace ConnectionExpert.Server.Components.RemoteInterfaceFinder
         private void DoFindRemoteDevices(RequestContext context)
         {
             IFindAvailableRemoteDevices finder = null;
+            bool registered = false;
             // This is the tag that the client must specify to identify the found devices.
             string sessionId = string.Empty;
 
@@ -112,7 +113,11 @@ namespace ConnectionExpert.Server.Components.RemoteInterfaceFinder
 
                 if (!string.IsNullOrEmpty(sessionId))
                 {
-                    mFindSessions.Add(sessionId, finder);
+                    lock (mFindSessions)
+                    {
+                        mFindSessions.Add(sessionId, finder);
+                    }
+                    registered = true;
                 }
 
                 // publish any status message found messages
@@ -149,9 +154,12 @@ namespace ConnectionExpert.Server.Components.RemoteInterfaceFinder
                     finder.PublishProgressMessageTarget(null);
                 }
 
-                if (!string.IsNullOrEmpty(sessionId))
+                if (registered)
                 {
-                    mFindSessions.Remove(sessionId);
+                    lock (mFindSessions)
+                    {
+                        mFindSessions.Remove(sessionId);
+                    }
                 }
                 finder = null;
             }
@@ -162,13 +170,19 @@ namespace ConnectionExpert.Server.Components.RemoteInterfaceFinder
             MetaDictionary md = context.GetMetadata().GetMetadata("DeviceParameters");
             string sessionId = md.GetString("FindSessionTag");
 
-            if (string.IsNullOrEmpty(sessionId) || !mFindSessions.ContainsKey(sessionId))
+            IFindAvailableRemoteDevices finder = null;
+            bool found;
+            lock (mFindSessions)
+            {
+                found = !string.IsNullOrEmpty(sessionId) && mFindSessions.TryGetValue(sessionId, out finder);
+            }
+
+            if (!found)
             {
                 context.Response(null, "Session not found");
                 return;
             }
 
-            IFindAvailableRemoteDevices finder = mFindSessions[sessionId];
             if (finder == null)
             {
                 context.Response(null, "Session has terminsted");
