@@ -138,6 +138,7 @@ namespace RestoreIOLibConfig
 
 			DataTable table1 = data1.Tables ["IORegEntries"];
 			DataTable table2 = data1.Tables["RegValueNames"];
+			bool restoreComplete = true;
 
 			// Go thru all the RegEntries items to make sure we have all the right subkeys created
 			foreach (DataRow rowTemp in table1.Rows) 
@@ -151,6 +152,7 @@ namespace RestoreIOLibConfig
 				}
 				catch (Exception)
 				{
+					restoreComplete = false;
 				}
 			}
 			
@@ -173,11 +175,13 @@ namespace RestoreIOLibConfig
 				}
 				catch (Exception)
 				{
+					restoreComplete = false;
 				}
 			}
 
 			// Remove the restore files and directories before we restart the discovery
-			Directory.Delete(restoreRoot, true);
+			if (restoreComplete)
+				Directory.Delete(restoreRoot, true);
 
 			// If a discovery service is running, restart it
 			if (null != idsSvc)
