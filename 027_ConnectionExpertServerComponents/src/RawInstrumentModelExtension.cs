@@ -63,7 +63,7 @@ namespace ConnectionExpert.Server.Components.IOMonitor
                             if (startIdx > 0)
                             {
                                 string visaName = address.VisaAddress.Substring(0, startIdx);
-                                RawIOMInstrumentModel remoteModel = interfaceModels.FirstOrDefault<RawIOMInstrumentModel>(x => x.Addresses[0].VisaAddress.Contains(visaName));
+                                RawIOMInstrumentModel remoteModel = interfaceModels.FirstOrDefault<RawIOMInstrumentModel>(x => x.Addresses[0].VisaAddress.Split(new[] { "::" }, StringSplitOptions.None).Contains(visaName));
                                 if (remoteModel != null)
                                 {
                                     instrumentModel.Addresses.Add(new RawIOMInstrAddressModel()
