@@ -62,7 +62,14 @@ namespace ConnectionExpert.Framework
                             break;
                         }
 
-                        handler(context);
+                        try
+                        {
+                            handler(context);
+                        }
+                        catch (Exception ex)
+                        {
+                            this.mLogger.LogError(string.Format("Handle client request {0} error: {1}", context.Method, ex.GetFullExceptionMessage()));
+                        }
                     }
                 }
 
