@@ -21,7 +21,7 @@ namespace ConnectionExpert.Server.Components.DataStore
             string result;
             using (var registry = builder.ServiceProvider.GetService<IRegistryAccessor>())
             {
-                new PersistedDataManager(registry.GetValue("_UseRegistryForPersistedData", false)).ImportLegacyRegistryToDatabase(out result);
+                new PersistedDataManager(registry.GetValue("_UseRegistryForPersistedData", builder.ServiceProvider.GetService<IConfiguration>().UseRegistrySource())).ImportLegacyRegistryToDatabase(out result);
             }
             builder.ServiceProvider.GetService<ILoggerFactory>().CreateLogger<DataStoreComponent>().LogInformation(result);
         }
