@@ -41,7 +41,7 @@ namespace ConnectionExpert.Server.Components.DataStore
             // to false once we move to storing the nonconfig in the sqlite database.
             using (IRegistryAccessor registryAccessor = serviceProvider.GetService<IRegistryAccessor>())
             {
-                registry = registryAccessor.GetValue("_UseRegistryForPersistedData", false);
+                registry = registryAccessor.GetValue("_UseRegistryForPersistedData", registry);
             }
 
             if (registry)
