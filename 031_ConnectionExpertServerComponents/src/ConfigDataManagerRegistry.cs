@@ -484,7 +484,6 @@ namespace ConnectionExpert.Server.Components.DataStore
                         // if we don't delete them and the record didn't have 'has', 'subaddr' and 'devicename' values, it will keep those
                         // just deleting saves clobbering one by one
                         string persistedId = instr.GetProperty("PersistentId", string.Empty);
-                        this.TryDeleteDevice(persistedId);
 
                         int lastIndexofAsterisk = visaAddress.IndexOf("::");
                         lastIndexofAsterisk = lastIndexofAsterisk < 0 ? 0 : lastIndexofAsterisk + 2;
@@ -493,6 +492,7 @@ namespace ConnectionExpert.Server.Components.DataStore
                         string instrParentIdKey = instr.ParentId.ToUpperInvariant();
                         if (parentIdDictionary.ContainsKey(instrParentIdKey))
                         {
+                            this.TryDeleteDevice(persistedId);
                             string parentName = parentIdDictionary[instrParentIdKey];
                             using (IRegistryAccessor intfRecord = ioRoot.OpenSubkey(parentName))
                             {
@@ -567,12 +567,13 @@ namespace ConnectionExpert.Server.Components.DataStore
         {
             if (aliasRecords.Any())
             {
-                IRegistryAccessor visaAliasKey = ioRoot.CreateSubKey("VISADevices");
-                IRegistryAccessor siclAliasKey = ioRoot.CreateSubKey("Devices");
-
-                foreach (AliasDataRecord alias in aliasRecords)
+                using (IRegistryAccessor visaAliasKey = ioRoot.CreateSubKey("VISADevices"))
+                using (IRegistryAccessor siclAliasKey = ioRoot.CreateSubKey("Devices"))
                 {
-                    this.SaveVisaAndSiclAlias(alias, visaAliasKey, siclAliasKey);
+                    foreach (AliasDataRecord alias in aliasRecords)
+                    {
+                        this.SaveVisaAndSiclAlias(alias, visaAliasKey, siclAliasKey);
+                    }
                 }
             }
         }
@@ -719,11 +720,11 @@ namespace ConnectionExpert.Server.Components.DataStore
                         {
                             // Hack work around since USB instrument VISA resource names must end in uppercase INSTR, i.e. USB0::0x01::0x04::INSTR but users may register them lowercase instr
                             int indexOfLastAddress = visaAliasValue.LastIndexOf("::");
-                            int indexOfFirstAddress = visaAliasValue.LastIndexOf("::", indexOfLastAddress);
+                            int indexOfFirstAddress = indexOfLastAddress > 0 ? visaAliasValue.LastIndexOf("::", indexOfLastAddress) : -1;
                             if (indexOfLastAddress > 0 && indexOfFirstAddress > 0)
                             {
-                                var address = visaAliasValue.Substring(indexOfFirstAddress + 2, indexOfLastAddress - indexOfFirstAddress - 2);
-                                visaAliasValue = visaAliasValue.Replace(address, address.ToUpper());
+                                var address = visaAliasValue.Substring(indexOfLastAddress + 2);
+                                visaAliasValue = visaAliasValue.Substring(0, indexOfLastAddress + 2) + address.ToUpper();
                             }
                         }
                         if (!string.IsNullOrEmpty(visaAliasValue))
@@ -840,8 +841,9 @@ namespace ConnectionExpert.Server.Components.DataStore
                             IRegistryAccessor intfReg = ioRoot.OpenSubkey(subKeyName);
                             if (intfReg != null && intfReg.GetValue("PersistentId", string.Empty).ToLowerInvariant() == persistentId.ToLowerInvariant())
                             {
+                                intfReg.Dispose();
                                 keyFound = true;
-                                regKey = ioRoot;
+                                regKey = new RegistryAccessor(RegistryAccessor.IoRegistrySelect.All);
                                 keyName = subKeyName;
                                 break;
                             }
@@ -849,6 +851,10 @@ namespace ConnectionExpert.Server.Components.DataStore
                             {
                                 // Look for devices. Devices can have devices e.g. OpenDAQ so recurse
                                 keyFound = PersistentIdFound(persistentId, intfReg, out regKey, out keyName);
+                                if (!keyFound && intfReg != null)
+                                {
+                                    intfReg.Dispose();
+                                }
                             }
                             if (keyFound)
                             {
@@ -869,15 +875,17 @@ namespace ConnectionExpert.Server.Components.DataStore
 
             foreach (string subKeyName in parentKey.GetSubKeyNames())
             {
-                IRegistryAccessor subKey = parentKey.OpenSubkey(subKeyName);
-                if (subKey != null &&
-                subKey.GetValue("PersistentId", string.Empty).ToLowerInvariant() == persistentId.ToLowerInvariant())
+                using (IRegistryAccessor subKey = parentKey.OpenSubkey(subKeyName))
                 {
-                    // this is a port definition - get the name and skip the device frame
-                    keyFound = true;
-                    regKey = parentKey;
-                    regKeyName = subKeyName;
-                    break;
+                    if (subKey != null &&
+                    subKey.GetValue("PersistentId", string.Empty).ToLowerInvariant() == persistentId.ToLowerInvariant())
+                    {
+                        // this is a port definition - get the name and skip the device frame
+                        keyFound = true;
+                        regKey = parentKey;
+                        regKeyName = subKeyName;
+                        break;
+                    }
                 }
             }
             return keyFound;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ConnectionExpert.Framework;
+using Keysight.CommunicationsFabric.Protocol;
 using Tests.Shared;
 using Xunit;
 
@@ -120,6 +121,14 @@ namespace LocalBusComponents.Tests
             mServer.AddOrUpdate("IoAgentUsb", "USB Interface USB0", parameters);
             mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
             Assert.Equal("USB0", EditParameters("IoAgentUsb", "USB Interface USB0").GetString("VisaName"));
+        }
+
+        [Fact]
+        public void UsbAliasFromTheRegistryEndsInUpperCaseInstr()
+        {
+            // The alias was registered with a lower-case resource class; USB resource names end in INSTR.
+            var aliases = (ArgMap)mServer.Server.Call("Ace-GetVisaAliases")["AliasVisaAliases"];
+            Assert.Equal("USB0::0x2A8D::0x1301::MY4242::0::INSTR", aliases["usbdmm"]);
         }
 
         [Fact]
