@@ -95,8 +95,9 @@ namespace ConnectionExpert.Server.Components.DataStore
                     GetConfigAgentMappings(configData, database);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.Handle(mLogger);
             }
             return configData;
 		}
@@ -214,8 +215,10 @@ namespace ConnectionExpert.Server.Components.DataStore
                     database.CommitTransaction();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.Handle(mLogger);
+
                 if (database != null)
                 {
                     database.RollbackTransaction();
