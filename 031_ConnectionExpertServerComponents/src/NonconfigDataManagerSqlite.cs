@@ -124,8 +124,9 @@ namespace ConnectionExpert.Server.Components.DataStore
                     GetInstrumentFavorites(data, database);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.Handle(mLogger);
             }
 
             return data;
