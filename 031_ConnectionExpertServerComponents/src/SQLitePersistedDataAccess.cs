@@ -675,9 +675,12 @@ namespace ConnectionExpert.Server.Components.DataStore
 
                     if (reader != null)
                     {
-                        while (reader.Read())
+                        using (reader)
                         {
-                            columnNames.Add(reader[1].ToString());
+                            while (reader.Read())
+                            {
+                                columnNames.Add(reader[1].ToString());
+                            }
                         }
                     }
 
@@ -808,6 +811,7 @@ namespace ConnectionExpert.Server.Components.DataStore
                 catch (Exception ex)
                 {
                     ex.Handle(mLogger, String.Format("Fail to open connection to '{0}'", _dbConnectionString));
+                    throw;
                 }
             }
         }
@@ -921,11 +925,32 @@ namespace ConnectionExpert.Server.Components.DataStore
                 paramsList.Add(tempParams1);
             }
 
-            //Second delete the existing element
-            DeleteDataAccessElement(dataAccessElement, tableName);
+            bool ownTransaction = (_transaction == null);
+            if (ownTransaction)
+            {
+                BeginTransaction();
+            }
+            try
+            {
+                //Second delete the existing element
+                DeleteDataAccessElement(dataAccessElement, tableName);
 
-            //Third Save or update the element- execute the list of statements in one transaction
-            ExecuteNonQuery(cmdList, paramsList);
+                //Third Save or update the element- execute the list of statements in one transaction
+                ExecuteNonQuery(cmdList, paramsList);
+
+                if (ownTransaction)
+                {
+                    CommitTransaction();
+                }
+            }
+            catch
+            {
+                if (ownTransaction)
+                {
+                    RollbackTransaction();
+                }
+                throw;
+            }
         }
 
         /// <summary>
@@ -1060,7 +1085,7 @@ namespace ConnectionExpert.Server.Components.DataStore
 
             mLogger.LogError(string.Format("SQLite re-try time exceeds maximum timeout value: {0}",maxLockWaitTime));
 
-            return numrowschanged;
+            throw new TimeoutException(string.Format("SQLite re-try time exceeds maximum timeout value: {0}", maxLockWaitTime));
         }
 
         /// <summary>

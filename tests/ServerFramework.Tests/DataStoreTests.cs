@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Data.SQLite;
 using System.Linq;
 using ConnectionExpert.Server.Components.DataStore;
 using ConnectionExpert.Server.Framework;
@@ -53,6 +54,20 @@ namespace ServerFramework.Tests
 
                 host.Provider.GetPrimaryDataStore().DeleteConfigElement("dev-1");
                 Assert.Null(host.Provider.GetPrimaryDataStore().GetConfigData().GetDevice("dev-1"));
+
+                // A write that another connection's lock keeps out longer than the store waits fails, not silently.
+                using (var other = new SQLiteConnection("Data Source=" + dbPath))
+                {
+                    other.Open();
+                    using (var cmd = other.CreateCommand())
+                    {
+                        cmd.CommandText = "BEGIN EXCLUSIVE;";
+                        cmd.ExecuteNonQuery();
+                    }
+                    var store = (SQLitePersistedDataAccess)host.Provider.GetService<IPersistedDataAccess>();
+                    store.CommandTimeoutSeconds = 1;
+                    Assert.ThrowsAny<Exception>(() => store.SaveOrUpdateDorbelioInfo(new NameValueElement("DataDir", "/data/y")));
+                }
             }
             finally
             {
