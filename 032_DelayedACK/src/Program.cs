@@ -11,7 +11,12 @@ namespace DelayedACK {
             }
 
             string searchIP = args[0];
-            bool onOrOff = (args[1] == "On");
+            bool onOrOff = string.Equals(args[1], "On", StringComparison.OrdinalIgnoreCase);
+            if (!onOrOff && !string.Equals(args[1], "Off", StringComparison.OrdinalIgnoreCase)) {
+                Console.WriteLine("Usage:");
+                Console.WriteLine("DelayedACK <InterfaceIPAddress> [On | Off]");
+                return;
+            }
             if (onOrOff) {
                 Console.WriteLine("Turning Delayed ACK On for {0}", searchIP);
             } else {
@@ -39,7 +44,7 @@ namespace DelayedACK {
                 int dhcpSetting = (int)interfaceKey.GetValue("EnableDHCP", 1);
                 string[] ipList = (string[])interfaceKey.GetValue("IPAddress", null);
                 if (ipList != null) {
-                    matchIP = ipList[0];
+                    matchIP = Array.IndexOf(ipList, searchIP) >= 0 ? searchIP : null;
                 }
                 if (dhcpSetting == 0) {
                     if (matchIP != null && matchIP == searchIP) {

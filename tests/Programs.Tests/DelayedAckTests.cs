@@ -57,6 +57,26 @@ namespace Programs.Tests
         }
 
         [Fact]
+        public void FindsStaticInterfaceByItsSecondAddress()
+        {
+            SeedInterface("{static}", "<value name=\"EnableDHCP\" type=\"int\">0</value><value name=\"IPAddress\" type=\"string-array\"><string>192.168.1.7</string><string>192.168.2.7</string></value>");
+
+            Assert.Contains("Registry changed: reboot required.", Run("192.168.2.7", "On"));
+            Assert.Equal("2", TcpAckFrequency("{static}"));
+        }
+
+        [Fact]
+        public void AcceptsLowerCaseModeAndRejectsOthers()
+        {
+            SeedInterface("{dhcp}", "<value name=\"DhcpIPAddress\" type=\"string\">10.0.0.5</value><value name=\"EnableDHCP\" type=\"int\">1</value>");
+
+            Assert.Contains("Turning Delayed ACK On for 10.0.0.5", Run("10.0.0.5", "on"));
+            Assert.Equal("2", TcpAckFrequency("{dhcp}"));
+            Assert.Contains("Usage:", Run("10.0.0.5", "Of"));
+            Assert.Equal("2", TcpAckFrequency("{dhcp}"));
+        }
+
+        [Fact]
         public void PrintsUsageOnWrongArgumentCount()
         {
             Assert.Equal("Usage:\nDelayedACK <InterfaceIPAddress> [On | Off]", Run("10.0.0.5").Trim().Replace("\r", ""));
