@@ -584,10 +584,16 @@ namespace ConnectionExpert.ServerComponents.Usb
 
         private void GetUsbDeviceAttributes(string visaAddress, DeviceIdentifyingData deviceData)
         {
+            IIORemoteClientFactory factory = null;
+            IIORemoteClient remoteClient = null;
+            int rm = 0;
+            int vi = 0;
+            bool rmOpen = false;
+            bool viOpen = false;
             try
             {
-                IIORemoteClientFactory factory = mServiceProvider.GetService<IIORemoteClientFactory>();
-                IIORemoteClient remoteClient = factory.GetRemoteKeysightVisaClient();                
+                factory = mServiceProvider.GetService<IIORemoteClientFactory>();
+                remoteClient = factory.GetRemoteKeysightVisaClient();                
 
                 if (remoteClient != null)
                 {
@@ -595,14 +601,14 @@ namespace ConnectionExpert.ServerComponents.Usb
                     visaIo.SetUseKeysightVisa(true);
 
                     int status = -1073807298;
-                    int rm;
                     status = visaIo.ViOpenDefaultRM(out rm);
+                    rmOpen = status >= 0;
                     if (status >= 0)
                     {
-                        int vi;
                         status = visaIo.ViOpen(rm, visaAddress, 0, 0, out vi);
                         if (status >= 0)
                         {
+                            viOpen = true;
                             visaIo.ViSetAttribute(vi, 1073676314, 5000); // VI_ATTR_TMO_VALUE, 5 seconds
                             deviceData.ReadAndParseIdnStringData(remoteClient, vi, visaAddress, false, 0, null);
                             StringBuilder builder = new StringBuilder(256);
@@ -635,6 +641,7 @@ namespace ConnectionExpert.ServerComponents.Usb
                                 }
                             }
                             visaIo.ViClose(vi);
+                            viOpen = false;
 
                             if (!string.IsNullOrEmpty(deviceData.Manufacturer) &&
                                 string.IsNullOrEmpty(deviceData.FirmwareRevision))
@@ -653,6 +660,7 @@ namespace ConnectionExpert.ServerComponents.Usb
                     }
 
                     visaIo.ViClose(rm);
+                    rmOpen = false;
                 }
                 factory.UngetRemoteClient(remoteClient);
             }
@@ -660,6 +668,22 @@ namespace ConnectionExpert.ServerComponents.Usb
             {
                 deviceData.FailedReason = "GetUsbDeviceAttributes() threw an exception: " + e1.ToString();
                 e1.Handle(mLogger);
+                if (remoteClient != null)
+                {
+                    IVisaIo visaIo = remoteClient;
+                    if (viOpen)
+                    {
+                        visaIo.ViClose(vi);
+                    }
+                    if (rmOpen)
+                    {
+                        visaIo.ViClose(rm);
+                    }
+                }
+                if (factory != null)
+                {
+                    factory.UngetRemoteClient(remoteClient);
+                }
             }
         }
         #endregion
@@ -722,12 +746,14 @@ namespace ConnectionExpert.ServerComponents.Usb
             if (persistedItem is ModelInterface)
             {
                 var hdwIntf = persistedItem.As<ModelInterface>();
+                var deleted = new List<ModelElement>();
 
                 foreach (ModelElement device in model.GetChildren(hdwIntf))
                 {
                     var deviceId = device.PersistentId;
-                    retval = model.DefaultDeleteDevice(deviceId);
+                    deleted.AddRange(model.DefaultDeleteDevice(deviceId));
                 }
+                retval = deleted;
             }
             else
             {
