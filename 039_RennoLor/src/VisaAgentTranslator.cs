@@ -421,7 +421,7 @@ namespace RennoLor
         /// <returns></returns>
         public String GetHelpLink(bool isEdit)
         {
-            return _originHelper.GetHelpLink(isEdit);
+            return _originHelper != null ? _originHelper.GetHelpLink(isEdit) : null;
         }
 
         #endregion
