@@ -269,7 +269,10 @@ namespace ConnectionExpert.Server.Components.DeviceIoConfig
         /// </summary>
         private void LoadConfig()
         {
-            if (_lastConfigFileModificationTime < ConfigFileModificationTime)
+            lock (_configLock)
+            {
+            DateTime modificationTime = ConfigFileModificationTime;
+            if (_lastConfigFileModificationTime < modificationTime)
             {
                 try
                 {
@@ -286,7 +289,8 @@ namespace ConnectionExpert.Server.Components.DeviceIoConfig
                 {
                     mLogger.LogInformation(string.Format(": Error processing CDF config file {0}: {1}", _cfgXmlFileName, e.Message));
                 }
-                _lastConfigFileModificationTime = ConfigFileModificationTime;
+                _lastConfigFileModificationTime = modificationTime;
+            }
             }
         }
 
@@ -685,6 +689,7 @@ namespace ConnectionExpert.Server.Components.DeviceIoConfig
         private static string _vxi11RemoteNameKeyword = "inst";
         private static string _hislipRemoteNameKeyword = "hislip";
         private static DateTime _lastConfigFileModificationTime = DateTime.MinValue;
+        private static readonly object _configLock = new object();
         private static List<ModelInterface> _vxi11Interfaces = new List<ModelInterface>();
         private static List<ModelInterface> _gpibPciInterfaces = new List<ModelInterface>();
         private static List<ModelDevice> _localhostDevices = new List<ModelDevice>();
