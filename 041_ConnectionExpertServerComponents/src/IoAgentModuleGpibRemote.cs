@@ -790,7 +790,15 @@ namespace ConnectionExpert.Server.Components.RemoteGpib
                         {
                             // Just set the timeout to 2 seconds
                             ioLib.ViSetAttribute(sessionHandle, ConnectionExpert.Native.VisaConstants.VI_ATTR_TMO_VALUE, 2000);
-                            deviceData.ReadAndParseIdnStringData(ioLib, sessionHandle, visaAddress, false, 0, null);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(ioLib, sessionHandle, visaAddress, false, 0, null);
+                            }
+                            catch (Exception ex)
+                            {
+                                deviceData.FailedReason = $"threw an exception: {ex}";
+                            }
+
                             ioLib.ViClose(sessionHandle);
                             if (!string.IsNullOrEmpty(deviceData.Manufacturer) && string.IsNullOrEmpty(deviceData.FirmwareRevision))
                             {
