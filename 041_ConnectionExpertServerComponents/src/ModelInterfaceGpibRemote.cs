@@ -168,6 +168,8 @@ namespace ConnectionExpert.Server.Components.RemoteGpib
                                     && RemoteSiclIntf == equiv.RemoteSiclIntf
                                     && TcpipInterfaceId == equiv.TcpipInterfaceId
                                     && DeviceCapacity == equiv.DeviceCapacity
+                                    && DeviceAutoIdentify == equiv.DeviceAutoIdentify
+                                    && DeviceStaticallyDefined == equiv.DeviceStaticallyDefined
                                     && Keysight488AUTOPOLL == equiv.Keysight488AUTOPOLL
                                     && Keysight488EOSChar == equiv.Keysight488EOSChar
                                     && Keysight488EOSrd == equiv.Keysight488EOSrd
