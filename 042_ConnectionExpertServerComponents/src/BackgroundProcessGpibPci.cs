@@ -73,6 +73,8 @@ namespace ConnectionExpert.Server.Components.GpibPci
             {
                 if (!mPausing)
                 {
+                    try
+                    {
                     string interfaceList = string.Empty;
                     var availableInterfaces = GetRelevantInterfacesFromModel();
                     
@@ -178,6 +180,11 @@ namespace ConnectionExpert.Server.Components.GpibPci
                             mEngine.AutoConfigure(mAgent);
                             break;
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        mLogger.LogInformation("TimedDiscovery iteration failed: {0}", ex);
                     }
                 }
             }
