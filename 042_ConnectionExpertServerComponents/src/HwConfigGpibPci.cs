@@ -283,7 +283,7 @@ namespace ConnectionExpert.Server.Components.GpibPci {
             } // SystemController change
 
             if (parentInterface.BusAddress != interfaceToUpdate.BusAddress) {
-                    retVal = UpdateHardwareBusAddress(interfaceToUpdate);
+                    retVal &= UpdateHardwareBusAddress(interfaceToUpdate);
             } // BusAddress change
             
             return retVal;
@@ -449,7 +449,7 @@ namespace ConnectionExpert.Server.Components.GpibPci {
                     buffer[0] = modelDevice.PrimaryAddress;
                     buffer[1] = modelDevice.SecondaryAddress;
                     iResult = sicl.SiclIcmd(id, 41, ref buffer);
-                    if (buffer[0] != 0) {
+                    if (iResult == 0 && buffer[0] != 0) {
                         openSessionCount = buffer[0];
                     } else {
                         buffer[0] = modelDevice.PrimaryAddress;

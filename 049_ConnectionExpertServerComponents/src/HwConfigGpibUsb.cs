@@ -424,7 +424,7 @@ namespace ConnectionExpert.Server.Components.GPIB
                pri[1] = gpibDevice.SecondaryAddress;
                ioError = client.SiclIcmd(sessionId, 41, ref pri);
 
-               if (pri[0] != 0)
+               if (ioError == 0 && pri[0] != 0)
                {
                   openSessionCount = pri[0];
                }
