@@ -1155,7 +1155,14 @@ namespace ConnectionExpert.Server.Components.GpibPci
                             // Set the I/O timeout to something sane.
                             iorc.ViSetAttribute(device, (int)VisaConstants.VI_ATTR_TMO_VALUE, 2000);
 
-                            deviceData.ReadAndParseIdnStringData(iorc, device, visaAddress);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(iorc, device, visaAddress);
+                            }
+                            catch (Exception e)
+                            {
+                                deviceData.FailedReason = string.Format("threw an exception: {0}", e);
+                            }
                             
                             iorc.ViClose(device);
 

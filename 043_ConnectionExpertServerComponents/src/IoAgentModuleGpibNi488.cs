@@ -715,7 +715,14 @@ namespace ConnectionExpert.Server.Components.NI488
                                 }
                             }
 
-                            deviceData.ReadAndParseIdnStringData(clnt, instr, logicalName, sendClear: false, timeout: 5000, lockKey: intfKey);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(clnt, instr, logicalName, sendClear: false, timeout: 5000, lockKey: intfKey);
+                            }
+                            catch (Exception ex)
+                            {
+                                deviceData.FailedReason = string.Format("threw an exception: {0}", ex);
+                            }
 
                             clnt.ViClose(instr);
                             if (locked)
