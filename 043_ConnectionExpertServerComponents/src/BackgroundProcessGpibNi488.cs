@@ -104,7 +104,6 @@ namespace ConnectionExpert.Server.Components.NI488
                         }
                     }
 
-                    detectInterfaces = false;
                     if (detectInterfaces)
                     {
                         // Read the interfaces from the model and the registry
