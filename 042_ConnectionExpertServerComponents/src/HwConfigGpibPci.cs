@@ -348,9 +348,10 @@ namespace ConnectionExpert.Server.Components.GpibPci {
 
             IIORemoteClient sicl = _ioRemoteClientFactory.GetRemoteKeysightVisaClient() as IIORemoteClient;
             if (null != sicl) {
+                int id = 0;
+                try {
                 sicl.SetUseKeysightVisa(true);
                 int errno = 0;
-                int id = 0;
                 int j = 0;
                 int j_max = 10;
                 int millisecond_wait = 10;
@@ -416,9 +417,13 @@ namespace ConnectionExpert.Server.Components.GpibPci {
                     } else {
                         mLogger.LogInformation($"{"GpibPci.FindAvailableDevices"}: igpibbusstatus({ modelInterface.SiclInterfaceId }) returned error {errno}");
                     }
-                    errno = sicl.SiclClose(id);
                 }
-                _ioRemoteClientFactory.UngetRemoteClient(sicl);
+                } finally {
+                    if (0 != id) {
+                        sicl.SiclClose(id);
+                    }
+                    _ioRemoteClientFactory.UngetRemoteClient(sicl);
+                }
             }
 
             return devices;
@@ -438,10 +443,12 @@ namespace ConnectionExpert.Server.Components.GpibPci {
 
             IIORemoteClient sicl = _ioRemoteClientFactory.GetRemoteKeysightVisaClient();
             if (null != sicl) {
+                int id = 0;
+                try {
                 sicl.SetUseKeysightVisa(true);
 
                 int iResult = 0;
-                int id = sicl.SiclOpen(parentInterface.SiclInterfaceId);
+                id = sicl.SiclOpen(parentInterface.SiclInterfaceId);
                 if (id != 0) {
                     // verify existence
                     iResult = sicl.SiclItimeout(id, 2000);
@@ -458,9 +465,13 @@ namespace ConnectionExpert.Server.Components.GpibPci {
                     }
                     if (iResult == 0)
                         retVal = buffer[0] != 0;
-                    iResult = sicl.SiclClose(id);
                 }
-                _ioRemoteClientFactory.UngetRemoteClient(sicl);
+                } finally {
+                    if (id != 0) {
+                        sicl.SiclClose(id);
+                    }
+                    _ioRemoteClientFactory.UngetRemoteClient(sicl);
+                }
             }
 
             return retVal;

@@ -274,9 +274,13 @@ namespace ConnectionExpert.Server.Components.NI488
 			IIORemoteClient remoteKeysightVisaClient = this._ioRemoteClientFactory.GetRemoteKeysightVisaClient();
 			if (remoteKeysightVisaClient != null)
 			{
+				try
+				{
 				remoteKeysightVisaClient.SetUseKeysightVisa(true);
 				int num = 0;
 				int num2 = 0;
+				try
+				{
 				int i = 0;
 				int num3 = 100;
 				int num4 = 100;
@@ -372,9 +376,20 @@ namespace ConnectionExpert.Server.Components.NI488
 					{
 						this.mLogger.LogInformation(string.Format("{0}: igpibbusstatus({1}) returned error {2}", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, num));
 					}
-					remoteKeysightVisaClient.SiclClose(num2);
 				}
-				this._ioRemoteClientFactory.UngetRemoteClient(remoteKeysightVisaClient);
+				}
+				finally
+				{
+					if (num2 != 0)
+					{
+						remoteKeysightVisaClient.SiclClose(num2);
+					}
+				}
+				}
+				finally
+				{
+					this._ioRemoteClientFactory.UngetRemoteClient(remoteKeysightVisaClient);
+				}
 			}
 			return list.ToArray();
 		}
@@ -386,10 +401,14 @@ namespace ConnectionExpert.Server.Components.NI488
 			IIORemoteClient remoteKeysightVisaClient = this._ioRemoteClientFactory.GetRemoteKeysightVisaClient();
 			if (remoteKeysightVisaClient != null)
 			{
+				try
+				{
 				remoteKeysightVisaClient.SetUseKeysightVisa(true);
 				int num = remoteKeysightVisaClient.SiclOpen(parentInterface.SiclInterfaceId);
 				if (num != 0)
 				{
+					try
+					{
 					remoteKeysightVisaClient.SiclItimeout(num, 2000);
 					int[] array = new int[2];
 					array[0] = modelDeviceGpib.PrimaryAddress;
@@ -399,9 +418,17 @@ namespace ConnectionExpert.Server.Components.NI488
 					{
 						result = (array[0] != 0);
 					}
-					remoteKeysightVisaClient.SiclClose(num);
+					}
+					finally
+					{
+						remoteKeysightVisaClient.SiclClose(num);
+					}
 				}
-				this._ioRemoteClientFactory.UngetRemoteClient(remoteKeysightVisaClient);
+				}
+				finally
+				{
+					this._ioRemoteClientFactory.UngetRemoteClient(remoteKeysightVisaClient);
+				}
 			}
 			return result;
 		}

@@ -301,10 +301,12 @@ namespace ConnectionExpert.Server.Components.GPIB
 
          if (client != null)
          {
+            int sessionId = 0;
+            try
+            {
             client.SetUseKeysightVisa(true);
 
             int ioError = 0;
-            int sessionId = 0;
             int tries = 0;
             int maxTries = 200;
             int sleepMs = 10;
@@ -391,11 +393,16 @@ namespace ConnectionExpert.Server.Components.GPIB
                {
                   this.mLogger.LogInformation(string.Format("{0}: igpibbusstatus({1}) returned error {2}", nameof(FindAvailableDevices), modelInterface.SiclInterfaceId, ioError));
                }
-
-               client.SiclClose(sessionId);
             }
-
-            this.mIoRemoteClientFactory.UngetRemoteClient(client);
+            }
+            finally
+            {
+               if (sessionId != 0)
+               {
+                  client.SiclClose(sessionId);
+               }
+               this.mIoRemoteClientFactory.UngetRemoteClient(client);
+            }
          }
 
          return deviceList;
@@ -410,11 +417,14 @@ namespace ConnectionExpert.Server.Components.GPIB
 
          if (client != null)
          {
+            int sessionId = 0;
+            try
+            {
             client.SetUseKeysightVisa(true);
 
             int ioError = 0;
 
-            int sessionId = client.SiclOpen(parentInterface.SiclInterfaceId);
+            sessionId = client.SiclOpen(parentInterface.SiclInterfaceId);
             if (sessionId != 0)
             {
                ioError = client.SiclItimeout(sessionId, 2000);
@@ -439,11 +449,16 @@ namespace ConnectionExpert.Server.Components.GPIB
                {
                   retVal = (pri[0] != 0);
                }
-
-               ioError = client.SiclClose(sessionId);
             }
-
-            this.mIoRemoteClientFactory.UngetRemoteClient(client);
+            }
+            finally
+            {
+               if (sessionId != 0)
+               {
+                  client.SiclClose(sessionId);
+               }
+               this.mIoRemoteClientFactory.UngetRemoteClient(client);
+            }
          }
 
          return retVal;
