@@ -100,6 +100,7 @@ namespace DorbelioUpdateDeviceIoConfig
                     Environment.Exit((int)DorbelioStatus.Failure);
                     break;
                 default:
+                    Environment.Exit((int)DorbelioStatus.Failure);
                     break;
             }
         }

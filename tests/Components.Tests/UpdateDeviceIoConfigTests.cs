@@ -62,6 +62,7 @@ namespace Components.Tests
             {
                 string output;
                 Assert.Equal(1, Run(out output));
+                Assert.Equal(1, Run(out output, "3", "TCPIP0", "AutoDiscover"));
                 Assert.Equal(1, Run(out output, "1", "TCPIP0", "AutoDiscover"));
                 Assert.Equal(1, Run(out output, "2", "TCPIP0"));
                 Assert.Equal(1, Run(out output, "1", "USB0", "AutoDiscover", "true"));
