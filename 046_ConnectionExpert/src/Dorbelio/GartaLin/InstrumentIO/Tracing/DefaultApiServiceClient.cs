@@ -29,6 +29,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
             catch(Exception e)
             {
                 System.Console.WriteLine(e.ToString());
+                throw;
             }
         }
 
