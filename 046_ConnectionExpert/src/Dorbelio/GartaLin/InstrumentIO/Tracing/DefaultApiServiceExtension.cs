@@ -13,6 +13,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
         public static async Task<IEnumerable<ConnectionExpert.DataContracts.RawInstrumentModel>> GetInstrumentsAsync(this IApiService apiService)
         {
             List<ConnectionExpert.DataContracts.RawInstrumentModel> instrumentList = new List<ConnectionExpert.DataContracts.RawInstrumentModel>();
+            string errorMessage = null;
 
                 await apiService.CallAsync("ACE-DoGetInstruments", null, body =>
                  {
@@ -21,7 +22,13 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
                      instrumentList.AddRange(tmp);
                  }, error =>
                  {
+                     errorMessage = Convert.ToString(error?.Raw);
                  }, 30000);
+
+            if (errorMessage != null)
+            {
+                throw new InvalidOperationException("Instrument query failed: " + errorMessage);
+            }
 
             return instrumentList;
         }
@@ -33,13 +40,20 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
                 throw new ArgumentNullException(nameof(apiService));
             }
             List<ConnectionExpert.DataContracts.RawInterfaceModel> interfaceList = new List<ConnectionExpert.DataContracts.RawInterfaceModel>();
+            string errorMessage = null;
 
             await apiService.CallAsync("Ace-GetUsedInterfaceThumbs", null, body =>
             {
                 interfaceList.AddRange(body.GetPropertyValue<MetaList>("InterfaceThumbs").ConvertTo<IEnumerable<ConnectionExpert.DataContracts.RawInterfaceModel>>());
             }, error =>
             {
+                errorMessage = Convert.ToString(error?.Raw);
             });
+
+            if (errorMessage != null)
+            {
+                throw new InvalidOperationException("Interface query failed: " + errorMessage);
+            }
 
             return interfaceList;
         }
@@ -47,6 +61,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
         public static async Task<IEnumerable<RawIOMInstrumentModel>> IOM_GetInstrumentsAsync(this IApiService apiService)
         {
             List<RawIOMInstrumentModel> instrumentList = new List<RawIOMInstrumentModel>();
+            string errorMessage = null;
             await apiService.CallAsync("IOM-GetInstruments", null, body =>
             {
                 var snapshot = GetIOMInstrumentsSnapshot(body);
@@ -54,7 +69,13 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
                 instrumentList.AddRange(tmp);
             }, error =>
             {
+                errorMessage = Convert.ToString(error?.Raw);
             });
+
+            if (errorMessage != null)
+            {
+                throw new InvalidOperationException("IOM instrument query failed: " + errorMessage);
+            }
 
             return instrumentList;
         }
