@@ -152,7 +152,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
         public void Subscribe(string topic, SubscribeResponseDelegate handler)
         {
             var manager = CommunicationManager.Instance;
-            if (manager == null && !mResponseSubscribes.ContainsKey(topic))
+            if (manager == null)
             {
                 return;
             }
@@ -190,6 +190,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
                 if (descriptor != null)
                 {
                     manager.RemoveSubscriber(topic, descriptor.Callback);
+                    descriptors.Remove(descriptor);
                 }
             }
         }
