@@ -365,6 +365,7 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
             //cast to model visa remote interface and get a reference to the visa resource string. then go to compute the device list
             if (remoteInterface == null)
             {
+                _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
                 return modelDevices.ToArray();
             }
 
@@ -375,6 +376,8 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
 
             Int32 iDevId = 0;
 
+            try
+            {
             iDevId = remoteClient.SiclOpen(remoteInterface.LANName);
             iErrno = remoteClient.SiclIgeterrno();
             if (iDevId == 0)
@@ -463,10 +466,16 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
                     mLogger.LogInformation(String.Format("{0}: IfindCmdOpen({1}) returned error {2}",
                             "RemoteUsb.FindAvailableDevices", modelInterface.SiclInterfaceId.ToString(), iErrno.ToString()));
                 }
-                remoteClient.SiclClose(iDevId);
             }
-
-            _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
+            }
+            finally
+            {
+                if (iDevId != 0)
+                {
+                    remoteClient.SiclClose(iDevId);
+                }
+                _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
+            }
 
             return modelDevices.ToArray();
         }
