@@ -616,6 +616,8 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
             {
                 var remoteClientFactory = this.mServiceProvider.GetService<IIORemoteClientFactory>();
                 IIORemoteClient instrIo = remoteClientFactory.GetRemoteKeysightVisaClient();
+                try
+                {
                 if (instrIo != null)
                 {
                     instrIo.SetUseKeysightVisa(true);
@@ -623,6 +625,8 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
                     int status = -1073807298;
                     int vRm;
                     status = instrIo.ViOpenDefaultRM(out vRm);
+                    try
+                    {
                     if (status >= 0)
                     {
                         int vInstr;
@@ -632,10 +636,15 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
                             const int ATTR_TMO_VALUE = 0x3FFF001A;
                             instrIo.ViSetAttribute(vInstr, ATTR_TMO_VALUE, 2000);
 
-                            deviceData.ReadAndParseIdnStringData(instrIo, vInstr, visaAddress, false,
-                                0, (StringBuilder)null);
-
-                            instrIo.ViClose(vInstr);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(instrIo, vInstr, visaAddress, false,
+                                    0, (StringBuilder)null);
+                            }
+                            finally
+                            {
+                                instrIo.ViClose(vInstr);
+                            }
 
                             if (!string.IsNullOrEmpty(deviceData.Manufacturer)
                                 && string.IsNullOrEmpty(deviceData.FirmwareRevision))
@@ -655,10 +664,18 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
                                                   Native.VisaBase.StatusToString(status);
                     }
 
+                    }
+                    finally
+                    {
                     //Close the VISA resource manager
                     instrIo.ViClose(vRm);
+                    }
                 }
+                }
+                finally
+                {
                 remoteClientFactory.UngetRemoteClient(instrIo);
+                }
             }
             catch (Exception e)
             {
