@@ -115,6 +115,8 @@ namespace ConnectionExpert.Server.Components.GPIB
 
          }
 
+         retVal = this.mTulipParmsInitialized;
+
          return retVal;
       }
 
