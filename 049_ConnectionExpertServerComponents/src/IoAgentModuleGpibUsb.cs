@@ -772,7 +772,17 @@ namespace ConnectionExpert.Server.Components.GPIB
                         {
                             // Set an I/O timeout
                             ioClient.ViSetAttribute(vi, (int)VisaBase.Attributes.TmoValue, 2000);
-                            deviceData.ReadAndParseIdnStringData(ioClient, vi, visaAddress, false, 0, null);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(ioClient, vi, visaAddress, false, 0, null);
+                            }
+                            catch
+                            {
+                                ioClient.ViClose(vi);
+                                ioClient.ViClose(defaultRm);
+                                clientFactory.UngetRemoteClient(ioClient);
+                                throw;
+                            }
                             ioClient.ViClose(vi);
 
                             if (!string.IsNullOrEmpty(deviceData.Manufacturer) && string.IsNullOrEmpty(deviceData.FirmwareRevision))
