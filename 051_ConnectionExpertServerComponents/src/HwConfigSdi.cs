@@ -6,6 +6,7 @@ namespace ConnectionExpert.Server.Components.SDI
     using Keysight.ConnectionExpert.Public;
     using System;
     using System.Collections.Generic;
+    using System.Linq;
 
     /// <summary>
     /// The private Model and Configuration for this agent. The ConnectionExpert.Server.Framework.IioAgent.HwConfig
@@ -210,7 +211,9 @@ namespace ConnectionExpert.Server.Components.SDI
 
                 if (parentInterface != null)
                 {
-                    foreach (ModelDevice currentElement in GetAvailableDevices(parentInterface))
+                    ModelDevice[] availableDevices = GetAvailableDevices(parentInterface).ToArray();
+                    myElement.Failed = availableDevices.Length > 0;
+                    foreach (ModelDevice currentElement in availableDevices)
                     {
                         ModelDeviceSdi visaSdiDevice = currentElement as ModelDeviceSdi;
                         if (visaSdiDevice != null)
