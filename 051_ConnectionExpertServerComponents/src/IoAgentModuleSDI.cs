@@ -190,6 +190,7 @@ namespace ConnectionExpert.Server.Components.SDI
                 if (sdiConfig != null)
                 {
                     sdiConfig.InitializeDll();
+                    try
                     {
                         var interfaces = model.GetInterfaces()
                             .Where((ModelElement i) => { return i is ModelInterfaceSdi; })
@@ -208,8 +209,10 @@ namespace ConnectionExpert.Server.Components.SDI
                             InterfaceDoDiscovery(sdiConfig, nextInterface, model, res);
                         }
                     }
-
-                    sdiConfig.UninitializeDll();
+                    finally
+                    {
+                        sdiConfig.UninitializeDll();
+                    }
                 }
             }
             catch (Exception ex)
@@ -535,7 +538,7 @@ namespace ConnectionExpert.Server.Components.SDI
             {
                 // Assign an interface ID reserved by VISA (if the VISA module is present)
                 string id =
-                    _visaIdManager.ReserveInterfaceId("Software0");
+                    _visaIdManager?.ReserveInterfaceId("Software0");
 
                 if (string.IsNullOrEmpty(id))
                 {
