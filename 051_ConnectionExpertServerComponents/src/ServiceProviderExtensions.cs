@@ -143,13 +143,27 @@ namespace ConnectionExpert.Server.Components.SDI
             var assemblies = new List<Assembly>();
             var core = typeof(ServiceProviderExtensions).Assembly;
             var files = Directory.GetFiles(dir, "*.dll")
-                                 .Select(fileName => AppDomain.CurrentDomain.Load(Assembly.LoadFrom(fileName).GetName()));
+                                 .Select(fileName => TryLoadAssembly(fileName))
+                                 .Where(assembly => assembly != null);
 
             //Work on the core component and any extension assemblies in the agent directory
             assemblies.Add(core);
             assemblies.AddRange(files);
 
             return assemblies.SelectMany(assembly => LoadCustomIoAgentTranslators(assembly));
+        }
+
+        private static Assembly TryLoadAssembly(string fileName)
+        {
+            try
+            {
+                return AppDomain.CurrentDomain.Load(Assembly.LoadFrom(fileName).GetName());
+            }
+            catch (Exception)
+            {
+                //The custom agent load will have logged and indicated the bad assembly, just proceed.
+                return null;
+            }
         }
 
         private static IEnumerable<Dorbelio.ConnectionExpert.CustomIoAgentTranslation.ICustomIoAgentTranslator> LoadCustomIoAgentTranslators(Assembly assembly)

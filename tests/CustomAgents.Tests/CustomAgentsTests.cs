@@ -105,6 +105,32 @@ namespace CustomAgents.Tests
             Assert.Equal("The device was not created by this custom agent.", result.FailedReason);
         }
 
+        [Fact]
+        public void AFileThatIsNoAssemblyInTheAgentsFolderLeavesTheOtherAgentsLoaded()
+        {
+            var bad = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CustomIoAgents", "NotAnAssembly.dll");
+            File.WriteAllText(bad, "not an assembly");
+            try
+            {
+                var services = new ServiceCollection();
+                services.AddLogging();
+                services.TryRegisterInstance<InterfaceIdManager>("VISAInterfaceIds", new InterfaceIdManager());
+                services.TryRegisterInstance<IInstrumentRepository>(new InstrumentRepository());
+                new SdiServerComponent().ConfigureServices(services);
+                var provider = services.BuildServiceProvider();
+                foreach (var agent in provider.GetServices<IIoAgent>().ToList())
+                {
+                    agent.Initialize();
+                }
+
+                Assert.IsType<IoAgentModuleSdi>(provider.GetService<IIoAgent>("SampleAgent"));
+            }
+            finally
+            {
+                File.Delete(bad);
+            }
+        }
+
         /// <summary>A device of another agent.</summary>
         private class ForeignDevice : Keysight.ConnectionExpert.Public.ICustomDevice
         {
