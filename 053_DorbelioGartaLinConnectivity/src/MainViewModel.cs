@@ -720,6 +720,11 @@ namespace Dorbelio.GartaLin.Connectivity
                         this.Message = Resources.MessageDuplicateChassis;
                     }
                 }
+                else
+                {
+                    this.Message = "The chassis file is not available, so the chassis was not added.";
+                    result = false;
+                }
             }
             catch (Exception ex)
             {
@@ -784,22 +789,26 @@ namespace Dorbelio.GartaLin.Connectivity
                 (busSegments2 != null) &&
                 (busSegments1.Count() == busSegments2.Count()))
             {
+                same = true;
                 foreach (XElement segment1 in busSegments1)
                 {
                     if (segment1 != null)
                     {
+                        bool found = false;
                         foreach (XElement segment2 in busSegments2)
                         {
                             if ((segment2 != null) &&
+                                ((string)segment2.Attribute("Index") == (string)segment1.Attribute("Index")) &&
                                 (segment2.Attribute("BusNumber").Value == segment1.Attribute("BusNumber").Value))
                             {
-                                same = true;
+                                found = true;
                                 break;
                             }
                         }
 
-                        if (same)
+                        if (!found)
                         {
+                            same = false;
                             break;
                         }
                     }
