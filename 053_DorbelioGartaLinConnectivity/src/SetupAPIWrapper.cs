@@ -338,6 +338,10 @@ namespace Dorbelio.GartaLin.Connectivity
         public static extern int CM_Free_Res_Des_Handle(
             IntPtr handle);
 
+        [DllImport("cfgmgr32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        private static extern int CM_Free_Log_Conf_Handle(
+            IntPtr lcLogConf);
+
         /// <summary>
         /// Gives the byte count that CM_Get_Res_Des_Data is then told to copy into the struct it
         /// receives.
@@ -906,9 +910,9 @@ namespace Dorbelio.GartaLin.Connectivity
                 // These pointers are passed by ref, so the cfgmgr32 calls overwrite them with
                 // handles; pRsrcID is the only one that is used as a real buffer, receiving the
                 // descriptor type.
-                IntPtr prevRsrDes = Marshal.AllocHGlobal(sizeof(ulong));
-                IntPtr rsrDes = Marshal.AllocHGlobal(sizeof(ulong));
-                IntPtr rsrDes2 = Marshal.AllocHGlobal(sizeof(ulong));
+                IntPtr prevRsrDes = IntPtr.Zero;
+                IntPtr rsrDes = IntPtr.Zero;
+                IntPtr rsrDes2 = IntPtr.Zero;
                 IntPtr pRsrcID = Marshal.AllocHGlobal(sizeof(ulong));
 
                 // A device with neither an allocated nor a boot configuration contributes no
@@ -932,7 +936,7 @@ namespace Dorbelio.GartaLin.Connectivity
                 res2 = CM_Get_Next_Res_Des(ref rsrDes, prevRsrDes, 0, pRsrcID, 0);
                 if (res2 != CR_SUCCESS)
                 {
-                    CM_Free_Res_Des_Handle(prevRsrDes);
+                    CM_Free_Log_Conf_Handle(prevRsrDes);
                     Marshal.FreeHGlobal(rsrDes);
                     Marshal.FreeHGlobal(rsrDes2);
                     Marshal.FreeHGlobal(pRsrcID);
@@ -952,9 +956,9 @@ namespace Dorbelio.GartaLin.Connectivity
                     if (res2 != CR_SUCCESS)
                     {
                         CM_Free_Res_Des_Handle(rsrDes);
-                        Marshal.FreeHGlobal(prevRsrDes);
+                        CM_Free_Log_Conf_Handle(prevRsrDes);
                         Marshal.FreeHGlobal(pRsrcID);
-                        Marshal.FreeHGlobal(rsrDes2);
+                        CM_Free_Res_Des_Handle(rsrDes2);
                         return;
                     }
 
@@ -971,9 +975,9 @@ namespace Dorbelio.GartaLin.Connectivity
                                 // makes the code after the switch return at once.
                                 gotData = true;
                                 CM_Free_Res_Des_Handle(rsrDes);
-                                Marshal.FreeHGlobal(prevRsrDes);
+                                CM_Free_Log_Conf_Handle(prevRsrDes);
                                 Marshal.FreeHGlobal(pRsrcID);
-                                Marshal.FreeHGlobal(rsrDes2);
+                                CM_Free_Res_Des_Handle(rsrDes2);
                                 break;
                             }
 
@@ -1003,9 +1007,9 @@ namespace Dorbelio.GartaLin.Connectivity
                             {
                                 gotData = true;
                                 CM_Free_Res_Des_Handle(rsrDes);
-                                Marshal.FreeHGlobal(prevRsrDes);
+                                CM_Free_Log_Conf_Handle(prevRsrDes);
                                 Marshal.FreeHGlobal(pRsrcID);
-                                Marshal.FreeHGlobal(rsrDes2);
+                                CM_Free_Res_Des_Handle(rsrDes2);
                                 break;
                             }
 
@@ -1049,7 +1053,7 @@ namespace Dorbelio.GartaLin.Connectivity
                 // Releases the last descriptor, which became rsrDes2 on the final pass through the
                 // loop.
                 CM_Free_Res_Des_Handle(rsrDes2);
-                Marshal.FreeHGlobal(prevRsrDes);
+                CM_Free_Log_Conf_Handle(prevRsrDes);
                 Marshal.FreeHGlobal(pRsrcID);
             }
             catch (Exception)
