@@ -13,7 +13,7 @@ namespace Connectivity.Communication
         {
             if (this.Enabled)
             {
-                var time = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss");
+                var time = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
                 Console.WriteLine($"{time} - {this.Name}: {message}");
             }
         }
