@@ -148,9 +148,10 @@ namespace Connectivity.Communication
             return this.mWebHost.StopAsync(cancellationToken);
         }
 
-        public async void Dispose()
+        public void Dispose()
         {
-            await this.StopAsync();
+            this.StopAsync().GetAwaiter().GetResult();
+            (this.mWebHost as IDisposable)?.Dispose();
         }
 
 
