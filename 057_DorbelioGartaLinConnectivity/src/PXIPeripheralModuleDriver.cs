@@ -105,6 +105,7 @@ namespace Dorbelio.GartaLin.Connectivity
         {
             if (driverName != String.Empty)
             {
+                Dispose(true);
                 _driverHandle = WinApi.LoadLibrary(driverName);
                 if (_driverHandle != IntPtr.Zero)
                 {

@@ -119,6 +119,7 @@ namespace Dorbelio.GartaLin.Connectivity
         {
             if (driverName != String.Empty)
             {
+                Dispose(true);
                 _driverHandle = WinApi.LoadLibrary(driverName);
                 if (_driverHandle != IntPtr.Zero)
                 {
@@ -280,7 +281,7 @@ namespace Dorbelio.GartaLin.Connectivity
 
         public void Dispose()
         {
-            // The only caller of Dispose(bool), always with disposing true, so the delegates are
+            // Dispose(bool) is always called with disposing true, so the delegates are
             // cleared as well as the library freed.
             Dispose(true);
             GC.SuppressFinalize(this);
