@@ -330,7 +330,7 @@ namespace Dorbelio.GartaLin.Connectivity
             int writeBufferCount,
             char[] writeBuffer,
             out int readBufferCount,
-            char[] readBuffer);
+            [In, Out] char[] readBuffer);
         #endregion
     }
 }
