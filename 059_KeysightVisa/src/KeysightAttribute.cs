@@ -84,7 +84,7 @@ namespace Keysight.Visa
         PxiTriggerBus = 0x3FFF020A,
         ReadBufferOperationMode = 0x3FFF002A,
         ReceivedInterruptLevel = 0x3FFF4041,
-        ReceivedSignalProcessorStatusId = 0xBFFF4011,
+        ReceivedSignalProcessorStatusId = 0x3FFF4011,
         ReceivedTriggerId = 0x3FFF4012,
         ResourceManufacturerId = 0x3FFF0175,
         SerialCtsState = 0x3FFF00AE,
