@@ -144,14 +144,14 @@ namespace Keysight.Visa
 		}
 		
 		/// <summary>
-		/// Unmaps a trigger line on a source bus, using the current destination bus and the 
-		/// same line as destination.
+		/// Unmaps a trigger line on a source bus, using the current destination bus and all 
+		/// lines as destination.
 		/// </summary>
 		public void UnmapTrigger(short sourceBus, TriggerLine sourceLine)
 		{
 			short destinationBus = _native.GetAttributeInt16
 				(KeysightAttributeInt16.PxiBackplaneDestinationTriggerBus);
-			UnmapTrigger(sourceBus, sourceLine, destinationBus, sourceLine);
+			UnmapTrigger(sourceBus, sourceLine, destinationBus, TriggerLine.All);
 		}
 		
 		/// <summary>
