@@ -141,6 +141,7 @@ namespace Keysight.Visa
         {
             CheckDisposed();
 
+            NativeWrapper.SetTriggerLine(InternalHandle, line);
             NativeWrapper.AssertTrigger(InternalHandle, protocol);
         }
 
