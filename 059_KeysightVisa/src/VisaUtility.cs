@@ -161,8 +161,15 @@ namespace Keysight.Visa
         internal static bool IsResourceNameValidForSessionType(string resourceName, SessionType sessionType)
         {
             ResourceManager resourceManager = new ResourceManager();
-            ParseResult parseResult = resourceManager.Parse(resourceName);
-            resourceManager.Dispose();
+            ParseResult parseResult;
+            try
+            {
+                parseResult = resourceManager.Parse(resourceName);
+            }
+            finally
+            {
+                resourceManager.Dispose();
+            }
 
             HardwareInterfaceType interfaceType = parseResult.InterfaceType;
             bool isGpib = (interfaceType == HardwareInterfaceType.Gpib) || (interfaceType == HardwareInterfaceType.GpibVxi);
