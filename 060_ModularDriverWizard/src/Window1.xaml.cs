@@ -259,8 +259,8 @@ namespace ModularDriverWizard
 
 		private void UpdateStorageLocationPaths()
 		{
-			tbNewKernelDriverName.Text  = tbDirName.Text + @"\" + mtbFileNamePrefix.Text + @".inf"; 
-			tbNewKernelDriverX64Name.Text = tbDirName.Text + @"\" + mtbFileNamePrefix.Text + @".ini";
+			tbNewKernelDriverName.Text  = tbDirName.Text + @"\" + mtbFileNamePrefix.Text + @".sys"; 
+			tbNewKernelDriverX64Name.Text = tbDirName.Text + @"\" + mtbFileNamePrefix.Text + @"X64.sys";
 		}
 
 		bool m_mtbDeviceDescUpdated = false;
@@ -360,7 +360,7 @@ namespace ModularDriverWizard
 				sw.WriteLine("; It is an INF file used to associate the kernel driver with a module or chassis.");
 				sw.WriteLine("; ");
 				sw.Close();
-				File.Delete(tbNewInfName.Text);
+				File.Delete(file);
 			}
 			catch (Exception e)
 			{
@@ -495,7 +495,7 @@ namespace ModularDriverWizard
 			}
 			else if (m_StepOperation == StepOperation.AddStepBefore)
 			{
-				arrayList.Insert(selectedMapIdx, newStep);
+				arrayList.Insert(selectedMapIdx < 0 ? 0 : selectedMapIdx, newStep);
 			}
 			else if ( m_StepOperation == StepOperation.EditStep )
 			{
@@ -556,17 +556,17 @@ namespace ModularDriverWizard
 						step.DataWidth = 8;
 						idx++;
 					}
-					else if (s[idx] == '1' && s[idx+1] == '6')
+					else if (s[idx] == '1' && idx + 1 < s.Length && s[idx+1] == '6')
 					{
 						step.DataWidth = 16;
 						idx += 2;
 					}
-					else if (s[idx] == '3' && s[idx+1] == '2')
+					else if (s[idx] == '3' && idx + 1 < s.Length && s[idx+1] == '2')
 					{
 						step.DataWidth = 32;
 						idx += 2;
 					}
-					else if (s[idx] == '6' && s[idx+1] == '4')
+					else if (s[idx] == '6' && idx + 1 < s.Length && s[idx+1] == '4')
 					{
 						step.DataWidth = 64;
 						idx += 2;
@@ -899,6 +899,9 @@ namespace ModularDriverWizard
 		{
 			int r;
 			StreamReader sr = new StreamReader(m_templateInfFile);
+			StreamWriter sw = null;
+			try
+			{
 			if (sr == null)
 			{
 				System.Windows.Forms.MessageBox.Show(string.Format("Error opening file {0}.", m_templateInfFile));
@@ -908,7 +911,7 @@ namespace ModularDriverWizard
 
 			// Create the destination/output file
 			string outputFileName = tbDirName.Text + @"\" + tbNewInfName.Text;
-			StreamWriter sw = new StreamWriter(outputFileName);
+			sw = new StreamWriter(outputFileName);
 			if (sw == null)
 			{
 				System.Windows.Forms.MessageBox.Show(string.Format("Error creating file {0}.", tbNewInfName.Text));
@@ -1030,6 +1033,13 @@ namespace ModularDriverWizard
 			sr.Close();
 			sw.Close();
 			return true;
+			}
+			finally
+			{
+				sr.Close();
+				if (sw != null)
+					sw.Close();
+			}
 		}
 
 		private void AddInterruptSequencesToIniFile(StreamWriter sw)
@@ -1578,6 +1588,11 @@ namespace ModularDriverWizard
 			catch (Exception exc)
 			{
 				System.Windows.MessageBox.Show(exc.Message);
+				if (e.OldSelectedPage == Page_ModelNameAndPath && isNext)
+				{
+					e.NewSelectedPage = Page_ModelNameAndPath;
+					e.Cancel = true;
+				}
 			}
 		}
 
@@ -1835,7 +1850,7 @@ namespace ModularDriverWizard
 			else
 			{
 				int proposedMapIdx = steps.IdxMappedToRow1 + (row-1);
-				if (proposedMapIdx > steps.ArrayList.Count)
+				if (proposedMapIdx >= steps.ArrayList.Count)
 					return;
 				steps.SelectedMapIdx = proposedMapIdx;
 				UpdateGridTextBlocks(steps);
@@ -2157,7 +2172,7 @@ namespace ModularDriverWizard
 			}
 			if (updateState)
 			{
-				mtbVendorID.Text = Vendor.Substring(2);
+				mtbVendorID.Text = StripLeadingHexFormat(Vendor);
 			}
 
 			// decode Type:  if not found or empty, it is a Device
@@ -2269,6 +2284,7 @@ namespace ModularDriverWizard
 				{
 					System.Windows.Forms.MessageBox.Show(string.Format("ModuleName \"{0}\" has illegal character: {1}", moduleName, invalidChars[i]));
 					Repaint();
+					parse.Dispose();
 					return false;
 				}
 			}
@@ -2327,7 +2343,14 @@ namespace ModularDriverWizard
 					string sLine;
 					string[] parsedLine;
 					string steps;
-					int nNumDetectSequences = Convert.ToInt32(NumDetectSequencesStr);
+					int nNumDetectSequences;
+					if (!int.TryParse(NumDetectSequencesStr, out nNumDetectSequences))
+					{
+						System.Windows.Forms.MessageBox.Show(String.Format("NumDetectSequences:{0} is not a valid number", NumDetectSequencesStr));
+						Repaint();
+						parse.Dispose();
+						return false;
+					}
 					if (nNumDetectSequences > 0)
 					{
 						// check for CFG
@@ -2364,6 +2387,7 @@ namespace ModularDriverWizard
 									SequenceStep newStep = new SequenceStep();
 									if (StringToStep(parsedLine[j], newStep, false) == false)
 									{
+										parse.Dispose();
 										return false;
 									}
 								}
@@ -2394,6 +2418,7 @@ namespace ModularDriverWizard
 										SequenceStep newStep = new SequenceStep();
 										if (StringToStep(parsedLine[j], newStep, false) == false)
 										{
+											parse.Dispose();
 											return false;
 										}
 										newSteps.ArrayList.Add(newStep);
@@ -2430,6 +2455,7 @@ namespace ModularDriverWizard
 									SequenceStep newStep = new SequenceStep();
 									if (StringToStep(parsedLine[i], newStep, false) == false)
 									{
+										parse.Dispose();
 										return false;
 									}
 								}
@@ -2449,6 +2475,7 @@ namespace ModularDriverWizard
 									SequenceStep newStep = new SequenceStep();
 									if (StringToStep(parsedLine[i], newStep, false) == false)
 									{
+										parse.Dispose();
 										return false;
 									}
 									newSteps.ArrayList.Add(newStep);
@@ -2480,6 +2507,7 @@ namespace ModularDriverWizard
 									SequenceStep newStep = new SequenceStep();
 									if (StringToStep(parsedLine[i], newStep, false) == false)
 									{
+										parse.Dispose();
 										return false;
 									}
 								}
@@ -2499,6 +2527,7 @@ namespace ModularDriverWizard
 									SequenceStep newStep = new SequenceStep();
 									if (StringToStep(parsedLine[i], newStep, false) == false)
 									{
+										parse.Dispose();
 										return false;
 									}
 									newSteps.ArrayList.Add(newStep);
@@ -2542,6 +2571,7 @@ namespace ModularDriverWizard
 								SequenceStep newStep = new SequenceStep();
 								if (StringToStep(parsedLine[j], newStep, true) == false)
 								{
+									parse.Dispose();
 									return false;
 								}
 								newSteps.ArrayList.Add(newStep);
@@ -2558,6 +2588,7 @@ namespace ModularDriverWizard
 				}
 			}
 
+			parse.Dispose();
 			return true;
 		}
 
