@@ -107,7 +107,7 @@ internal class ByteStreamWriter {
         stream.Write((byte*)buffer, elementSize * count);
     }
     internal static unsafe void WriteBytes(Keysight.CommunicationsFabric.Protocol.LxiByteStream stream, byte[] data, int offset, int length, byte[] scratch) {
-        if (data.Length == 0) {
+        if (data.Length == 0 || length == 0) {
             return;
         }
         fixed (byte* start = &data[offset]) {
@@ -115,7 +115,7 @@ internal class ByteStreamWriter {
         }
     }
     internal static unsafe void WriteSignedBytes(Keysight.CommunicationsFabric.Protocol.LxiByteStream stream, sbyte[] data, int offset, int length, byte[] scratch) {
-        if (data.Length == 0) {
+        if (data.Length == 0 || length == 0) {
             return;
         }
         fixed (sbyte* start = &data[offset]) {
