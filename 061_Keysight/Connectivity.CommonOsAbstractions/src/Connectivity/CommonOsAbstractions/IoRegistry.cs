@@ -88,7 +88,7 @@ namespace Connectivity.CommonOsAbstractions
                 // prepare for default value of plain registry request
                 bool createNew = false;
 
-                regKey.Close();
+                if (regKey != null) regKey.Close();
 
                 string pathName = "SOFTWARE\\{0}{1}\\{2}\\CurrentVersion";
 
@@ -645,8 +645,8 @@ namespace Connectivity.CommonOsAbstractions
         }
 
         /// <summary>
-        /// The static value accessors use the default writable CurrentVersion key in the process's
-        /// own view.
+        /// The static value accessors use the CurrentVersion key in the process's own view, writable
+        /// by default; the bool read opens it read-only.
         /// </summary>
         private static string GetValueStatic(string keyName, string defaultValue)
         {
@@ -671,7 +671,7 @@ namespace Connectivity.CommonOsAbstractions
         private static bool GetValueStatic(string keyName, bool defaultValue)
         {
             bool value = false;
-            using (IoRegistry ioReg = new IoRegistry())
+            using (IoRegistry ioReg = new IoRegistry(IoRegistrySelect.CurrentVersionPathReadOnly))
             {
                 value = ioReg.GetValue(keyName, defaultValue);
             }
