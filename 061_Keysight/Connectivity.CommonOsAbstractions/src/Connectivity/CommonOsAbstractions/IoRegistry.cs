@@ -419,7 +419,7 @@ namespace Connectivity.CommonOsAbstractions
                     valueData = ((Int32)value).ToString();
                 }
                 // deprecated, may cause unknown data to be back-flushed to registry keys
-                else if (value.GetType() == typeof(byte[]))
+                else if (value.GetType() == typeof(byte[]) && ((byte[])value).Length > 0)
                 {
                     Int32 temp = ((byte[])value)[0];
                     valueData = temp.ToString();
@@ -453,7 +453,7 @@ namespace Connectivity.CommonOsAbstractions
                     valueData = (Int32)value;
                 }
                 // deprecated, may cause unknown data to be back-flushed to registry keys
-                else if (value.GetType() == typeof(byte[]))
+                else if (value.GetType() == typeof(byte[]) && ((byte[])value).Length > 0)
                 {
                     valueData = ((byte[])value)[0];
                 }
@@ -501,7 +501,7 @@ namespace Connectivity.CommonOsAbstractions
                     valueData = ((int)value) != 0;
                 }
                 // deprecated, may cause unknown data to be back-flushed to registry keys
-                else if (value.GetType() == typeof(byte[]))
+                else if (value.GetType() == typeof(byte[]) && ((byte[])value).Length > 0)
                 {
                     valueData = ((byte[])value)[0] != 0;
                 }

@@ -411,7 +411,7 @@ internal class IoRegistryLegacy : IIoRegistry, IDisposable
             {
                 value = (((int)valueObj).ToString());
             }
-            else if (valueObj.GetType() == typeof(byte[]))
+            else if (valueObj.GetType() == typeof(byte[]) && ((byte[])valueObj).Length > 0)
             {
                 int s = ((byte[])valueObj)[0];
                 value = s.ToString();
@@ -451,7 +451,7 @@ internal class IoRegistryLegacy : IIoRegistry, IDisposable
             {
                 value = (int)oVal;
             }
-            else if (oVal.GetType() == typeof(byte[]))
+            else if (oVal.GetType() == typeof(byte[]) && ((byte[])oVal).Length > 0)
             {
                 value = ((byte[])oVal)[0];
             }
@@ -509,7 +509,7 @@ internal class IoRegistryLegacy : IIoRegistry, IDisposable
                 // Any nonzero DWORD counts as true.
                 value = (((int)oVal) != 0);
             }
-            else if (oVal.GetType() == typeof(byte[]))
+            else if (oVal.GetType() == typeof(byte[]) && ((byte[])oVal).Length > 0)
             {
                 value = (((byte[])oVal)[0] != 0);
             }
