@@ -32,6 +32,25 @@ namespace Programs.Tests
                 Directory.Delete(dir);
         }
 
+        private static long Count(string table)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + Db))
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = "SELECT COUNT(*) FROM " + table;
+                return (long)command.ExecuteScalar();
+            }
+        }
+
+        private static void DeleteDatabase()
+        {
+            SQLiteConnection.ClearAllPools();
+            File.Delete(Db);
+            RemoveEmpty(DbDir);
+            RemoveEmpty(Path.GetDirectoryName(DbDir));
+        }
+
         [Fact]
         public void EmptiesEachTableAndLogsOneInUseLinePerRow()
         {
@@ -63,23 +82,12 @@ namespace Programs.Tests
                 // the VISAC row that a VISANET row repeats is not counted
                 Assert.Equal(1, Lines(output, "Call DataAnalytics_VISACInUse()."));
 
-                using (var connection = new SQLiteConnection("Data Source=" + Db))
-                {
-                    connection.Open();
-                    foreach (var table in new[] { "VISACAccess", "VISACOMAccess", "VISANETAccess" })
-                        using (var command = connection.CreateCommand())
-                        {
-                            command.CommandText = "SELECT COUNT(*) FROM " + table;
-                            Assert.Equal(0L, (long)command.ExecuteScalar());
-                        }
-                }
+                foreach (var table in new[] { "VISACAccess", "VISACOMAccess", "VISANETAccess" })
+                    Assert.Equal(0L, Count(table));
             }
             finally
             {
-                SQLiteConnection.ClearAllPools();
-                File.Delete(Db);
-                RemoveEmpty(DbDir);
-                RemoveEmpty(Path.GetDirectoryName(DbDir));
+                DeleteDatabase();
             }
         }
 
@@ -106,20 +114,11 @@ namespace Programs.Tests
 
                 Assert.Equal(1, Lines(Run(), "Call DataAnalytics_VISACInUse()."));
 
-                using (var connection = new SQLiteConnection("Data Source=" + Db))
-                using (var command = connection.CreateCommand())
-                {
-                    connection.Open();
-                    command.CommandText = "SELECT COUNT(*) FROM VISACAccess";
-                    Assert.Equal(1L, (long)command.ExecuteScalar());
-                }
+                Assert.Equal(1L, Count("VISACAccess"));
             }
             finally
             {
-                SQLiteConnection.ClearAllPools();
-                File.Delete(Db);
-                RemoveEmpty(DbDir);
-                RemoveEmpty(Path.GetDirectoryName(DbDir));
+                DeleteDatabase();
             }
         }
 
