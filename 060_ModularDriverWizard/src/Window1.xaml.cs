@@ -1030,8 +1030,6 @@ namespace ModularDriverWizard
 				sw.WriteLine(s);
 				sLine = sr.ReadLine();
 			}
-			sr.Close();
-			sw.Close();
 			return true;
 			}
 			finally

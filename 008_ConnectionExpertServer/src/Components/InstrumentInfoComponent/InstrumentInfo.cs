@@ -994,8 +994,6 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
                 {
                     result = sr.ReadToEnd();
                 }
-
-                sr.Close();
             }
 
             return result;
