@@ -199,15 +199,15 @@ namespace Connectivity.CommonOsAbstractions
                     // Delete the duplicate, since the event ids have changed.
                     int maxAttempts = 2;
                     // Deletes up to twice, so the CreateEventSource call below does not meet an
-                    // existing name. The duplicate notice is written only if the source was still
-                    // there on the second pass.
+                    // existing name. The duplicate notice is written once, when the first pass
+                    // finds the source.
                     for (int i = 0; i < maxAttempts; i++)
                     {
                         if (EventLog.SourceExists(unmanagedSourceName))
                         {
                             eventWasRecreated = true;
                             EventLog.DeleteEventSource(unmanagedSourceName);
-                            if (i > 0) // Only log this once.
+                            if (i == 0) // Only log this once.
                             {
                                 Information(string.Format("Deleting duplicate unmanaged event source: {0}", unmanagedSourceName), (int)EventId.IOLibrariesService);
                             }
