@@ -308,7 +308,16 @@ namespace Connectivity.CommonOsAbstractions
             {
                 // Flushed and closed first so this process no longer holds the file while it is
                 // moved.
+                if (_textWriterTraceListener != null)
+                {
+                    _textWriterTraceListener.Flush();
+                }
                 _logFileStream.Flush();
+                if (_textWriterTraceListener != null)
+                {
+                    _textWriterTraceListener.Close();
+                    _textWriterTraceListener = null;
+                }
                 _logFileStream.Close();
                 _logFileStream = null;
             }
@@ -344,9 +353,9 @@ namespace Connectivity.CommonOsAbstractions
                 {
                     Error(
                         exc.ToString(), LogUtilities.MethodName(this, 1));
-                    // If the move failed, the file is opened at its start rather than its end, so
-                    // new entries overwrite it from the beginning instead of growing it further.
-                    logMode = FileMode.OpenOrCreate;
+                    // If the move failed, the file is emptied and reopened, so new entries start
+                    // it again from the beginning instead of growing it further.
+                    logMode = FileMode.Create;
                 }
             }
 
@@ -620,7 +629,11 @@ namespace Connectivity.CommonOsAbstractions
                     Error(
                         exc.ToString(), LogUtilities.MethodName(this, 1));
                 }
-                // Dropping the listener stops further event-log output from this instance.
+                // Closing and dropping the listener stops further event-log output from this instance.
+                if (_eventLogTraceListener != null)
+                {
+                    _eventLogTraceListener.Close();
+                }
                 _eventLogTraceListener = null;
             }
         }
