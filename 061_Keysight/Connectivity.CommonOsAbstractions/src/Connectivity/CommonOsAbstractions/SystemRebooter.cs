@@ -68,6 +68,10 @@ internal class SystemRebooter
          ExactSpelling = true, SetLastError = true)]
     internal static extern bool ExitWindowsEx(int flg, int rea);
 
+    [DllImport("kernel32.dll", EntryPoint = "CloseHandle",
+         ExactSpelling = true, SetLastError = true)]
+    private static extern bool CloseHandle(nint h);
+
     /// <summary>
     /// Private constructor, so only the static RebootNow is used.
     /// </summary>
@@ -96,5 +100,6 @@ internal class SystemRebooter
         // A reason of 0 supplies no shutdown reason. The call returns once the request is
         // accepted, and the reboot happens afterwards.
         ExitWindowsEx(reboot, 0);
+        CloseHandle(htok);
     }
 }
