@@ -56,6 +56,10 @@ namespace Connectivity.CommonOsAbstractions
                 // already held.
                 if (HandleValid(newHandle))
                 {
+                    if (HandleValid(_handle))
+                    {
+                        GlobalObjectsNative.CloseHandle(_handle);
+                    }
                     _handle = newHandle;
 
                     retVal = true;
@@ -113,6 +117,7 @@ namespace Connectivity.CommonOsAbstractions
                 if (HandleValid(_handle))
                 {
                     retVal = GlobalObjectsNative.CloseHandle(_handle);
+                    _handle = new IntPtr(-1);
                 }
             }
             catch (Exception)
