@@ -93,6 +93,8 @@ namespace Components.Tests
                 new ArgMap { { "GetAttribute_VisaAddressKey", "TCPIP0" }, { "GetAttribute_AttributeNameKey", "" } }));
             Assert.Equal("The attribute is read only", mServer.CallError("SetAttribute_Method",
                 new ArgMap { { "SetAttribute_VisaAddressKey", "TCPIP0" }, { "SetAttribute_AttributeNameKey", "ManuallyAddingDevicesAllowed" }, { "SetAttribute_ValueKey", false } }));
+            // The client reports that refusal as a failure, though it drops the text.
+            Assert.Equal(DorbelioStatusCode.FAIL, mClient.SetAttributeBoolean("TCPIP0", "ManuallyAddingDevicesAllowed", false));
             Assert.Equal("Exception occurred: No version information.", mServer.CallError("DorbelioSetupGetDorbelioVersion_Method", new ArgMap()));
         }
     }

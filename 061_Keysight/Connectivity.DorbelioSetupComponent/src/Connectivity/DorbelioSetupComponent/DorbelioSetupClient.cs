@@ -258,9 +258,14 @@ namespace Connectivity.DorbelioSetupComponent
         {
             try
             {
+                string installDir = InstallDir;
+                if (string.IsNullOrEmpty(installDir))
+                {
+                    throw new Exception("ConnectionExpert install directory is not available!");
+                }
                 ProcessStartInfo processStartInfo =  new ProcessStartInfo()
                 {
-                    FileName = InstallDir + ConnectionExpertUiName,
+                    FileName = installDir + ConnectionExpertUiName,
                     UseShellExecute = false
                 };
                 if (Process.Start(processStartInfo) == null)
@@ -285,6 +290,7 @@ namespace Connectivity.DorbelioSetupComponent
         {
             IPersistedDataAccess mongoDBPersistedDataAccess = null;
             DorbelioStatusCode retStatus = DorbelioStatusCode.SUCCESS;
+            bool serviceStopped = false;
 
             try
             {
@@ -293,6 +299,8 @@ namespace Connectivity.DorbelioSetupComponent
                     if (serviceController.Status != ServiceStatus.Stopped)
                     {
                         serviceController.Stop();
+                        serviceController.WaitForStatus(ServiceStatus.Stopped);
+                        serviceStopped = true;
                     }
                 }
                 mongoDBPersistedDataAccess = new SQLitePersistedDataAccess(new AppConfig(new ConfigSettings()), null);
@@ -336,6 +344,10 @@ namespace Connectivity.DorbelioSetupComponent
                 {
                     mongoDBPersistedDataAccess.Dispose();
                 }
+                if (serviceStopped && DiscoveryServiceControl(DorbelioControlAction.START) == DorbelioStatusCode.FAIL)
+                {
+                    retStatus = DorbelioStatusCode.FAIL;
+                }
             }
             return retStatus;
         }
@@ -375,6 +387,7 @@ namespace Connectivity.DorbelioSetupComponent
                 },
                 (msg) =>
                 {
+                    retStatus = DorbelioStatusCode.FAIL;
                     complete = true;
                 }, 5000);
 
@@ -415,6 +428,7 @@ namespace Connectivity.DorbelioSetupComponent
                 },
                 (msg) =>
                 {
+                    retStatus = DorbelioStatusCode.FAIL;
                     complete = true;
                 }, 5000);
 
@@ -489,6 +503,7 @@ namespace Connectivity.DorbelioSetupComponent
                 argument.AddData("IsInterfacePersent", visaInterfaceId);
                 ArgMap param = argument.ConvertToArgMap();
                 bool complete = false;
+                bool failed = false;
                 CallApi("IsInterfacePresent_Method", param, (arg) =>
                 {
                     ret = (bool)arg.GetDataFromArgMap("IsInterfacePersent");
@@ -496,15 +511,20 @@ namespace Connectivity.DorbelioSetupComponent
                 },
                 (msg) =>
                 {
+                    failed = true;
                     complete = true;
                 }, 5000);
 
                 // wait server processing callback
                 WaitForApiCompleted(ref complete);
+                if (failed)
+                {
+                    throw new Exception("IsInterfacePresent: Server call failed.");
+                }
             }
             catch (Exception)
             {
-                
+                throw;
             }
 
             return ret;
@@ -517,6 +537,7 @@ namespace Connectivity.DorbelioSetupComponent
         {
             IPersistedDataAccess mongoDBPersistedDataAccess = null;
             DorbelioStatusCode retStatus = DorbelioStatusCode.SUCCESS;
+            bool serviceStopped = false;
 
             try
             {
@@ -525,12 +546,15 @@ namespace Connectivity.DorbelioSetupComponent
                     if (serviceController.Status != ServiceStatus.Stopped)
                     {
                         serviceController.Stop();
+                        serviceController.WaitForStatus(ServiceStatus.Stopped);
+                        serviceStopped = true;
                     }
                     mongoDBPersistedDataAccess = new SQLitePersistedDataAccess(new AppConfig(new ConfigSettings()), null);
                     foreach (var element in mongoDBPersistedDataAccess.GetInstrumentFavorites())
                     {
                         mongoDBPersistedDataAccess.DeleteInstrumentFavorite(element);
                     }
+                    serviceStopped = false;
                     serviceController.Start();
                 }
             }
@@ -547,6 +571,10 @@ namespace Connectivity.DorbelioSetupComponent
                 if (mongoDBPersistedDataAccess != null)
                 {
                     mongoDBPersistedDataAccess.Dispose();
+                }
+                if (serviceStopped && DiscoveryServiceControl(DorbelioControlAction.START) == DorbelioStatusCode.FAIL)
+                {
+                    retStatus = DorbelioStatusCode.FAIL;
                 }
             }
             return retStatus;
@@ -714,7 +742,17 @@ namespace Connectivity.DorbelioSetupComponent
                     _serviceName,
                     method,
                     parms,
-                    (ret) => successCallback(ret),
+                    (ret) =>
+                    {
+                        try
+                        {
+                            successCallback(ret);
+                        }
+                        catch (Exception e)
+                        {
+                            errorCallback(e.Message);
+                        }
+                    },
                     (ret) => errorCallback(ret),
                     timeout);
             }
@@ -804,6 +842,7 @@ namespace Connectivity.DorbelioSetupComponent
                 },
                 (msg) =>
                 {
+                    retStatus = DorbelioStatusCode.FAIL;
                     complete = true;
                 }, 5000);
 
@@ -895,6 +934,7 @@ namespace Connectivity.DorbelioSetupComponent
                 },
                 (msg) =>
                 {
+                    retStatus = DorbelioStatusCode.FAIL;
                     complete = true;
                 }, 5000);
 
@@ -937,6 +977,7 @@ namespace Connectivity.DorbelioSetupComponent
                 },
                 (msg) =>
                 {
+                    retStatus = DorbelioStatusCode.FAIL;
                     complete = true;
                 }, 5000);
 
