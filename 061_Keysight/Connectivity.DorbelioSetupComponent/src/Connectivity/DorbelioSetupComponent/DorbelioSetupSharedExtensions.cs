@@ -19,15 +19,7 @@ namespace Connectivity.DorbelioSetupComponent
         /// <returns></returns>
         public static T ConvertToData<T>(this object arg)
         {
-            try
-            {
-                return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(arg));
-            }
-            catch (Exception)
-            {
-            }
-
-            return default(T);
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(arg));
         }
 
         /// <summary>
@@ -62,9 +54,9 @@ namespace Connectivity.DorbelioSetupComponent
             if (arg != null)
             {
                 var argsMap = ConvertToData<IDictionary<string, object>>(arg);
-                if (!string.IsNullOrEmpty(key))
+                if (argsMap != null && !string.IsNullOrEmpty(key) && argsMap.TryGetValue(key, out var value))
                 {
-                    return argsMap[key];
+                    return value;
                 }
             }
 
