@@ -386,7 +386,7 @@ internal class DirectoryAgent
         {
             logger.Debug("Removing local " + name);
 
-            pendingChanges.MergeHost(communicationManager.LocalNodeId, service.DeepClone());
+            pendingChanges.MergeHost(hostId, service.DeepClone());
 
             RegisterWithRemote();
         } 
@@ -586,6 +586,7 @@ internal class DirectoryAgent
         catch(Exception e)
         {
             logger.Error("Exception handling service opId=" + parms.OperationId, e);
+            parms.ResponseCallback(null, "Exception handling service opId=" + parms.OperationId + ": " + e.Message);
         }
     }
 
