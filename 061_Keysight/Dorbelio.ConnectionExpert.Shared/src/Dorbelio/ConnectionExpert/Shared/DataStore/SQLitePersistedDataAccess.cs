@@ -361,8 +361,8 @@ namespace Dorbelio.ConnectionExpert.Shared.DataStore
 
 		/// <summary>
 		/// Deletes from ConfigData first and, only when no row there was removed, from
-		/// InstrAliasInfo. A write that timed out on the lock also reports zero rows, which sends
-		/// the delete on to the alias table.
+		/// InstrAliasInfo. A write that timed out on the lock throws instead, so no fallback
+		/// delete is attempted.
 		/// </summary>
 		public void DeleteConfigElement(DataAccessElement dataAccessElement)
 		{
@@ -850,9 +850,12 @@ namespace Dorbelio.ConnectionExpert.Shared.DataStore
 
 					if (results != null)
 					{
-						while (results.Read())
+						using (results)
 						{
-							columnNames.Add(results[1].ToString());
+							while (results.Read())
+							{
+								columnNames.Add(results[1].ToString());
+							}
 						}
 					}
 
@@ -950,8 +953,8 @@ namespace Dorbelio.ConnectionExpert.Shared.DataStore
 		/// <param name="cmdText"></param>
 		public void NonQuery(string cmdText)
 		{
-			// Runs arbitrary SQL with no parameters through the retry loop. It returns nothing, so
-			// a timeout that affected no rows shows only in the log.
+			// Runs arbitrary SQL with no parameters through the retry loop. It returns nothing; a
+			// lock timeout is logged and rethrown.
 			try
 			{
 				ExecuteNonQuery(cmdText, null);
@@ -1095,8 +1098,8 @@ namespace Dorbelio.ConnectionExpert.Shared.DataStore
 
 		/// <summary>
 		/// Removes every row of the record's key and returns how many were removed, which
-		/// DeleteConfigElement uses to choose its fallback table. The count is zero both when
-		/// nothing matched and when the lock retry timed out.
+		/// DeleteConfigElement uses to choose its fallback table. The count is zero when nothing
+		/// matched; a lock retry timeout throws.
 		/// </summary>
 		private int DeleteDataAccessElement(DataAccessElement dataAccessElement, string tableName)
 		{
@@ -1178,7 +1181,7 @@ namespace Dorbelio.ConnectionExpert.Shared.DataStore
 		/// maxLockWaitTime milliseconds have passed; with the default 5000, that allows at most
 		/// about 500 attempts. Any other SQLite error is rethrown at once, and non-SQLite
 		/// exceptions pass straight through. Each failed attempt is logged. When time runs out, it
-		/// logs again and returns 0, the same as a command that affected no rows.
+		/// logs again and throws a TimeoutException.
 		/// </summary>
 		private int ExecuteNonQueryWithMultiTry(SQLiteCommand cmd, int maxLockWaitTime)
 		{
@@ -1217,7 +1220,7 @@ namespace Dorbelio.ConnectionExpert.Shared.DataStore
 					, maxLockWaitTime)
 					, LogUtilities.MethodName(this));
 			}
-			return result;
+			throw new TimeoutException(string.Format("SQLite re-try time exceeds maximum timeout value: {0}", maxLockWaitTime));
 		}
 
 		/// <summary>
