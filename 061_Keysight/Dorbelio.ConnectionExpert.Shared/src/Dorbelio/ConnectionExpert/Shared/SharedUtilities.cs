@@ -255,11 +255,13 @@ namespace Dorbelio.ConnectionExpert.Shared
 			}
 			if (value.StartsWith("0x", StringComparison.CurrentCultureIgnoreCase))
 			{
-				int.TryParse(value.Substring(2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out result);
+				if (!int.TryParse(value.Substring(2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out result))
+					result = defaultValue;
 			}
 			else
 			{
-				int.TryParse(value, out result);
+				if (!int.TryParse(value, out result))
+					result = defaultValue;
 			}
 			return result;
 		}
