@@ -93,7 +93,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     String authType = message.GetString("Value|authType", "n");
 
                     String allowAuthType = ioParameters.GetString("allowedAuthType", "ns");
-                    if (allowAuthType.IndexOf(authType, StringComparison.Ordinal) < 0)
+                    if (authType.Length != 1 || allowAuthType.IndexOf(authType, StringComparison.Ordinal) < 0)
                     {
                         ArgMap connInfo = message.GetArgMap("connectionInfo");
                         bool isLocal = connInfo?.GetBool("isLocal", false) ?? false;
@@ -156,6 +156,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 {
                     toDecode = false;
                     isConnected = true;
+                    secContext.Dispose();
                     secContext = null;
                     ICommunicationNotifier n = notifier;
                     if (n != null)
@@ -178,6 +179,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 reason = disReason;
             }
 
+            isConnected = false;
             ICommunicationNotifier tmpNotifier = notifier;
             notifier = null;
             if (tmpNotifier != null)
