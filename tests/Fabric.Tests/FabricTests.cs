@@ -192,6 +192,28 @@ namespace Fabric.Tests
                 Assert.Equal(stream.Length, stream.Position);
             }
         }
+        [Fact]
+        public void NamedFileSentToANodeOnTheSameMachineArrivesWhole()
+        {
+            string path = Path.GetTempFileName();
+            byte[] content = { 1, 2, 3, 4, 5 };
+            File.WriteAllBytes(path, content);
+            var received = new MemoryStream();
+            var sender = new FileTransfer { MyCommunicationManager = hub.NodeA };
+            var receiver = new FileTransfer { MyCommunicationManager = hub.NodeB };
+            sender.StartSending(path);
+            receiver.StartReceiving(sender.ToWire(), received);
+
+            var watch = Stopwatch.StartNew();
+            while (!receiver.IsComplete && watch.ElapsedMilliseconds < 10000)
+            {
+                Thread.Sleep(20);
+            }
+
+            Assert.Equal(content, received.ToArray());
+            File.Delete(path);
+        }
+
             [Fact]
         public void SecureHandshakeAcceptsTheStoredPasswordOnlyAndNeverSendsIt()
         {

@@ -70,7 +70,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 		private bool disposed;
 		/// <summary>
 		/// Only set when sending a named file; a temp file is created for it, advertised as
-		/// tempPath, and deleted on haveFile.
+		/// tempPath, and deleted on haveFile or when the transfer ends.
 		/// </summary>
 		private string remoteFilePath;
 		/// <summary>
@@ -233,6 +233,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 					catch (Exception e)
 					{
 						this.log.Error("Exception encoding data", e);
+						this.Abort("Exception encoding data: " + e.Message);
 					}
 					this.log.Trace("Encoding complete");
 				},
@@ -341,6 +342,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 				// False here after haveFile or an unknown opId.
 				if (!active)
 				{
+					Abort(null);
 					return;
 				}
 				this.buffer = new byte[NumAsyncBufs][];
@@ -349,7 +351,6 @@ namespace Keysight.CommunicationsFabric.Protocol
 					this.buffer[i] = new byte[DefaultBlockSize];
 				}
 				
-				byte[] partialBlock = null;
 				while (true)
 				{
 					bool waitForReadReady;
@@ -407,12 +408,9 @@ namespace Keysight.CommunicationsFabric.Protocol
 					// reads at the end of the 4 MiB buffer are not sent.
 					if (nRead < readBuffer.Length)
 					{
-						if (partialBlock == null || partialBlock.Length != nRead)
-						{
-							partialBlock = new byte[nRead];
-						}
-						data = partialBlock;
-						System.Buffer.BlockCopy(readBuffer, 0, partialBlock, 0, nRead);
+						// Each short read gets its own array, since earlier ones may still be in flight.
+						data = new byte[nRead];
+						System.Buffer.BlockCopy(readBuffer, 0, data, 0, nRead);
 					}
 					this.TransferLog.Log("FileTransfer: Sending ", data.Length);
 					argMap["bytes"] = data;
@@ -566,8 +564,8 @@ namespace Keysight.CommunicationsFabric.Protocol
 						{
 							this.log.Error("Exception sending haveFile message", e);
 						}
-						Stream tempStream = File.OpenRead(tempPath);
-						CommunicationUtilities.Copy(tempStream, receiveInto);
+						using (Stream tempStream = File.OpenRead(filePath))
+							CommunicationUtilities.Copy(tempStream, receiveInto);
 						this.complete = true;
 						this.Abort(null);
 						this.TransferLog.Log("FileTransfer: Receive complete with haveFile");
@@ -773,6 +771,9 @@ namespace Keysight.CommunicationsFabric.Protocol
 				}
 				this.svcCallback = null;
 			}
+
+			if (remoteFilePath != null)
+				File.Delete(remoteFilePath);
 
 			// The final event sets the error flag whenever a message is given.
 			IndicateProgress(bytesSent, true, message);
