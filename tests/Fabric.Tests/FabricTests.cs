@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -212,6 +213,16 @@ namespace Fabric.Tests
 
             Assert.Equal(content, received.ToArray());
             File.Delete(path);
+        }
+
+        [Fact]
+        public void JsonTextCarriesEnumsCharsAndGuidsAsStrings()
+        {
+            var guid = Guid.NewGuid();
+            var back = (IDictionary)Json.Decode(Json.Encode(new ArgMap { { "enum", MessageErrorCode.Timeout }, { "char", 'x' }, { "guid", guid } }));
+            Assert.Equal("Timeout", back["enum"]);
+            Assert.Equal("x", back["char"]);
+            Assert.Equal(guid.ToString(), back["guid"]);
         }
 
             [Fact]

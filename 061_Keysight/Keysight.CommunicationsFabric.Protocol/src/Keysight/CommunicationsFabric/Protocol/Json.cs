@@ -180,6 +180,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 case '0':
                 case 'b':
                 case 'n':
+                case 'e':
                     return token.Value;
             }
         }
@@ -339,7 +340,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     case '\n':
                     case '\r':
                     case ' ':
-                        if (token.Symbol == 0 && newDecodeState.Text.Length >= newDecodeState.Position)
+                        if (token.Symbol == 0 && newDecodeState.Text.Length > newDecodeState.Position)
                         {
                             continue;
                         }
@@ -584,7 +585,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 return;
             }
 
-            if (value is ValueType)
+            if (value is ValueType && value is IConvertible && !(value is Enum) && !(value is char))
             {
                 stringBuilder.Append(s);
                 return;
