@@ -61,6 +61,11 @@ namespace Keysight.CommunicationsFabric.Protocol
 
         unsafe public override int Read([In, Out] byte[] buffer, int offset, int count)
         {
+            if (count == 0)
+            {
+                return 0;
+            }
+
             fixed (byte* p = &buffer[offset])
             {
                 var len = (int)(this.Length - this.Position);
