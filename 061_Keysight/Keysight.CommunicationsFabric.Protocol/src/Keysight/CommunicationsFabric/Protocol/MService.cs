@@ -86,6 +86,9 @@ namespace Keysight.CommunicationsFabric.Protocol {
 					communicationContext = (ICommunicationContext)CommunicationManager.CreateWithFixedId( fixedId );
 				} catch( Exception ) {
 					communicationContext = (ICommunicationContext)CommunicationManager.Instance;
+					if( communicationContext == null ) {
+						throw;
+					}
 				}
 			}
 			logger = LogManager.GetLogger( "MService" );
