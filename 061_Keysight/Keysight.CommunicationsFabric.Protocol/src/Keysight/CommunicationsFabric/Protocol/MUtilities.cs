@@ -164,7 +164,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         public static ArgMap HashLocalUserParameters(string user, string password, bool enabled)
         {
             SecureString secure = new SecureString();
-            char[] passwordChars = password.ToCharArray();
+            char[] passwordChars = (password ?? string.Empty).ToCharArray();
             foreach (char c in passwordChars)
             {
                 secure.AppendChar(c);
@@ -172,7 +172,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
             Array.Clear(passwordChars, 0, passwordChars.Length);
 
-            return HashLocalUserParameters(user, secure, enabled);
+            return HashLocalUserParameters(user, password == null ? null : secure, enabled);
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                             Array.Copy(arr, array, 10);
 
                             ArgList argList = new ArgList(array) {
-                                "... length=" + Convert.ToString(arr.Length, CultureInfo.InvariantCulture)
+                                "... type=" + arr.GetType().Name + ", length=" + Convert.ToString(arr.Length, CultureInfo.InvariantCulture)
                             };
 
                             list[j] = argList;
@@ -385,7 +385,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                                 string arrayType = match.Groups[1].ToString();
                                 int arrayLength = Convert.ToInt32(match.Groups[2].ToString(), CultureInfo.InvariantCulture);
 
-                                Type typeOfElements = Type.GetType(arrayType);
+                                Type typeOfElements = Type.GetType("System." + arrayType);
                                 Array arr = Array.CreateInstance(typeOfElements, arrayLength);
 
                                 for (int j = 0; j < 10; j++)
