@@ -551,6 +551,8 @@ namespace Keysight.CommunicationsFabric.Protocol
                 builder.Append(string.Format(CultureInfo.InvariantCulture, ", \"{0}\":\"{1}\"", ErrorKey, Error));
             }
 
+            builder.Append("}");
+
             return builder.ToString();
         }
     }
