@@ -504,9 +504,9 @@ internal class LocalHandler : IDisposable
         var map = new ArgMap
         {
             { "hostId", logEvent.GetSource() },
-            { "loggerName", logEvent.GetMessage() },
+            { "loggerName", logEvent.GetCategory() },
             { "levelName", logEvent.GetLevel().Name },
-            { "message", logEvent.GetCategory() },
+            { "message", logEvent.GetMessage() },
             { "logTime", logEvent.GetTimestamp().Ticks / TimeSpan.FromMilliseconds(1).Ticks }
         };
         RawMessage m = RawMessage.CreateFromParts(m_retHost, "/m/log/" + logEvent.GetLevel().Name, null, map, null);
@@ -825,17 +825,18 @@ internal class LocalHandler : IDisposable
     internal ArgMap CallAndWait(string destHost, string svcName, string operationId, ArgMap args, long timeoutMilliSeconds)
     {
         Manager.CheckBlockingCallAllowed();
-        var eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
         var argsXchg = new ArgMap();
+        using (var eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset))
+        {
+            CallSuccessCallback successCallback = results => CallWaitCb(eventWaitHandle, argsXchg, results);
+            CallMessageErrorCallback errorCallback = exception =>
+                CallWaitErrCb(eventWaitHandle, argsXchg, exception);
 
-        CallSuccessCallback successCallback = results => CallWaitCb(eventWaitHandle, argsXchg, results);
-        CallMessageErrorCallback errorCallback = exception =>
-            CallWaitErrCb(eventWaitHandle, argsXchg, exception);
+            SendCall(destHost, svcName, operationId, args, successCallback, errorCallback, timeoutMilliSeconds);
 
-        SendCall(destHost, svcName, operationId, args, successCallback, errorCallback, timeoutMilliSeconds);
-
-        // Wait for the reply to come back
-        eventWaitHandle.WaitOne();
+            // Wait for the reply to come back
+            eventWaitHandle.WaitOne();
+        }
 
         if (argsXchg.ContainsKey("errMsg"))
         {
@@ -1206,10 +1207,13 @@ internal class LocalHandler : IDisposable
             ((ManagerConnection)Manager).UnsubscribeHost(Manager.ServiceNode);
             Manager.RemoveNodeDisconnectHandler(null, new DestinationChangedCallback(DestinationDisconnectedLocked));
 
-            m_subscribeDict.Clear();
-            m_subscribeLocalOnlyDict.Clear();
-            m_responseDict.Clear();
-            m_destHost2CallInfoListDict.Clear();
+            lock (m_handlerDictLock)
+            {
+                m_subscribeDict.Clear();
+                m_subscribeLocalOnlyDict.Clear();
+                m_responseDict.Clear();
+                m_destHost2CallInfoListDict.Clear();
+            }
             Directory.StopListening();
             ServiceRegistry.Shutdown();
 
