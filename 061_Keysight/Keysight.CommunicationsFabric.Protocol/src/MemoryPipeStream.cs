@@ -78,7 +78,7 @@ internal class MemoryPipeStream : Stream
         int bytesRead = 0;
         if (this.closed)
         {
-            return -1;
+            return 0;
         }
         this.Logger.Log("MemoryPipeStream: Starting read", count);
         lock (this.readLock)
@@ -103,7 +103,7 @@ internal class MemoryPipeStream : Stream
             }
             else if (this.closed)
             {
-                bytesRead = -1;
+                bytesRead = 0;
             }
         }
         this.Logger.Log("MemoryPipeStream: Read finished", bytesRead);
@@ -114,13 +114,10 @@ internal class MemoryPipeStream : Stream
     {
         lock (stateLock)
         {
-            if (this.filled > 0)
-            {
-                this.readReady.Reset();
-                this.readDone.Set();
-            }
+            this.closed = true;
+            this.readReady.Reset();
+            this.readDone.Set();
         }
-        this.closed = true;
     }
 
     public override long Seek(long offset, SeekOrigin origin)
