@@ -96,7 +96,7 @@ internal class RollingFileWriter : TextWriter
                             this.fileIndex = fileNumber;
                         }
                     }
-                    else if (fileDate < todayNumber - 2)
+                    else if (fileDate < int.Parse(now.Date.AddDays(-2).ToString("yyyyMMdd", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture))
                     {
                         File.Delete(filePath);
                     }
