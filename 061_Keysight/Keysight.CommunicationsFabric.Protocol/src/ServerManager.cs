@@ -39,7 +39,7 @@ internal class ServerManager : IListenerHost, System.IDisposable {
         }
     }
     void IListenerHost.OnConnectionAccepted(Keysight.CommunicationsFabric.Protocol.ArgMap parameters, Keysight.CommunicationsFabric.Protocol.ICommunicationIO io) {
-        long connectionNumber = this.connectionCount++;
+        long connectionNumber = System.Threading.Interlocked.Increment(ref this.connectionCount) - 1;
         Keysight.CommunicationsFabric.Protocol.ICommunicationIO authenticatedIo = new Keysight.CommunicationsFabric.Protocol.CommunicationIOAuthenticator(false, io);
         if (parameters.GetBool("listenerNeedsTrace", false)) {
             authenticatedIo = new TracingCommunicationIO("Svr #" + System.Convert.ToString(connectionNumber, System.Globalization.CultureInfo.InvariantCulture), authenticatedIo);
