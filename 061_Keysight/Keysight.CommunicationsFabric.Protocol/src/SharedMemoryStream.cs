@@ -119,6 +119,7 @@ class SharedMemoryStream : Stream
     readonly int numBuffers;
     readonly int bufferSize;
     readonly int packetSize;
+    readonly MemoryMappedFile mappedFile;
     int readTimeout = DEFAULT_TIMEOUT;
     int writeTimeout = DEFAULT_TIMEOUT;
 
@@ -175,6 +176,7 @@ class SharedMemoryStream : Stream
         // 786528 bytes: one ring for each direction.
         long totalBufferSize = this.numBuffers * this.packetSize;
         var memoryMappedFile = MemoryMappedFile.CreateOrOpen(rootName + BUFFER_NAME, 2 * totalBufferSize);
+        this.mappedFile = memoryMappedFile;
 
         var clientSource = new ChannelEndpoint();
         var clientSink = new ChannelEndpoint();
@@ -218,6 +220,7 @@ class SharedMemoryStream : Stream
 
         this.source.CloseAll();
         this.sink.CloseAll();
+        this.mappedFile.Dispose();
     }
 
     public void Shutdown()
