@@ -46,6 +46,10 @@ internal class TcpSocketListener : IServerListener, System.IDisposable {
             Keysight.CommunicationsFabric.Protocol.CommunicationUtilities.Sleep(5000L);
         }
         if (this.stopping) {
+            lock (this) {
+                this.listener?.Stop();
+                this.listener = null;
+            }
             return;
         }
         logger.Debug("TCP Server listener opened on port " + portText);
