@@ -51,30 +51,37 @@ namespace Programs.Tests
             RemoveEmpty(Path.GetDirectoryName(DbDir));
         }
 
-        [Fact]
-        public void EmptiesEachTableAndLogsOneInUseLinePerRow()
+        /// Runs the program once so that it creates the database with its tables, then adds the rows, each given as
+        /// "table|process|time".
+        private static void CreateDatabaseWith(params string[] rows)
         {
             Directory.CreateDirectory(DbDir);
             File.Delete(Db);
-            try
+            Run();
+            using (var connection = new SQLiteConnection("Data Source=" + Db))
             {
-                Run(); // creates the database with its tables
-                using (var connection = new SQLiteConnection("Data Source=" + Db))
+                connection.Open();
+                foreach (var row in rows)
                 {
-                    connection.Open();
-                    foreach (var row in new[] { "VISACOMAccess|a.exe|2020-01-01 10:00:00", "VISANETAccess|b.exe|2020-01-02 10:00:00",
-                        "VISANETAccess|b.exe|2020-01-03 10:00:00", "VISACAccess|b.exe|2020-01-02 10:00:00", "VISACAccess|c.exe|2020-01-04 10:00:00" })
+                    var parts = row.Split('|');
+                    using (var command = connection.CreateCommand())
                     {
-                        var parts = row.Split('|');
-                        using (var command = connection.CreateCommand())
-                        {
-                            command.CommandText = "INSERT INTO " + parts[0] + "(ProcessName, AccessTime) VALUES (@name, @time)";
-                            command.Parameters.AddWithValue("@name", parts[1]);
-                            command.Parameters.AddWithValue("@time", parts[2]);
-                            command.ExecuteNonQuery();
-                        }
+                        command.CommandText = "INSERT INTO " + parts[0] + "(ProcessName, AccessTime) VALUES (@name, @time)";
+                        command.Parameters.AddWithValue("@name", parts[1]);
+                        command.Parameters.AddWithValue("@time", parts[2]);
+                        command.ExecuteNonQuery();
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void EmptiesEachTableAndLogsOneInUseLinePerRow()
+        {
+            try
+            {
+                CreateDatabaseWith("VISACOMAccess|a.exe|2020-01-01 10:00:00", "VISANETAccess|b.exe|2020-01-02 10:00:00",
+                    "VISANETAccess|b.exe|2020-01-03 10:00:00", "VISACAccess|b.exe|2020-01-02 10:00:00", "VISACAccess|c.exe|2020-01-04 10:00:00");
 
                 string output = Run();
                 Assert.Equal(1, Lines(output, "Call DataAnalytics_VISACOMInUse()."));
@@ -95,22 +102,9 @@ namespace Programs.Tests
         [Fact]
         public void KeepsTheRowsAfterTheEndOfTheRun()
         {
-            Directory.CreateDirectory(DbDir);
-            File.Delete(Db);
             try
             {
-                Run(); // creates the database with its tables
-                using (var connection = new SQLiteConnection("Data Source=" + Db))
-                {
-                    connection.Open();
-                    foreach (var time in new[] { "2020-01-02 10:00:00", DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") })
-                        using (var command = connection.CreateCommand())
-                        {
-                            command.CommandText = "INSERT INTO VISACAccess(ProcessName, AccessTime) VALUES ('c.exe', @time)";
-                            command.Parameters.AddWithValue("@time", time);
-                            command.ExecuteNonQuery();
-                        }
-                }
+                CreateDatabaseWith("VISACAccess|c.exe|2020-01-02 10:00:00", "VISACAccess|c.exe|" + DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"));
 
                 Assert.Equal(1, Lines(Run(), "Call DataAnalytics_VISACInUse()."));
 
