@@ -317,31 +317,9 @@ namespace ConnectionExpert.Client.Components.Chassis
                 throw new ArgumentNullException("repository");
             }
 
-            Func<MetaDictionary, RawAddressModel> process = raw =>
-            {
-                var address = raw.ConvertTo<RawAddressModel>();
-                var format = raw.GetInt("AddressFormat");
-                var isPxi = raw.GetBool("IsPxi");
-
-                address.IsBDFFormat = isPxi && format == 2;
-                address.IsIBDFFormat = isPxi && format == 1;
-                address.IsCSFFormat = isPxi && format == 3;
-                return address;
-            };
-
             if (!repository.GetAddresses().Any())
             {
-                return apiService.GetServerSnapshotAsync(
-                    body =>
-                    {
-                        var list = body.GetPropertyValue<MetaList>("DeviceChanges");
-                        var models = list == null
-                            ? Enumerable.Empty<RawAddressModel>()
-                            : list.Where(x => x is MetaDictionary).Select(x => process(x as MetaDictionary));
-
-                        repository.Clear();
-                        repository.Initialize(models);
-                    });
+                return apiService.ReloadAddresses(repository);
             }
 
             return Task.Delay(10);
