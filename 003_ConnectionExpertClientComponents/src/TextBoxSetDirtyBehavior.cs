@@ -104,14 +104,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
             var text = AssociatedObject.Text;
             
-            if (text.Length > 0 && !ValidateAliasSyntax(text))
-            {
-                textBox.Text = m_lastValidText;
-                textBox.CaretIndex = textBox.Text.Length;
-                return;
-            }
-
-            if (textBox.Text.Length > 256)
+            if ((text.Length > 0 && !ValidateAliasSyntax(text)) || textBox.Text.Length > 256)
             {
                 textBox.Text = m_lastValidText;
                 textBox.CaretIndex = textBox.Text.Length;
