@@ -87,8 +87,7 @@ namespace ConnectionExpert.Server.Components.LAN
                         m_timer.Dispose();
                     }
                     m_timerToken = new object();
-                    m_timer = new System.Threading.Timer(OnTimer, m_timerToken, Timeout.Infinite, -1);
-                    m_timer.Change(millisecondsDueTime, -1);
+                    m_timer = new System.Threading.Timer(OnTimer, m_timerToken, millisecondsDueTime, -1);
                 }
             }
         }
