@@ -32,8 +32,9 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                     try
                     {
                         var fileVersion = FileVersionInfo.GetVersionInfo(searchPath);
-                        if ((fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("KEYSIGHT") < 0 &&
-                            (fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("AGILENT") < 0)
+                        var companyName = (fileVersion.CompanyName ?? string.Empty).ToUpper();
+                        if (companyName.IndexOf("KEYSIGHT") < 0 &&
+                            companyName.IndexOf("AGILENT") < 0)
                         {
                             version = fileVersion.ProductVersion;
                         }
@@ -60,8 +61,9 @@ namespace ConnectionExpert.Server.Components.VisaConflict
                     try
                     {
                         var fileVersion = FileVersionInfo.GetVersionInfo(searchPath);
-                        if ((fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("KEYSIGHT") >= 0 ||
-                            (fileVersion.CompanyName ?? string.Empty).ToUpper().IndexOf("AGILENT") >= 0)
+                        var companyName = (fileVersion.CompanyName ?? string.Empty).ToUpper();
+                        if (companyName.IndexOf("KEYSIGHT") >= 0 ||
+                            companyName.IndexOf("AGILENT") >= 0)
                         {
                             fileStatusName = "Keysight VISA";
                         }
