@@ -13,22 +13,13 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
         public static async Task<IEnumerable<ConnectionExpert.DataContracts.RawInstrumentModel>> GetInstrumentsAsync(this IApiService apiService)
         {
             List<ConnectionExpert.DataContracts.RawInstrumentModel> instrumentList = new List<ConnectionExpert.DataContracts.RawInstrumentModel>();
-            string errorMessage = null;
 
-                await apiService.CallAsync("ACE-DoGetInstruments", null, body =>
+                await CallOrThrowAsync(apiService, "ACE-DoGetInstruments", body =>
                  {
                      var snapshot = GetSnapshot(body);
                      var tmp = snapshot.Instruments;
                      instrumentList.AddRange(tmp);
-                 }, error =>
-                 {
-                     errorMessage = Convert.ToString(error?.Raw);
-                 }, 30000);
-
-            if (errorMessage != null)
-            {
-                throw new InvalidOperationException("Instrument query failed: " + errorMessage);
-            }
+                 }, "Instrument", 30000);
 
             return instrumentList;
         }
@@ -40,20 +31,11 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
                 throw new ArgumentNullException(nameof(apiService));
             }
             List<ConnectionExpert.DataContracts.RawInterfaceModel> interfaceList = new List<ConnectionExpert.DataContracts.RawInterfaceModel>();
-            string errorMessage = null;
 
-            await apiService.CallAsync("Ace-GetUsedInterfaceThumbs", null, body =>
+            await CallOrThrowAsync(apiService, "Ace-GetUsedInterfaceThumbs", body =>
             {
                 interfaceList.AddRange(body.GetPropertyValue<MetaList>("InterfaceThumbs").ConvertTo<IEnumerable<ConnectionExpert.DataContracts.RawInterfaceModel>>());
-            }, error =>
-            {
-                errorMessage = Convert.ToString(error?.Raw);
-            });
-
-            if (errorMessage != null)
-            {
-                throw new InvalidOperationException("Interface query failed: " + errorMessage);
-            }
+            }, "Interface");
 
             return interfaceList;
         }
@@ -61,23 +43,31 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
         public static async Task<IEnumerable<RawIOMInstrumentModel>> IOM_GetInstrumentsAsync(this IApiService apiService)
         {
             List<RawIOMInstrumentModel> instrumentList = new List<RawIOMInstrumentModel>();
-            string errorMessage = null;
-            await apiService.CallAsync("IOM-GetInstruments", null, body =>
+            await CallOrThrowAsync(apiService, "IOM-GetInstruments", body =>
             {
                 var snapshot = GetIOMInstrumentsSnapshot(body);
                 var tmp = snapshot.Instruments;
                 instrumentList.AddRange(tmp);
-            }, error =>
+            }, "IOM instrument");
+
+            return instrumentList;
+        }
+
+        /// <summary>
+        /// Calls the route and throws when it answers with an error, so a failed query is not taken for an empty list.
+        /// </summary>
+        private static async Task CallOrThrowAsync(IApiService apiService, string apiName, Action<IResponseBody> onSuccess, string query, int timeout = 5000)
+        {
+            string errorMessage = null;
+            await apiService.CallAsync(apiName, null, onSuccess, error =>
             {
                 errorMessage = Convert.ToString(error?.Raw);
-            });
+            }, timeout);
 
             if (errorMessage != null)
             {
-                throw new InvalidOperationException("IOM instrument query failed: " + errorMessage);
+                throw new InvalidOperationException(query + " query failed: " + errorMessage);
             }
-
-            return instrumentList;
         }
     }
 }
