@@ -97,14 +97,8 @@ internal class MemoryPipeStream : Stream
                 Close();
                 throw new Exception("Timeout on read");
             }
-            if (this.filled > 0)
-            {
-                bytesRead = this.filled;
-            }
-            else if (this.closed)
-            {
-                bytesRead = 0;
-            }
+            // Nothing copied means the pipe was closed, which reads as the end of the data.
+            bytesRead = this.filled;
         }
         this.Logger.Log("MemoryPipeStream: Read finished", bytesRead);
         return bytesRead;

@@ -497,34 +497,27 @@ namespace Connectivity.DorbelioSetupComponent
         public bool IsInterfacePresent(string visaInterfaceId)
         {
             bool ret = false;
-            try
+            DorbelioSetupData<string, object> argument = new DorbelioSetupData<string, object>();
+            argument.AddData("IsInterfacePersent", visaInterfaceId);
+            ArgMap param = argument.ConvertToArgMap();
+            bool complete = false;
+            bool failed = false;
+            CallApi("IsInterfacePresent_Method", param, (arg) =>
             {
-                DorbelioSetupData<string, object> argument = new DorbelioSetupData<string, object>();
-                argument.AddData("IsInterfacePersent", visaInterfaceId);
-                ArgMap param = argument.ConvertToArgMap();
-                bool complete = false;
-                bool failed = false;
-                CallApi("IsInterfacePresent_Method", param, (arg) =>
-                {
-                    ret = (bool)arg.GetDataFromArgMap("IsInterfacePersent");
-                    complete = true;
-                },
-                (msg) =>
-                {
-                    failed = true;
-                    complete = true;
-                }, 5000);
+                ret = (bool)arg.GetDataFromArgMap("IsInterfacePersent");
+                complete = true;
+            },
+            (msg) =>
+            {
+                failed = true;
+                complete = true;
+            }, 5000);
 
-                // wait server processing callback
-                WaitForApiCompleted(ref complete);
-                if (failed)
-                {
-                    throw new Exception("IsInterfacePresent: Server call failed.");
-                }
-            }
-            catch (Exception)
+            // wait server processing callback
+            WaitForApiCompleted(ref complete);
+            if (failed)
             {
-                throw;
+                throw new Exception("IsInterfacePresent: Server call failed.");
             }
 
             return ret;
