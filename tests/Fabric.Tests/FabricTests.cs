@@ -193,6 +193,7 @@ namespace Fabric.Tests
                 Assert.Equal(stream.Length, stream.Position);
             }
         }
+
         [Fact]
         public void NamedFileSentToANodeOnTheSameMachineArrivesWhole()
         {
