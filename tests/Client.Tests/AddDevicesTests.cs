@@ -96,7 +96,7 @@ namespace Client.Tests
             lanInterface.Command.Execute(lanInterface.Tag);
             Assert.Equal(new[] { "IoAgentTcpip LAN interface" }, dialogs.Shown.Select(e => e.AgentName + " " + e.DeviceName));
 
-            var window = XElement.Load(Path.Combine(EditorViewTests.RepoRoot(), "004_ConnectionExpertClientComponents", "src", "MainWindow.xaml"));
+            var window = XElement.Load(Path.Combine(EditorViewTests.RepoRoot(), "ConnectionExpert.Client.Components.Theme", "src", "MainWindow.xaml"));
             var menu = window.Descendants().Single(e => e.Name.LocalName == "Menu");
             Assert.Equal("{pres:CommandDescriptors Instrs_AddDevices}", (string)menu.Attribute("DataContext"));
             Assert.Equal("{Binding Children}", (string)menu.Elements().Single(e => e.Name.LocalName == "MenuItem").Attribute("ItemsSource"));

@@ -141,7 +141,7 @@ namespace Client.Tests
         [Fact]
         public void EachEditorViewModelIsShownByItsViewAndItsBindingsResolve()
         {
-            var source = Path.Combine(RepoRoot(), "003_ConnectionExpertClientComponents", "src");
+            var source = Path.Combine(RepoRoot(), "ConnectionExpert.Client.Components.Instruments", "src");
             XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
             var views = Directory.GetFiles(source, "*.xaml").Select(XElement.Load)
                 .Where(v => v.Attribute(x + "Class") != null)

@@ -20,7 +20,7 @@ namespace Client.Tests
         private static readonly XNamespace Local = "clr-namespace:" + typeof(InstrumentsComponent).Namespace;
 
         private static XElement Generic() => XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "003_ConnectionExpertClientComponents", "src", "Themes", "Generic.xaml"));
+            "..", "..", "..", "..", "ConnectionExpert.Client.Components.Instruments", "src", "Themes", "Generic.xaml"));
 
         private static XElement ListView() => Generic().Elements()
             .Single(e => e.Name.LocalName == "DataTemplate" && e.Attribute("DataType").Value.Contains(":MyInstrumentListViewModel}"));

@@ -15,7 +15,7 @@ namespace Components.Tests
 
         private static int Run(out string output, params string[] args)
         {
-            return ProgramRunner.Run(ProgramRunner.Exe("045_DorbelioUpdateDeviceIoConfig", "DorbelioUpdateDeviceIoConfig.exe"), null, out output, args);
+            return ProgramRunner.Run(ProgramRunner.Exe("DorbelioUpdateDeviceIoConfig", "DorbelioUpdateDeviceIoConfig.exe"), null, out output, args);
         }
 
         internal static string Swap(string content)

@@ -31,7 +31,7 @@ namespace IoHelper.Tests
             {
                 string port = instrument.StandardOutput.ReadLine().Split(':')[1];
                 string portName = "IPCPortTest" + Process.GetCurrentProcess().Id + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
-                Process helper = StartMono(ProgramRunner.Exe("030_DorbelioGartaLinConnectivityIOSe", "DrariTix.exe"),
+                Process helper = StartMono(ProgramRunner.Exe("DrariTix", "DrariTix.exe"),
                     Process.GetCurrentProcess().Id + " " + portName + " False");
                 try
                 {

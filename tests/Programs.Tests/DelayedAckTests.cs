@@ -32,7 +32,7 @@ namespace Programs.Tests
         {
             string output;
             var env = new Dictionary<string, string> { { "MONO_REGISTRY_PATH", registry } };
-            Assert.Equal(0, ProgramRunner.Run(ProgramRunner.Exe("032_DelayedACK", "DelayedACK.exe"), env, out output, args));
+            Assert.Equal(0, ProgramRunner.Run(ProgramRunner.Exe("DelayedACK", "DelayedACK.exe"), env, out output, args));
             return output;
         }
 

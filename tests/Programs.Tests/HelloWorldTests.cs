@@ -9,7 +9,7 @@ namespace Programs.Tests
         public void PrintsHelloWorld()
         {
             string output;
-            Assert.Equal(0, ProgramRunner.Run(ProgramRunner.Exe("029_HelloWorld", "HelloWorld.exe"), null, out output));
+            Assert.Equal(0, ProgramRunner.Run(ProgramRunner.Exe("HelloWorld", "HelloWorld.exe"), null, out output));
             Assert.Equal("Hello world", output.Trim());
         }
     }

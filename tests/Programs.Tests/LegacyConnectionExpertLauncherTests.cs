@@ -13,7 +13,7 @@ namespace Programs.Tests
         {
             string output;
             var env = new Dictionary<string, string> { { "CONNECTION_EXPERT_CLIENT", client } };
-            return ProgramRunner.Run(ProgramRunner.Exe("033_LegacyConnectionExpertLauncher", "LegacyConnectionExpertLauncher.exe"), env, out output);
+            return ProgramRunner.Run(ProgramRunner.Exe("LegacyConnectionExpertLauncher", "LegacyConnectionExpertLauncher.exe"), env, out output);
         }
 
         [Fact]

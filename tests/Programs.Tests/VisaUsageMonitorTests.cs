@@ -16,7 +16,7 @@ namespace Programs.Tests
         private static string Run()
         {
             string output;
-            Assert.Equal(0, ProgramRunner.Run(ProgramRunner.Exe("019_ConnectionExpertVisaUsageMonitor", "ConnectionExpert.VisaUsageMonitor.exe"), null, out output));
+            Assert.Equal(0, ProgramRunner.Run(ProgramRunner.Exe("ConnectionExpert.VisaUsageMonitor", "ConnectionExpert.VisaUsageMonitor.exe"), null, out output));
             Assert.Contains("ConnectionExpert.VisaUsageMonitor.exe ends.", output);
             return output;
         }

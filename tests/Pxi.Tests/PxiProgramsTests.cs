@@ -51,7 +51,7 @@ namespace Pxi.Tests
         [Fact]
         public void EnumServerWritesOneDevicePerPeripheralModule()
         {
-            XElement root = Run("056_DorbelioGartaLinConnectivity", "KtPxiEnumServer.exe", "pxieInfo.xml");
+            XElement root = Run("KtPxiEnumServer", "KtPxiEnumServer.exe", "pxieInfo.xml");
 
             var devices = root.Elements("Device").ToList();
             Assert.Equal(new[] { "PXI0::5::0::0::INSTR", "PXI0::6::0::0::INSTR", "PXI1::7::0::0::INSTR" },
@@ -71,7 +71,7 @@ namespace Pxi.Tests
         [Fact]
         public void DeviceInfoListsTheVendorsModularInstruments()
         {
-            XElement root = Run("047_DorbelioGartaLinConnectivity", "KtPxiDeviceInfo.exe", "deviceInfo.xml");
+            XElement root = Run("KtPxiDeviceInfo", "KtPxiDeviceInfo.exe", "deviceInfo.xml");
 
             var devices = root.Elements("Device").ToList();
             Assert.Equal(new[] { "5", "6" }, devices.Select(d => (string)d.Attribute("Bus")).OrderBy(b => b));

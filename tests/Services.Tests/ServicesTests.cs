@@ -64,7 +64,7 @@ namespace Services.Tests
         [Fact]
         public void DiscoveryShimAsksTheServerForTheDiscoveryServiceOnStartAndOnStop()
         {
-            using (var service = MonoService.Start("034_ConnectivityLegacyDiscoveryServi", "Connectivity.LegacyDiscoveryService.exe", server.Port))
+            using (var service = MonoService.Start("Connectivity.LegacyDiscoveryService", "Connectivity.LegacyDiscoveryService.exe", server.Port))
             {
                 Assert.True(server.Calls.TryTake(out var started, 20000), "start never reached the server");
                 Assert.Equal("GetSpecificNonConfigKeyValue_Method", started.Item1);
@@ -83,7 +83,7 @@ namespace Services.Tests
         [Fact]
         public void IoShimStartsNothingWhileTheIoServiceDoesNotReportLegacyServicesEnabled()
         {
-            using (var service = MonoService.Start("035_LegacyIOLibrariesService", "LegacyIOLibrariesService.exe", server.Port))
+            using (var service = MonoService.Start("LegacyIOLibrariesService", "LegacyIOLibrariesService.exe", server.Port))
             {
                 Assert.False(server.Calls.TryTake(out _, 3000), "the discovery service was asked to start");
                 Assert.Equal(0, service.Stop());
