@@ -5,7 +5,7 @@ namespace ConnectionExpert.Client.Components.Instruments.ViewModels
     internal static class NamespaceHolder { }
 }
 
-// Imported by RemoteInterfaceBaseViewModel; 007 declares the namespace without a type, which does not
+// Imported by RemoteInterfaceBaseViewModel; ConnectionExpert.Framework declares the namespace without a type, which does not
 // make it exist for other assemblies.
 namespace ConnectionExpert.Framework.Events
 {

@@ -54,7 +54,7 @@ namespace ConnectionExpert.Client.Framework
         public InstrumentViewModel(ICommandDescriptorRepository descriptorRepository)
         {
             mDescriptorRepository = descriptorRepository;
-            // The context menu: the instrument context group's descriptors (003 registers them).
+            // The context menu: the instrument context group's descriptors (ConnectionExpert.Client.Components.Instruments registers them).
             foreach (var descriptor in descriptorRepository?.GetDescriptorsByGroup("InstrumentContextGroup") ?? Enumerable.Empty<CommandDescriptor>())
             {
                 MenuCommands.Add(descriptor);

@@ -1,4 +1,4 @@
-// Namespaces of this assembly that callers import (003) but whose types they do not use; these
+// Namespaces of this assembly that callers import (ConnectionExpert.Client.Components.Instruments) but whose types they do not use; these
 // empty internal holders only make the namespaces exist.
 namespace ConnectionExpert.Client.Framework.Utilities
 {

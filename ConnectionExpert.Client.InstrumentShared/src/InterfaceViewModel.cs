@@ -26,7 +26,7 @@ namespace ConnectionExpert.Client.InstrumentShared
 
         public InterfaceViewModel(ICommandDescriptorRepository descriptorRepository)
         {
-            // The context menu: the interface context group's descriptors (003 registers them).
+            // The context menu: the interface context group's descriptors (ConnectionExpert.Client.Components.Instruments registers them).
             foreach (var descriptor in descriptorRepository.GetDescriptorsByGroup("Instrs_InterfaceContextMenuGroup"))
             {
                 MenuCommands.Add(descriptor);

@@ -1,4 +1,4 @@
-// Namespaces of this assembly that callers import (003: Events, 038: Collections) but whose types they do not use.
+// Namespaces of this assembly that callers import (ConnectionExpert.Client.Components.Instruments: Events, ConnectionExpert.Server.Components.Vxi11Server: Collections) but whose types they do not use.
 namespace ConnectionExpert.Framework.Events
 {
 }

@@ -1,5 +1,5 @@
 // The VISA status and SICL command numbers the GPIB PCI background process checks against. Values: the VISA
-// specification for VI_ERROR_RSRC_NFOUND; the rest as the USB/GPIB agent (049) spells the same scan out in numbers
+// specification for VI_ERROR_RSRC_NFOUND; the rest as the USB/GPIB agent (ConnectionExpert.Server.Components.GpibUsb) spells the same scan out in numbers
 // (secondary addresses below 31, icmd 41 = sessions on an address, 0 = success).
 namespace ConnectionExpert.Server.Components.GpibPci
 {

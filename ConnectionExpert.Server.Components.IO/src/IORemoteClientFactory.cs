@@ -1,5 +1,5 @@
 /*
- * Missing from this assembly (017 creates it as new IORemoteClientFactory(IServiceProvider); the io-agents resolve it as
+ * Missing from this assembly (ConnectionExpert.Server.Components.VisaConflict creates it as new IORemoteClientFactory(IServiceProvider); the io-agents resolve it as
  * IIORemoteClientFactory, which nothing registered): hands out IO clients, and the component that registers it.
  */
 using System;

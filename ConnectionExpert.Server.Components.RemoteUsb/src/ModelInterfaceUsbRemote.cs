@@ -1,5 +1,5 @@
 // Added: the remote USB interface element (a USB interface of another host reached as lan[host]:usbN), written as
-// the sibling remote agents' interfaces (022 ModelInterfaceAsrlRemote, 041 ModelInterfaceGpibRemote) show.
+// the sibling remote agents' interfaces (ConnectionExpert.Server.Components.RemoteAsrl ModelInterfaceAsrlRemote, ConnectionExpert.Server.Components.RemoteGpib ModelInterfaceGpibRemote) show.
 using ConnectionExpert.Framework;
 using ConnectionExpert.Server.Framework;
 

@@ -1,5 +1,5 @@
 // Added: the component that joins the remote USB agent to the server, as the sibling remote agents' components
-// (022 RemoteAsrlServerComponent, 041 RemoteGpibServerComponent) do.
+// (ConnectionExpert.Server.Components.RemoteAsrl RemoteAsrlServerComponent, ConnectionExpert.Server.Components.RemoteGpib RemoteGpibServerComponent) do.
 using Connectivity.Common;
 using ConnectionExpert.Server.Framework;
 

@@ -28,7 +28,7 @@ namespace ConnectionExpert.Server.Components.SetupApiServer
     }
   }
 
-// Duplicate of 061 Connectivity.DorbelioSetupComponent's enums (the one definition, with every member): kept out of the build.
+// Duplicate of Connectivity.DorbelioSetupComponent's enums (the one definition, with every member): kept out of the build.
 #if DORBELIO_SETUP_ENUMS_IN_026
 namespace Connectivity.DorbelioSetupComponent
   {

@@ -1,5 +1,5 @@
 /*
- * 003 imports Connectivity.Common.Globalization but uses none of its members; this internal type only
+ * ConnectionExpert.Client.Components.Instruments imports Connectivity.Common.Globalization but uses none of its members; this internal type only
  * makes the namespace exist.
  */
 namespace Connectivity.Common.Globalization

@@ -1,5 +1,5 @@
 /*
- * Where the instrument information database is kept and where its updates are fetched from (read by 008's
+ * Where the instrument information database is kept and where its updates are fetched from (read by ConnectionExpert.Server's
  * InstrumentInfo). Settings InstrumentInformationPath (a rooted path, or a name in the configuration data folder
  * <CommonApplicationData>\Keysight\Keysight IO Libraries) and InstrumentInformationUrl (none by default).
  */

@@ -1,6 +1,6 @@
 /*
  * Which vendors a PXISA services tree walk covers: the vendor's own (ktOnly), everyone else's (other)
- * or all of them. 056 spells the last one All; both names are the same value.
+ * or all of them. KtPxiEnumServer spells the last one All; both names are the same value.
  */
 namespace Dorbelio.GartaLin.Connectivity
 {

@@ -1,7 +1,7 @@
 /*
  * One resource range of a PCI device as SetupAPIWrapper.GetResources records it (missing from the
  * folder, written from that caller): descriptor type, BAR index and the allocated range min..max.
- * 047 holds another struct of this name (base/size), in its own assembly.
+ * KtPxiDeviceInfo holds another struct of this name (base/size), in its own assembly.
  */
 namespace Dorbelio.GartaLin.Connectivity
 {

@@ -1,6 +1,6 @@
 // Stand-in for the IVI configuration server COM interop (Ivi.ConfigServer.Interop; COM class
 // EBC90D48-10D2-4E40-AE35-C993E127B815). No COM here: the store is read from its XML file.
-// Only the members the IVI driver component (013) calls. The master store is the file
+// Only the members the IVI driver component (ConnectionExpert.Server.Components.IviDriver) calls. The master store is the file
 // <IviStandardRootDir>\Data\IviConfigurationStore.xml, the root dir read from HKLM\SOFTWARE\IVI (Mono's registry).
 // File form read: <IviConfigStore><IviSoftwareModule><Name/><Description/><ProgID/><ModulePath32/><ModulePath64/>
 // <SupportedInstrumentModels/><AssemblyQualifiedClassName/><IviPublishedAPI><Name/><Type/><MajorVersion/><MinorVersion/>

@@ -1,5 +1,5 @@
 // Stand-in for the vendor skin library's further skins and skin fragments that the client's theme
-// module (004) extends or merges (Keysight.Ccl.Wsl.UI.Resources.Skins): named, empty resource
+// module (ConnectionExpert.Client.Components.Theme) extends or merges (Keysight.Ccl.Wsl.UI.Resources.Skins): named, empty resource
 // dictionaries (blank placeholders; the vendor's styles are not available).
 using Keysight.Ccl.Wsl.UI.Managers;
 

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the VXI-over-FireWire configuration DLLs (intfcfg\CfgIo8491.dll and cfg49132.dll), for 018.
+ * Stand-in for the VXI-over-FireWire configuration DLLs (intfcfg\CfgIo8491.dll and cfg49132.dll), for ConnectionExpert.Server.Components.VxiFirewire.
  * A FireWire VXI interface is present when HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\VxiFirewireInfo\<intf>
  * exists (Mono's registry, see monoreg.h), with int values BoardNumber, CageIdLo, CageIdHi. The notify and refresh
  * calls have no driver to tell and succeed.

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the third-party NI-488.2 board configuration DLL (intfcfg\CfgIoGpibNi488.dll, Cdecl), for 043.
+ * Stand-in for the third-party NI-488.2 board configuration DLL (intfcfg\CfgIoGpibNi488.dll, Cdecl), for ConnectionExpert.Server.Components.NI488.
  * A board is present when HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\GpibNi488Info\<board> exists (Mono's
  * registry, see monoreg.h), with int values BoardNumber, PrimaryAddress, SecondaryAddress, SystemController.
  *   gcc -shared -fPIC -o libcfgiogpibni488.so cfgiogpibni488.c

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the GPIB PCI/PCIe card configuration DLL (intfcfg\CfgIoGpibPci.dll, Cdecl), for 042.
+ * Stand-in for the GPIB PCI/PCIe card configuration DLL (intfcfg\CfgIoGpibPci.dll, Cdecl), for ConnectionExpert.Server.Components.GpibPci.
  * A card is present when HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\GpibPciPnpInfo\<card> exists (Mono's
  * registry, see monoreg.h), with int values VendorID, ProductID, SecondaryID, SerialNumber, SerialNumberPrefix.
  *   gcc -shared -fPIC -o libcfgiogpibpci.so cfgiogpibpci.c

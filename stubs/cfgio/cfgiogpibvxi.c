@@ -1,5 +1,5 @@
 /*
- * Stand-in for the GPIB-VXI command-module configuration DLL (intfcfg\CfgIoGpibVxi.dll), for 020.
+ * Stand-in for the GPIB-VXI command-module configuration DLL (intfcfg\CfgIoGpibVxi.dll), for ConnectionExpert.Server.Components.GpibVxi.
  * A command module is present when a key HKLM\SOFTWARE\Keysight\IO Libraries\CurrentVersion\GpibVxiInfo\<module>
  * (Mono's registry, see monoreg.h) names its GPIB interface and address: Interface (string, e.g. "GPIB0"; compared
  * without case) and PrimaryAddress (int). No VXI device answers behind it: getDevices finds none.

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the vendor HiSLIP/ZED library HislipZEDCommon.dll (libhislipzedcommon.so), the seven exports 014 calls by
+ * Stand-in for the vendor HiSLIP/ZED library HislipZEDCommon.dll (libhislipzedcommon.so), the seven exports ConnectionExpert.Server.Components.LAN calls by
  * ordinal (mapped in ConnectionExpert.Server.Components.LAN.dll.config): the HiSLIP servers registered on this machine,
  * their running instances, and the ZED LAN server configuration.
  *   gcc -shared -fPIC -o libhislipzedcommon.so hislipzed.c

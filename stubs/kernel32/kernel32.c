@@ -8,7 +8,7 @@
  * Global\__AgilentIOLibrariesServiceIsRunning; set it empty to model a machine without that service.
  * CreateFileA opens device files: \\.\COMn is the serial port /dev/ttyS(n-1) and fails with
  * ERROR_FILE_NOT_FOUND when the port has no hardware behind it. GetPrivateProfileStringA reads INI files
- * (backslashes in the path are taken as '/'). GetSystemWow64Directory is $windir/SysWOW64 (for 017). GetLastError returns
+ * (backslashes in the path are taken as '/'). GetSystemWow64Directory is $windir/SysWOW64 (for ConnectionExpert.Server.Components.VisaConflict). GetLastError returns
  * this thread's last error of these calls.
  */
 #include <stdio.h>

@@ -1,6 +1,6 @@
 /*
  * Stand-in for kernel32.dll's LoadLibrary / GetProcAddress / FreeLibrary as the PXI code uses them
- * (057 WinApi, 016 WinApi/WinAPIs): dlopen/dlsym/dlclose; part of libkernel32stub.so (GetLastError in kernel32.c). Backslashes in a library path become slashes, and a
+ * (Dorbelio.GartaLin.Connectivity.PxiServices WinApi, ConnectionExpert.Server.Components.PXI WinApi/WinAPIs): dlopen/dlsym/dlclose; part of libkernel32stub.so (GetLastError in kernel32.c). Backslashes in a library path become slashes, and a
  * "x.dll" that is not found is retried as "x.so" and "libx.so" in the same folder.
  */
 #define _GNU_SOURCE

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the vendor's USB-attached PXI chassis (Ingot) driver IngIO.dll (libingio.so): the five exports 016's
+ * Stand-in for the vendor's USB-attached PXI chassis (Ingot) driver IngIO.dll (libingio.so): the five exports ConnectionExpert.Server.Components.PXI's
  * IngotChassis resolves by name after loading the library that HKLM\SOFTWARE\Keysight\RemotePxi\USBPxi\CurrentVersion,
  * value IngotLibraryPath, names. The attached chassis are value StandInChassis of the same key (seeded registry, see
  * monoreg.h):

@@ -1,5 +1,5 @@
 /*
- * Stand-in for ktModInst.dll, the vendor's modular-instrument PCIe access library (cdecl), as 047 calls it. The
+ * Stand-in for ktModInst.dll, the vendor's modular-instrument PCIe access library (cdecl), as KtPxiDeviceInfo calls it. The
  * "hardware" it finds is what the seeded Mono registry describes for the vendor's own peripheral modules
  * (SOFTWARE\PXISA\Services\Peripheral Modules\<vendor naming keysight or agilent>\<model>):
  *   StandInModules  = "<addressInfo>,<slot>,...;..."  one PCIe function per instance (see pxisa.c)

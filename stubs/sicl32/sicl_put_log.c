@@ -1,7 +1,7 @@
 /*
- * Stand-in for the SICL I/O library's log entry point (sicl32.dll sicl_put_log), which 001's IoLog
+ * Stand-in for the SICL I/O library's log entry point (sicl32.dll sicl_put_log), which Agilent.GartaLin.Connectivity's IoLog
  * calls on platforms other than Windows NT. Each entry is written to standard error as one line.
- * Built into libsicl32.so with the rest of stubs/sicl32 by 001's project; Agilent.GartaLin.Connectivity.dll.config maps it.
+ * Built into libsicl32.so with the rest of stubs/sicl32 by Agilent.GartaLin.Connectivity's project; Agilent.GartaLin.Connectivity.dll.config maps it.
  */
 #include <stdio.h>
 

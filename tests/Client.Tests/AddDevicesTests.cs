@@ -17,7 +17,7 @@ using Xunit;
 namespace Client.Tests
 {
     /// Adding devices from the instrument list: the add devices menu and "Add instrument" on an interface, as the client
-    /// joins them (003's command provider, the instrument list loading the server's devices), each ending in the editor's
+    /// joins them (ConnectionExpert.Client.Components.Instruments's command provider, the instrument list loading the server's devices), each ending in the editor's
     /// dialog.
     public class AddDevicesTests
     {
@@ -82,7 +82,7 @@ namespace Client.Tests
             return provider;
         }
 
-        /// The add devices menu of 004's main window: the Instrs_AddDevices descriptor's children, each shown while the server
+        /// The add devices menu of ConnectionExpert.Client.Components.Theme's main window: the Instrs_AddDevices descriptor's children, each shown while the server
         /// adds its device (AgentName + DeviceName) and run with that device (its Tag); the LAN interface child opens the
         /// LAN interface editor on the server's "LAN interface".
         [Fact]

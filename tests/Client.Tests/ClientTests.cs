@@ -82,7 +82,7 @@ namespace Client.Tests
         }
 
         /// The instrument list's context menus, as the client joins them: the chassis and instruments modules' strings in
-        /// the resource provider, 003's command provider registering the menus' descriptors and commands, the container
+        /// the resource provider, ConnectionExpert.Client.Components.Instruments's command provider registering the menus' descriptors and commands, the container
         /// making the interfaces and instruments. Each item carries its group's descriptors, and a menu entry runs the
         /// command its descriptor names on the item.
         [Fact]
@@ -125,7 +125,7 @@ namespace Client.Tests
             Assert.False(provider.GetService<ICommandRepository>().GetCommand("Instrs_IIO").CanExecute(null));
         }
 
-        /// The container with the chassis and instruments modules' strings and 003's command provider, its commands registered.
+        /// The container with the chassis and instruments modules' strings and ConnectionExpert.Client.Components.Instruments's command provider, its commands registered.
         internal static IServiceProvider InstrumentsModule(ServiceCollection services)
         {
             services.TryAddSingleton<ICommandRepository, DefaultCommandRepository>();

@@ -135,7 +135,7 @@ namespace Client.Tests
             Assert.Contains("127.0.0.1", told);
         }
 
-        /// The view-model-to-view mapping of 003's Generic.xaml: each dialog's view model is mapped, each mapped view
+        /// The view-model-to-view mapping of ConnectionExpert.Client.Components.Instruments's Generic.xaml: each dialog's view model is mapped, each mapped view
         /// model is a type of the instruments module, its view is a view of the module, and every binding of the view
         /// itself (its item templates aside) names a public property path of the view model.
         [Fact]

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Client.Tests
 {
-    /// The instrument list's view (003's Generic.xaml): the selected instrument's toolbar and the interfaces' folding.
+    /// The instrument list's view (ConnectionExpert.Client.Components.Instruments's Generic.xaml): the selected instrument's toolbar and the interfaces' folding.
     public class InstrumentListViewTests
     {
         private static readonly XNamespace Local = "clr-namespace:" + typeof(InstrumentsComponent).Namespace;

@@ -19,8 +19,8 @@ using Xunit;
 namespace ClientServer.Tests
 {
     /// <summary>
-    /// The server process (its own registry; its persisted data in the SQLite store), 023's fabric client on this
-    /// process's node, and 046's DefaultApiService over it as the client's IApiService.
+    /// The server process (its own registry; its persisted data in the SQLite store), ConnectionExpert.Client.Components.Communication's fabric client on this
+    /// process's node, and Dorbelio.GartaLin.InstrumentIO.Tracing's DefaultApiService over it as the client's IApiService.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -85,7 +85,7 @@ namespace ClientServer.Tests
             mServer = server;
         }
 
-        /// 046's IO-trace client lists the server's instruments (ACE-DoGetInstruments) with their addresses.
+        /// Dorbelio.GartaLin.InstrumentIO.Tracing's IO-trace client lists the server's instruments (ACE-DoGetInstruments) with their addresses.
         [Fact]
         public void TraceClientListsTheServersInstruments()
         {
@@ -98,7 +98,7 @@ namespace ClientServer.Tests
             Assert.Equal(ServerFixture.LanAgent, listed.AgentName);
         }
 
-        /// 046's IO-trace client lists IO Monitor's view (IOM-GetInstruments): the LAN interface with its VISA and SICL address.
+        /// Dorbelio.GartaLin.InstrumentIO.Tracing's IO-trace client lists IO Monitor's view (IOM-GetInstruments): the LAN interface with its VISA and SICL address.
         [Fact]
         public void TraceClientListsIoMonitorsInstruments()
         {
@@ -110,7 +110,7 @@ namespace ClientServer.Tests
             Assert.Equal("lan", lan.Addresses.Single().SiclAddress);
         }
 
-        /// 046's IO-trace client lists the server's interfaces (Ace-GetUsedInterfaceThumbs), the LAN interface among them.
+        /// Dorbelio.GartaLin.InstrumentIO.Tracing's IO-trace client lists the server's interfaces (Ace-GetUsedInterfaceThumbs), the LAN interface among them.
         [Fact]
         public void TraceClientListsTheServersInterfaces()
         {
@@ -118,7 +118,7 @@ namespace ClientServer.Tests
             Assert.Equal(ServerFixture.LanAgent, lan.AgentName);
         }
 
-        /// An instrument removed through the client's call is published (InstrumentsChanges) by 003's instrument repository as
+        /// An instrument removed through the client's call is published (InstrumentsChanges) by ConnectionExpert.Client.Components.Instruments's instrument repository as
         /// deleted under the key the client listed it by (agent, id, interface), so the instrument list drops it.
         [Fact]
         public void RemovedInstrumentIsPublishedDeletedUnderItsListedKey()
@@ -138,7 +138,7 @@ namespace ClientServer.Tests
                 "no deleted instrument under the listed key");
         }
 
-        /// The instrument list as the client joins it (003's raw instrument repository over 023's fabric client, the list loaded
+        /// The instrument list as the client joins it (ConnectionExpert.Client.Components.Instruments's raw instrument repository over ConnectionExpert.Client.Components.Communication's fabric client, the list loaded
         /// from the server): an instrument added after the load is kept in the repository, which the alias manager's Add and
         /// the other views read, and is taken out when it is deleted.
         [Fact]
@@ -166,7 +166,7 @@ namespace ClientServer.Tests
             Assert.True(SpinWait.SpinUntil(() => kept() == null, 30000), "the repository keeps the deleted instrument");
         }
 
-        /// 003's repositories and API extensions over 046's DefaultApiService: an added instrument reaches the raw instrument
+        /// ConnectionExpert.Client.Components.Instruments's repositories and API extensions over Dorbelio.GartaLin.InstrumentIO.Tracing's DefaultApiService: an added instrument reaches the raw instrument
         /// repository (InstrumentsChanges) and is listed; an alias added through the API is listed by the alias repository
         /// once the client updates it (as the alias manager does), and is gone after it is deleted.
         [Fact]

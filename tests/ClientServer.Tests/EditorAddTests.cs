@@ -18,7 +18,7 @@ namespace ClientServer.Tests
 {
     /// <summary>
     /// A server with one serial port (COM1, ASRL1) and a GPIB card (GPIB0) with a GPIB-VXI command module at primary
-    /// address 9, that keeps what is added in its own registry, and the editors' services over 046's DefaultApiService
+    /// address 9, that keeps what is added in its own registry, and the editors' services over Dorbelio.GartaLin.InstrumentIO.Tracing's DefaultApiService
     /// and the server's interfaces, as the client assembles them.
     /// </summary>
     public sealed class SerialPortServerFixture : IDisposable

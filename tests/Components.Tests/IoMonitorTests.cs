@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Components.Tests
 {
-    // 027's route as 046's IO-trace client calls it.
+    // ConnectionExpert.Server.Components.IOMonitor's route as Dorbelio.GartaLin.InstrumentIO.Tracing's IO-trace client calls it.
     [Collection("Server")]
     public class IoMonitorTests
     {

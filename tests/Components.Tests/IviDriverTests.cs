@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Components.Tests
 {
-    // 013's routes as the client's instrument pane calls them; drivers come from the seeded IVI store and registry.
+    // ConnectionExpert.Server.Components.IviDriver's routes as the client's instrument pane calls them; drivers come from the seeded IVI store and registry.
     [Collection("Server")]
     public class IviDriverTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Components.Tests
 {
-    // 026's routes as 061's DorbelioSetupClient (the installer's and the services' setup client) calls them over the fabric;
+    // ConnectionExpert.Server.Components.SetupApiServer's routes as Connectivity.DorbelioSetupComponent's DorbelioSetupClient (the installer's and the services' setup client) calls them over the fabric;
     // error answers through a plain fabric call (the client drops error texts).
     [Collection("Server")]
     public class SetupApiTests

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Components.Tests
 {
-    // 045 run as the installer runs it: "1 <visaName> <attr> <value>" sets, "2 <visaName> <attr>" reads a flag
-    // (exit 3 true, 2 false), 1 on failure. The file is where 040 looks for it (CommonApplicationData is /usr/share under Mono).
+    // DorbelioUpdateDeviceIoConfig run as the installer runs it: "1 <visaName> <attr> <value>" sets, "2 <visaName> <attr>" reads a flag
+    // (exit 3 true, 2 false), 1 on failure. The file is where ConnectionExpert.Server.Components.DeviceIoConfig looks for it (CommonApplicationData is /usr/share under Mono).
     [Collection("Server")]
     public class UpdateDeviceIoConfigTests
     {

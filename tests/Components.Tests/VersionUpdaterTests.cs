@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Components.Tests
 {
-    // 052's routes as the client's update dialog calls them; the feed is the fixture's (URL in the non-config store).
+    // ConnectionExpert.Server.Components.VersionUpdater's routes as the client's update dialog calls them; the feed is the fixture's (URL in the non-config store).
     [Collection("Server")]
     public class VersionUpdaterTests
     {

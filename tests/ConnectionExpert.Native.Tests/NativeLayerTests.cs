@@ -128,7 +128,7 @@ namespace ConnectionExpert.Native.Tests
             }
         }
 
-        // 008 waits on the IO service's running event; 035/016/021 commands report false when the
+        // ConnectionExpert.Server waits on the IO service's running event; LegacyIOLibrariesService, ConnectionExpert.Server.Components.PXI and ConnectionExpert.Server.Components.RemoteIoServer commands report false when the
         // service's command events are absent (no IO Libraries service on this machine).
         [Fact]
         public void IoService_RunningEventIsSetAndCommandsFailWithoutTheService()

@@ -15,7 +15,7 @@ namespace Connectivity.Common.Tests
     public class CompositeStore : IStore
     {
         readonly IServiceProvider mProvider;
-        // Like 031's CompositeConfigureDataStore: registers the real stores while it is being built.
+        // Like ConnectionExpert.Server.Components.DataStore's CompositeConfigureDataStore: registers the real stores while it is being built.
         public CompositeStore(IServiceProvider provider)
         {
             mProvider = provider;
@@ -58,7 +58,7 @@ namespace Connectivity.Common.Tests
             services.TryAddEnumerable<IStartupAction, ProcessArgumentStartupAction>();
         }
 
-        // Like 052: registers through the builder after the provider was built.
+        // Like ConnectionExpert.Server.Components.VersionUpdater: registers through the builder after the provider was built.
         public void Configure(IExtensionBuilder builder)
         {
             if (builder.ServiceProvider.GetServices<IAgent>().Count() == 2)

@@ -11,7 +11,7 @@ using Xunit;
 namespace CustomAgents.Tests
 {
     /// <summary>
-    /// CustomIoAgents/ holds 044's translator, the earlier contract assembly (no agent in it) and SamplePlugin.dll, a
+    /// CustomIoAgents/ holds Agilent.CustomIoAgentTranslation's translator, the earlier contract assembly (no agent in it) and SamplePlugin.dll, a
     /// third party's agent written against that earlier contract. The server's part is played as it plays it: the
     /// component registers its services, every IIoAgent is initialized, the model takes what the agent reports.
     /// </summary>

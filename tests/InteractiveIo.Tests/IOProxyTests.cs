@@ -24,7 +24,7 @@ namespace InteractiveIo.Tests
             return instrument;
         }
 
-        /// The interactive session itself, over 012's in-process VISA client (the client the server hands out under
+        /// The interactive session itself, over ConnectionExpert.Server.Components.IO's in-process VISA client (the client the server hands out under
         /// Mono): open a LAN socket session, *IDN? and its answer, status byte, clear, close.
         [Fact]
         public void ProxySessionOverLocalClientReachesTheInstrument()

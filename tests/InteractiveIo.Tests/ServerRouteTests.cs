@@ -10,7 +10,7 @@ using Xunit;
 
 namespace InteractiveIo.Tests
 {
-    /// <summary>The stand-in instrument (INSTR sessions point at it), a seeded conflict table, and the server with 023's client;
+    /// <summary>The stand-in instrument (INSTR sessions point at it), a seeded conflict table, and the server with ConnectionExpert.Client.Components.Communication's client;
     /// windir is the fixture's folder, holding the PXI resource manager's report of no chassis (else the PXI agent waits for it).</summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -64,7 +64,7 @@ namespace InteractiveIo.Tests
         }
 
         /// Open a session to the stand-in instrument's LAN address, *IDN?, status byte, stop, clear, close, through
-        /// the IO client of 012's factory (in the server's process under Mono). Stop cancels the IO in flight: with
+        /// the IO client of ConnectionExpert.Server.Components.IO's factory (in the server's process under Mono). Stop cancels the IO in flight: with
         /// none, it says so. A malformed address answers VISA's parse error.
         [Fact]
         public void InteractiveSessionReachesTheInstrument()

@@ -21,7 +21,7 @@ using Xunit.Abstractions;
 namespace LanComponents.Tests
 {
     /// <summary>
-    /// The server process with the LAN and remote-interface components, and 023's client on this process's node. The
+    /// The server process with the LAN and remote-interface components, and ConnectionExpert.Client.Components.Communication's client on this process's node. The
     /// server's VXI-11 server search asks this machine (VXI11_BROADCAST_ADDRESS), where a test may answer as a remote IO server.
     /// The registry holds a HiSLIP software server advertised as "sim100", and a running instance (this process) of it.
     /// The suite's install folder (InstallDir) is a temp folder whose drivers folder the VXI-11 server agent watches, with

@@ -13,7 +13,7 @@ namespace LocalBusComponents.Tests
 {
     // One server over a registry that gives this machine two COM ports (COM4 with its own settings), a GPIB PCI card,
     // an NI-488.2 board, a USB/GPIB adapter, a GPIB-VXI command module at GPIB0,9, a FireWire VXI interface and one
-    // USBTMC instrument with a VISA alias; 023's client calls the routes on this process's fabric node.
+    // USBTMC instrument with a VISA alias; ConnectionExpert.Client.Components.Communication's client calls the routes on this process's fabric node.
     public sealed class ServerFixture : IDisposable
     {
         public const string IoLibrariesKey = @"SOFTWARE\Keysight\IO Libraries\CurrentVersion";

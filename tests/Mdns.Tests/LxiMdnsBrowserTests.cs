@@ -10,7 +10,7 @@ namespace Mdns.Tests
 {
     public class LxiMdnsBrowserTests
     {
-        /// An LXI instrument announced on this machine is handed to the subscriber the way 014's MDnsWatcher subscribes,
+        /// An LXI instrument announced on this machine is handed to the subscriber the way ConnectionExpert.Server.Components.LAN's MDnsWatcher subscribes,
         /// and its goodbye is handed on as a deletion; unsubscribing stops the browse.
         [Fact]
         public void AnnouncedInstrumentIsReportedAndItsGoodbyeDeletesIt()

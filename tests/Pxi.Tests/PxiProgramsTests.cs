@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Pxi.Tests
 {
-    // 056 and 047 started as their users start them, over a seeded Mono registry (the PXISA services tree) and the
+    // KtPxiEnumServer and KtPxiDeviceInfo started as their users start them, over a seeded Mono registry (the PXISA services tree) and the
     // PXISA driver / ktModInst stand-ins. Both write under CommonApplicationData, which is /usr/share under Mono.
     public class PxiProgramsTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Server.Tests
 {
-    /// <summary>The server process, and 023's client on this process's node, as the client modules use it.</summary>
+    /// <summary>The server process, and ConnectionExpert.Client.Components.Communication's client on this process's node, as the client modules use it.</summary>
     public sealed class ServerFixture : IDisposable
     {
         public const string Version = "21.1.0.0";

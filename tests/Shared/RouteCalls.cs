@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Tests.Shared
 {
-    // A route of the running server called through 023's fabric client, as the client modules call it; for the test
-    // projects that compile it beside ServerRunner.cs (they reference 023).
+    // A route of the running server called through ConnectionExpert.Client.Components.Communication's fabric client, as the client modules call it; for the test
+    // projects that compile it beside ServerRunner.cs (they reference ConnectionExpert.Client.Components.Communication).
     public static class RouteCalls
     {
         /// <summary>Calls a route; the answer, or an exception with the route's error text.</summary>

@@ -1,4 +1,4 @@
-// The shared instrument strings (Properties/Resources.resx), read by key (003's UtilityNotInstalledViewModel).
+// The shared instrument strings (Properties/Resources.resx), read by key (ConnectionExpert.Client.Components.Instruments's UtilityNotInstalledViewModel).
 namespace ConnectionExpert.Client.InstrumentShared.Properties
 {
     using System.Resources;

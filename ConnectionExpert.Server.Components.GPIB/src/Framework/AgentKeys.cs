@@ -1,5 +1,5 @@
 // The IEEE-488 option tables of the GPIB interfaces (parallel-poll time, bus timing, IO timeout), shared by the GPIB
-// agents (041, 042, 049) through this library. The agents keep the chosen entry as a string and read it back by its
+// agents (ConnectionExpert.Server.Components.RemoteGpib, ConnectionExpert.Server.Components.GpibPci, ConnectionExpert.Server.Components.GpibUsb) through this library. The agents keep the chosen entry as a string and read it back by its
 // leading integer: as an index for the poll-time and timeout tables (so each entry starts with its index), as a value
 // in ns for the timing table (searched from the end for the first entry not below it, so that table runs downwards).
 // Defaults: the index the agents fall back to (poll time 0, timing 1, timeout 13).

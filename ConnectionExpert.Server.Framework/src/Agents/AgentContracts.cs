@@ -148,7 +148,7 @@ namespace ConnectionExpert.Server.Framework
         public string StatusMessage { get; set; } = string.Empty;
     }
 
-    /// <summary>Finds remote IO servers (and their interfaces) of one kind on the network (024 registers it).</summary>
+    /// <summary>Finds remote IO servers (and their interfaces) of one kind on the network (ConnectionExpert.Server.Components.RemoteInterfaceFinder registers it).</summary>
     public interface IRemoteInterfaceFinder
     {
         IEnumerable<RemoteInfo> DiscoverServers(VisaInterfaceType interfaceType, string localSiclLanName, Action<RemoteInfo> progress);

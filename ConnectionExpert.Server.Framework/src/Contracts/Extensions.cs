@@ -161,7 +161,7 @@ namespace ConnectionExpert.Server.Framework
         InstrumentDescriptor GetInstrumentDescriptor(string model);
     }
 
-    /// <summary>The interfaces and devices defined in the device IO configuration file (040 implements it).</summary>
+    /// <summary>The interfaces and devices defined in the device IO configuration file (ConnectionExpert.Server.Components.DeviceIoConfig implements it).</summary>
     public interface IDeviceIoConfig
     {
         bool ConfigFileExists { get; }

@@ -25,7 +25,7 @@ namespace ConnectionExpert.Server.Framework
         {
             if (session.Id == Guid.Empty)
             {
-                session.Id = Guid.NewGuid(); // 008 registers new sessions without an id
+                session.Id = Guid.NewGuid(); // ConnectionExpert.Server registers new sessions without an id
             }
 
             repository.Sessions[session.Id] = session;

@@ -11,7 +11,7 @@ namespace ConnectionExpert.Server.Framework
 {
     /// <summary>
     /// The discovery engine: a chain of processors that discovers, verifies and merges elements into the model.
-    /// 010's DefaultInstrumentDiscoveryEngine implements it.
+    /// ConnectionExpert.Server.Components.Discovery's DefaultInstrumentDiscoveryEngine implements it.
     /// </summary>
     public interface IInstrumentDiscoveryEngine
     {
@@ -260,7 +260,7 @@ namespace ConnectionExpert.Server.Framework
         bool Notify(ServerEventAction action, string eventName);
     }
 
-    /// <summary>Buffered notifications (008's Buffer* classes implement them).</summary>
+    /// <summary>Buffered notifications (ConnectionExpert.Server's Buffer* classes implement them).</summary>
     public interface IInternalNotificationPublisher
     {
         void ModelNotification(string name, IMetaDictionary data);

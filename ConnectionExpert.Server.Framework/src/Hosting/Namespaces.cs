@@ -1,5 +1,5 @@
-// Namespaces of the framework that callers import but take no type from (014 LxiXmlBase: Licensing;
-// 016 IngotChassis: ChassisComponents, Interfaces; 042 BackgroundProcessGpibPci: GPIB). A namespace exists in an
+// Namespaces of the framework that callers import but take no type from (ConnectionExpert.Server.Components.LAN LxiXmlBase: Licensing;
+// ConnectionExpert.Server.Components.PXI IngotChassis: ChassisComponents, Interfaces; ConnectionExpert.Server.Components.GpibPci BackgroundProcessGpibPci: GPIB). A namespace exists in an
 // assembly only through a type, so each holds one empty internal class.
 namespace ConnectionExpert.Server.Framework.Licensing
 {

@@ -4,7 +4,7 @@ using System.Text;
 namespace ConnectionExpert.Server.Framework.IO
 {
     /// <summary>
-    /// VISA calls that an IO client forwards (012's IORemoteClient and IOLocalClient implement it).
+    /// VISA calls that an IO client forwards (ConnectionExpert.Server.Components.IO's IORemoteClient and IOLocalClient implement it).
     /// </summary>
     public interface IVisaIo
     {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ConnectionExpert.Server.Framework
 {
     /// <summary>
-    /// Stores instrument configuration (interfaces, devices, aliases); 031 implements it.
+    /// Stores instrument configuration (interfaces, devices, aliases); ConnectionExpert.Server.Components.DataStore implements it.
     /// </summary>
     public interface IConfigureDataStore
     {
@@ -16,7 +16,7 @@ namespace ConnectionExpert.Server.Framework
     }
 
     /// <summary>
-    /// Stores the non-configuration settings; 031 implements it.
+    /// Stores the non-configuration settings; ConnectionExpert.Server.Components.DataStore implements it.
     /// </summary>
     public interface INonconfigDataStore
     {
@@ -25,7 +25,7 @@ namespace ConnectionExpert.Server.Framework
     }
 
     /// <summary>
-    /// Row-level access to the persisted data base; 031's SQLitePersistedDataAccess implements it.
+    /// Row-level access to the persisted data base; ConnectionExpert.Server.Components.DataStore's SQLitePersistedDataAccess implements it.
     /// </summary>
     public interface IPersistedDataAccess
     {

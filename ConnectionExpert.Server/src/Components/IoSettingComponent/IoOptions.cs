@@ -1,7 +1,7 @@
 /*
- * The IO options the IoSetting API reads and updates (008's own classes, missing from the folder): the VISA options,
+ * The IO options the IoSetting API reads and updates (ConnectionExpert.Server's own classes, missing from the folder): the VISA options,
  * the Keysight 488 option and the serial (ASRL) options. Each is kept in the VISA settings of the non-configuration
- * data store (INonconfigDataStore, 031), read afresh on every call and saved on every update.
+ * data store (INonconfigDataStore, ConnectionExpert.Server.Components.DataStore), read afresh on every call and saved on every update.
  */
 using System;
 using System.Globalization;

@@ -1,5 +1,5 @@
 // Service-control actions and status codes of DorbelioSetupClient, in this assembly's namespace. The same two enums
-// (without the aliases) also stand in 026's SetupApiComponent.cs; the aliases are the names 034/035 call.
+// (without the aliases) also stand in ConnectionExpert.Server.Components.SetupApiServer's SetupApiComponent.cs; the aliases are the names Connectivity.LegacyDiscoveryService and LegacyIOLibrariesService call.
 namespace Connectivity.DorbelioSetupComponent
 {
     /// <summary>Actions of DiscoveryServiceControl on the discovery service.</summary>

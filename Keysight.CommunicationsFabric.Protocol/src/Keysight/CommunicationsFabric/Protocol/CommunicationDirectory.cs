@@ -1,5 +1,5 @@
 // The directory a node sees (its own services and those its hub announced), written from its callers in MUtilities,
-// LocalHandler and 023/046, over the node's DirectoryAgent.
+// LocalHandler and ConnectionExpert.Client.Components.Communication and Dorbelio.GartaLin.InstrumentIO.Tracing, over the node's DirectoryAgent.
 using System.Linq;
 
 namespace Keysight.CommunicationsFabric.Protocol

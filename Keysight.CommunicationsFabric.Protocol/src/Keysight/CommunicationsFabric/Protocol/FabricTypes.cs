@@ -1,4 +1,4 @@
-// Enums, callback delegates and interfaces of the messaging fabric, written from their callers in this assembly and in 023/028/046.
+// Enums, callback delegates and interfaces of the messaging fabric, written from their callers in this assembly and in ConnectionExpert.Client.Components.Communication, ConnectionExpert.Server.Components.Communication and Dorbelio.GartaLin.InstrumentIO.Tracing.
 using System;
 
 namespace Keysight.CommunicationsFabric.Protocol

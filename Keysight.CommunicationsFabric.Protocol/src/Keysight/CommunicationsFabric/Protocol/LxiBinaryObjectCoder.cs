@@ -133,7 +133,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             }
             else if (value.GetType() == typeof(object))
             {
-                stream.WriteByte((byte)Tag.Map); // a bare object (026 answers with one) travels as an empty map
+                stream.WriteByte((byte)Tag.Map); // a bare object (ConnectionExpert.Server.Components.SetupApiServer answers with one) travels as an empty map
                 WriteNumber(stream, BitConverter.GetBytes(0));
             }
             else

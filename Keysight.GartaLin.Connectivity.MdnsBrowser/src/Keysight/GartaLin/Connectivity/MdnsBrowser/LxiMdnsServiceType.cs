@@ -13,7 +13,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
         Vxi11 = 0x20,
         ScpiRawControl = 0x40,
         HISlip = 0x80,
-        // The names the other folders use (014, 015, 026, 040). They are stored as strings (ToString), so each keeps
+        // The names the other folders use (ConnectionExpert.Server.Components.LAN, ConnectionExpert.Server.Components.LAN.Models, ConnectionExpert.Server.Components.SetupApiServer, ConnectionExpert.Server.Components.DeviceIoConfig). They are stored as strings (ToString), so each keeps
         // its own spelling and its own value. The IvI_Lxi_* flags and Lxi_Web_Service are browsed service types.
         IvI_Lxi_Instrument_Control_HTTP = 0x100,
         IvI_Lxi_Vxi11 = 0x200,
