@@ -1,8 +1,8 @@
-// The routing half of a fabric node, written from its callers (LocalHandler, MessageHandler, MessageChannel and the
-// managers). It keeps three tables of named routes: hosts (a node id -> who delivers calls for it), topics (a full
-// path such as "/p/x" -> who wants those publishes) and local /m/ services. A call for a node without a route goes
-// to the linked hub ("<remote>"). Message channels of linked peers are told the hosts and topics routed here, so
-// each peer learns what to send this way.
+// The routing half of a fabric node, used by LocalHandler, MessageHandler, MessageChannel and the managers. It keeps
+// three tables of named routes: hosts (a node id -> who delivers calls for it), topics (a full path such as "/p/x" ->
+// who wants those publishes) and local /m/ services. A call for a node without a route goes to the linked hub
+// ("<remote>"). Message channels of linked peers are told the hosts and topics routed here, so each peer learns what
+// to send this way.
 using System;
 using System.Collections.Generic;
 using System.Linq;

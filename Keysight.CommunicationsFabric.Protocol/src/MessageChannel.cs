@@ -1,4 +1,4 @@
-// One direction of what a MessageHandler tells its peer (hosts or topics), written from MessageHandler. Locally it
+// One direction of what a MessageHandler tells its peer (hosts or topics). Locally it
 // follows the manager's snapshots and sends "add…"/"rm…" lists in the connect message for every key routed here by
 // anyone but this handler; for the peer's lists it adds and removes routes that lead back to this handler.
 using System;

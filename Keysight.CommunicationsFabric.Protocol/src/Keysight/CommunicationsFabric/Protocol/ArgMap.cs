@@ -1,4 +1,4 @@
-// The fabric's string-keyed map of message values, written from its callers here and in ConnectionExpert.Client.Components.Communication, ConnectionExpert.Server.Components.Communication and Dorbelio.GartaLin.InstrumentIO.Tracing.
+// The fabric's string-keyed map of message values.
 // A key holding '|' names a path through nested maps ("Value|authType"): reads follow it when no plain
 // key of that name exists, writes create the maps along it.
 using System;

@@ -1,5 +1,4 @@
-// The directory a node sees (its own services and those its hub announced), written from its callers in MUtilities,
-// LocalHandler and ConnectionExpert.Client.Components.Communication and Dorbelio.GartaLin.InstrumentIO.Tracing, over the node's DirectoryAgent.
+// The directory a node sees (its own services and those its hub announced), over the node's DirectoryAgent.
 using System.Linq;
 
 namespace Keysight.CommunicationsFabric.Protocol

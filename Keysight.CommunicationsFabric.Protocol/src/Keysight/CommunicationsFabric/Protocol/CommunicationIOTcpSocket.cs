@@ -1,7 +1,7 @@
-// The TCP transport of the fabric, written from its callers (the client monitors, MManager and TcpSocketListener) on
-// the model of CommunicationIOPipe: the connecting end sends one security-type byte, then both ends exchange frames of
-// the "LXI\n" header and one LxiBinaryObjectCoder object (a map, or a list of maps). The first map received on the
-// accepting end carries "connectionInfo" {isLocal: the peer is on this machine}.
+// The TCP transport of the fabric, used by the client monitors, MManager and TcpSocketListener: the connecting end
+// sends one security-type byte, then both ends exchange frames of the "LXI\n" header and one LxiBinaryObjectCoder
+// object (a map, or a list of maps). The first map received on the accepting end carries "connectionInfo" {isLocal:
+// the peer is on this machine}.
 using System;
 using System.Globalization;
 using System.IO;

@@ -1,4 +1,4 @@
-// A node of the messaging fabric, written from its callers here and in ConnectionExpert.Client.Components.Communication, ConnectionExpert.Server.Components.Communication and Dorbelio.GartaLin.InstrumentIO.Tracing. Every process has one
+// A node of the messaging fabric. Every process has one
 // (CommunicationManager.Instance); it owns a LocalHandler (calls, services, subscriptions, directory) and, through
 // its ManagerConnection half, the routing tables that carry messages to local handlers and to linked nodes.
 using System;

@@ -1,4 +1,4 @@
-// Helpers shared by the fabric's transports, handlers and directory, written from their callers.
+// Helpers shared by the fabric's transports, handlers and directory.
 using System;
 using System.Diagnostics;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// The node end of a link to a hub, written from CommunicationClientMonitor: it runs a client MessageHandler over the
+// The node end of a link to a hub, used by CommunicationClientMonitor: it runs a client MessageHandler over the
 // monitor's transport and reports the handler's status back through ICommunicationClientControl.
 namespace Keysight.CommunicationsFabric.Protocol
 {

@@ -1,4 +1,4 @@
-// Parses and builds fabric destinations, written from their callers: "//node/i/service/..." calls a service,
+// Parses and builds fabric destinations: "//node/i/service/..." calls a service,
 // "/p/topic" publishes, "/m/op" is manager to manager; without "//node" the destination is local.
 using System;
 

@@ -1,4 +1,4 @@
-// Enums, callback delegates and interfaces of the messaging fabric, written from their callers in this assembly and in ConnectionExpert.Client.Components.Communication, ConnectionExpert.Server.Components.Communication and Dorbelio.GartaLin.InstrumentIO.Tracing.
+// Enums, callback delegates and interfaces of the messaging fabric.
 using System;
 
 namespace Keysight.CommunicationsFabric.Protocol

@@ -1,4 +1,4 @@
-// Logger, LogManager, LogLevel and DiagnosticsLogger of the fabric, written from their callers. A logger raises
+// Logger, LogManager, LogLevel and DiagnosticsLogger of the fabric. A logger raises
 // LogManager.MessageLogged for every entry at or below LogManager.LogLevelValue (FileLogger and LogEventRelay listen).
 using System;
 using System.Diagnostics;

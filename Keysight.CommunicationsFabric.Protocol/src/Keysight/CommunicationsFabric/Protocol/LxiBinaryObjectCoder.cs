@@ -1,4 +1,4 @@
-// The fabric's binary object form (both ends are this assembly's), written from its callers: the pipe and TCP
+// The fabric's binary object form (both ends are this assembly's), used by the pipe and TCP
 // transports and FileTransfer. Each Encode writes one byte-order mark ('L' little-endian, 'B' big-endian) and then
 // one tagged value; maps, lists, arrays, strings, all primitive numbers, decimal, char, DateTime, TimeSpan and Guid
 // come back as the same type (other dictionaries as ArgMap, other lists as ArgList, enums as their integer value).

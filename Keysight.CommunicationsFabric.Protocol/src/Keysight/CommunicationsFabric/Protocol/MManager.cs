@@ -93,7 +93,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         private CommunicationClientMonitor m_mLinkClientMon = null;
         /// <summary>
         /// Manual-reset event that WaitForLink blocks on. It is set on connect, on failure to build
-        /// the monitor, on close, or at once in server-only mode, and nothing shown resets it.
+        /// the monitor, on close, or at once in server-only mode, and nothing resets it.
         /// </summary>
         private EventWaitHandle m_mLinkReady = new EventWaitHandle(false, EventResetMode.ManualReset);
         private int m_linkToServerPort = 0;
@@ -106,13 +106,13 @@ namespace Keysight.CommunicationsFabric.Protocol
 
         /// <summary>
         /// Set when a peer asks the link service for mManagerList. From then on, every directory
-        /// change publishes the list on the "&lt;mLink Registration&gt;" topic. Nothing shown
-        /// clears this flag.
+        /// change publishes the list on the "&lt;mLink Registration&gt;" topic. Nothing
+        /// clears it.
         /// </summary>
         private bool m_publishingMManagerListRequested;
         /// <summary>
         /// Set when a GetMMgrListTopic property is requested. From then on, directory changes
-        /// publish the list on m_mMgrListTopicName, and nothing shown clears this flag.
+        /// publish the list on m_mMgrListTopicName, and nothing clears it.
         /// </summary>
         private bool m_publishingMLinkServiceMListRequested;
 

@@ -1,6 +1,5 @@
-// The process node's link to its hub, written from its callers (ConnectionExpert.Client.Components.Communication, ConnectionExpert.Server.Components.Communication, Dorbelio.GartaLin.InstrumentIO.Tracing and MManager), and the start of the hub
-// itself, which nothing in the code made (MManagerHost). Both take the hub's port from the application setting
-// "mManagerPort" (appSettings of the program's .config), else 8766; the hub listens on the loopback address only.
+// The process node's link to its hub, and the hub's start (MManagerHost). Both take the hub's port from the
+// application setting "mManagerPort" (appSettings of the program's .config), else 8766; the hub listens on the loopback address only.
 using System;
 using System.Configuration;
 using System.Globalization;

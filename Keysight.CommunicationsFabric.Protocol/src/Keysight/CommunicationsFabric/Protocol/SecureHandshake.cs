@@ -1,5 +1,5 @@
-// The "s" authentication of CommunicationIOAuthenticator and the password hashing of MUtilities, written from their
-// callers. Both ends prove knowledge of the salted password without sending it:
+// The "s" authentication of CommunicationIOAuthenticator and the password hashing of MUtilities.
+// Both ends prove knowledge of the salted password without sending it:
 //   client -> {authType "s", user, cnonce}
 //   server -> {salt, i, snonce}                (the salt and iteration count stored for that user)
 //   client -> {proof = HMAC(key, "client"+cnonce+snonce)}   key = PBKDF2(pre-hashed password, salt, i)
