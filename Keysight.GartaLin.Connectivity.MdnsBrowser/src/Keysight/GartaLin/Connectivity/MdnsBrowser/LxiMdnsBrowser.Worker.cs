@@ -1,5 +1,5 @@
 /*
- * Missing browse start and worker of LxiMdnsBrowser (its native Bonjour half was never in the repo). The first
+ * Browse start and worker of LxiMdnsBrowser, in place of its native Bonjour half: the first
  * subscriber starts the worker thread; it browses the service types ConfigureServiceMonitoring selected on the adapter
  * it names (all adapters for an empty MAC address) through Makaretu.Dns.Multicast, resolves each instance (SRV, TXT,
  * A) and raises LxiMdnsServiceChanged once per instance it adds and once when the instance says goodbye. It polls

@@ -1,5 +1,5 @@
 /*
- * Missing native half of the browser (never in the repo): the list structures LxiMdnsBrowser keeps in unmanaged memory,
+ * Managed stand-in for the browser's native half: the list structures LxiMdnsBrowser keeps in unmanaged memory,
  * the module functions it calls on them, and the two small types its managed classes name (LxiMdnsTxtField, LxiMdnsError).
  */
 using System;
@@ -42,7 +42,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
         internal LxiMdnsServiceChangedEventArgsRoot m_serviceChangedEventArgs;
     }
 
-    /// <summary>Holds the instance's event args through a GC handle, as the C++ gcroot did.</summary>
+    /// <summary>Holds the instance's event args through a GC handle.</summary>
     internal struct LxiMdnsServiceChangedEventArgsRoot
     {
         private IntPtr m_handle;
