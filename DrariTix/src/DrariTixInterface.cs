@@ -1,5 +1,5 @@
 /*
- * Missing base of DrariTixImplementation: the remote object the IO helper serves over .NET Remoting IPC. It declares
+ * Base of DrariTixImplementation: the remote object the IO helper serves over .NET Remoting IPC. It declares
  * every call the helper answers and implements the client's contract, IIoCommunicationServer (ConnectionExpert.Server.Components.IO). Three calls are
  * declared there with other ref/out forms than the helper writes them (ViReadSTB, ViLock, VISACM_FindChosenHandler);
  * those forward explicitly.

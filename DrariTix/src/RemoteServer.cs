@@ -1,5 +1,5 @@
 /*
- * Missing start of the IO helper (DrariTix.exe): started by ConnectionExpert.Server.Components.IO's IORemoteClient as
+ * Start of the IO helper (DrariTix.exe): started by ConnectionExpert.Server.Components.IO's IORemoteClient as
  * "DrariTix.exe <parentPid> <portName> <testMode>", it serves DrariTixImplementation on the IPC port <portName> under
  * the URI the client asks for, writes its diagnostic text to standard output, and runs until the client sets the named
  * event <portName>C, the parent process is gone, or a client calls Exit.
