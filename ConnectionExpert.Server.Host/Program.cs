@@ -1,5 +1,5 @@
 /*
- * The server's start program (the host the server core never had): starts the fabric hub on this machine, then the
+ * The server's start program: starts the fabric hub on this machine, then the
  * server with the command-line arguments, and runs until SIGINT or SIGTERM, when it stops the server.
  * Options of its own: -hubport N (the hub's port; else appSetting mManagerPort, else 8766).
  * The files the server reads from the configuration data folder (logging.xml, ServerConfigurations.json) ship beside

@@ -1,5 +1,5 @@
 // The rest of ObjectExtensions: ToArgMap(this object), which ConvertToArgmap, KingfisherRequestContext.Response and
-// KingfisherCommunicationServer.Publish call and nobody defined; compiled into ConnectionExpert.Client.Components.Communication and, linked, into ConnectionExpert.Server.Components.Communication (each holds its
+// KingfisherCommunicationServer.Publish call; compiled into ConnectionExpert.Client.Components.Communication and, linked, into ConnectionExpert.Server.Components.Communication (each holds its
 // own half of the class). A meta dictionary is converted by ConvertToArgmap,
 // a data body by its Data (its Properties are not sent); a list as the fabric carries lists, an ArgList under "list";
 // any other object goes through JSON.

@@ -1,5 +1,5 @@
-// Interfaces and enums the wrappers of this namespace implement and take, written from their implementations and
-// their callers (DorbelioSetupClient, SQLitePersistedDataAccess).
+// Interfaces and enums the wrappers of this namespace implement and take; DorbelioSetupClient and
+// SQLitePersistedDataAccess use them.
 using System;
 
 namespace Connectivity.CommonOsAbstractions

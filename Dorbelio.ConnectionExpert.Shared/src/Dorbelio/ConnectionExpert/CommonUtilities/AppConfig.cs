@@ -1,5 +1,5 @@
-// Application settings of the connection expert's shared store, written from their callers (SQLitePersistedDataAccess,
-// DorbelioSetupClient): the data store is the file named by the "Storage" setting (default IOLibraries.db), placed in
+// Application settings of the connection expert's shared store, read by SQLitePersistedDataAccess and
+// DorbelioSetupClient: the data store is the file named by the "Storage" setting (default IOLibraries.db), placed in
 // the suite's data folder under CommonApplicationData when the setting is not a rooted path.
 using System;
 using System.Configuration;

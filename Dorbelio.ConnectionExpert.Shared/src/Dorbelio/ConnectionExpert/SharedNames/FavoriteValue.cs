@@ -1,4 +1,4 @@
-// Favourite setting of an instrument as the shared store keeps it (its name is the stored text); written from
+// Favourite setting of an instrument as the shared store keeps it (its name is the stored text); used by
 // SharedUtilities and SQLitePersistedDataAccess.
 namespace Dorbelio.ConnectionExpert.SharedNames
 {

@@ -1,4 +1,4 @@
-// What DorbelioSetupClient uses of the shared store, written from that caller; SQLitePersistedDataAccess implements it.
+// What DorbelioSetupClient uses of the shared store; SQLitePersistedDataAccess implements it.
 using System;
 using System.Collections.Generic;
 

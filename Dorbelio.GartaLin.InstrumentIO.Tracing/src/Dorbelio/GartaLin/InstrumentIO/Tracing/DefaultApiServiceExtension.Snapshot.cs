@@ -1,4 +1,4 @@
-// The other half of DefaultApiServiceExtension, which its callers use and nobody held: the server's snapshot answers
+// Snapshot readers of DefaultApiServiceExtension: the server's snapshot answers
 // (ACE-DoGetInstruments, IOM-GetInstruments) read into their contracts through their JSON form, as ConnectionExpert.Client.Components.Instruments reads them.
 using ConnectionExpert.Client.Components.Instruments.Internal;
 using ConnectionExpert.DataContracts;
