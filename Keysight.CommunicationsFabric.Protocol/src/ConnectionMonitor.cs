@@ -55,10 +55,10 @@ internal class ConnectionMonitor : Keysight.CommunicationsFabric.Protocol.ICommu
         currentIo.Close();
     }
     public void Dispose() {
-        this.Dispose2(true);
+        this.Dispose(true);
         System.GC.SuppressFinalize(this);
     }
-    protected virtual void Dispose2(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
         if (disposing && this.messageHandler != null) {
             this.messageHandler.Dispose();
             this.messageHandler = null;

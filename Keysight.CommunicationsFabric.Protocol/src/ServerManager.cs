@@ -63,10 +63,10 @@ internal class ServerManager : IListenerHost, System.IDisposable {
         }
     }
     public void Dispose() {
-        this.Dispose4(true);
+        this.Dispose(true);
         System.GC.SuppressFinalize(this);
     }
-    protected virtual void Dispose4(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
         this.disposed = true;
         foreach (Keysight.CommunicationsFabric.Protocol.ArgMap parameters in this.listeners) {
             IServerListener listener = (IServerListener)parameters["listenerInstance"];

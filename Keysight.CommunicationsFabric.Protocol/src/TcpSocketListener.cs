@@ -74,10 +74,10 @@ internal class TcpSocketListener : IServerListener, System.IDisposable {
         }
     }
     public void Dispose() {
-        this.Dispose3(true);
+        this.Dispose(true);
         System.GC.SuppressFinalize(this);
     }
-    protected virtual void Dispose3(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
         if (disposing && this.startedEvent != null) {
             this.startedEvent.Close();
             this.startedEvent = null;
