@@ -181,7 +181,7 @@ internal class LocalHandler : IDisposable
             var ci = (PendingCall)toExpire[key];
             string errMsg = "Timeout for response " + key + " after " +
                             Convert.ToString(ci.Timeout, CultureInfo.InvariantCulture) + " mS";
-            InvokeCallErrorCallback(ci.ErrorState, errMsg,
+            InvokeCallErrorCallback(ci.ErrorCallback, errMsg,
                 MessageErrorCode.Timeout);
             ci.Clear();
         }
@@ -251,7 +251,7 @@ internal class LocalHandler : IDisposable
         foreach (PendingCall ci in callInfos)
         {
             var txt = "Host disconnected while waiting for response";
-            InvokeCallErrorCallback(ci.ErrorState, txt, MessageErrorCode.Disconnected);
+            InvokeCallErrorCallback(ci.ErrorCallback, txt, MessageErrorCode.Disconnected);
             ci.Clear();
         }
     }
@@ -303,10 +303,10 @@ internal class LocalHandler : IDisposable
 
         // Append host & prog info
         args[HostDnsKey] = Dns.GetHostName();
-        Assembly asmAppCA = Assembly.GetEntryAssembly();
-        if (asmAppCA != null)
+        Assembly entryAssembly = Assembly.GetEntryAssembly();
+        if (entryAssembly != null)
         {
-            args[ProgramKey] = asmAppCA.ManifestModule.Name;
+            args[ProgramKey] = entryAssembly.ManifestModule.Name;
         }
         serviceParms.ResponseCallback(args, null);
     }
@@ -357,8 +357,8 @@ internal class LocalHandler : IDisposable
 
     private void DebugService_MemoryUsage_Initialize()
     {
-        var curProc = new PerformanceCounterCategory("Process");
-        string[] instanceNames = curProc.GetInstanceNames();
+        var processCategory = new PerformanceCounterCategory("Process");
+        string[] instanceNames = processCategory.GetInstanceNames();
 
         // Find the instance matching this process
         string dotNetProcName = null;
@@ -489,11 +489,11 @@ internal class LocalHandler : IDisposable
     {
         m_log.Trace("HostInfoService");
         var map = new ArgMap { { HostDnsKey, Dns.GetHostName() } };
-        Assembly asmAppCA = Assembly.GetEntryAssembly();
-        if (asmAppCA != null)
+        Assembly entryAssembly = Assembly.GetEntryAssembly();
+        if (entryAssembly != null)
         {
-            map[ProgramKey] = asmAppCA.ManifestModule.Name;
-            map["appRev"] = asmAppCA.GetName().Version.ToString();
+            map[ProgramKey] = entryAssembly.ManifestModule.Name;
+            map["appRev"] = entryAssembly.GetName().Version.ToString();
         }
 
         serviceParams.ResponseCallback(map, null);
@@ -595,8 +595,8 @@ internal class LocalHandler : IDisposable
             foreach (string key in m_subscribeDict.Keys)
             {
                 SubscriberCallback cb = m_subscribeDict[key];
-                Delegate[] neut = cb.GetInvocationList();
-                foreach (SubscriberCallback d in neut)
+                Delegate[] invocationList = cb.GetInvocationList();
+                foreach (SubscriberCallback d in invocationList)
                 {
                     var row = new ArgMap { { "svcName", key } };
                     if (d.Target != null)
@@ -613,8 +613,8 @@ internal class LocalHandler : IDisposable
             foreach (string key in m_subscribeLocalOnlyDict.Keys)
             {
                 SubscriberCallback cb = m_subscribeLocalOnlyDict[key];
-                Delegate[] neut = cb.GetInvocationList();
-                foreach (SubscriberCallback d in neut)
+                Delegate[] invocationList = cb.GetInvocationList();
+                foreach (SubscriberCallback d in invocationList)
                 {
                     var row = new ArgMap { { "svcName", "Local: " + key } };
                     if (d != null && d.Target != null)
@@ -655,12 +655,12 @@ internal class LocalHandler : IDisposable
                 return;
             }
 
-            Delegate[] neut = cb.GetInvocationList();
-            for (var i = 0; i < neut.Length; i++)
+            Delegate[] invocationList = cb.GetInvocationList();
+            for (var i = 0; i < invocationList.Length; i++)
             {
                 try
                 {
-                    var d = (SubscriberCallback)neut[i];
+                    var d = (SubscriberCallback)invocationList[i];
                     d(msg.Topic, msg.Payload);
 
                 }
@@ -783,10 +783,10 @@ internal class LocalHandler : IDisposable
         }
 
         // Send a message to each of the subscribers
-        Delegate[] neut = cb.GetInvocationList();
+        Delegate[] invocationList = cb.GetInvocationList();
         var localUri = new Destination(cookedTopic);
         string localServicePath = localUri.ServicePath;
-        foreach (Delegate d in neut)
+        foreach (Delegate d in invocationList)
         {
             try
             {
@@ -929,7 +929,7 @@ internal class LocalHandler : IDisposable
 
         var ci = new PendingCall(key, fromHostNotManager);
         ci.SuccessCallback = respCb;
-        ci.ErrorState = errorCb;
+        ci.ErrorCallback = errorCb;
         long timeSinceStart = CommunicationUtilities.GetRelativeTimeMilliseconds() - relTimeAtStartMs;
         ci.Timeout = timeoutMilliSeconds - timeSinceStart;
         lock (m_handlerDictLock)
@@ -1006,7 +1006,7 @@ internal class LocalHandler : IDisposable
         }
     }
 
-    internal void AddService2(string svcName, Delegate handler, ArgMap svcArgs)
+    internal void AddService(string svcName, Delegate handler, ArgMap svcArgs)
     {
         if (string.IsNullOrEmpty(svcName) ||
             svcName.Contains("/") ||
@@ -1080,7 +1080,7 @@ internal class LocalHandler : IDisposable
         }
     }
 
-    internal void RemoveService2(string svcName, Delegate handler)
+    internal void RemoveService(string svcName, Delegate handler)
     {
         ServiceRegistry.RemoveService(svcName, Manager.LocalNodeId);
     }
@@ -1121,7 +1121,7 @@ internal class LocalHandler : IDisposable
             if (callInfo != null)
             {
                 callback = callInfo.SuccessCallback;
-                errCallback = callInfo.ErrorState;
+                errCallback = callInfo.ErrorCallback;
                 callInfo.Clear();
                 RemoveCallInfo(callInfo);
             }
@@ -1239,7 +1239,7 @@ internal class LocalHandler : IDisposable
     {
         private CallSuccessCallback m_successCallback;
 
-        private object m_errorState;
+        private object m_errorCallback;
 
         private readonly long m_startTime;
 
@@ -1263,11 +1263,11 @@ internal class LocalHandler : IDisposable
             set { m_successCallback = value; }
         }
 
-        internal object ErrorState
+        internal object ErrorCallback
         {
-            get { return m_errorState; }
+            get { return m_errorCallback; }
 
-            set { m_errorState = value; }
+            set { m_errorCallback = value; }
         }
 
         internal long StartTime
@@ -1295,7 +1295,7 @@ internal class LocalHandler : IDisposable
         internal void Clear()
         {
             SuccessCallback = null;
-            ErrorState = null;
+            ErrorCallback = null;
         }
     }
 

@@ -148,22 +148,22 @@ namespace Keysight.CommunicationsFabric.Protocol
 
         public void AddService(string serviceName, ServiceNoWaitCallback callback, ArgMap registration = null)
         {
-            localHandler.AddService2(serviceName, callback, registration);
+            localHandler.AddService(serviceName, callback, registration);
         }
 
         public void AddService(string serviceName, ServiceCalledCallback callback, ArgMap registration = null)
         {
-            localHandler.AddService2(serviceName, callback, registration);
+            localHandler.AddService(serviceName, callback, registration);
         }
 
         public void RemoveService(string serviceName, ServiceNoWaitCallback callback)
         {
-            localHandler.RemoveService2(serviceName, callback);
+            localHandler.RemoveService(serviceName, callback);
         }
 
         public void RemoveService(string serviceName, ServiceCalledCallback callback)
         {
-            localHandler.RemoveService2(serviceName, callback);
+            localHandler.RemoveService(serviceName, callback);
         }
 
         DirectoryAgent ICommunicationContext.GetDirectoryAgent()
