@@ -924,8 +924,8 @@ internal class DirectoryAgent
                     continue;
                 }
 
-                var   currentNodeRegistrats           =  remoteRegistry.TryGetEntry( id, "mManager" );
-                var   currentNodeRegSequenceNum        =    currentNodeRegistrats?.Arguments().GetLong( "sequenceNum", Int64.MinValue ) ?? Int64.MinValue;
+                var   currentNodeRegistration         =  remoteRegistry.TryGetEntry( id, "mManager" );
+                var   currentNodeRegSequenceNum        =    currentNodeRegistration?.Arguments().GetLong( "sequenceNum", Int64.MinValue ) ?? Int64.MinValue;
 
                 var   newSequenceNum   =  arg.GetLong( "sequenceNum", Int64.MaxValue );
 
@@ -1900,10 +1900,10 @@ internal class DirectoryAgent
                             continue;
                         }
 
-                        var   tempEmbed  =  containingMManager.GetArgMap("registrations");
-                        var   emb        =  mRegParams.GetString("svcType") == "mPlugin" ? tempEmbed.GetArgMap("plugins") : tempEmbed.GetArgMap("services");
+                        var   registrations      =  containingMManager.GetArgMap("registrations");
+                        var   typeRegistrations  =  mRegParams.GetString("svcType") == "mPlugin" ? registrations.GetArgMap("plugins") : registrations.GetArgMap("services");
 
-                        emb[mRegParams.GetString("path")] = mRegParams;
+                        typeRegistrations[mRegParams.GetString("path")] = mRegParams;
                     }
                 }
 

@@ -117,7 +117,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         private readonly EventWaitHandle CloseWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
         private ICommunicationIO commIo;
         private bool ioConnected;
-        private readonly ConnectionStateTracker serhBase;
+        private readonly ConnectionStateTracker stateTracker;
         private bool closed;
         private long retrySleepTime = 0;
         private static int ccmCount = 0;
@@ -131,7 +131,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             ccmCount++;
             int ccmNum = ccmCount;
             log = LogManager.GetLogger("CCM #" + Convert.ToString(ccmNum, CultureInfo.InvariantCulture));
-            serhBase = new ConnectionStateTracker(commMgr, false, this, log);
+            stateTracker = new ConnectionStateTracker(commMgr, false, this, log);
             MonitorThreadStart();
         }
 
@@ -139,7 +139,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         {
             get
             {
-                return serhBase?.GetRemoteId();
+                return stateTracker?.GetRemoteId();
             }
         }
 
@@ -156,7 +156,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             {
                 OpenWaitHandle.Set();
                 ioConnected = true;
-                serhBase.notifyOpen();
+                stateTracker.notifyOpen();
             }
         }
 
@@ -179,7 +179,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             }
 
             RawMessage rmsg = new RawMessage(message, commMgr.LocalNodeId);
-            serhBase.processInMessage(rmsg);
+            stateTracker.processInMessage(rmsg);
         }
 
         void ICommunicationNotifier.OnConnectionDisconnect(DisconnectError errCode, String reason)
@@ -202,7 +202,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
             lock (this)
             {
-                serhBase?.notifyClose(errCode);
+                stateTracker?.notifyClose(errCode);
                 ioConnected = false;
                 CloseWaitHandle.Set();
                 OpenWaitHandle.Set();
@@ -228,7 +228,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 return;
             }
 
-            serhBase.startHandler();
+            stateTracker.startHandler();
             MThreadPool.QueueUserWorkItem(new Action(MonitorConn), "CCM.startThread");
         }
 
@@ -289,7 +289,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                         case DisconnectError.InvalidConfiguration:
                             ((ICommunicationClientControl)this).closeConnection();
                             // Check for retry
-                            if (!hostNoRetry())
+                            if (!hostAllowsRetry())
                             {
                                 status = ConnectionStateTracker.StatusEnum.Error;
                                 closed = true;
@@ -322,10 +322,10 @@ namespace Keysight.CommunicationsFabric.Protocol
                 //try again (reconnect)
             } while (!closed);
 
-            serhBase.notifyClosing(status);
+            stateTracker.notifyClosing(status);
         }
 
-        private bool hostNoRetry()
+        private bool hostAllowsRetry()
         {
             String hostPort = mapArgs.GetString("hostport", "local://");
 
@@ -356,7 +356,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
             try
             {
-                string remoteId = serhBase.GetRemoteId();
+                string remoteId = stateTracker.GetRemoteId();
                 if ("<remote>".Equals(msg.DestinationNode) || (remoteId != null && remoteId.Equals(msg.DestinationNode)))
                 {
                     msg.DestinationNode = string.Empty;
