@@ -110,9 +110,9 @@ namespace Keysight.CommunicationsFabric.Protocol
             internal int Position { get; set; }
         }
 
-        private static object Decode(JsonScanner newDecodeState)
+        private static object Decode(JsonScanner scanner)
         {
-            JsonToken token = Next(newDecodeState);
+            JsonToken token = Next(scanner);
 
             char tokenId = token.Symbol;
             switch (tokenId)
@@ -125,17 +125,17 @@ namespace Keysight.CommunicationsFabric.Protocol
                                 IList list = new ArgList();
                                 while (token.Symbol != ']')
                                 {
-                                    object val = Decode(newDecodeState);
-                                    if (val == null && newDecodeState.Token.Symbol == ']')
+                                    object val = Decode(scanner);
+                                    if (val == null && scanner.Token.Symbol == ']')
                                     {
                                         break;
                                     }
 
                                     list.Add(val);
-                                    token = Next(newDecodeState);
+                                    token = Next(scanner);
                                     if (token.Symbol != ',' && token.Symbol != ']')
                                     {
-                                        throw new SystemException("Invalid character at " + Convert.ToString(newDecodeState.Position - 1, CultureInfo.InvariantCulture));
+                                        throw new SystemException("Invalid character at " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                                     }
                                 }
 
@@ -145,24 +145,24 @@ namespace Keysight.CommunicationsFabric.Protocol
                                     ArgMap map = new ArgMap();
                                     while (token.Symbol != '}')
                                     {
-                                        string key = (string)Decode(newDecodeState);
-                                        if (key == null && newDecodeState.Token.Symbol == '}')
+                                        string key = (string)Decode(scanner);
+                                        if (key == null && scanner.Token.Symbol == '}')
                                         {
                                             break;
                                         }
 
-                                        token = Next(newDecodeState);
+                                        token = Next(scanner);
                                         if (token.Symbol != ':')
                                         {
-                                            throw new SystemException("Invalid character at " + Convert.ToString(newDecodeState.Position - 1, CultureInfo.InvariantCulture));
+                                            throw new SystemException("Invalid character at " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                                         }
 
-                                        object item = Decode(newDecodeState);
+                                        object item = Decode(scanner);
                                         map[key] = item;
-                                        token = Next(newDecodeState);
+                                        token = Next(scanner);
                                         if (token.Symbol != ',' && token.Symbol != '}')
                                         {
-                                            throw new SystemException("Invalid character at " + Convert.ToString(newDecodeState.Position - 1, CultureInfo.InvariantCulture));
+                                            throw new SystemException("Invalid character at " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                                         }
                                     }
 
@@ -173,7 +173,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                             case ']':
                                 return null;
                             default:
-                                throw new SystemException("Invalid character at " + Convert.ToString(newDecodeState.Position - 1, CultureInfo.InvariantCulture));
+                                throw new SystemException("Invalid character at " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                         }
                     }
                 case '"':
@@ -185,13 +185,13 @@ namespace Keysight.CommunicationsFabric.Protocol
             }
         }
 
-        private static JsonToken Next(JsonScanner newDecodeState)
+        private static JsonToken Next(JsonScanner scanner)
         {
             var token = new JsonToken();
 
             while (true)
             {
-                char t = newDecodeState.Text[newDecodeState.Position++];
+                char t = scanner.Text[scanner.Position++];
                 switch (t)
                 {
                     case ',':
@@ -207,7 +207,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                         var sb = new StringBuilder();
                         do
                         {
-                            t = newDecodeState.Text[newDecodeState.Position++];
+                            t = scanner.Text[scanner.Position++];
                             if (t == '"')
                             {
                                 token.Symbol = '"';
@@ -217,7 +217,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
                             if (t == '\\')
                             {
-                                var escape = newDecodeState.Text[newDecodeState.Position++];
+                                var escape = scanner.Text[scanner.Position++];
                                 switch ((char)escape)
                                 {
                                     case '"':
@@ -241,8 +241,8 @@ namespace Keysight.CommunicationsFabric.Protocol
                                         sb.Append('\t');
                                         break;
                                     case 'u':
-                                        var hex = newDecodeState.Text.Substring(newDecodeState.Position, newDecodeState.Position + 4 - newDecodeState.Position);
-                                        newDecodeState.Position += 4;
+                                        var hex = scanner.Text.Substring(scanner.Position, scanner.Position + 4 - scanner.Position);
+                                        scanner.Position += 4;
                                         sb.Append((char)Convert.ToInt32(hex, 16));
                                         break;
                                 }
@@ -266,13 +266,13 @@ namespace Keysight.CommunicationsFabric.Protocol
                     case '7':
                     case '8':
                     case '9':
-                        int start = (newDecodeState.Position) - 1;
-                        while ((newDecodeState.Text.Length > newDecodeState.Position) && "0123456789-eE+.".IndexOf(newDecodeState.Text[newDecodeState.Position]) >= 0)
+                        int start = (scanner.Position) - 1;
+                        while ((scanner.Text.Length > scanner.Position) && "0123456789-eE+.".IndexOf(scanner.Text[scanner.Position]) >= 0)
                         {
-                            ++newDecodeState.Position;
+                            ++scanner.Position;
                         }
 
-                        var str = newDecodeState.Text.Substring(start, newDecodeState.Position - start).ToLower(CultureInfo.InvariantCulture);
+                        var str = scanner.Text.Substring(start, scanner.Position - start).ToLower(CultureInfo.InvariantCulture);
                         if (str.IndexOf('.') >= 0 || str.IndexOf('e') >= 0)
                         {
                             token.Value = Double.Parse(str, CultureInfo.InvariantCulture);
@@ -287,60 +287,60 @@ namespace Keysight.CommunicationsFabric.Protocol
 
                     case 'T':
                     case 't':
-                        var t1 = newDecodeState.Text.Substring(newDecodeState.Position - 1, newDecodeState.Position + 3 - (newDecodeState.Position - 1)).ToLower(CultureInfo.InvariantCulture);
-                        if (t1.Equals("true"))
+                        var trueLiteral = scanner.Text.Substring(scanner.Position - 1, scanner.Position + 3 - (scanner.Position - 1)).ToLower(CultureInfo.InvariantCulture);
+                        if (trueLiteral.Equals("true"))
                         {
                             token.Symbol = 'b';
                             token.Value = true;
-                            newDecodeState.Position += 3;
+                            scanner.Position += 3;
                         }
                         else
                         {
-                            throw new SystemException("Invalid token at position " + Convert.ToString(newDecodeState.Position - 1, CultureInfo.InvariantCulture));
+                            throw new SystemException("Invalid token at position " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                         }
 
                         break;
 
                     case 'F':
                     case 'f':
-                        var t2 = newDecodeState.Text.Substring(newDecodeState.Position - 1, newDecodeState.Position + 4 - (newDecodeState.Position - 1)).ToLower(CultureInfo.InvariantCulture);
-                        if (t2.Equals("false"))
+                        var falseLiteral = scanner.Text.Substring(scanner.Position - 1, scanner.Position + 4 - (scanner.Position - 1)).ToLower(CultureInfo.InvariantCulture);
+                        if (falseLiteral.Equals("false"))
                         {
                             token.Symbol = 'b';
                             token.Value = false;
-                            newDecodeState.Position += 4;
+                            scanner.Position += 4;
                         }
                         else
                         {
-                            throw new SystemException("Invalid token at position " + Convert.ToString(newDecodeState.Position - 1, CultureInfo.InvariantCulture));
+                            throw new SystemException("Invalid token at position " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                         }
 
                         break;
 
                     case 'N':
                     case 'n':
-                        var t3 = newDecodeState.Text.Substring(newDecodeState.Position - 1, newDecodeState.Position + 3 - (newDecodeState.Position - 1)).ToLower(CultureInfo.InvariantCulture);
-                        if (t3.Equals("null"))
+                        var nullLiteral = scanner.Text.Substring(scanner.Position - 1, scanner.Position + 3 - (scanner.Position - 1)).ToLower(CultureInfo.InvariantCulture);
+                        if (nullLiteral.Equals("null"))
                         {
                             token.Symbol = 'n';
                             token.Value = null;
-                            newDecodeState.Position += 3;
+                            scanner.Position += 3;
                         }
                         else
                         {
-                            throw new SystemException("Invalid token at position " + Convert.ToString(newDecodeState.Position - 1, CultureInfo.InvariantCulture));
+                            throw new SystemException("Invalid token at position " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                         }
 
                         break;
 
                     default:
-                        throw new SystemException(String.Format(CultureInfo.InvariantCulture, "Unexpected character '{0}' at {1}", newDecodeState.Text[newDecodeState.Position - 1], newDecodeState.Position));
+                        throw new SystemException(String.Format(CultureInfo.InvariantCulture, "Unexpected character '{0}' at {1}", scanner.Text[scanner.Position - 1], scanner.Position));
 
                     case '\t':
                     case '\n':
                     case '\r':
                     case ' ':
-                        if (token.Symbol == 0 && newDecodeState.Text.Length > newDecodeState.Position)
+                        if (token.Symbol == 0 && scanner.Text.Length > scanner.Position)
                         {
                             continue;
                         }
@@ -356,7 +356,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 token.Symbol = 'e';
             }
 
-            newDecodeState.Token = token;
+            scanner.Token = token;
             return token;
         }
 
@@ -552,9 +552,9 @@ namespace Keysight.CommunicationsFabric.Protocol
             {
                 // If the value is a double, also verify the value is finite/not NaN, etc. Double.ToString() will give numeric values for these
                 var valueAsDouble = (double)value;
-                var validDouble = Double.IsInfinity(valueAsDouble) || Double.IsNaN(valueAsDouble);
+                var isNonFinite = Double.IsInfinity(valueAsDouble) || Double.IsNaN(valueAsDouble);
                 s = valueAsDouble.ToString("G17", CultureInfo.InvariantCulture);
-                if (validDouble)
+                if (isNonFinite)
                 {
                     s = "\"" + s + "\"";
                 }
@@ -563,9 +563,9 @@ namespace Keysight.CommunicationsFabric.Protocol
             {
                 // If the value is a float, also verify the value is finite/not NaN, etc. Single.ToString() will give numeric values for these
                 var valueAsSingle = (Single)value;
-                var validSingle = Single.IsInfinity(valueAsSingle) || Single.IsNaN(valueAsSingle);
+                var isNonFinite = Single.IsInfinity(valueAsSingle) || Single.IsNaN(valueAsSingle);
                 s = valueAsSingle.ToString("R", CultureInfo.InvariantCulture);
-                if (validSingle)
+                if (isNonFinite)
                 {
                     s = "\"" + s + "\"";
                 }
