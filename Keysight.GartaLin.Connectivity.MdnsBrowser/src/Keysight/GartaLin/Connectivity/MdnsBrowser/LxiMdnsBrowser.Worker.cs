@@ -99,7 +99,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
                 {
                     LxiMdnsServiceListElement* element = s_firstBrowseService;
                     s_firstBrowseService = element->m_nextElement;
-                    Module1.cv(element);
+                    Module1.DestroyServiceListElement(element);
                     Module1.delete(element);
                 }
                 s_lastBrowseService = null;
@@ -221,7 +221,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
             instance->m_serviceChangedEventArgs.Target = new LxiMdnsServiceChangedEventArgs(true, adapterIndex, LxiMdnsError.NoError, service);
             if (FindEquivalentServiceInstance(instance) != null)
             {
-                Module1.dc(instance);
+                Module1.DestroyServiceInstance(instance);
                 Module1.delete(instance);
                 return;
             }
@@ -236,7 +236,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
             LxiMdnsServiceInstance probe = default(LxiMdnsServiceInstance);
             probe.m_serviceChangedEventArgs.Target = new LxiMdnsServiceChangedEventArgs(false, adapterIndex, LxiMdnsError.NoError, service);
             LxiMdnsServiceInstance* instance = FindEquivalentServiceInstance(&probe);
-            Module1.dc(&probe);
+            Module1.DestroyServiceInstance(&probe);
             if (instance == null)
                 return;
             LxiMdnsServiceChangedEventArgs args = instance->m_serviceChangedEventArgs.Target;

@@ -219,14 +219,14 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
         internal static unsafe void RemoveServiceInstance(LxiMdnsServiceInstance* serviceInstance)
         {
             Monitor.Enter(s_serviceListCS);
-            LxiMdnsServiceInstance* tmpService = s_firstServiceInstance;
+            LxiMdnsServiceInstance* currentService = s_firstServiceInstance;
             LxiMdnsServiceInstance* previousService = null;
-            while (tmpService != null && tmpService != serviceInstance)
+            while (currentService != null && currentService != serviceInstance)
             {
-                previousService = tmpService;
-                tmpService = tmpService->m_nextServiceInstance;
+                previousService = currentService;
+                currentService = currentService->m_nextServiceInstance;
             }
-            if (tmpService != null)
+            if (currentService != null)
             {
                 if (previousService == null)
                 {
@@ -236,7 +236,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
                         s_lastServiceInstance = null;
                     }
                     serviceInstance->m_nextServiceInstance = null;
-                    Module1.dc(serviceInstance);
+                    Module1.DestroyServiceInstance(serviceInstance);
                     Module1.delete((void*)serviceInstance);
                     s_serviceInstanceCount--;
                 }
@@ -248,7 +248,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
                         s_lastServiceInstance = previousService;
                     }
                     serviceInstance->m_nextServiceInstance = null;
-                    Module1.dc(serviceInstance);
+                    Module1.DestroyServiceInstance(serviceInstance);
                     Module1.delete((void*)serviceInstance);
                     s_serviceInstanceCount--;
                 }
@@ -317,13 +317,13 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
                     // We need to wait long enough to be sure the thread
                     // has cleaned up after itself.
 
-                    int loopCount = 50000;
+                    int remainingWaitMs = 50000;
                     if (s_browseReplyWorkerThread != null)
                     {
-                        while (loopCount > 0)
+                        while (remainingWaitMs > 0)
                         {
                             Thread.Sleep(100);
-                            loopCount -= 100;
+                            remainingWaitMs -= 100;
                             if (s_browseReplyWorkerThread == null)
                             {
                                 break;
@@ -336,7 +336,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
                         LxiMdnsServiceListElement* newElement = s_firstBrowseService;
                         if (newElement != null)
                         {
-                            Module1.cv(newElement);
+                            Module1.DestroyServiceListElement(newElement);
                             Module1.delete((void*)newElement);
                         }
                         s_firstBrowseService = null;
@@ -347,7 +347,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
                         LxiMdnsServiceInstance* removeInstance = s_firstServiceInstance;
                         if (removeInstance != null)
                         {
-                            Module1.dc(removeInstance);
+                            Module1.DestroyServiceInstance(removeInstance);
                             Module1.delete((void*)removeInstance);
                         }
                         s_firstServiceInstance = null;

@@ -85,13 +85,13 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
         }
 
         /// <summary>Destructor of a service instance: releases its event args.</summary>
-        internal static void dc(LxiMdnsServiceInstance* p)
+        internal static void DestroyServiceInstance(LxiMdnsServiceInstance* p)
         {
             p->m_serviceChangedEventArgs.Free();
         }
 
         /// <summary>Destructor of a browse-list element: it holds nothing to release.</summary>
-        internal static void cv(LxiMdnsServiceListElement* p)
+        internal static void DestroyServiceListElement(LxiMdnsServiceListElement* p)
         {
         }
 
