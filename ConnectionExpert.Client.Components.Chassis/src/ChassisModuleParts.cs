@@ -1,7 +1,7 @@
 /*
- * Parts of the chassis module that its other files use and that were missing: the slot view models
- * of the chassis picture (single, multi-slot, unused, separator) over the slot model taken from a PXI
- * address, the cells and shared layout settings of the trigger table, and the module's events.
+ * Parts of the chassis module that its other files use: the slot view models of the chassis picture
+ * (single, multi-slot, unused, separator) over the slot model taken from a PXI address, the cells
+ * and shared layout settings of the trigger table, and the module's events.
  */
 namespace ConnectionExpert.Client.Components.Chassis
 {

@@ -1,8 +1,8 @@
 /*
- * Parts of the instruments module that its other files use and that were missing: the events for
- * edited aliases and custom (SDI) instruments, the custom-view registry, the instrument details handed
- * to custom UI agents, the address list converter, the interface descriptions, the auto-discovery
- * settings form, the notification responder and the 488 option tables.
+ * Parts of the instruments module that its other files use: the events for edited aliases and
+ * custom (SDI) instruments, the custom-view registry, the instrument details handed to custom UI
+ * agents, the address list converter, the interface descriptions, the auto-discovery settings form,
+ * the notification responder and the 488 option tables.
  */
 namespace ConnectionExpert.Client.Components.Instruments
 {
