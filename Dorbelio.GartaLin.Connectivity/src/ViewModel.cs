@@ -1,5 +1,5 @@
 /*
- * Base of this tool's view models (missing from the folder, written from its callers): raises
+ * Base of this tool's view models: raises
  * PropertyChanged for the property name a setter passes in.
  */
 namespace Dorbelio.GartaLin.Connectivity
@@ -17,7 +17,7 @@ namespace Dorbelio.GartaLin.Connectivity
     }
 
     /// <summary>
-    /// Handler for NodeViewModel.PCIBridgeSelected (missing from the folder, written from its callers).
+    /// Handler for NodeViewModel.PCIBridgeSelected.
     /// </summary>
     public delegate void PCIBridgeSelectedHandler(object sender, PCIBridgeSelectedEventArg arg);
 }

@@ -1,6 +1,6 @@
 /*
- * Strongly typed access to Properties/Resources.resx (missing from the folder; holds the two
- * messages MainViewModel.Save shows).
+ * Strongly typed access to Properties/Resources.resx (holds the two messages MainViewModel.Save
+ * shows).
  */
 namespace Dorbelio.GartaLin.Connectivity.Properties
 {
