@@ -1,7 +1,8 @@
 /*
- * Reads one PXI-1 chassis description file (used by MainViewModel.UpdateChassisInfo): the [Chassis] Vendor and Model, the comma-separated segment
- * numbers of PCIBusSegmentList, and for each segment n a label suffix built from the SlotList of its
- * [PCIBusSegment<n>] section, e.g. " (Slots 1,2,3)", or "" when that section names no slots.
+ * Reads one PXI-1 chassis description file (used by MainViewModel.UpdateChassisInfo): the [Chassis]
+ * Vendor and Model, the comma-separated segment numbers of PCIBusSegmentList, and for each segment n
+ * a label suffix built from the SlotList of its [PCIBusSegment<n>] section, e.g. " (Slots 1,2,3)",
+ * or "" when that section names no slots.
  */
 namespace Dorbelio.GartaLin.Connectivity
 {

@@ -1,6 +1,5 @@
 /*
- * Base of this tool's view models: raises
- * PropertyChanged for the property name a setter passes in.
+ * Base of this tool's view models: raises PropertyChanged for the property name a setter passes in.
  */
 namespace Dorbelio.GartaLin.Connectivity
 {

@@ -1,7 +1,8 @@
 /*
  * One register step of an interrupt detect / remove / fail-safe or geographical-address sequence
- * (used by Window1 and WindowSpecifyStepWithMask): access type, data width, address space (BAR 0-5, 6 = CFG), hex byte offset, static or dynamic
- * mask and write/compare value, plus the texts the step grid shows for it.
+ * (used by Window1 and WindowSpecifyStepWithMask): access type, data width, address space (BAR 0-5,
+ * 6 = CFG), hex byte offset, static or dynamic mask and write/compare value, plus the texts the step
+ * grid shows for it.
  */
 namespace ModularDriverWizard
 {
