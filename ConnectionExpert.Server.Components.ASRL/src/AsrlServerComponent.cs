@@ -3,7 +3,7 @@ using ConnectionExpert.Server.Framework;
 
 namespace ConnectionExpert.Server.Components.ASRL
 {
-    /// <summary>Joins the serial (COM port) agent to the server, as the sibling agents' components do.</summary>
+    /// <summary>Joins the serial (COM port) agent to the server.</summary>
     public sealed class AsrlServerComponent : ServerComponent
     {
         public override void Configure(IExtensionBuilder builder)

@@ -13,7 +13,7 @@ namespace ConnectionExpert.Server.Components.ASRL
 {
     /// <summary>
     /// The serial (COM port) io-agent: the ports come from HwConfigAsrl (registry and port probe), an instrument on a port
-    /// is defined by hand and identified by *IDN? over VISA. Written after the remote serial agent (ConnectionExpert.Server.Components.RemoteAsrl).
+    /// is defined by hand and identified by *IDN? over VISA.
     /// </summary>
     public class IoAgentModuleAsrl : IoAgentBase, IIoAgent, IDiscoveryStrategy, IVerifyStrategy, IInterfaceAgent, IManuallyAdd
     {

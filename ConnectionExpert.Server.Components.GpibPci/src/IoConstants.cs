@@ -1,6 +1,5 @@
-// The VISA status and SICL command numbers the GPIB PCI background process checks against. Values: the VISA
-// specification for VI_ERROR_RSRC_NFOUND; the rest as the USB/GPIB agent (ConnectionExpert.Server.Components.GpibUsb) spells the same scan out in numbers
-// (secondary addresses below 31, icmd 41 = sessions on an address, 0 = success).
+// The VISA status and SICL command numbers the GPIB PCI background process checks against: VI_ERROR_RSRC_NFOUND
+// as the VISA specification gives it, secondary addresses below 31, icmd 41 = sessions on an address, 0 = success.
 namespace ConnectionExpert.Server.Components.GpibPci
 {
     internal static class IOConstants

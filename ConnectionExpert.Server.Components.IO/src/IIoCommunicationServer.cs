@@ -1,5 +1,5 @@
 /*
- * Missing from this assembly (IORemoteClient uses it unqualified): the .NET Remoting contract of the IO helper
+ * The .NET Remoting contract of the IO helper
  * process, with the call forms IORemoteClient uses. The helper's remote object must implement it.
  */
 using System.Text;

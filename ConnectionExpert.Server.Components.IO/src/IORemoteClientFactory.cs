@@ -1,6 +1,6 @@
 /*
- * Missing from this assembly (ConnectionExpert.Server.Components.VisaConflict creates it as new IORemoteClientFactory(IServiceProvider); the io-agents resolve it as
- * IIORemoteClientFactory, which nothing registered): hands out IO clients, and the component that registers it.
+ * Hands out IO clients (IIORemoteClientFactory), and the component that registers the factory. The io-agents resolve it
+ * as IIORemoteClientFactory; ConnectionExpert.Server.Components.VisaConflict creates it as new IORemoteClientFactory(IServiceProvider).
  */
 using System;
 using ConnectionExpert.Server.Framework;

@@ -1,5 +1,5 @@
-// Added: the remote interface finder that RemoteInterfaceFinderComponent registers and the remote agents (ConnectionExpert.Server.Components.RemoteAsrl, ConnectionExpert.Server.Components.RemoteGpib,
-// ConnectionExpert.Server.Components.RemoteUsb) call; it was defined nowhere. A remote IO server answers the portmapper for the VXI-11 core program, so the
+// The remote interface finder that RemoteInterfaceFinderComponent registers and the remote agents (ConnectionExpert.Server.Components.RemoteAsrl, ConnectionExpert.Server.Components.RemoteGpib,
+// ConnectionExpert.Server.Components.RemoteUsb) call. A remote IO server answers the portmapper for the VXI-11 core program, so the
 // search asks the LAN for those servers (ConnectionExpert.Native.GetServerList) in a few passes, reports each pass and
 // each server found through the progress callback, and names the server's interface of the asked kind. CancelFind
 // ends the search after the current pass and hands back what was found so far.

@@ -1,5 +1,5 @@
-// Added: the remote USB instrument element (vendor::product::serial[::interface] as the remote SICL find reports it),
-// written as the sibling remote agents' devices (ConnectionExpert.Server.Components.RemoteAsrl ModelDeviceAsrlRemote) show. VISA form USBn::vid::pid::sn::intf::INSTR,
+// The remote USB instrument element (vendor::product::serial[::interface] as the remote SICL find reports it).
+// VISA form USBn::vid::pid::sn::intf::INSTR,
 // SICL form <LANName>[vid::pid::sn::intf].
 using ConnectionExpert.Server.Framework;
 

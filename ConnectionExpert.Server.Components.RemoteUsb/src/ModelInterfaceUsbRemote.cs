@@ -1,5 +1,4 @@
-// Added: the remote USB interface element (a USB interface of another host reached as lan[host]:usbN), written as
-// the sibling remote agents' interfaces (ConnectionExpert.Server.Components.RemoteAsrl ModelInterfaceAsrlRemote, ConnectionExpert.Server.Components.RemoteGpib ModelInterfaceGpibRemote) show.
+// The remote USB interface element (a USB interface of another host reached as lan[host]:usbN).
 using ConnectionExpert.Framework;
 using ConnectionExpert.Server.Framework;
 

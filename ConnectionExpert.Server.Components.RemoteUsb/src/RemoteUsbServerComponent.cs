@@ -1,5 +1,4 @@
-// Added: the component that joins the remote USB agent to the server, as the sibling remote agents' components
-// (ConnectionExpert.Server.Components.RemoteAsrl RemoteAsrlServerComponent, ConnectionExpert.Server.Components.RemoteGpib RemoteGpibServerComponent) do.
+// The component that joins the remote USB agent to the server.
 using Connectivity.Common;
 using ConnectionExpert.Server.Framework;
 

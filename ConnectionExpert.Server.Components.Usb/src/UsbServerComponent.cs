@@ -3,7 +3,7 @@ using ConnectionExpert.Server.Framework;
 
 namespace ConnectionExpert.ServerComponents.Usb
 {
-    /// <summary>Joins the USBTMC agent to the server, as the sibling agents' components do.</summary>
+    /// <summary>Joins the USBTMC agent to the server.</summary>
     public sealed class UsbServerComponent : ServerComponent
     {
         public override void Configure(IExtensionBuilder builder)
