@@ -29,7 +29,7 @@ namespace ConnectionExpert.Server.Components.SetupApiServer
   }
 
 // Duplicate of Connectivity.DorbelioSetupComponent's enums (the one definition, with every member): kept out of the build.
-#if DORBELIO_SETUP_ENUMS_IN_026
+#if DORBELIO_SETUP_ENUMS_COPY
 namespace Connectivity.DorbelioSetupComponent
   {
   /// <summary>
