@@ -1,4 +1,4 @@
-// Stand-in for Prism's Microsoft.Practices.Prism.PubSubEvents (not served on NuGet here): an event
+// Stand-in for Prism's Microsoft.Practices.Prism.PubSubEvents: an event
 // aggregator handing out one event object per event type; subscribers get each published payload on
 // the publisher's thread, the UI thread (the SynchronizationContext the aggregator was made on, if any)
 // or a pool thread. Subscribers are held by strong references.

@@ -1,4 +1,4 @@
-/* Stand-in for the native SICL library SICL32.DLL (not available here): the three
+/* Stand-in for the native SICL library SICL32.DLL: the three
    exports that LegacyConnectionExpertLauncher calls by ordinal (#201, #202, #203; mapped in
    its LegacyConnectionExpertLauncher.exe.config). Built with the rest of stubs/sicl32 into libsicl32.so by LegacyConnectionExpertLauncher's project
    startConnectionExpert starts the client program named by the environment variable
