@@ -209,7 +209,7 @@ namespace Dorbelio.GartaLin.Connectivity
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct MEM_RANGE_S
         {
-            public UInt64 MR_Alian;
+            public UInt64 MR_Align;
             public UInt32 MR_nBytes;
             public UInt64 MR_Min;
             public UInt64 MR_Max;
@@ -430,7 +430,7 @@ namespace Dorbelio.GartaLin.Connectivity
 
             StringBuilder devCpanelDesc = null;
             StringBuilder devVSI = null;
-            StringBuilder loacatinInfoPath = null;
+            StringBuilder locationInfoPath = null;
             StringBuilder driverInstalled = null;
             StringBuilder devDesc = null;
 
@@ -475,8 +475,8 @@ namespace Dorbelio.GartaLin.Connectivity
                         devVSI = new StringBuilder(1000);
 
                         // device location path
-                        loacatinInfoPath = new StringBuilder("");
-                        loacatinInfoPath.Capacity = MAX_LEN;
+                        locationInfoPath = new StringBuilder("");
+                        locationInfoPath.Capacity = MAX_LEN;
 
                         // device vendor/model
                         devDesc = new StringBuilder("");
@@ -575,11 +575,11 @@ namespace Dorbelio.GartaLin.Connectivity
                         }
                         // check registry property of Location Paths
                         if (SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref devInfo, SPDRP_LOCATION_PATHS, ref regDataType,
-                                                        loacatinInfoPath, MAX_LEN, ref resultSize) == true)
+                                                        locationInfoPath, MAX_LEN, ref resultSize) == true)
                         {
                             // Only the first location path string is read, and ParseForPCIRootBus
                             // takes the hex text inside its first pair of parentheses.
-                            dev.PCIRootBus = ParseForPCIRootBus(loacatinInfoPath.ToString());
+                            dev.PCIRootBus = ParseForPCIRootBus(locationInfoPath.ToString());
                         }
 
                         // get the device id string
@@ -681,7 +681,7 @@ namespace Dorbelio.GartaLin.Connectivity
 
             StringBuilder devCpanelDesc = null;
             StringBuilder devVSI = null;
-            StringBuilder loacatinInfoPath = null;
+            StringBuilder locationInfoPath = null;
             StringBuilder driverInstalled = null;
             StringBuilder devDesc = null;
 
@@ -716,8 +716,8 @@ namespace Dorbelio.GartaLin.Connectivity
                         devVSI = new StringBuilder(1000);
 
                         // device location path
-                        loacatinInfoPath = new StringBuilder("");
-                        loacatinInfoPath.Capacity = MAX_LEN;
+                        locationInfoPath = new StringBuilder("");
+                        locationInfoPath.Capacity = MAX_LEN;
 
                         // device vendor/model
                         devDesc = new StringBuilder("");
@@ -768,9 +768,9 @@ namespace Dorbelio.GartaLin.Connectivity
 
                         // check registry property of Location Paths
                         if (SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref devInfo, SPDRP_LOCATION_PATHS, ref regDataType,
-                                                        loacatinInfoPath, MAX_LEN, ref resultSize) == true)
+                                                        locationInfoPath, MAX_LEN, ref resultSize) == true)
                         {
-                            dev.PCIRootBus = ParseForPCIRootBus(loacatinInfoPath.ToString());
+                            dev.PCIRootBus = ParseForPCIRootBus(locationInfoPath.ToString());
                         }
                         // get the device id string
                         ret = CM_Get_Device_ID(devInfo.DevInst, devVSI, 1000, 0);
@@ -905,7 +905,7 @@ namespace Dorbelio.GartaLin.Connectivity
                 uint resSize = 0;
                 int num_bars_found = 0;
                 DeviceResource res;
-                bool gotData;
+                bool readFailed;
 
                 // These pointers are passed by ref, so the cfgmgr32 calls overwrite them with
                 // handles; pRsrcID is the only one that is used as a real buffer, receiving the
@@ -946,7 +946,7 @@ namespace Dorbelio.GartaLin.Connectivity
                 do
                 {
                     resSize = 0;
-                    gotData = false;
+                    readFailed = false;
                     // Read from the buffer filled by the previous CM_Get_Next_Res_Des call, so it
                     // always describes the current rsrDes.
                     uint rsrcID = (uint)Marshal.ReadInt32(pRsrcID);
@@ -971,9 +971,7 @@ namespace Dorbelio.GartaLin.Connectivity
                             res2 = CM_Get_Res_Des_Data(rsrDes, ref memResource, resSize, 0);
                             if (res2 != CR_SUCCESS)
                             {
-                                // Despite its name, gotData true means the data read failed; it
-                                // makes the code after the switch return at once.
-                                gotData = true;
+                                readFailed = true;
                                 CM_Free_Res_Des_Handle(rsrDes);
                                 CM_Free_Log_Conf_Handle(prevRsrDes);
                                 Marshal.FreeHGlobal(pRsrcID);
@@ -1005,7 +1003,7 @@ namespace Dorbelio.GartaLin.Connectivity
                             res2 = CM_Get_Res_Des_Data(rsrDes, ref ioResource, resSize, 0);
                             if (res2 != CR_SUCCESS)
                             {
-                                gotData = true;
+                                readFailed = true;
                                 CM_Free_Res_Des_Handle(rsrDes);
                                 CM_Free_Log_Conf_Handle(prevRsrDes);
                                 Marshal.FreeHGlobal(pRsrcID);
@@ -1033,7 +1031,7 @@ namespace Dorbelio.GartaLin.Connectivity
                         default:
                             break;
                     }
-                    if (gotData)
+                    if (readFailed)
                     {
                         // we are done...
                         return;
