@@ -140,7 +140,7 @@ namespace ConnectionExpert.Server.Components.NI488
 		}
 		public void VerifyElement(ModelElement element)
 		{
-			string text = "Ni488.VerifyElement";
+			string logSource = "Ni488.VerifyElement";
 			element.Verified = true;
 			element.Failed = true;
 			if (element is ModelInterfaceGpibNi488)
@@ -150,14 +150,14 @@ namespace ConnectionExpert.Server.Components.NI488
 				if (this.IsInterfacePresentProc(thisInterface, availableInterfaces))
 				{
 					element.Failed = false;
-					ModelInterfaceGpibNi488 modelInterfaceGpibNi = (from v in availableInterfaces
+					ModelInterfaceGpibNi488 foundInterface = (from v in availableInterfaces
 					where ((ModelInterfaceGpibNi488)v).NiBoardNumber == thisInterface.NiBoardNumber
 					select v).FirstOrDefault<ModelInterface>() as ModelInterfaceGpibNi488;
-					if (modelInterfaceGpibNi != null)
+					if (foundInterface != null)
 					{
-						thisInterface.NiBoardNumber = modelInterfaceGpibNi.NiBoardNumber;
-						thisInterface.NiBusAddress = modelInterfaceGpibNi.NiBusAddress;
-						thisInterface.NiSystemController = modelInterfaceGpibNi.NiSystemController;
+						thisInterface.NiBoardNumber = foundInterface.NiBoardNumber;
+						thisInterface.NiBusAddress = foundInterface.NiBusAddress;
+						thisInterface.NiSystemController = foundInterface.NiSystemController;
 						return;
 					}
 				}
@@ -169,25 +169,25 @@ namespace ConnectionExpert.Server.Components.NI488
 			}
 			if (element is ModelDeviceGpib)
 			{
-				ModelInterfaceGpibNi488 modelInterfaceGpibNi2 = null;
+				ModelInterfaceGpibNi488 parentInterface = null;
 				ModelElement parent = element.Parent;
 				if (parent != null)
 				{
-					modelInterfaceGpibNi2 = (parent as ModelInterfaceGpibNi488);
+					parentInterface = (parent as ModelInterfaceGpibNi488);
 				}
-				if (modelInterfaceGpibNi2 != null)
+				if (parentInterface != null)
 				{
-					if (modelInterfaceGpibNi2.AutoDiscoverDevices)
+					if (parentInterface.AutoDiscoverDevices)
 					{
 						ModelDeviceGpib modelDeviceGpib = element as ModelDeviceGpib;
-						int num;
-						if (this.IsDevicePresentProc(modelDeviceGpib, modelInterfaceGpibNi2, out num))
+						int openSessionCount;
+						if (this.IsDevicePresentProc(modelDeviceGpib, parentInterface, out openSessionCount))
 						{
 							element.Failed = false;
-							modelDeviceGpib.OpenSessionCount = num;
-							if (num > 0)
+							modelDeviceGpib.OpenSessionCount = openSessionCount;
+							if (openSessionCount > 0)
 							{
-								this.mLogger.LogInformation(string.Format("{0}: {1} is assumed present because it has {2} open session(s).", text, modelDeviceGpib.VisaName, num));
+								this.mLogger.LogInformation(string.Format("{0}: {1} is assumed present because it has {2} open session(s).", logSource, modelDeviceGpib.VisaName, openSessionCount));
 							}
 						}
 						else
@@ -202,12 +202,12 @@ namespace ConnectionExpert.Server.Components.NI488
 				}
 				else
 				{
-					this.mLogger.LogInformation(string.Format("{0}: parentInterface is null", text));
+					this.mLogger.LogInformation(string.Format("{0}: parentInterface is null", logSource));
 					element.FailedReason = "The VISA interface for this device was not found.";
 				}
 				return;
 			}
-			this.mLogger.LogInformation(string.Format("{0}: {1} not a valid element", text, element.VisaName));
+			this.mLogger.LogInformation(string.Format("{0}: {1} not a valid element", logSource, element.VisaName));
 			element.FailedReason = "This is not a valid element for this agent.";
 		}
 		public bool UpdateHardwareParameters(ModelElement modelInterface, ModelElement updatedInterface)
@@ -217,7 +217,7 @@ namespace ConnectionExpert.Server.Components.NI488
 		[HandleProcessCorruptedStateExceptions]
 		private IEnumerable<ModelInterface> FindAvailableInterfaces()
 		{
-			string text = "Ni488.FindAvailableInterfaces";
+			string logSource = "Ni488.FindAvailableInterfaces";
 			List<ModelInterface> list = new List<ModelInterface>();
 			try
 			{
@@ -236,7 +236,7 @@ namespace ConnectionExpert.Server.Components.NI488
 					}
 					else
 					{
-						this.mLogger.LogInformation(string.Format("{0} intfc:{1:d} GetInterfaceInfo:", text, i));
+						this.mLogger.LogInformation(string.Format("{0} intfc:{1:d} GetInterfaceInfo:", logSource, i));
 					}
 				}
 			}
@@ -244,22 +244,22 @@ namespace ConnectionExpert.Server.Components.NI488
 			{
 				exception.Handle(this.mLogger, "");
 			}
-			catch (Exception exception2)
+			catch (Exception ex)
 			{
-				exception2.Handle(this.mLogger, "");
+				ex.Handle(this.mLogger, "");
 			}
 			return list.ToArray();
 		}
 		private bool IsInterfacePresent(ModelInterface interfaceToCheck, IEnumerable<ModelInterface> interfacesPresent)
 		{
 			bool result = false;
-			ModelInterfaceGpibNi488 modelInterfaceGpibNi = interfaceToCheck as ModelInterfaceGpibNi488;
-			if (modelInterfaceGpibNi != null)
+			ModelInterfaceGpibNi488 wantedInterface = interfaceToCheck as ModelInterfaceGpibNi488;
+			if (wantedInterface != null)
 			{
 				foreach (ModelInterface current in interfacesPresent)
 				{
-					ModelInterfaceGpibNi488 modelInterfaceGpibNi2 = current as ModelInterfaceGpibNi488;
-					if (modelInterfaceGpibNi2 != null && modelInterfaceGpibNi2.IsEquivalent(modelInterfaceGpibNi))
+					ModelInterfaceGpibNi488 presentInterface = current as ModelInterfaceGpibNi488;
+					if (presentInterface != null && presentInterface.IsEquivalent(wantedInterface))
 					{
 						result = true;
 						break;
@@ -277,112 +277,112 @@ namespace ConnectionExpert.Server.Components.NI488
 				try
 				{
 				remoteKeysightVisaClient.SetUseKeysightVisa(true);
-				int num = 0;
-				int num2 = 0;
+				int siclError = 0;
+				int sessionId = 0;
 				try
 				{
 				int i = 0;
-				int num3 = 100;
-				int num4 = 100;
+				int maxTries = 100;
+				int retryDelayMs = 100;
 				Stopwatch stopwatch = new Stopwatch();
 				stopwatch.Start();
-				while (i < num3)
+				while (i < maxTries)
 				{
 					i++;
-					num2 = remoteKeysightVisaClient.SiclOpen(modelInterface.SiclInterfaceId);
-					num = remoteKeysightVisaClient.SiclIgeterrno();
-					if (num2 != 0 || (num != 3 && num != 128))
+					sessionId = remoteKeysightVisaClient.SiclOpen(modelInterface.SiclInterfaceId);
+					siclError = remoteKeysightVisaClient.SiclIgeterrno();
+					if (sessionId != 0 || (siclError != 3 && siclError != 128))
 					{
 						break;
 					}
-					Thread.Sleep(num4);
+					Thread.Sleep(retryDelayMs);
 				}
 				stopwatch.Stop();
 				long elapsedMilliseconds = stopwatch.ElapsedMilliseconds;
-				if (num2 == 0)
+				if (sessionId == 0)
 				{
 					this.mLogger.LogInformation(string.Format("{0}: iopen({1}) returned error {2} after {3} milliseconds (tries={4})", new object[]
 					{
 						"Ni488.FindAvailableDevices",
 						modelInterface.SiclInterfaceId,
-						num,
+						siclError,
 						elapsedMilliseconds,
 						i
 					}));
 				}
 				else
 				{
-					num = remoteKeysightVisaClient.SiclItimeout(num2, 2000);
-					int num5 = 0;
-					num = remoteKeysightVisaClient.SiclIgpibbusstatus(num2, 1, ref num5);
-					if (num == 0)
+					siclError = remoteKeysightVisaClient.SiclItimeout(sessionId, 2000);
+					int busStatus = 0;
+					siclError = remoteKeysightVisaClient.SiclIgpibbusstatus(sessionId, 1, ref busStatus);
+					if (siclError == 0)
 					{
-						byte[] array = new byte[256];
-						array[0] = 31;
-						array[1] = (byte)(array.Length / 256);
-						num = remoteKeysightVisaClient.SiclIcmd(num2, 32, ref array);
-						if (num == 0)
+						byte[] findBuffer = new byte[256];
+						findBuffer[0] = 31;
+						findBuffer[1] = (byte)(findBuffer.Length / 256);
+						siclError = remoteKeysightVisaClient.SiclIcmd(sessionId, 32, ref findBuffer);
+						if (siclError == 0)
 						{
-							array[0] = 32;
+							findBuffer[0] = 32;
 							while (true)
 							{
-								num = remoteKeysightVisaClient.SiclIcmd(num2, 32, ref array);
-								if (num != 0)
+								siclError = remoteKeysightVisaClient.SiclIcmd(sessionId, 32, ref findBuffer);
+								if (siclError != 0)
 								{
-									if (num != 20)
+									if (siclError != 20)
 									{
-										this.mLogger.LogInformation(string.Format("{0}: IfindCmdFind({1}) returned error {2}", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, num));
+										this.mLogger.LogInformation(string.Format("{0}: IfindCmdFind({1}) returned error {2}", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, siclError));
 										break;
 									}
-									array[0] = 33;
-									num = remoteKeysightVisaClient.SiclIcmd(num2, 32, ref array);
+									findBuffer[0] = 33;
+									siclError = remoteKeysightVisaClient.SiclIcmd(sessionId, 32, ref findBuffer);
 									break;
 								}
 								else
 								{
-									int num6 = (int)array[3];
-									int num7 = (int)array[num6];
-									int num8 = (int)array[num6 + 1];
-									if (num8 >= 255)
+									int addressOffset = (int)findBuffer[3];
+									int primaryAddress = (int)findBuffer[addressOffset];
+									int secondaryAddress = (int)findBuffer[addressOffset + 1];
+									if (secondaryAddress >= 255)
 									{
-										num8 = -1;
+										secondaryAddress = -1;
 									}
 									ModelDeviceGpib modelDeviceGpib = new ModelDeviceGpib(IoAgentModuleGpibNi488.GetAgentId());
 									modelDeviceGpib.Parent = modelInterface;
 									modelDeviceGpib.ParentId = modelInterface.PersistentId;
-									modelDeviceGpib.PrimaryAddress = num7;
-									modelDeviceGpib.SecondaryAddress = num8;
+									modelDeviceGpib.PrimaryAddress = primaryAddress;
+									modelDeviceGpib.SecondaryAddress = secondaryAddress;
 									modelDeviceGpib.VisaName = modelDeviceGpib.BuildVisaAddress();
 									modelDeviceGpib.SiclAddress = modelDeviceGpib.BuildSiclAddress();
 									list.Add(modelDeviceGpib);
 								}
 							}
 						}
-						else if (num != 20)
+						else if (siclError != 20)
 						{
-							if (num != 8)
+							if (siclError != 8)
 							{
 								HwConfigGpibNi488._DoCmdFindDeviceNotSupported = false;
-								this.mLogger.LogInformation(string.Format("{0}: IfindCmdOpen({1}) returned error {2}", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, num));
+								this.mLogger.LogInformation(string.Format("{0}: IfindCmdOpen({1}) returned error {2}", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, siclError));
 							}
 							else if (!HwConfigGpibNi488._DoCmdFindDeviceNotSupported)
 							{
 								HwConfigGpibNi488._DoCmdFindDeviceNotSupported = true;
-								this.mLogger.LogInformation(string.Format("{0}: DOCMD_FIND_DEVICE is not supported on {1} (SICL error {2})", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, num));
+								this.mLogger.LogInformation(string.Format("{0}: DOCMD_FIND_DEVICE is not supported on {1} (SICL error {2})", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, siclError));
 							}
 						}
 					}
 					else
 					{
-						this.mLogger.LogInformation(string.Format("{0}: igpibbusstatus({1}) returned error {2}", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, num));
+						this.mLogger.LogInformation(string.Format("{0}: igpibbusstatus({1}) returned error {2}", "Ni488.FindAvailableDevices", modelInterface.SiclInterfaceId, siclError));
 					}
 				}
 				}
 				finally
 				{
-					if (num2 != 0)
+					if (sessionId != 0)
 					{
-						remoteKeysightVisaClient.SiclClose(num2);
+						remoteKeysightVisaClient.SiclClose(sessionId);
 					}
 				}
 				}
@@ -404,24 +404,24 @@ namespace ConnectionExpert.Server.Components.NI488
 				try
 				{
 				remoteKeysightVisaClient.SetUseKeysightVisa(true);
-				int num = remoteKeysightVisaClient.SiclOpen(parentInterface.SiclInterfaceId);
-				if (num != 0)
+				int sessionId = remoteKeysightVisaClient.SiclOpen(parentInterface.SiclInterfaceId);
+				if (sessionId != 0)
 				{
 					try
 					{
-					remoteKeysightVisaClient.SiclItimeout(num, 2000);
+					remoteKeysightVisaClient.SiclItimeout(sessionId, 2000);
 					int[] array = new int[2];
 					array[0] = modelDeviceGpib.PrimaryAddress;
 					array[1] = modelDeviceGpib.SecondaryAddress;
-					int num2 = remoteKeysightVisaClient.SiclIcmd(num, 40, ref array);
-					if (num2 == 0)
+					int siclStatus = remoteKeysightVisaClient.SiclIcmd(sessionId, 40, ref array);
+					if (siclStatus == 0)
 					{
 						result = (array[0] != 0);
 					}
 					}
 					finally
 					{
-						remoteKeysightVisaClient.SiclClose(num);
+						remoteKeysightVisaClient.SiclClose(sessionId);
 					}
 				}
 				}
