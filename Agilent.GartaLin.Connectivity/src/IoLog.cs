@@ -92,8 +92,7 @@ namespace Agilent.GartaLin.Connectivity
 		{
 			get
 			{
-				PlatformID os = System.Environment.OSVersion.Platform;
-				return os;
+				return System.Environment.OSVersion.Platform;
 			}
 		}
 

@@ -63,8 +63,7 @@ namespace Agilent.GartaLin.Connectivity
 				{
 					if (key == null)
 						return string.Empty;
-					string keyValue = (string)key.GetValue("FrameworkPath");
-					return keyValue;
+					return (string)key.GetValue("FrameworkPath");
 				}
 			}
 		}

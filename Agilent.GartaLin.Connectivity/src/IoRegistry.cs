@@ -214,7 +214,7 @@ namespace Agilent.GartaLin.Connectivity
                 }
                 else if (valObj.GetType() == typeof(byte[])) {
                     byte[] byteVal = (byte[])valObj;
-                    int val = (int)(byteVal[0]);
+                    int val = byteVal[0];
                     strVal = val.ToString();
                 }
             }
@@ -242,7 +242,7 @@ namespace Agilent.GartaLin.Connectivity
                 }
                 else if (valObj.GetType() == typeof(byte[])) {
                     byte[] byteVal = (byte[])valObj;
-                    intVal = (int)(byteVal[0]);
+                    intVal = byteVal[0];
                 }
             }
             return intVal;
@@ -269,7 +269,7 @@ namespace Agilent.GartaLin.Connectivity
         }
 
         public void SetValue(string valueName, int valueData) {
-            this.SetValueObject(valueName, (object) valueData);
+            this.SetValueObject(valueName, valueData);
         }
 
         public void SetValue(string valueName, byte valueData) {

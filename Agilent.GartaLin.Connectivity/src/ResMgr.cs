@@ -19,7 +19,7 @@ namespace Agilent.GartaLin.Connectivity {
         ///  Returns the cached ResourceManager instance used by this class. </summary>
         internal static ResourceManager ResourceManager {
             get {
-                if ((object) s_rm == null) {
+                if (s_rm == null) {
                     InitResourceManager();
                 }
                 return s_rm;
@@ -27,14 +27,14 @@ namespace Agilent.GartaLin.Connectivity {
         }
 
         private static ResourceManager InitResourceManager () {
-            if ((object) s_rm == null) {
+            if (s_rm == null) {
 
                 // Lock to avoid inadvertent creation of two instances of s_rm
                 // when several threads get here at the same time.
                 Type type = typeof(ResMgr);
                 lock (type) {
 
-                    if ((object) s_rm == null) {
+                    if (s_rm == null) {
                         string resLocation = type.Namespace + ".Res";
                         s_rm = new ResourceManager (resLocation, type.Module.Assembly);
                     }
@@ -44,28 +44,28 @@ namespace Agilent.GartaLin.Connectivity {
         }
 
         internal static String GetString(string name) {
-            if ((object) s_rm == null) {
+            if (s_rm == null) {
                 InitResourceManager();
             }
             return s_rm.GetString(name);
         }
 
         internal static String GetString(string name, CultureInfo culture) {
-            if ((object) s_rm == null) {
+            if (s_rm == null) {
                 InitResourceManager();
             }
             return s_rm.GetString(name, culture);
         }
 
         internal static object GetObject(string name) {
-            if ((object) s_rm == null) {
+            if (s_rm == null) {
                 InitResourceManager();
             }
             return s_rm.GetObject(name);
         }
 
         internal static object GetObject(string name, CultureInfo culture) {
-            if ((object) s_rm == null) {
+            if (s_rm == null) {
                 InitResourceManager();
             }
             return s_rm.GetObject(name, culture);

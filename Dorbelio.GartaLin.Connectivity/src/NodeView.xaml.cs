@@ -196,7 +196,7 @@ namespace Dorbelio.GartaLin.Connectivity
 
         public static object GetDoubleClickParameter(DependencyObject obj)
         {
-            return (object)obj.GetValue(DoubleClickParameterProperty);
+            return obj.GetValue(DoubleClickParameterProperty);
         }
 
         public static void SetDoubleClickParameter(DependencyObject obj, object value)

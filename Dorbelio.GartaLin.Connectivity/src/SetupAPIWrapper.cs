@@ -984,8 +984,8 @@ namespace Dorbelio.GartaLin.Connectivity
                             res.bar_num = num_bars_found;
                             // The allocated range is taken from the descriptor header, not from
                             // the range part of the struct.
-                            res.min = (ulong)memResource.MEM_Header.MD_Alloc_Base;
-                            res.max = (ulong)memResource.MEM_Header.MD_Alloc_End;
+                            res.min = memResource.MEM_Header.MD_Alloc_Base;
+                            res.max = memResource.MEM_Header.MD_Alloc_End;
                             // Incremented only after a successful read, so numbering has no gaps
                             // for descriptors that are skipped.
                             num_bars_found++;
@@ -1016,8 +1016,8 @@ namespace Dorbelio.GartaLin.Connectivity
                             res.bar_num = num_bars_found;
                             // For I/O, min and max are port numbers, for example 0xE000 to 0xE07F
                             // for a 128-port window.
-                            res.min = (ulong)ioResource.IO_Header.IOD_Alloc_Base;
-                            res.max = (ulong)ioResource.IO_Header.IOD_Alloc_End;
+                            res.min = ioResource.IO_Header.IOD_Alloc_Base;
+                            res.max = ioResource.IO_Header.IOD_Alloc_End;
                             num_bars_found++;
 
                             if (rsrcList != null)

@@ -264,8 +264,7 @@ namespace Dorbelio.GartaLin.Connectivity
                 UInt64 bus = (UInt64)(m_bus_num & 0xffff) << 32;
                 UInt64 dev = (UInt64)(m_dev_num & 0xffff) << 16;
                 UInt64 fun = (UInt64)(m_fun_num & 0xffff);
-                UInt64 temp = (UInt64)intf + bus + dev + fun;
-                return temp;
+                return (UInt64)intf + bus + dev + fun;
             }
 
             set
