@@ -330,12 +330,12 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
             }
 
             var workingDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Keysight\Keysight IO Libraries", "VXI");
-            var texColog = string.Format(@"{0}\etc\vxi{1:d}", workingDir, intfc.LogicalUnit);
+            var vxiEtcDir = string.Format(@"{0}\etc\vxi{1:d}", workingDir, intfc.LogicalUnit);
 
-            DateTime newTime = File.GetLastWriteTime(String.Format(@"{0}\rsrcmgr.out", texColog));
+            DateTime newTime = File.GetLastWriteTime(String.Format(@"{0}\rsrcmgr.out", vxiEtcDir));
             lock (ivxisc_exe_Lock)
             {
-                if (newTime == cachedRmFileDate && texColog == cachedRmFileDir)
+                if (newTime == cachedRmFileDate && vxiEtcDir == cachedRmFileDir)
                 {
                     mLogger.LogInformation(string.Format("RM file unchanged, using cached data"));
                     return cachedDeviceList;
@@ -548,7 +548,7 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
                 }
                 cachedDeviceList = rtn;
                 cachedRmFileDate = newTime;
-                cachedRmFileDir = texColog;
+                cachedRmFileDir = vxiEtcDir;
             }
 
             return rtn.ToArray();

@@ -167,55 +167,55 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
 		private void FindAndUpdateDevices(IConfigDll hw, List<ModelElement> list, ModelInterface interfaceElement, IInstrumentRepository model)
 		{
-			List<ModelDeviceVxiFirewire> list2 = new List<ModelDeviceVxiFirewire>();
+			List<ModelDeviceVxiFirewire> knownDevices = new List<ModelDeviceVxiFirewire>();
 			foreach (ModelElement current in model.GetChildren(interfaceElement))
 			{
 				ModelDeviceVxiFirewire modelDeviceVxiFirewire = current as ModelDeviceVxiFirewire;
 				if (modelDeviceVxiFirewire != null)
 				{
 					ModelDeviceVxiFirewire modelDeviceVxiFirewire2 = (ModelDeviceVxiFirewire)modelDeviceVxiFirewire.Clone();
-					list2.Add(modelDeviceVxiFirewire2);
+					knownDevices.Add(modelDeviceVxiFirewire2);
 				}
 			}
-			List<ModelDevice> list3 = new List<ModelDevice>(hw.GetAvailableDevices(interfaceElement));
-			foreach (ModelDeviceVxiFirewire current2 in list2)
+			List<ModelDevice> availableDevices = new List<ModelDevice>(hw.GetAvailableDevices(interfaceElement));
+			foreach (ModelDeviceVxiFirewire knownDevice in knownDevices)
 			{
-				ModelDevice modelDevice = null;
-				foreach (ModelDevice current3 in list3)
+				ModelDevice matchedDevice = null;
+				foreach (ModelDevice availableDevice in availableDevices)
 				{
-					if (current3.IsEquivalent(current2))
+					if (availableDevice.IsEquivalent(knownDevice))
 					{
-						ModelDeviceVxiFirewire modelDeviceVxiFirewire3 = (ModelDeviceVxiFirewire)current2.Clone();
-						modelDeviceVxiFirewire3.Verified = false;
-						modelDeviceVxiFirewire3.Failed = false;
-						modelDeviceVxiFirewire3.FailedReason = "";
-						modelDeviceVxiFirewire3.Deleted = false;
-						modelDeviceVxiFirewire3.VisaName = current3.VisaName;
-						modelDeviceVxiFirewire3.SiclAddress = current3.SiclAddress;
-						modelDeviceVxiFirewire3.SerialNumber = current3.SerialNumber;
-						list.Add(modelDeviceVxiFirewire3);
-						modelDevice = current3;
+						ModelDeviceVxiFirewire updatedDevice = (ModelDeviceVxiFirewire)knownDevice.Clone();
+						updatedDevice.Verified = false;
+						updatedDevice.Failed = false;
+						updatedDevice.FailedReason = "";
+						updatedDevice.Deleted = false;
+						updatedDevice.VisaName = availableDevice.VisaName;
+						updatedDevice.SiclAddress = availableDevice.SiclAddress;
+						updatedDevice.SerialNumber = availableDevice.SerialNumber;
+						list.Add(updatedDevice);
+						matchedDevice = availableDevice;
 						break;
 					}
 				}
-				if (modelDevice == null)
+				if (matchedDevice == null)
 				{
-					ModelDeviceVxiFirewire modelDeviceVxiFirewire4 = (ModelDeviceVxiFirewire)current2.Clone();
-					modelDeviceVxiFirewire4.Failed = true;
-					list.Add(modelDeviceVxiFirewire4);
+					ModelDeviceVxiFirewire missingDevice = (ModelDeviceVxiFirewire)knownDevice.Clone();
+					missingDevice.Failed = true;
+					list.Add(missingDevice);
 				}
 				else
 				{
-					list3.Remove(modelDevice);
+					availableDevices.Remove(matchedDevice);
 				}
 			}
-			foreach (ModelDevice current4 in list3)
+			foreach (ModelDevice newDevice in availableDevices)
 			{
-				current4.ParentId = interfaceElement.PersistentId;
-				current4.AgentName = interfaceElement.AgentName;
-				current4.Parent = interfaceElement;
-				mLogger.LogInformation(string.Format("{0}: {1} is new", "Vxi.FindAndUpdateDevices", current4));
-				list.Add(current4);
+				newDevice.ParentId = interfaceElement.PersistentId;
+				newDevice.AgentName = interfaceElement.AgentName;
+				newDevice.Parent = interfaceElement;
+				mLogger.LogInformation(string.Format("{0}: {1} is new", "Vxi.FindAndUpdateDevices", newDevice));
+				list.Add(newDevice);
 			}
 		}
 
@@ -279,14 +279,14 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
 		public bool CanReconstitute(InterfaceDataRecord raw)
 		{
-			string @string = raw.GetString("Interface");
-			string text = raw.GetString("AgentName");
-			if (text == string.Empty)
+			string interfaceDriver = raw.GetString("Interface");
+			string agentName = raw.GetString("AgentName");
+			if (agentName == string.Empty)
 			{
-				text = AgentId;
+				agentName = AgentId;
 			}
 			bool result = false;
-			if (text == AgentId && (@string == IoAgentModuleVxiFirewire.GetTulipDriverName() || @string == "ag491i"))
+			if (agentName == AgentId && (interfaceDriver == IoAgentModuleVxiFirewire.GetTulipDriverName() || interfaceDriver == "ag491i"))
 			{
 				result = true;
 			}
@@ -295,10 +295,10 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
 		public bool CanReconstitute(DeviceDataRecord raw)
 		{
-			string @string = raw.GetString("RecordType");
-			string string2 = raw.GetString("AgentName");
+			string recordType = raw.GetString("RecordType");
+			string agentName = raw.GetString("AgentName");
 			bool result = false;
-			if (string2 == AgentId && @string == this._handledDeviceTypeName)
+			if (agentName == AgentId && recordType == this._handledDeviceTypeName)
 			{
 				result = true;
 			}
@@ -318,20 +318,20 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 			ModelInterfaceVxiFirewire modelInterfaceVxiFirewire = new ModelInterfaceVxiFirewire();
 			IoAgentBase.ExtractCommonInterfacePropertiesFromNVPairs(raw, modelInterfaceVxiFirewire);
 			modelInterfaceVxiFirewire.TulipDriverName = IoAgentModuleVxiFirewire.GetTulipDriverName();
-			string @string = raw.GetString("CageIdHi");
-			modelInterfaceVxiFirewire.CageIdHi = Convert.ToUInt32(@string, 16);
-			@string = raw.GetString("CageIdLo");
-			modelInterfaceVxiFirewire.CageIdLo = Convert.ToUInt32(@string, 16);
-			@string = raw.GetString("VmeBusReqLvl");
-			modelInterfaceVxiFirewire.VmeBusRequestLevel = Convert.ToInt32(@string);
-			@string = raw.GetString("RsrcMngrDelay");
-			modelInterfaceVxiFirewire.ResourceManagerDelay = Convert.ToInt32(@string);
-			@string = raw.GetString("ExtClockEnable");
-			modelInterfaceVxiFirewire.EnableExternalClock = Convert.ToBoolean(@string);
-			@string = raw.GetString("UseAllExtendedMem");
-			modelInterfaceVxiFirewire.UseAllOfA24A32 = Convert.ToBoolean(@string);
-			@string = raw.GetString("ExtTrigInLevel");
-			modelInterfaceVxiFirewire.ExternalTrigInLevel = (float)Convert.ToDouble(@string);
+			string propertyValue = raw.GetString("CageIdHi");
+			modelInterfaceVxiFirewire.CageIdHi = Convert.ToUInt32(propertyValue, 16);
+			propertyValue = raw.GetString("CageIdLo");
+			modelInterfaceVxiFirewire.CageIdLo = Convert.ToUInt32(propertyValue, 16);
+			propertyValue = raw.GetString("VmeBusReqLvl");
+			modelInterfaceVxiFirewire.VmeBusRequestLevel = Convert.ToInt32(propertyValue);
+			propertyValue = raw.GetString("RsrcMngrDelay");
+			modelInterfaceVxiFirewire.ResourceManagerDelay = Convert.ToInt32(propertyValue);
+			propertyValue = raw.GetString("ExtClockEnable");
+			modelInterfaceVxiFirewire.EnableExternalClock = Convert.ToBoolean(propertyValue);
+			propertyValue = raw.GetString("UseAllExtendedMem");
+			modelInterfaceVxiFirewire.UseAllOfA24A32 = Convert.ToBoolean(propertyValue);
+			propertyValue = raw.GetString("ExtTrigInLevel");
+			modelInterfaceVxiFirewire.ExternalTrigInLevel = (float)Convert.ToDouble(propertyValue);
 			modelInterfaceVxiFirewire.VmeBusTimeout = raw.GetString("VmeBto");
 			modelInterfaceVxiFirewire.ExternalTrigInLogicFamily = raw.GetString("ExtTrigInLogicFamily");
 			modelInterfaceVxiFirewire.TriggerOutPolarity = raw.GetString("ExtTrigOutPolarity");
@@ -423,16 +423,16 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
 		private void CopyCfFiles(int lu)
 		{
-			string text = "Vxi.CopyCfFiles";
+			string logSource = "Vxi.CopyCfFiles";
 			string path = System.IO.Path.Combine(new string[]
 			{
 				Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
 				"Keysight\\Keysight IO Libraries",
 				"VXI"
 			});
-			string text2 = string.Format("{0}\\etc\\vxi{1:d}", path, lu);
-			string text3 = string.Format("{0}\\defaults", path);
-			string[] array = new string[]
+			string etcDir = string.Format("{0}\\etc\\vxi{1:d}", path, lu);
+			string defaultsDir = string.Format("{0}\\defaults", path);
+			string[] cfFileNames = new string[]
 			{
 				"cmdrsrvt.cf",
 				"dynamic.cf",
@@ -442,36 +442,36 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 				"ttltrig.cf",
 				"vmedev.cf"
 			};
-			if (!Directory.Exists(text2))
+			if (!Directory.Exists(etcDir))
 			{
 				try
 				{
-					Directory.CreateDirectory(text2);
+					Directory.CreateDirectory(etcDir);
 				}
 				catch (Exception ex)
 				{
-					mLogger.LogInformation(string.Format("{0} CreateDir {1} failed {2}", text, text2, ex.Message));
+					mLogger.LogInformation(string.Format("{0} CreateDir {1} failed {2}", logSource, etcDir, ex.Message));
 					return;
 				}
 			}
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < cfFileNames.Length; i++)
 			{
-				string text4 = text3 + "\\" + array[i];
-				string text5 = string.Format("{0}\\{1}", text2, array[i]);
-				if (!File.Exists(text5))
+				string sourceFile = defaultsDir + "\\" + cfFileNames[i];
+				string targetFile = string.Format("{0}\\{1}", etcDir, cfFileNames[i]);
+				if (!File.Exists(targetFile))
 				{
 					try
 					{
-						File.Copy(text4, text5);
+						File.Copy(sourceFile, targetFile);
 						continue;
 					}
 					catch (Exception ex2)
 					{
 						mLogger.LogInformation(string.Format("{0} File.Copy {1} {2} failed {3}", new object[]
 						{
-							text,
-							text4,
-							text5,
+							logSource,
+							sourceFile,
+							targetFile,
 							ex2.Message
 						}));
 						break;
@@ -482,21 +482,21 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
 		public IEnumerable<ModelInterface> AutoConfigure(IInstrumentRepository model)
 		{
-			string text = "Vxi.AutoConfigure";
+			string logSource = "Vxi.AutoConfigure";
 			List<ModelInterface> list = new List<ModelInterface>();
-			int num = 0x10;
+			int logicalUnit = 0x10;
 			int index = 0;
 			foreach (ModelInterface current in this.GetUnconfiguredInterfaces(model))
 			{
 				current.Dirty = true;
-				current.LogicalUnit = num.ToString();
+				current.LogicalUnit = logicalUnit.ToString();
 				current.VisaInterfaceId = "VXI" + index;
 				current.SiclInterfaceId = "vxi" + index;
-				num++;
+				logicalUnit++;
 				index++;
 				mLogger.LogInformation(string.Format("add unconfig intfc lu:{0} visa:{1} sicl:{2}", current.LogicalUnit, current.VisaInterfaceId, current.SiclInterfaceId), new object[]
 				{
-					text
+					logSource
 				});
 				list.Add(current);
 				ModelInterfaceVxiFirewire modelInterfaceVxiFirewire = current as ModelInterfaceVxiFirewire;
@@ -504,13 +504,13 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 				{
 					mLogger.LogInformation(string.Format("adding {0} (CageIdLo={1:d})", modelInterfaceVxiFirewire, modelInterfaceVxiFirewire.CageIdLo), new object[]
 					{
-						text
+						logSource
 					});
 				}
 			}
 			mLogger.LogInformation(string.Format("returned count = {0}", list.Count), new object[]
 			{
-				text
+				logSource
 			});
 			if (list.Count > 0)
 			{
@@ -518,7 +518,7 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 				{
 					mLogger.LogInformation(string.Format("interface {0}", current2), new object[]
 					{
-						text
+						logSource
 					});
 				}
 			}
@@ -527,7 +527,7 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
 		private IEnumerable<ModelInterface> GetUnconfiguredInterfaces(IInstrumentRepository model)
 		{
-			string text = "Vxi.GetUnconfiguredInterfaces";
+			string logSource = "Vxi.GetUnconfiguredInterfaces";
 			List<ModelInterface> list = new List<ModelInterface>();
 			IConfigDll service = this.mServiceProvider.GetService<IConfigDll>(this.AgentName);
 			if (service != null && model != null)
@@ -537,15 +537,15 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 				IEnumerable<ModelInterface> availableInterfaces = service.GetAvailableInterfaces();
 				mLogger.LogInformation(string.Format("available VxiFirewire:{0:d}", availableInterfaces.Count<ModelInterface>()), new object[]
 				{
-					text
+					logSource
 				});
 				foreach (ModelInterface current in availableInterfaces)
 				{
 					ModelInterfaceVxiFirewire modelInterfaceVxiFirewire = current as ModelInterfaceVxiFirewire;
-					bool flag = false;
+					bool alreadyInModel = false;
 					mLogger.LogInformation(string.Format("av intfc cageidhi:{0:x} {1:x} ", modelInterfaceVxiFirewire.CageIdHi, modelInterfaceVxiFirewire.CageIdLo), new object[]
 					{
-						text
+						logSource
 					});
 					foreach (ModelElement current2 in interfaces)
 					{
@@ -554,17 +554,17 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 						{
 							mLogger.LogInformation(string.Format("visa:{0} lu:{1} already in model", modelInterfaceVxiFirewire.VisaName, modelInterfaceVxiFirewire.LogicalUnit), new object[]
 							{
-								text
+								logSource
 							});
-							flag = true;
+							alreadyInModel = true;
 							break;
 						}
 					}
-					if (!flag)
+					if (!alreadyInModel)
 					{
 						mLogger.LogInformation(string.Format("adding visa:{0} lu{1}", modelInterfaceVxiFirewire.VisaName, modelInterfaceVxiFirewire.LogicalUnit), new object[]
 						{
-							text
+							logSource
 						});
 						list.Add(current);
 					}
@@ -581,8 +581,8 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 			modelElement.Failed = true;
 			lock (IoAgentModuleVxiFirewire.VxiFirewireDoVerifyLock)
 			{
-				string text = "Vxi.DoVerify";
-				mLogger.LogInformation(string.Format("{0} element VisaName:{1}, enter lock", text, element.VisaName));
+				string logSource = "Vxi.DoVerify";
+				mLogger.LogInformation(string.Format("{0} element VisaName:{1}, enter lock", logSource, element.VisaName));
 				IConfigDll service = this.mServiceProvider.GetService<IConfigDll>(this.AgentName);
 				if (service != null)
 				{
@@ -592,7 +592,7 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 				}
 				if (modelElement.Failed)
 				{
-					mLogger.LogInformation(string.Format("{0}: {1} is no longer present.", text, modelElement.VisaName));
+					mLogger.LogInformation(string.Format("{0}: {1} is no longer present.", logSource, modelElement.VisaName));
 					if (modelElement is ModelDeviceVxiFirewire && !modelElement.VisaName.Contains(modelElement.Parent.VisaName))
 					{
 						modelElement.Deleted = true;
@@ -635,12 +635,12 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 					modelElement.FailedReason = string.Format("{0} not a valid element type.", element.GetType().Name);
 					mLogger.LogError(modelElement.FailedReason, new object[]
 					{
-						text
+						logSource
 					});
 				}
 				mLogger.LogInformation(string.Format("{0}: {1} Verified = {2}, Failed = {3}, exit lock", new object[]
 				{
-					text,
+					logSource,
 					modelElement,
 					modelElement.Verified,
 					modelElement.Failed
@@ -695,14 +695,14 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 			{
 				return null;
 			}
-			int num = deviceName.LastIndexOf("VXI");
-			string text = deviceName.Substring(num);
+			int vxiIndex = deviceName.LastIndexOf("VXI");
+			string interfaceVisaName = deviceName.Substring(vxiIndex);
 			List<ModelElement> list = (from e in model.GetInterfaces()
 			where e is ModelInterfaceVxiFirewire
 			select e).ToList<ModelElement>();
 			for (int i = 0; i < list.Count; i++)
 			{
-				if (list[i].VisaName == text)
+				if (list[i].VisaName == interfaceVisaName)
 				{
 					modelElement = list[i];
 					break;
@@ -721,25 +721,25 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 			isAdd = false;
 			visaIntfName = string.Empty;
 			visaDevName = string.Empty;
-			int num = name.LastIndexOf("VXI");
-			visaIntfName = name.Substring(num);
+			int vxiIndex = name.LastIndexOf("VXI");
+			visaIntfName = name.Substring(vxiIndex);
 		}
 
 		public ModelElement ConstructElement(string name, IMetaDictionary parameters, IInstrumentRepository model)
 		{
 			Dictionary<string, string> dictionary = parameters.ToPropertyDictionary();
-			bool flag = false;
-			bool flag2 = false;
-			string text = string.Empty;
+			bool isEdit = false;
+			bool isAdd = false;
+			string interfaceVisaName = string.Empty;
 			string deviceName = string.Empty;
-			this.ParseName(name, ref flag, ref flag2, ref text, ref deviceName);
+			this.ParseName(name, ref isEdit, ref isAdd, ref interfaceVisaName, ref deviceName);
 			List<ModelElement> list = (from e in model.GetInterfaces()
 			where e is ModelInterfaceVxiFirewire
 			select e).ToList<ModelElement>();
 			ModelInterfaceVxiFirewire modelInterfaceVxiFirewire = null;
 			for (int i = 0; i < list.Count; i++)
 			{
-				if (text.Contains(list[i].VisaName))
+				if (interfaceVisaName.Contains(list[i].VisaName))
 				{
 					modelInterfaceVxiFirewire = (list[i] as ModelInterfaceVxiFirewire);
 					break;
