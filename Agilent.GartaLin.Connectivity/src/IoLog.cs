@@ -88,7 +88,7 @@ namespace Agilent.GartaLin.Connectivity
 			set { s_logMessagesToFile = value; } 
 		}
 
-		private static PlatformID OsVersion
+		private static PlatformID OsPlatform
 		{
 			get
 			{
@@ -108,7 +108,7 @@ namespace Agilent.GartaLin.Connectivity
 			{
 				string fn = string.Empty;
 
-				if (OsVersion == PlatformID.Win32NT)
+				if (OsPlatform == PlatformID.Win32NT)
 				{
 					fn = System.Environment.SystemDirectory + @"\eventvwr.exe";
 				}
@@ -132,7 +132,7 @@ namespace Agilent.GartaLin.Connectivity
 
 			// If creating the listener throws, the exception goes through Error. On a first call
 			// the file listener is not open yet, so the error reaches only trace output.
-			if (OsVersion == PlatformID.Win32NT)
+			if (OsPlatform == PlatformID.Win32NT)
 			{
 				try
 				{
@@ -491,7 +491,7 @@ namespace Agilent.GartaLin.Connectivity
 				string writeEntry = string.Format("{1}:\n{0}", message, category);
 
 				// always log the message to the event log if its an error
-				if (OsVersion == PlatformID.Win32NT)
+				if (OsPlatform == PlatformID.Win32NT)
 				{
 					// Skipped when the listener is null, as happens when Initialize was not called
 					// or could not create it; write failures are ignored.
