@@ -11,7 +11,7 @@ namespace Connectivity.Communication
     {
         IEnumerable<WebSocketHandler> Handlers { get; }
 
-        void Add(string path, WebSocketHandler hander);
+        void Add(string path, WebSocketHandler handler);
 
         void Remove(string path);
 

@@ -14,7 +14,7 @@ namespace Connectivity.Communication
             this.Invoker = new ReflectionMethodInvoker(this, this.GetType());
         }
 
-        readonly SemaphoreSlim mSendLock = new SemaphoreSlim(1, 1);
+        readonly SemaphoreSlim mReceiveLock = new SemaphoreSlim(1, 1);
 
         public IMethodInvoker Invoker { get; set; }
 
@@ -68,16 +68,16 @@ namespace Connectivity.Communication
 
         protected async Task TryAddLockReceive()
         {
-            await this.mSendLock.WaitAsync();
-            this.Log($"WebSocketHandler receive locker is locked, count: {this.mSendLock.CurrentCount}");
+            await this.mReceiveLock.WaitAsync();
+            this.Log($"WebSocketHandler receive locker is locked, count: {this.mReceiveLock.CurrentCount}");
         }
 
         protected void TryReleaseLockReceive()
         {
-            if (this.mSendLock.CurrentCount < 1)
+            if (this.mReceiveLock.CurrentCount < 1)
             {
-                this.mSendLock.Release();
-                this.Log($"WebSocketHandler receive locker is released, count: {this.mSendLock.CurrentCount}");
+                this.mReceiveLock.Release();
+                this.Log($"WebSocketHandler receive locker is released, count: {this.mReceiveLock.CurrentCount}");
             }
         }
 

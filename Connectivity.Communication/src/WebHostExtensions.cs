@@ -12,12 +12,12 @@ namespace Connectivity.Communication
     {
         public static IWebHostBuilder Configure(this IWebHostBuilder app, Action<IApplicationBuilder> configure)
         {
-            var factory = app.ApplicationServices.GetService<IApplicationBuilder>();
+            var applicationBuilder = app.ApplicationServices.GetService<IApplicationBuilder>();
             // Does nothing, without error, if no application builder is registered or the callback
             // is null.
-            if (factory != null && configure != null)
+            if (applicationBuilder != null && configure != null)
             {
-                configure(factory);
+                configure(applicationBuilder);
             }
             return app;
         }

@@ -95,7 +95,7 @@ namespace Connectivity.Communication
             this.Log($"Send message to client use socket {this.ConnectionManager.GetSocketId(socket)}.");
             this.Log($"Socket Ids: {this.ConnectionManager.GetSockets()}");
             this.Log(message);
-            var time = 0;
+            var attempt = 0;
             do
             {
                 try
@@ -112,7 +112,7 @@ namespace Connectivity.Communication
                 {
                     await Task.Delay(this.RetryDelay);
 
-                    var msg = $"WebSocket: State {socket.State} Get exception when sending data, tried {time} times.";
+                    var msg = $"WebSocket: State {socket.State} Get exception when sending data, tried {attempt} times.";
                     if (this.Logger != null)
                     {
                         this.Logger.Log(msg);
@@ -127,9 +127,9 @@ namespace Connectivity.Communication
                 finally
                 {
                     this.TryReleaseLock();
-                    time++;
+                    attempt++;
                 }
-            } while (time < this.RetryTimes);
+            } while (attempt < this.RetryTimes);
         }
 
         public async Task SendMessageAsync(string socketId, string message)

@@ -12,9 +12,9 @@ namespace Connectivity.Communication
 
         public IEnumerable<WebSocketHandler> Handlers => this.mHandlers.Values;
 
-        public void Add(string path, WebSocketHandler hander)
+        public void Add(string path, WebSocketHandler handler)
         {
-            this.mHandlers.TryAdd(path, hander);
+            this.mHandlers.TryAdd(path, handler);
         }
 
         public void Remove(string path)
