@@ -173,7 +173,7 @@ namespace ConnectionExpert.Client.Components.Communication
             {
                 return;
             }
-            SubscriberCallback callback = (string method, ArgMap argMap) =>
+            SubscriberCallback callback = (string publishedTopic, ArgMap argMap) =>
             {
                 try
                 {

@@ -157,7 +157,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
                 return;
             }
 
-            SubscriberCallback callback = (method, argMap) =>
+            SubscriberCallback callback = (publishedTopic, argMap) =>
             {
                 try
                 {
