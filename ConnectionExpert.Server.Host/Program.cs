@@ -21,11 +21,11 @@ namespace ConnectionExpert.Server.Host
         public static int Main(string[] args)
         {
             var arguments = new List<string>(args);
-            var hubPort = arguments.IndexOf("-hubport");
-            if (hubPort >= 0 && hubPort + 1 < arguments.Count)
+            var hubPortIndex = arguments.IndexOf("-hubport");
+            if (hubPortIndex >= 0 && hubPortIndex + 1 < arguments.Count)
             {
-                var port = int.Parse(arguments[hubPort + 1]);
-                arguments.RemoveRange(hubPort, 2);
+                var port = int.Parse(arguments[hubPortIndex + 1]);
+                arguments.RemoveRange(hubPortIndex, 2);
                 MManagerHost.Start(port);
                 RemoteConnection.Establish("tcp:127.0.0.1:" + port);
             }

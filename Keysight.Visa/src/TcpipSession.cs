@@ -47,9 +47,9 @@ namespace Keysight.Visa
         {
             get
             {
-                uint num = (uint) this._native.GetAttributeInt32(KeysightAttributeInt32.TcpHiSLIPVersion);
-                uint major = (num & 0xfff00000) >> 20;
-                return new Version((int) major, (int) ((num & 0xfff00) >> 8), (int) (num & 0xff));
+                uint packedVersion = (uint) this._native.GetAttributeInt32(KeysightAttributeInt32.TcpHiSLIPVersion);
+                uint major = (packedVersion & 0xfff00000) >> 20;
+                return new Version((int) major, (int) ((packedVersion & 0xfff00) >> 8), (int) (packedVersion & 0xff));
             }
         }
 
