@@ -1,6 +1,6 @@
 /*
  * Reader for the module .INI files the wizard imports (used by Window1.ValidateIniFile): reads the
- * whole file once; readVaue gives the trimmed value of key in [section] (names compared without
+ * whole file once; ReadValue gives the trimmed value of key in [section] (names compared without
  * case, as the Windows profile functions do), or string.Empty when the file, section or key is
  * missing. One pair of surrounding double quotes is removed from a value, as the Windows profile
  * functions do. Lines starting with ';' are comments.
@@ -59,7 +59,7 @@ namespace PC.Core
             }
         }
 
-        public string readVaue(string section, string key)
+        public string ReadValue(string section, string key)
         {
             Dictionary<string, string> keys;
             string value;

@@ -114,7 +114,7 @@ namespace ModularDriverWizard
 
     public abstract class DmaConfiguration
     {
-        protected Window1 w_;
+        protected Window1 m_wizWindow;
 
         public abstract void PopulatePerChannelDmaPage();
         public abstract void PopulateAdditionalPerChannelDmaPage();
@@ -125,7 +125,7 @@ namespace ModularDriverWizard
 
         public DmaConfiguration(Window1 w)
         {
-            w_ = w;
+            m_wizWindow = w;
         }
     }
 }

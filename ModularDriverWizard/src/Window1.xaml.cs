@@ -931,13 +931,13 @@ namespace ModularDriverWizard
 			string sInfDeviceDesc = @"Vendor      = ""Keysight Technologies""";
 			string sInfClassName = @"KtClassName  = ""Keysight Modular Hardware""";
 			string sInfDriverVer = "DriverVer = ";
-			string sInfClassGuid1 = @"HKR,,Security,,%KtSecDesc%";
+			string sInfSecurity = @"HKR,,Security,,%KtSecDesc%";
 			string sInfClassGuid2 = @"ClassGuid = {4F9D39F3-40FD-4915-8A1F-30C8A785A51C}";
 			string sInfClassGuid3 = @"KtClassGuid  = ""{4F9D39F3-40FD-4915-8A1F-30C8A785A51C}""";
 			sLine = sr.ReadLine();
 			while (sLine != null)
 			{
-				if (sLine.IndexOf(sInfClassGuid1) >= 0)
+				if (sLine.IndexOf(sInfSecurity) >= 0)
 				{
 					sw.WriteLine(sLine);
 					if (rblMsiInterrupt.IsEnabled == true &&
@@ -2143,7 +2143,7 @@ namespace ModularDriverWizard
 			bool UsesDmaSection = true;
 
 			// we need to grab ModelCode and ManufCode and bail if we can't find it.
-			ModelCode = parse.readVaue(section, "ModelCode");
+			ModelCode = parse.ReadValue(section, "ModelCode");
 			if (ModelCode == string.Empty)
 			{
 				System.Windows.Forms.MessageBox.Show("can not find ModelCode under [Module]");
@@ -2161,7 +2161,7 @@ namespace ModularDriverWizard
 				mtbDeviceID.Text = ModelCode.Substring(2);
 			}
 
-			Vendor = parse.readVaue(section, "ManufCode");
+			Vendor = parse.ReadValue(section, "ManufCode");
 			if (Vendor == string.Empty)
 			{
 				System.Windows.Forms.MessageBox.Show("can not find ManufCode under [Module]");
@@ -2174,7 +2174,7 @@ namespace ModularDriverWizard
 			}
 
 			// decode Type:  if not found or empty, it is a Device
-			Type = parse.readVaue(section, "Type");
+			Type = parse.ReadValue(section, "Type");
 			if (Type == string.Empty || Type == "Device")
 			{
 				UsesDmaSection = true;
@@ -2190,7 +2190,7 @@ namespace ModularDriverWizard
 				return false;
 			}
 
-			SubsystemModelCode = parse.readVaue(section, "SubsystemModelCode");
+			SubsystemModelCode = parse.ReadValue(section, "SubsystemModelCode");
 			if (SubsystemModelCode != string.Empty)
 			{
 				if (IsValidHexString("SubsystemModelCode", SubsystemModelCode) == false)
@@ -2205,7 +2205,7 @@ namespace ModularDriverWizard
 					mtbSubsystemID.Text = SubsystemModelCode.Substring(2);
 				}
 			}
-			SubsystemManufCode = parse.readVaue(section, "SubsystemManufCode");
+			SubsystemManufCode = parse.ReadValue(section, "SubsystemManufCode");
 			if (SubsystemManufCode != string.Empty)
 			{
 				if (IsValidHexString("SubsystemManufCode", SubsystemManufCode) == false)
@@ -2234,7 +2234,7 @@ namespace ModularDriverWizard
 				return false;
 			}
 
-			VISARegistration = parse.readVaue(section, "VISARegistration");
+			VISARegistration = parse.ReadValue(section, "VISARegistration");
 			if (VISARegistration != string.Empty && !UsesDmaSection)
 			{
 				System.Windows.Forms.MessageBox.Show("VISARegistration exists but Type is not Device.");
@@ -2242,7 +2242,7 @@ namespace ModularDriverWizard
 				return false;
 			}
 
-			string deviceList = parse.readVaue(section, "DeviceList");
+			string deviceList = parse.ReadValue(section, "DeviceList");
 			if (deviceList != string.Empty && Type != "InternalBridge")
 			{
 				System.Windows.Forms.MessageBox.Show("DeviceList exists but Type is not InternalBridge.");
@@ -2265,7 +2265,7 @@ namespace ModularDriverWizard
 			string VISARegistration;
 
 			// We need to grab ModuleVendor, ModuleName, and FunctionList, and bail if we can't find it.
-			ModuleName = parse.readVaue("Module", "ModuleName");
+			ModuleName = parse.ReadValue("Module", "ModuleName");
 			if (ModuleName == string.Empty)
 			{
 				System.Windows.Forms.MessageBox.Show("can not find ModuleName in Module descriptor");
@@ -2291,7 +2291,7 @@ namespace ModularDriverWizard
 				mtbDeviceModelName.Text = ModuleName.Trim();
 			}
 
-			ModuleVendor = parse.readVaue("Module", "ModuleVendor");
+			ModuleVendor = parse.ReadValue("Module", "ModuleVendor");
 			if (ModuleVendor == string.Empty)
 			{
 				System.Windows.Forms.MessageBox.Show("can not find ModuleVendor in Module descriptor");
@@ -2305,7 +2305,7 @@ namespace ModularDriverWizard
 			}
 
 			string section;
-			FunctionList = parse.readVaue("Module", "FunctionList");
+			FunctionList = parse.ReadValue("Module", "FunctionList");
 			if (FunctionList == string.Empty)
 			{
 				section = "Module";
@@ -2329,12 +2329,12 @@ namespace ModularDriverWizard
 			}
 
 			// Grab VISARegistration - this is the "friendly name"
-			VISARegistration = parse.readVaue(section, "VISARegistration");
+			VISARegistration = parse.ReadValue(section, "VISARegistration");
 			if (VISARegistration != string.Empty  &&
 				VISARegistration != "None"        &&
                 VISARegistration != "Simple"       )
 			{
-				String NumDetectSequencesStr = parse.readVaue(VISARegistration, "NumDetectSequences");
+				String NumDetectSequencesStr = parse.ReadValue(VISARegistration, "NumDetectSequences");
 				if (NumDetectSequencesStr != string.Empty)
 				{
 					System.Collections.ArrayList arrayList = new System.Collections.ArrayList();
@@ -2354,7 +2354,7 @@ namespace ModularDriverWizard
 						// check for CFG
 						for (int i = 0; i < nNumDetectSequences; i++)
 						{
-							steps = parse.readVaue(VISARegistration, String.Format("InterruptDetect{0:D}", i));
+							steps = parse.ReadValue(VISARegistration, String.Format("InterruptDetect{0:D}", i));
 							if (steps == string.Empty)
 							{
 								System.Windows.Forms.MessageBox.Show(String.Format("can not find InterruptDetect{0:D}", i));
@@ -2430,7 +2430,7 @@ namespace ModularDriverWizard
 							}
 						}
 
-						steps = parse.readVaue(VISARegistration, "InterruptQuiesce");
+						steps = parse.ReadValue(VISARegistration, "InterruptQuiesce");
 						if (steps.Length > 0)
 						{
 							if (steps.ToUpper().IndexOf("CFG") > 0)
@@ -2482,7 +2482,7 @@ namespace ModularDriverWizard
 							m_interruptRemoveSteps = newSteps;
 						}
 
-						steps = parse.readVaue(VISARegistration, "EmergencyDisarm");
+						steps = parse.ReadValue(VISARegistration, "EmergencyDisarm");
 						if (steps.Length > 0)
 						{
 							if (steps.ToUpper().IndexOf("CFG") > 0)
@@ -2546,7 +2546,7 @@ namespace ModularDriverWizard
 					string section01 = s.Substring(1, s.IndexOf(']') - 1);
 
 					// PXIeRead Geographic Address
-					string pXIeSlotDetect = parse.readVaue(section01, "PXIeSlotDetect");
+					string pXIeSlotDetect = parse.ReadValue(section01, "PXIeSlotDetect");
 
 					if (pXIeSlotDetect.Length > 0 && pXIeSlotDetect.ToUpper().IndexOf("CFG") > 0)
 					{
@@ -2712,7 +2712,7 @@ namespace ModularDriverWizard
 			Connectivity.CommonOsAbstractions.SystemRebooter.RebootNow();
 		}
 
-		private void EnableSpecificatiionOfMSI()
+		private void EnableSpecificationOfMSI()
 		{
 			if (cbNonDmaInterrupts.IsChecked == true || cbDmaInterrupts.IsChecked == true)
 			{
@@ -2730,7 +2730,7 @@ namespace ModularDriverWizard
 
 		private void cbNonDmaInterrupts_Checked(object sender, RoutedEventArgs e)
 		{
-			EnableSpecificatiionOfMSI();
+			EnableSpecificationOfMSI();
 		}
 
 		private void cbDmaInterrupts_Checked(object sender, RoutedEventArgs e)
