@@ -2011,7 +2011,7 @@ namespace ModularDriverWizard
 					swByNames + @"\PXISA\CurrentVersion\Keysight Technologies", false);
 				if (ktDllPath != null)
 				{
-					PModuleDriverPath = (string)ktDllPath.GetValue(KeysightPeripheralModuleDriverPath, (object)defaultDllPath);
+					PModuleDriverPath = (string)ktDllPath.GetValue(KeysightPeripheralModuleDriverPath, defaultDllPath);
 					ktDllPath.Close();
 				}
 				else
@@ -2071,7 +2071,7 @@ namespace ModularDriverWizard
 					libraryValueAlreadyExists = true;
 				}
 			}
-			swByName.SetValue("Version", (object)0x00010000);
+			swByName.SetValue("Version", 0x00010000);
 			string s = "Registry string value HKLM\\" + pXIeModulePathText + "\\";
 			if (libraryValueAlreadyExists)
 			{
@@ -2079,7 +2079,7 @@ namespace ModularDriverWizard
 			}
 			else
 			{
-				swByName.SetValue("Library", (object)PModuleDriverPath);
+				swByName.SetValue("Library", PModuleDriverPath);
 				System.Windows.MessageBox.Show(s + "Library = \"" + PModuleDriverPath + "\" created.");
 			}
 			swByName.Close();
@@ -2559,8 +2559,7 @@ namespace ModularDriverWizard
 					{
 						Steps newSteps = new Steps();
 
-						string steps = pXIeSlotDetect;
-						string[] parsedLine = steps.Split(';');
+						string[] parsedLine = pXIeSlotDetect.Split(';');
 						for (int j = 0; j < parsedLine.Length; j++)
 						{
 							if (parsedLine[j] != String.Empty)
