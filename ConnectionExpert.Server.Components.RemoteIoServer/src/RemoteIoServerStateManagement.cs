@@ -17,9 +17,9 @@ namespace ConnectionExpert.Server.Components.RemoteIoServer
       {
         try
         {
-          using (EventWaitHandle d2 = EventWaitHandle.OpenExisting("Global\\__Keysight_IOLibs_LanServer_20040914_running"))
+          using (EventWaitHandle serverRunningEvent = EventWaitHandle.OpenExisting("Global\\__Keysight_IOLibs_LanServer_20040914_running"))
           {
-            running = d2.WaitOne(1000);
+            running = serverRunningEvent.WaitOne(1000);
           }
         }
         catch (Exception e)
