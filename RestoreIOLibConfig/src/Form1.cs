@@ -64,14 +64,14 @@ namespace RestoreIOLibConfig
 		[STAThread]
 		static void Main() 
 		{
-			RegistryKey key1 = Registry.LocalMachine.OpenSubKey ("SOFTWARE\\Agilent\\IO Libraries Suite\\CurrentVersion");
-			if(key1 ==  null)
+			RegistryKey ioLibrariesKey = Registry.LocalMachine.OpenSubKey ("SOFTWARE\\Agilent\\IO Libraries Suite\\CurrentVersion");
+			if(ioLibrariesKey ==  null)
 				return;
 			string commonEtcPath = Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData);
-			string ioInstallRoot = key1.GetValue("BaseDir").ToString();
+			string ioInstallRoot = ioLibrariesKey.GetValue("BaseDir").ToString();
 			string ioInstallDir = ioInstallRoot + "\\intfcfg";
 			string ioInstallEtcDir = commonEtcPath + "\\Keysight\\Keysight IO Libraries\\VXI\\etc";
-			key1.Close();
+			ioLibrariesKey.Close();
 
 			string restoreRoot =  Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\tallalorIOInfo";
 			string ioRegInfoFile = restoreRoot + "\\ioRegInfo.xml";
@@ -83,9 +83,9 @@ namespace RestoreIOLibConfig
 				return;
 
 			string idsServiceName = "Agilent Instrument Discovery Service";
-			ServiceController[] svc1 =  ServiceController.GetServices();
+			ServiceController[] services =  ServiceController.GetServices();
 			ServiceController idsSvc = null;
-			foreach (ServiceController service in svc1)
+			foreach (ServiceController service in services)
 			{
 				if (service.DisplayName.Equals (idsServiceName, StringComparison.InvariantCulture))
 				{
