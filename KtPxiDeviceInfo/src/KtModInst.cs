@@ -268,21 +268,21 @@ namespace Dorbelio.GartaLin.Connectivity
 						}
 
 						// Device attributes
-						UInt16 v16 = 0;
+						UInt16 vendorId = 0;
 						// Each attribute read is independent. A failed read leaves the constructor
 						// default, such as -1 for an ID, an empty string for a name, -1 for the
 						// slot and 0 for the simulated flag.
-						rc = ktPcieGetDeviceAttribute(session, VI_ATTR_MANF_ID, ref v16);
+						rc = ktPcieGetDeviceAttribute(session, VI_ATTR_MANF_ID, ref vendorId);
 						if (rc == I_ERR_NOERROR)
 						{
-							devInfo.Vendor_ID = v16;
+							devInfo.Vendor_ID = vendorId;
 						}
 
-						UInt16 m16 = 0;
-						rc = ktPcieGetDeviceAttribute(session, VI_ATTR_MODEL_CODE, ref m16);
+						UInt16 modelCode = 0;
+						rc = ktPcieGetDeviceAttribute(session, VI_ATTR_MODEL_CODE, ref modelCode);
 						if (rc == I_ERR_NOERROR)
 						{
-							devInfo.Model_ID = m16;
+							devInfo.Model_ID = modelCode;
 						}
 
 						// The capacity of 1024 sets the size of the buffer that the driver writes
@@ -308,19 +308,19 @@ namespace Dorbelio.GartaLin.Connectivity
 							devInfo.Slot_path = slot_path;
 						}
 
-						Int16 v16_2 = 0;
+						Int16 slotNumber = 0;
 						// The slot is read through the signed 16-bit overload, unlike the IDs.
-						rc = ktPcieGetDeviceAttribute(session, VI_ATTR_SLOT, ref v16_2);
+						rc = ktPcieGetDeviceAttribute(session, VI_ATTR_SLOT, ref slotNumber);
 						if (rc == I_ERR_NOERROR)
 						{
-							devInfo.SlotNumber = v16_2;
+							devInfo.SlotNumber = slotNumber;
 						}
 
-						UInt16 v16_3 = 0;
-						rc = ktPcieGetDeviceAttribute(session, VI_KTATTR_PXI_SIMULATED, ref v16_3);
+						UInt16 simulated = 0;
+						rc = ktPcieGetDeviceAttribute(session, VI_KTATTR_PXI_SIMULATED, ref simulated);
 						if (rc == I_ERR_NOERROR)
 						{
-							devInfo.IsSimulated = v16_3;
+							devInfo.IsSimulated = simulated;
 						}
 					}
 					else
