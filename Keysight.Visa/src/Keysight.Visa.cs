@@ -336,10 +336,9 @@ namespace Keysight.Visa
 		{
 			this.CheckDisposed();
 
-			const ResourceLockState exclusiveLock = ResourceLockState.ExclusiveLock;
 			// The key argument is null for an exclusive lock. The result of Lock is discarded,
 			// since this overload returns nothing to the caller.
-			NativeWrapper.Lock( this.InternalHandle, exclusiveLock, timeoutMilliseconds, null );
+			NativeWrapper.Lock( this.InternalHandle, ResourceLockState.ExclusiveLock, timeoutMilliseconds, null );
 		}
 
 		/// <summary>
@@ -369,9 +368,8 @@ namespace Keysight.Visa
 			// A null key is replaced with an empty string before the native call. The string
 			// returned is whatever the native lock call produced as the access key.
 			sharedKey = ( null == sharedKey ) ? String.Empty : sharedKey;
-			const ResourceLockState sharedLock = ResourceLockState.SharedLock;
 
-			return NativeWrapper.Lock( this.InternalHandle, sharedLock, timeoutMilliseconds, sharedKey );
+			return NativeWrapper.Lock( this.InternalHandle, ResourceLockState.SharedLock, timeoutMilliseconds, sharedKey );
 		}
 
 		/// <summary>
@@ -505,8 +503,7 @@ namespace Keysight.Visa
 
 				// The native timeout attribute is read on every access and nothing is cached. The
 				// setter passes any value to the native layer without a range check here.
-				int value = this._native.GetAttributeInt32( KeysightAttributeInt32.TimeoutValue );
-				return value;
+				return this._native.GetAttributeInt32( KeysightAttributeInt32.TimeoutValue );
 			}
 			set
 			{
@@ -628,20 +625,17 @@ namespace Keysight.Visa
 			// The int-based interface members cast to EventType and reuse the public methods. They
 			// therefore share the same disposal check and, for EnableEvent, the same capacity
 			// flag.
-			EventType eventTypeEnum = (EventType)eventType;
-			this.DisableEvent( eventTypeEnum );
+			this.DisableEvent( (EventType)eventType );
 		}
 
 		void INativeVisaSession.DiscardEvents( int eventType )
 		{
-			EventType eventTypeEnum = (EventType)eventType;
-			this.DiscardEvents( eventTypeEnum );
+			this.DiscardEvents( (EventType)eventType );
 		}
 
 		void INativeVisaSession.EnableEvent( int eventType )
 		{
-			EventType eventTypeEnum = (EventType)eventType;
-			this.EnableEvent( eventTypeEnum );
+			this.EnableEvent( (EventType)eventType );
 		}
 
 		byte IKeysightNativeVisaSession.GetAttributeByte( KeysightAttributeByte attribute )
@@ -903,14 +897,13 @@ namespace Keysight.Visa
 			eventQueueStatus = default( EventQueueStatus );
 
 			EventType convertedEventType;
-			// The raw int is reinterpreted as uint and back inside unchecked. This keeps the bit
-			// pattern unchanged for event codes that have the top bit set.
+			// The raw int is cast inside unchecked. This keeps the bit pattern unchanged for event
+			// codes that have the top bit set.
 			unchecked
 			{
-				uint eventTypeAsUint = (uint)eventType;
 				try
 				{
-					convertedEventType = (EventType)(int)eventTypeAsUint;
+					convertedEventType = (EventType)eventType;
 				}
 				catch ( InvalidCastException )
 				{
@@ -929,8 +922,7 @@ namespace Keysight.Visa
 			eventType = NativeWrapper.GetAttributeInt32( retEvent, 0x3FFF4010 );
 			unchecked
 			{
-				uint eventTypeAsUint = (uint)eventType;
-				convertedEventType = (EventType)(int)eventTypeAsUint;
+				convertedEventType = (EventType)eventType;
 			}
 
 			// Event types that carry no extra data get a plain VisaEventArgs. Types with payloads

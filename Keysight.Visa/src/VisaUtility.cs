@@ -58,8 +58,7 @@ namespace Keysight.Visa
         {
             if (timeout.TotalMilliseconds < 0)
                 throw new System.ArgumentOutOfRangeException(nameof(timeout), "The timeout time span may not be negative.");
-            int timeoutValue = unchecked((int)((timeout.TotalMilliseconds >= uint.MaxValue) ? uint.MaxValue : System.Convert.ToUInt32(timeout.TotalMilliseconds)));
-            return timeoutValue;
+            return unchecked((int)((timeout.TotalMilliseconds >= uint.MaxValue) ? uint.MaxValue : System.Convert.ToUInt32(timeout.TotalMilliseconds)));
         }
 
         #endregion Timeout
