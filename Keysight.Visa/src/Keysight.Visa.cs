@@ -919,7 +919,7 @@ namespace Keysight.Visa
 			// The type used for dispatch is read back from the returned event handle rather than
 			// taken from the request. This way the arguments built below match the event that
 			// actually arrived.
-			eventType = NativeWrapper.GetAttributeInt32( retEvent, 0x3FFF4010 );
+			eventType = NativeWrapper.GetAttributeInt32( retEvent, NativeVisa32.AttributeEventType );
 			unchecked
 			{
 				convertedEventType = (EventType)eventType;
@@ -1024,12 +1024,12 @@ namespace Keysight.Visa
 				// These boolean attributes are read and written by raw attribute code directly
 				// through NativeWrapper, bypassing _native, so the disposal check is done here
 				// instead.
-				return NativeWrapper.GetAttributeBoolean( this.InternalHandle, 0x0FFF0020 );
+				return NativeWrapper.GetAttributeBoolean( this.InternalHandle, (int)KeysightAttributeBoolean.KeysightExportEnabled );
 			}
 			set
 			{
 				this.CheckDisposed();
-				NativeWrapper.SetAttributeBoolean( this.InternalHandle, 0x0FFF0020, value );
+				NativeWrapper.SetAttributeBoolean( this.InternalHandle, (int)KeysightAttributeBoolean.KeysightExportEnabled, value );
 			}
 		}
 
@@ -1052,12 +1052,12 @@ namespace Keysight.Visa
 				this.CheckDisposed();
 				// Uses the same direct NativeWrapper path as ExportEnabled, with its own attribute
 				// code.
-				return NativeWrapper.GetAttributeBoolean( this.InternalHandle, 0x0FFF002B );
+				return NativeWrapper.GetAttributeBoolean( this.InternalHandle, (int)KeysightAttributeBoolean.KeysightWaitForLockRelease );
 			}
 			set
 			{
 				this.CheckDisposed();
-				NativeWrapper.SetAttributeBoolean( this.InternalHandle, 0x0FFF002B, value );
+				NativeWrapper.SetAttributeBoolean( this.InternalHandle, (int)KeysightAttributeBoolean.KeysightWaitForLockRelease, value );
 			}
 		}
 

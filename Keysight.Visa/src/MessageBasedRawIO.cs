@@ -9,8 +9,6 @@ namespace Keysight.Visa
 {
 	internal class MessageBasedRawIO : IMessageBasedRawIO, IDisposable
 	{
-		private const int StatusSuccessSync = 0x3FFF009B;
-		
 		private VisaSession _session;
 		
 		private AsynchronousIOResult _pendingResult;
@@ -97,7 +95,7 @@ namespace Keysight.Visa
 					// so we need to set the status to complete manually.
 					if (inServer && (status == NativeVisa32.StatusSuccess))
 					{
-						status = StatusSuccessSync;
+						status = NativeVisa32.StatusSuccessSync;
 					}
 					
 					long bytesTransferred;
