@@ -407,9 +407,7 @@ internal class DirectoryAgent
 	/// </returns>
 	public   RegistrationEntry FindLocalEntry(  string  pathOnly )
 	{
-        var   info  =  registry.GetEntryOrFirst(pathOnly, communicationManager.LocalNodeId);
-
-        return  info;
+        return  registry.GetEntryOrFirst(pathOnly, communicationManager.LocalNodeId);
 	}
 
     /// <summary>
@@ -452,9 +450,7 @@ internal class DirectoryAgent
     /// </param>
     public   RegistrationEntry FindEntry ( string  hostId, string  name )
     {
-        var   entry  =  registry.TryGetEntry(hostId, name) ?? remoteRegistry.TryGetEntry(hostId, name);
-
-        return  entry;
+        return  registry.TryGetEntry(hostId, name) ?? remoteRegistry.TryGetEntry(hostId, name);
     }
 
     /// <summary>

@@ -192,7 +192,7 @@ internal class MessageHandler : IDisposable
         else
         {
             this.manager.RemoveRoute(this.manager.RemoteNode, this.handlerName, new CompletionCallback(this.Enqueue));
-            ((CommunicationManager)(object)this.manager).RemoteNodeId = null;
+            this.manager.RemoteNodeId = null;
         }
         this.established = false;
     }
@@ -283,8 +283,7 @@ internal class MessageHandler : IDisposable
         }
         connectArgs.AddReference();
         connectArgs.IncrementReadOnly();
-        RawMessage connectMessage = RawMessage.CreateMethodMessage("connect", connectArgs);
-        return connectMessage;
+        return RawMessage.CreateMethodMessage("connect", connectArgs);
     }
 
     internal void OnDisconnected(DisconnectError error)
@@ -433,7 +432,7 @@ internal class MessageHandler : IDisposable
         }
         else
         {
-            ((CommunicationManager)(object)this.manager).RemoteNodeId = this.RemoteCmId;
+            this.manager.RemoteNodeId = this.RemoteCmId;
         }
         this.hostChannel.ApplyRemoteChanges(new ArgList()
         {

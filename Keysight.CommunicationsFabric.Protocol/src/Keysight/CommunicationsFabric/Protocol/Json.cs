@@ -218,12 +218,12 @@ namespace Keysight.CommunicationsFabric.Protocol
                             if (t == '\\')
                             {
                                 var escape = scanner.Text[scanner.Position++];
-                                switch ((char)escape)
+                                switch (escape)
                                 {
                                     case '"':
                                     case '/':
                                     case '\\':
-                                        sb.Append((char)escape);
+                                        sb.Append(escape);
                                         break;
                                     case 'b':
                                         sb.Append('\b');
@@ -542,8 +542,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             // decimal --> handled by IFormattable
             if (value is byte)
             {
-                var temp = (byte)value;
-                value = (short)temp;
+                value = (short)(byte)value;
             }
 
             String s;

@@ -131,7 +131,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         /// Uses the process-wide CommunicationManager instance.
         /// </summary>
         internal MManager()
-            : this((ICommunicationManager)CommunicationManager.Instance)
+            : this(CommunicationManager.Instance)
         {
         }
 
@@ -159,15 +159,15 @@ namespace Keysight.CommunicationsFabric.Protocol
 
             // MManager mLink service handler
             var mLinkMManagerSvcConfig = new ArgMap(m_mManagerServiceConfig) { { "dontRegister", true } };
-            ((ICommunicationManager)m_communicationManager).AddService("<mLink>", MLinkMManagerServiceHandler, mLinkMManagerSvcConfig);
+            m_communicationManager.AddService("<mLink>", MLinkMManagerServiceHandler, mLinkMManagerSvcConfig);
 
             // MManager mLink service handler for legacy MLink activity so
             // the API could remain the same by retricting the service list
             // to just the mManager service handler.
-            ((ICommunicationManager)m_communicationManager).AddService("mLink", MLinkMManagerServiceHandler, mLinkMManagerSvcConfig);
+            m_communicationManager.AddService("mLink", MLinkMManagerServiceHandler, mLinkMManagerSvcConfig);
 
             // MManager service handler
-            ((ICommunicationManager)m_communicationManager).AddService("mManager", MManagerNoWaitServiceHandler, m_mManagerServiceConfig);
+            m_communicationManager.AddService("mManager", MManagerNoWaitServiceHandler, m_mManagerServiceConfig);
 
             // Every directory table change calls HandleTablesSent, which publishes nothing until
             // one of the publish flags is set.
@@ -710,7 +710,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             if (!m_mLinkServerMode)
             {
                 var linkResultResponseCallback = new NoWaitResultCallback(parameters.ResponseCallback);
-                ((ICommunicationManager)m_communicationManager).Call(
+                m_communicationManager.Call(
                     m_communicationManager.RemoteNode,
                     "<mLink>",
                     parameters.OperationId,
@@ -968,7 +968,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     }
                 }
 
-                ((ICommunicationManager)m_communicationManager).CallWait(m_communicationManager.LocalNodeId, "<agent>", "Register", registerParams, 10000);
+                m_communicationManager.CallWait(m_communicationManager.LocalNodeId, "<agent>", "Register", registerParams, 10000);
             }
             catch (Exception ex)
             {

@@ -67,7 +67,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 			if( communicationManager != null ) {
 				communicationContext = (ICommunicationContext)communicationManager;
 			} else {
-				communicationContext = (ICommunicationContext)CommunicationManager.Instance;
+				communicationContext = CommunicationManager.Instance;
 			}
 
 			string hostName = Dns.GetHostName();
@@ -83,9 +83,9 @@ namespace Keysight.CommunicationsFabric.Protocol {
 			if( communicationContext == null ) {
 				try {
 					string fixedId = hostName + assemblyName + ServiceName;
-					communicationContext = (ICommunicationContext)CommunicationManager.CreateWithFixedId( fixedId );
+					communicationContext = CommunicationManager.CreateWithFixedId( fixedId );
 				} catch( Exception ) {
-					communicationContext = (ICommunicationContext)CommunicationManager.Instance;
+					communicationContext = CommunicationManager.Instance;
 					if( communicationContext == null ) {
 						throw;
 					}
@@ -182,12 +182,12 @@ namespace Keysight.CommunicationsFabric.Protocol {
 				RegistrationInfo[ "svcType" ] = ServiceType;
 			}
 			RegistrationInfo[ "id" ] = BlockId;
-			((ICommunicationManager)communicationContext).AddService( ServiceName, OnServiceCalled, RegistrationInfo );
+			communicationContext.AddService( ServiceName, OnServiceCalled, RegistrationInfo );
 		}
 
 
 		private void Unregister() {
-			((ICommunicationManager)communicationContext)?.RemoveService( ServiceName, OnServiceCalled );
+			communicationContext?.RemoveService( ServiceName, OnServiceCalled );
 		}
 
 

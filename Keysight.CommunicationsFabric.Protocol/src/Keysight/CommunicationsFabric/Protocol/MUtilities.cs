@@ -147,7 +147,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         /// </returns>
         public static bool WaitForServiceReady(string serviceName, long timeoutMilliseconds, ICommunicationManager communicationManager)
         {
-            return CommunicationDirectory.WaitForServiceReady(serviceName, (string) null, timeoutMilliseconds, communicationManager);
+            return CommunicationDirectory.WaitForServiceReady(serviceName, null, timeoutMilliseconds, communicationManager);
         }
 
         /// <summary>
