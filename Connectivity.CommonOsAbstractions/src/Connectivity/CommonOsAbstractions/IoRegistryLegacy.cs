@@ -486,7 +486,7 @@ internal class IoRegistryLegacy : IIoRegistry, IDisposable
                     int intVal = 0;
                     if (int.TryParse(val, out intVal))
                     {
-                        value = (((int)intVal) != 0);
+                        value = (intVal != 0);
                     }
                     else
                     {

@@ -378,7 +378,7 @@ namespace Keysight.GartaLin.Connectivity.MdnsBrowser
         {
             if (s_lxiMdnsServiceChanged != null)
             {
-                s_lxiMdnsServiceChanged((object)sender, args);
+                s_lxiMdnsServiceChanged(sender, args);
             }
         }
     }
