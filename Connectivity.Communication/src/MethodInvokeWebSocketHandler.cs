@@ -52,14 +52,12 @@ namespace Connectivity.Communication
 
         protected CompleteMessage GenerateCompleteMessage(MethodInvokeContext context, object result)
         {
-            var message = new CompleteMessage { InvocationId = context.InvocationId, Result = result };
-            return message;
+            return new CompleteMessage { InvocationId = context.InvocationId, Result = result };
         }
 
         protected InvocationMessage GenerateInvokeMessage(MethodInvokeContext context)
         {
-            var message = new InvocationMessage { MethodName = context.MethodName, Arguments = context.Arguments, InvocationId = context.InvocationId };
-            return message;
+            return new InvocationMessage { MethodName = context.MethodName, Arguments = context.Arguments, InvocationId = context.InvocationId };
         }
 
         #endregion

@@ -17,8 +17,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
                 await CallOrThrowAsync(apiService, "ACE-DoGetInstruments", body =>
                  {
                      var snapshot = GetSnapshot(body);
-                     var tmp = snapshot.Instruments;
-                     instrumentList.AddRange(tmp);
+                     instrumentList.AddRange(snapshot.Instruments);
                  }, "Instrument", 30000);
 
             return instrumentList;
@@ -46,8 +45,7 @@ namespace Dorbelio.GartaLin.InstrumentIO.Tracing
             await CallOrThrowAsync(apiService, "IOM-GetInstruments", body =>
             {
                 var snapshot = GetIOMInstrumentsSnapshot(body);
-                var tmp = snapshot.Instruments;
-                instrumentList.AddRange(tmp);
+                instrumentList.AddRange(snapshot.Instruments);
             }, "IOM instrument");
 
             return instrumentList;

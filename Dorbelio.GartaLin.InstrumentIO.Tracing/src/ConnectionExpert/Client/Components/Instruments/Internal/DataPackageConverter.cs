@@ -27,8 +27,7 @@ namespace ConnectionExpert.Client.Components.Instruments.Internal
                 Type type = Type.GetType(name);
                 if (type != null && typeof(DataPackage).IsAssignableFrom(type))
                 {
-                    var result = data.ToObject(type, serializer);
-                    return result;
+                    return data.ToObject(type, serializer);
                 }
             }
 
