@@ -268,7 +268,7 @@ internal class DirectoryAgent
         registration["name"] = pathOnly;
         registration["host"] = CommunicationUtilities.GetHostName();
 
-        var   hostId  =  registration.GetString("hostId");
+        var   hostId  =  registration.GetString(ArgKeys.HostIdKey);
 
         if ( hostId == null )
         {
@@ -289,7 +289,7 @@ internal class DirectoryAgent
                 hostId  =  communicationManager.LocalNodeId;
             }
 
-            registration["hostId"]  =  hostId;
+            registration[ArgKeys.HostIdKey]  =  hostId;
         }
 
         registration["addingHost"] = communicationManager.LocalNodeId;
@@ -932,9 +932,9 @@ internal class DirectoryAgent
                     var   serviceArg  =  arg.DeepClone();
                     serviceArg.Remove("registrations");
 
-                    if ( ! serviceArg.ContainsKey("hostId") )
+                    if ( ! serviceArg.ContainsKey(ArgKeys.HostIdKey) )
                     {
-                        serviceArg["hostId"]  =  destination != null ? destination.DestinationNode : id;
+                        serviceArg[ArgKeys.HostIdKey]  =  destination != null ? destination.DestinationNode : id;
                     }
 
                     addToRm( received, id, regKey, serviceArg );
@@ -964,7 +964,7 @@ internal class DirectoryAgent
                             if ( registrationChange )
                             {
                                 serviceArg["parentId"]  =  id;
-                                serviceArg["hostId"]    =  svcNode;
+                                serviceArg[ArgKeys.HostIdKey]    =  svcNode;
 
                                 addToRm( received, svcNode, serviceName, serviceArg );
                             }
@@ -1590,7 +1590,7 @@ internal class DirectoryAgent
             {
                 var   serviceId     =  entryChanges.Key;
                 var   servicesArg   =  (ArgMap) entryChanges.Value;
-                var   hostId        =  servicesArg.GetString("hostId");
+                var   hostId        =  servicesArg.GetString(ArgKeys.HostIdKey);
 
                 RemoveEntryUnlocked(hostId, serviceId);
             }

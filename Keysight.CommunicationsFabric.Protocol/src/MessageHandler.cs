@@ -316,10 +316,10 @@ internal class MessageHandler : IDisposable
                     return;
                 }
                 ArgMap changeArgs = new ArgMap();
-                changeArgs["disconnect"] = this.RemoteCmId;
-                changeArgs["errorCode"] = (int)error;
-                changeArgs["mhStatus"] = newStatus.ToString();
-                communicationManager.Publish("<ConnectionChange>", changeArgs);
+                changeArgs[ProtocolConstants.DisconnectKey] = this.RemoteCmId;
+                changeArgs[ProtocolConstants.ErrorCodeKey] = (int)error;
+                changeArgs[ProtocolConstants.MhStatusKey] = newStatus.ToString();
+                communicationManager.Publish(ProtocolConstants.ConnectionChangeKey, changeArgs);
             }));
         }
         this.SetStatus(newStatus);
@@ -374,11 +374,11 @@ internal class MessageHandler : IDisposable
                 this.SetStatus(StatusEnum.Connected);
                 break;
             case "echo":
-                message.Payload["echoHostDns"] = Dns.GetHostName();
+                message.Payload[LocalHandler.HostDnsKey] = Dns.GetHostName();
                 Assembly entryAssembly = Assembly.GetEntryAssembly();
                 if (entryAssembly != null)
                 {
-                    message.Payload["echoProg"] = entryAssembly.ManifestModule.Name;
+                    message.Payload[LocalHandler.ProgramKey] = entryAssembly.ManifestModule.Name;
                 }
                 RawMessage reply;
                 if (message.From != null)
@@ -419,9 +419,9 @@ internal class MessageHandler : IDisposable
     {
         if (this.isServer)
         {
-            RawMessage forceCloseMessage = RawMessage.CreateMethodMessage("forceClose", new ArgMap()
+            RawMessage forceCloseMessage = RawMessage.CreateMethodMessage(ForceCloseService, new ArgMap()
             {
-                { "remoteId", this.RemoteCmId }
+                { RemoteIdKey, this.RemoteCmId }
             });
             this.manager.DispatchMessage(forceCloseMessage);
         }
@@ -447,14 +447,14 @@ internal class MessageHandler : IDisposable
             this.manager.AddRoute(this.manager.RemoteNode, this.handlerName, new CompletionCallback(this.Enqueue));
         }
         ArgMap connectArgs = new ArgMap();
-        connectArgs["connect"] = this.RemoteCmId;
-        this.manager.Publish("<ConnectionChange>", connectArgs);
+        connectArgs[ProtocolConstants.ConnectKey] = this.RemoteCmId;
+        this.manager.Publish(ProtocolConstants.ConnectionChangeKey, connectArgs);
         this.Log(LogLevel.Debug, "Connection established", new object[0]);
     }
 
     private void OnForceClose(RawMessage message)
     {
-        string remoteId = message.Payload.GetString("remoteId", null);
+        string remoteId = message.Payload.GetString(RemoteIdKey, null);
         if (!this.RemoteCmId.Equals(remoteId))
         {
             return;
@@ -534,7 +534,7 @@ internal class MessageHandler : IDisposable
                         }
                         if (message == null)
                         {
-                            if (!this.wakeEvent.WaitOne(5000) && this.sendingEnabled)
+                            if (!this.wakeEvent.WaitOne(EchoIntervalMs) && this.sendingEnabled)
                             {
                                 if (this.echoCounter > 4L + this.lastEchoReply)
                                 {

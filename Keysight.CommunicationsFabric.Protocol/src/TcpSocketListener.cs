@@ -23,7 +23,7 @@ internal class TcpSocketListener : IServerListener, System.IDisposable {
         }
     }
     private void Run() {
-        short port = parameters.GetShort("svrPort", 8766);
+        short port = parameters.GetShort("svrPort", CommunicationIOTcpSocket.DefaultPort);
         string portText = System.Convert.ToString(port, System.Globalization.CultureInfo.InvariantCulture);
         bool firstAttempt = true;
         bool opened;

@@ -357,7 +357,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             try
             {
                 string remoteId = stateTracker.GetRemoteId();
-                if ("<remote>".Equals(msg.DestinationNode) || (remoteId != null && remoteId.Equals(msg.DestinationNode)))
+                if (CommunicationManager.RemoteNodeAlias.Equals(msg.DestinationNode) || (remoteId != null && remoteId.Equals(msg.DestinationNode)))
                 {
                     msg.DestinationNode = string.Empty;
                 }

@@ -96,7 +96,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     if (authType.Length != 1 || allowAuthType.IndexOf(authType, StringComparison.Ordinal) < 0)
                     {
                         ArgMap connInfo = message.GetArgMap("connectionInfo");
-                        bool isLocal = connInfo?.GetBool("isLocal", false) ?? false;
+                        bool isLocal = connInfo?.GetBool(ProtocolConstants.IsLocalKey, false) ?? false;
                         if (!(allowAuthType.IndexOf("@", StringComparison.Ordinal) >= 0 && isLocal))
                         {
                             //Authentication type not in the allowed list

@@ -265,7 +265,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 this.communicationNotifier.OnConnectionEstablished(this, ioParameters);
 
                 ArgMap connectionInfo = new ArgMap();
-                connectionInfo["isLocal"] = isLocal;
+                connectionInfo[ProtocolConstants.IsLocalKey] = isLocal;
 
                 // Only the first message gets connectionInfo attached; later ones pass through
                 // unchanged. A null from DoReceive means the read stream is already gone.

@@ -161,7 +161,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 ArgMap msg = DoReceive();
                 if (msg != null && server)
                 {
-                    msg["connectionInfo"] = new ArgMap { { "isLocal", isLocal } };
+                    msg["connectionInfo"] = new ArgMap { { ProtocolConstants.IsLocalKey, isLocal } };
                 }
 
                 while (msg != null)

@@ -383,7 +383,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 						// last carried block n - 8, which has already been acknowledged. For
 						// example, block 9 reuses the buffer of block 1 only after at least block
 						// 2 has been acknowledged.
-						bufNum = (int)(pktsSent % 8);
+						bufNum = (int)(pktsSent % NumAsyncBufs);
 					}
 					byte[] readBuffer = this.buffer[bufNum];
 					int nRead = sendStream.Read(readBuffer, 0, readBuffer.Length);

@@ -968,7 +968,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     }
                 }
 
-                m_communicationManager.CallWait(m_communicationManager.LocalNodeId, "<agent>", "Register", registerParams, 10000);
+                m_communicationManager.CallWait(m_communicationManager.LocalNodeId, DirectoryAgent.AgentServiceName, DirectoryAgent.RegisterOperation, registerParams, 10000);
             }
             catch (Exception ex)
             {

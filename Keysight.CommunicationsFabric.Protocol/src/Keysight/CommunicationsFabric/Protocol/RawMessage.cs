@@ -435,38 +435,38 @@ namespace Keysight.CommunicationsFabric.Protocol
         {
             ArgMap retVal = new ArgMap();
 
-            string dest = ReplaceNode(FullDestination, "<remote>", string.Empty);
+            string dest = ReplaceNode(FullDestination, CommunicationManager.RemoteNodeAlias, string.Empty);
             if (destNode != null)
             {
                 dest = ReplaceNode(dest, destNode, string.Empty);
             }
 
-            retVal["Dest"] = dest;
+            retVal[DestKey] = dest;
 
             if (OperationId != null)
             {
-                retVal["OpId"] = OperationId;
+                retVal[OpIdKey] = OperationId;
             }
 
             if (From != null)
             {
-                retVal["From"] = ReplaceNode(From, string.Empty, fromNode);
+                retVal[FromKey] = ReplaceNode(From, string.Empty, fromNode);
             }
 
             if (Payload != null)
             {
-                retVal["Value"] = Payload;
+                retVal[ValueKey] = Payload;
             }
 
             if (Error != null)
             {
-                retVal["error"] = Error.Message;
-                retVal["errorCode"] = Error.MessageErrorCode;
+                retVal[ErrorKey] = Error.Message;
+                retVal[ErrorCodeKey] = Error.MessageErrorCode;
             }
 
             if (timestamps != null)
             {
-                retVal["timestamp"] = timestamps;
+                retVal[TimestampKey] = timestamps;
             }
 
             return retVal;
