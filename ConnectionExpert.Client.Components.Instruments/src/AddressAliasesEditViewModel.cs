@@ -82,7 +82,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                     mAddCommand = new Connectivity.Presentation.DelegateCommand(() =>
                     {
                         var newAlias = new AliasViewModel();
-                        this.IntializeNewAlias(newAlias);
+                        this.InitializeNewAlias(newAlias);
                         this.Aliases.Add(newAlias);
                         this.SelectedAlias = newAlias;
                     });
@@ -199,7 +199,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             this.SelectedAlias = selectedAlias;
         }
 
-        private void IntializeNewAlias(AliasViewModel alias)
+        private void InitializeNewAlias(AliasViewModel alias)
         {
             InitializeNewAlias(alias, string.Empty);
             var lastAlias = Aliases.Where(a => a.Name.Contains(DefaultAliasSeed)).LastOrDefault();

@@ -228,10 +228,10 @@ namespace ConnectionExpert.Client.Components.Instruments
                 if( mAddCommand == null ) {
                     mAddCommand = new DelegateCommand(() =>
                     {
-                        // IntializeNewAlias adds the new alias only when the instrument repository
+                        // InitializeNewAlias adds the new alias only when the instrument repository
                         // has at least one instrument. Otherwise the command does nothing.
                         var newAlias = new AliasViewModel();
-                        IntializeNewAlias(newAlias);
+                        InitializeNewAlias(newAlias);
                     });
                     mAddCommand.TrySetCommandName("AliasManagerViewModel_AddCommand");
                 }
@@ -276,16 +276,16 @@ namespace ConnectionExpert.Client.Components.Instruments
             }
             else {
                 bool hasDuplicateName = false;
-                List<string> aliaseNames = new List<string>();
+                List<string> aliasNames = new List<string>();
                 foreach(var alias in Aliases) {
                     // The duplicate check ignores case because both sides are lowered with
                     // ToLower; for example, "Scope" and "scope" count as duplicates.
-                    if(aliaseNames.Contains(alias.Name.ToLower())) {
+                    if(aliasNames.Contains(alias.Name.ToLower())) {
                         hasDuplicateName = true;
                         break;
                     }
                     else {
-                        aliaseNames.Add(alias.Name.ToLower());
+                        aliasNames.Add(alias.Name.ToLower());
                     }
                 }
                 canCommit = !hasDuplicateName;
@@ -412,7 +412,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// initalize new alias.
         /// </summary>
         /// <param name="alias"> alias viewmodel </param>
-        private void IntializeNewAlias(AliasViewModel alias)
+        private void InitializeNewAlias(AliasViewModel alias)
         {
             if(mInstrumentRepository.Instruments.Count > 0) {
                 // The starting point is the last alias, in list order, whose name contains the

@@ -143,10 +143,10 @@ namespace ConnectionExpert.Client.Components.Instruments
             if (mInstrumentRepository.Instruments.TryGetValue(SelectedInstrument, out RawInstrumentModel instrument))
             {
                 Addresses.Clear();
-                var addresesses = instrument?.GetAddresses().Where(a => a.FavoriteConnection).Select(a => a.VisaAddress);
-                if (addresesses != null)
+                var addresses = instrument?.GetAddresses().Where(a => a.FavoriteConnection).Select(a => a.VisaAddress);
+                if (addresses != null)
                 {
-                    foreach (var address in addresesses)
+                    foreach (var address in addresses)
                     {
                         Addresses.Add(address);
                     }

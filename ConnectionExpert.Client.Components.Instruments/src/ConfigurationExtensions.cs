@@ -10,7 +10,7 @@ namespace ConnectionExpert.Client.Components.Instruments
     {
         private const string InstrumentListSettingKey = "InstrumentListSetting";
 
-        internal static InterfaceSectionSetting GetInterfaceSectionSettiong(this IConfiguration configuration, string name)
+        internal static InterfaceSectionSetting GetInterfaceSectionSetting(this IConfiguration configuration, string name)
         {
             var section = configuration.GetInstrumentListSettings();
             var result = section.InterfaceSettings.FirstOrDefault(x => x.Name == name);

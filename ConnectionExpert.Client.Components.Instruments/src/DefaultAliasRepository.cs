@@ -25,8 +25,8 @@ namespace ConnectionExpert.Client.Components.Instruments {
 			IMetaDictionary d = body.GetMetadata();
 			MetaDictionary visaAliases = d.GetMetadata("AliasVisaAliases");
 			d.GetMetadata("AliasSiclAliases");
-			foreach (KeyValuePair<string, object> alais in visaAliases) {
-				string aliasName = alais.Key;
+			foreach (KeyValuePair<string, object> alias in visaAliases) {
+				string aliasName = alias.Key;
 				string address = visaAliases.GetProperty<string>(aliasName);
 				RawAliasModel model;
 				if (TryGet(aliasName, out model)) {

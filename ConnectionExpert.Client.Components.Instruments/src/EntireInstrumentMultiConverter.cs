@@ -15,7 +15,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// <summary>
         /// The size double of every single charactor.
         /// </summary>
-        private const double SingleCharactorSize = 7.5;
+        private const double SingleCharacterSize = 7.5;
 
         /// <summary>
         /// The connector between two string.
@@ -50,7 +50,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             var interfaceName = values[1].ToString();
             var deviceName = values[2].ToString();
             var nickName = values[3].ToString();
-            var availableLength = (int)(double.Parse(values[4].ToString()) / SingleCharactorSize);
+            var availableLength = (int)(double.Parse(values[4].ToString()) / SingleCharacterSize);
             if (ioName == KnownConstants.DisplayState_Unknown && interfaceName == KnownConstants.DisplayState_Unknown)
             {
                 result.Append(KnownConstants.DisplayState_Unknown);

@@ -27,11 +27,11 @@ namespace ConnectionExpert.Client.Components.Instruments
             var enumerable = sequence == null ? null : sequence.ToArray();
             if (enumerable != null)
             {
-                int lenght = enumerable.Length;
+                int length = enumerable.Length;
                 string viewStr = string.Empty;
-                for (int i = 0; i < lenght; i++)
+                for (int i = 0; i < length; i++)
                 {
-                    if (i == lenght - 1)
+                    if (i == length - 1)
                     {
                         viewStr = viewStr.Combine(enumerable[i]);
                     }

@@ -358,7 +358,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 			{
 				vm.NotifyEmptyInterface(serviceProvider);
 				vm.SetInterfaceRefreshingStatus();
-				await vm.RefrshAsync(serviceProvider, timeout);
+				await vm.RefreshAsync(serviceProvider, timeout);
 				vm.UpdateToCurrentStatus();
 			}
 		}
@@ -391,11 +391,11 @@ namespace ConnectionExpert.Client.Components.Instruments
 
 			intfc.NotifyEmptyInterface(serviceProvider);
 			intfc.SetInterfaceRefreshingStatus();
-			await intfc.RefrshAsync(serviceProvider, timeout);
+			await intfc.RefreshAsync(serviceProvider, timeout);
 			intfc.UpdateToCurrentStatus();
 		}
 
-		private static async Task RefrshAsync(this InterfaceViewModel intfc, IServiceProvider serviceProvider, int timeout = 15000)
+		private static async Task RefreshAsync(this InterfaceViewModel intfc, IServiceProvider serviceProvider, int timeout = 15000)
 		{
 			var apiService = serviceProvider.GetService<IApiService>();
 
@@ -441,7 +441,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 			intfcs.ForEach(intfc => SetInterfaceRefreshingStatus(intfc));
 			foreach (var intfc in intfcs)
 			{
-				await intfc.RefrshAsync(serviceProvider);
+				await intfc.RefreshAsync(serviceProvider);
 				intfc.UpdateToCurrentStatus();
 			}
 		}
@@ -523,17 +523,17 @@ namespace ConnectionExpert.Client.Components.Instruments
 			intfc.DisplayStatus = status;
 		}
 
-		public static void LauchProductUrl(this InstrumentViewModel instr)
+		public static void LaunchProductUrl(this InstrumentViewModel instr)
 		{
 			if (instr == null)
 			{
 				throw new ArgumentNullException("instr");
 			}
 
-			instr.GetInstrumentModel().LauchProductUrl();
+			instr.GetInstrumentModel().LaunchProductUrl();
 		}
 
-		public static void LauchProductUrl(this RawInstrumentModel instr)
+		public static void LaunchProductUrl(this RawInstrumentModel instr)
 		{
 			if (instr == null)
 			{

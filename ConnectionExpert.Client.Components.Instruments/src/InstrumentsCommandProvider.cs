@@ -96,7 +96,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
             mCommandDescriptorRepository.Register(new SeperatorCommandDescriptor() { Name = "Instrs_Separator" });
 
-            RegisterSpecifcInstrumentToolbarCommands();
+            RegisterSpecificInstrumentToolbarCommands();
             RegisterLanInstrumentNavigationCommands();
             RegisterInstrumentContextMenuCommands();
             RegisterAliasEditCommand();
@@ -520,18 +520,18 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         private void RegisterUpdateDriverCommand()
         {
-            DelegateCommand<InstrumentViewModel> updateDriverComamnd = new DelegateCommand<InstrumentViewModel>(
+            DelegateCommand<InstrumentViewModel> updateDriverCommand = new DelegateCommand<InstrumentViewModel>(
                 (InstrumentViewModel instrument) =>
                 {
                     string url = "http://www.vendor.example/find/drivers";
                     Connectivity.Common.TaskExtensions.Try(() => System.Diagnostics.Process.Start(url), null);
                 });
-            mCommandRepository.Register("Instrs_UpdateDrivers", updateDriverComamnd);
+            mCommandRepository.Register("Instrs_UpdateDrivers", updateDriverCommand);
         }
 
         private void RegisterUpdateFpgaCommand()
         {
-            DelegateCommand<InstrumentViewModel> updateFpgaComamnd = new DelegateCommand<InstrumentViewModel>(
+            DelegateCommand<InstrumentViewModel> updateFpgaCommand = new DelegateCommand<InstrumentViewModel>(
                 async (InstrumentViewModel instrument) =>
                 {
                     string chassisNumber = instrument.ChassisId;
@@ -544,7 +544,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                         instrument.UpdatingFpga = false;
                     }
                 });
-            mCommandRepository.Register("Instrs_UpdateFpga", updateFpgaComamnd);
+            mCommandRepository.Register("Instrs_UpdateFpga", updateFpgaCommand);
         }
 
         private async Task<bool> GetFpgaStateForInstrument(InstrumentViewModel instrument)
@@ -561,7 +561,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         private void RegisterIdentifyChassisCommand()
         {
-            DelegateCommand<InstrumentViewModel> identifyChassisComamnd = new DelegateCommand<InstrumentViewModel>(
+            DelegateCommand<InstrumentViewModel> identifyChassisCommand = new DelegateCommand<InstrumentViewModel>(
                 async (InstrumentViewModel instrument) =>
                 {
                     if (instrument.CanIdentifyChassis && instrument.WorkStatus == WorkStatus.Ready)
@@ -581,7 +581,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                         }
                     }
                 });
-            mCommandRepository.Register("Instrs_IdentifyChassis", identifyChassisComamnd);
+            mCommandRepository.Register("Instrs_IdentifyChassis", identifyChassisCommand);
         }
 
         private void RegisterInterfaceContextMenuCommands()
@@ -775,7 +775,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                 }
                 );
 
-            DelegateCommand<InstrumentEditViewModel> addInstrumenDetailtCmd = new DelegateCommand<InstrumentEditViewModel>(
+            DelegateCommand<InstrumentEditViewModel> addInstrumentDetailCmd = new DelegateCommand<InstrumentEditViewModel>(
                 (InstrumentEditViewModel intfc) =>
                 {
                     string interfaceAgentToFindAssociatedInstrumentsWith = (intfc.AgentName == "IoAgentGpibPci")
@@ -840,7 +840,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                 .Register("Instrs_RefreshInterfaceDetail", refreshInterfaceDetailCmd)
                 .Register("Instrs_EditInterfaceDetail", editInterfaceDetailCmd)
                 .Register("Instrs_RemoveInterfaceDetail", removeInterfaceDetailCmd)
-                .Register("Instrs_InterfaceAddInstrumentDetail", addInstrumenDetailtCmd)
+                .Register("Instrs_InterfaceAddInstrumentDetail", addInstrumentDetailCmd)
 
                 .Register("Instrs_RefreshInterfaceByVisa", refreshInterfaceByVisa)
                 ;
@@ -1004,7 +1004,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                 }
             );
 
-           DelegateCommand<InstrumentViewModel> sendVerfityCommand = new DelegateCommand<InstrumentViewModel>(
+           DelegateCommand<InstrumentViewModel> sendVerifyCommand = new DelegateCommand<InstrumentViewModel>(
                 (InstrumentViewModel instr) =>
                 {
                     MessageBox.Show("Send Verify Command to " + instr.FriendlyAddress);
@@ -1039,10 +1039,10 @@ namespace ConnectionExpert.Client.Components.Instruments
                     if (address != null)
                     {
                         var visaAddress = new AddressViewModel(address);
-                        var address2 = mServiceProvider.GetService<AddressAliasesEditViewModel>();
+                        var aliasesEditor = mServiceProvider.GetService<AddressAliasesEditViewModel>();
                         // bind and show the dialog
-                        address2.Bind(visaAddress);
-                        address2.ShowInDialog(address2.ClosingAction, 640, 480);
+                        aliasesEditor.Bind(visaAddress);
+                        aliasesEditor.ShowInDialog(aliasesEditor.ClosingAction, 640, 480);
                         var aliasCache = mServiceProvider.GetService<IAliasRepository>();
                     }
                 },
@@ -1060,12 +1060,12 @@ namespace ConnectionExpert.Client.Components.Instruments
                 .Register("Instrs_RefreshInstrument", refreshInstrumentCmd)
                 .Register("Instrs_EdithInstrument", editInstrumentCmd)
                 .Register("Instrs_RemoveInstrument", removeInstrumentCmd)
-                .Register("Instrs_SendVerifyCommand", sendVerfityCommand)
+                .Register("Instrs_SendVerifyCommand", sendVerifyCommand)
                 .Register("CopyVisaAddress", copyVisaAddress)
                 .Register("EditAliasesCommand", editAliasAddress);
         }
 
-        private void RegisterSpecifcInstrumentToolbarCommands()
+        private void RegisterSpecificInstrumentToolbarCommands()
         {
             string relativeUri = "ConnectionExpert.Client.Components.Instruments";
             var interactiveIoCmdDescriptor = new CommandDescriptor()

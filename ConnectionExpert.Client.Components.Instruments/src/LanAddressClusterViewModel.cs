@@ -70,9 +70,9 @@ namespace ConnectionExpert.Client.Components.Instruments
             {
                 var defaultVx = new RawLanAddressViewModel(lanInstrumentModel.GenerateByProtocol("Vxi11"));
                 defaultVx.IsSelected = false; defaultVx.Description = address;
-                var vx11Protocol = new RawLanAddressViewModel("Vxi11") { ProtocolSelected = false, SelectionChangeHandler = onSubAddressSelectionChanged };
-                vx11Protocol.SubAddresses.Add(defaultVx);
-                addressMap["Vxi11"] = vx11Protocol;
+                var vxi11Protocol = new RawLanAddressViewModel("Vxi11") { ProtocolSelected = false, SelectionChangeHandler = onSubAddressSelectionChanged };
+                vxi11Protocol.SubAddresses.Add(defaultVx);
+                addressMap["Vxi11"] = vxi11Protocol;
             }
             if (!addressMap.ContainsKey("HISlip"))
             {

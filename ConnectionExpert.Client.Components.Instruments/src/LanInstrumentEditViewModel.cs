@@ -118,12 +118,12 @@ namespace ConnectionExpert.Client.Components.Instruments
                         AvailableVisaIds.Add(visa);
                     });
             string interfaceVisaId = InitializeDefaultParentVisaAddress();
-            Action notifyChangedHanlder = () =>
+            Action notifyChangedHandler = () =>
             {
                 OnPropertyChanged(string.Empty);
             };
             
-            mDiscoveredList = new DiscoveredListViewModel(mServiceProvider) {NotifyChangeHandler = notifyChangedHanlder };
+            mDiscoveredList = new DiscoveredListViewModel(mServiceProvider) {NotifyChangeHandler = notifyChangedHandler };
             IEnumerable<LanAddressClusterViewModel> enteredProtocols = await GenerateEnteredProtocols();
 
             mEnterAddress = new EnterAddressViewModel(
@@ -135,7 +135,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                     IsEditing = IsEdit,
                     SelectionParentInterface = interfaceVisaId,
                     WebUiCommand = GetWebUiCommand(),
-                    NotifyChangeHandler = notifyChangedHanlder
+                    NotifyChangeHandler = notifyChangedHandler
                 };
 
             DecideDefaultSelection();
@@ -186,9 +186,9 @@ namespace ConnectionExpert.Client.Components.Instruments
                 List<RawLanAddressViewModel> currentModel = new List<RawLanAddressViewModel>();
                 foreach (var address in mEditingInstrument.Addresses)
                 {
-                    string visaAdress = "LAN instrument".Combine(" ").Combine(address.VisaAddress);
+                    string visaAddress = "LAN instrument".Combine(" ").Combine(address.VisaAddress);
 
-                    IMetaDictionary extraParameters = await ApiService.GetManualEditParameters("IoAgentTcpip", visaAdress);
+                    IMetaDictionary extraParameters = await ApiService.GetManualEditParameters("IoAgentTcpip", visaAddress);
                     LanInstrumentMetadata addressMetaData = extraParameters.ConvertTo<LanInstrumentMetadata>();
 
                     var rawViewModel = new RawLanAddressViewModel(addressMetaData);
@@ -203,7 +203,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                         return string.IsNullOrEmpty(address.IpAddress) ? address.HostnameOrIpAddress : address.IpAddress;
                     });
 
-                List<LanAddressClusterViewModel> lanCusterModels = new List<LanAddressClusterViewModel>();
+                List<LanAddressClusterViewModel> lanClusterModels = new List<LanAddressClusterViewModel>();
 
                 foreach (var group in groupeds)
                 {
@@ -216,10 +216,10 @@ namespace ConnectionExpert.Client.Components.Instruments
                         NotifyChangeHandler = notificationHandler
                     };
 
-                    lanCusterModels.Add(clusterModel);
+                    lanClusterModels.Add(clusterModel);
                 }
 
-                enteredProtocols = lanCusterModels.ToArray();
+                enteredProtocols = lanClusterModels.ToArray();
             }
             else
             {
@@ -290,13 +290,13 @@ namespace ConnectionExpert.Client.Components.Instruments
             }
 
             bool visaInterfaceChanged = LanInstrumentModel.VisaInterfaceId != mEnterAddress.SelectionParentInterface;
-            string intialIp = !string.IsNullOrEmpty(LanInstrumentModel.TcpipIpAddressString) ? LanInstrumentModel.TcpipIpAddressString : LanInstrumentModel.TcpipHostName;
-            int atIndex = intialIp.IndexOf("@");
+            string initialIp = !string.IsNullOrEmpty(LanInstrumentModel.TcpipIpAddressString) ? LanInstrumentModel.TcpipIpAddressString : LanInstrumentModel.TcpipHostName;
+            int atIndex = initialIp.IndexOf("@");
             if (atIndex != -1)
             {
-                intialIp = intialIp.Substring(atIndex + 1, intialIp.Length - atIndex - 1);
+                initialIp = initialIp.Substring(atIndex + 1, initialIp.Length - atIndex - 1);
             }
-            bool addressChanged = !mEnterAddress.Clusters.Select(x => x.HostnameOrIpAddress).Contains(intialIp);
+            bool addressChanged = !mEnterAddress.Clusters.Select(x => x.HostnameOrIpAddress).Contains(initialIp);
             await SaveChanges();
 
             if (CurrentSelection is DiscoveredListViewModel)
@@ -347,9 +347,9 @@ namespace ConnectionExpert.Client.Components.Instruments
                 IEnumerable<string> addressesIds = address.Where(a => a.FavoriteConnection).Select(a => a.PersistentId);
 
                 bool favSuccess = await ApiService.ChangeAddressesFavoriteSettingAsync(instrument.Id, addressesIds, true);
-                bool mksticknessSuccess = await ApiService.MakeAddressesSticky(addressesIds);
+                bool makeStickySuccess = await ApiService.MakeAddressesSticky(addressesIds);
 
-                instrument.IsFavorite = favSuccess && mksticknessSuccess;
+                instrument.IsFavorite = favSuccess && makeStickySuccess;
             }
 
             OnDiscoveredInstrumentsAdded(instruments);

@@ -42,7 +42,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// <summary>
         ///  TCPIP0 VISA Name model for Visibility
         /// </summary>
-        private bool mAutoDiscoveryVisibile;
+        private bool mAutoDiscoveryVisible;
 
         /// <summary>
         /// Gets the LAN interface model.
@@ -328,20 +328,20 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// Gets the auto discovery visible.
         /// </summary>
         /// <value>
-        /// The mAutoDiscoveryVisibile.
+        /// The mAutoDiscoveryVisible.
         /// </value>
         public bool AutoDiscoveryVisible
         {
             get
             {
-                return mAutoDiscoveryVisibile;
+                return mAutoDiscoveryVisible;
             }
 
             set
             {
-                if (mAutoDiscoveryVisibile != value)
+                if (mAutoDiscoveryVisible != value)
                 {
-                    mAutoDiscoveryVisibile = value;
+                    mAutoDiscoveryVisible = value;
                     OnPropertyChanged("AutoDiscoveryVisible");
                 }
             }
@@ -411,7 +411,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
             this.IsAutoDiscovery = InterfaceModel.VisaAutoConfig;
             this.NonAutoDiscovery = !this.IsAutoDiscovery;
-            this.IsAutoDiscoveryVisible();
+            this.UpdateAutoDiscoveryVisible();
             UsedInterfaceIdModel allIds = await ApiService.GetAllUsedInterfaceIdsAsync();
 
             GenerateAvailableInterfaceList(VisaInterfaceFilter, 1, 299, GetVisaUsedList(allIds), InterfaceModel.VisaName).ForEach(visa =>
@@ -474,7 +474,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// <summary>
         /// Checks if tcpip0 name is visible or not to manage the autodiscovsory.
         /// </summary>
-        private void IsAutoDiscoveryVisible()
+        private void UpdateAutoDiscoveryVisible()
         {
             this.AutoDiscoveryVisible = this.VisaInterfaceId == "TCPIP0";
         }

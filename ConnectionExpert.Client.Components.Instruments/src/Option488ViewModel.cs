@@ -249,10 +249,10 @@ namespace ConnectionExpert.Client.Components.Instruments
 			mParent = viewModel;
 			InViewMode = viewModel.InViewMode;
 
-			var gibpModelProvider = viewModel as IGpibModelProvider;
-			if (gibpModelProvider != null)
+			var gpibModelProvider = viewModel as IGpibModelProvider;
+			if (gpibModelProvider != null)
 			{
-				var metaData = gibpModelProvider.Model;
+				var metaData = gpibModelProvider.Model;
 				EosCharacter = metaData.Agilent488EOSChar;
 				TerminateOnReadEosChar = metaData.Agilent488EOSrd;
 				EolWithLastChar = metaData.Agilent488EOSwrt;
@@ -274,10 +274,10 @@ namespace ConnectionExpert.Client.Components.Instruments
 		{
 			if (viewModel != null)
 			{
-				var gibpModelProvider = viewModel as IGpibModelProvider;
-				if (gibpModelProvider != null)
+				var gpibModelProvider = viewModel as IGpibModelProvider;
+				if (gpibModelProvider != null)
 				{
-					var metaData = gibpModelProvider.Model;
+					var metaData = gpibModelProvider.Model;
 					metaData.Agilent488EOSChar = EosCharacter;
 					metaData.Agilent488EOSrd = TerminateOnReadEosChar;
 					metaData.Agilent488EOSwrt = EolWithLastChar;

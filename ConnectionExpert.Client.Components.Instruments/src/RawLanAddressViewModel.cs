@@ -581,29 +581,29 @@ namespace ConnectionExpert.Client.Components.Instruments
         {
             if (mModel.TcpipProtocol == "HISlip")
             {
-                string o_h = string.Empty;
+                string hostName = string.Empty;
                 if (!string.IsNullOrEmpty(mHostNameOrIp))
                 {
                     if (!string.IsNullOrEmpty(mCredential.Value))
                     {
-                        o_h = string.Format("{0}{1}", mCredential.Value, mHostNameOrIp);
+                        hostName = string.Format("{0}{1}", mCredential.Value, mHostNameOrIp);
                     }else {
-                        o_h = mHostNameOrIp;
+                        hostName = mHostNameOrIp;
                     }
                 }
-                mModel.TcpipHostName = o_h;
+                mModel.TcpipHostName = hostName;
 
-                string o_i = string.Empty;
+                string ipAddress = string.Empty;
                 if (!string.IsNullOrEmpty(mIpAddress))
                 {
                     if (!string.IsNullOrEmpty(mCredential.Value))
                     {
-                        o_i = string.Format("{0}{1}", mCredential.Value, mIpAddress);
+                        ipAddress = string.Format("{0}{1}", mCredential.Value, mIpAddress);
                     }else {
-                        o_i = mIpAddress;
+                        ipAddress = mIpAddress;
                     }
                 }
-                mModel.TcpipIpAddressString = o_i;
+                mModel.TcpipIpAddressString = ipAddress;
 
             }else{
                 mModel.TcpipHostName = mHostNameOrIp;

@@ -117,7 +117,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                 {
                     // The view is fetched first but returned only when a view model exists, so it
                     // is never displayed without LocalInit having been called.
-                    var conponent = customViewsProvider.GetSdiInstrumentDetailsUserControl(instrument.SdiAgent);
+                    var component = customViewsProvider.GetSdiInstrumentDetailsUserControl(instrument.SdiAgent);
                     var viewModel = customViewsProvider.GetSdiDetailViewModel(instrument.SdiAgent);
                     if (null != viewModel)
                     {
@@ -138,7 +138,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                         // instrument repository, and it completes before the view is handed back
                         // for display.
                         viewModel.LocalInit(customDeviceProperties, customUiModel);
-                        return conponent;
+                        return component;
                     }
                     return null;
                 }

@@ -306,18 +306,18 @@ namespace ConnectionExpert.Client.Components.Instruments
 			Parity = RawAsrlInterface.Parity ?? string.Empty;
 			SRQ = RawAsrlInterface.SRQ ?? string.Empty;
 			Description = RawAsrlInterface.Description ?? string.Empty;
-			IEnumerable<string> source = GenerateAvailableInterfaceList("ASRL", 0, 300, allIds.VisaIds, VisaInterfaceId);
-			source.ForEach(delegate(string x)
+			IEnumerable<string> visaIds = GenerateAvailableInterfaceList("ASRL", 0, 300, allIds.VisaIds, VisaInterfaceId);
+			visaIds.ForEach(delegate(string x)
 			{
 				AvailableVisaIds.Add(x);
 			});
-			IEnumerable<string> source2 = GenerateAvailableInterfaceList("COM", 0, 300, allIds.SiclIds, SiclInterfaceId);
-			source2.ForEach(delegate(string x)
+			IEnumerable<string> siclIds = GenerateAvailableInterfaceList("COM", 0, 300, allIds.SiclIds, SiclInterfaceId);
+			siclIds.ForEach(delegate(string x)
 			{
 				AvailableSiclIds.Add(x);
 			});
-			IEnumerable<int> source3 = GenerateAvailableLuList(1, 300, usedLus, LogicalUnit);
-			source3.ForEach(delegate(int x)
+			IEnumerable<int> logicalUnits = GenerateAvailableLuList(1, 300, usedLus, LogicalUnit);
+			logicalUnits.ForEach(delegate(int x)
 			{
 				AvailableLus.Add(x);
 			});
@@ -374,14 +374,14 @@ namespace ConnectionExpert.Client.Components.Instruments
 		public override void UpdateViewModeStatus()
 		{
 			base.UpdateViewModeStatus();
-			bool flag = false;
+			bool canAdd = false;
 			IMenuStatusService service = base.ServiceProvider.GetService<IMenuStatusService>();
 			InterfaceViewModel interfaceViewModel = base.ServiceProvider.GetService<MyInstrumentListViewModel>().Interfaces.Where((InterfaceViewModel i) => i.VisaAddress == base.VisaInterfaceId).FirstOrDefault();
 			if (interfaceViewModel != null)
 			{
-				flag = service.CanAddInstruments(interfaceViewModel).IsEnabled;
+				canAdd = service.CanAddInstruments(interfaceViewModel).IsEnabled;
 			}
-			CanAddInstruments = flag;
+			CanAddInstruments = canAdd;
 		}
 	}
 }

@@ -111,11 +111,11 @@ namespace ConnectionExpert.Client.Components.Instruments
 		/// <param name="serviceProvider"></param>
 		public static void UseCustomAgentTranslators(this IServiceProvider serviceProvider)
 		{
-			var translaterService = serviceProvider.GetService<ICustomUiAgentTranslatorService>();
+			var translatorService = serviceProvider.GetService<ICustomUiAgentTranslatorService>();
 			var translators = LoadUiAgentTranslators().ToArray();
 			foreach (ICustomUiAgentTranslator translator in translators)
 			{
-				translaterService.SetTranslator(translator);
+				translatorService.SetTranslator(translator);
 			}
 		}
 
@@ -179,14 +179,14 @@ namespace ConnectionExpert.Client.Components.Instruments
             string[] agentDllFilePaths = Directory.GetFiles(CustomAgentDirPath, "*.dll");
             foreach (string dllPath in agentDllFilePaths)
             {
-                Type[] del;
-                bool isNotifyAgent = true;
+                Type[] assemblyTypes;
+                bool hasNoTranslator = true;
                 try
                 {
-                    del = Assembly.LoadFrom(dllPath).GetTypes();
-                    if (del.Where(t => typeof(ICustomUiAgentTranslator).IsAssignableFrom(t)).FirstOrDefault() != null)
+                    assemblyTypes = Assembly.LoadFrom(dllPath).GetTypes();
+                    if (assemblyTypes.Where(t => typeof(ICustomUiAgentTranslator).IsAssignableFrom(t)).FirstOrDefault() != null)
                     {
-                        isNotifyAgent = false;
+                        hasNoTranslator = false;
                     }
                 }
                 catch (ReflectionTypeLoadException ex)
@@ -209,9 +209,9 @@ namespace ConnectionExpert.Client.Components.Instruments
                     continue;
                 }
 
-                if (isNotifyAgent)
+                if (hasNoTranslator)
                 {
-                    InitializeCustomAgents(serviceProvider, translatorSvr, logger, del);
+                    InitializeCustomAgents(serviceProvider, translatorSvr, logger, assemblyTypes);
                 }
             }
         }

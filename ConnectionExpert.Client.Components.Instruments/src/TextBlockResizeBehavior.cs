@@ -25,12 +25,12 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// <summary>
         /// The length of single chinese charactor.
         /// </summary>
-        private const double SingleCharactorSize = 7.5;
+        private const double SingleCharacterSize = 7.5;
 
         /// <summary>
         /// The sufix string.
         /// </summary>
-        private const string Sufix = "...";
+        private const string Suffix = "...";
 
         /// <summary>
         /// Registers the SizeChanged event.
@@ -65,7 +65,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
             // this only works for Chinese which character size is 8.
             // Use the harcoded formalae as 8 characters = ~ 62 width units
-            var length = (int)(width / SingleCharactorSize);
+            var length = (int)(width / SingleCharacterSize);
             // Splitting on each character of Environment.NewLine ('\r' and '\n' on Windows) leaves
             // an empty piece between the two halves of every line break, which the Where filter
             // drops along with blank lines, e.g. "ab\r\ncd" becomes "ab" and "cd".

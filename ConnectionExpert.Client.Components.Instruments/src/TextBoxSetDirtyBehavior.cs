@@ -37,8 +37,8 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         private void AssociatedObject_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            var text = sender as TextBox;
-            if (text == null)
+            var textBox = sender as TextBox;
+            if (textBox == null)
             {
                 return;
             }

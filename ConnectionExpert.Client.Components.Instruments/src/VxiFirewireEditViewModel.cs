@@ -262,7 +262,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             {
                mSelectedTriggerLevel = value;
                OnPropertyChanged("SelectedTriggerLevel");
-               UpdateinVolts();
+               UpdateTriggerInVolts();
 
             }
          }
@@ -425,7 +425,7 @@ namespace ConnectionExpert.Client.Components.Instruments
          }
       }
 
-      private void UpdateinVolts()
+      private void UpdateTriggerInVolts()
       {
          var trigType = SelectedTriggerLevel;
          if (string.IsNullOrEmpty(trigType))
