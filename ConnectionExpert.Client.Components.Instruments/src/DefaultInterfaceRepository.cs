@@ -26,10 +26,10 @@ namespace ConnectionExpert.Client.Components.Instruments
             mClient = client;
             mEventAggregator = eventAggregator;
 
-            InitalizeInterfaceChangedHandler();
+            InitializeInterfaceChangedHandler();
         }
 
-        public void Initailize(IEnumerable<RawInterfaceModel> interfaces)
+        public void Initialize(IEnumerable<RawInterfaceModel> interfaces)
         {
             interfaces.ForEach(intfc => AddInterface(intfc));
         }
@@ -76,7 +76,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             }
         }
 
-        private void InitalizeInterfaceChangedHandler()
+        private void InitializeInterfaceChangedHandler()
         {
             mClient.Subscribe("InterfaceChanges", OnInterfaceChanged);
         }

@@ -143,7 +143,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         private async Task LoadInterfacesAsync()
         {
             var interfaces = (await mApiService.GetInterfacesAsync()).ToList();
-            mServiceProvider.GetService<IInterfaceRepository>()?.Initailize(interfaces);
+            mServiceProvider.GetService<IInterfaceRepository>()?.Initialize(interfaces);
             var discoveryInfo = mServiceProvider.GetService<IInterfaceDiscoveryInfoRepository>();
             foreach (var model in interfaces)
             {

@@ -58,7 +58,7 @@ namespace ConnectionExpert.Client.Framework
 
     public interface IInterfaceRepository
     {
-        void Initailize(IEnumerable<RawInterfaceModel> interfaces);
+        void Initialize(IEnumerable<RawInterfaceModel> interfaces);
 
         IEnumerable<RawInterfaceModel> GetInterfaces();
 

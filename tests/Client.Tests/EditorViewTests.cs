@@ -72,7 +72,7 @@ namespace Client.Tests
 
         private sealed class NoInterfaces : IInterfaceRepository
         {
-            public void Initailize(IEnumerable<RawInterfaceModel> interfaces)
+            public void Initialize(IEnumerable<RawInterfaceModel> interfaces)
             {
             }
 

@@ -131,7 +131,7 @@ namespace ClientServer.Tests
             var page = new EnterAddressViewModel(mServer.Services, lanIds, new[] { new LanAddressClusterViewModel(model, string.Empty) });
             page.HostnameOrIpAddress = "127.0.0.1";
             var interfaces = mServer.Services.GetService<IInterfaceRepository>();
-            interfaces.Initailize(ApiServiceExtensions.GetInterfacesAsync(mServer.Api).Result);
+            interfaces.Initialize(ApiServiceExtensions.GetInterfacesAsync(mServer.Api).Result);
             foreach (var address in page.GetSelectedAddresses())
             {
                 interfaces.UpdateInterface(address.Model, page.SelectionParentInterface);
