@@ -176,11 +176,11 @@ namespace Keysight.CommunicationsFabric.Protocol
                                 throw new SystemException("Invalid character at " + Convert.ToString(scanner.Position - 1, CultureInfo.InvariantCulture));
                         }
                     }
-                case '"':
-                case '0':
-                case 'b':
-                case 'n':
-                case 'e':
+                case JsonToken.StringTag:
+                case JsonToken.NumberTag:
+                case JsonToken.BoolTag:
+                case JsonToken.NullTag:
+                case JsonToken.EmptyTag:
                     return token.Value;
             }
         }
@@ -210,7 +210,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                             t = scanner.Text[scanner.Position++];
                             if (t == '"')
                             {
-                                token.Symbol = '"';
+                                token.Symbol = JsonToken.StringTag;
                                 token.Value = sb.ToString();
                                 break;
                             }
@@ -282,7 +282,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                             token.Value = Int64.Parse(str, CultureInfo.InvariantCulture);
                         }
 
-                        token.Symbol = '0';
+                        token.Symbol = JsonToken.NumberTag;
                         break;
 
                     case 'T':
@@ -290,7 +290,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                         var trueLiteral = scanner.Text.Substring(scanner.Position - 1, scanner.Position + 3 - (scanner.Position - 1)).ToLower(CultureInfo.InvariantCulture);
                         if (trueLiteral.Equals("true"))
                         {
-                            token.Symbol = 'b';
+                            token.Symbol = JsonToken.BoolTag;
                             token.Value = true;
                             scanner.Position += 3;
                         }
@@ -306,7 +306,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                         var falseLiteral = scanner.Text.Substring(scanner.Position - 1, scanner.Position + 4 - (scanner.Position - 1)).ToLower(CultureInfo.InvariantCulture);
                         if (falseLiteral.Equals("false"))
                         {
-                            token.Symbol = 'b';
+                            token.Symbol = JsonToken.BoolTag;
                             token.Value = false;
                             scanner.Position += 4;
                         }
@@ -322,7 +322,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                         var nullLiteral = scanner.Text.Substring(scanner.Position - 1, scanner.Position + 3 - (scanner.Position - 1)).ToLower(CultureInfo.InvariantCulture);
                         if (nullLiteral.Equals("null"))
                         {
-                            token.Symbol = 'n';
+                            token.Symbol = JsonToken.NullTag;
                             token.Value = null;
                             scanner.Position += 3;
                         }
@@ -353,7 +353,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
             if (token.Symbol == 0)
             {
-                token.Symbol = 'e';
+                token.Symbol = JsonToken.EmptyTag;
             }
 
             scanner.Token = token;
