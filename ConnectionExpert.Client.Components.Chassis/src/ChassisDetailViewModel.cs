@@ -112,7 +112,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 		}
 
 		private static readonly SemaphoreSlim LoadLock = new SemaphoreSlim(1, 1);
-		private const string SlotSeperator = ",";
+		private const string SlotSeparator = ",";
 		private readonly IServiceProvider mServiceProvider;
 		private readonly IApiService mApiService;
 		private readonly IResourceProvider mResourceProvider;
@@ -589,10 +589,10 @@ namespace ConnectionExpert.Client.Components.Chassis
 
 			foreach (SlotViewModel item in Slots)
 			{
-				var item2 = item as MultiSlotsViewModel;
-				if (item2 != null && item2.SelectedItem != null)
+				var multiSlots = item as MultiSlotsViewModel;
+				if (multiSlots != null && multiSlots.SelectedItem != null)
 				{
-					item2.SelectedItem = null;
+					multiSlots.SelectedItem = null;
 				}
 			}
 		}
@@ -603,7 +603,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 			var slotList = new List<int>();
 			if (!string.IsNullOrEmpty(group.Key))
 			{
-				var occupiedSlots = group.Key.Split(new[] {SlotSeperator}, StringSplitOptions.RemoveEmptyEntries);
+				var occupiedSlots = group.Key.Split(new[] {SlotSeparator}, StringSplitOptions.RemoveEmptyEntries);
 				result = occupiedSlots.Length > 1 || group.Any(x => x.RawModel.IsMultiEndpoints);
 				if (result)
 				{
@@ -821,7 +821,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 								{
 									mBusyIndicateService.Status = sessionData?.Status;
 								},CancellationToken.None,10000)
-								                         .Then(() => OnDeleteSuccessed());
+								                         .Then(() => OnDeleteSucceeded());
 								mBusyIndicateService.Hide();
 								mNotificationMessageRepository.Add(new NotificationMessage(string.Format(mResourceProvider.GetString("MessageChassisDeletedFormat"), number)) { Category = "Chassis" });
 								}
@@ -855,7 +855,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 											 mLogger.LogInformation(result);
 											 mNotificationMessageRepository.Add(new NotificationMessage(result) { Category = "Chassis" });
 										 }
-										 await OnDeleteSuccessed();
+										 await OnDeleteSucceeded();
 									 });
 					}
 					catch (Exception ex)
@@ -949,7 +949,7 @@ namespace ConnectionExpert.Client.Components.Chassis
 			return RawModel.ControllerAddress;
 		}
 
-		private async Task OnDeleteSuccessed()
+		private async Task OnDeleteSucceeded()
 		{
 			mLogger.LogDebug("Delete chassis finished.");
 			mChassisManager.SelectedChassis = null;

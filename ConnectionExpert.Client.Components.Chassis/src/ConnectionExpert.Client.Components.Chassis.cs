@@ -924,7 +924,7 @@ namespace ConnectionExpert.Client.Components.Chassis
         /// <summary>
         /// Name of column the displays trigger lines.
         /// </summary>
-        public const string LableColumnName = "TriggerLabels";
+        public const string LabelColumnName = "TriggerLabels";
 
         /// <summary>
         /// Name for chassis logging.

@@ -331,7 +331,7 @@ namespace ConnectionExpert.Client.Components.Chassis
             {
                 if (string.IsNullOrEmpty(session.Status))
                 {
-                    await OnRenumberSuccessed(desiredNumber);
+                    await OnRenumberSucceeded(desiredNumber);
                 }
                 else
                 {
@@ -345,12 +345,12 @@ namespace ConnectionExpert.Client.Components.Chassis
             else
             {
                 // Waits on the session through the API and copies each reported status into the
-                // busy indicator. OnRenumberSuccessed is chained with Then and receives the new
+                // busy indicator. OnRenumberSucceeded is chained with Then and receives the new
                 // number.
                 await mApiService.WaitSessionFinished(session, sessionData =>
                 {
                     mBusyIndicateService.Status = sessionData?.Status;
-                }).Then(() => OnRenumberSuccessed(desiredNumber));
+                }).Then(() => OnRenumberSucceeded(desiredNumber));
             }
             // The busy indicator is hidden and the renumber notification is added on every path
             // past the guard, including when the service returned a status message.
@@ -388,7 +388,7 @@ namespace ConnectionExpert.Client.Components.Chassis
         /// manager reloads, then the renumber screen command is invoked. The chassis is selected
         /// again by its new number once the reloaded list exists.
         /// </summary>
-        private async Task OnRenumberSuccessed(int chassisNumber)
+        private async Task OnRenumberSucceeded(int chassisNumber)
         {
             mLogger.LogDebug("Rnumber chassis successed!");
             IsDirty = false;
@@ -539,7 +539,7 @@ namespace ConnectionExpert.Client.Components.Chassis
                 if (mRefreshCommand == null)
                 {
                     // Refresh is disabled while IsLoading is true. The button only updates when
-                    // UpdateRefrashState raises CanExecuteChanged.
+                    // UpdateRefreshState raises CanExecuteChanged.
                     mRefreshCommand = new DelegateCommand(DoRefresh, CanUpdateState);
                 }
                 return mRefreshCommand;
@@ -675,7 +675,7 @@ namespace ConnectionExpert.Client.Components.Chassis
             mBusyIndicateService.Show();
 
             Description = BuildTitle(mResourceProvider, mResourceProvider.GetString("ChassisTriggerReservationsBannerPrefix"));
-            UpdateRefrashState();
+            UpdateRefreshState();
             // Existing columns are removed before the fetch, so a null response or one without
             // segments leaves an empty table.
             CleanBuses();
@@ -692,7 +692,7 @@ namespace ConnectionExpert.Client.Components.Chassis
                 Initialize(chassisInfo);
             }
             
-            UpdateRefrashState();
+            UpdateRefreshState();
 
             // Initialize already clears IsDirty on success. It is cleared here too for the paths
             // where Initialize returned early or was skipped.
@@ -872,7 +872,7 @@ namespace ConnectionExpert.Client.Components.Chassis
         /// Asks the refresh command to re-query CanUpdateState, so its enabled state follows
         /// IsLoading.
         /// </summary>
-        private void UpdateRefrashState()
+        private void UpdateRefreshState()
         {
             RefreshCommand.TryRaiseCanExecuteChanged();
         }
