@@ -43,7 +43,7 @@ namespace ConnectionExpert.Server.Components.Discovery
 
             this.mLogger = loggerFactory.CreateLogger<IVerifyProcessor>();
             this.mWorkingModel = workingModel;
-            this.mWorkingBlock = this.CreatreWorkingBlock(context);
+            this.mWorkingBlock = this.CreateWorkingBlock(context);
             this.Initialize();
         }
 
@@ -68,7 +68,7 @@ namespace ConnectionExpert.Server.Components.Discovery
         /// <returns>
         /// A new instance of <see cref="TransformBlock{TInput, TOutput}"/> for this instance.
         /// </returns>
-        private TransformBlock<WorkItem, WorkItem> CreatreWorkingBlock(IInstrumentDiscoveryContext context)
+        private TransformBlock<WorkItem, WorkItem> CreateWorkingBlock(IInstrumentDiscoveryContext context)
         {
             Func<WorkItem, WorkItem> op = (WorkItem workItem) =>
             {

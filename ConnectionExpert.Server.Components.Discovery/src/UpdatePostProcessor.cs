@@ -42,7 +42,7 @@ namespace ConnectionExpert.Server.Components.Discovery
 
             this.mLogger = loggerFactory.CreateLogger<IUpdatePostProcessor>();
             this.mWorkingModel = workingModel;
-            this.mWorkingBlock = this.CreatreWorkingBlock(context);
+            this.mWorkingBlock = this.CreateWorkingBlock(context);
             this.Initialize();
         }
 
@@ -67,7 +67,7 @@ namespace ConnectionExpert.Server.Components.Discovery
         /// <returns>
         /// A new instance of a workitem block.
         /// </returns>
-        private TransformBlock<WorkItem, WorkItem> CreatreWorkingBlock(IInstrumentDiscoveryContext context)
+        private TransformBlock<WorkItem, WorkItem> CreateWorkingBlock(IInstrumentDiscoveryContext context)
         {
             Func<WorkItem, WorkItem> op = (workItem) =>
             {

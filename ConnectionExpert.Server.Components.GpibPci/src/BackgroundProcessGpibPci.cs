@@ -310,24 +310,24 @@ namespace ConnectionExpert.Server.Components.GpibPci
             }
         }
 
-        private static bool isConfigurablePropertiesChanged(ModelInterfaceGpibPci existingInteface, ModelInterfaceGpibPci newInterface)
+        private static bool isConfigurablePropertiesChanged(ModelInterfaceGpibPci existingInterface, ModelInterfaceGpibPci newInterface)
         {
             bool isChanged = true;
-            if (existingInteface != null && newInterface != null)
+            if (existingInterface != null && newInterface != null)
             {
-                if (existingInteface.DeviceDiscoveryEnabled == newInterface.DeviceDiscoveryEnabled)
+                if (existingInterface.DeviceDiscoveryEnabled == newInterface.DeviceDiscoveryEnabled)
                 {
-                    if (existingInteface.Hidden == newInterface.Hidden)
+                    if (existingInterface.Hidden == newInterface.Hidden)
                     {
-                        if (existingInteface.SystemController == newInterface.SystemController)
+                        if (existingInterface.SystemController == newInterface.SystemController)
                         {
-                            if (existingInteface.AutoDiscoverDevices == newInterface.AutoDiscoverDevices)
+                            if (existingInterface.AutoDiscoverDevices == newInterface.AutoDiscoverDevices)
                             {
-                                if (existingInteface.StaticallyDefined == newInterface.StaticallyDefined &&
-                                    existingInteface.SiclInterfaceId == newInterface.SiclInterfaceId &&
-                                    existingInteface.VisaInterfaceId == newInterface.VisaInterfaceId)
+                                if (existingInterface.StaticallyDefined == newInterface.StaticallyDefined &&
+                                    existingInterface.SiclInterfaceId == newInterface.SiclInterfaceId &&
+                                    existingInterface.VisaInterfaceId == newInterface.VisaInterfaceId)
                                 {
-                                    if (newInterface.AtnDelay == 0 || existingInteface.AtnDelay == newInterface.AtnDelay)
+                                    if (newInterface.AtnDelay == 0 || existingInterface.AtnDelay == newInterface.AtnDelay)
                                     {
                                         isChanged = false;
                                     }

@@ -327,11 +327,11 @@ namespace ConnectionExpert.Server.Components.GPIB
                Thread.Sleep(sleepMs);
             }
             sw.Stop();
-            long elapsMsec = sw.ElapsedMilliseconds;
+            long elapsedMsec = sw.ElapsedMilliseconds;
 
             if (sessionId == 0)
             {
-               this.mLogger.LogInformation(string.Format("iopen({0}) returned error {1} after {2} milliseconds (tries={3})", modelInterface.SiclInterfaceId, ioError, elapsMsec, tries));
+               this.mLogger.LogInformation(string.Format("iopen({0}) returned error {1} after {2} milliseconds (tries={3})", modelInterface.SiclInterfaceId, ioError, elapsedMsec, tries));
             }
             else
             {

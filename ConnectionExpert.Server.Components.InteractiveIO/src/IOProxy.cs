@@ -710,7 +710,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                 return;
             }
             // Each ViRead chunk is kept as its own array of exactly the bytes received;
-            // CovertToPrintableString joins them at the end.
+            // ConvertToPrintableString joins them at the end.
             List<byte[]> byteAryList = new List<byte[]>();
             try
             {
@@ -805,7 +805,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                     }
                     optResponse.Result = status;
                     optResponse.Error = String.Empty;
-                    optResponse.Content = CovertToPrintableString(byteAryList);
+                    optResponse.Content = ConvertToPrintableString(byteAryList);
                 }
             }
             catch (Exception exc)
@@ -894,7 +894,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
         /// Joins the reply chunks into one string; any chunk that holds a byte that is not
         /// printable is rewritten first, so each such byte appears as a hex marker.
         /// </summary>
-        private string CovertToPrintableString(List<byte[]> byteAryList)
+        private string ConvertToPrintableString(List<byte[]> byteAryList)
         {
             if (byteAryList == null || byteAryList.Count == 0)
                 return String.Empty;

@@ -551,14 +551,14 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
             mIOProxyManager.RemoveIOProxy(identity);
         }
 
-        private bool IsResultValidate(OperationResponse reponse)
+        private bool IsResultValidate(OperationResponse response)
         {
-            if (reponse == null)
+            if (response == null)
             {
                 return false;
             }
 
-            return reponse.Result >= 0;
+            return response.Result >= 0;
         }
 
         private static void CopyResponse(OperationResponse target, OperationResponse source)

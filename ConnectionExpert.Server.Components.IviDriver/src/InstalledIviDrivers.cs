@@ -145,12 +145,12 @@ namespace ConnectionExpert.Server.Components.IviDriver
                 if (!string.IsNullOrEmpty(driverStandardPath))
                     mDriverPaths.Add(driverStandardPath);
 
-                mIviNetDriverFolder32 = GetIviNetDirverFolder(iviRegistryPath32);
-                mIviNetDriverFolder64 = GetIviNetDirverFolder(iviRegistryPath64);
+                mIviNetDriverFolder32 = GetIviNetDriverFolder(iviRegistryPath32);
+                mIviNetDriverFolder64 = GetIviNetDriverFolder(iviRegistryPath64);
             }
         }
 
-        private string GetIviNetDirverFolder(string registryPath)
+        private string GetIviNetDriverFolder(string registryPath)
         {
             var driverStandardPath = string.Empty;
             using (var key = Registry.LocalMachine.OpenSubKey(registryPath))

@@ -308,10 +308,10 @@ namespace ConnectionExpert.Server.Components.RemoteAsrl
         private ModelDevice[] FindAvailableDevices(ModelInterface modelInterface)
         {
             var availableDevices = new System.Collections.Generic.List<ModelDevice>();
-            var ifrace = modelInterface as ModelInterfaceAsrlRemote;
+            var remoteInterface = modelInterface as ModelInterfaceAsrlRemote;
 
-            if ((ifrace != null) &&
-                (ifrace.DeviceStaticallyDefined)) // presumes a 1-to-1 relationship between an IFace and this device.
+            if ((remoteInterface != null) &&
+                (remoteInterface.DeviceStaticallyDefined)) // presumes a 1-to-1 relationship between an IFace and this device.
             {
                 var newDevice = new ModelDeviceAsrlRemote();
                 newDevice.Parent = modelInterface;
@@ -320,7 +320,7 @@ namespace ConnectionExpert.Server.Components.RemoteAsrl
                 newDevice.SiclAddress = newDevice.BuildSiclAddress();
 
                 // Double check that the device is talkable, if not then mark it that way
-                var modelIF = ifrace.Clone();
+                var modelIF = remoteInterface.Clone();
 
                 VerifyElement(modelIF);
 

@@ -618,7 +618,7 @@ namespace ConnectionExpert.Server.Components.SetupApiServer
                 string manufacturer = dicData[ "AddLocalhostLanDevice_ManufacturerKey" ] as string;
                 string modelNumber = dicData[ "AddLocalhostLanDevice_ModelNumberKey" ] as string;
                 string serialNumber = dicData[ "AddLocalhostLanDevice_SerialNumberKey" ] as string;
-                string firmwareReversion = dicData[ "AddLocalhostLanDevice_FirmwareRevisionKey" ] as string;
+                string firmwareRevision = dicData[ "AddLocalhostLanDevice_FirmwareRevisionKey" ] as string;
 
                 string hislipAddressDefault = "inst";
                 string hislipRemoteNameDefault = "hislip";
@@ -682,12 +682,12 @@ namespace ConnectionExpert.Server.Components.SetupApiServer
                 deviceTcpip.Manufacturer = manufacturer.Trim();
                 deviceTcpip.ModelNumber = modelNumber.Trim();
                 deviceTcpip.SerialNumber = serialNumber.Trim();
-                deviceTcpip.FirmwareRevision = firmwareReversion.Trim();
+                deviceTcpip.FirmwareRevision = firmwareRevision.Trim();
 
                 if ( mInstrumentRepository != null )
                 {
                     ModelDeviceTcpip newElement = null;
-                    var matchedDevice = FindMacthedLanDevice( deviceTcpip );
+                    var matchedDevice = FindMatchedLanDevice( deviceTcpip );
 
                     if ( matchedDevice == null )
                     {
@@ -787,7 +787,7 @@ namespace ConnectionExpert.Server.Components.SetupApiServer
             return config;
         }
 
-        private ModelDeviceTcpip FindMacthedLanDevice( ModelDeviceTcpip element )
+        private ModelDeviceTcpip FindMatchedLanDevice( ModelDeviceTcpip element )
         {
             var matchedDevice = mInstrumentRepository.GetDevices()
                                                      .Where( e => e is ModelDeviceTcpip && IsEquivalentLocalhostLanDevice( e as ModelDeviceTcpip, element ) )

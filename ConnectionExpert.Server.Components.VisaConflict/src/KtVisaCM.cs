@@ -956,20 +956,20 @@ namespace ConnectionExpert.Server.Components.VisaConflict{
                         visaCList_task.Add(VisaCList[0]);
                     }
                     FindDevicesOnAVisaDelegate[] findDevices = new FindDevicesOnAVisaDelegate[visaCList_task.Count];
-                    IAsyncResult[] ayncResults = new IAsyncResult[visaCList_task.Count];
+                    IAsyncResult[] asyncResults = new IAsyncResult[visaCList_task.Count];
                     for (int i = 0; i < visaCList_task.Count; i++)
                     {
                         VisaImplementation item = visaCList_task[i];
                         findDevices[i] = new FindDevicesOnAVisaDelegate(this.FindDevicesOnAVisa);
                         // All scans are started before any is awaited, so they run concurrently.
-                        ayncResults[i] = findDevices[i].BeginInvoke(item, null, null);
+                        asyncResults[i] = findDevices[i].BeginInvoke(item, null, null);
                     }
 
                     for (int i = 0; i < visaCList_task.Count; i++)
                     {
                         // EndInvoke blocks until that scan ends, so results are merged in list
                         // order, not in the order the scans finish.
-                        var findResults = findDevices[i].EndInvoke(ayncResults[i]);
+                        var findResults = findDevices[i].EndInvoke(asyncResults[i]);
                         VisaImplementation visaRecord = visaCList_task[i];
                         foreach (VisaIntfRecord visaIntf in findResults)
                         {
