@@ -15,7 +15,7 @@ namespace ConnectionExpert.Server.Components.Discovery
         public override void Configure(IExtensionBuilder builder)
         {
             var actionRepo = builder.ServiceProvider.GetService<IDiscoveryStageActionRepository>();
-            actionRepo.Register(KnownDiscoveryStages.DiscoveryLocal, () => builder.ServiceProvider.GetDiscoveryEngine().LoalDiscoveryComplete());
+            actionRepo.Register(KnownDiscoveryStages.DiscoveryLocal, () => builder.ServiceProvider.GetDiscoveryEngine().LocalDiscoveryComplete());
             actionRepo.Register(KnownDiscoveryStages.DiscoveryRemote, () => builder.ServiceProvider.GetDiscoveryEngine().RemoteDiscoveryComplete());
         }
 

@@ -342,7 +342,7 @@ namespace ConnectionExpert.Server.Framework
             return engine;
         }
 
-        public static IInstrumentDiscoveryEngine LoalDiscoveryComplete(this IInstrumentDiscoveryEngine engine)
+        public static IInstrumentDiscoveryEngine LocalDiscoveryComplete(this IInstrumentDiscoveryEngine engine)
         {
             engine.Properties[LocalDiscoveryCompleteProperty] = true;
             engine.GetEngineLogger().LogInformation("Local discovery complete.");
