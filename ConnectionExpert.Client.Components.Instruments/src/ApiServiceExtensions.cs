@@ -28,8 +28,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             JsonSerializerSettings settings = new JsonSerializerSettings();
             JsonConverter[] converts = { new DataPackageConverter() };
             settings.Converters = converts;
-            RawSnapshot snapshot = JsonConvert.DeserializeObject<RawSnapshot>(json, settings);
-	        return snapshot;
+	        return JsonConvert.DeserializeObject<RawSnapshot>(json, settings);
 	    }
 
 	    #endregion
@@ -1340,8 +1339,7 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// <returns>The created meta data.</returns>
         public static IMetaDictionary ToModel(this AcknowledgementModel model)
         {
-            IMetaDictionary dictionary = new MetaDictionary();
-            return dictionary;
+            return new MetaDictionary();
         }
 
         /// <summary>

@@ -24,9 +24,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         public string GetCustomProperty(string name)
         {
-            string result = string.Empty;
-            result = mProperties.GetString(CustomKey(name));
-            return result;
+            return mProperties.GetString(CustomKey(name));
         }
 
         public void SetCustomProperty(string name, string value, bool makeDirty = true)

@@ -188,8 +188,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             {
                 // Copies the buffer under the lock and sorts the copy by Timestamp, so later
                 // pushes do not change the returned sequence.
-                IOrderedEnumerable<RawSnapshot> retVal = mSnapshotBuffer.ToList().OrderBy(x => x.Timestamp);
-                return retVal;
+                return mSnapshotBuffer.ToList().OrderBy(x => x.Timestamp);
             }
         }
 

@@ -54,8 +54,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
                 // Invoked inside the lock, so a concurrent instrument Register waits until the
                 // creator returns.
-                string tooltip = createTooltipFunc(instrument);
-                return tooltip;
+                return createTooltipFunc(instrument);
             }
         }
 
@@ -87,8 +86,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                     createTooltipFunc = (instr) => null;
                 }
 
-                string tooltip = createTooltipFunc(intfc);
-                return tooltip;
+                return createTooltipFunc(intfc);
             }
         }
 

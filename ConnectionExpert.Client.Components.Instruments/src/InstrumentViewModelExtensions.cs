@@ -365,7 +365,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
 		private static void NotifyEmptyInterface(this InterfaceViewModel intfc, IServiceProvider serviceProvider)
 		{
-			if (((InstrumentProfileViewModel)intfc).Instruments.Count == 0 && !string.IsNullOrEmpty(intfc.AgentName))
+			if (intfc.Instruments.Count == 0 && !string.IsNullOrEmpty(intfc.AgentName))
 			{
 				var notifySvr = serviceProvider.GetService<IInterfaceListNotifyMessageService>(intfc.AgentName);
 				if (notifySvr != null)
@@ -409,7 +409,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 		private static void SetInterfaceRefreshingStatus(this InterfaceViewModel intfc)
 		{
 			intfc.DisplayStatus = "Refreshing";
-			((InstrumentProfileViewModel)intfc).Instruments.ForEach(instrument =>
+			intfc.Instruments.ForEach(instrument =>
 			{
 				SetRefreshingStatus(instrument);
 			});
@@ -448,7 +448,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
 		private static void UpdateStatus(this InterfaceViewModel intfc)
 		{
-			((InstrumentProfileViewModel)intfc).Instruments.ForEach(instrument =>
+			intfc.Instruments.ForEach(instrument =>
 			{
 				instrument.UpdateStatus();
 			});
@@ -934,8 +934,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
 						var userAgree = false;
 						WebUiPopupViewModel m = new WebUiPopupViewModel(cert.ToString());
-						string title = resourceProvider.GetString("LabelWebUI");
-						string msg = title;
+						string msg = resourceProvider.GetString("LabelWebUI");
 						string yesText = resourceProvider.GetString("LabelYes");
 						string noText = resourceProvider.GetString("LabelNo");
 						Action<DialogCompletedEventArgs> onCompleted = (DialogCompletedEventArgs e) =>

@@ -43,8 +43,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             var datacontext = AssociatedObject.DataContext?.As<InterfaceViewModel>();
             if (datacontext != null)
             {
-                var vm = datacontext;
-                vm.IsSelected = true;
+                datacontext.IsSelected = true;
             }
         }
 
