@@ -120,7 +120,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             IsSystemController = NiGpibModel.SystemController;
 
             // generate available primary address
-            Enumerable.Range(0, 31).ForEach(x => AvailableGpibPrimaryAddresses.Add(x));
+            Enumerable.Range(InstrumentConsts.MinGpibAddressRange, InstrumentConsts.MaxGpibAddressCount).ForEach(x => AvailableGpibPrimaryAddresses.Add(x));
 
             // remove always used ones
             if (NiGpibModel.UsedAddressesOnThisInterface != null)
@@ -135,16 +135,16 @@ namespace ConnectionExpert.Client.Components.Instruments
             var usedIds = await ApiService.GetAllUsedInterfaceIdsAsync();
 
             // load VISA interface ids
-            GenerateAvailableInterfaceList("GPIB", 0, 300, usedIds.VisaIds, VisaInterfaceId).ForEach(x => AvailableVisaIds.Add(x));
+            GenerateAvailableInterfaceList("GPIB", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, usedIds.VisaIds, VisaInterfaceId).ForEach(x => AvailableVisaIds.Add(x));
 
             // load ICIL interface ids
-            GenerateAvailableInterfaceList("gpib", 0, 300, usedIds.SiclIds, SiclInterfaceId).ForEach(x => AvailableSiclIds.Add(x));
+            GenerateAvailableInterfaceList("gpib", InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, usedIds.SiclIds, SiclInterfaceId).ForEach(x => AvailableSiclIds.Add(x));
 
             // get available logical units
             var usedLus = await ApiService.GetUsedLusAsync();
 
             // generate list
-            GenerateAvailableLuList(1, 300, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
+            GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
 
             GenerateHeader();
         }

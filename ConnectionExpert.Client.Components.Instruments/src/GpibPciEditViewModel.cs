@@ -298,7 +298,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
             
             // generate available primary address
-            Enumerable.Range(0, 31).ForEach(x => AvailableGpibPrimaryAddresses.Add(x));
+            Enumerable.Range(InstrumentConsts.MinGpibAddressRange, InstrumentConsts.MaxGpibAddressCount).ForEach(x => AvailableGpibPrimaryAddresses.Add(x));
 
             // remove unavailble ones
             if (GpibModel.UsedAddressesOnThisInterface != null)
@@ -314,15 +314,15 @@ namespace ConnectionExpert.Client.Components.Instruments
             var usedIds = await ApiService.GetAllUsedInterfaceIdsAsync();
 
             // load VISA interface ids
-            GenerateAvailableInterfaceList("GPIB", 0, 300, usedIds.VisaIds, VisaInterfaceId).ForEach(x => AvailableVisaIds.Add(x));
+            GenerateAvailableInterfaceList("GPIB", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, usedIds.VisaIds, VisaInterfaceId).ForEach(x => AvailableVisaIds.Add(x));
 
-            GenerateAvailableInterfaceList("gpib", 0, 300, usedIds.SiclIds, SiclInterfaceId).ForEach(x => AvailableSiclIds.Add(x));
+            GenerateAvailableInterfaceList("gpib", InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, usedIds.SiclIds, SiclInterfaceId).ForEach(x => AvailableSiclIds.Add(x));
 
             // get available logical units
             var usedLus = await ApiService.GetUsedLusAsync();
 
             // generate list
-            GenerateAvailableLuList(1, 300, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
+            GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
 
             // load up 488 view model
             await Option488ViewModel.Initialize(this);

@@ -178,7 +178,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             // Available interfaces = All interfaces - interfaces already being used.
             //
             var usedVisaIds = await ApiService.GetAllUsedInterfaceIdsAsync();
-            GenerateAvailableInterfaceList("GPIB-VXI", 0, 300, usedVisaIds.VisaIds, VisaInterfaceId)
+            GenerateAvailableInterfaceList("GPIB-VXI", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, usedVisaIds.VisaIds, VisaInterfaceId)
                 .ForEach(x =>
                 {
                     AvailableVisaIds.Add(x);

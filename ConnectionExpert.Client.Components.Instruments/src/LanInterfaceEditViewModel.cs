@@ -419,12 +419,12 @@ namespace ConnectionExpert.Client.Components.Instruments
                 this.AvailableVisaIds.Add(visa);
             });
 
-            GenerateAvailableInterfaceList(SiclInterfaceFilter, 0, 300, GenerateSiclUsedList(allIds), this.InterfaceModel.SiclAddress).ForEach(sicl =>
+            GenerateAvailableInterfaceList(SiclInterfaceFilter, InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, GenerateSiclUsedList(allIds), this.InterfaceModel.SiclAddress).ForEach(sicl =>
             {
                 this.AvailableSiclIds.Add(sicl);
             });
 
-            GenerateAvailableLuList(1, 300, new[] { this.InterfaceModel.LU }.ToList(), this.InterfaceModel.LU).ForEach(lu =>
+            GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, new[] { this.InterfaceModel.LU }.ToList(), this.InterfaceModel.LU).ForEach(lu =>
             {
                 this.AvailableLus.Add(lu);
             });

@@ -97,9 +97,9 @@ namespace ConnectionExpert.Client.Components.Instruments
             allIds.Filter("GPIB");
             var usedLus = await ApiService.GetUsedLusAsync();
 
-            GenerateAvailableInterfaceList("GPIB", 0, 300, allIds.VisaIds, this.VisaInterfaceId).ForEach(x => base.AvailableVisaIds.Add(x));
-            GenerateAvailableInterfaceList("gpib", 0, 300, allIds.SiclIds, this.SiclInterfaceId).ForEach(x => base.AvailableSiclIds.Add(x));
-            GenerateAvailableLuList(1, 300, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
+            GenerateAvailableInterfaceList("GPIB", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, allIds.VisaIds, this.VisaInterfaceId).ForEach(x => base.AvailableVisaIds.Add(x));
+            GenerateAvailableInterfaceList("gpib", InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, allIds.SiclIds, this.SiclInterfaceId).ForEach(x => base.AvailableSiclIds.Add(x));
+            GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
             allIds.Filter("TCPIP").VisaIds.ForEach(x => this.AvailableTcpipIds.Add(x));
             if (string.IsNullOrEmpty(this.TcpipInterfaceId))
             {

@@ -77,7 +77,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             await base.LoadContent();
             AutoIdentify = SerialModel.DeviceAutoIdentify;
             var allIds = await ApiService.GetAllUsedInterfaceIdsAsync();
-            GenerateAvailableInterfaceList("ASRL", 0, 300, allIds.VisaIds, this.VisaInterfaceId).ForEach(x => base.AvailableVisaIds.Add(x));            
+            GenerateAvailableInterfaceList("ASRL", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, allIds.VisaIds, this.VisaInterfaceId).ForEach(x => base.AvailableVisaIds.Add(x));            
             allIds.Filter("TCPIP").VisaIds.ForEach(x => this.AvailableTcpipIds.Add(x));
             if (string.IsNullOrEmpty(this.TcpipInterfaceId))
             {

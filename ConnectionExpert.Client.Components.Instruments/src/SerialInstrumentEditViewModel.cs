@@ -233,17 +233,17 @@ namespace ConnectionExpert.Client.Components.Instruments
                 var srModel = await this.ApiService.GetAllUsedInterfaceIdsAsync();
 
                 CollectionExtensions.ForEach(
-                    GenerateAvailableInterfaceList("ASRL", 0, 300, srModel.VisaIds, this.VisaInterfaceId),
+                    GenerateAvailableInterfaceList("ASRL", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, srModel.VisaIds, this.VisaInterfaceId),
                     x => this.AvailableVisaIds.Add(x));
                 CollectionExtensions.ForEach(
-                    GenerateAvailableInterfaceList("COM", 0, 300, srModel.SiclIds, this.SiclInterfaceId),
+                    GenerateAvailableInterfaceList("COM", InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, srModel.SiclIds, this.SiclInterfaceId),
                     x => this.AvailableSiclIds.Add(x));
             }
             {
                 IEnumerable<int> luIds = await this.ApiService.GetUsedLusAsync();
 
                 CollectionExtensions.ForEach(
-                    this.GenerateAvailableLuList(1, 300, luIds, this.LogicalUnit),
+                    this.GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, luIds, this.LogicalUnit),
                     x => this.AvailableLus.Add(x));
             }
 

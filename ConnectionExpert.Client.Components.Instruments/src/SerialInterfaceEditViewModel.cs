@@ -306,17 +306,17 @@ namespace ConnectionExpert.Client.Components.Instruments
 			Parity = RawAsrlInterface.Parity ?? string.Empty;
 			SRQ = RawAsrlInterface.SRQ ?? string.Empty;
 			Description = RawAsrlInterface.Description ?? string.Empty;
-			IEnumerable<string> visaIds = GenerateAvailableInterfaceList("ASRL", 0, 300, allIds.VisaIds, VisaInterfaceId);
+			IEnumerable<string> visaIds = GenerateAvailableInterfaceList("ASRL", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, allIds.VisaIds, VisaInterfaceId);
 			visaIds.ForEach(delegate(string x)
 			{
 				AvailableVisaIds.Add(x);
 			});
-			IEnumerable<string> siclIds = GenerateAvailableInterfaceList("COM", 0, 300, allIds.SiclIds, SiclInterfaceId);
+			IEnumerable<string> siclIds = GenerateAvailableInterfaceList("COM", InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, allIds.SiclIds, SiclInterfaceId);
 			siclIds.ForEach(delegate(string x)
 			{
 				AvailableSiclIds.Add(x);
 			});
-			IEnumerable<int> logicalUnits = GenerateAvailableLuList(1, 300, usedLus, LogicalUnit);
+			IEnumerable<int> logicalUnits = GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, usedLus, LogicalUnit);
 			logicalUnits.ForEach(delegate(int x)
 			{
 				AvailableLus.Add(x);

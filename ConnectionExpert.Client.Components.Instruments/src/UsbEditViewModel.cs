@@ -66,7 +66,7 @@ namespace ConnectionExpert.Client.Components.Instruments
             GenerateAvailableInterfaceList("USB", 0, 255, allIds.VisaIds, VisaInterfaceId).ForEach(x => AvailableVisaIds.Add(x));
             GenerateAvailableInterfaceList("usb", 0, 255, allIds.SiclIds, SiclInterfaceId).ForEach(x => AvailableSiclIds.Add(x));
 
-            GenerateAvailableLuList(1, 300, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
+            GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, usedLus, LogicalUnit).ForEach(x => AvailableLus.Add(x));
 
             if (!InViewMode)
             {

@@ -351,20 +351,20 @@ namespace ConnectionExpert.Client.Components.Instruments
 
          var usedIds = await ApiService.GetAllUsedInterfaceIdsAsync();
 
-         GenerateAvailableInterfaceList("VXI", 0, 300, usedIds.VisaIds, VisaInterfaceId).ForEach(x =>
+         GenerateAvailableInterfaceList("VXI", InstrumentConsts.MinVisaIDRange, InstrumentConsts.MaxVisaIDCount, usedIds.VisaIds, VisaInterfaceId).ForEach(x =>
          {
             AvailableVisaIds.Add(x);
          });
 
 
-         GenerateAvailableInterfaceList("vxi", 0, 300, usedIds.SiclIds, SiclInterfaceId).ForEach(x =>
+         GenerateAvailableInterfaceList("vxi", InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, usedIds.SiclIds, SiclInterfaceId).ForEach(x =>
          {
             AvailableSiclIds.Add(x);
          });
 
          var usedLus = await ApiService.GetUsedLusAsync();
 
-         GenerateAvailableLuList(1, 300, usedLus, LogicalUnit).ForEach(x =>
+         GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, usedLus, LogicalUnit).ForEach(x =>
          {
             AvailableLus.Add(x);
          });
