@@ -275,7 +275,7 @@ namespace ConnectionExpert.Client.Components.Chassis
             // loaded, the list is 2, 3, 4, 6 and so on up to 255.
             var existChassisNumber = mChassisManager.Chassises.Where(x => x.ChassisNumber != RawModel.ChassisNumber)
                 .Select(x => x.ChassisNumber);
-            Enumerable.Range(1, 255).Except(existChassisNumber)
+            Enumerable.Range(ChassisConstants.MinChassisRange, ChassisConstants.MaxChassisCount).Except(existChassisNumber)
                 .ForEach(x => AvailableChassis.Add(x));
 
             // Setting the desired number raises IsDirty through its setter, so IsDirty is reset
@@ -306,7 +306,7 @@ namespace ConnectionExpert.Client.Components.Chassis
             // Nothing is sent when no chassis is loaded, when the number is unchanged or when it
             // lies outside 1 to 255. IsDirty stays cleared in that case.
             if (RawModel == null || (DesiredChassisNumber == ChassisNumber)
-                || (DesiredChassisNumber < 1) || DesiredChassisNumber > 255)
+                || (DesiredChassisNumber < ChassisConstants.MinChassisRange) || DesiredChassisNumber > ChassisConstants.MaxChassisCount)
             {
                 return;
             }
