@@ -250,7 +250,7 @@ namespace ConnectionExpert.Server.Components.GpibPci
                 remoteClient.SetUseKeysightVisa(true);
                 int siclDeviceSession = 0;
                 siclDeviceSession = remoteClient.SiclOpen(interfaceInModel.SiclInterfaceId);
-                if (siclDeviceSession != (int)IOConstants.VI_ERROR_RSRC_NFOUND)
+                if (siclDeviceSession != IOConstants.VI_ERROR_RSRC_NFOUND)
                 {
                     remoteClient.SiclItimeout(siclDeviceSession, 2000);
 
@@ -263,8 +263,8 @@ namespace ConnectionExpert.Server.Components.GpibPci
                             sysInfo[0] = i;
                             sysInfo[1] = k;
 
-                            siclStatus = remoteClient.SiclIcmd(siclDeviceSession, (int)SICLConstants.I_ASYNC_GAS_SYSPRESENT, ref sysInfo);
-                            if (siclStatus == (int)(SICLConstants.I_CMPL_SUCCESS))
+                            siclStatus = remoteClient.SiclIcmd(siclDeviceSession, SICLConstants.I_ASYNC_GAS_SYSPRESENT, ref sysInfo);
+                            if (siclStatus == SICLConstants.I_CMPL_SUCCESS)
                             {
                                 systemSessionCount += sysInfo[0];
                                 if (i == 0 && k == -1)

@@ -1144,16 +1144,16 @@ namespace ConnectionExpert.Server.Components.GpibPci
                     //
                     status = iorc.ViOpenDefaultRM(out session);
 
-                    if (status >= (int)VisaConstants.VI_SUCCESS)
+                    if (status >= VisaConstants.VI_SUCCESS)
                     {
                         int device;
 
-                        status = iorc.ViOpen(session, visaAddress, (int)VisaConstants.VI_NULL, 0, out device);
+                        status = iorc.ViOpen(session, visaAddress, VisaConstants.VI_NULL, 0, out device);
 
-                        if (status >= (int)VisaConstants.VI_SUCCESS)
+                        if (status >= VisaConstants.VI_SUCCESS)
                         {
                             // Set the I/O timeout to something sane.
-                            iorc.ViSetAttribute(device, (int)VisaConstants.VI_ATTR_TMO_VALUE, 2000);
+                            iorc.ViSetAttribute(device, VisaConstants.VI_ATTR_TMO_VALUE, 2000);
 
                             try
                             {

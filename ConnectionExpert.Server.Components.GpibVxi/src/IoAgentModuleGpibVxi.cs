@@ -315,7 +315,7 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                         }
                         else
                         {
-                            baseInterface.SetProperty("AtnDelay", (int)0);
+                            baseInterface.SetProperty("AtnDelay", 0);
                         }
                         mEngine.Verify(baseInterface);
                     }
@@ -844,7 +844,7 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                         status = remoteClient.ViOpen( defaultRM1, visaAddress, 0, 0, out vi1 );
                         if (status >= VisaConstants.VI_SUCCESS)
                         {
-                            remoteClient.ViSetAttribute(vi1, VisaConstants.VI_ATTR_TMO_VALUE, (int)2000);
+                            remoteClient.ViSetAttribute(vi1, VisaConstants.VI_ATTR_TMO_VALUE, 2000);
                             deviceData.ReadAndParseIdnStringData( remoteClient, 
                                                                   vi1, visaAddress, false, 0, null);
                             remoteClient.ViClose(vi1);

@@ -340,9 +340,9 @@ namespace ConnectionExpert.Server.Components.NI488
 								}
 								else
 								{
-									int addressOffset = (int)findBuffer[3];
-									int primaryAddress = (int)findBuffer[addressOffset];
-									int secondaryAddress = (int)findBuffer[addressOffset + 1];
+									int addressOffset = findBuffer[3];
+									int primaryAddress = findBuffer[addressOffset];
+									int secondaryAddress = findBuffer[addressOffset + 1];
 									if (secondaryAddress >= 255)
 									{
 										secondaryAddress = -1;

@@ -681,7 +681,7 @@ namespace ConnectionExpert.Server.Components.NI488
                     if (status >= 0)
                     {
                         int instr;
-                        status = clnt.ViOpen(sesn, logicalName, (int)VisaConstants.VI_NO_LOCK, 0, out instr);
+                        status = clnt.ViOpen(sesn, logicalName, VisaConstants.VI_NO_LOCK, 0, out instr);
                         if (status >= 0)
                         {
                             clnt.ViSetAttribute(instr, VisaConstants.VI_ATTR_TMO_VALUE, 2000);
@@ -696,10 +696,10 @@ namespace ConnectionExpert.Server.Components.NI488
                                 ModelInterfaceGpibNi488 pI = (ModelInterfaceGpibNi488)specificDevice.Parent;
 
                                 var intfRsrc = $"{pI.VisaName}::INTFC";
-                                status = clnt.ViOpen(sesn, intfRsrc, (int)VisaConstants.VI_NO_LOCK, 0, out instrIntfRsrc);
+                                status = clnt.ViOpen(sesn, intfRsrc, VisaConstants.VI_NO_LOCK, 0, out instrIntfRsrc);
                                 if (status >= 0)
                                 {
-                                    status = clnt.ViLock(instrIntfRsrc, (int)VisaConstants.VI_SHARED_LOCK, 5000, string.Empty, ref intfKey);
+                                    status = clnt.ViLock(instrIntfRsrc, VisaConstants.VI_SHARED_LOCK, 5000, string.Empty, ref intfKey);
                                     if (status >= 0)
                                     {
                                         locked = true;
