@@ -1069,8 +1069,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
             // milliseconds, and the VISA status is returned to the caller.
             if (this.mVi > 0)
             {
-                int pname = VisaFunctionCodes.VI_ATTR_TMO_VALUE;
-                return this.mIORemoteClient.ViSetAttribute(this.mVi, pname, timeout);
+                return this.mIORemoteClient.ViSetAttribute(this.mVi, VisaFunctionCodes.VI_ATTR_TMO_VALUE, timeout);
             }
             return (int)VisaStatusCodes.NOT_CONNECTED;
         }

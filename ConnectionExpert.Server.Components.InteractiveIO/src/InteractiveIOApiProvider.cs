@@ -197,8 +197,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
                 if (request != null)
                 {
                     string identity = string.IsNullOrEmpty(request.Identity) ? GenerateNewHashToken() : request.Identity;
-                    string deviceAddress = request.DeviceAddress;
-                    DoOpenConnection(response, identity, deviceAddress, request.Timeout);
+                    DoOpenConnection(response, identity, request.DeviceAddress, request.Timeout);
                 }
             }
             catch (Exception ex)
@@ -292,8 +291,7 @@ namespace ConnectionExpert.Server.Components.InteractiveIO
 
                 if (!string.IsNullOrEmpty(identity))
                 {
-                    string command = request.Command;
-                    DoSendAndRead(response, identity, command);
+                    DoSendAndRead(response, identity, request.Command);
                 }
             }
             catch (Exception ex)

@@ -357,8 +357,7 @@ namespace ConnectionExpert.Server.Components.RemoteIoServer
         }
       }
 
-      var newInterface = ReconstituteInterface(intfDataRecord);
-      return newInterface;
+      return ReconstituteInterface(intfDataRecord);
     }
     #endregion IManualAdd
 
