@@ -24,8 +24,7 @@ namespace Agilent.CustomIoAgentTranslation
 
             if (agent is ICustomManuallyAdd)
             {
-                ICustomManuallyAdd mAdd = (agent) as ICustomManuallyAdd;
-                _originManuallyAdd = mAdd;
+                _originManuallyAdd = agent as ICustomManuallyAdd;
             }            
         }
 
@@ -70,8 +69,7 @@ namespace Agilent.CustomIoAgentTranslation
 
         public void InitializeModelAccess(Kt.ICustomRestrictedModelAccess modelAccess)
         {
-            MappingCustomRestrictedModelAccess m = new MappingCustomRestrictedModelAccess(modelAccess);
-            _originAgent.InitializeModelAccess(m);
+            _originAgent.InitializeModelAccess(new MappingCustomRestrictedModelAccess(modelAccess));
         }
 
         #region ICustomManuallyAdd
