@@ -1137,7 +1137,7 @@ namespace ConnectionExpert.Server.Components.GpibPci
                     //
                     iorc.SetUseKeysightVisa(true);
 
-                    int status = -1073807298;
+                    int status = VisaConstants.VI_ERROR_IO;
                     int session;
 
                     // This will fail here if the requested interface adapter is not installed.

@@ -834,7 +834,7 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                     // is not installed then the client will not be available
                     remoteClient.SetUseKeysightVisa( true );
 
-                    int status = -1073807298;
+                    int status = VisaConstants.VI_ERROR_IO;
 
                     int defaultRM1;
                     status = remoteClient.ViOpenDefaultRM(out defaultRM1);

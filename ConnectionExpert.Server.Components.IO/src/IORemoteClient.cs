@@ -948,7 +948,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViOpenDefaultRM(out int session)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             session = 0;
 
             int maxTries = 3;
@@ -1017,7 +1017,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViOpen(int sesn, string viDesc, int mode, int timeout, out int vi)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             vi = 0;
             try
             {
@@ -1039,7 +1039,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViClose(int vi)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViClose(vi);
@@ -1059,7 +1059,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public int ViFlush(int vi, short mask)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViFlush(vi, mask);
@@ -1080,7 +1080,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public int ViReadSTB(int vi, ref short status)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViReadSTB(vi, out status);
@@ -1101,7 +1101,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViClear(int vi)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViClear(vi);
@@ -1123,7 +1123,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViLock(int vi, int lockType, int timeout, string requestedKey, ref System.Text.StringBuilder accessKey)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViLock(vi, lockType, timeout, requestedKey, out accessKey);
@@ -1143,7 +1143,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViUnlock(int vi)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViUnlock(vi);
@@ -1165,7 +1165,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViFindRsrc(int sesn, string expr, out int vi, out int retCount, ref System.Text.StringBuilder desc)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             vi = 0;
             retCount = 0;
             try
@@ -1188,7 +1188,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViFindNext(int vi, ref System.Text.StringBuilder desc)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViFindNext(vi, ref desc);
@@ -1210,7 +1210,7 @@ namespace ConnectionExpert.Server.Components.IO
         public virtual int ViParseRsrcEx(int sesn, string desc, ref short intfType, ref short intfNum, 
             ref System.Text.StringBuilder rsrcClass, ref System.Text.StringBuilder expandedUnaliasedName, ref System.Text.StringBuilder aliasIfExists)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViParseRsrcEx(sesn, desc, ref intfType, ref intfNum, ref rsrcClass, ref expandedUnaliasedName, ref aliasIfExists);
@@ -1231,7 +1231,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViGetAttribute(int vi, int attrName, out byte attrValue)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             attrValue = 0;
             try
             {
@@ -1249,7 +1249,7 @@ namespace ConnectionExpert.Server.Components.IO
 
         public virtual int ViGetAttribute(int vi, int attrName, out short attrValue)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             attrValue = 0;
             try
             {
@@ -1267,7 +1267,7 @@ namespace ConnectionExpert.Server.Components.IO
 
         public virtual int ViGetAttribute(int vi, int attrName, out int attrValue)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             attrValue = 0;
             try
             {
@@ -1289,7 +1289,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViGetAttribute(int vi, int attrName, ref System.Text.StringBuilder attrValue)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViGetAttribute(vi, attrName, ref attrValue);
@@ -1310,7 +1310,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViSetAttribute(int vi, int attrName, byte attrValue)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViSetAttribute(vi, attrName, attrValue);
@@ -1327,7 +1327,7 @@ namespace ConnectionExpert.Server.Components.IO
 
         public virtual int ViSetAttribute(int vi, int attrName, short attrValue)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViSetAttribute(vi, attrName, attrValue);
@@ -1343,7 +1343,7 @@ namespace ConnectionExpert.Server.Components.IO
         }
         public virtual int ViSetAttribute(int vi, int attrName, int attrValue)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViSetAttribute(vi, attrName, attrValue);
@@ -1362,7 +1362,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViGpibControlREN(int vi, short mode)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViGpibControlREN(vi, mode);
@@ -1383,7 +1383,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViRead(int vi, ref byte[] buffer, int count, out int retCount)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             retCount = 0;
             try
             {
@@ -1404,7 +1404,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViRead(int vi, out string asciiResults, int maxCount)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             asciiResults = string.Empty;
             try
             {
@@ -1425,7 +1425,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViWrite(int vi, byte[] buffer, int count, out int retCount)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             retCount = 0;
             try
             {
@@ -1446,7 +1446,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViPrintf(int vi, string writeFmt)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViPrintf(vi, writeFmt);
@@ -1466,7 +1466,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int ViStatusDesc(int vi, int status, ref System.Text.StringBuilder desc)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.ViStatusDesc(vi, status, ref desc);
@@ -1489,7 +1489,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_Initialize()
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_Initialize();
@@ -1510,7 +1510,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_Close()
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_Close();
@@ -1530,7 +1530,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_SetStoreConflictsOnly(short storeConflicts)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_SetStoreConflictsOnly(storeConflicts);
@@ -1550,7 +1550,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_GetStoreConflictsOnly(out short conflictSetting)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             conflictSetting = 0;
             try
             {
@@ -1571,7 +1571,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_GetConflictTableFilename(ref System.Text.StringBuilder filename)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_GetConflictTableFilename(ref filename);
@@ -1592,7 +1592,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_GetResourceCount(out int numberRsrcs)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             numberRsrcs = 0;
             try
             {
@@ -1613,7 +1613,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_ClearResourceHandlersFromTable()
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_ClearResourceHandlersFromTable();
@@ -1634,7 +1634,7 @@ namespace ConnectionExpert.Server.Components.IO
         public virtual int VISACM_CreateHandler(short interfaceType, short interfaceNumber, string sessionType,
             string guid_SRM, short conflictHandlerType, string comments)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_CreateHandler(interfaceType, interfaceNumber, sessionType,
@@ -1655,7 +1655,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_DeleteHandler(short interfaceType, short interfaceNumber, string sessionType, string guid_SRM)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_DeleteHandler(interfaceType, interfaceNumber, sessionType, guid_SRM);
@@ -1675,7 +1675,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_DeleteHandlerByGUID(string guid_SRM)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_DeleteHandlerByGUID(guid_SRM);
@@ -1695,7 +1695,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_DeleteResourceByIndex(int resourceIndex)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_DeleteResourceByIndex(resourceIndex);
@@ -1717,7 +1717,7 @@ namespace ConnectionExpert.Server.Components.IO
         public virtual int VISACM_FindChosenHandler(short interfaceType, short interfaceNumber, string sessionType,
             ref System.Text.StringBuilder guid_SRM, out short conflictHandlerType)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             conflictHandlerType = 0;
             try
             {
@@ -1741,7 +1741,7 @@ namespace ConnectionExpert.Server.Components.IO
         public virtual int VISACM_QueryResource(int resourceIndex, out short interfaceType, out short interfaceNumber,
             ref System.Text.StringBuilder sessionType, out short numHandlers)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             interfaceType = 0;
             interfaceNumber = 0;
             numHandlers = 0;
@@ -1767,7 +1767,7 @@ namespace ConnectionExpert.Server.Components.IO
         public virtual int VISACM_QueryResourceHandler(int resourceIndex, int handlerIndex,
             ref System.Text.StringBuilder guid_SRM, out short conflictHandlerType, ref System.Text.StringBuilder comments)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             conflictHandlerType = 0;
             try
             {
@@ -1789,7 +1789,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_GetVisaPreferred(ref System.Text.StringBuilder guid_SRM)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_GetVisaPreferred(ref guid_SRM);
@@ -1809,7 +1809,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_SetVisaPreferred(string guid_SRM)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_SetVisaPreferred(guid_SRM);
@@ -1829,7 +1829,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_GetInstalledVisaCount(out int numberOfVisas)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             numberOfVisas = 0;
             try
             {
@@ -1852,7 +1852,7 @@ namespace ConnectionExpert.Server.Components.IO
         public virtual int VISACM_GetInstalledVisa(int index, out short vendorID,
            ref System.Text.StringBuilder guid_SRM, ref System.Text.StringBuilder visaPathLocation, ref System.Text.StringBuilder visaFriendlyName, ref System.Text.StringBuilder comments)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             vendorID = 0;
             try
             {
@@ -1874,7 +1874,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_GetVisaEnabled(string guid_SRM, out short enabled)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             enabled = 0;
             try
             {
@@ -1895,7 +1895,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_SetVisaEnabled(string guid_SRM, short enabled)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_SetVisaEnabled(guid_SRM, enabled);
@@ -1916,7 +1916,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_FlushConflictFile(short behavior, out short fileOnDiskWasNewer)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             fileOnDiskWasNewer = 0;
             try
             {
@@ -1937,7 +1937,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_GetIsDirty(out short isDirty)
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             isDirty = 0;
             try
             {
@@ -1958,7 +1958,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_ReloadFile()
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_ReloadFile();
@@ -1979,7 +1979,7 @@ namespace ConnectionExpert.Server.Components.IO
         /// </summary>
         public virtual int VISACM_ClearEntireTable()
         {
-            int result = -1073807360;
+            int result = VisaConstants.VI_ERROR_SYSTEM_ERROR;
             try
             {
                 result = RemoteLibraryObject.VISACM_ClearEntireTable();

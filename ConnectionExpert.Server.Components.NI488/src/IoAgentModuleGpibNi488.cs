@@ -663,7 +663,7 @@ namespace ConnectionExpert.Server.Components.NI488
         {
             string functionName = "Ni488.GetDeviceAttributes";
 
-            int status = unchecked((int)0xBFFF003E);
+            int status = VisaConstants.VI_ERROR_IO;
 
             string logicalName = specificDevice.VisaName;
 

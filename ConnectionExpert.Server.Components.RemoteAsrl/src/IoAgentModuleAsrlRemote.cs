@@ -577,7 +577,7 @@ namespace ConnectionExpert.Server.Components.RemoteAsrl
                 if (rio != null)
                 {
                     rio.SetUseKeysightVisa(true);
-                    var status = -1073807298;
+                    var status = VisaConstants.VI_ERROR_IO;
                     int rmSession;
 
                     // Open defalt session to use viOpen, etc. on

@@ -779,7 +779,7 @@ namespace ConnectionExpert.Server.Components.RemoteGpib
                     // The regular VISA address is opened as is; suffixes such as the 0x1 in
                     // GPIB2::1112::5025::0x1::INSTR are not needed by VISA.
                     ioLib.SetUseKeysightVisa(true);
-                    int status = -1073807298;
+                    int status = ConnectionExpert.Native.VisaConstants.VI_ERROR_IO;
                     int rmSession;
                     status = ioLib.ViOpenDefaultRM(out rmSession);
                     if (status >= ConnectionExpert.Native.VisaConstants.VI_SUCCESS)

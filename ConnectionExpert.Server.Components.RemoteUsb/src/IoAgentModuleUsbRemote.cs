@@ -622,7 +622,7 @@ namespace ConnectionExpert.Server.Components.RemoteUsb
                 {
                     instrIo.SetUseKeysightVisa(true);
 
-                    int status = -1073807298;
+                    int status = Native.VisaConstants.VI_ERROR_IO;
                     int vRm;
                     status = instrIo.ViOpenDefaultRM(out vRm);
                     try

@@ -600,7 +600,7 @@ namespace ConnectionExpert.ServerComponents.Usb
                     IVisaIo visaIo = remoteClient;
                     visaIo.SetUseKeysightVisa(true);
 
-                    int status = -1073807298;
+                    int status = VisaConstants.VI_ERROR_IO;
                     status = visaIo.ViOpenDefaultRM(out rm);
                     rmOpen = status >= 0;
                     if (status >= 0)
@@ -609,7 +609,7 @@ namespace ConnectionExpert.ServerComponents.Usb
                         if (status >= 0)
                         {
                             viOpen = true;
-                            visaIo.ViSetAttribute(vi, 1073676314, 5000); // VI_ATTR_TMO_VALUE, 5 seconds
+                            visaIo.ViSetAttribute(vi, VisaConstants.VI_ATTR_TMO_VALUE, 5000); // 5 seconds
                             deviceData.ReadAndParseIdnStringData(remoteClient, vi, visaAddress, false, 0, null);
                             StringBuilder builder = new StringBuilder(256);
                             if (string.IsNullOrEmpty(deviceData.Manufacturer))
