@@ -455,7 +455,7 @@ namespace ConnectionExpert.Server.Components.GpibPci {
                     var buffer = new int[2]; // device addresses are 32-bits wide
                     buffer[0] = modelDevice.PrimaryAddress;
                     buffer[1] = modelDevice.SecondaryAddress;
-                    iResult = sicl.SiclIcmd(id, 41, ref buffer);
+                    iResult = sicl.SiclIcmd(id, SICLConstants.I_ASYNC_GAS_SYSPRESENT, ref buffer);
                     if (iResult == 0 && buffer[0] != 0) {
                         openSessionCount = buffer[0];
                     } else {

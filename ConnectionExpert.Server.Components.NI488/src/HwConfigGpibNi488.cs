@@ -434,7 +434,7 @@ namespace ConnectionExpert.Server.Components.NI488
 		}
 		private void AddParamsEntry(NonconfigData dataManager)
 		{
-			dataManager.AddTulipParam(this.TulipDriverName, "LU,Name,Interface,NotUsed,BusAddress,BoardNumber,SystemController,StartWithRENTrue,IopenTimeout,IrqLoopDelay,IcloseDelay");
+			dataManager.AddTulipParam(this.TulipDriverName, HwConfigGpibNi488._tulipDriverParams);
 		}
 		private void AddTulipAliasEntry(NonconfigData dataManager)
 		{
