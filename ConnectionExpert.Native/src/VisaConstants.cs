@@ -14,7 +14,7 @@ namespace ConnectionExpert.Native
         public const int VI_NULL = 0;
         public const int VI_NO_LOCK = 0;
         public const int VI_EXCLUSIVE_LOCK = 1;
-        public const int VI_SHARED_LOCK = 4;
+        public const int VI_SHARED_LOCK = 2;
         public const int VI_FIND_BUFLEN = 256;
         public const int VI_ATTR_TMO_VALUE = 0x3FFF001A;
         public const int VI_ATTR_TCPIP_ADDR = unchecked((int)0xBFFF0195);
