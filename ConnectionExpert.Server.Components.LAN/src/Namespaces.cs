@@ -1,4 +1,4 @@
-// Added: a namespace that AutoDiscoveryChangeListener and HwConfigTcpip import but take no type from. A namespace
+// A namespace that AutoDiscoveryChangeListener and HwConfigTcpip import but take no type from. A namespace
 // exists in an assembly only through a type, so it holds one empty internal class.
 namespace Connectivity.Visa
 {
