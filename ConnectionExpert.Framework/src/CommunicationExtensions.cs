@@ -79,24 +79,24 @@ namespace ConnectionExpert.Framework
         }
 
         public static void Send(this ICommunicationClient client, string method, object data,
-            Action<object> successHandler, Action<object> errorHander, int timeout)
+            Action<object> successHandler, Action<object> errorHandler, int timeout)
         {
             var request = new CommunicationRequest();
             request.Method = method;
             request.Body.Data = data;
             request.SuccessHandler = successHandler;
-            request.ErrorHandler = errorHander;
+            request.ErrorHandler = errorHandler;
             client.Send(request, timeout);
         }
 
         public static async void SendAsync(this ICommunicationClient client, string method, object data,
-            Action<object> successHandler, Action<object> errorHander, int timeout)
+            Action<object> successHandler, Action<object> errorHandler, int timeout)
         {
             var request = new CommunicationRequest();
             request.Method = method;
             request.Body.Data = data;
             request.SuccessHandler = successHandler;
-            request.ErrorHandler = errorHander;
+            request.ErrorHandler = errorHandler;
            await client.SendAsync(request, timeout);
         }
 

@@ -12,37 +12,37 @@ namespace ConnectionExpert.Framework
   /// <seealso cref="ConnectionExpert.Framework.IMetaDictionary" />
   public class MetaDictionary : Dictionary<string, object>, IMetaDictionary
   {
-    private static IDictionary<Type, Func<string, object>> DefaultConterters = new Dictionary<Type, Func<string, object>>();    
+    private static IDictionary<Type, Func<string, object>> DefaultConverters = new Dictionary<Type, Func<string, object>>();    
 
     static MetaDictionary()
     {
-      DefaultConterters[typeof(Boolean)] = delegate(string data)
+      DefaultConverters[typeof(Boolean)] = delegate(string data)
       {
         bool result = false;
         Boolean.TryParse(data, out result);
         return result;
       };
 
-      DefaultConterters[typeof(string)] = delegate(string data)
+      DefaultConverters[typeof(string)] = delegate(string data)
       {
         return data;
       };
 
-      DefaultConterters[typeof(int)] = delegate(string data)
+      DefaultConverters[typeof(int)] = delegate(string data)
       {
         int result;
         int.TryParse(data, out result);
         return result;
       };
 
-      DefaultConterters[typeof(long)] = delegate(string data)
+      DefaultConverters[typeof(long)] = delegate(string data)
       {
         long result;
         long.TryParse(data, out result);
         return result;
       };
 
-      DefaultConterters[typeof(double)] = delegate(string data)
+      DefaultConverters[typeof(double)] = delegate(string data)
       {
         double result;
         double.TryParse(data, out result);
@@ -123,9 +123,9 @@ namespace ConnectionExpert.Framework
       this.TryGetValue(name, out value);
 
       var result = value as string;
-      if ((result != null) && DefaultConterters.ContainsKey(typeof(T)))
+      if ((result != null) && DefaultConverters.ContainsKey(typeof(T)))
       {
-        return (T)DefaultConterters[typeof(T)](value.ToString());
+        return (T)DefaultConverters[typeof(T)](value.ToString());
       }
 
       if (value is T)

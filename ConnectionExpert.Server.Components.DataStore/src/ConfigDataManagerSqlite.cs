@@ -158,8 +158,8 @@ namespace ConnectionExpert.Server.Components.DataStore
             foreach (DeviceDataRecord device in devices)
             {
                 String persistentId = device.GetProperty("PersistentId");
-                Boolean statiicallyDefined =  device.GetBool("StaticallyDefined");
-                if (!statiicallyDefined)
+                Boolean staticallyDefined =  device.GetBool("StaticallyDefined");
+                if (!staticallyDefined)
                 {
                     DeleteConfigElement(persistentId);
                 }

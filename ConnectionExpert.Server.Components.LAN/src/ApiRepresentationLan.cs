@@ -16,8 +16,8 @@ namespace ConnectionExpert.Server.Components.LAN
 
             var dictionary = new MetaDictionary();
             dictionary["DeviceIdentifier"] = intf.VisaInterfaceId;
-            var iterfaceDataRecord = module.CreateInterfaceRepresentation(intf);
-            iterfaceDataRecord.AddProperty("HasDependents", intf.HasDependents.ToString());
+            var interfaceDataRecord = module.CreateInterfaceRepresentation(intf);
+            interfaceDataRecord.AddProperty("HasDependents", intf.HasDependents.ToString());
             var sb = new StringBuilder();
             if (intf.Dependents.Count > 0)
                 sb.Append(intf.Dependents[0]);
@@ -34,11 +34,11 @@ namespace ConnectionExpert.Server.Components.LAN
                     }
                 }
             }
-            iterfaceDataRecord.AddProperty("Dependents", sb.ToString());
+            interfaceDataRecord.AddProperty("Dependents", sb.ToString());
 
 
-            foreach (string parameterName in iterfaceDataRecord.GetAllPropertyNames())
-                dictionary[parameterName] = iterfaceDataRecord.GetProperty(parameterName);
+            foreach (string parameterName in interfaceDataRecord.GetAllPropertyNames())
+                dictionary[parameterName] = interfaceDataRecord.GetProperty(parameterName);
             return dictionary;
         }
 

@@ -315,9 +315,9 @@ namespace ConnectionExpert.Server.Components.LAN
                         // See if we can get the ip address from the visaObject and store it in the device:
                         if (string.IsNullOrEmpty(deviceTcpip.IpAddressString))
                         {
-                            var ipRetirevedFromrVisa_sb = new System.Text.StringBuilder();
-                            if (cVisa.ViGetAttribute(tempVisaObject, (int)VisaAttribute.AttrTcpipAddr, ref ipRetirevedFromrVisa_sb) == 0)
-                                deviceTcpip.IpAddressString = ipRetirevedFromrVisa_sb.ToString();
+                            var ipRetrievedFromVisa_sb = new System.Text.StringBuilder();
+                            if (cVisa.ViGetAttribute(tempVisaObject, (int)VisaAttribute.AttrTcpipAddr, ref ipRetrievedFromVisa_sb) == 0)
+                                deviceTcpip.IpAddressString = ipRetrievedFromVisa_sb.ToString();
                         }
                         cVisa.ViClose(tempVisaObject);
 

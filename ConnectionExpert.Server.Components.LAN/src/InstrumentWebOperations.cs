@@ -20,16 +20,16 @@ namespace ConnectionExpert.Server.Components.LAN
 
             
 
-            string cannonicalAddress = FormCannonicalHttpUrl(host);
+            string canonicalAddress = FormCannonicalHttpUrl(host);
             
             Uri uri = null;
             try
             {
-                uri = new Uri(cannonicalAddress);
+                uri = new Uri(canonicalAddress);
             }
             catch (UriFormatException e)
             {
-                throw new ApplicationException(string.Format("Web page URL was invalid: {0}", cannonicalAddress), e); 
+                throw new ApplicationException(string.Format("Web page URL was invalid: {0}", canonicalAddress), e); 
             }
 
             if (uri == null)
@@ -61,19 +61,19 @@ namespace ConnectionExpert.Server.Components.LAN
             string host = hostOrIpAddress.Trim();
             string ipAddress = string.Empty;
 
-            string cannonicalAddress = string.Empty;
+            string canonicalAddress = string.Empty;
             if (host.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase) || host.StartsWith("https:", StringComparison.InvariantCultureIgnoreCase))
             {
-                cannonicalAddress = host;
+                canonicalAddress = host;
             }
             else
             {
                 ipAddress = MakeWrappedIpAddress(host);
-                cannonicalAddress = String.Format("http://{0}", ipAddress);
+                canonicalAddress = String.Format("http://{0}", ipAddress);
 
             }
 
-            return cannonicalAddress;
+            return canonicalAddress;
         }
 
         public static string MakeWrappedIpAddress(string host)

@@ -1453,7 +1453,7 @@ namespace ConnectionExpert.Server.Components.LAN
                     MDnsWatcher mdns = null;
                     Vxi11Watcher vxi11 = null;
                     LanConnectionWatcher lanWatcher = null;
-                    LocalhostHislipServerWatcher hsDiscoery = null;
+                    LocalhostHislipServerWatcher hsDiscovery = null;
 
                     try
                     {
@@ -1499,10 +1499,10 @@ namespace ConnectionExpert.Server.Components.LAN
                     
                     try
                     {
-                        hsDiscoery = mServiceProvider.GetService<LocalhostHislipServerWatcher>();
-                        if (hsDiscoery != null)
+                        hsDiscovery = mServiceProvider.GetService<LocalhostHislipServerWatcher>();
+                        if (hsDiscovery != null)
                         {
-                            hsDiscoery.StartDiscoveringLocalhostHislipServer(token);
+                            hsDiscovery.StartDiscoveringLocalhostHislipServer(token);
                         }
                     }
                     catch (Exception ex)

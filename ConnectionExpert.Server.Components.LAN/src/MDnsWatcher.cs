@@ -14,7 +14,7 @@ namespace ConnectionExpert.Server.Components.LAN
     {
         private static object s_eventLockObject = new object();
         protected static bool s_monitoring;
-        private bool _enableMdnsAggreator = true;
+        private bool _enableMdnsAggregator = true;
 
         /// <summary>
         /// Constructor.
@@ -317,7 +317,7 @@ namespace ConnectionExpert.Server.Components.LAN
             }
             record.IsAdded = args.Added;
 
-            if (_enableMdnsAggreator)
+            if (_enableMdnsAggregator)
             {
                 _mdnsAggregator.AddRecord(record);
             }

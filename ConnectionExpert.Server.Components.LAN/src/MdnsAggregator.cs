@@ -54,7 +54,7 @@ namespace ConnectionExpert.Server.Components.LAN
             List<mDNSRecord> records = new List<mDNSRecord>();
             lock (m_lock)
             {
-                List<string> expriedKeys = new List<string>();
+                List<string> expiredKeys = new List<string>();
                 foreach (string key in m_activeInstruments.Keys)
                 {
                     MdnsSource source = m_activeInstruments[key];
@@ -65,10 +65,10 @@ namespace ConnectionExpert.Server.Components.LAN
                         {
                             m_inactiveInstruments[key] = source;
                         }
-                        expriedKeys.Add(key);
+                        expiredKeys.Add(key);
                     }
                 }
-                foreach (string key in expriedKeys)
+                foreach (string key in expiredKeys)
                 {
                     m_activeInstruments.Remove(key);
                 }

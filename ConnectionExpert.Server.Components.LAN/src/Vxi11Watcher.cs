@@ -121,7 +121,7 @@ namespace ConnectionExpert.Server.Components.LAN {
 					mLogger.LogInformation(string.Format("{0}: New VXI-11 probe response from {1}.", "Lan.AddUpdateVxi11Devices", instr));
 				}
 			}
-			foreach (ModelDeviceTcpip instr in vxi11.InModelNotInRespoder) {
+			foreach (ModelDeviceTcpip instr in vxi11.InModelNotInResponder) {
 				if (!instr.IsMdnsVerified) {
 					ModelElement clone = instr.Clone();
 					mEngine.Verify(clone);
@@ -390,7 +390,7 @@ namespace ConnectionExpert.Server.Components.LAN {
 		#region helper classes
 		class Vxi11InstrumentsSet {
 			List<ModelDeviceTcpip> _responderNotInModel = new List<ModelDeviceTcpip>();
-			List<ModelDeviceTcpip> _inModelNotInRespoder = new List<ModelDeviceTcpip>();
+			List<ModelDeviceTcpip> _inModelNotInResponder = new List<ModelDeviceTcpip>();
 			List<ModelDeviceTcpip> _respondersInModel = new List<ModelDeviceTcpip>();
 
 			public IEnumerable<ModelDeviceTcpip> RespondersNotInModel {
@@ -398,9 +398,9 @@ namespace ConnectionExpert.Server.Components.LAN {
 					return _responderNotInModel;
 				}
 			}
-			public IEnumerable<ModelDeviceTcpip> InModelNotInRespoder {
+			public IEnumerable<ModelDeviceTcpip> InModelNotInResponder {
 				get {
-					return _inModelNotInRespoder;
+					return _inModelNotInResponder;
 				}
 			}
 			public IEnumerable<ModelDeviceTcpip> RespondersInModel {
@@ -416,7 +416,7 @@ namespace ConnectionExpert.Server.Components.LAN {
 			}
 			public void AddInModelNotInResponder(ModelDeviceTcpip instr) {
 				if (instr != null) {
-					_inModelNotInRespoder.Add(instr);
+					_inModelNotInResponder.Add(instr);
 				}
 			}
 			public void AddRespondersInModel(ModelDeviceTcpip instr) {

@@ -400,7 +400,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
         /// </summary>
         public int GetIngotChassisFPGAState(string chassisID, out bool state)
         {
-            bool aquiredMutextLock = false;
+            bool acquiredMutexLock = false;
             int result;
 
             //Wait for Mutext-lock
@@ -411,8 +411,8 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
                     // WaitOne returns false on timeout; the flag then stays false, the method
                     // continues without the lock, and the release step at the end is skipped. An
                     // exception here is only logged, and the flag likewise stays false.
-                    aquiredMutextLock = _mutex_lock.WaitOne(180000);
-                    if (aquiredMutextLock && mLogger != null)
+                    acquiredMutexLock = _mutex_lock.WaitOne(180000);
+                    if (acquiredMutexLock && mLogger != null)
                     {
                         mLogger.LogInformation("Before querying for chassis FPGA state, aquired mutex lock for thread safety...");
                     }
@@ -524,7 +524,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             }
 
             //Release Mutext-lock
-            if (_mutex_lock != null && aquiredMutextLock)
+            if (_mutex_lock != null && acquiredMutexLock)
             {
                 // Release only when this thread actually acquired the mutex; any exception from
                 // the release is only logged.
@@ -560,7 +560,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
         /// </summary>
         public int DoSearchRemoteChassis(string chassisID)
         {
-            bool aquiredMutextLock = false;
+            bool acquiredMutexLock = false;
             int result;
 
             //Wait for Mutext-lock
@@ -568,8 +568,8 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             {
                 try
                 {
-                    aquiredMutextLock = _mutex_lock.WaitOne(180000);
-                    if (aquiredMutextLock && mLogger != null)
+                    acquiredMutexLock = _mutex_lock.WaitOne(180000);
+                    if (acquiredMutexLock && mLogger != null)
                     {
                         mLogger.LogInformation("Before chassis-search, aquired mutex lock for thread safety...");
                     }
@@ -617,7 +617,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             }
 
             //Release Mutext-lock
-            if (_mutex_lock != null && aquiredMutextLock)
+            if (_mutex_lock != null && acquiredMutexLock)
             {
                 try
                 {
@@ -649,7 +649,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
         /// </summary>
         public int UpdateIngotChassisFPGA(string chassisID)
         {
-            bool aquiredMutextLock = false;
+            bool acquiredMutexLock = false;
             int result;
 
             //Wait for Mutext-lock
@@ -657,8 +657,8 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             {
                 try
                 {
-                    aquiredMutextLock = _mutex_lock.WaitOne(10000);
-                    if (aquiredMutextLock && mLogger != null)
+                    acquiredMutexLock = _mutex_lock.WaitOne(10000);
+                    if (acquiredMutexLock && mLogger != null)
                     {
                         mLogger.LogInformation("Before updating chassis FPGA, aquired mutex lock for thread safety...");
                     }
@@ -755,7 +755,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             }
 
             //Release Mutext-lock
-            if (_mutex_lock != null && aquiredMutextLock)
+            if (_mutex_lock != null && acquiredMutexLock)
             {
                 try
                 {
@@ -787,7 +787,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
         /// </summary>
         public int IdentifyIngotChassis(string chassisID)
         {
-            bool aquiredMutextLock = false;
+            bool acquiredMutexLock = false;
             int result;
 
             //Wait for Mutext-lock
@@ -795,8 +795,8 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             {
                 try
                 {
-                    aquiredMutextLock = _mutex_lock.WaitOne(10000);
-                    if (aquiredMutextLock && mLogger != null)
+                    acquiredMutexLock = _mutex_lock.WaitOne(10000);
+                    if (acquiredMutexLock && mLogger != null)
                     {
                         mLogger.LogInformation("Before identifying Ingot chassis, aquired mutex lock for thread safety...");
                     }
@@ -901,7 +901,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             }
 
             //Release Mutext-lock
-            if (_mutex_lock != null && aquiredMutextLock)
+            if (_mutex_lock != null && acquiredMutexLock)
             {
                 try
                 {

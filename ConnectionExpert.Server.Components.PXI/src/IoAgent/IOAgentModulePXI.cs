@@ -214,19 +214,19 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 
         private void VerifyByChassis(List<ModelElement> list)
         {
-            var disconnectedChassises = list
+            var disconnectedChassis = list
                 .Where(d => d is ModelChassis)
                 .Select(d => d as ModelChassis)
                 .Where(c => c.Connected == 0 && c.StaticallyDefined == true);
 
-            disconnectedChassises.ForEach(c => { c.Failed = true; });
+            disconnectedChassis.ForEach(c => { c.Failed = true; });
 
 
             list.Where(d => d is ModelDevicePxi)
                 .Select(d => d as ModelDevicePxi)
                 .ForEach(d =>
                 {
-                    if (disconnectedChassises.Any(c => c.ChassisNumber == d.ChassisNumber))
+                    if (disconnectedChassis.Any(c => c.ChassisNumber == d.ChassisNumber))
                     {
                         d.Failed = true;
                     }
@@ -647,10 +647,10 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
                         Boolean found = false;
                         foreach (ModelElement element in intfList)
                         {
-                            ModelInterfacePxi configedPxiInterface = element as ModelInterfacePxi;
-                            if (configedPxiInterface != null)
+                            ModelInterfacePxi configuredPxiInterface = element as ModelInterfacePxi;
+                            if (configuredPxiInterface != null)
                             {
-                                mLogger.LogInformation(String.Format("configured visa_name={0}", configedPxiInterface.VisaName));
+                                mLogger.LogInformation(String.Format("configured visa_name={0}", configuredPxiInterface.VisaName));
                                 if (element.IsEquivalent(pxiinterface))
                                 {
                                     mLogger.LogInformation(String.Format("already in model visa_name={0}", pxiinterface.VisaName));
@@ -869,7 +869,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 
                 if (i != endpointList.Count - 1)
                 {
-                    multiEndpointBuilder.Append(EndpointSeperator);
+                    multiEndpointBuilder.Append(EndpointSeparator);
                 }
             }
             return multiEndpointBuilder.ToString();
@@ -939,7 +939,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
         #region fields
 
         private const String SpecialVisa = "pxi10";
-        private const String EndpointSeperator = ";";
+        private const String EndpointSeparator = ";";
         // Used to identify state of application startup since restarting
         // the PXI Resource Manager on every app load does not seem necessary.
         private static bool startup = true;

@@ -557,15 +557,15 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
         /// <param name="context">
         /// Context Object used for transmitting Responses and Requests to the server.
         /// </param>
-        private void GetAllChassises(RequestContext context)
+        private void GetAllChassis(RequestContext context)
         {
             if (context == null)
             {
                 throw new ArgumentNullException(nameof(context));
             }
 
-            var chassises = this.mServiceProvider.GetInstrumentRepository().GetChassis();
-            context.Response(chassises);
+            var allChassis = this.mServiceProvider.GetInstrumentRepository().GetChassis();
+            context.Response(allChassis);
         }
 
         /// <summary>
@@ -775,7 +775,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
             repository.Register("Ace-RenumberChassis", DoRenumberOneChassis);
             repository.Register("Ace-DeleteChassis", DoDeleteChassis);
             repository.Register("Ace-DeleteRemoteChassis", DoDeleteRemoteChassis);
-            repository.Register("Ace-GetAllChassis", GetAllChassises);
+            repository.Register("Ace-GetAllChassis", GetAllChassis);
             repository.Register("AceGetRmTmSetting", DoGetRmTmSettings);
             repository.Register("AceSetRmTmSetting", DoSetRmTmSettings);
 

@@ -10,7 +10,7 @@ namespace ConnectionExpert.Server.Components
     /// </summary>
 	public sealed class InstrumentApiComponent : ServerComponent
     {
-        private const string InsrumentApiProviderName = nameof(InstrumentApiProvider);
+        private const string InstrumentApiProviderName = nameof(InstrumentApiProvider);
 
         #region ServerComponent overrides
 
@@ -18,7 +18,7 @@ namespace ConnectionExpert.Server.Components
 		{
             var repository = builder.ServiceProvider.GetApiRepository();
 
-            var apiProvider = builder.ServiceProvider.GetService<IApiProvider>(InsrumentApiProviderName);
+            var apiProvider = builder.ServiceProvider.GetService<IApiProvider>(InstrumentApiProviderName);
 
             apiProvider.Register(repository);
 		}
@@ -27,7 +27,7 @@ namespace ConnectionExpert.Server.Components
 		{
             services.TryAddEnumerable<IInstrumentDataPackageUpdater, InstrumentInfoUpdater>();
 
-           services.TryAddEnumerable<IApiProvider, InstrumentApiProvider>(InsrumentApiProviderName);
+           services.TryAddEnumerable<IApiProvider, InstrumentApiProvider>(InstrumentApiProviderName);
         }
 
         #endregion

@@ -67,16 +67,16 @@ namespace ConnectionExpert.Server.Components
                 }
                 else
                 {
-                    AcknowledgmentRequest ackReques = null;
+                    AcknowledgmentRequest ackRequest = null;
                     if (context != null && context.Raw != null)
                     {
-                        ackReques = context.GetData<AcknowledgmentRequest>();
+                        ackRequest = context.GetData<AcknowledgmentRequest>();
                     }
 
-                    if (ackReques != null && ackReques.IsAckRequested)
+                    if (ackRequest != null && ackRequest.IsAckRequested)
                     {
-                        ackReques.OperationIndeterminate();
-                        mEngine.PublishAcknowledgment(ackReques);
+                        ackRequest.OperationIndeterminate();
+                        mEngine.PublishAcknowledgment(ackRequest);
                     }
 
                     if (context != null)
