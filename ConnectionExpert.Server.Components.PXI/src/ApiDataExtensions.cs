@@ -186,13 +186,13 @@ namespace ConnectionExpert.Server.Components.PXI
 
             foreach (TriggerBus bus in triggers)
             {
-                RawChassisTriggerSegmentModel rounte = 
+                RawChassisTriggerSegmentModel segment = 
                     new RawChassisTriggerSegmentModel();
 
-                rounte.Number = bus.BusNum;
-                rounte.TriggerCount = bus.NumOfLines;
-                rounte.Slots = bus.SlotList;
-                rounte.Reservations = bus.TriggerResvData.Select(x =>
+                segment.Number = bus.BusNum;
+                segment.TriggerCount = bus.NumOfLines;
+                segment.Slots = bus.SlotList;
+                segment.Reservations = bus.TriggerResvData.Select(x =>
                     {
                         if (x == 1)
                         {
@@ -201,7 +201,7 @@ namespace ConnectionExpert.Server.Components.PXI
 
                         return false;
                     }).ToList();
-                rounte.DefaultReservations = bus.KCEChangeable.Select(x =>
+                segment.DefaultReservations = bus.KCEChangeable.Select(x =>
                     {
                         if (x == 1)
                         {
@@ -210,12 +210,12 @@ namespace ConnectionExpert.Server.Components.PXI
 
                         return false;
                     }).ToList();
-                rounte.Messages = bus.Errors;
-                rounte.TriggerOwners = bus.TriggerOwners;
-                rounte.RoutingSourceBus = bus.TriggerRoutingSrcBus;
-                rounte.RoutingSourceTrigger = bus.TriggerRoutingSrcLine;
+                segment.Messages = bus.Errors;
+                segment.TriggerOwners = bus.TriggerOwners;
+                segment.RoutingSourceBus = bus.TriggerRoutingSrcBus;
+                segment.RoutingSourceTrigger = bus.TriggerRoutingSrcLine;
 
-                routing.Add(rounte);
+                routing.Add(segment);
             }
             
             return routing;

@@ -241,7 +241,7 @@ namespace ConnectionExpert.Server.Components.PXI
                         int device = -1;
                         int func = -1;
                         int ep = -1;
-                        int num = -1;
+                        int number = -1;
                         if (!string.IsNullOrEmpty(addr))
                         {
                             int paramIndex = -1;
@@ -251,23 +251,23 @@ namespace ConnectionExpert.Server.Components.PXI
                                 if (!string.IsNullOrEmpty(arr[i]))
                                 {
                                     paramIndex++;
-                                    if (int.TryParse(arr[i], out num))
+                                    if (int.TryParse(arr[i], out number))
                                     {
                                         if (paramIndex == 0)
                                         {
-                                            bus = num;
+                                            bus = number;
                                         }
                                         if (paramIndex == 1)
                                         {
-                                            device = num;
+                                            device = number;
                                         }
                                         if (paramIndex == 2)
                                         {
-                                            func = num;
+                                            func = number;
                                         }
                                         if (paramIndex == 3)
                                         {
-                                            ep = num;
+                                            ep = number;
                                         }
                                     }
                                 }

@@ -300,9 +300,9 @@ namespace Dorbelio.GartaLin.Connectivity
                                                                                                         int firstPXI1BusNumber = newChassis.PXI1BusNumbers[0];
                                                                                                         if (firstPXI1BusNumber > 0)
                                                                                                         {
-                                                                                                            foreach (int num in previousChassisObj.PXI1BusNumbers)
+                                                                                                            foreach (int busNumber in previousChassisObj.PXI1BusNumbers)
                                                                                                             {
-                                                                                                                if (firstPXI1BusNumber == num)
+                                                                                                                if (firstPXI1BusNumber == busNumber)
                                                                                                                 {
                                                                                                                     isSameChassisFound = true;
                                                                                                                     break;
@@ -1086,17 +1086,17 @@ namespace Dorbelio.GartaLin.Connectivity
                             }
 
                             //Remove mutual parent-child relationships between two system modules
-                            foreach (PXISystemModule obj in systemModuleList)
+                            foreach (PXISystemModule systemModule in systemModuleList)
                             {
-                                if (obj != null)
+                                if (systemModule != null)
                                 {
-                                    if (obj.Parent != null)
+                                    if (systemModule.Parent != null)
                                     {
-                                        if (obj.Equals(obj.Parent.Parent))
+                                        if (systemModule.Equals(systemModule.Parent.Parent))
                                         {
-                                            Utility.EventViewerWriteEntry("Parent-child relationship between system module: " + obj.AddressInfo + " and system module: " + obj.Parent.AddressInfo + " is removed.", EventLogEntryType.Information, logToEventViewer);
-                                            obj.Parent.Parent = null;
-                                            obj.Parent = null;
+                                            Utility.EventViewerWriteEntry("Parent-child relationship between system module: " + systemModule.AddressInfo + " and system module: " + systemModule.Parent.AddressInfo + " is removed.", EventLogEntryType.Information, logToEventViewer);
+                                            systemModule.Parent.Parent = null;
+                                            systemModule.Parent = null;
                                         }
                                     }
                                 }

@@ -161,12 +161,12 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
                         .FirstOrDefault();
                 if (thisChassis == null)
                 {
-                    var s2 = String.Format("Error renumbering chassis {0}: chassis not found in the chassis number file", oldChassisNumber);
+                    var notFoundMessage = String.Format("Error renumbering chassis {0}: chassis not found in the chassis number file", oldChassisNumber);
                     if (mLogger != null)
                     {
-                        mLogger.LogError(s2);
+                        mLogger.LogError(notFoundMessage);
                     }
-                    return s2;
+                    return notFoundMessage;
                 }
                 if (thisChassis.ChassisNumber == oldChassisNumber)
                 {
@@ -179,8 +179,8 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
                 errorMsg = "Error trapped reading or writing the chassis number file.";
                 if (mLogger != null)
                 {
-                    var s2 = String.Format("Error trapped reading or writing the chassis number file. Error is\n{0}", ex.Message);
-                    mLogger.LogError(s2);
+                    var detailedMessage = String.Format("Error trapped reading or writing the chassis number file. Error is\n{0}", ex.Message);
+                    mLogger.LogError(detailedMessage);
                 }
             }
 

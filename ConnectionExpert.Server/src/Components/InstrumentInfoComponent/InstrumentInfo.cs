@@ -280,10 +280,10 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
                     JObject global_json = (JObject)globalToken;
 
                     String productPageUrlTemplate = global_json[_ProductPageUrlTemplateJSONName].ToString();
-                    List<String> tmp1 = IdentifyTemplateParameters(productPageUrlTemplate);
+                    List<String> productPageUrlParameters = IdentifyTemplateParameters(productPageUrlTemplate);
 
                     String fullImageUrlTemplate = global_json[_FullImageUrlTemplateJSONName].ToString();
-                    List<String> tmp2 = IdentifyTemplateParameters(fullImageUrlTemplate);
+                    List<String> fullImageUrlParameters = IdentifyTemplateParameters(fullImageUrlTemplate);
 
                     lock (_lock)
                     {
