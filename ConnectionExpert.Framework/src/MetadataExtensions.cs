@@ -426,7 +426,7 @@ namespace ConnectionExpert.Framework
       sb.AppendLine(new string('=', 100));
       foreach (var kvp in data)
       {
-        sb.AppendLine(string.Format("{0}: {1}", kvp.Key, (object)kvp.Value));
+        sb.AppendLine(string.Format("{0}: {1}", kvp.Key, kvp.Value));
       }
 
       sb.AppendLine(new string('=', 100));

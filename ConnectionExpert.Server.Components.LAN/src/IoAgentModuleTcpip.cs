@@ -1015,7 +1015,7 @@ namespace ConnectionExpert.Server.Components.LAN
                 if (_verbose == true)
                 {
                     mLogger.LogInformation(
-                    $"On exit: {(((device as ModelDeviceTcpip)).IsMdnsVerified ? "MDNSVerfied" : "")} {(device.Failed ? "Failed" : "")} model {device.ModelNumber}, PID {device.PersistentId} for {device.VisaName}");
+                    $"On exit: {(device.IsMdnsVerified ? "MDNSVerfied" : "")} {(device.Failed ? "Failed" : "")} model {device.ModelNumber}, PID {device.PersistentId} for {device.VisaName}");
                 }
                 if (device.Failed == true)
                 {
@@ -1130,8 +1130,7 @@ namespace ConnectionExpert.Server.Components.LAN
         /// <returns></returns>
         public IEnumerable<string> GetManuallyAddableDevices(IInstrumentRepository model)
         {
-            var result = new List<String>() { "LAN instrument", "LAN interface" };
-            return result;
+            return new List<String>() { "LAN instrument", "LAN interface" };
         }
 
         /// <summary>
@@ -2051,7 +2050,7 @@ namespace ConnectionExpert.Server.Components.LAN
                                 {
                                     try
                                     {
-                                        iorc.ViSetAttribute(handle, VisaNative.VI_ATTR_TMO_VALUE, (int)5000);
+                                        iorc.ViSetAttribute(handle, VisaNative.VI_ATTR_TMO_VALUE, 5000);
                                         // true causes *IDN? to be transmitted with a trailing <LF> 
                                         // charactor when doing socket / raw TCP types
                                         deviceData.ReadAndParseIdnStringData(iorc, handle, visaAddress, useTermChar);
@@ -2118,8 +2117,7 @@ namespace ConnectionExpert.Server.Components.LAN
 
         private bool AreSameEntity(ModelElement toMerge, ModelElement inModel)
         {
-            bool bResult = toMerge.PersistentId == inModel.PersistentId;
-            return bResult;
+            return toMerge.PersistentId == inModel.PersistentId;
         }
 
         private bool AreEquivalentElements(ModelElement toMerge, ModelElement inModel)

@@ -167,9 +167,9 @@ namespace ConnectionExpert.Server.Components.PXI
             ModelDevicePxi pxiDevice = element as ModelDevicePxi;
 
             bool pxiEquivalent = ((pxiDevice != null)
-                        && (Bus != (int)NoNumber)
-                        && (Device != (int)NoNumber)
-                        && (Function != (int)NoNumber)
+                        && (Bus != NoNumber)
+                        && (Device != NoNumber)
+                        && (Function != NoNumber)
                         && (this.SlotNumber == pxiDevice.SlotNumber)
                         && (this.Bus == pxiDevice.Bus)
                         && (this.Device == pxiDevice.Device)
@@ -185,9 +185,9 @@ namespace ConnectionExpert.Server.Components.PXI
             ModelDevicePxi pxiDevice = element as ModelDevicePxi;
 
             bool pxiSameState = ((pxiDevice != null)
-                        && (Bus != (int)NoNumber)
-                        && (Device != (int)NoNumber)
-                        && (Function != (int)NoNumber)
+                        && (Bus != NoNumber)
+                        && (Device != NoNumber)
+                        && (Function != NoNumber)
                         && (this.SlotNumber == pxiDevice.SlotNumber)
                         && (this.Bus == pxiDevice.Bus)
                         && (this.Device == pxiDevice.Device)

@@ -106,7 +106,7 @@ namespace ConnectionExpert.Server
                 retval = false;
             }
             //If setting is "use connection" compute favorite setting from contained connections
-            else if (devices.Where(d =>(bool)d.FavoriteConnection).Count() > 0)
+            else if (devices.Where(d =>d.FavoriteConnection).Count() > 0)
             {
                 retval = true;
             }

@@ -151,10 +151,10 @@ namespace Dorbelio.GartaLin.Connectivity
         {
             get
             {
-                Int64 intf_num = ((Int64)(m_intf_num & (int)0xFFFF) << 48);
-                UInt64 bus_num = ((UInt64)(m_bus_num & (int)0xFFFF) << 32);
-                UInt64 dev_num = ((UInt64)(m_dev_num & (int)0xFFFF) << 16);
-                UInt64 fun_num = (UInt64)(m_fun_num & (int)0xFFFF);
+                Int64 intf_num = ((Int64)(m_intf_num & 0xFFFF) << 48);
+                UInt64 bus_num = ((UInt64)(m_bus_num & 0xFFFF) << 32);
+                UInt64 dev_num = ((UInt64)(m_dev_num & 0xFFFF) << 16);
+                UInt64 fun_num = (UInt64)(m_fun_num & 0xFFFF);
                 return (UInt64)intf_num + bus_num + dev_num + fun_num;
             }
             set

@@ -259,7 +259,7 @@ namespace Dorbelio.GartaLin.Connectivity
                                                                                                 {
                                                                                                     Utility.EventViewerWriteEntry("Failed to retrieve PCI bus number for PXI1 bus segment number " + newChassis.PXI1BusSegmentListArray[j].ToString() + " for chassis model: " + newChassis.Model + " from " + chassisVendorKeyName, EventLogEntryType.Warning, logToEventViewer);
                                                                                                     newChassis.PXI1BusNumbers[j] = (int)-100;
-                                                                                                    newChassis.Verified = (int)0;
+                                                                                                    newChassis.Verified = 0;
                                                                                                 }
                                                                                             }
 
@@ -291,7 +291,7 @@ namespace Dorbelio.GartaLin.Connectivity
                                                                                                 bool isSameChassisFound = false;
                                                                                                 for (int j = 0; j < chassisCountPrevious; j++)
                                                                                                 {
-                                                                                                    PXIChassis previousChassisObj = (PXIChassis)chassisList[j];
+                                                                                                    PXIChassis previousChassisObj = chassisList[j];
 
                                                                                                     if ((previousChassisObj.Vendor.Equals(newChassis.Vendor))
                                                                                                        && (previousChassisObj.Model.Equals(newChassis.Model))
@@ -361,7 +361,7 @@ namespace Dorbelio.GartaLin.Connectivity
                                                                 finally
                                                                 {
                                                                     //Release the chassis object
-                                                                    if (chassisDriver != null) ((IDisposable)chassisDriver).Dispose();
+                                                                    if (chassisDriver != null) chassisDriver.Dispose();
                                                                 }
                                                             }
                                                             else
@@ -1054,12 +1054,12 @@ namespace Dorbelio.GartaLin.Connectivity
                             //For each system module found, determine (Keysight or not does not matter) if it is a child of anyone in systemModuleList
                             for (int i = 0; i < systemModuleList.Count; i++)
                             {
-                                PXISystemModule sysModuleObj1 = (PXISystemModule)systemModuleList[i];
+                                PXISystemModule sysModuleObj1 = systemModuleList[i];
                                 if (sysModuleObj1 != null)
                                 {
                                     for (int j = 0; j < systemModuleList.Count; j++)
                                     {
-                                        PXISystemModule sysModuleObj2 = (PXISystemModule)systemModuleList[j];
+                                        PXISystemModule sysModuleObj2 = systemModuleList[j];
                                         if (sysModuleObj2 != null && !sysModuleObj1.Equals(sysModuleObj2))
                                         {
                                             if (sysModuleObj1.IsChildOf(sysModuleObj2)) //For comparing the parent child relationship - the IsChildOf function is called
@@ -1480,7 +1480,7 @@ namespace Dorbelio.GartaLin.Connectivity
                     }
                     finally
                     {
-                        if (tempSysModulePdriver != null) ((IDisposable)tempSysModulePdriver).Dispose();
+                        if (tempSysModulePdriver != null) tempSysModulePdriver.Dispose();
                     }
                 }
                 else
@@ -1534,8 +1534,7 @@ namespace Dorbelio.GartaLin.Connectivity
 
             if (parentList.Count == 1)
             {
-                PXISystemModule parentObject = (PXISystemModule)parentList[0];
-                return parentObject;
+                return (PXISystemModule)parentList[0];
             }
             return null;
         }
