@@ -567,8 +567,8 @@ namespace ConnectionExpert.Server.Components.DataStore
         {
             if (aliasRecords.Any())
             {
-                using (IRegistryAccessor visaAliasKey = ioRoot.CreateSubKey("VISADevices"))
-                using (IRegistryAccessor siclAliasKey = ioRoot.CreateSubKey("Devices"))
+                using (IRegistryAccessor visaAliasKey = ioRoot.CreateSubKey(VisaAliasRegistryKey))
+                using (IRegistryAccessor siclAliasKey = ioRoot.CreateSubKey(SiclAliasRegistryKey))
                 {
                     foreach (AliasDataRecord alias in aliasRecords)
                     {

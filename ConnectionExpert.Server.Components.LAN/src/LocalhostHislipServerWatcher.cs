@@ -22,15 +22,15 @@ namespace ConnectionExpert.Server.Components.LAN
         private List<ModelDeviceTcpip> mLastHislipServerList = new List<ModelDeviceTcpip>();
         private List<ModelDeviceTcpip> mCurrentHislipServerList = new List<ModelDeviceTcpip>();
 
-        [System.Runtime.InteropServices.DllImport("HislipZEDCommon.dll", EntryPoint = "#45", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        [System.Runtime.InteropServices.DllImport(mZEDLibraryName, EntryPoint = "#45", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private static extern int GetHislipServerRegistration(StringBuilder sb, UIntPtr sbSize, ref UIntPtr retCount);
-        [System.Runtime.InteropServices.DllImport("HislipZEDCommon.dll", EntryPoint = "#47", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        [System.Runtime.InteropServices.DllImport(mZEDLibraryName, EntryPoint = "#47", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private static extern int GetRunningHislipServerInstances(StringBuilder sb, UIntPtr sbSize, ref UIntPtr retCount);
-        [System.Runtime.InteropServices.DllImport("HislipZEDCommon.dll", EntryPoint = "#50", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        [System.Runtime.InteropServices.DllImport(mZEDLibraryName, EntryPoint = "#50", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private static extern int IsLocalHislipServerAlive(string deviceName, int port);
-        [System.Runtime.InteropServices.DllImport("HislipZEDCommon.dll", EntryPoint = "#55", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        [System.Runtime.InteropServices.DllImport(mZEDLibraryName, EntryPoint = "#55", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private static extern void SearchHislipServerRegistration();
-        [System.Runtime.InteropServices.DllImport("HislipZEDCommon.dll", EntryPoint = "#49", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        [System.Runtime.InteropServices.DllImport(mZEDLibraryName, EntryPoint = "#49", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private static extern int IsExistPotentialHardwareHislipServer(string deviceName);
         private const string mZEDLibraryName = "HislipZEDCommon.dll";
         private const string mHislipAddressPrefix = "hislip_";

@@ -156,7 +156,7 @@ namespace ConnectionExpert.Server.Components
                     return;
                 }
 
-                var manuallyAdd = this.mServiceProvider.GetService<IManuallyAdd>("IoAgentRemoteIoServer");
+                var manuallyAdd = this.mServiceProvider.GetService<IManuallyAdd>(RemoteIoServerType);
                 if (manuallyAdd != null)
                 {
                     IMetaDictionary dic = manuallyAdd.GetEditableParameters(string.Empty, this.mRepository);

@@ -297,12 +297,12 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
 
                         // Prepare the SELECT query over all models, making sure that we test for blank/empty/nonexistent model and use case-agnostic names.
                         var instRecords = from i in global_json[_RawDataJSONName] // jump to section of the JSON structure containing model data
-                                          where !String.IsNullOrEmpty(i["Model"].ToString()) && !String.IsNullOrEmpty(i[_RawDataProductIdJSONName].ToString()) // reject empty model names or those without a product page
+                                          where !String.IsNullOrEmpty(i[_RawDataModelJSONName].ToString()) && !String.IsNullOrEmpty(i[_RawDataProductIdJSONName].ToString()) // reject empty model names or those without a product page
                                           select new
                                           {
-                                              Model = i["Model"].ToString(),
-                                              Title = i["Title"].ToString(),
-                                              Class = i["Class"].ToString(),
+                                              Model = i[_RawDataModelJSONName].ToString(),
+                                              Title = i[_RawDataTitleJSONName].ToString(),
+                                              Class = i[_RawDataClassJSONName].ToString(),
                                               ProductId = i[_RawDataProductIdJSONName].ToString(),
                                               ImageId = i[_RawDataImageIdJSONName].ToString(),
                                               ProductPageUrl = FindAndHydrateTemplate(_RawDataProductPageUrlJSONName, globalToken, i, s => s),
@@ -594,11 +594,11 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
                 if (madeIt)
                 {
                     result = new MetaDictionary();
-                    result.Add("Model", reader["Model"].ToString());
+                    result.Add(_InstInfoTableModelName, reader[_InstInfoTableModelName].ToString());
                     result.Add(_InstInfoTableProductIdName, reader[_InstInfoTableProductIdName].ToString());
                     result.Add(_InstInfoTableImageIdName, reader[_InstInfoTableImageIdName].ToString());
-                    result.Add("Class", reader["Class"].ToString());
-                    result.Add("Title", reader["Title"].ToString());
+                    result.Add(_InstInfoTableClassName, reader[_InstInfoTableClassName].ToString());
+                    result.Add(_InstInfoTableTitleName, reader[_InstInfoTableTitleName].ToString());
                     result.Add(_InstInfoTableProductPageUrlName, reader[_InstInfoTableProductPageUrlName].ToString());
                     result.Add(_InstInfoTableFullImageUrlName, reader[_InstInfoTableFullImageUrlName].ToString());
                     // images are identified by timestamp - stored as a long
@@ -729,7 +729,7 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
 
                 while (reader.Read())
                 {
-                    result.Add(reader["Model"].ToString());
+                    result.Add(reader[_InstInfoTableModelName].ToString());
                 }
 
                 reader.Close();
