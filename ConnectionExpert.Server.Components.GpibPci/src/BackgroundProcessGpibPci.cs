@@ -194,7 +194,7 @@ namespace ConnectionExpert.Server.Components.GpibPci
 
         private IEnumerable<ModelInterface> GetRelevantInterfacesFromModel()
         {
-            var modelIntfs = mEngine.ReguestRepository().GetElementsForAgent(IoAgentModuleGpibPci.GetAgentId());
+            var modelIntfs = mEngine.RequestRepository().GetElementsForAgent(IoAgentModuleGpibPci.GetAgentId());
 
             List<ModelInterfaceGpibPci> gpibIntfs = new List<ModelInterfaceGpibPci>();
             foreach (var intf in modelIntfs)

@@ -316,7 +316,7 @@ namespace ConnectionExpert.Server.Components.GPIB
         /// <returns>List of relevant GPIB-USB interfaces</returns>
         private IEnumerable<ModelInterface> GetRelevantInterfacesFromModel()
         {
-            IEnumerable<ModelElement> configElementList = this.mEngine.ReguestRepository().GetElementsForAgent(IoAgentModuleGpibUsb.GetAgentId());
+            IEnumerable<ModelElement> configElementList = this.mEngine.RequestRepository().GetElementsForAgent(IoAgentModuleGpibUsb.GetAgentId());
 
             foreach (ModelElement element in configElementList)
             {

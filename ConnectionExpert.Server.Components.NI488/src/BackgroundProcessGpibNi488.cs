@@ -153,7 +153,7 @@ namespace ConnectionExpert.Server.Components.NI488
         {
             // Look for this interface in the model
             int boardNumber = ((ModelInterfaceGpibNi488)interfaceInRegistry).NiBoardNumber;
-            var interfaceInModel = this.mEngine.ReguestRepository().GetInterfaces()
+            var interfaceInModel = this.mEngine.RequestRepository().GetInterfaces()
                 .Where(e => e is ModelInterfaceGpibNi488 && ((ModelInterfaceGpibNi488)e).NiBoardNumber == boardNumber)
                 .Select(e => ((ModelInterfaceGpibNi488)e)).FirstOrDefault();
 
@@ -250,7 +250,7 @@ namespace ConnectionExpert.Server.Components.NI488
         private IEnumerable<ModelInterface> GetRelevantInterfacesFromModel()
         {
             // Go through the interfaces in the model and check them against the available collection
-            var candidateElements = this.mEngine.ReguestRepository().GetElementsForAgent(IoAgentModuleGpibNi488.GetAgentId());
+            var candidateElements = this.mEngine.RequestRepository().GetElementsForAgent(IoAgentModuleGpibNi488.GetAgentId());
             var candidateInterfaces = new List<ModelInterfaceGpibNi488>();
             foreach (var candidate in candidateElements)
             {

@@ -77,7 +77,7 @@ namespace ConnectionExpert.ServerComponents.Usb
 
         private void GetElementsFromModel(out ModelInterface interfaceElement, out ModelDevice[] devicesInModel)
         {
-            var elements = mEngine.ReguestRepository().GetElementsForAgent(IoAgentModuleUsb.GetAgentId());
+            var elements = mEngine.RequestRepository().GetElementsForAgent(IoAgentModuleUsb.GetAgentId());
 
             interfaceElement = null;
             foreach (var element in elements)

@@ -253,7 +253,7 @@ namespace ConnectionExpert.Server.Components.VxiFirewire
 
         private ModelInterface[] GetRelevantInterfacesFromModel()
         {
-            var allElements = mEngine.ReguestRepository().GetElementsForAgent(
+            var allElements = mEngine.RequestRepository().GetElementsForAgent(
                             IoAgentModuleVxiFirewire.GetAgentId());
 
             var modelVxiFirewireInterfaces = new List<ModelInterfaceVxiFirewire>();

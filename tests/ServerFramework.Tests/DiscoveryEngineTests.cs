@@ -166,7 +166,7 @@ namespace ServerFramework.Tests
                 .AutoConfigureAllAgents()
                 .DiscoveryAll(null);
 
-            var repository = engine.ReguestRepository();
+            var repository = engine.RequestRepository();
             Assert.Equal(new[] { stored.PersistentId }, repository.GetInterfaces().Select(i => i.PersistentId).ToArray());
             var device = repository.GetDevices().Single();
             Assert.Equal("LOOP0::5::INSTR", device.VisaName);

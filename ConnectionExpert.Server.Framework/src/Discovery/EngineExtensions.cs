@@ -196,7 +196,7 @@ namespace ConnectionExpert.Server.Framework
         /// </summary>
         public static IInstrumentDiscoveryEngine DiscoveryAll(this IInstrumentDiscoveryEngine engine, AcknowledgmentRequest acknowledgment)
         {
-            var repository = engine.ReguestRepository();
+            var repository = engine.RequestRepository();
             var agents = Agents(engine);
             Each(engine, agents.OfType<IPreRefresh>(), a => a.DoPreRefresh(repository), "PreRefresh");
 
@@ -368,7 +368,7 @@ namespace ConnectionExpert.Server.Framework
             return element == null ? engine : engine.Discover(new WorkItem(element, WorkItemIntent.Discover));
         }
 
-        public static IInstrumentRepository ReguestRepository(this IInstrumentDiscoveryEngine engine)
+        public static IInstrumentRepository RequestRepository(this IInstrumentDiscoveryEngine engine)
         {
             return engine.ServiceProvider.GetService<IInstrumentRepository>();
         }
@@ -381,7 +381,7 @@ namespace ConnectionExpert.Server.Framework
                 return null;
             }
             var agent = engine.ServiceProvider.GetService<IManuallyAdd>(agentId);
-            return agent == null ? null : agent.ConstructElement(name, parameters, engine.ReguestRepository());
+            return agent == null ? null : agent.ConstructElement(name, parameters, engine.RequestRepository());
         }
 
         /// <summary>Publishes the answer to an acknowledgment request.</summary>
