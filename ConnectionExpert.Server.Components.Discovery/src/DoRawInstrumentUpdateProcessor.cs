@@ -105,27 +105,27 @@ namespace ConnectionExpert.Server.Components.Discovery
                         if (dev != null)
                         {
                             RawInstrumentModel instr = null;
-                            bool inversed;
+                            bool instrumentUpdated;
                             switch (action)
                             {
                                 case MergeActions.Add:
-                                    instr = this.mInstrumentRepository.AddOrUpdateAddress(dev, out inversed);
-                                    action = inversed ? MergeActions.Update : MergeActions.Add;
+                                    instr = this.mInstrumentRepository.AddOrUpdateAddress(dev, out instrumentUpdated);
+                                    action = instrumentUpdated ? MergeActions.Update : MergeActions.Add;
                                     break;
 
                                 case MergeActions.RemoveValidate:
-                                    instr = this.mInstrumentRepository.RemoveOrUpdateAddress(dev, out inversed);
-                                    action = inversed ? MergeActions.Update : MergeActions.RemoveValidate;
+                                    instr = this.mInstrumentRepository.RemoveOrUpdateAddress(dev, out instrumentUpdated);
+                                    action = instrumentUpdated ? MergeActions.Update : MergeActions.RemoveValidate;
                                     break;
 
                                 case MergeActions.Remove:
-                                    instr = this.mInstrumentRepository.RemoveOrUpdateAddress(dev, out inversed);
-                                    action = inversed ? MergeActions.Update : MergeActions.Remove;
+                                    instr = this.mInstrumentRepository.RemoveOrUpdateAddress(dev, out instrumentUpdated);
+                                    action = instrumentUpdated ? MergeActions.Update : MergeActions.Remove;
                                     break;
 
                                 case MergeActions.Update:
-                                    instr = this.mInstrumentRepository.AddOrUpdateAddress(dev, out inversed);
-                                    action = inversed ? MergeActions.Update : MergeActions.Add;
+                                    instr = this.mInstrumentRepository.AddOrUpdateAddress(dev, out instrumentUpdated);
+                                    action = instrumentUpdated ? MergeActions.Update : MergeActions.Add;
                                     break;
                             }
 

@@ -15,11 +15,11 @@ namespace ConnectionExpert.Server.Framework
     {
         IEnumerable<RawInstrumentModel> GetInstruments();
 
-        /// <summary>Adds or replaces the device's address; inversed is true when its instrument already existed.</summary>
-        RawInstrumentModel AddOrUpdateAddress(ModelDevice device, out bool inversed);
+        /// <summary>Adds or replaces the device's address; instrumentUpdated is true when its instrument already existed.</summary>
+        RawInstrumentModel AddOrUpdateAddress(ModelDevice device, out bool instrumentUpdated);
 
-        /// <summary>Removes the device's address; inversed is true when its instrument keeps other addresses (else the instrument goes, handed back with its last address, so its key stays the one it was listed under).</summary>
-        RawInstrumentModel RemoveOrUpdateAddress(ModelDevice device, out bool inversed);
+        /// <summary>Removes the device's address; instrumentUpdated is true when its instrument keeps other addresses (else the instrument goes, handed back with its last address, so its key stays the one it was listed under).</summary>
+        RawInstrumentModel RemoveOrUpdateAddress(ModelDevice device, out bool instrumentUpdated);
     }
 
     public class RawInstrumentRepository : IRawInstrumentRepository
@@ -44,9 +44,9 @@ namespace ConnectionExpert.Server.Framework
             }
         }
 
-        public RawInstrumentModel AddOrUpdateAddress(ModelDevice device, out bool inversed)
+        public RawInstrumentModel AddOrUpdateAddress(ModelDevice device, out bool instrumentUpdated)
         {
-            inversed = false;
+            instrumentUpdated = false;
             if (device == null)
             {
                 return null;
@@ -58,8 +58,8 @@ namespace ConnectionExpert.Server.Framework
                 var info = policy == null ? null : policy.GetInstrumentInfo(device, mServiceProvider);
                 RemoveAddressElsewhere(device, key.Id);
                 RawInstrumentModel instrument;
-                inversed = mInstruments.TryGetValue(key.Id, out instrument);
-                if (!inversed)
+                instrumentUpdated = mInstruments.TryGetValue(key.Id, out instrument);
+                if (!instrumentUpdated)
                 {
                     instrument = new RawInstrumentModel { Id = key.Id };
                     mInstruments[key.Id] = instrument;
@@ -79,9 +79,9 @@ namespace ConnectionExpert.Server.Framework
             }
         }
 
-        public RawInstrumentModel RemoveOrUpdateAddress(ModelDevice device, out bool inversed)
+        public RawInstrumentModel RemoveOrUpdateAddress(ModelDevice device, out bool instrumentUpdated)
         {
-            inversed = false;
+            instrumentUpdated = false;
             if (device == null)
             {
                 return null;
@@ -94,8 +94,8 @@ namespace ConnectionExpert.Server.Framework
                     return null;
                 }
                 var remaining = instrument.Addresses.Where(a => a.PersistentId != device.PersistentId).ToList();
-                inversed = remaining.Count > 0;
-                if (inversed)
+                instrumentUpdated = remaining.Count > 0;
+                if (instrumentUpdated)
                 {
                     instrument.UpdateAddresses(remaining);
                 }
