@@ -730,15 +730,15 @@ namespace ConnectionExpert.Server.Components.DataStore
                             while (reader.Read())
                             {
 
-                                List<string> strList = new List<string>();
+                                List<string> rowValues = new List<string>();
 
-                                foreach (var aStr in colList)
+                                foreach (var columnName in colList)
                                 {
-                                    string str = reader[aStr].ToString();
-                                    strList.Add(str);
+                                    string str = reader[columnName].ToString();
+                                    rowValues.Add(str);
                                 }
 
-                                tableContents.Add(strList);
+                                tableContents.Add(rowValues);
                             }
                         }
                     }
@@ -899,14 +899,14 @@ namespace ConnectionExpert.Server.Components.DataStore
             List<SQLiteParameter[]> paramsList = new List<SQLiteParameter[]>();
 
             string idKey = dataAccessElement.Key;
-            string aString = "";
+            string insertCommand = "";
             bool hasRecordTypeInDb = false;
             foreach (var item in dataAccessElement.Properties)
             {
                 SQLiteParameter[] tempParams = null;
 
-                aString = GenerateTableInsertString(tableName, idKey, item.Key, item.Value, out tempParams);
-                cmdList.Add(aString);
+                insertCommand = GenerateTableInsertString(tableName, idKey, item.Key, item.Value, out tempParams);
+                cmdList.Add(insertCommand);
                 paramsList.Add(tempParams);
 
                 if (item.Key == "RecordType")
@@ -918,11 +918,11 @@ namespace ConnectionExpert.Server.Components.DataStore
             //Need to add the record type before storing it in db.
             if (!hasRecordTypeInDb)
             {
-                SQLiteParameter[] tempParams1 = null;
-                aString = GenerateTableInsertString(tableName, idKey, "RecordType", dataAccessElement.Type, out tempParams1);
+                SQLiteParameter[] recordTypeParams = null;
+                insertCommand = GenerateTableInsertString(tableName, idKey, "RecordType", dataAccessElement.Type, out recordTypeParams);
 
-                cmdList.Add(aString);
-                paramsList.Add(tempParams1);
+                cmdList.Add(insertCommand);
+                paramsList.Add(recordTypeParams);
             }
 
             bool ownTransaction = (_transaction == null);
@@ -1020,12 +1020,12 @@ namespace ConnectionExpert.Server.Components.DataStore
         private void SaveOrUpdateNameValueElement(NameValueElement nameValueElement, string tableName)
         {
             SQLiteParameter[] paramArray;
-            var aString = GenerateTableInsertString(tableName, nameValueElement.Name, nameValueElement.Value, out paramArray);
+            var insertCommand = GenerateTableInsertString(tableName, nameValueElement.Name, nameValueElement.Value, out paramArray);
             try
             {
                 //First delete any existing config for element
                 DeleteNameValueElement(nameValueElement, tableName);
-                ExecuteNonQuery(aString, paramArray);
+                ExecuteNonQuery(insertCommand, paramArray);
             }
             catch(Exception)
             {
@@ -1262,7 +1262,7 @@ namespace ConnectionExpert.Server.Components.DataStore
         private static string GenerateTableInsertString(string tableName, string persistentId, string name, string value, out SQLiteParameter[] paramArray)
         {
             //Skipping primary key but inserting next three column's data as it is
-            var aString = String.Format("INSERT INTO {0} VALUES(NULL, @PERSID, @NAME, @VALUE)", tableName);
+            var insertCommand = String.Format("INSERT INTO {0} VALUES(NULL, @PERSID, @NAME, @VALUE)", tableName);
 
             //Initialize output sqlparameter array
             paramArray = new SQLiteParameter[]{
@@ -1270,7 +1270,7 @@ namespace ConnectionExpert.Server.Components.DataStore
                                       new SQLiteParameter("@NAME",name),
                                       new SQLiteParameter("@VALUE",value)
                                      };
-            return aString;
+            return insertCommand;
         }
 
         /// <summary>
@@ -1285,14 +1285,14 @@ namespace ConnectionExpert.Server.Components.DataStore
         private static string GenerateTableInsertString(string tableName, string name, string value, out SQLiteParameter[] paramArray)
         {
             //Skipping primary key but inserting next two column's data as it is
-            var aString = String.Format("INSERT INTO {0} VALUES(NULL, @NAME, @VALUE)", tableName);
+            var insertCommand = String.Format("INSERT INTO {0} VALUES(NULL, @NAME, @VALUE)", tableName);
 
             //Initialize output sqlparameter array
             paramArray = new SQLiteParameter[]{
                                       new SQLiteParameter("@NAME",name),
                                       new SQLiteParameter("@VALUE",value)
                                      };
-            return aString;
+            return insertCommand;
         }
         #endregion
 

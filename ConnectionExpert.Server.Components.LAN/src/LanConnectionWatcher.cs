@@ -169,8 +169,8 @@ namespace ConnectionExpert.Server.Components.LAN
             {
                 mLogger.LogInformation("Network is disabled.");
                 mPhantomWatcherStopEvent.Reset();
-                var tt = new Thread(WatchForPhantomDevicesWhileDisconnected);
-                tt.Start();
+                var phantomWatcherThread = new Thread(WatchForPhantomDevicesWhileDisconnected);
+                phantomWatcherThread.Start();
             }
         }
 

@@ -110,13 +110,13 @@ namespace ConnectionExpert.Server.Components.LAN
         /// <summary>
         /// always called on a thread pool thread
         /// </summary>
-        /// <param name="unusedContext"></param>
-        private void OnTimer(object unusedContext)
+        /// <param name="timerToken"></param>
+        private void OnTimer(object timerToken)
         {
             lock (m_dueLock)
             {
                 // ignore a callback from a timer that has since been rescheduled or stopped
-                if (unusedContext != m_timerToken)
+                if (timerToken != m_timerToken)
                 {
                     return;
                 }

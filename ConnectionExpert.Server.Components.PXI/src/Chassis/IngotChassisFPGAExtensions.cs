@@ -28,19 +28,19 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
                 if (chassis.ChassisType == (int)Native.ChassisType.Ingot)
                 {
                     chassis.IsFpgaChassis = true;
-                    IngotChassis opc = serviceProvider.GetService<IngotChassis>();
-                    if (opc != null)
+                    IngotChassis ingotChassis = serviceProvider.GetService<IngotChassis>();
+                    if (ingotChassis != null)
                     {
                         bool state = false;
-                        opc.GetIngotChassisFPGAState(chassis.ChassisID, out state);
+                        ingotChassis.GetIngotChassisFPGAState(chassis.ChassisID, out state);
                         chassis.FpgaChassisState = state;
                     }
                 }
                 else if (chassis.ChassisType == (int)Native.ChassisType.IngotNet)
                 {
-                    IngotChassis opc = serviceProvider.GetService<IngotChassis>();
-                    if (opc != null)
-                        opc.DoSearchRemoteChassis(chassis.ChassisID);
+                    IngotChassis ingotChassis = serviceProvider.GetService<IngotChassis>();
+                    if (ingotChassis != null)
+                        ingotChassis.DoSearchRemoteChassis(chassis.ChassisID);
                 }
             }
             catch (Exception ex)

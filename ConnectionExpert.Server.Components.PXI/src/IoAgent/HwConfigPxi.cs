@@ -852,7 +852,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 
 		private static DateTime ParseCIM(string date_string)
 		{
-			DateTime d1 = DateTime.MinValue;
+			DateTime parsedTime = DateTime.MinValue;
 			if (date_string != null)
 			{
 				if (date_string.IndexOf('.') != -1)
@@ -867,11 +867,11 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 						int Minute = System.Convert.ToInt32(dateStr.Substring(10, 2));
 						int Second = System.Convert.ToInt32(dateStr.Substring(12, 2));
 						int Millisecond = System.Convert.ToInt32(dateStr.Substring(15, 3));
-						d1 = new DateTime(Year, Month, Day, Hour, Minute, Second, Millisecond);
+						parsedTime = new DateTime(Year, Month, Day, Hour, Minute, Second, Millisecond);
 					}
 				}
 			}
-			return d1;
+			return parsedTime;
 		}
 
 		private static bool StaleAgtPxiCfgFile()

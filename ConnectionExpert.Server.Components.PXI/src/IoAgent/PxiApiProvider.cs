@@ -357,7 +357,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
                     session.Status = "Reloading chassis...";
 
                     SpinWait.SpinUntil(() => isDeleteFinished, 60000); // Timeout of 60 seconds
-                    if (IsChassisExisted(chassisNumber))
+                    if (ChassisExists(chassisNumber))
                     {
                         session.Status = "Failed to deleted this chassis in 60 seconds.";    
                     }
@@ -384,7 +384,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
         /// </summary>
         private void VerifyChassisDeleted(int chassisNumber)
         {
-            SpinWait.SpinUntil(() => !IsChassisExisted(chassisNumber), 60000); // Timeout of 60 seconds
+            SpinWait.SpinUntil(() => !ChassisExists(chassisNumber), 60000); // Timeout of 60 seconds
         }
 
         /// <summary>
@@ -393,7 +393,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
         /// <param name="chassisNumber">
         /// Chassis Number
         /// </param>
-        private bool IsChassisExisted(int chassisNumber)
+        private bool ChassisExists(int chassisNumber)
         {
             var chassisList = this.mServiceProvider.GetInstrumentRepository().GetChassis().Select((x) => x as ModelChassis);
             return chassisList.Count() > 0 && chassisList.Any((x) => x.ChassisNumber == chassisNumber);

@@ -1063,11 +1063,11 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                 StringBuilder sbClientLabel = new StringBuilder(500);
                                 if (trigManager.PXISA_ChassisTrig_GetLineInformation(hSession, tb.BusNum, i, out resvData, out routeSrcBus, out routeSrcLine, sbClientLabel) == (int)TriggerManagerAPIErrorCode.PXISA_Success)
                                 {
-                                    string strTemp = sbClientLabel.ToString();
+                                    string clientLabel = sbClientLabel.ToString();
                                     //  clear out the insignificant settings
-                                    if (strTemp != string.Empty)    // There is a previous trigger line set
+                                    if (clientLabel != string.Empty)    // There is a previous trigger line set
                                     {
-                                        if (strTemp == "Keysight_Persistent")    //is KCE reserving it
+                                        if (clientLabel == "Keysight_Persistent")    //is KCE reserving it
                                         {
                                             if (tb.TriggerOwners[i] == string.Empty || tb.TriggerOwners[i] == null)    // KCE is not supposed to be configured, set to default value
                                             {
@@ -1119,14 +1119,14 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                                 singleErrorCode = TriggerManagerWrapperErrorCode.ErrorNoChange;
                                             }
                                         }
-                                        else if(tb.TriggerOwners[i] != strTemp) // another tool set it and KCE is not allowed to change it
+                                        else if(tb.TriggerOwners[i] != clientLabel) // another tool set it and KCE is not allowed to change it
                                         {
                                             singleErrorCode = TriggerManagerWrapperErrorCode.ErrorSaveDataToTriggerManager_InvalidClient;
                                         }
                                     }
                                     if (singleErrorCode != TriggerManagerWrapperErrorCode.Success)
                                     {
-                                        if (strTemp == "Keysight_Persistent")
+                                        if (clientLabel == "Keysight_Persistent")
                                         {
                                             tb.Errors[i] = Utility.ErrorCodeToString(singleErrorCode);
                                         }
@@ -1136,8 +1136,8 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                             tb.TriggerResvData[i] = resvData;
                                             tb.TriggerRoutingSrcBus[i] = routeSrcBus;
                                             tb.TriggerRoutingSrcLine[i] = i;
-                                            tb.TriggerOwners[i] = strTemp;
-                                            tb.KCEChangeable[i] = strTemp == "Keysight_Persistent" ? 1 : 0;
+                                            tb.TriggerOwners[i] = clientLabel;
+                                            tb.KCEChangeable[i] = clientLabel == "Keysight_Persistent" ? 1 : 0;
                                         }
                                     }
                                     else

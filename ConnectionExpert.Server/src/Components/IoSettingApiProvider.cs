@@ -265,18 +265,18 @@ namespace ConnectionExpert.Server.Components
 
                 IoSettingComponent.VisaOptions visaOptions = this.mServiceProvider.GetService<IoSettingComponent.VisaOptions>();
 
-                object o = null;
+                object options = null;
 
                 if (context.UseLegacyFormat)
                 {
-                    o = visaOptions.GetVisaOptions();
+                    options = visaOptions.GetVisaOptions();
                 }
                 else
                 {
-                    o = visaOptions.GetVisaOptionModel();
+                    options = visaOptions.GetVisaOptionModel();
                 }
 
-                context.Response(o);
+                context.Response(options);
             }
             catch (Exception e)
             {
@@ -331,19 +331,19 @@ namespace ConnectionExpert.Server.Components
 
                 IoSettingComponent.Keysight488Options keysight488Options = this.mServiceProvider.GetService<IoSettingComponent.Keysight488Options>();
 
-                object o = null;
+                object options = null;
 
                 if (context.UseLegacyFormat)
                 {
-                    o = keysight488Options.GetKeysight488ArgMap();
+                    options = keysight488Options.GetKeysight488ArgMap();
                 }
                 else
                 {
                     keysight488Options.IsKeysight488Enabled();
-                    o = new Option488Model() { IsEnabled = keysight488Options.Keysight488Enabled, Message = keysight488Options.WarningMessage };
+                    options = new Option488Model() { IsEnabled = keysight488Options.Keysight488Enabled, Message = keysight488Options.WarningMessage };
                 }
                 
-                context.Response(o);
+                context.Response(options);
             }
             catch (Exception e)
             {
@@ -398,9 +398,9 @@ namespace ConnectionExpert.Server.Components
 
                 IoSettingComponent.KeysightAsrlOptions keysightAsrlOptions = this.mServiceProvider.GetService<IoSettingComponent.KeysightAsrlOptions>();
 
-                object o = new OptionAsrlModel() { IsBackgroundProcessEnabled = keysightAsrlOptions.IsBackgroundProcessEnabled, IsSticky = keysightAsrlOptions.IsSticky, Message = keysightAsrlOptions.WarningMessage }; 
+                object options = new OptionAsrlModel() { IsBackgroundProcessEnabled = keysightAsrlOptions.IsBackgroundProcessEnabled, IsSticky = keysightAsrlOptions.IsSticky, Message = keysightAsrlOptions.WarningMessage }; 
                 
-                context.Response(o);
+                context.Response(options);
             }
             catch (Exception e)
             {

@@ -603,14 +603,14 @@ namespace ConnectionExpert.Server.Components.InstrumentInfoComponent
                     result.Add(_InstInfoTableFullImageUrlName, reader[_InstInfoTableFullImageUrlName].ToString());
                     // images are identified by timestamp - stored as a long
                     String tsSrc = reader[_InstInfoTableImageTimeStampName].ToString();
-                    long ltss = 0;
-                    long.TryParse(tsSrc, out ltss);
-                    result.Add(_InstInfoTableImageTimeStampName, ltss);
+                    long imageTimeStamp = 0;
+                    long.TryParse(tsSrc, out imageTimeStamp);
+                    result.Add(_InstInfoTableImageTimeStampName, imageTimeStamp);
                     // images have width
                     String widthSrc = reader[_InstInfoTableImageWidthName].ToString();
-                    int iw = 0;
-                    int.TryParse(widthSrc, out iw);
-                    result.Add(_InstInfoTableImageWidthName, iw);
+                    int imageWidth = 0;
+                    int.TryParse(widthSrc, out imageWidth);
+                    result.Add(_InstInfoTableImageWidthName, imageWidth);
 
                     mLogger.LogDebug(String.Format("Instrument info for {0} is found.", model));
                 }
