@@ -53,14 +53,14 @@ namespace ConnectionExpert.Framework
     public const int MaxSiclIDCount = 300;
 
     /// <summary>
-    /// Minimum Aserl count
+    /// Minimum Asrl count
     /// </summary>
-    public const int MinAserlRange = 0;
+    public const int MinAsrlRange = 0;
 
     /// <summary>
-    /// Maximum Aserl count
+    /// Maximum Asrl count
     /// </summary>
-    public const int MaxAserlRange = 300;
+    public const int MaxAsrlRange = 300;
 
     /// <summary>
     /// Minimum USB count

@@ -39,45 +39,45 @@ namespace ConnectionExpert.Framework.Internal
     /// <summary>
     /// Formats the error_ file not found.
     /// </summary>
-    /// <param name="p0">The p0.</param>
+    /// <param name="fileName">The file that does not exist.</param>
     /// <returns>System.String.</returns>
-    internal static string FormatError_FileNotFound(object p0)
+    internal static string FormatError_FileNotFound(object fileName)
     {
-      return string.Format(CultureInfo.CurrentCulture, GetString("Error_FileNotFound"), p0);
+      return string.Format(CultureInfo.CurrentCulture, GetString("Error_FileNotFound"), fileName);
     }
 
     /// <summary>
     /// Formats the error_ JSON parse error.
     /// </summary>
-    /// <param name="p0">The p0.</param>
-    /// <param name="p1">The p1.</param>
+    /// <param name="message">The parse error message.</param>
+    /// <param name="lineNumber">The line of the error.</param>
     /// <returns>System.String.</returns>
-    internal static string FormatError_JSONParseError(object p0, object p1)
+    internal static string FormatError_JSONParseError(object message, object lineNumber)
     {
-      return string.Format(CultureInfo.CurrentCulture, GetString("Error_JSONParseError"), p0, p1);
+      return string.Format(CultureInfo.CurrentCulture, GetString("Error_JSONParseError"), message, lineNumber);
     }
 
     /// <summary>
     /// Formats the error_ key is duplicated.
     /// </summary>
-    /// <param name="p0">The p0.</param>
+    /// <param name="key">The duplicated key.</param>
     /// <returns>System.String.</returns>
-    internal static string FormatError_KeyIsDuplicated(object p0)
+    internal static string FormatError_KeyIsDuplicated(object key)
     {
-      return string.Format(CultureInfo.CurrentCulture, GetString("Error_KeyIsDuplicated"), p0);
+      return string.Format(CultureInfo.CurrentCulture, GetString("Error_KeyIsDuplicated"), key);
     }
 
     /// <summary>
     /// Formats the error_ unsupported JSON token.
     /// </summary>
-    /// <param name="p0">The p0.</param>
-    /// <param name="p1">The p1.</param>
-    /// <param name="p2">The p2.</param>
-    /// <param name="p3">The p3.</param>
+    /// <param name="token">The unsupported token.</param>
+    /// <param name="path">The JSON path of the token.</param>
+    /// <param name="lineNumber">The line of the token.</param>
+    /// <param name="linePosition">The position of the token in its line.</param>
     /// <returns>System.String.</returns>
-    internal static string FormatError_UnsupportedJSONToken(object p0, object p1, object p2, object p3)
+    internal static string FormatError_UnsupportedJSONToken(object token, object path, object lineNumber, object linePosition)
     {
-      return string.Format(CultureInfo.CurrentCulture, GetString("Error_UnsupportedJSONToken"), p0, p1, p2, p3);
+      return string.Format(CultureInfo.CurrentCulture, GetString("Error_UnsupportedJSONToken"), token, path, lineNumber, linePosition);
     }
 
     #endregion
