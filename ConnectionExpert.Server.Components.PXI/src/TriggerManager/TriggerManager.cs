@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using WinAPIs = ConnectionExpert.Server.Components.PXI.Chassis.WinApi;
+using ConnectionExpert.Server.Components.PXI.Chassis;
 
 namespace ConnectionExpert.Server.Components.PXI.TriggerManager
 {
@@ -60,7 +60,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
         {
             if (File.Exists(path))
             {
-                managerHandle = WinAPIs.LoadLibrary(path);
+                managerHandle = WinApi.LoadLibrary(path);
             }
             else
             {
@@ -68,7 +68,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                 managerHandle = IntPtr.Zero;
             }
 
-            WinAPIs.GetLastError();
+            WinApi.GetLastError();
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
             if (managerHandle.ToInt64() > 0)
             {
                 // Free the library:
-                WinAPIs.FreeLibrary(managerHandle);
+                WinApi.FreeLibrary(managerHandle);
             }
         }
 
@@ -101,7 +101,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
 
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, OpenChassis);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, OpenChassis);
 
                 if (functionHandle.ToInt64() > 0)
                 {
@@ -135,7 +135,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
         {
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, CloseChassis);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, CloseChassis);
 
                 if (functionHandle.ToInt64() > 0)
                 {
@@ -167,7 +167,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
         {
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, SetReservation);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, SetReservation);
 
                 if (functionHandle.ToInt64() > 0)
                 {
@@ -210,7 +210,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
 
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, SetReservationMultiple);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, SetReservationMultiple);
 
                 if (functionHandle.ToInt64() > 0)
                 {
@@ -252,7 +252,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
         {
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, SetRoute);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, SetRoute);
 
                 if (functionHandle.ToInt64() > 0)
                 {
@@ -291,7 +291,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
         {
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, ClearRoute);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, ClearRoute);
 
                 if (functionHandle.ToInt64() > 0)
                 {
@@ -342,7 +342,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
 
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, GetLineInformation);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, GetLineInformation);
 
                 if (functionHandle.ToInt64() > 0)
                 {
@@ -381,7 +381,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
         {
             try
             {
-                IntPtr functionHandle = WinAPIs.GetProcAddress(managerHandle, ClearAllRoutesAndReservations);
+                IntPtr functionHandle = WinApi.GetProcAddress(managerHandle, ClearAllRoutesAndReservations);
 
                 if (functionHandle.ToInt64() > 0)
                 {
