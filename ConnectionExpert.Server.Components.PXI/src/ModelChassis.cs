@@ -188,23 +188,23 @@ namespace ConnectionExpert.Server.Components.PXI
             {
                 if (ChassisType == 1)
                 {
-                    return "PXI-1";
+                    return KnownConstants.ChassisType_OldPxi;
                 }
                 else if (ChassisType == 2)
                 {
-                    return "PXI";
+                    return KnownConstants.ChassisType_Pxi;
                 }
                 else if (ChassisType == 3)
                 {
-                    return "AXIe";
+                    return KnownConstants.ChassisType_Axi;
                 }
-                else if (ChassisType == 4)
+                else if (ChassisType == (int)Native.ChassisType.Ingot)
                 {
-                    return "USBPXI";
+                    return KnownConstants.ChassisType_UsbPxi;
                 }
-                else if (ChassisType == 5)
+                else if (ChassisType == (int)Native.ChassisType.IngotNet)
                 {
-                    return "Thunderbolt";
+                    return KnownConstants.ChassisType_Thunderbolt;
                 }
                 else
                 {
@@ -420,7 +420,7 @@ namespace ConnectionExpert.Server.Components.PXI
         private bool IsRemoteChassisType()
         {
             // Controller address is only valid for USBPXI and Thunderbolt chassis
-            if(ChassisType == 4 || ChassisType == 5)
+            if(ChassisType == (int)Native.ChassisType.Ingot || ChassisType == (int)Native.ChassisType.IngotNet)
             {
                 return true;
             }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
+using ConnectionExpert.Framework;
 using ConnectionExpert.Server.Framework;
 
 namespace ConnectionExpert.Server.Components.PXI.TriggerManager
@@ -243,7 +244,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                             strResvData += "0,";
                                             strRouteSrcData += "0,";
                                         }
-                                        else if(tb.TriggerOwners[i].ToLowerInvariant().Trim() == "Keysight_Persistent".ToLowerInvariant().Trim())
+                                        else if(tb.TriggerOwners[i].ToLowerInvariant().Trim() == KnownConstants.TriggerMgrDefaultClientLabel.ToLowerInvariant().Trim())
                                         {
                                             strResvData += tb.TriggerResvData[i].ToString() + ",";
                                             strRouteSrcData += tb.TriggerRoutingSrcBus[i].ToString() + ",";
@@ -490,7 +491,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                                 if (resvData[i] == 1)
                                                 {
                                                     tb.KCEChangeable[i] = 1;
-                                                    tb.TriggerOwners[i] = "Keysight_Persistent";
+                                                    tb.TriggerOwners[i] = KnownConstants.TriggerMgrDefaultClientLabel;
                                                 }
                                             }
                                             currentChassis.TrigBusList.Add(tb);
@@ -644,10 +645,10 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                             destBus.TriggerResvData[i] = srcBus.TriggerResvData[i];
                             destBus.TriggerRoutingSrcBus[i] = srcBus.TriggerRoutingSrcBus[i];
                             destBus.TriggerRoutingSrcLine[i] = srcBus.TriggerRoutingSrcLine[i];
-                            destBus.TriggerOwners[i] = "Keysight_Persistent";
+                            destBus.TriggerOwners[i] = KnownConstants.TriggerMgrDefaultClientLabel;
                             destBus.KCEChangeable[i] = 1;
                         }
-                        else if(destBus.TriggerOwners[i] != "Keysight_Persistent")
+                        else if(destBus.TriggerOwners[i] != KnownConstants.TriggerMgrDefaultClientLabel)
                         {
                             destBus.Errors[i] = Utility.ErrorCodeToString(TriggerManagerWrapperErrorCode.ErrorConflictStaticData);
                             errorCode = TriggerManagerWrapperErrorCode.ErrorConflictStaticData;
@@ -803,7 +804,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                             {
                                                 kcePersistentTriggerCount ++;
                                                 tb.KCEChangeable[i] = 1;
-                                                tb.TriggerOwners[i] = "Keysight_Persistent";
+                                                tb.TriggerOwners[i] = KnownConstants.TriggerMgrDefaultClientLabel;
                                             }
                                         }
                                         trigBusList.Add(tb);
@@ -892,7 +893,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
             trigBusList.Clear();
             TriggerManagerWrapperErrorCode errorCode = TriggerManagerWrapperErrorCode.Success;
             IntPtr hSession;
-            int ret = trigManager.PXISA_ChassisTrig_OpenChassis(chassis_num, "Keysight_Persistent", out hSession);
+            int ret = trigManager.PXISA_ChassisTrig_OpenChassis(chassis_num, KnownConstants.TriggerMgrDefaultClientLabel, out hSession);
             if (ret == (int)TriggerManagerAPIErrorCode.PXISA_Success)
             {
                 int trigBusNum, reservation, routeSrcBus, routeSrcLine;
@@ -966,7 +967,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                 tb.TriggerOwners[j] = sbClientLabel.ToString();
                                 // PXISA 1.2 doesn't allow to query label, we query the reservation of KCE, which a reservation of KCE but no client label
                                 //     we only support KCE as persistent trigger
-                                if(sbClientLabel.ToString().Trim().Equals("Keysight_Persistent"))
+                                if(sbClientLabel.ToString().Trim().Equals(KnownConstants.TriggerMgrDefaultClientLabel))
                                 {
                                     kceTrigCount ++;
                                     tb.KCEChangeable[j] = 1;
@@ -1028,7 +1029,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
             if (trigManager.ManagerHandle.ToInt64() > 0)
             {
                 // Open the chassis for saving trigger configuration
-                if (trigManager.PXISA_ChassisTrig_OpenChassis(chassis_num, "Keysight_Persistent", out hSession) == (int)TriggerManagerAPIErrorCode.PXISA_Success)
+                if (trigManager.PXISA_ChassisTrig_OpenChassis(chassis_num, KnownConstants.TriggerMgrDefaultClientLabel, out hSession) == (int)TriggerManagerAPIErrorCode.PXISA_Success)
                 {
                     foreach (TriggerBus tb in trigBusList)
                     {
@@ -1067,7 +1068,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                     //  clear out the insignificant settings
                                     if (clientLabel != string.Empty)    // There is a previous trigger line set
                                     {
-                                        if (clientLabel == "Keysight_Persistent")    //is KCE reserving it
+                                        if (clientLabel == KnownConstants.TriggerMgrDefaultClientLabel)    //is KCE reserving it
                                         {
                                             if (tb.TriggerOwners[i] == string.Empty || tb.TriggerOwners[i] == null)    // KCE is not supposed to be configured, set to default value
                                             {
@@ -1126,7 +1127,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                     }
                                     if (singleErrorCode != TriggerManagerWrapperErrorCode.Success)
                                     {
-                                        if (clientLabel == "Keysight_Persistent")
+                                        if (clientLabel == KnownConstants.TriggerMgrDefaultClientLabel)
                                         {
                                             tb.Errors[i] = Utility.ErrorCodeToString(singleErrorCode);
                                         }
@@ -1137,7 +1138,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                             tb.TriggerRoutingSrcBus[i] = routeSrcBus;
                                             tb.TriggerRoutingSrcLine[i] = i;
                                             tb.TriggerOwners[i] = clientLabel;
-                                            tb.KCEChangeable[i] = clientLabel == "Keysight_Persistent" ? 1 : 0;
+                                            tb.KCEChangeable[i] = clientLabel == KnownConstants.TriggerMgrDefaultClientLabel ? 1 : 0;
                                         }
                                     }
                                     else
@@ -1145,7 +1146,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                         tb.Errors[i] = string.Empty;
                                         if (tb.TriggerOwners[i] != null)
                                         {
-                                            tb.KCEChangeable[i] = tb.TriggerOwners[i] == "Keysight_Persistent" ? 1 : 0;
+                                            tb.KCEChangeable[i] = tb.TriggerOwners[i] == KnownConstants.TriggerMgrDefaultClientLabel ? 1 : 0;
                                         }
                                         else
                                         {
@@ -1196,7 +1197,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
 
                             for (int i = 0; i < tb.NumOfLines; i++)
                             {
-                                if (tb.TriggerOwners[i] == "Keysight_Persistent")
+                                if (tb.TriggerOwners[i] == KnownConstants.TriggerMgrDefaultClientLabel)
                                 {
                                     tb.KCEChangeable[i] = 1;
                                     EventViewerWriteEntry("SaveChassisTriggerDataToTriggerManager(): Processing trigger bus - " + tb.BusNum.ToString()
@@ -1231,7 +1232,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                                     tb.TriggerOwners[i] = sbClientLabel.ToString();
                                                     // PXISA 1.2 doesn't allow to query label, we query the reservation of KCE, which a reservation of KCE but no client label
                                                     //     we only support KCE as persistent trigger
-                                                    tb.KCEChangeable[i] = sbClientLabel.ToString() == "Keysight_Persistent" ? 1 : 0;
+                                                    tb.KCEChangeable[i] = sbClientLabel.ToString() == KnownConstants.TriggerMgrDefaultClientLabel ? 1 : 0;
                                                 }
                                             }
                                         }
@@ -1259,7 +1260,7 @@ namespace ConnectionExpert.Server.Components.PXI.TriggerManager
                                                     tb.TriggerOwners[i] = sbClientLabel.ToString();
                                                     // PXISA 1.2 doesn't allow to query label, we query the reservation of KCE, which a reservation of KCE but no client label
                                                     //     we only support KCE as persistent trigger
-                                                    tb.KCEChangeable[i] = sbClientLabel.ToString() == "Keysight_Persistent" ? 1 : 0;
+                                                    tb.KCEChangeable[i] = sbClientLabel.ToString() == KnownConstants.TriggerMgrDefaultClientLabel ? 1 : 0;
                                                 }
                                             }
                                             else

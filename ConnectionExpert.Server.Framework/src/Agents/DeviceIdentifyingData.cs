@@ -9,7 +9,6 @@ namespace ConnectionExpert.Server.Framework
     /// </summary>
     public class DeviceIdentifyingData
     {
-        private const int VI_ATTR_TMO_VALUE = 0x3FFF001A;
         private const int VI_SHARED_LOCK = 2;
         private const int LockTimeoutMilliseconds = 2000;
 
@@ -44,7 +43,7 @@ namespace ConnectionExpert.Server.Framework
                 }
                 if (timeout > 0)
                 {
-                    client.ViSetAttribute(vi, VI_ATTR_TMO_VALUE, timeout);
+                    client.ViSetAttribute(vi, VisaFunctionCodes.VI_ATTR_TMO_VALUE, timeout);
                 }
                 return Query(client, vi, visaAddress, false);
             }

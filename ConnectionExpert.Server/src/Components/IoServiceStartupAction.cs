@@ -11,10 +11,6 @@ namespace ConnectionExpert.Server.Components
     {
         #region - Constants
 
-        // According to MSDN:
-        // http://msdn.microsoft.com/en-us/library/windows/desktop/ms686670(v=vs.85).aspx
-        private const uint EVENT_ALL_ACCESS = 0x1F0003;
-
         private const string IOLibrariesRunningEventName = @"Global\__AgilentIOLibrariesServiceIsRunning";
 
         #endregion
@@ -60,14 +56,14 @@ namespace ConnectionExpert.Server.Components
             mLogger.LogInformation(string.Format("Waiting for IO Libraries Service running event creation."));
             while (hAliveEvent == IntPtr.Zero || hAliveEvent == new IntPtr(-1))
             {
-                hAliveEvent = GlobalObjectsNative.OpenEvent(EVENT_ALL_ACCESS, false, IOLibrariesRunningEventName);
+                hAliveEvent = GlobalObjectsNative.OpenEvent(GlobalObjectsNative.EVENT_ALL_ACCESS, false, IOLibrariesRunningEventName);
                 System.Threading.Thread.Sleep(interval);
             }
             mLogger.LogInformation(string.Format("IO Libraries Service running event was created"));
 
             System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
             sw.Restart();
-            if (GlobalObjectsNative.WaitForSingleObject(hAliveEvent, iTimeOut) == 0)
+            if (GlobalObjectsNative.WaitForSingleObject(hAliveEvent, iTimeOut) == GlobalObjectsNative.WAIT_OBJECT_0)
             {
                 bRet = true;
                 var elapsed = sw.ElapsedMilliseconds;
