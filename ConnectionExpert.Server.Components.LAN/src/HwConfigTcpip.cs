@@ -316,7 +316,7 @@ namespace ConnectionExpert.Server.Components.LAN
                         if (string.IsNullOrEmpty(deviceTcpip.IpAddressString))
                         {
                             var ipRetrievedFromVisa_sb = new System.Text.StringBuilder();
-                            if (cVisa.ViGetAttribute(tempVisaObject, (int)VisaAttribute.AttrTcpipAddr, ref ipRetrievedFromVisa_sb) == 0)
+                            if (cVisa.ViGetAttribute(tempVisaObject, VisaAttribute.AttrTcpipAddr, ref ipRetrievedFromVisa_sb) == 0)
                                 deviceTcpip.IpAddressString = ipRetrievedFromVisa_sb.ToString();
                         }
                         cVisa.ViClose(tempVisaObject);

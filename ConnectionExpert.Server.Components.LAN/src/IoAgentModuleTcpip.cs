@@ -2045,7 +2045,7 @@ namespace ConnectionExpert.Server.Components.LAN
                             if (status >= VisaStatus.Success)
                             {
                                 int handle;
-                                status = iorc.ViOpen(resourceManagerHandle, visaAddress, (int)VisaAccessMode.None, 0, out handle);
+                                status = iorc.ViOpen(resourceManagerHandle, visaAddress, VisaAccessMode.None, 0, out handle);
                                 if (status >= VisaStatus.Success)
                                 {
                                     try

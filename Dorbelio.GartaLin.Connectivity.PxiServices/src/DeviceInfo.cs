@@ -159,10 +159,10 @@ namespace Dorbelio.GartaLin.Connectivity
             }
             set
             {
-                m_intf_num = (int)((value >> 48) & (UInt64)0xFFFF);
-                m_bus_num = (int)((value >> 32) & (UInt64)0xFFFF);
-                m_dev_num = (int)((value >> 16) & (UInt64)0xFFFF);
-                m_fun_num = (int)(value & (UInt64)0xFFFF);
+                m_intf_num = (int)((value >> 48) & 0xFFFF);
+                m_bus_num = (int)((value >> 32) & 0xFFFF);
+                m_dev_num = (int)((value >> 16) & 0xFFFF);
+                m_fun_num = (int)(value & 0xFFFF);
             }
         }
 

@@ -50,7 +50,7 @@ namespace ConnectionExpert.Framework.Internal
     /// <returns>T.</returns>
     public static T ConvertTo<T>(this object data)
     {
-      return (T)JsonConvert.DeserializeObject<T>(data.ToJson());
+      return JsonConvert.DeserializeObject<T>(data.ToJson());
     }
   }
 }

@@ -58,7 +58,7 @@ namespace ConnectionExpert.Server.Components.PXI.Chassis
             {
                 m_leaveConnectionOpen = false;
                 CloseConnection();         // Closing connection when Driver is being destroyed.
-                ((IDisposable)m_connection).Dispose();
+                m_connection.Dispose();
                 m_connection = null;
             }
             GC.Collect();

@@ -23,7 +23,7 @@ namespace ConnectionExpert.Server.Components
             IInstrumentSafeRepository db = builder.ServiceProvider.GetService<IInstrumentSafeRepository>();
             LUManager iManagerLu = builder.ServiceProvider.GetService<LUManager>();
             
-            IEnumerable<ModelInterface> interfaces = db.GetInterfaces().Select(x => x as ModelInterface);
+            IEnumerable<ModelInterface> interfaces = db.GetInterfaces();
             if (interfaces != null)
             {
                 foreach (ModelInterface storedInterface in interfaces)
