@@ -67,8 +67,7 @@ namespace ConnectionExpert.DataContracts
         /// </summary>
         public void UpdateAddresses(IEnumerable<RawAddressModel> addresses)
         {
-            var list = addresses == null ? new List<RawAddressModel>() : addresses.Where(a => a != null).ToList();
-            Addresses = list;
+            Addresses = addresses == null ? new List<RawAddressModel>() : addresses.Where(a => a != null).ToList();
         }
 
         /// <summary>

@@ -1054,7 +1054,6 @@ namespace ConnectionExpert.Server.Components.DataStore
         /// <returns></returns>
         private int ExecuteNonQueryWithMultiTry(SQLiteCommand cmd, int maxLockWaitTime)
         {
-            int numrowschanged = 0;
             Stopwatch sw = Stopwatch.StartNew();
             long starttime = sw.ElapsedMilliseconds;
 
@@ -1063,9 +1062,7 @@ namespace ConnectionExpert.Server.Components.DataStore
             {
                 try
                 {
-                    numrowschanged = cmd.ExecuteNonQuery();
-
-                    return numrowschanged;
+                    return cmd.ExecuteNonQuery();
                 }
                 catch (SQLiteException ex)
                 {

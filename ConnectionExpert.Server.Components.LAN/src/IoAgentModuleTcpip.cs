@@ -2199,8 +2199,7 @@ namespace ConnectionExpert.Server.Components.LAN
         public ModelElement DoManuallyVerify(ModelElement element, IInstrumentRepository model)
         {
             (element as ModelDeviceTcpip).DetailsSource = ModelDeviceTcpip.DetailsSourceNone;
-            element = DoVerify(element, model);
-            return element;
+            return DoVerify(element, model);
         }
         #endregion
 

@@ -57,9 +57,7 @@ namespace ConnectionExpert.Server.Components.LAN
                 string httpsResult = httpsTask.Result;
 
                 // If https returned nothing, wait for http task
-                string httpResult = string.IsNullOrEmpty(httpsResult) ? httpTask.Result : httpsResult;
-
-                return httpResult;
+                return string.IsNullOrEmpty(httpsResult) ? httpTask.Result : httpsResult;
             }
             catch (Exception)
             {

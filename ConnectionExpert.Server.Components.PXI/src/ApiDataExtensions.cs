@@ -44,8 +44,7 @@ namespace ConnectionExpert.Server.Components.PXI
                     List<int> resvdData = new List<int>();
                     for (int i = 0; i < resvdLines.Count; i++)
                     {
-                        bool val = resvdLines.GetBool(i, false);
-                        resvdData.Add(val ? 1 : 0);
+                        resvdData.Add(resvdLines.GetBool(i, false) ? 1 : 0);
                     }
                     triggerBus.TriggerResvData = resvdData;
 

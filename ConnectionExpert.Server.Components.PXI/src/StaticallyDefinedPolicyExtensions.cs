@@ -32,8 +32,7 @@ namespace ConnectionExpert.Server.Components.PXI
 			{
 				classes.ForEach(x =>
 				{
-					var result = x.IsStaticallyDefined(element);
-					staticallyDefined |= result;
+					staticallyDefined |= x.IsStaticallyDefined(element);
 				});
 			}
 			return staticallyDefined;

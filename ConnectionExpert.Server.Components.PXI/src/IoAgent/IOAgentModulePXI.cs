@@ -252,8 +252,7 @@ namespace ConnectionExpert.Server.Components.PXI.IoAgent
 
             foreach (ModelDevice device in devicesPresent)
             {
-                Boolean isStaticallyDefined = mServiceProvider.IsStaticallyDefined(device);
-                device.StaticallyDefined = isStaticallyDefined;
+                device.StaticallyDefined = mServiceProvider.IsStaticallyDefined(device);
 
                 if (device is ModelChassis)
                 {

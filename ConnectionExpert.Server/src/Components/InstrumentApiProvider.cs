@@ -399,9 +399,7 @@ namespace ConnectionExpert.Server.Components
         {
             try
             {
-                IMetaDictionary result = mEngine.GetCurrentAceSnapshot(mInstrumentRepository);
-
-                context.Response(result, null);
+                context.Response(mEngine.GetCurrentAceSnapshot(mInstrumentRepository), null);
             }
             catch (Exception e)
             {
@@ -451,9 +449,7 @@ namespace ConnectionExpert.Server.Components
             try
             {
                 IMetaList lusInUse = this.DoGetUsedLusInternal(mInstrumentRepository);
-                IMetaDictionary result = this.mEngine.BuildLuRepresentation(lusInUse);
-
-                context.Response(result, null);
+                context.Response(this.mEngine.BuildLuRepresentation(lusInUse), null);
             }
             catch (Exception e)
             {
@@ -497,9 +493,7 @@ namespace ConnectionExpert.Server.Components
         {
             try
             {
-                IMetaDictionary result = this.DoGetUsedInterfaceIds_Internal(mInstrumentRepository);
-
-                context.Response(result, null);
+                context.Response(this.DoGetUsedInterfaceIds_Internal(mInstrumentRepository), null);
             }
             catch (Exception e)
             {
@@ -519,9 +513,7 @@ namespace ConnectionExpert.Server.Components
         {
             try
             {
-                IMetaDictionary result = this.DoGetInterfaceThumbs(mInstrumentRepository);
-
-                context.Response(result, null);
+                context.Response(this.DoGetInterfaceThumbs(mInstrumentRepository), null);
             }
             catch (Exception e)
             {
@@ -1421,9 +1413,7 @@ namespace ConnectionExpert.Server.Components
         {
             try
             {
-                IMetaDictionary result = this.DoGetInterfaceDiscoveryInformation(mInstrumentRepository);
-
-                context.Response(result, null);
+                context.Response(this.DoGetInterfaceDiscoveryInformation(mInstrumentRepository), null);
             }
             catch (Exception e)
             {

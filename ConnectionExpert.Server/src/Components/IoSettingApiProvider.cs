@@ -159,8 +159,7 @@ namespace ConnectionExpert.Server.Components
                 var manuallyAdd = this.mServiceProvider.GetService<IManuallyAdd>(RemoteIoServerType);
                 if (manuallyAdd != null)
                 {
-                    IMetaDictionary dic = manuallyAdd.GetEditableParameters(string.Empty, this.mRepository);
-                    context.Response(dic);
+                    context.Response(manuallyAdd.GetEditableParameters(string.Empty, this.mRepository));
                 }
                 else
                 {
@@ -304,9 +303,7 @@ namespace ConnectionExpert.Server.Components
                 IoSettingComponent.VisaOptions visaOption = this.mServiceProvider.GetService<IoSettingComponent.VisaOptions>();
                 visaOption.UpdateVisaOption(model);
 
-                IMetaDictionary visadic = visaOption.GetVisaOptions();
-
-                context.Response(visadic);
+                context.Response(visaOption.GetVisaOptions());
             }
             catch (Exception e)
             {
@@ -398,9 +395,7 @@ namespace ConnectionExpert.Server.Components
 
                 IoSettingComponent.KeysightAsrlOptions keysightAsrlOptions = this.mServiceProvider.GetService<IoSettingComponent.KeysightAsrlOptions>();
 
-                object options = new OptionAsrlModel() { IsBackgroundProcessEnabled = keysightAsrlOptions.IsBackgroundProcessEnabled, IsSticky = keysightAsrlOptions.IsSticky, Message = keysightAsrlOptions.WarningMessage }; 
-                
-                context.Response(options);
+                context.Response(new OptionAsrlModel() { IsBackgroundProcessEnabled = keysightAsrlOptions.IsBackgroundProcessEnabled, IsSticky = keysightAsrlOptions.IsSticky, Message = keysightAsrlOptions.WarningMessage });
             }
             catch (Exception e)
             {
