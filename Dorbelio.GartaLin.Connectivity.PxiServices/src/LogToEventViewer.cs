@@ -1,8 +1,8 @@
 /*
  * Writes time-stamped messages from the PXI tools and the PXI server component (ConnectionExpert.Server.Components.PXI, KtPxiDeviceInfo, KtPxiEnumServer, Dorbelio.GartaLin.Connectivity.PxiServices) to the IO
  * libraries' event log under one event source. The same class, with source maintenance besides, is internal to
- * Connectivity.CommonOsAbstractions; this public copy carries only what these callers use. Write errors are
- * swallowed. Under Mono the entries go where MONO_EVENTLOG_TYPE says (local:<dir> keeps them as files).
+ * Connectivity.CommonOsAbstractions. Write errors are swallowed. Under Mono the entries go where
+ * MONO_EVENTLOG_TYPE says (local:<dir> keeps them as files).
  */
 using System;
 using System.Diagnostics;

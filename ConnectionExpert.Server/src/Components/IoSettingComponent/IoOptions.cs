@@ -1,5 +1,5 @@
 /*
- * The IO options the IoSetting API reads and updates (ConnectionExpert.Server's own classes): the VISA options,
+ * The IO options the IoSetting API reads and updates: the VISA options,
  * the Keysight 488 option and the serial (ASRL) options. Each is kept in the VISA settings of the non-configuration
  * data store (INonconfigDataStore, ConnectionExpert.Server.Components.DataStore), read afresh on every call and saved on every update.
  */
