@@ -102,7 +102,7 @@ namespace ConnectionExpert.Server.Components.DataStore
         /// </summary>
         public void Initialize()
         {
-            mServices.TryRegisterType<IConfigureDataStore, ConfigDataManagerSqlite>();
+            mServices.TryRegisterType<INonconfigDataStore, NonconfigDataManagerSqlite>();
         }
 
         /// <summary>

@@ -12,6 +12,14 @@ namespace ServerFramework.Tests
     public class DataStoreTests
     {
         [Fact]
+        public void InitializedNonconfigManagerRegistersTheNonconfigStore()
+        {
+            var host = new TestHost();
+            new NonconfigDataManagerSqlite(host.Services, host.Provider, host.Provider.GetService<ILoggerFactory>()).Initialize();
+            Assert.IsType<NonconfigDataManagerSqlite>(host.Provider.GetService<INonconfigDataStore>());
+        }
+
+        [Fact]
         public void ConfigurationElementAndNonconfigValueRoundTripThroughSqlite()
         {
             var dbPath = Path.Combine(Path.GetTempPath(), "sf-tests-" + Guid.NewGuid().ToString("N") + ".db");
