@@ -691,13 +691,12 @@ namespace ConnectionExpert.Client.Components.Chassis
                 chassisInfo.ChassisType = RawModel.ChassisType;
                 Initialize(chassisInfo);
             }
-            
-            UpdateRefreshState();
 
             // Initialize already clears IsDirty on success. It is cleared here too for the paths
             // where Initialize returned early or was skipped.
             IsDirty = false;
             IsLoading = false;
+            UpdateRefreshState();
             IsVisible = true;
 
             mBusyIndicateService.Hide();

@@ -4,7 +4,8 @@
  * shared buffer. If no flush is pending, a one-shot timer is started to fire after 0.1 seconds.
  * When it fires, all buffered snapshots are merged so that each instrument key keeps only its
  * newest entry. The survivors are split by their Action value into added, updated and deleted
- * events, and the buffer and timer are reset so the next notification starts a new window.
+ * events, the flushed snapshots are removed from the buffer and the timer is reset so the next
+ * notification starts a new window.
  */
 using System;
 using System.Collections.Concurrent;
@@ -141,7 +142,7 @@ namespace ConnectionExpert.Client.Components.Instruments
                     this.Notify(dic.Values);
                 }
 
-                this.Clear();
+                this.Clear(snapshots.Length);
                 mBufferTimer = null;
             }
         }
@@ -192,11 +193,12 @@ namespace ConnectionExpert.Client.Components.Instruments
             }
         }
 
-        private void Clear()
+        private void Clear(int count)
         {
             lock (mSnapshotBuffer)
             {
-                mSnapshotBuffer.Clear();
+                // Removes only the snapshots that Pull copied; later pushes wait for the next flush.
+                mSnapshotBuffer.RemoveRange(0, count);
             }
         }
     }

@@ -139,13 +139,14 @@ namespace ConnectionExpert.Client.Components.Instruments
         /// <c>EndTesting</c> as appropriate.</remarks>
         private async void TestConnections()
         {
-            BeginTesting();
-            TestMessage = SR.GetString("LabelTestStatus_Testing");
             var cluster = mParent.SelectedCluster;
             if (cluster == null)
             {
                 return;
             }
+
+            BeginTesting();
+            TestMessage = SR.GetString("LabelTestStatus_Testing");
 
             var addrs = mParent.GetSelectedAddresses(new LanAddressClusterViewModel[] { cluster });
             var resultList = new System.Collections.Generic.List<string>();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
+using System.Threading;
 using System.Threading.Tasks;
 using ConnectionExpert.Client.Components;
 using ConnectionExpert.Client.Components.Chassis;
@@ -211,6 +212,71 @@ namespace Client.Tests
             reserved.DisplayState = "Verified";
             instrument.UpdateStatus();
             Assert.Equal(WorkStatus.Online, instrument.WorkStatus);
+        }
+
+        /// The chassis trigger panel: once a refresh has loaded, the refresh command tells its button that it can run again.
+        [Fact]
+        public void ChassisTriggerRefreshIsEnabledAgainAfterTheLoad()
+        {
+            var resources = new DefaultResourceContainer();
+            resources.Register(new ResourceManager("ConnectionExpert.Client.Components.Chassis.Properties.Resources", typeof(ChassisManagerViewModel).Assembly));
+            var panel = new ChassisTriggerViewModel(new EmptyServer(), new DefaultBusyIndicateService(), new DefaultResourceProvider(resources),
+                new ConfigurationBuilder().Build(), new DefaultNotificationMessageRepository(), new Microsoft.Practices.Prism.PubSubEvents.EventAggregator(), new LoggerFactory());
+            panel.RawModel = new RawChassisModel { ChassisNumber = 1 };
+            panel.Load();
+            var canRefresh = new List<bool>();
+            panel.RefreshCommand.CanExecuteChanged += (sender, e) => canRefresh.Add(panel.RefreshCommand.CanExecute(null));
+
+            panel.RefreshCommand.Execute(null);
+
+            Assert.False(canRefresh.First());
+            Assert.True(canRefresh.Last());
+        }
+
+        /// The server's InstrumentsChanges notifications, as the fabric client hands them to its subscribers.
+        private sealed class Notifications : ICommunicationClient
+        {
+            public SubscribeResponseDelegate Handler { get; private set; }
+
+            public bool IsConnected => true;
+
+            public void Initialize() { }
+            public Task InitializeAsync() => Task.CompletedTask;
+            public void Start() { }
+            public Task StartAsync() => Task.CompletedTask;
+            public void Stop() { }
+            public Task StopAsync() => Task.CompletedTask;
+            public void Send(CommunicationRequest request, int timeout) { }
+            public Task SendAsync(CommunicationRequest request, int timeout) => Task.CompletedTask;
+            public void Subscribe(string topic, SubscribeResponseDelegate handler) => Handler = handler;
+            public void Unsubscribe(string topic, SubscribeResponseDelegate handler) { }
+
+            public void Added(string id) => Handler("InstrumentsChanges", new EditorViewTests.Body(new MetaDictionary {
+                { "Instruments", new MetaList { new MetaDictionary { { "Id", id }, { "AgentName", "IoAgentTcpip" }, { "Action", "Added" } } } } }));
+        }
+
+        /// An instrument added while the repository publishes the previous batch is published in the next batch.
+        [Fact]
+        public void InstrumentAddedDuringAPublishIsPublishedNext()
+        {
+            var client = new Notifications();
+            var events = new Microsoft.Practices.Prism.PubSubEvents.EventAggregator();
+            var added = new List<string>();
+            events.GetEvent<InstrumentsAddedEvent>().Subscribe(list =>
+            {
+                lock (added) added.AddRange(list.Select(i => i.Id));
+                if (list.Any(i => i.Id == "a"))
+                {
+                    // The server's next notification arrives on its own thread while this batch is published.
+                    Task.Run(() => client.Added("b"));
+                    Thread.Sleep(500);
+                }
+            }, true);
+            new DefaultRawInstrumentRepository(client, events, new LoggerFactory());
+
+            client.Added("a");
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (added) return added.Contains("b"); }, 5000), "the instrument added during the publish was lost");
         }
 
         /// A PXI module's metadata as the server sends it: each number of the module's package comes from its own key.

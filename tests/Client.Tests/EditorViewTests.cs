@@ -135,6 +135,21 @@ namespace Client.Tests
             Assert.Contains("127.0.0.1", told);
         }
 
+        /// Testing the connection on the address page while no protocol cluster is selected tests nothing and leaves the page
+        /// not testing.
+        [Fact]
+        public void LanConnectionTestWithoutASelectedClusterDoesNotStayTesting()
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            var page = new EnterAddressViewModel(services.BuildServiceProvider(), new[] { "TCPIP0" }, new LanAddressClusterViewModel[0]);
+            page.HostnameOrIpAddress = "127.0.0.1";
+
+            page.ConnectionTest.TestCommand.Execute(null);
+
+            Assert.False(page.ConnectionTest.IsTesting);
+        }
+
         /// The view-model-to-view mapping of ConnectionExpert.Client.Components.Instruments's Generic.xaml: each dialog's view model is mapped, each mapped view
         /// model is a type of the instruments module, its view is a view of the module, and every binding of the view
         /// itself (its item templates aside) names a public property path of the view model.
