@@ -419,12 +419,12 @@ namespace ConnectionExpert.Client.Components.Instruments
                 this.AvailableVisaIds.Add(visa);
             });
 
-            GenerateAvailableInterfaceList(SiclInterfaceFilter, InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, GenerateSiclUsedList(allIds), this.InterfaceModel.SiclAddress).ForEach(sicl =>
+            GenerateAvailableInterfaceList(SiclInterfaceFilter, InstrumentConsts.MinSiclIDRange, InstrumentConsts.MaxSiclIDCount, GenerateSiclUsedList(allIds), this.InterfaceModel.Name).ForEach(sicl =>
             {
                 this.AvailableSiclIds.Add(sicl);
             });
 
-            GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, new[] { this.InterfaceModel.LU }.ToList(), this.InterfaceModel.LU).ForEach(lu =>
+            GenerateAvailableLuList(InstrumentConsts.MinLURange, InstrumentConsts.MaxLUCount, await ApiService.GetUsedLusAsync(), this.InterfaceModel.LU).ForEach(lu =>
             {
                 this.AvailableLus.Add(lu);
             });
@@ -499,7 +499,7 @@ namespace ConnectionExpert.Client.Components.Instruments
 
         private static List<string> GenerateSiclUsedList(UsedInterfaceIdModel allIds)
         {
-            return allIds.VisaIds.Where(sicl => sicl.StartsWith(SiclInterfaceFilter, StringComparison.OrdinalIgnoreCase)).ToList();
+            return allIds.SiclIds.Where(sicl => sicl.StartsWith(SiclInterfaceFilter, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         private static List<string> GetVisaUsedList(UsedInterfaceIdModel allIds)

@@ -74,6 +74,12 @@ namespace ConnectionExpert.Client.Components.Instruments
             }
         }
 
+        protected override async Task SaveChanges()
+        {
+            await base.SaveChanges();
+            UsbInterface.AutoPollForDevices = AutoDiscover;
+        }
+
         public override bool IsEditMode()
         {
             return true;
