@@ -810,9 +810,10 @@ namespace ConnectionExpert.Server.Components
                 acknowledgment.OperationFailed();
                 this.mEngine.PublishAcknowledgment(acknowledgment);
             }
-
-            this.mServiceProvider.ResumeBackgroundProcesses();
-
+            finally
+            {
+                this.mServiceProvider.ResumeBackgroundProcesses();
+            }
         }
 
         private void UpdateElementInSession(RequestContext context, ModelElement element, RequestTracker tracker)
