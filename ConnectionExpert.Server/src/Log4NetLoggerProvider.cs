@@ -3,13 +3,14 @@
  * name share an instance.
  */
 using Connectivity.Common;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace ConnectionExpert.Server
 {
 	public class Log4NetLoggerProvider : ILoggerProvider
 	{
-		private IDictionary<string, ILogger> mLoggers = new Dictionary<string, ILogger>();
+		private IDictionary<string, ILogger> mLoggers = new ConcurrentDictionary<string, ILogger>();
 
 		public ILogger CreateLogger(string name)
 		{
