@@ -63,9 +63,10 @@ namespace ConnectionExpert.Server.Components.IOMonitor
                 RawIOMInstrumentsSnapshot iomInstSnapshot = new RawIOMInstrumentsSnapshot() { Instruments = result, Timestamp = DateTime.Now };
                 context.Response(iomInstSnapshot, null);
             }
-            catch(Exception)
+            catch(Exception e)
             {
                 mLogger.LogError("Exception happens. Failed to get interfaces model.");
+                context.Response(null, e.Message);
             }
         }
 
