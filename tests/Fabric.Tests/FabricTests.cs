@@ -4,7 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Keysight.CommunicationsFabric.Protocol;
 using Xunit;
 
@@ -217,6 +220,39 @@ namespace Fabric.Tests
         }
 
         [Fact]
+        public void DownloadedAppReplacesTheInstalledOneOfTheSameName()
+        {
+            string name = "app-" + Guid.NewGuid().ToString("N") + ".zip";
+            string installed = Path.Combine(Directory.CreateDirectory("apps").FullName, name);
+            string downloaded = Path.Combine(Directory.CreateDirectory("downloads").FullName, name);
+            string source = Path.GetTempFileName();
+            File.WriteAllBytes(installed, new byte[] { 9, 9 });
+            File.WriteAllBytes(source, new byte[] { 1, 2, 3 });
+            var sender = new FileTransfer { MyCommunicationManager = hub.NodeA };
+            sender.StartSending(source);
+            hub.NodeA.CallWait(hub.NodeA.ServiceNode, "mManager", "download", new ArgMap { { "filename", name }, { "ft", sender.ToWire() } }, 5000);
+
+            var watch = Stopwatch.StartNew();
+            while (File.Exists(downloaded) && watch.ElapsedMilliseconds < 10000)
+            {
+                Thread.Sleep(20);
+            }
+
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(installed));
+            File.Delete(installed);
+            File.Delete(downloaded);
+            File.Delete(source);
+        }
+
+        [Fact]
+        public void TimeoutDiagnosisLeavesTheProcessNodeOpen()
+        {
+            CommunicationManager processNode = CommunicationManager.Instance;
+            MUtilities.DiagnoseTimeout("Nobody.Registered", hub.NodeA);
+            Assert.Same(processNode, CommunicationManager.Instance);
+        }
+
+        [Fact]
         public void JsonTextCarriesEnumsCharsAndGuidsAsStrings()
         {
             var guid = Guid.NewGuid();
@@ -256,6 +292,85 @@ namespace Fabric.Tests
                 Assert.True(server.IsComplete());
                 Assert.Equal(expected, server.IsAuthentic());
                 Assert.Equal(expected, client.IsAuthentic());
+            }
+        }
+    }
+
+    public class FabricPartsTests
+    {
+        [Fact]
+        public void FileLoggerSetTwiceWritesEachEntryOnceAndStopsOnNull()
+        {
+            string first = Path.GetTempFileName();
+            string second = Path.GetTempFileName();
+            string entry = "entry " + Guid.NewGuid();
+            Logger logger = LogManager.GetLogger("FileLoggerTest");
+            FileLogger.SetLogLevel(LogLevel.Error);
+            try
+            {
+                FileLogger.SetFile(first);
+                FileLogger.SetFile(second);
+                logger.Error(entry);
+                FileLogger.SetFile(null);
+                logger.Error("after " + entry);
+            }
+            finally
+            {
+                FileLogger.SetLogLevel(LogLevel.Off);
+            }
+
+            Assert.Equal(2, File.ReadAllText(second).Split(new[] { entry }, StringSplitOptions.None).Length);
+            File.Delete(first);
+            File.Delete(second);
+        }
+
+        [Fact]
+        public void MemoryStreamSeeksBackFromTheEnd()
+        {
+            var stream = (LxiMemoryStream)Activator.CreateInstance(typeof(LxiMemoryStream), null, 10L);
+            Assert.Equal(6L, stream.Seek(-4, SeekOrigin.End));
+        }
+
+        [Fact]
+        public void LinkLookupEndsWhenTheServiceAdvertisesNoServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/link";
+            probe.Stop();
+            var web = new HttpListener();
+            web.Prefixes.Add(url + "/");
+            web.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = web.GetContext();
+                        byte[] reply = Encoding.UTF8.GetBytes("{\"mLinkUser\":\"guest\"}");
+                        context.Response.OutputStream.Write(reply, 0, reply.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener was stopped.
+                }
+            }) { IsBackground = true }.Start();
+
+            var manager = new MManager(CommunicationManager.CreateWithFixedId("linkLookup"));
+            typeof(MManager).GetField("m_clientConfig", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, new ArgMap { { "kfJsonSvrUrl", url } });
+            try
+            {
+                var lookup = Task.Run(() => ((ICommunicationClientMonitorNotifier)manager).GetCommunicationIO(new ArgMap()));
+                Assert.True(lookup.Wait(10000), "the lookup kept asking the service");
+                Assert.Null(lookup.Result);
+            }
+            finally
+            {
+                web.Stop();
+                manager.Dispose();
             }
         }
     }

@@ -15,6 +15,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             }
             else
             {
+                LogManager.MessageLogged -= new System.EventHandler<LogEventArgs>(LogEvent);
                 LogManager.MessageLogged += new System.EventHandler<LogEventArgs>(LogEvent);
             }
         }

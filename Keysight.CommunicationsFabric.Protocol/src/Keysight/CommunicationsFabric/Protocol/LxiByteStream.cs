@@ -112,7 +112,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     this.Position += offset;
                     break;
                 case System.IO.SeekOrigin.End:
-                    this.Position = this.Length - offset;
+                    this.Position = this.Length + offset;
                     break;
             }
 

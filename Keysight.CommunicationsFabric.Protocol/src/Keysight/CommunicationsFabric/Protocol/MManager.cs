@@ -544,9 +544,9 @@ namespace Keysight.CommunicationsFabric.Protocol
             ArgMap liveMLinkConnInfo = null;
             if (kfJsonSvrUrl != null)
             {
-                // Repeats until a host is known. A failed lookup is retried with the same path and
-                // query on a fixed fallback host, and a failure there either throws on bad
-                // credentials or returns null.
+                // Repeats until a host is known or the service answers. A failed lookup is retried
+                // with the same path and query on a fixed fallback host, and a failure there either
+                // throws on bad credentials or returns null.
                 do
                 {
                     bool credentialError = false;
@@ -590,10 +590,10 @@ namespace Keysight.CommunicationsFabric.Protocol
                         m_clientConfig["hostport"] = linkHostPort;
                     }
                 }
-                while (linkHostPort == null);
+                while (linkHostPort == null && liveMLinkConnInfo == null);
             }
 
-            // Reached when neither a URL nor a hostport is configured.
+            // Reached when no hostport is configured and the service, if any, advertised none.
             if (linkHostPort == null)
             {
                 m_log.Error("Invalid configuration, no linkHostPort or kfJsonSvr specified in linkConfig");
@@ -900,8 +900,14 @@ namespace Keysight.CommunicationsFabric.Protocol
             if (evt.IsComplete)
             {
                 // Only a completed transfer moves the file from the downloads folder to the apps
-                // folder under the same name.
-                File.Move(GetPathInFolder(DownloadsDir, appName), GetPathInFolder(AppsDir, appName));
+                // folder under the same name, replacing an earlier version there.
+                string appPath = GetPathInFolder(AppsDir, appName);
+                if (File.Exists(appPath))
+                {
+                    File.Delete(appPath);
+                }
+
+                File.Move(GetPathInFolder(DownloadsDir, appName), appPath);
             }
         }
 

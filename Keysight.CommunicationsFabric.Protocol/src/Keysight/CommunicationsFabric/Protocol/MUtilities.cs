@@ -124,8 +124,6 @@ namespace Keysight.CommunicationsFabric.Protocol
                 }
             }
 
-            CommunicationManager.Close();
-
             return finalResult;
         }
 
