@@ -89,7 +89,7 @@ namespace ConnectionExpert.Framework
             client.Send(request, timeout);
         }
 
-        public static async void SendAsync(this ICommunicationClient client, string method, object data,
+        public static async Task SendAsync(this ICommunicationClient client, string method, object data,
             Action<object> successHandler, Action<object> errorHandler, int timeout)
         {
             var request = new CommunicationRequest();
