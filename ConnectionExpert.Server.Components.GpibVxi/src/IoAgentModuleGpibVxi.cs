@@ -382,16 +382,19 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                     // change it to the default. Delete interface will set it back for us.
                     ModelInterfaceGpibVxi myGpibInterface = elementBeingVerified as ModelInterfaceGpibVxi;
                     ModelInterface baseInterface = model.FindByVisaName( myGpibInterface.CmdModIntf) as ModelInterface;
-                    int currentAtnDelay = baseInterface.GetProperty<int>("AtnDelay");
-                    if (defaultAtnDelayValue > currentAtnDelay)
+                    if (baseInterface != null)
                     {
-                        if (currentAtnDelay != 0 && !myGpibInterface.IsAtnDelaySaved)
+                        int currentAtnDelay = baseInterface.GetProperty<int>("AtnDelay");
+                        if (defaultAtnDelayValue > currentAtnDelay)
                         {
-                            myGpibInterface.SavedAtnDelayValue = currentAtnDelay;
-                            myGpibInterface.IsAtnDelaySaved = true;
+                            if (currentAtnDelay != 0 && !myGpibInterface.IsAtnDelaySaved)
+                            {
+                                myGpibInterface.SavedAtnDelayValue = currentAtnDelay;
+                                myGpibInterface.IsAtnDelaySaved = true;
+                            }
+                            baseInterface.SetProperty("AtnDelay", defaultAtnDelayValue);
+                            mEngine.Verify(baseInterface);
                         }
-                        baseInterface.SetProperty("AtnDelay", defaultAtnDelayValue);
-                        mEngine.Verify(baseInterface);
                     }
                 }
                 else if (elementBeingVerified is ModelDeviceGpibVxi)

@@ -105,6 +105,17 @@ namespace LocalBusComponents.Tests
         }
 
         [Fact]
+        public void GpibVxiModuleOnAGpibInterfaceNotInTheModelIsVerified()
+        {
+            // The command module answers behind GPIB7, which is no interface of the model: there is no ATN delay to raise.
+            ServerFixture.SeedKey(mServer.Server.RegistryPath, ServerFixture.IoLibrariesKey + @"\GpibVxiInfo\module1", ("Interface", "GPIB7"), ("PrimaryAddress", 9));
+            var parameters = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentGpibVxi", "GPIB-VXI interface");
+            parameters["CmdModIntf"] = "GPIB7";
+            var answer = mServer.Call("Ace-VerifyDeviceManually", new MetaDictionary { { "AgentName", "IoAgentGpibVxi" }, { "DeviceIdentifier", "GPIB-VXI interface" }, { "DeviceParameters", parameters } }, 60000);
+            Assert.Equal(KnownConstants.DisplayState_Verified, answer.GetString("VerifyStatus"));
+        }
+
+        [Fact]
         public void VxiFirewireInterfaceIsEditedListedAndDeleted()
         {
             // The agent constructs elements only from an interface the hardware reported: nothing to add back.
