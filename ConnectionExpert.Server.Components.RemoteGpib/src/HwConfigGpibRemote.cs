@@ -336,6 +336,7 @@ namespace ConnectionExpert.Server.Components.RemoteGpib
             if (iid == 0)
             {
 				this.mLogger.LogInformation( String.Format("{0}: iopen({1}) returned error {2}", "RemoteGpib.FindAvailableDevices", modelInterface.SiclInterfaceId, ret) );     
+                _ioRemoteClientFactory.UngetRemoteClient(ioRemote);
                 return returnList.ToArray();
             }
 
@@ -391,6 +392,8 @@ namespace ConnectionExpert.Server.Components.RemoteGpib
 
                 if (!ioRemote.GPIBSearchInitialize(iid, out ntries))
                 {
+                    ioRemote.SiclClose(iid);
+                    _ioRemoteClientFactory.UngetRemoteClient(ioRemote);
                     return returnList.ToArray();
                 }
 

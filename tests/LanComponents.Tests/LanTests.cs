@@ -307,6 +307,32 @@ namespace LanComponents.Tests
             }
         }
 
+        /// Device discovery on a remote GPIB interface whose host answers but whose GPIB search cannot start (the host
+        /// passes no GPIB command) ends its SICL sessions: every connection it made to the host is closed.
+        [Fact]
+        public void RemoteGpibDiscoveryThatCannotSearchClosesItsSession()
+        {
+            var host = new TcpListener(IPAddress.Loopback, 5025);
+            host.Start();
+            var parameters = mServer.AddParameters("IoAgentGpibRemote", "Remote GPIB interface", new Dictionary<string, string> { { "Hostname", "127.0.0.1" } });
+            try
+            {
+                mServer.Call("Ace-AddOrUpdateDeviceManually", mServer.Request("IoAgentGpibRemote", "Remote GPIB interface", parameters));
+                Assert.True(mServer.Server.WaitForOutput("RemoteGpib.InterfaceDoDiscovery: IfindCmdOpen", 60000));
+                while (host.Pending())
+                    using (var connection = host.AcceptTcpClient())
+                    {
+                        connection.ReceiveTimeout = 10000;
+                        Assert.Equal(0, connection.GetStream().Read(new byte[1], 0, 1));
+                    }
+            }
+            finally
+            {
+                mServer.Call("Ace-DeleteInstrument", new MetaDictionary { { "PersistentId", parameters.GetString("PersistentId") } });
+                host.Stop();
+            }
+        }
+
         /// A LAN interface added by hand (the next free TCPIPn) is listed beside TCPIP0, which stays configured and listed.
         [Fact]
         public void LanInterfaceIsAddedBesideTcpip0()
