@@ -51,7 +51,7 @@ namespace ConnectionExpert.Server.Components.RemoteAsrl
       set
       {
         base.StaticallyDefined = value;
-        var device = Parent as ModelInterfaceAsrl;
+        var device = Parent as ModelInterfaceAsrlRemote;
         if (device != null)
         {
           device.DeviceStaticallyDefined = value;
