@@ -189,7 +189,7 @@ namespace ConnectionExpert.Framework
     {
       T value = list.GetProperty<T>(index);
 
-      if (value != null)
+      if (value != null && list[index] != null)
       {
         return value;
       }

@@ -294,7 +294,7 @@ namespace ConnectionExpert.Server.Components.GpibVxi
                         foreach (var elem in gpibvxiInterfaces)
                         {
                             var tmp = elem as ModelInterfaceGpibVxi;
-                            if ((tmp.PersistentId != name) && (tmp.CmdModIntf == deletedInterface.CmdModIntf))
+                            if ((tmp != null) && (tmp.PersistentId != name) && (tmp.CmdModIntf == deletedInterface.CmdModIntf))
                             {
                                 lastICommunicatedOverGPIBVXIInterface = false;
                             }

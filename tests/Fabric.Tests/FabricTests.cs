@@ -332,6 +332,25 @@ namespace Fabric.Tests
         }
 
         [Fact]
+        public void HttpsLinkTargetIsLookedUpAsAWebService()
+        {
+            int port = 20000 + new Random().Next(12000);
+            string url = "https://127.0.0.1:" + port + "/link";
+            var manager = new MManager(CommunicationManager.CreateWithFixedId("httpsLink"));
+            try
+            {
+                manager.StartServer("httpsLink", port, url);
+                var config = (ArgMap)typeof(MManager).GetField("m_clientConfig", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+                Assert.Equal(url, config.GetString("kfJsonSvrUrl"));
+            }
+            finally
+            {
+                manager.StopServer();
+                manager.Dispose();
+            }
+        }
+
+        [Fact]
         public void LinkLookupEndsWhenTheServiceAdvertisesNoServer()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);

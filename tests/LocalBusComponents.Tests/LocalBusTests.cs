@@ -96,7 +96,7 @@ namespace LocalBusComponents.Tests
         [Fact]
         public void GpibVxiModuleIsAddedEditedListedAndDeleted()
         {
-            Assert.True(Listed("GPIB-PCI interface GPIB0"));
+            Assert.True(Listed("GPIB-PCI interface GPIB0") && Listed("VXI-Firewire interface VXI1"));
             var parameters = mServer.Parameters("Ace-GetManualAddParameters", "IoAgentGpibVxi", "GPIB-VXI interface");
             Assert.Equal(new[] { "GPIB0", "9" }, new[] { parameters.GetString("CmdModIntf"), parameters.GetString("CmdModPrimAddr") });
             var name = "GPIB-VXI interface " + parameters.GetString("VisaName");

@@ -12,7 +12,7 @@ using Xunit;
 namespace LocalBusComponents.Tests
 {
     // One server over a registry that gives this machine two COM ports (COM4 with its own settings), a GPIB PCI card,
-    // an NI-488.2 board, a USB/GPIB adapter, a GPIB-VXI command module at GPIB0,9, a FireWire VXI interface and one
+    // an NI-488.2 board, a USB/GPIB adapter, a GPIB-VXI command module at GPIB0,9, two FireWire VXI interfaces and one
     // USBTMC instrument with a VISA alias; ConnectionExpert.Client.Components.Communication's client calls the routes on this process's fabric node.
     public sealed class ServerFixture : IDisposable
     {
@@ -32,6 +32,7 @@ namespace LocalBusComponents.Tests
                 SeedKey(registry, IoLibrariesKey + @"\UsbDevicePnPInfo\MY4242", ("VendorID", "0x2A8D"), ("ProductID", "0x1301"), ("SerialNumber", "MY4242"), ("InterfaceNumber", "0"));
                 SeedKey(registry, IoLibrariesKey + @"\GpibVxiInfo\module0", ("Interface", "GPIB0"), ("PrimaryAddress", 9));
                 SeedKey(registry, IoLibrariesKey + @"\VxiFirewireInfo\intf0", ("BoardNumber", 0), ("CageIdLo", 0x1234), ("CageIdHi", 0x00A0));
+                SeedKey(registry, IoLibrariesKey + @"\VxiFirewireInfo\intf1", ("BoardNumber", 1), ("CageIdLo", 0x1235), ("CageIdHi", 0x00A0));
                 SeedKey(registry, @"SOFTWARE\Keysight\IO Libraries\VISADevices", ("usbdmm", "USB0::0x2A8D::0x1301::MY4242::0::instr"));
             });
             Client = new KingfisherCommunicationClient(new ConfigurationBuilder().Build(), new LoggerFactory());

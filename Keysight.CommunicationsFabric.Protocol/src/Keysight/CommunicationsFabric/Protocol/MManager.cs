@@ -331,7 +331,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             if (optLinkWebHost != null && !"/dontlink/".Equals(optLinkWebHost))
             {
                 mLinkRemoteConnectionConfig = new ArgMap();
-                if (optLinkWebHost.StartsWith("http:", StringComparison.Ordinal))
+                if (optLinkWebHost.StartsWith("http:", StringComparison.Ordinal) || optLinkWebHost.StartsWith("https:", StringComparison.Ordinal))
                 {
                     mLinkRemoteConnectionConfig["kfJsonSvrUrl"] = optLinkWebHost;
                 }
