@@ -34,10 +34,14 @@ namespace Client.Tests
             public T GetPropertyValue<T>(string name) => (T)mMetadata[name];
         }
 
-        /// The server's side of the GPIB instrument dialog: its add parameters (as the GPIB agent gives them for an
-        /// interface GPIB0 and a second one), and the device parameters that a verification sends.
-        private sealed class GpibServer : IApiService
+        /// The server's side of an editor dialog: the answer to each route that the dialog loads from, and the device
+        /// parameters that a verification sends.
+        internal sealed class DialogServer : IApiService
         {
+            private readonly IDictionary<string, MetaDictionary> mAnswers;
+
+            public DialogServer(IDictionary<string, MetaDictionary> answers) => mAnswers = answers;
+
             public IMetaDictionary Verified { get; private set; }
 
             public void Call(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
@@ -49,17 +53,14 @@ namespace Client.Tests
             public Task CallAsync(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
                 int timeout = 5000, IDictionary<string, string> additional = null)
             {
-                if (apiName == KnownConstants.AceGetManualAddParameters_Method)
-                {
-                    successCallback(new Body(new MetaDictionary { { "DeviceParameters", new MetaDictionary {
-                        { "GpibAvailableInterfaces", new MetaList { "GPIB0", "GPIB1" } }, { "GpibChosenInterface", "GPIB0" },
-                        { "AgentName", "IoAgentGpibUsb" }, { "StaticallyDefined", "True" }, { "RecordType", "ModelDeviceGpib" },
-                        { "VisaAddress", "" }, { "DeviceAutoIdentify", "True" }, { "PrimaryAddress", "-1" }, { "SecondaryAddress", "-1" } } } }));
-                }
-                else if (apiName == KnownConstants.AceVerifyDeviceManually_Method)
+                if (apiName == KnownConstants.AceVerifyDeviceManually_Method)
                 {
                     Verified = ((IMetaDictionary)parameters).GetMetadata("DeviceParameters");
                     successCallback(new Body(new MetaDictionary { { "VerifyStatus", "Failed" }, { "VerifyDetails", "This device is not present." } }));
+                }
+                else if (mAnswers.TryGetValue(apiName, out MetaDictionary answer))
+                {
+                    successCallback(new Body(answer));
                 }
                 else
                 {
@@ -92,7 +93,12 @@ namespace Client.Tests
         [Fact]
         public void GpibInstrumentEditorSendsTheChosenInterfaceAndAddress()
         {
-            var server = new GpibServer();
+            // The GPIB agent's add parameters for an interface GPIB0 and a second one.
+            var server = new DialogServer(new Dictionary<string, MetaDictionary> { { KnownConstants.AceGetManualAddParameters_Method, new MetaDictionary {
+                { "DeviceParameters", new MetaDictionary {
+                    { "GpibAvailableInterfaces", new MetaList { "GPIB0", "GPIB1" } }, { "GpibChosenInterface", "GPIB0" },
+                    { "AgentName", "IoAgentGpibUsb" }, { "StaticallyDefined", "True" }, { "RecordType", "ModelDeviceGpib" },
+                    { "VisaAddress", "" }, { "DeviceAutoIdentify", "True" }, { "PrimaryAddress", "-1" }, { "SecondaryAddress", "-1" } } } } } });
             var services = new ServiceCollection();
             services.AddLogging();
             services.TryRegisterInstance<IApiService>(server);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
 using System.Threading;
-using System.Threading.Tasks;
 using ConnectionExpert.Client.Components;
 using ConnectionExpert.Client.Components.Instruments;
 using ConnectionExpert.Client.Framework;
@@ -18,51 +17,15 @@ namespace Client.Tests
     /// The interface editors: the ids and units their dialogs offer, and what they send the server.
     public class InterfaceEditorTests
     {
-        /// The server's side of an interface dialog: the interface's edit parameters, the ids and units the
-        /// configured interfaces (this one, a second LAN interface and a GPIB interface) use, and the parameters
-        /// that a verification sends.
-        private sealed class InterfaceServer : IApiService
+        /// The server's side of an interface dialog: the interface's edit parameters, and the ids and units the
+        /// configured interfaces (this one, a second LAN interface and a GPIB interface) use.
+        private static EditorViewTests.DialogServer InterfaceServer(MetaDictionary parameters)
         {
-            private readonly MetaDictionary mParameters;
-
-            public InterfaceServer(MetaDictionary parameters) => mParameters = parameters;
-
-            public IMetaDictionary Verified { get; private set; }
-
-            public void Call(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
-                int timeout = 5000, IDictionary<string, string> additional = null)
-            {
-                CallAsync(apiName, parameters, successCallback, errorCallback, timeout, additional).Wait();
-            }
-
-            public Task CallAsync(string apiName, object parameters, Action<IResponseBody> successCallback, Action<IResponseBody> errorCallback,
-                int timeout = 5000, IDictionary<string, string> additional = null)
-            {
-                if (apiName == KnownConstants.AceGetManualEditParameters_Method)
-                {
-                    successCallback(new EditorViewTests.Body(new MetaDictionary { { "DeviceParameters", mParameters } }));
-                }
-                else if (apiName == KnownConstants.AceGetUsedInterfaceIds_Method)
-                {
-                    successCallback(new EditorViewTests.Body(new MetaDictionary {
-                        { "VisaInterfaceIds", new MetaList { "TCPIP0", "TCPIP1", "GPIB0" } }, { "SiclInterfaceIds", new MetaList { "lan0", "lan1", "gpib0" } } }));
-                }
-                else if (apiName == KnownConstants.AceGetUsedLus_Method)
-                {
-                    successCallback(new EditorViewTests.Body(new MetaDictionary { { "LuAssignments", new MetaList { 30, 31, 7 } } }));
-                }
-                else if (apiName == KnownConstants.AceVerifyDeviceManually_Method)
-                {
-                    Verified = ((IMetaDictionary)parameters).GetMetadata("DeviceParameters");
-                    successCallback(new EditorViewTests.Body(new MetaDictionary { { "VerifyStatus", "Failed" }, { "VerifyDetails", "Not present." } }));
-                }
-                else
-                {
-                    errorCallback(new EditorViewTests.Body(new MetaDictionary()));
-                }
-
-                return Task.CompletedTask;
-            }
+            return new EditorViewTests.DialogServer(new Dictionary<string, MetaDictionary> {
+                { KnownConstants.AceGetManualEditParameters_Method, new MetaDictionary { { "DeviceParameters", parameters } } },
+                { KnownConstants.AceGetUsedInterfaceIds_Method, new MetaDictionary {
+                    { "VisaInterfaceIds", new MetaList { "TCPIP0", "TCPIP1", "GPIB0" } }, { "SiclInterfaceIds", new MetaList { "lan0", "lan1", "gpib0" } } } },
+                { KnownConstants.AceGetUsedLus_Method, new MetaDictionary { { "LuAssignments", new MetaList { 30, 31, 7 } } } } });
         }
 
         private static IServiceProvider Services(IApiService server)
@@ -82,7 +45,7 @@ namespace Client.Tests
         [Fact]
         public void LanInterfaceEditorOffersOnlyFreeIdsAndUnits()
         {
-            var server = new InterfaceServer(new MetaDictionary { { "AgentName", "IoAgentTcpip" }, { "RecordType", "Interface" }, { "VisaName", "TCPIP0" },
+            var server = InterfaceServer(new MetaDictionary { { "AgentName", "IoAgentTcpip" }, { "RecordType", "Interface" }, { "VisaName", "TCPIP0" },
                 { "Name", "lan0" }, { "LU", "30" }, { "VisaAutoConfig", "True" }, { "lanProtocol", "Automatic" } });
             var editor = new LanInterfaceEditViewModel(Services(server));
             editor.Initialize(new DeviceModel { DeviceName = "LAN interface TCPIP0", AgentName = "IoAgentTcpip" });
@@ -102,7 +65,7 @@ namespace Client.Tests
         [Fact]
         public void UsbEditorSendsTheAutoDiscoverOption()
         {
-            var server = new InterfaceServer(new MetaDictionary { { "AgentName", "IoAgentUsb" }, { "RecordType", "Interface" }, { "VisaName", "USB0" },
+            var server = InterfaceServer(new MetaDictionary { { "AgentName", "IoAgentUsb" }, { "RecordType", "Interface" }, { "VisaName", "USB0" },
                 { "Name", "usb0" }, { "LU", "11" }, { "AutoPollForDevices", "True" } });
             var editor = new UsbEditViewModel(Services(server));
 
